@@ -1,0 +1,10 @@
+namespace Zenlelin.Pantheon
+{
+    public sealed class Skill66 : PantheonSkillState
+    {
+        /// <summary>
+        /// Only the id differs; the shared base supplies everything else.
+        /// </summary>
+        protected override int SkillId => 66;
+    }
+}
