@@ -435,7 +435,7 @@ namespace Pantheon.Utils
             return TimeSpan.Parse(elem.GetAttribute(name));
         }
 
-        public static Microsoft.Xna.Framework.Graphics.Color GetAttributeColor(XmlElement elem, String name)
+        public static Microsoft.Xna.Framework.Color GetAttributeColor(XmlElement elem, String name)
         {
             // Expects "r,g,b"; any other count or unparsable part falls back to black.
             String[] bits = elem.GetAttribute(name).Split(new Char[] { ',' });
@@ -443,11 +443,11 @@ namespace Pantheon.Utils
             {
                 try
                 {
-                    return new Microsoft.Xna.Framework.Graphics.Color(int.Parse(bits[0]), int.Parse(bits[1]), int.Parse(bits[2]));
+                    return new Microsoft.Xna.Framework.Color(int.Parse(bits[0]), int.Parse(bits[1]), int.Parse(bits[2]));
                 }
                 catch (Exception) { }
             }
-            return Microsoft.Xna.Framework.Graphics.Color.Black;
+            return Microsoft.Xna.Framework.Color.Black;
         }
 
         public static bool HasAttributeInRow(XmlElement elem, String name)

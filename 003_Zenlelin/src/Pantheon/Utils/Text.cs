@@ -2,6 +2,7 @@ using System;
 using System.Windows.Media.TextFormatting;
 using System.Collections;
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework;
 
 namespace Pantheon.Utils {
 	class Text {
