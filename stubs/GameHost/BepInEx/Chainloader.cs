@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx.Logging;
+using RoR2.ContentManagement;
 using UnityEngine;
 
 namespace BepInEx.Bootstrap
@@ -29,6 +30,7 @@ namespace BepInEx.Bootstrap
         public static void LoadPlugins(IEnumerable<Assembly> assemblies)
         {
             PluginInfos.Clear();
+            HostContent.Clear();
             if (File.Exists(ManualLogSource.DiskLogPath)) File.Delete(ManualLogSource.DiskLogPath);
             if (!listening)
             {

@@ -24,5 +24,14 @@ namespace RoR2.ContentManagement
         public static readonly List<MusicTrackDef> musicTrackDefs = new List<MusicTrackDef>();
         public static readonly List<GameEndingDef> gameEndingDefs = new List<GameEndingDef>();
         public static readonly Dictionary<string, string> languageTokens = new Dictionary<string, string>();
+
+        // A game start begins with nothing registered.
+        internal static void Clear()
+        {
+            foreach (var list in new System.Collections.IList[] { bodyPrefabs, masterPrefabs, projectilePrefabs, effectPrefabs, networkedObjectPrefabs, survivorDefs,
+                skillDefs, skillFamilies, entityStateTypes, sceneDefs, buffDefs, itemDefs, unlockableDefs, musicTrackDefs, gameEndingDefs })
+                list.Clear();
+            languageTokens.Clear();
+        }
     }
 }
