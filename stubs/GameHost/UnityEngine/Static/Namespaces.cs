@@ -1,6 +1,7 @@
 // Stand-in namespace shells: engine namespaces that the plug-ins import but take no type from.
-namespace UnityEngine.AI { }
-namespace UnityEngine.Audio { }
-namespace UnityEngine.EventSystems { }
-namespace UnityEngine.Playables { }
-namespace UnityEngine.XR { }
+// A namespace exists for other assemblies only through a type in it, hence one internal marker each.
+namespace UnityEngine.AI { internal static class NamespaceShell { } }
+namespace UnityEngine.Audio { internal static class NamespaceShell { } }
+namespace UnityEngine.EventSystems { internal static class NamespaceShell { } }
+namespace UnityEngine.Playables { internal static class NamespaceShell { } }
+namespace UnityEngine.XR { internal static class NamespaceShell { } }
