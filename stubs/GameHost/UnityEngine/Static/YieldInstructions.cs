@@ -1,62 +1,24 @@
-// Stand-in for UnityEngine's coroutine yield instructions. The timed waits are also enumerators that keep
-// waiting until their time has passed (counted from the first step after each yield), so a scheduler can
-// run them as nested coroutines; the others are markers for the host loop.
-using System.Collections;
-
+// Stand-in for UnityEngine's coroutine yield instructions: markers that the host loop's coroutine scheduler reads.
 namespace UnityEngine
 {
     public partial class YieldInstruction
     {
     }
 
-    public sealed partial class WaitForSeconds : YieldInstruction, IEnumerator
+    // Resumes once Time.time has moved on by 'seconds' from the yield.
+    public sealed partial class WaitForSeconds : YieldInstruction
     {
         internal readonly float seconds;
-        float resumeAt;
-        bool waiting;
 
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
-
-        object IEnumerator.Current => null;
-
-        bool IEnumerator.MoveNext()
-        {
-            if (!waiting)
-            {
-                waiting = true;
-                resumeAt = Time.time + seconds;
-            }
-            if (Time.time < resumeAt) return true;
-            waiting = false;
-            return false;
-        }
-
-        void IEnumerator.Reset() => waiting = false;
     }
 
-    public partial class WaitForSecondsRealtime : IEnumerator
+    // Resumes once Time.realtimeSinceStartup has moved on by 'waitTime' from the yield.
+    public partial class WaitForSecondsRealtime
     {
-        internal readonly float seconds;
-        float resumeAt;
-        bool waiting;
+        internal readonly float waitTime;
 
-        public WaitForSecondsRealtime(float time) { seconds = time; }
-
-        object IEnumerator.Current => null;
-
-        bool IEnumerator.MoveNext()
-        {
-            if (!waiting)
-            {
-                waiting = true;
-                resumeAt = Time.realtimeSinceStartup + seconds;
-            }
-            if (Time.realtimeSinceStartup < resumeAt) return true;
-            waiting = false;
-            return false;
-        }
-
-        void IEnumerator.Reset() => waiting = false;
+        public WaitForSecondsRealtime(float time) { waitTime = time; }
     }
 
     public sealed partial class WaitForFixedUpdate : YieldInstruction
