@@ -44,6 +44,8 @@ namespace UnityEngine
             return (float)(1.055 * Math.Pow(c, 1.0 / 2.4) - 0.055);
         }
 
+        public float maxColorComponent => Math.Max(Math.Max(r, g), b);
+
         // Hue, saturation and value in [0, 1] to an opaque RGB colour; with hdr off the channels are clamped to [0, 1].
         public static Color HSVToRGB(float H, float S, float V, bool hdr)
         {
@@ -77,7 +79,6 @@ namespace UnityEngine
         public static Color HSVToRGB(float H, float S, float V) => HSVToRGB(H, S, V, true);
 
         public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
-        public static Color operator -(Color a, Color b) => new Color(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
         public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
         public static Color operator *(Color a, float f) => new Color(a.r * f, a.g * f, a.b * f, a.a * f);
         public static Color operator *(float f, Color a) => new Color(a.r * f, a.g * f, a.b * f, a.a * f);
@@ -92,7 +93,6 @@ namespace UnityEngine
         public static bool operator !=(Color a, Color b) => !(a == b);
 
         public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
-        public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
 
         public bool Equals(Color other) => r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
         public override bool Equals(object other) => other is Color c && Equals(c);

@@ -39,6 +39,50 @@ namespace UnityEngine
             }
         }
 
+        public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
+
+        public Matrix4x4 transpose
+        {
+            get
+            {
+                var t = new Matrix4x4();
+                for (int i = 0; i < 4; i++)
+                    for (int j = 0; j < 4; j++) t[i, j] = this[j, i];
+                return t;
+            }
+        }
+
+        // By elimination with partial pivoting: the product of the pivots, signed by the row swaps.
+        public float determinant
+        {
+            get
+            {
+                var a = new double[4, 4];
+                for (int i = 0; i < 4; i++)
+                    for (int j = 0; j < 4; j++) a[i, j] = this[i, j];
+                double det = 1.0;
+                for (int col = 0; col < 4; col++)
+                {
+                    int pivot = col;
+                    for (int r = col + 1; r < 4; r++)
+                        if (Math.Abs(a[r, col]) > Math.Abs(a[pivot, col])) pivot = r;
+                    if (a[pivot, col] == 0.0) return 0f;
+                    if (pivot != col)
+                    {
+                        for (int j = 0; j < 4; j++) (a[col, j], a[pivot, j]) = (a[pivot, j], a[col, j]);
+                        det = -det;
+                    }
+                    det *= a[col, col];
+                    for (int r = col + 1; r < 4; r++)
+                    {
+                        double f = a[r, col] / a[col, col];
+                        for (int j = col; j < 4; j++) a[r, j] -= f * a[col, j];
+                    }
+                }
+                return (float)det;
+            }
+        }
+
         // Translation, then rotation, then scale applied to a point: T * R * S.
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
         {

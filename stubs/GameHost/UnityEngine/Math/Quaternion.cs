@@ -81,32 +81,29 @@ namespace UnityEngine
         {
             get
             {
-                Quaternion q = normalized;
+                Quaternion n = normalized;
+                double x = n.x, y = n.y, z = n.z, w = n.w;
                 // Matrix entries of R = Ry * Rx * Rz that the angles are read from.
-                float m02 = 2f * (q.x * q.z + q.w * q.y);
-                float m10 = 2f * (q.x * q.y + q.w * q.z);
-                float m11 = 1f - 2f * (q.x * q.x + q.z * q.z);
-                float m12 = 2f * (q.y * q.z - q.w * q.x);
-                float m22 = 1f - 2f * (q.x * q.x + q.y * q.y);
-                float ex, ey, ez;
-                if (Math.Abs(m12) < 0.99999f)
+                double m02 = 2 * (x * z + w * y), m10 = 2 * (x * y + w * z), m11 = 1 - 2 * (x * x + z * z);
+                double m12 = 2 * (y * z - w * x), m22 = 1 - 2 * (x * x + y * y);
+                double ex, ey, ez;
+                if (Math.Abs(m12) < 0.9999995)
                 {
-                    ex = (float)Math.Asin(-m12);
-                    ey = (float)Math.Atan2(m02, m22);
-                    ez = (float)Math.Atan2(m10, m11);
+                    ex = Math.Asin(-m12);
+                    ey = Math.Atan2(m02, m22);
+                    ez = Math.Atan2(m10, m11);
                 }
                 else
                 {
                     // Looking straight up or down: Y and Z turn about the same axis, so Z is taken as 0.
-                    float m00 = 1f - 2f * (q.y * q.y + q.z * q.z);
-                    float m20 = 2f * (q.x * q.z - q.w * q.y);
-                    ex = m12 < 0f ? Mathf.PI * 0.5f : -Mathf.PI * 0.5f;
-                    ey = (float)Math.Atan2(-m20, m00);
-                    ez = 0f;
+                    double m00 = 1 - 2 * (y * y + z * z), m20 = 2 * (x * z - w * y);
+                    ex = m12 < 0 ? Math.PI * 0.5 : -Math.PI * 0.5;
+                    ey = Math.Atan2(-m20, m00);
+                    ez = 0;
                 }
-                return new Vector3(WrapDegrees(ex * Mathf.Rad2Deg), WrapDegrees(ey * Mathf.Rad2Deg), WrapDegrees(ez * Mathf.Rad2Deg));
+                const double toDegrees = 180.0 / Math.PI;
+                return new Vector3(WrapDegrees((float)(ex * toDegrees)), WrapDegrees((float)(ey * toDegrees)), WrapDegrees((float)(ez * toDegrees)));
             }
-            set => this = Euler(value);
         }
 
         static float WrapDegrees(float degrees)
