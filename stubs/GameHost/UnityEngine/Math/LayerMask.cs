@@ -1,0 +1,15 @@
+// Stand-in for UnityEngine's LayerMask: a bit mask of the 32 object layers.
+using System;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public partial struct LayerMask
+    {
+        [SerializeField] int m_Mask;
+
+        public int value { get => m_Mask; set => m_Mask = value; }
+
+        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
+    }
+}
