@@ -181,6 +181,23 @@ namespace UnityEngine
             }
         }
 
+        // Equal when every column agrees up to float noise.
+        public static bool operator ==(Matrix4x4 a, Matrix4x4 b)
+        {
+            for (int column = 0; column < 4; column++)
+            {
+                float sum = 0f;
+                for (int row = 0; row < 4; row++)
+                {
+                    float d = a[row, column] - b[row, column];
+                    sum += d * d;
+                }
+                if (sum >= 1e-10f) return false;
+            }
+            return true;
+        }
+        public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !(a == b);
+
         public bool Equals(Matrix4x4 other)
         {
             for (int i = 0; i < 16; i++)

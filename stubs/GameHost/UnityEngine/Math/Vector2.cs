@@ -26,6 +26,8 @@ namespace UnityEngine
             }
         }
 
+        public void Normalize() => this = normalized;
+
         public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
         public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
 
