@@ -1,0 +1,28 @@
+// Stand-in for UnityEngine.AddressableAssets: the game's assets are not here, so a load hands out a blank object of the asked type named after its key (the same one for the same key).
+using System;
+using System.Collections.Generic;
+using UnityEngine.ResourceManagement.AsyncOperations;
+
+namespace UnityEngine.AddressableAssets
+{
+    public static partial class Addressables
+    {
+        static readonly Dictionary<(Type, string), Object> loaded = new Dictionary<(Type, string), Object>();
+
+        public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
+        {
+            string name = key?.ToString() ?? "";
+            var cacheKey = (typeof(TObject), name);
+            if (!loaded.TryGetValue(cacheKey, out var asset) || !asset)
+                loaded[cacheKey] = asset = BlankAssets.Create(typeof(TObject), name);
+            var operation = new AssetOperation { result = asset, debugName = name, status = AsyncOperationStatus.Succeeded };
+            return new AsyncOperationHandle<TObject>(operation);
+        }
+
+        public static void Release<TObject>(AsyncOperationHandle<TObject> handle)
+        {
+            if (!handle.IsValid()) throw new InvalidOperationException("Attempting to use an invalid operation handle");
+            handle.operation.released = true;
+        }
+    }
+}

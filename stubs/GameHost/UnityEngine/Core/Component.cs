@@ -1,0 +1,180 @@
+// Stand-in for UnityEngine's Component and Behaviour: a component sits on one GameObject and searches its siblings, children and parents for real.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public partial class Component : Object
+    {
+        GameObject owner;
+        // Awake has run (the GameObject was active at least once since the component was added).
+        internal bool awoken;
+
+        internal void Attach(GameObject go)
+        {
+            owner = go;
+            go.components.Add(this);
+            if (this is MonoBehaviour mb) Lifecycle.Register(mb);
+            OnAttached();
+        }
+
+        // Engine components (colliders, network identities, ...) register themselves here.
+        internal virtual void OnAttached() { }
+
+        // Called when the component is destroyed, after OnDestroy.
+        internal virtual void OnDetached() { }
+
+        // Called once before Awake would be, when the GameObject is first active with the component on it.
+        internal virtual void OnAwake() { }
+
+        public GameObject gameObject => owner;
+
+        public Transform transform => owner?.transform;
+
+        internal override string GetName() => owner is null ? base.GetName() : owner.name;
+
+        internal override void SetName(string value)
+        {
+            if (owner is null) base.SetName(value);
+            else owner.name = value;
+        }
+
+        public string tag
+        {
+            get => owner.tag;
+            set => owner.tag = value;
+        }
+
+        public bool CompareTag(string tag) => owner.CompareTag(tag);
+
+        public T GetComponent<T>() => owner.GetComponent<T>();
+
+        public Component GetComponent(Type type) => owner.GetComponent(type);
+
+        public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
+
+        public T[] GetComponents<T>() => owner.GetComponents<T>();
+
+        public void GetComponents<T>(List<T> results) => owner.GetComponents(results);
+
+        public Component[] GetComponents(Type type) => owner.GetComponents(type);
+
+        public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>(false);
+
+        public T GetComponentInChildren<T>(bool includeInactive) => owner.GetComponentInChildren<T>(includeInactive);
+
+        public Component GetComponentInChildren(Type type) => owner.GetComponentInChildren(type);
+
+        public T[] GetComponentsInChildren<T>() => owner.GetComponentsInChildren<T>(false);
+
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => owner.GetComponentsInChildren<T>(includeInactive);
+
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => owner.GetComponentsInChildren(includeInactive, results);
+
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => owner.GetComponentsInChildren(type, includeInactive);
+
+        public T GetComponentInParent<T>() => owner.GetComponentInParent<T>(false);
+
+        public T GetComponentInParent<T>(bool includeInactive) => owner.GetComponentInParent<T>(includeInactive);
+
+        public T[] GetComponentsInParent<T>() => owner.GetComponentsInParent<T>(false);
+
+        public T[] GetComponentsInParent<T>(bool includeInactive) => owner.GetComponentsInParent<T>(includeInactive);
+
+        internal override void DestroyNow()
+        {
+            if (destroyed || destroying) return;
+            destroying = true;
+            Lifecycle.DestroyComponent(this);
+        }
+
+        internal void FinishDestroy()
+        {
+            owner?.components.Remove(this);
+            base.DestroyNow();
+        }
+    }
+
+    public partial class Behaviour : Component
+    {
+        internal bool enabledFlag = true;
+
+        public bool enabled
+        {
+            get => enabledFlag;
+            set
+            {
+                if (enabledFlag == value) return;
+                enabledFlag = value;
+                if (destroyed || !awoken || !gameObject.activeInHierarchy) return;
+                if (value) Lifecycle.Enable(this);
+                else Lifecycle.Disable(this);
+            }
+        }
+
+        // Called as OnEnable/OnDisable would be, for engine behaviours that react to it.
+        internal virtual void OnEnabled() { }
+
+        internal virtual void OnDisabled() { }
+
+        public bool isActiveAndEnabled => enabledFlag && awoken && !destroyed && gameObject.activeInHierarchy;
+    }
+
+    // Finds components on one GameObject, down its children or up its parents, as Unity's GetComponent family does.
+    internal static class ComponentSearch
+    {
+        internal static T First<T>(GameObject go)
+        {
+            foreach (var c in go.components)
+                if (c is T t) return t;
+            return default;
+        }
+
+        internal static object First(GameObject go, Type type) => go.components.FirstOrDefault(type.IsInstanceOfType);
+
+        internal static IEnumerable<T> All<T>(GameObject go) => go.components.OfType<T>().ToList();
+
+        internal static IEnumerable<object> All(GameObject go, Type type) => go.components.Where(type.IsInstanceOfType).ToList();
+
+        // Depth first over the GameObject and its children; inactive GameObjects (and what is under them) count only when asked for.
+        internal static IEnumerable<T> InChildren<T>(GameObject go, bool includeInactive)
+        {
+            var results = new List<T>();
+            Walk(go.transform, includeInactive, c => { if (c is T t) results.Add(t); });
+            return results;
+        }
+
+        internal static IEnumerable<object> InChildren(GameObject go, Type type, bool includeInactive)
+        {
+            var results = new List<object>();
+            Walk(go.transform, includeInactive, c => { if (type.IsInstanceOfType(c)) results.Add(c); });
+            return results;
+        }
+
+        static void Walk(Transform t, bool includeInactive, Action<Component> visit)
+        {
+            if (!includeInactive && !t.gameObject.activeInHierarchy) return;
+            foreach (var c in t.gameObject.components.ToList()) visit(c);
+            foreach (var child in t.children.ToList()) Walk(child, includeInactive, visit);
+        }
+
+        internal static IEnumerable<T> InParent<T>(GameObject go, bool includeInactive)
+        {
+            var results = new List<T>();
+            for (var t = go.transform; t != null; t = t.parent)
+                if (includeInactive || t.gameObject.activeInHierarchy)
+                    results.AddRange(t.gameObject.components.OfType<T>());
+            return results;
+        }
+
+        internal static IEnumerable<object> InParent(GameObject go, Type type, bool includeInactive)
+        {
+            var results = new List<object>();
+            for (var t = go.transform; t != null; t = t.parent)
+                if (includeInactive || t.gameObject.activeInHierarchy)
+                    results.AddRange(t.gameObject.components.Where(type.IsInstanceOfType));
+            return results;
+        }
+    }
+}

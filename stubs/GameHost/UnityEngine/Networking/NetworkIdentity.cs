@@ -1,0 +1,107 @@
+// Stand-in for UnityEngine.Networking's object identity: network ids, NetworkIdentity and NetworkBehaviour with their virtuals; one host is server and client at once.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.Networking
+{
+    [Serializable]
+    public partial struct NetworkInstanceId : IEquatable<NetworkInstanceId>
+    {
+        readonly uint value;
+
+        public NetworkInstanceId(uint value) => this.value = value;
+
+        public uint Value => value;
+
+        public static NetworkInstanceId Invalid => new NetworkInstanceId(uint.MaxValue);
+
+        internal static NetworkInstanceId Zero => new NetworkInstanceId(0);
+
+        public bool IsEmpty() => value == 0;
+
+        public bool Equals(NetworkInstanceId other) => value == other.value;
+
+        public override bool Equals(object obj) => obj is NetworkInstanceId other && Equals(other);
+
+        public override int GetHashCode() => (int)value;
+
+        public static bool operator ==(NetworkInstanceId a, NetworkInstanceId b) => a.value == b.value;
+
+        public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.value != b.value;
+
+        public override string ToString() => value.ToString();
+    }
+
+    public sealed partial class NetworkIdentity : MonoBehaviour
+    {
+        [NonSerialized] internal NetworkInstanceId id;
+        [NonSerialized] internal bool spawned;
+        [NonSerialized] internal bool authority;
+        [NonSerialized] internal NetworkConnection authorityOwner;
+
+        public bool localPlayerAuthority;
+
+        public bool serverOnly;
+
+        public NetworkInstanceId netId => id;
+
+        public bool isServer => spawned && NetworkServer.active;
+
+        public bool isClient => spawned && NetworkClient.active;
+
+        public bool hasAuthority => spawned && authority;
+
+        public bool isLocalPlayer { get; internal set; }
+
+        // The connection whose client has authority over this object (null: the server holds it).
+        public NetworkConnection clientAuthorityOwner => authorityOwner;
+
+        public NetworkConnection connectionToClient { get; internal set; }
+
+        internal override void OnDetached() => NetworkHost.Unspawn(this);
+    }
+
+    public partial class NetworkBehaviour : MonoBehaviour
+    {
+        [NonSerialized] NetworkIdentity identity;
+
+        public NetworkIdentity netIdentity => identity ? identity : identity = GetComponent<NetworkIdentity>();
+
+        public NetworkInstanceId netId => netIdentity ? netIdentity.netId : NetworkInstanceId.Zero;
+
+        public bool isServer => netIdentity && netIdentity.isServer;
+
+        public bool isClient => netIdentity && netIdentity.isClient;
+
+        public bool hasAuthority => netIdentity && netIdentity.hasAuthority;
+
+        public bool isLocalPlayer => netIdentity && netIdentity.isLocalPlayer;
+
+        public bool localPlayerAuthority => netIdentity && netIdentity.localPlayerAuthority;
+
+        public NetworkConnection connectionToClient => netIdentity ? netIdentity.connectionToClient : null;
+
+        // Bits the behaviour sets when its state changed; a host has no remote peer to send them to, so they only mark.
+        [NonSerialized] uint dirtyBits;
+
+        public uint syncVarDirtyBits => dirtyBits;
+
+        public void SetDirtyBit(uint dirtyBit) => dirtyBits |= dirtyBit;
+
+        public void ClearAllDirtyBits() => dirtyBits = 0;
+
+        public virtual bool OnSerialize(NetworkWriter writer, bool initialState) => false;
+
+        public virtual void OnDeserialize(NetworkReader reader, bool initialState) { }
+
+        public virtual void OnStartServer() { }
+
+        public virtual void OnStartClient() { }
+
+        public virtual void OnStartAuthority() { }
+
+        public virtual float GetNetworkSendInterval() => 0.1f;
+
+        public virtual int GetNetworkChannel() => 0;
+    }
+}

@@ -1,0 +1,60 @@
+// Stand-in for UnityEngine.Networking's NetworkManager: starts and stops the local host and changes the networked scene through SceneManager.
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine.Networking
+{
+    public partial class NetworkManager : MonoBehaviour
+    {
+        public static NetworkManager singleton;
+
+        // The scene the server last switched to.
+        public static string networkSceneName { get; internal set; } = "";
+
+        static AsyncOperation loadingSceneAsync;
+
+        // True while a scene change asked for through the manager (or SceneManager) is still loading.
+        public static bool IsSceneLoadingAsynchronously => (loadingSceneAsync != null && !loadingSceneAsync.isDone) || SceneManager.SceneLoadPending;
+
+        public string offlineScene = "";
+
+        public string onlineScene = "";
+
+        public NetworkClient client { get; private set; }
+
+        public bool isNetworkActive => NetworkServer.active || NetworkClient.active;
+
+        internal override void OnAwake()
+        {
+            if (!singleton) singleton = this;
+        }
+
+        // Starts the one local host: server and client at once.
+        public NetworkClient StartHost()
+        {
+            client = NetworkHost.Start();
+            if (!string.IsNullOrEmpty(onlineScene) && onlineScene != networkSceneName) ServerChangeScene(onlineScene);
+            return client;
+        }
+
+        public void StopHost()
+        {
+            NetworkHost.Stop();
+            client = null;
+            if (!string.IsNullOrEmpty(offlineScene)) ServerChangeScene(offlineScene);
+        }
+
+        // Loads the scene (in the next frame) and records it as the network scene.
+        public virtual void ServerChangeScene(string newSceneName)
+        {
+            networkSceneName = newSceneName;
+            loadingSceneAsync = SceneManager.LoadSceneAsync(newSceneName);
+        }
+
+        internal static void Reset()
+        {
+            singleton = null;
+            networkSceneName = "";
+            loadingSceneAsync = null;
+        }
+    }
+}

@@ -1,0 +1,35 @@
+// Stand-in for UnityEngine's Rigidbody: keeps a body's mass and velocities and applies forces to them; no simulation moves it (a set position moves the transform).
+namespace UnityEngine
+{
+    public partial class Rigidbody : Component
+    {
+        public Vector3 velocity { get; set; }
+
+        public Vector3 angularVelocity { get; set; }
+
+        public float mass { get; set; } = 1f;
+
+        public bool useGravity { get; set; } = true;
+
+        public bool isKinematic { get; set; }
+
+        public Vector3 position
+        {
+            get => transform.position;
+            set => transform.position = value;
+        }
+
+        public Quaternion rotation
+        {
+            get => transform.rotation;
+            set => transform.rotation = value;
+        }
+
+        // Changes the velocity as one fixed step of the acceleration would (a kinematic body takes none).
+        public void AddForce(Vector3 force, ForceMode mode)
+        {
+            if (isKinematic) return;
+            if (mode == ForceMode.Acceleration) velocity += force * Time.fixedDeltaTime;
+        }
+    }
+}
