@@ -1,0 +1,38 @@
+// Stand-in for UnityEngine.UI and the Canvas: UI components keep their settings; nothing is laid out or drawn.
+namespace UnityEngine.UI
+{
+    // What UI elements that show something share.
+    public abstract partial class Graphic : MonoBehaviour
+    {
+        public virtual Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
+        public bool raycastTarget { get; set; } = true;
+    }
+
+    public partial class Image : Graphic { }
+
+    public partial class Button : MonoBehaviour { }
+}
+
+namespace UnityEngine
+{
+    public sealed partial class Canvas : Behaviour
+    {
+        public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
+        public Camera worldCamera { get; set; }
+
+        // Brings every canvas's layout up to date; nothing is laid out here.
+        public static void ForceUpdateCanvases() { }
+    }
+}
+
+namespace UnityEngine.EventSystems
+{
+    // Namespace of the UI event system; no part of it is used beyond the namespace.
+    internal static class EventSystemsNamespace { }
+}
+
+namespace UnityEngine.Playables
+{
+    // Namespace of playables and timelines; no part of it is used beyond the namespace.
+    internal static class PlayablesNamespace { }
+}
