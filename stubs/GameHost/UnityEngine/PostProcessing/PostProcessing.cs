@@ -56,6 +56,7 @@ namespace UnityEngine.Rendering.PostProcessing
         public Transform volumeTrigger;
         public LayerMask volumeLayer;
         public bool stopNaNPropagation = true;
+        public bool finalBlitToCameraTarget;
         public Antialiasing antialiasingMode = Antialiasing.None;
         public Fog fog = new Fog();
 

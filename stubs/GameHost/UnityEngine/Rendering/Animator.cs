@@ -24,8 +24,12 @@ namespace UnityEngine
         public float length => _length;
     }
 
+    // A motion asset: only its name is known here (no curves are loaded).
+    public partial class AnimationClip : Object { }
+
     public partial struct AnimatorClipInfo
     {
+        public AnimationClip clip => null;
         public float weight => 0f;
     }
 

@@ -36,10 +36,11 @@ namespace UnityEngine
         public int cullingMask { get; set; } = -1;
         public DepthTextureMode depthTextureMode { get; set; }
         public RenderTexture targetTexture { get; set; }
-        public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
+        // The game's cameras render deferred.
+        public RenderingPath renderingPath { get; set; } = RenderingPath.DeferredShading;
         public bool allowHDR { get; set; } = true;
         public bool forceIntoRenderTexture { get; set; }
-        public StereoTargetEyeMask stereoTargetEye { get; set; } = StereoTargetEyeMask.Both;
+        public StereoTargetEyeMask stereoTargetEye { get; set; }
         public TransparencySortMode transparencySortMode { get; set; }
         public Vector3 transparencySortAxis { get; set; } = new Vector3(0f, 0f, 1f);
         public CameraType cameraType { get; set; } = CameraType.Game;
@@ -47,8 +48,8 @@ namespace UnityEngine
         // The viewport, in parts of the target (0..1).
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
 
-        // The project's rendering path stands at its default, forward.
-        public RenderingPath actualRenderingPath => renderingPath == RenderingPath.UsePlayerSettings ? RenderingPath.Forward : renderingPath;
+        // Every path is available with no graphics device to fall back from.
+        public RenderingPath actualRenderingPath => renderingPath;
 
         int TargetWidth => targetTexture ? targetTexture.width : Screen.width;
         int TargetHeight => targetTexture ? targetTexture.height : Screen.height;

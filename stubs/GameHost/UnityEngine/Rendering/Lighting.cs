@@ -24,7 +24,7 @@ namespace UnityEngine
         public float shadowStrength { get; set; } = 1f;
         public float shadowBias { get; set; } = 0.05f;
         public float shadowNormalBias { get; set; } = 0.4f;
-        public LightRenderMode renderMode { get; set; } = LightRenderMode.Auto;
+        public LightRenderMode renderMode { get; set; }
         public int cullingMask { get; set; } = -1;
         public int renderingLayerMask { get; set; } = 1;
 

@@ -82,7 +82,7 @@ namespace UnityEngine
 
         public bool enableInstancing { get; set; }
         public bool doubleSidedGI { get; set; }
-        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
+        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
 
         public Color color
         {
@@ -162,10 +162,15 @@ namespace UnityEngine
 
         public void Clear() => Sheet.Clear();
 
+        public void SetFloat(string name, float value) => Sheet.Floats[Shader.PropertyToID(name)] = value;
         public void SetFloat(int nameID, float value) => Sheet.Floats[nameID] = value;
+        public float GetFloat(string name) => Sheet.GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => Sheet.GetFloat(nameID);
+        public void SetColor(string name, Color value) => Sheet.Vectors[Shader.PropertyToID(name)] = PropertySheet.ToVector(value);
         public void SetColor(int nameID, Color value) => Sheet.Vectors[nameID] = PropertySheet.ToVector(value);
+        public Vector4 GetVector(string name) => Sheet.GetVector(Shader.PropertyToID(name));
         public Vector4 GetVector(int nameID) => Sheet.GetVector(nameID);
+        public void SetTexture(string name, Texture value) => Sheet.Textures[Shader.PropertyToID(name)] = value;
         public void SetTexture(int nameID, Texture value) => Sheet.Textures[nameID] = value;
     }
 

@@ -155,14 +155,8 @@ namespace UnityEngine
         public void RecalculateBounds()
         {
             if (_vertices.Length == 0) { bounds = default; return; }
-            Vector3 min = _vertices[0], max = _vertices[0];
-            foreach (var v in _vertices)
-            {
-                min = Vector3.Min(min, v);
-                max = Vector3.Max(max, v);
-            }
-            var b = new Bounds();
-            b.SetMinMax(min, max);
+            var b = new Bounds(_vertices[0], Vector3.zero);
+            foreach (var v in _vertices) b.Encapsulate(v);
             bounds = b;
         }
 

@@ -118,7 +118,7 @@ namespace UnityEngine
         internal sealed class Data
         {
             internal float Duration = 5f, SimulationSpeed = 1f, GravityModifier, StartDelayMultiplier;
-            internal bool Loop = true, PlayOnAwake = true;
+            internal bool Loop = true, PlayOnAwake = true, StartRotation3D;
             internal int MaxParticles = 1000;
             internal MinMaxCurve StartLifetime = 5f, StartSpeed = 5f, StartSize = 1f, StartRotationX = 0f, StartRotationY = 0f, StartRotationZ = 0f;
             internal ParticleSystemSimulationSpace SimulationSpace = ParticleSystemSimulationSpace.Local;
@@ -162,6 +162,7 @@ namespace UnityEngine
             public MinMaxCurve startRotationY { get => d.StartRotationY; set => d.StartRotationY = value; }
             public MinMaxCurve startRotationZ { get => d.StartRotationZ; set => d.StartRotationZ = value; }
             public MinMaxCurve startRotation { get => d.StartRotationZ; set => d.StartRotationZ = value; }
+            public bool startRotation3D { get => d.StartRotation3D; set => d.StartRotation3D = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => d.SimulationSpace; set => d.SimulationSpace = value; }
             public Transform customSimulationSpace { get => d.CustomSimulationSpace; set => d.CustomSimulationSpace = value; }
             public ParticleSystemScalingMode scalingMode { get => d.ScalingMode; set => d.ScalingMode = value; }
@@ -249,6 +250,10 @@ namespace UnityEngine
         public TriggerModule trigger => new TriggerModule(_data);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(_data);
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(_data.Size);
+
+        // The older spellings of main.scalingMode and main.maxParticles.
+        public ParticleSystemScalingMode scalingMode { get => _data.ScalingMode; set => _data.ScalingMode = value; }
+        public int maxParticles { get => _data.MaxParticles; set => _data.MaxParticles = Math.Max(0, value); }
 
         public bool isPlaying => _playing;
         public int particleCount => _particles.Count;
@@ -371,8 +376,8 @@ namespace UnityEngine
                 position = e._hasPosition ? e._position : origin,
                 velocity = e._hasVelocity ? e._velocity : forward * speed,
                 rotation3D = e._hasRotation ? e._rotation3D : new Vector3(
-                    _data.StartRotationX.Evaluate(lerp, (float)_random.NextDouble()) * Mathf.Rad2Deg,
-                    _data.StartRotationY.Evaluate(lerp, (float)_random.NextDouble()) * Mathf.Rad2Deg,
+                    _data.StartRotation3D ? _data.StartRotationX.Evaluate(lerp, (float)_random.NextDouble()) * Mathf.Rad2Deg : 0f,
+                    _data.StartRotation3D ? _data.StartRotationY.Evaluate(lerp, (float)_random.NextDouble()) * Mathf.Rad2Deg : 0f,
                     _data.StartRotationZ.Evaluate(lerp, (float)_random.NextDouble()) * Mathf.Rad2Deg),
                 startLifetime = lifetime,
                 remainingLifetime = lifetime,

@@ -126,7 +126,7 @@ namespace UnityEngine
 
         public Mesh sharedMesh { get; set; }
         public Transform rootBone { get; set; }
-        public SkinQuality quality { get; set; } = SkinQuality.Auto;
+        public SkinQuality quality { get; set; }
         public bool updateWhenOffscreen { get; set; }
 
         public Transform[] bones
@@ -290,6 +290,7 @@ namespace UnityEngine
     public partial class ParticleSystemRenderer : Renderer
     {
         public ParticleSystemRenderMode renderMode { get; set; } = ParticleSystemRenderMode.Billboard;
+        public ParticleSystemRenderSpace alignment { get; set; } = ParticleSystemRenderSpace.View;
         public Mesh mesh { get; set; }
         public float lengthScale { get; set; } = 2f;
         public float velocityScale { get; set; }

@@ -226,7 +226,7 @@ namespace UnityEngine
         Color[] _pixels;
         readonly RenderTextureReadWrite _readWrite;
 
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default, RenderTextureReadWrite.Default) { }
+        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Default) { }
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
 
@@ -266,8 +266,7 @@ namespace UnityEngine
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
         public override int mipmapCount => useMipMap ? FullMipCount(_width, _height) : 1;
-        public override bool isDataSRGB => _readWrite != RenderTextureReadWrite.Linear
-            && (format == RenderTextureFormat.ARGB32 || format == RenderTextureFormat.Default);
+        public override bool isDataSRGB => _readWrite != RenderTextureReadWrite.Linear && format == RenderTextureFormat.ARGB32;
 
         void CheckNotCreated()
         {
@@ -334,7 +333,7 @@ namespace UnityEngine
 
         public void SetPixels(Color[] colors, CubemapFace face, int miplevel)
         {
-            if (face < CubemapFace.PositiveX || face > CubemapFace.NegativeZ) throw new ArgumentException("no such cubemap face");
+            if ((int)face < 0 || (int)face > 5) throw new ArgumentException("no such cubemap face");
             if (miplevel < 0 || miplevel >= mipmapCount) throw new ArgumentException("no mip level " + miplevel);
             var dst = _faces[(int)face][miplevel];
             if (colors == null || colors.Length < dst.Length) throw new ArgumentException("SetPixels needs " + dst.Length + " colours");

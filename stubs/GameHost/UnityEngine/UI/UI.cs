@@ -17,22 +17,10 @@ namespace UnityEngine
 {
     public sealed partial class Canvas : Behaviour
     {
-        public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
+        public RenderMode renderMode { get; set; }
         public Camera worldCamera { get; set; }
 
         // Brings every canvas's layout up to date; nothing is laid out here.
         public static void ForceUpdateCanvases() { }
     }
-}
-
-namespace UnityEngine.EventSystems
-{
-    // Namespace of the UI event system; no part of it is used beyond the namespace.
-    internal static class EventSystemsNamespace { }
-}
-
-namespace UnityEngine.Playables
-{
-    // Namespace of playables and timelines; no part of it is used beyond the namespace.
-    internal static class PlayablesNamespace { }
 }
