@@ -3,6 +3,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Rendering.PostProcessing
 {
+    [System.Serializable]
     public partial class ParameterOverride<T>
     {
         public T value;
@@ -47,6 +48,7 @@ namespace UnityEngine.Rendering.PostProcessing
     {
         public enum Antialiasing { None }
 
+        [System.Serializable]
         public sealed partial class Fog
         {
             public bool enabled = true;

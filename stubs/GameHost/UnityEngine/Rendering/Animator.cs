@@ -37,17 +37,14 @@ namespace UnityEngine
     {
         const string BaseLayer = "Base Layer";
 
-        sealed class Layer
-        {
-            internal string Name;
-            internal float Weight;
-            internal AnimatorStateInfo State;
-        }
-
+        // Parameters are run-time state: a copy of the animator (Instantiate) starts without them.
         readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
         readonly Dictionary<int, bool> _bools = new Dictionary<int, bool>();
         readonly HashSet<int> _triggers = new HashSet<int>();
-        readonly List<Layer> _layers = new List<Layer>();
+        // Per layer: its name, weight and current state.
+        string[] _layerNames = Array.Empty<string>();
+        float[] _layerWeights = Array.Empty<float>();
+        AnimatorStateInfo[] _layerStates = Array.Empty<AnimatorStateInfo>();
         RuntimeAnimatorController _controller;
 
         // Hash of a state or parameter name (CRC-32 of its UTF-8 bytes), the same for the same name.
@@ -69,8 +66,10 @@ namespace UnityEngine
             set
             {
                 _controller = value;
-                _layers.Clear();
-                if (value) _layers.Add(new Layer { Name = BaseLayer, Weight = 1f });
+                bool any = value;
+                _layerNames = any ? new[] { BaseLayer } : Array.Empty<string>();
+                _layerWeights = any ? new[] { 1f } : Array.Empty<float>();
+                _layerStates = any ? new AnimatorStateInfo[1] : Array.Empty<AnimatorStateInfo>();
             }
         }
 
@@ -86,29 +85,28 @@ namespace UnityEngine
         public bool GetBool(string name) => _bools.TryGetValue(StringToHash(name), out var v) && v;
         public void SetTrigger(string name) => _triggers.Add(StringToHash(name));
 
-        public int layerCount => _layers.Count;
+        public int layerCount => _layerNames.Length;
 
-        public int GetLayerIndex(string layerName) => _layers.FindIndex(l => l.Name == layerName);
+        public int GetLayerIndex(string layerName) => Array.IndexOf(_layerNames, layerName);
 
-        public string GetLayerName(int layerIndex) => LayerAt(layerIndex)?.Name;
+        public string GetLayerName(int layerIndex) => IsLayer(layerIndex) ? _layerNames[layerIndex] : null;
 
-        public float GetLayerWeight(int layerIndex) => LayerAt(layerIndex)?.Weight ?? 0f;
+        public float GetLayerWeight(int layerIndex) => IsLayer(layerIndex) ? _layerWeights[layerIndex] : 0f;
 
         public void SetLayerWeight(int layerIndex, float weight)
         {
-            var layer = LayerAt(layerIndex);
-            if (layer != null) layer.Weight = weight;
+            if (IsLayer(layerIndex)) _layerWeights[layerIndex] = weight;
         }
 
-        Layer LayerAt(int index)
+        bool IsLayer(int index)
         {
-            if (index >= 0 && index < _layers.Count) return _layers[index];
+            if (index >= 0 && index < _layerNames.Length) return true;
             Debug.LogError("Animator '" + name + "': invalid layer index " + index);
-            return null;
+            return false;
         }
 
         // The state set last by Play or CrossFade on that layer (an empty state before).
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => LayerAt(layerIndex)?.State ?? default;
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => IsLayer(layerIndex) ? _layerStates[layerIndex] : default;
 
         // No transition is blended here: CrossFade switches at once.
         public bool IsInTransition(int layerIndex) => false;
@@ -121,11 +119,11 @@ namespace UnityEngine
 
         public void Play(string stateName, int layer = -1, float normalizedTime = 0f)
         {
-            var target = LayerAt(layer < 0 ? 0 : layer);
-            if (target == null) return;
+            int index = layer < 0 ? 0 : layer;
+            if (!IsLayer(index)) return;
             string shortName = stateName.Contains('.') ? stateName.Substring(stateName.LastIndexOf('.') + 1) : stateName;
-            string fullPath = stateName.Contains('.') ? stateName : target.Name + "." + stateName;
-            target.State = new AnimatorStateInfo
+            string fullPath = stateName.Contains('.') ? stateName : _layerNames[index] + "." + stateName;
+            _layerStates[index] = new AnimatorStateInfo
             {
                 _fullPathHash = StringToHash(fullPath),
                 _shortNameHash = StringToHash(shortName),

@@ -1,51 +1,58 @@
 // Stand-in for UnityEngine's Material, MaterialPropertyBlock and Shader: properties and keywords are kept by name; no shader runs.
 using System;
 using System.Collections.Generic;
+using System.Collections.Immutable;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    // Shader property values by property id, as a material or a property block keeps them.
+    // Shader property values by property id, as a material or a property block keeps them. The sheet never changes:
+    // a change makes a new sheet, so a copy of a material (Instantiate copies its fields) shares nothing that changes later.
     internal sealed class PropertySheet
     {
-        internal readonly Dictionary<int, float> Floats = new Dictionary<int, float>();
-        internal readonly Dictionary<int, Vector4> Vectors = new Dictionary<int, Vector4>();
-        internal readonly Dictionary<int, Texture> Textures = new Dictionary<int, Texture>();
-        internal readonly Dictionary<int, Vector4> TextureScaleOffsets = new Dictionary<int, Vector4>();
+        internal static readonly PropertySheet Empty = new PropertySheet(
+            ImmutableDictionary<int, float>.Empty, ImmutableDictionary<int, Vector4>.Empty,
+            ImmutableDictionary<int, Texture>.Empty, ImmutableDictionary<int, Vector4>.Empty);
 
-        internal bool IsEmpty => Floats.Count == 0 && Vectors.Count == 0 && Textures.Count == 0 && TextureScaleOffsets.Count == 0;
+        internal readonly ImmutableDictionary<int, float> Floats;
+        // Colours and vectors share one store, as shaders hold a colour as a four-component vector.
+        internal readonly ImmutableDictionary<int, Vector4> Vectors;
+        internal readonly ImmutableDictionary<int, Texture> Textures;
+        // x, y: scale; z, w: offset.
+        internal readonly ImmutableDictionary<int, Vector4> TextureScaleOffsets;
+
+        PropertySheet(ImmutableDictionary<int, float> floats, ImmutableDictionary<int, Vector4> vectors,
+            ImmutableDictionary<int, Texture> textures, ImmutableDictionary<int, Vector4> scaleOffsets)
+        {
+            Floats = floats; Vectors = vectors; Textures = textures; TextureScaleOffsets = scaleOffsets;
+        }
+
+        internal bool IsEmpty => Floats.IsEmpty && Vectors.IsEmpty && Textures.IsEmpty && TextureScaleOffsets.IsEmpty;
 
         internal bool Has(int id) => Floats.ContainsKey(id) || Vectors.ContainsKey(id) || Textures.ContainsKey(id) || TextureScaleOffsets.ContainsKey(id);
 
-        internal void Clear()
-        {
-            Floats.Clear(); Vectors.Clear(); Textures.Clear(); TextureScaleOffsets.Clear();
-        }
-
-        internal void CopyFrom(PropertySheet other)
-        {
-            Clear();
-            foreach (var p in other.Floats) Floats[p.Key] = p.Value;
-            foreach (var p in other.Vectors) Vectors[p.Key] = p.Value;
-            foreach (var p in other.Textures) Textures[p.Key] = p.Value;
-            foreach (var p in other.TextureScaleOffsets) TextureScaleOffsets[p.Key] = p.Value;
-        }
+        internal PropertySheet WithFloat(int id, float value) => new PropertySheet(Floats.SetItem(id, value), Vectors, Textures, TextureScaleOffsets);
+        internal PropertySheet WithVector(int id, Vector4 value) => new PropertySheet(Floats, Vectors.SetItem(id, value), Textures, TextureScaleOffsets);
+        internal PropertySheet WithColor(int id, Color c) => WithVector(id, new Vector4(c.r, c.g, c.b, c.a));
+        internal PropertySheet WithTexture(int id, Texture value) => new PropertySheet(Floats, Vectors, Textures.SetItem(id, value), TextureScaleOffsets);
+        internal PropertySheet WithScaleOffset(int id, Vector4 value) => new PropertySheet(Floats, Vectors, Textures, TextureScaleOffsets.SetItem(id, value));
 
         internal float GetFloat(int id) => Floats.TryGetValue(id, out var f) ? f : 0f;
         internal Vector4 GetVector(int id) => Vectors.TryGetValue(id, out var v) ? v : default;
+        internal Color GetColor(int id)
+        {
+            var v = GetVector(id);
+            return new Color(v.x, v.y, v.z, v.w);
+        }
         internal Texture GetTexture(int id) => Textures.TryGetValue(id, out var t) ? t : null;
 
-        // Colours and vectors share one store, as shaders hold a colour as a four-component vector.
-        internal static Vector4 ToVector(Color c) => new Vector4(c.r, c.g, c.b, c.a);
-        internal static Color ToColor(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
-
-        // x, y: scale; z, w: offset. Unset: scale one, offset zero.
+        // Unset: scale one, offset zero.
         internal Vector4 ScaleOffset(int id) => TextureScaleOffsets.TryGetValue(id, out var so) ? so : new Vector4(1f, 1f, 0f, 0f);
     }
 
     public partial class Material : Object
     {
-        readonly PropertySheet _sheet = new PropertySheet();
+        PropertySheet _sheet = PropertySheet.Empty;
         readonly List<string> _keywords = new List<string>();
         int _renderQueue = -1;
 
@@ -60,7 +67,7 @@ namespace UnityEngine
             if (source == null) throw new ArgumentNullException(nameof(source));
             name = source.name;
             shader = source.shader;
-            _sheet.CopyFrom(source._sheet);
+            _sheet = source._sheet;
             _keywords.AddRange(source._keywords);
             _renderQueue = source._renderQueue;
             enableInstancing = source.enableInstancing;
@@ -113,18 +120,18 @@ namespace UnityEngine
         public bool HasProperty(string name) => _sheet.Has(Shader.PropertyToID(name));
         public bool HasProperty(int nameID) => _sheet.Has(nameID);
 
-        public void SetFloat(string name, float value) => _sheet.Floats[Shader.PropertyToID(name)] = value;
-        public void SetFloat(int nameID, float value) => _sheet.Floats[nameID] = value;
+        public void SetFloat(string name, float value) => _sheet = _sheet.WithFloat(Shader.PropertyToID(name), value);
+        public void SetFloat(int nameID, float value) => _sheet = _sheet.WithFloat(nameID, value);
         public float GetFloat(string name) => _sheet.GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => _sheet.GetFloat(nameID);
 
-        public void SetColor(string name, Color value) => _sheet.Vectors[Shader.PropertyToID(name)] = PropertySheet.ToVector(value);
-        public Color GetColor(string name) => PropertySheet.ToColor(_sheet.GetVector(Shader.PropertyToID(name)));
+        public void SetColor(string name, Color value) => _sheet = _sheet.WithColor(Shader.PropertyToID(name), value);
+        public Color GetColor(string name) => _sheet.GetColor(Shader.PropertyToID(name));
 
-        public void SetVector(string name, Vector4 value) => _sheet.Vectors[Shader.PropertyToID(name)] = value;
+        public void SetVector(string name, Vector4 value) => _sheet = _sheet.WithVector(Shader.PropertyToID(name), value);
         public Vector4 GetVector(string name) => _sheet.GetVector(Shader.PropertyToID(name));
 
-        public void SetTexture(string name, Texture value) => _sheet.Textures[Shader.PropertyToID(name)] = value;
+        public void SetTexture(string name, Texture value) => _sheet = _sheet.WithTexture(Shader.PropertyToID(name), value);
         public Texture GetTexture(string name) => _sheet.GetTexture(Shader.PropertyToID(name));
 
         public Vector2 GetTextureScale(string name)
@@ -143,35 +150,35 @@ namespace UnityEngine
         {
             int id = Shader.PropertyToID(name);
             var so = _sheet.ScaleOffset(id);
-            _sheet.TextureScaleOffsets[id] = new Vector4(value.x, value.y, so.z, so.w);
+            _sheet = _sheet.WithScaleOffset(id, new Vector4(value.x, value.y, so.z, so.w));
         }
 
         public void SetTextureOffset(string name, Vector2 value)
         {
             int id = Shader.PropertyToID(name);
             var so = _sheet.ScaleOffset(id);
-            _sheet.TextureScaleOffsets[id] = new Vector4(so.x, so.y, value.x, value.y);
+            _sheet = _sheet.WithScaleOffset(id, new Vector4(so.x, so.y, value.x, value.y));
         }
     }
 
     public sealed partial class MaterialPropertyBlock
     {
-        internal readonly PropertySheet Sheet = new PropertySheet();
+        internal PropertySheet Sheet = PropertySheet.Empty;
 
         public bool isEmpty => Sheet.IsEmpty;
 
-        public void Clear() => Sheet.Clear();
+        public void Clear() => Sheet = PropertySheet.Empty;
 
-        public void SetFloat(string name, float value) => Sheet.Floats[Shader.PropertyToID(name)] = value;
-        public void SetFloat(int nameID, float value) => Sheet.Floats[nameID] = value;
+        public void SetFloat(string name, float value) => Sheet = Sheet.WithFloat(Shader.PropertyToID(name), value);
+        public void SetFloat(int nameID, float value) => Sheet = Sheet.WithFloat(nameID, value);
         public float GetFloat(string name) => Sheet.GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => Sheet.GetFloat(nameID);
-        public void SetColor(string name, Color value) => Sheet.Vectors[Shader.PropertyToID(name)] = PropertySheet.ToVector(value);
-        public void SetColor(int nameID, Color value) => Sheet.Vectors[nameID] = PropertySheet.ToVector(value);
+        public void SetColor(string name, Color value) => Sheet = Sheet.WithColor(Shader.PropertyToID(name), value);
+        public void SetColor(int nameID, Color value) => Sheet = Sheet.WithColor(nameID, value);
         public Vector4 GetVector(string name) => Sheet.GetVector(Shader.PropertyToID(name));
         public Vector4 GetVector(int nameID) => Sheet.GetVector(nameID);
-        public void SetTexture(string name, Texture value) => Sheet.Textures[Shader.PropertyToID(name)] = value;
-        public void SetTexture(int nameID, Texture value) => Sheet.Textures[nameID] = value;
+        public void SetTexture(string name, Texture value) => Sheet = Sheet.WithTexture(Shader.PropertyToID(name), value);
+        public void SetTexture(int nameID, Texture value) => Sheet = Sheet.WithTexture(nameID, value);
     }
 
     public partial class Shader : Object

@@ -114,7 +114,8 @@ namespace UnityEngine
             public Vector3 rotation3D { get => _rotation3D; set { _rotation3D = value; _hasRotation = true; } }
         }
 
-        // The settings of all modules, shared by the module views below.
+        // The settings of all modules, shared by the module views below (copied with the system by Instantiate).
+        [Serializable]
         internal sealed class Data
         {
             internal float Duration = 5f, SimulationSpeed = 1f, GravityModifier, StartDelayMultiplier;
@@ -137,6 +138,7 @@ namespace UnityEngine
             internal SizeData Size = new SizeData();
         }
 
+        [Serializable]
         internal sealed class SizeData
         {
             internal bool Enabled, SeparateAxes;

@@ -9,8 +9,9 @@ namespace UnityEngine
     {
         Material[] _materials = Array.Empty<Material>();
         // Materials this renderer copied for itself through material/materials.
-        readonly HashSet<Material> _instances = new HashSet<Material>();
-        readonly MaterialPropertyBlock _block = new MaterialPropertyBlock();
+        [NonSerialized] HashSet<Material> _instances = new HashSet<Material>();
+        // Set at run time only: a copy of the renderer (Instantiate) starts without one, as in the engine.
+        [NonSerialized] PropertySheet _block = PropertySheet.Empty;
 
         public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }
@@ -79,13 +80,9 @@ namespace UnityEngine
             return copy;
         }
 
-        public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.Sheet.CopyFrom(_block.Sheet);
+        public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.Sheet = _block;
 
-        public void SetPropertyBlock(MaterialPropertyBlock properties)
-        {
-            if (properties == null) _block.Clear();
-            else _block.Sheet.CopyFrom(properties.Sheet);
-        }
+        public void SetPropertyBlock(MaterialPropertyBlock properties) => _block = properties == null ? PropertySheet.Empty : properties.Sheet;
 
         // The world-space box around what this renderer shows.
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);

@@ -60,7 +60,7 @@ namespace UnityEngine
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
-            if (width <= 0 || height <= 0) throw new ArgumentException("texture size must be positive");
+            if (width < 0 || height < 0) throw new ArgumentException("texture size must not be negative");
             _width = width;
             _height = height;
             format = textureFormat;
