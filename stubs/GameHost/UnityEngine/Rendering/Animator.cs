@@ -15,13 +15,10 @@ namespace UnityEngine
 
     public partial struct AnimatorStateInfo
     {
-        internal int _fullPathHash, _shortNameHash;
-        internal float _normalizedTime, _length;
-
-        public int fullPathHash => _fullPathHash;
-        public int shortNameHash => _shortNameHash;
-        public float normalizedTime => _normalizedTime;
-        public float length => _length;
+        public int fullPathHash { get; }
+        public int shortNameHash { get; }
+        public float normalizedTime { get; }
+        public float length { get; }
     }
 
     // A motion asset: only its name is known here (no curves are loaded).
@@ -41,10 +38,9 @@ namespace UnityEngine
         readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
         readonly Dictionary<int, bool> _bools = new Dictionary<int, bool>();
         readonly HashSet<int> _triggers = new HashSet<int>();
-        // Per layer: its name, weight and current state.
+        // Per layer: its name and weight.
         string[] _layerNames = Array.Empty<string>();
         float[] _layerWeights = Array.Empty<float>();
-        AnimatorStateInfo[] _layerStates = Array.Empty<AnimatorStateInfo>();
         RuntimeAnimatorController _controller;
 
         // Hash of a state or parameter name (CRC-32 of its UTF-8 bytes), the same for the same name.
@@ -69,7 +65,6 @@ namespace UnityEngine
                 bool any = value;
                 _layerNames = any ? new[] { BaseLayer } : Array.Empty<string>();
                 _layerWeights = any ? new[] { 1f } : Array.Empty<float>();
-                _layerStates = any ? new AnimatorStateInfo[1] : Array.Empty<AnimatorStateInfo>();
             }
         }
 
@@ -80,7 +75,6 @@ namespace UnityEngine
         public float speed { get; set; } = 1f;
 
         public void SetFloat(string name, float value) => _floats[StringToHash(name)] = value;
-        public float GetFloat(string name) => _floats.TryGetValue(StringToHash(name), out var v) ? v : 0f;
         public void SetBool(string name, bool value) => _bools[StringToHash(name)] = value;
         public bool GetBool(string name) => _bools.TryGetValue(StringToHash(name), out var v) && v;
         public void SetTrigger(string name) => _triggers.Add(StringToHash(name));
@@ -105,10 +99,14 @@ namespace UnityEngine
             return false;
         }
 
-        // The state set last by Play or CrossFade on that layer (an empty state before).
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => IsLayer(layerIndex) ? _layerStates[layerIndex] : default;
+        // No states are loaded, so every layer stands in its empty state.
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
+        {
+            IsLayer(layerIndex);
+            return default;
+        }
 
-        // No transition is blended here: CrossFade switches at once.
+        // No states, so no transitions between them.
         public bool IsInTransition(int layerIndex) => false;
 
         // No clips are loaded, so no clip plays on any layer.
@@ -116,24 +114,5 @@ namespace UnityEngine
 
         // A human rig maps its bones; there is none here.
         public Transform GetBoneTransform(HumanBodyBones humanBoneId) => null;
-
-        public void Play(string stateName, int layer = -1, float normalizedTime = 0f)
-        {
-            int index = layer < 0 ? 0 : layer;
-            if (!IsLayer(index)) return;
-            string shortName = stateName.Contains('.') ? stateName.Substring(stateName.LastIndexOf('.') + 1) : stateName;
-            string fullPath = stateName.Contains('.') ? stateName : _layerNames[index] + "." + stateName;
-            _layerStates[index] = new AnimatorStateInfo
-            {
-                _fullPathHash = StringToHash(fullPath),
-                _shortNameHash = StringToHash(shortName),
-                _normalizedTime = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime
-            };
-        }
-
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1) => Play(stateName, layer);
-
-        // Evaluates the controller for deltaTime: triggers are consumed; with no clips nothing moves.
-        public void Update(float deltaTime) => _triggers.Clear();
     }
 }

@@ -6,7 +6,7 @@ namespace UnityEngine
 {
     public partial struct LightBakingOutput
     {
-        public bool isBaked;
+        internal bool isBaked;
     }
 
     public partial class Light : Behaviour

@@ -128,7 +128,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => _sheet = _sheet.WithColor(Shader.PropertyToID(name), value);
         public Color GetColor(string name) => _sheet.GetColor(Shader.PropertyToID(name));
 
-        public void SetVector(string name, Vector4 value) => _sheet = _sheet.WithVector(Shader.PropertyToID(name), value);
         public Vector4 GetVector(string name) => _sheet.GetVector(Shader.PropertyToID(name));
 
         public void SetTexture(string name, Texture value) => _sheet = _sheet.WithTexture(Shader.PropertyToID(name), value);
@@ -211,7 +210,7 @@ namespace UnityEngine
             _globalTextures.TryGetValue(PropertyToID(name), out var t) ? t : null;
 
         // The engine's default queue (geometry) for a shader that names none.
-        public int renderQueue => 2000;
+        internal int renderQueue => 2000;
 
         // A blank shader asks nothing of a graphics device.
         public bool isSupported => true;

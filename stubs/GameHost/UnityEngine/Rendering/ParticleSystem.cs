@@ -33,12 +33,6 @@ namespace UnityEngine
                 mode = CurveMode.Curve; constantMin = constantMax = 0f; curveMultiplier = multiplier; this.curve = curve;
             }
 
-            public float constant
-            {
-                get => constantMax;
-                set => constantMin = constantMax = value;
-            }
-
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
 
             // The value at t (0..1 of a lifetime or of the duration); lerp picks between the two constants.
@@ -68,16 +62,14 @@ namespace UnityEngine
 
         public partial struct MinMaxGradient
         {
-            public Gradient gradient;
-            public Color color;
+            internal Gradient gradient;
 
-            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient { gradient = gradient, color = new Color(1f, 1f, 1f, 1f) };
-            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient { color = color };
+            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient { gradient = gradient };
         }
 
         public partial struct Burst
         {
-            public float time;
+            internal float time;
             public MinMaxCurve count;
 
             public short minCount => (short)count.constantMin;
@@ -87,8 +79,7 @@ namespace UnityEngine
         public partial struct Particle
         {
             public Vector3 position, velocity, rotation3D;
-            public float remainingLifetime, startLifetime;
-            internal float startSize;
+            internal float remainingLifetime, startLifetime, startSize;
 
             // The size now: the start size, scaled by the size-over-lifetime curve when that module is on.
             public Vector3 GetCurrentSize3D(ParticleSystem system)
@@ -163,7 +154,6 @@ namespace UnityEngine
             public MinMaxCurve startRotationX { get => d.StartRotationX; set => d.StartRotationX = value; }
             public MinMaxCurve startRotationY { get => d.StartRotationY; set => d.StartRotationY = value; }
             public MinMaxCurve startRotationZ { get => d.StartRotationZ; set => d.StartRotationZ = value; }
-            public MinMaxCurve startRotation { get => d.StartRotationZ; set => d.StartRotationZ = value; }
             public bool startRotation3D { get => d.StartRotation3D; set => d.StartRotation3D = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => d.SimulationSpace; set => d.SimulationSpace = value; }
             public Transform customSimulationSpace { get => d.CustomSimulationSpace; set => d.CustomSimulationSpace = value; }
@@ -288,13 +278,6 @@ namespace UnityEngine
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) system._particles.Clear();
                 if (system._particles.Count == 0) { system._playing = false; system._time = 0f; }
             }
-        }
-
-        public void Clear() => Clear(true);
-
-        public void Clear(bool withChildren)
-        {
-            foreach (var system in WithChildren(withChildren)) system._particles.Clear();
         }
 
         public int GetParticles(Particle[] particles)

@@ -7,16 +7,16 @@ namespace UnityEngine.Rendering
     public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
     public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1 }
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
+    public enum CullMode { Back = 2 }
     public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3 }
     public enum DefaultReflectionMode { Skybox = 0, Custom = 1 }
-    public enum ShaderPropertyType { Color = 0, Vector = 1, Float = 2, Texture = 4 }
+    public enum ShaderPropertyType { Color = 0, Vector = 1, Texture = 4 }
     public enum TextureDimension { Tex2D = 2, Cube = 4 }
     public enum GraphicsDeviceType { Null = 4 }
     public enum CameraEvent { BeforeLighting = 5, BeforeImageEffectsOpaque = 12, BeforeImageEffects = 18, BeforeReflections = 21 }
     public enum BuiltinShaderType { DeferredShading = 0 }
-    public enum BuiltinShaderMode { Disabled = 0, UseBuiltin = 1, UseCustom = 2 }
+    public enum BuiltinShaderMode { UseBuiltin = 1 }
 
     // A list of render commands; none are recorded here.
     public partial class CommandBuffer

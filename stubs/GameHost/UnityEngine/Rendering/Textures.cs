@@ -54,8 +54,6 @@ namespace UnityEngine
         readonly bool _mipChain, _linear;
         bool _readable = true;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
@@ -161,7 +159,6 @@ namespace UnityEngine
 
         // The upload to the GPU; the pixels stay where they are. makeNoLongerReadable drops CPU access as the engine does.
         public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
 
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
@@ -327,7 +324,7 @@ namespace UnityEngine
             }
         }
 
-        public TextureFormat format { get; }
+        readonly TextureFormat format;
         public override TextureDimension dimension => TextureDimension.Cube;
         public override int mipmapCount => _faces[0].Length;
 
