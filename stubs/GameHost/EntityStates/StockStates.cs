@@ -1,6 +1,6 @@
 // Stand-in for the game's own monster and survivor states that the plug-ins borrow settings from. The game fills these
 // settings from its assets, which can't be had here, so they keep their defaults (no prefab, no sound, no waves).
-// The namespaces the plug-ins import without naming a type in them get an internal marker so they exist.
+// The namespaces the plug-ins import without naming a type in them get an internal shell type so they exist.
 using UnityEngine;
 
 namespace EntityStates.BrotherMonster
@@ -47,40 +47,40 @@ namespace EntityStates.Assassin.Weapon
 
 namespace EntityStates.Merc
 {
-    internal static class NamespaceMarker { }
+    internal static class NamespaceShell { }
 }
 
 namespace EntityStates.Toolbot
 {
-    internal static class NamespaceMarker { }
+    internal static class NamespaceShell { }
 }
 
 namespace EntityStates.FalseSon
 {
-    internal static class NamespaceMarker { }
+    internal static class NamespaceShell { }
 }
 
 namespace EntityStates.VoidSurvivor.CorruptMode
 {
-    internal static class NamespaceMarker { }
+    internal static class NamespaceShell { }
 }
 
 namespace EntityStates.VoidSurvivor.Weapon
 {
-    internal static class NamespaceMarker { }
+    internal static class NamespaceShell { }
 }
 
 namespace EntityStates.VoidJailer.Weapon
 {
-    internal static class NamespaceMarker { }
+    internal static class NamespaceShell { }
 }
 
 namespace EntityStates.Engi.EngiMissilePainter
 {
-    internal static class NamespaceMarker { }
+    internal static class NamespaceShell { }
 }
 
 namespace EntityStates.TeleporterHealNovaController
 {
-    internal static class NamespaceMarker { }
+    internal static class NamespaceShell { }
 }
