@@ -134,8 +134,8 @@ namespace UnityEngine
                 bool ready = co.wait switch
                 {
                     Wait.NextFrame => true,
-                    Wait.Seconds => Time.time >= co.resumeTime,
-                    Wait.Realtime => Time.realtimeSinceStartup >= co.resumeTime,
+                    Wait.Seconds => Time.time + 1e-5f >= co.resumeTime,
+                    Wait.Realtime => Time.realtimeSinceStartup + 1e-5f >= co.resumeTime,
                     Wait.AsyncOperation => ((AsyncOperation)co.waitTarget).isDone,
                     _ => false,
                 };

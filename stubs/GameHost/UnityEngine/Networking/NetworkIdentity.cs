@@ -58,6 +58,30 @@ namespace UnityEngine.Networking
 
         public NetworkConnection connectionToClient { get; internal set; }
 
+        // Gives a client authority over the object; on the host, the local client's connection keeps the authority here.
+        public bool AssignClientAuthority(NetworkConnection conn)
+        {
+            if (!isServer)
+            {
+                Debug.LogError("AssignClientAuthority can only be called on the server for spawned objects.");
+                return false;
+            }
+            if (conn == null || (authorityOwner != null && authorityOwner != conn)) return false;
+            authorityOwner = conn;
+            conn.clientOwnedObjects.Add(id);
+            authority = conn.hostId == -1;
+            return true;
+        }
+
+        public bool RemoveClientAuthority(NetworkConnection conn)
+        {
+            if (!isServer || conn == null || authorityOwner != conn) return false;
+            conn.clientOwnedObjects.Remove(id);
+            authorityOwner = null;
+            authority = true;
+            return true;
+        }
+
         internal override void OnDetached() => NetworkHost.Unspawn(this);
     }
 

@@ -3,6 +3,11 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine.Networking
 {
+    // Stand-in for UnityEngine.Networking's ConnectionConfig: transport settings that nothing reads here.
+    public partial class ConnectionConfig
+    {
+    }
+
     public partial class NetworkManager : MonoBehaviour
     {
         public static NetworkManager singleton;
@@ -21,6 +26,10 @@ namespace UnityEngine.Networking
 
         public NetworkClient client { get; private set; }
 
+        public int networkPort = 7777;
+
+        public ConnectionConfig connectionConfig { get; } = new ConnectionConfig();
+
         public bool isNetworkActive => NetworkServer.active || NetworkClient.active;
 
         internal override void OnAwake()
@@ -35,6 +44,9 @@ namespace UnityEngine.Networking
             if (!string.IsNullOrEmpty(onlineScene) && onlineScene != networkSceneName) ServerChangeScene(onlineScene);
             return client;
         }
+
+        // Starts a server without a local client; no remote peer can connect to the stand-in.
+        public bool StartServer(ConnectionConfig config, int maxConnections) => NetworkHost.StartServer();
 
         public void StopHost()
         {

@@ -114,6 +114,16 @@ namespace UnityEngine.Networking
         public void RegisterHandler(short msgType, NetworkMessageDelegate handler) => handlerTable[msgType] = handler;
 
         public void UnregisterHandler(short msgType) => handlerTable.Remove(msgType);
+
+        // Leaving the host ends the local client only; the server goes on.
+        public void Disconnect()
+        {
+            if (connection != null && connection.peer != null) connection.peer.peer = null;
+            if (connection != null) connection.peer = null;
+            if (local == this) NetworkHost.StopClient();
+        }
+
+        public void Shutdown() => Disconnect();
     }
 
     public static partial class ClientScene
@@ -128,6 +138,29 @@ namespace UnityEngine.Networking
     internal static class NetworkHost
     {
         static uint nextNetId;
+
+        // A server with no local client (a dedicated server): remote peers never come here.
+        internal static bool StartServer()
+        {
+            if (NetworkServer.active) return false;
+            NetworkServer.ConnectionList.Clear();
+            NetworkServer.active = true;
+            SpawnSceneObjects();
+            return true;
+        }
+
+        internal static void StopClient()
+        {
+            NetworkServer.ConnectionList.RemoveAll(c => c.hostId == -1);
+            NetworkClient.local = null;
+            NetworkClient.active = false;
+        }
+
+        static void SpawnSceneObjects()
+        {
+            foreach (var identity in Object.FindObjectsOfType<NetworkIdentity>())
+                if (!identity.spawned) Spawn(identity.gameObject);
+        }
 
         internal static NetworkClient Start()
         {
@@ -145,8 +178,7 @@ namespace UnityEngine.Networking
             NetworkClient.local = client;
             NetworkServer.active = true;
             NetworkClient.active = true;
-            foreach (var identity in Object.FindObjectsOfType<NetworkIdentity>())
-                if (!identity.spawned) Spawn(identity.gameObject);
+            SpawnSceneObjects();
             return client;
         }
 

@@ -25,6 +25,16 @@ namespace UnityEngine
             return shape == null ? position : shape.ClosestPoint(position);
         }
 
+        // A ray against this collider alone.
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        {
+            hitInfo = default;
+            var shape = enabled && gameObject.activeInHierarchy ? WorldShape() : null;
+            if (shape == null || !shape.Raycast(ray.origin, ray.direction, maxDistance, out float t, out var normal, out int triangle)) return false;
+            hitInfo = new RaycastHit { point = ray.GetPoint(t), normal = normal, distance = t, collider = this, triangleIndex = triangle };
+            return true;
+        }
+
         internal override void OnAttached() => All.Add(this);
 
         internal override void OnDetached() => All.Remove(this);
@@ -92,6 +102,22 @@ namespace UnityEngine
             var c = t.TransformPoint(center);
             return new CapsuleShape(c - axis * halfSegment, c + axis * halfSegment, r);
         }
+    }
+
+    // Stand-in for UnityEngine's CharacterController: an upright capsule that queries see; nothing moves it here.
+    public partial class CharacterController : Collider
+    {
+        public Vector3 center { get; set; }
+
+        public float radius { get; set; } = 0.5f;
+
+        public float height { get; set; } = 2f;
+
+        public float stepOffset { get; set; } = 0.3f;
+
+        public float slopeLimit { get; set; } = 45f;
+
+        internal override PhysicsShape WorldShape() => CapsuleCollider.CapsuleWorldShape(transform, center, radius, height, 1);
     }
 
     public partial class MeshCollider : Collider

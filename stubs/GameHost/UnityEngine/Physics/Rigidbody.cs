@@ -13,6 +13,8 @@ namespace UnityEngine
 
         public bool isKinematic { get; set; }
 
+        public CollisionDetectionMode collisionDetectionMode { get; set; }
+
         public Vector3 position
         {
             get => transform.position;
