@@ -101,12 +101,6 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => (Component)ComponentSearch.First(this, type);
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>() => ComponentSearch.All<T>(this).ToArray();
 
         public void GetComponents<T>(List<T> results)
@@ -144,10 +138,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive) => ComponentSearch.InParent<T>(this, includeInactive).FirstOrDefault();
 
         public Component GetComponentInParent(Type type) => (Component)ComponentSearch.InParent(this, type, false).FirstOrDefault();
-
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-
-        public T[] GetComponentsInParent<T>(bool includeInactive) => ComponentSearch.InParent<T>(this, includeInactive).ToArray();
 
         // The first active GameObject in a loaded scene with this name, or, for a path "a/b", the child b of a root a.
         public static GameObject Find(string name)

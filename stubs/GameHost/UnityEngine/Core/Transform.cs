@@ -22,24 +22,22 @@ namespace UnityEngine
             children.Add(child);
         }
 
-        public bool hasChanged { get; set; } = true;
-
         public Vector3 localPosition
         {
             get => localPositionValue;
-            set { localPositionValue = value; hasChanged = true; }
+            set => localPositionValue = value;
         }
 
         public Quaternion localRotation
         {
             get => localRotationValue;
-            set { localRotationValue = value; hasChanged = true; }
+            set => localRotationValue = value;
         }
 
         public Vector3 localScale
         {
             get => localScaleValue;
-            set { localScaleValue = value; hasChanged = true; }
+            set => localScaleValue = value;
         }
 
         public Vector3 position
@@ -93,12 +91,6 @@ namespace UnityEngine
             this.rotation = rotation;
         }
 
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
-        {
-            this.localPosition = localPosition;
-            this.localRotation = localRotation;
-        }
-
         // Local space of this transform to its parent's space.
         Vector3 LocalToParent(Vector3 point) => localPositionValue + localRotationValue * Vector3.Scale(localScaleValue, point);
 
@@ -121,8 +113,6 @@ namespace UnityEngine
         public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
 
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-
-        public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
 
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
@@ -201,7 +191,6 @@ namespace UnityEngine
                 localScaleValue = parent is null ? worldScale : Divide(worldScale, parent.lossyScale);
                 localPositionValue = parent is null ? worldPosition : parent.InverseTransformPoint(worldPosition);
             }
-            hasChanged = true;
             bool isActive = go.activeInHierarchy;
             if (wasActive != isActive) Lifecycle.HierarchyActiveChanged(go, isActive);
         }
@@ -244,30 +233,7 @@ namespace UnityEngine
             return t;
         }
 
-        List<Transform> Siblings() => parentTransform is null ? null : parentTransform.children;
-
-        public int GetSiblingIndex()
-        {
-            var siblings = Siblings();
-            return siblings == null ? SceneManager.RootIndex(gameObject) : siblings.IndexOf(this);
-        }
-
-        public void SetSiblingIndex(int index)
-        {
-            var siblings = Siblings();
-            if (siblings == null) return;
-            siblings.Remove(this);
-            siblings.Insert(System.Math.Max(0, System.Math.Min(index, siblings.Count)), this);
-        }
-
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        public void DetachChildren()
-        {
-            foreach (var child in children.ToArray()) child.SetParent(null, true);
-        }
+        public int GetSiblingIndex() => parentTransform is null ? SceneManager.RootIndex(gameObject) : parentTransform.children.IndexOf(this);
 
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
     }

@@ -39,19 +39,11 @@ namespace UnityEngine.Networking
         [NonSerialized] internal bool authority;
         [NonSerialized] internal NetworkConnection authorityOwner;
 
-        public bool localPlayerAuthority;
-
-        public bool serverOnly;
-
         public NetworkInstanceId netId => id;
 
-        public bool isServer => spawned && NetworkServer.active;
-
-        public bool isClient => spawned && NetworkClient.active;
+        internal bool isServer => spawned && NetworkServer.active;
 
         public bool hasAuthority => spawned && authority;
-
-        public bool isLocalPlayer { get; internal set; }
 
         // The connection whose client has authority over this object (null: the server holds it).
         public NetworkConnection clientAuthorityOwner => authorityOwner;
@@ -89,19 +81,11 @@ namespace UnityEngine.Networking
     {
         [NonSerialized] NetworkIdentity identity;
 
-        public NetworkIdentity netIdentity => identity ? identity : identity = GetComponent<NetworkIdentity>();
+        NetworkIdentity netIdentity => identity ? identity : identity = GetComponent<NetworkIdentity>();
 
         public NetworkInstanceId netId => netIdentity ? netIdentity.netId : NetworkInstanceId.Zero;
 
-        public bool isServer => netIdentity && netIdentity.isServer;
-
-        public bool isClient => netIdentity && netIdentity.isClient;
-
         public bool hasAuthority => netIdentity && netIdentity.hasAuthority;
-
-        public bool isLocalPlayer => netIdentity && netIdentity.isLocalPlayer;
-
-        public bool localPlayerAuthority => netIdentity && netIdentity.localPlayerAuthority;
 
         public NetworkConnection connectionToClient => netIdentity ? netIdentity.connectionToClient : null;
 
@@ -112,8 +96,6 @@ namespace UnityEngine.Networking
 
         public void SetDirtyBit(uint dirtyBit) => dirtyBits |= dirtyBit;
 
-        public void ClearAllDirtyBits() => dirtyBits = 0;
-
         public virtual bool OnSerialize(NetworkWriter writer, bool initialState) => false;
 
         public virtual void OnDeserialize(NetworkReader reader, bool initialState) { }
@@ -121,8 +103,6 @@ namespace UnityEngine.Networking
         public virtual void OnStartServer() { }
 
         public virtual void OnStartClient() { }
-
-        public virtual void OnStartAuthority() { }
 
         public virtual float GetNetworkSendInterval() => 0.1f;
 

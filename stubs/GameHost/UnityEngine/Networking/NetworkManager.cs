@@ -22,15 +22,11 @@ namespace UnityEngine.Networking
 
         public string offlineScene = "";
 
-        public string onlineScene = "";
-
         public NetworkClient client { get; private set; }
 
         public int networkPort = 7777;
 
         public ConnectionConfig connectionConfig { get; } = new ConnectionConfig();
-
-        public bool isNetworkActive => NetworkServer.active || NetworkClient.active;
 
         internal override void OnAwake()
         {
@@ -41,7 +37,6 @@ namespace UnityEngine.Networking
         public NetworkClient StartHost()
         {
             client = NetworkHost.Start();
-            if (!string.IsNullOrEmpty(onlineScene) && onlineScene != networkSceneName) ServerChangeScene(onlineScene);
             return client;
         }
 

@@ -17,10 +17,8 @@ namespace UnityEngine.Networking
 
     public partial class NetworkMessage
     {
-        public short msgType;
         public NetworkConnection conn;
         public NetworkReader reader;
-        public int channelId;
 
         public TMsg ReadMessage<TMsg>() where TMsg : MessageBase, new() => reader.ReadMessage<TMsg>();
     }
@@ -32,21 +30,13 @@ namespace UnityEngine.Networking
         // Where messages sent to this end go: the server's handlers or the local client's.
         internal Dictionary<short, NetworkMessageDelegate> receiverHandlers;
 
-        public int connectionId { get; internal set; }
-
         // -1 for the local host's connections, as for the engine's local connections.
-        public int hostId { get; internal set; }
+        internal int hostId;
 
         public bool isReady { get; set; }
 
-        public bool isConnected => peer != null;
-
-        public string address { get; internal set; } = "localClient";
-
         // Network ids of the objects this connection's client has authority over.
         public HashSet<NetworkInstanceId> clientOwnedObjects { get; } = new HashSet<NetworkInstanceId>();
-
-        public virtual bool Send(short msgType, MessageBase msg) => SendByChannel(msgType, msg, 0);
 
         // Serializes the message and hands it to the handler registered for its type at the other end, at once.
         public virtual bool SendByChannel(short msgType, MessageBase msg, int channelId)
@@ -55,7 +45,7 @@ namespace UnityEngine.Networking
             var writer = new NetworkWriter();
             msg.Serialize(writer);
             if (!peer.receiverHandlers.TryGetValue(msgType, out var handler) || handler == null) return false;
-            handler(new NetworkMessage { msgType = msgType, conn = peer, reader = new NetworkReader(writer.ToArray()), channelId = channelId });
+            handler(new NetworkMessage { conn = peer, reader = new NetworkReader(writer.ToArray()) });
             return true;
         }
     }
@@ -109,11 +99,7 @@ namespace UnityEngine.Networking
 
         public static bool active { get; internal set; }
 
-        public NetworkConnection connection { get; internal set; }
-
-        public void RegisterHandler(short msgType, NetworkMessageDelegate handler) => handlerTable[msgType] = handler;
-
-        public void UnregisterHandler(short msgType) => handlerTable.Remove(msgType);
+        internal NetworkConnection connection;
 
         // Leaving the host ends the local client only; the server goes on.
         public void Disconnect()
@@ -165,8 +151,8 @@ namespace UnityEngine.Networking
         internal static NetworkClient Start()
         {
             if (NetworkServer.active) return NetworkClient.local;
-            var serverEnd = new NetworkConnection { connectionId = 0, hostId = -1, isReady = true };
-            var clientEnd = new NetworkConnection { connectionId = 0, hostId = -1, isReady = true };
+            var serverEnd = new NetworkConnection { hostId = -1, isReady = true };
+            var clientEnd = new NetworkConnection { hostId = -1, isReady = true };
             var client = new NetworkClient { connection = clientEnd };
             serverEnd.peer = clientEnd;
             clientEnd.peer = serverEnd;
@@ -210,7 +196,6 @@ namespace UnityEngine.Networking
             var behaviours = obj.GetComponents<NetworkBehaviour>();
             foreach (var b in behaviours) Call(b, b.OnStartServer);
             foreach (var b in behaviours) Call(b, b.OnStartClient);
-            foreach (var b in behaviours) Call(b, b.OnStartAuthority);
         }
 
         static void Call(NetworkBehaviour behaviour, Action start)

@@ -7,19 +7,17 @@ namespace UnityEngine
 {
     public static partial class Physics
     {
-        public const int DefaultRaycastLayers = ~(1 << 2);
-        public const int AllLayers = ~0;
+        internal const int DefaultRaycastLayers = ~(1 << 2);
+        internal const int AllLayers = ~0;
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
         static readonly HashSet<(int, int)> ignoredPairs = new HashSet<(int, int)>();
-        static readonly HashSet<(int, int)> ignoredLayers = new HashSet<(int, int)>();
 
         internal static void Reset()
         {
             Collider.All.Clear();
             ignoredPairs.Clear();
-            ignoredLayers.Clear();
             gravity = new Vector3(0f, -9.81f, 0f);
         }
 
@@ -32,8 +30,6 @@ namespace UnityEngine
             return x < y ? (x, y) : (y, x);
         }
 
-        public static void IgnoreCollision(Collider collider1, Collider collider2) => IgnoreCollision(collider1, collider2, true);
-
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore)
         {
             if (!collider1 || !collider2) return;
@@ -44,15 +40,8 @@ namespace UnityEngine
         public static bool GetIgnoreCollision(Collider collider1, Collider collider2)
             => collider1 && collider2 && ignoredPairs.Contains(Pair(collider1, collider2));
 
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            var key = layer1 < layer2 ? (layer1, layer2) : (layer2, layer1);
-            if (ignore) ignoredLayers.Add(key);
-            else ignoredLayers.Remove(key);
-        }
-
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2)
-            => ignoredLayers.Contains(layer1 < layer2 ? (layer1, layer2) : (layer2, layer1));
+        // The stand-in's layer matrix lets every pair of layers collide.
+        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => false;
 
         // The colliders a query with this mask and trigger rule may touch, with their shapes.
         static IEnumerable<(Collider, PhysicsShape)> Candidates(int layerMask, QueryTriggerInteraction triggers)
@@ -160,9 +149,6 @@ namespace UnityEngine
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = default)
             => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
 
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = default)
-            => Fill(RayHits(origin, direction, maxDistance, layerMask, queryTriggerInteraction), results);
-
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = default)
             => Raycast(start, end - start, (end - start).magnitude, layerMask, queryTriggerInteraction);
 
@@ -183,9 +169,6 @@ namespace UnityEngine
 
         public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = default)
             => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = default)
-            => Fill(SweepHits(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true), results);
 
         public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = default)
             => Nearest(CapsuleSweepHits(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);

@@ -24,23 +24,11 @@ namespace UnityEngine.SceneManagement
 
         public string name => Data?.name;
 
-        public string path => Data?.path;
-
-        public int buildIndex => Data == null ? -1 : Data.buildIndex;
-
         public bool isLoaded => Data != null && Data.isLoaded;
 
         public bool IsValid() => Data != null && !Data.unloaded;
 
-        public int rootCount => Data == null ? 0 : Data.roots.Count;
-
         public GameObject[] GetRootGameObjects() => Data == null ? new GameObject[0] : Data.roots.Where(g => g).ToArray();
-
-        public void GetRootGameObjects(List<GameObject> rootGameObjects)
-        {
-            rootGameObjects.Clear();
-            rootGameObjects.AddRange(GetRootGameObjects());
-        }
 
         public bool Equals(Scene other) => handleValue == other.handleValue;
 
@@ -58,8 +46,7 @@ namespace UnityEngine.SceneManagement
         internal sealed class SceneData
         {
             internal int handle;
-            internal string name, path;
-            internal int buildIndex = -1;
+            internal string name;
             internal bool isLoaded, unloaded;
             internal readonly List<GameObject> roots = new List<GameObject>();
         }
@@ -82,7 +69,7 @@ namespace UnityEngine.SceneManagement
 
         static SceneData NewScene(string name)
         {
-            var data = new SceneData { handle = ++nextHandle, name = name, path = name.Length == 0 ? "" : "Assets/" + name + ".unity", isLoaded = true };
+            var data = new SceneData { handle = ++nextHandle, name = name, isLoaded = true };
             scenes[data.handle] = data;
             return data;
         }
@@ -154,7 +141,6 @@ namespace UnityEngine.SceneManagement
             if (dontDestroyOnLoad == null)
             {
                 dontDestroyOnLoad = NewScene(DontDestroyOnLoadName);
-                dontDestroyOnLoad.path = "";
             }
             RemoveRoot(go);
             go.isPrefabAsset = false;
@@ -196,8 +182,6 @@ namespace UnityEngine.SceneManagement
             pending.Add(operation);
             return operation;
         }
-
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
 
         // True while a scene load asked for has not finished.
         internal static bool SceneLoadPending => pending.Any(p => p.isSceneLoad && !p.isDone);
@@ -267,15 +251,11 @@ namespace UnityEngine
 
         public bool isDone => done;
 
-        public float progress => done ? 1f : 0.9f;
-
         public bool allowSceneActivation
         {
             get => activationAllowed;
             set => activationAllowed = value;
         }
-
-        public event Action<AsyncOperation> completed;
 
         internal bool ReadyToFinish => !done && activationAllowed;
 
@@ -283,7 +263,6 @@ namespace UnityEngine
         {
             done = true;
             work?.Invoke();
-            completed?.Invoke(this);
         }
     }
 }
