@@ -3,6 +3,11 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine.Networking
 {
+    // Stand-in for UnityEngine.Networking's ConnectionConfig: transport settings that nothing reads here.
+    public partial class ConnectionConfig
+    {
+    }
+
     public partial class NetworkManager : MonoBehaviour
     {
         public static NetworkManager singleton;
@@ -17,11 +22,11 @@ namespace UnityEngine.Networking
 
         public string offlineScene = "";
 
-        public string onlineScene = "";
-
         public NetworkClient client { get; private set; }
 
-        public bool isNetworkActive => NetworkServer.active || NetworkClient.active;
+        public int networkPort = 7777;
+
+        public ConnectionConfig connectionConfig { get; } = new ConnectionConfig();
 
         internal override void OnAwake()
         {
@@ -32,9 +37,11 @@ namespace UnityEngine.Networking
         public NetworkClient StartHost()
         {
             client = NetworkHost.Start();
-            if (!string.IsNullOrEmpty(onlineScene) && onlineScene != networkSceneName) ServerChangeScene(onlineScene);
             return client;
         }
+
+        // Starts a server without a local client; no remote peer can connect to the stand-in.
+        public bool StartServer(ConnectionConfig config, int maxConnections) => NetworkHost.StartServer();
 
         public void StopHost()
         {
