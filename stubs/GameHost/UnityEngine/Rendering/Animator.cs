@@ -7,11 +7,8 @@ namespace UnityEngine
     // A controller asset: only its name is known here (no states or clips are loaded).
     public partial class RuntimeAnimatorController : Object { }
 
-    // A rig description: none is human here (no bone mapping is loaded).
-    public partial class Avatar : Object
-    {
-        public bool isHuman => false;
-    }
+    // A rig description; none is loaded here.
+    public partial class Avatar : Object { }
 
     public partial struct AnimatorStateInfo
     {
@@ -59,7 +56,7 @@ namespace UnityEngine
         public RuntimeAnimatorController runtimeAnimatorController
         {
             get => _controller;
-            set
+            internal set
             {
                 _controller = value;
                 bool any = value;
@@ -68,8 +65,9 @@ namespace UnityEngine
             }
         }
 
-        public Avatar avatar { get; set; }
-        public bool isHuman => avatar && avatar.isHuman;
+        // No rig is loaded, so there is no avatar and no human bone mapping.
+        public Avatar avatar => null;
+        public bool isHuman => false;
         public bool isInitialized => _controller;
         public AnimatorCullingMode cullingMode { get; set; } = AnimatorCullingMode.AlwaysAnimate;
         public float speed { get; set; } = 1f;

@@ -30,20 +30,20 @@ namespace UnityEngine
         public float farClipPlane { get; set; } = 1000f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public float depth { get; set; }
+        public float depth { get; }
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public int cullingMask { get; set; } = -1;
-        public DepthTextureMode depthTextureMode { get; set; }
+        public DepthTextureMode depthTextureMode { get; }
         public RenderTexture targetTexture { get; set; }
         // The game's cameras render deferred.
         public RenderingPath renderingPath { get; set; } = RenderingPath.DeferredShading;
         public bool allowHDR { get; set; } = true;
         public bool forceIntoRenderTexture { get; set; }
         public StereoTargetEyeMask stereoTargetEye { get; set; }
-        public TransparencySortMode transparencySortMode { get; set; }
-        public Vector3 transparencySortAxis { get; set; } = new Vector3(0f, 0f, 1f);
-        public CameraType cameraType { get; set; } = CameraType.Game;
+        public TransparencySortMode transparencySortMode { get; }
+        public Vector3 transparencySortAxis { get; } = new Vector3(0f, 0f, 1f);
+        public CameraType cameraType { get; } = CameraType.Game;
 
         // The viewport, in parts of the target (0..1).
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
@@ -107,12 +107,11 @@ namespace UnityEngine
         {
             if (other == null) throw new ArgumentNullException(nameof(other));
             fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane;
-            orthographic = other.orthographic; orthographicSize = other.orthographicSize; depth = other.depth;
+            orthographic = other.orthographic; orthographicSize = other.orthographicSize;
             clearFlags = other.clearFlags; backgroundColor = other.backgroundColor; cullingMask = other.cullingMask;
-            depthTextureMode = other.depthTextureMode; targetTexture = other.targetTexture; renderingPath = other.renderingPath;
+            targetTexture = other.targetTexture; renderingPath = other.renderingPath;
             allowHDR = other.allowHDR; forceIntoRenderTexture = other.forceIntoRenderTexture; stereoTargetEye = other.stereoTargetEye;
-            transparencySortMode = other.transparencySortMode; transparencySortAxis = other.transparencySortAxis;
-            cameraType = other.cameraType; rect = other.rect; _aspect = other._aspect;
+            rect = other.rect; _aspect = other._aspect;
             transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
             gameObject.layer = other.gameObject.layer;
         }

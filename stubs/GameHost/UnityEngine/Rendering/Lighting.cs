@@ -18,18 +18,18 @@ namespace UnityEngine
         public Color baseColor => color;
 
         public float intensity { get; set; } = 1f;
-        public float bounceIntensity { get; set; } = 1f;
+        public float bounceIntensity { get; } = 1f;
         public float range { get; set; } = 10f;
         public LightShadows shadows { get; set; } = LightShadows.None;
         public float shadowStrength { get; set; } = 1f;
-        public float shadowBias { get; set; } = 0.05f;
-        public float shadowNormalBias { get; set; } = 0.4f;
+        public float shadowBias { get; } = 0.05f;
+        public float shadowNormalBias { get; } = 0.4f;
         public LightRenderMode renderMode { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public int renderingLayerMask { get; set; } = 1;
+        public int cullingMask { get; } = -1;
+        public int renderingLayerMask { get; } = 1;
 
         // Nothing is baked here: every light is realtime.
-        public LightBakingOutput bakingOutput { get; set; } = new LightBakingOutput { isBaked = false };
+        public LightBakingOutput bakingOutput { get; } = new LightBakingOutput { isBaked = false };
     }
 
     public partial class ReflectionProbe : Behaviour
@@ -41,7 +41,7 @@ namespace UnityEngine
         public static Texture defaultTexture =>
             RenderSettings.defaultReflectionMode == DefaultReflectionMode.Custom
                 ? RenderSettings.customReflection
-                : _skyReflection ??= new Cubemap(128, TextureFormat.RGBAHalf, true) { name = "SkyReflection" };
+                : _skyReflection ? _skyReflection : _skyReflection = new Cubemap(128, TextureFormat.RGBAHalf, true) { name = "SkyReflection" };
 
         // Multiplier and exponent that decode the default reflection: linear data, scaled by the scene's reflection intensity.
         public static Vector4 defaultTextureHDRDecodeValues => new Vector4(RenderSettings.reflectionIntensity, 1f, 0f, 0f);

@@ -75,7 +75,7 @@ namespace UnityEngine
             globalIlluminationFlags = source.globalIlluminationFlags;
         }
 
-        public Shader shader { get; set; }
+        public Shader shader { get; }
 
         // -1 (the default) means the shader's own queue.
         public int renderQueue
@@ -87,9 +87,9 @@ namespace UnityEngine
         // A blank shader has no passes to run.
         public int passCount => 0;
 
-        public bool enableInstancing { get; set; }
-        public bool doubleSidedGI { get; set; }
-        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
+        public bool enableInstancing { get; }
+        public bool doubleSidedGI { get; }
+        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; }
 
         public Color color
         {
@@ -169,15 +169,10 @@ namespace UnityEngine
         public void Clear() => Sheet = PropertySheet.Empty;
 
         public void SetFloat(string name, float value) => Sheet = Sheet.WithFloat(Shader.PropertyToID(name), value);
-        public void SetFloat(int nameID, float value) => Sheet = Sheet.WithFloat(nameID, value);
         public float GetFloat(string name) => Sheet.GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => Sheet.GetFloat(nameID);
         public void SetColor(string name, Color value) => Sheet = Sheet.WithColor(Shader.PropertyToID(name), value);
-        public void SetColor(int nameID, Color value) => Sheet = Sheet.WithColor(nameID, value);
         public Vector4 GetVector(string name) => Sheet.GetVector(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => Sheet.GetVector(nameID);
         public void SetTexture(string name, Texture value) => Sheet = Sheet.WithTexture(Shader.PropertyToID(name), value);
-        public void SetTexture(int nameID, Texture value) => Sheet = Sheet.WithTexture(nameID, value);
     }
 
     public partial class Shader : Object

@@ -40,11 +40,7 @@ namespace UnityEngine
             set => _normals = Copy(value);
         }
 
-        public Vector4[] tangents
-        {
-            get => (Vector4[])_tangents.Clone();
-            set => _tangents = Copy(value);
-        }
+        public Vector4[] tangents => (Vector4[])_tangents.Clone();
 
         public Vector2[] uv
         {

@@ -18,7 +18,7 @@ namespace UnityEngine
             internal float constantMin, constantMax, curveMultiplier;
             internal AnimationCurve curve;
 
-            public MinMaxCurve(float constant)
+            internal MinMaxCurve(float constant)
             {
                 mode = CurveMode.Constant; constantMin = constantMax = constant; curveMultiplier = 1f; curve = null;
             }
@@ -156,7 +156,7 @@ namespace UnityEngine
             public MinMaxCurve startRotationZ { get => d.StartRotationZ; set => d.StartRotationZ = value; }
             public bool startRotation3D { get => d.StartRotation3D; set => d.StartRotation3D = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => d.SimulationSpace; set => d.SimulationSpace = value; }
-            public Transform customSimulationSpace { get => d.CustomSimulationSpace; set => d.CustomSimulationSpace = value; }
+            public Transform customSimulationSpace => d.CustomSimulationSpace;
             public ParticleSystemScalingMode scalingMode { get => d.ScalingMode; set => d.ScalingMode = value; }
             public ParticleSystemStopAction stopAction { get => d.StopAction; set => d.StopAction = value; }
             public ParticleSystemCullingMode cullingMode { get => d.CullingMode; set => d.CullingMode = value; }
@@ -251,10 +251,12 @@ namespace UnityEngine
         public int particleCount => _particles.Count;
 
         // Playback time in seconds since the system started (within the current loop).
-        public float time
+        public float time => _time;
+
+        // A particle system always comes with its renderer, as in the engine.
+        internal override void OnAttached()
         {
-            get => _time;
-            set => _time = Math.Max(0f, value);
+            if (!GetComponent<ParticleSystemRenderer>()) gameObject.AddComponent<ParticleSystemRenderer>().addedWithSystem = true;
         }
 
         ParticleSystem[] WithChildren(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };

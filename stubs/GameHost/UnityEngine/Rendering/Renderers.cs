@@ -19,7 +19,7 @@ namespace UnityEngine
         public bool receiveShadows { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public Transform probeAnchor { get; set; }
+        public Transform probeAnchor { get; }
 
         // Nothing is baked into lightmaps here.
         public int lightmapIndex => -1;
@@ -69,7 +69,6 @@ namespace UnityEngine
                 _materials = list;
                 return (Material[])list.Clone();
             }
-            set => sharedMaterials = value;
         }
 
         Material Own(Material m)
@@ -274,7 +273,7 @@ namespace UnityEngine
         public float minVertexDistance { get; set; } = 0.1f;
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
+        public float widthMultiplier { get; } = 1f;
         public Color startColor { get; set; } = new Color(1f, 1f, 1f, 1f);
         public Color endColor { get; set; } = new Color(1f, 1f, 1f, 1f);
     }
@@ -286,11 +285,20 @@ namespace UnityEngine
 
     public partial class ParticleSystemRenderer : Renderer
     {
+        // Added by its particle system; a copied renderer that arrives later (Instantiate) replaces it.
+        internal bool addedWithSystem;
+
+        internal override void OnAttached()
+        {
+            foreach (var other in GetComponents<ParticleSystemRenderer>())
+                if (other != this && other.addedWithSystem) DestroyImmediate(other);
+        }
+
         public ParticleSystemRenderMode renderMode { get; set; } = ParticleSystemRenderMode.Billboard;
-        public ParticleSystemRenderSpace alignment { get; set; } = ParticleSystemRenderSpace.View;
+        public ParticleSystemRenderSpace alignment { get; } = ParticleSystemRenderSpace.View;
         public Mesh mesh { get; set; }
-        public float lengthScale { get; set; } = 2f;
-        public float velocityScale { get; set; }
+        public float lengthScale { get; } = 2f;
+        public float velocityScale { get; }
     }
 
     // Cloth simulation does not run here; the component only marks where the game would simulate it.

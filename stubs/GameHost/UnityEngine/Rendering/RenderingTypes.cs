@@ -21,7 +21,7 @@ namespace UnityEngine.Rendering
     // A list of render commands; none are recorded here.
     public partial class CommandBuffer
     {
-        public string name { get; set; } = "";
+        public string name => "";
         public int sizeInBytes => 0;
     }
 
@@ -51,7 +51,7 @@ namespace UnityEngine.Rendering
                 Check(rgb, coefficient);
                 return _c == null ? 0f : _c[rgb * 9 + coefficient];
             }
-            set
+            internal set
             {
                 Check(rgb, coefficient);
                 // Copy on write: a struct copy must not share its storage with the original.

@@ -6,10 +6,10 @@ namespace UnityEngine
 {
     public partial class Texture : Object
     {
-        protected int _width, _height;
+        private protected int _width, _height;
 
-        public virtual int width { get => _width; set => throw new NotSupportedException("this texture's size is fixed"); }
-        public virtual int height { get => _height; set => throw new NotSupportedException("this texture's size is fixed"); }
+        public int width => _width;
+        public int height => _height;
         public virtual TextureDimension dimension => TextureDimension.Tex2D;
         public virtual bool isDataSRGB => false;
         public virtual int mipmapCount => 1;
@@ -18,7 +18,7 @@ namespace UnityEngine
         public int anisoLevel { get; set; } = 1;
 
         // Number of levels of a full mip chain down to 1x1.
-        protected static int FullMipCount(int w, int h)
+        private protected static int FullMipCount(int w, int h)
         {
             int levels = 1, size = Math.Max(w, h);
             while (size > 1) { size >>= 1; levels++; }
@@ -74,12 +74,13 @@ namespace UnityEngine
         public override int mipmapCount => _mipChain ? FullMipCount(_width, _height) : 1;
         public override bool isDataSRGB => !_linear && format != TextureFormat.RGBAHalf && format != TextureFormat.RGBAFloat;
 
+        // Made once, and again after the host drops every object.
         static Texture2D _white, _black, _gray, _normal;
-        public static Texture2D whiteTexture => _white ??= Solid("white", new Color(1f, 1f, 1f, 1f));
-        public static Texture2D blackTexture => _black ??= Solid("black", new Color(0f, 0f, 0f, 1f));
-        public static Texture2D grayTexture => _gray ??= Solid("gray", new Color(.5f, .5f, .5f, 1f));
+        public static Texture2D whiteTexture => _white ? _white : _white = Solid("white", new Color(1f, 1f, 1f, 1f));
+        public static Texture2D blackTexture => _black ? _black : _black = Solid("black", new Color(0f, 0f, 0f, 1f));
+        public static Texture2D grayTexture => _gray ? _gray : _gray = Solid("gray", new Color(.5f, .5f, .5f, 1f));
         // A flat tangent-space normal: (0, 0, 1) packed into 0..1.
-        public static Texture2D normalTexture => _normal ??= Solid("normal", new Color(.5f, .5f, 1f, 1f));
+        public static Texture2D normalTexture => _normal ? _normal : _normal = Solid("normal", new Color(.5f, .5f, 1f, 1f));
 
         static Texture2D Solid(string name, Color c)
         {
@@ -245,30 +246,13 @@ namespace UnityEngine
             set { _active = value; value?.Pixels(); }
         }
 
-        public override int width
-        {
-            get => _width;
-            set { CheckNotCreated(); _width = value; }
-        }
-
-        public override int height
-        {
-            get => _height;
-            set { CheckNotCreated(); _height = value; }
-        }
-
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
+        public int depth { get; }
+        public RenderTextureFormat format { get; }
         public int antiAliasing { get; set; } = 1;
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
         public override int mipmapCount => useMipMap ? FullMipCount(_width, _height) : 1;
         public override bool isDataSRGB => _readWrite != RenderTextureReadWrite.Linear && format == RenderTextureFormat.ARGB32;
-
-        void CheckNotCreated()
-        {
-            if (_pixels != null) throw new InvalidOperationException("Setting the size of a render texture that is already created");
-        }
 
         public bool IsCreated() => _pixels != null;
 
