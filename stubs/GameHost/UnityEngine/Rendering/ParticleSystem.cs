@@ -259,6 +259,12 @@ namespace UnityEngine
             if (!GetComponent<ParticleSystemRenderer>()) gameObject.AddComponent<ParticleSystemRenderer>().addedWithSystem = true;
         }
 
+        // Starts playing when its object first wakes, unless told not to.
+        internal override void OnAwake()
+        {
+            if (_data.PlayOnAwake) Play(false);
+        }
+
         ParticleSystem[] WithChildren(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
 
         public void Play() => Play(true);

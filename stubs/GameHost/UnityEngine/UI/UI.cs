@@ -4,7 +4,7 @@ namespace UnityEngine.UI
     // What UI elements that show something share.
     public abstract partial class Graphic : MonoBehaviour
     {
-        public virtual Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
+        public Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
         public bool raycastTarget { get; set; } = true;
     }
 
