@@ -1,0 +1,118 @@
+// Stand-in for UnityEngine's Animator and its data types: parameters, layers and the current state are kept by name and hash; no motion is played.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    // A controller asset: only its name is known here (no states or clips are loaded).
+    public partial class RuntimeAnimatorController : Object { }
+
+    // A rig description: none is human here (no bone mapping is loaded).
+    public partial class Avatar : Object
+    {
+        public bool isHuman => false;
+    }
+
+    public partial struct AnimatorStateInfo
+    {
+        public int fullPathHash { get; }
+        public int shortNameHash { get; }
+        public float normalizedTime { get; }
+        public float length { get; }
+    }
+
+    // A motion asset: only its name is known here (no curves are loaded).
+    public partial class AnimationClip : Object { }
+
+    public partial struct AnimatorClipInfo
+    {
+        public AnimationClip clip => null;
+        public float weight => 0f;
+    }
+
+    public partial class Animator : Behaviour
+    {
+        const string BaseLayer = "Base Layer";
+
+        // Parameters are run-time state: a copy of the animator (Instantiate) starts without them.
+        readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
+        readonly Dictionary<int, bool> _bools = new Dictionary<int, bool>();
+        readonly HashSet<int> _triggers = new HashSet<int>();
+        // Per layer: its name and weight.
+        string[] _layerNames = Array.Empty<string>();
+        float[] _layerWeights = Array.Empty<float>();
+        RuntimeAnimatorController _controller;
+
+        // Hash of a state or parameter name (CRC-32 of its UTF-8 bytes), the same for the same name.
+        public static int StringToHash(string name)
+        {
+            uint crc = 0xFFFFFFFFu;
+            foreach (byte b in System.Text.Encoding.UTF8.GetBytes(name ?? ""))
+            {
+                crc ^= b;
+                for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320u ^ (crc >> 1) : crc >> 1;
+            }
+            return (int)(crc ^ 0xFFFFFFFFu);
+        }
+
+        // A controller brings its base layer; a blank controller brings no others.
+        public RuntimeAnimatorController runtimeAnimatorController
+        {
+            get => _controller;
+            set
+            {
+                _controller = value;
+                bool any = value;
+                _layerNames = any ? new[] { BaseLayer } : Array.Empty<string>();
+                _layerWeights = any ? new[] { 1f } : Array.Empty<float>();
+            }
+        }
+
+        public Avatar avatar { get; set; }
+        public bool isHuman => avatar && avatar.isHuman;
+        public bool isInitialized => _controller;
+        public AnimatorCullingMode cullingMode { get; set; } = AnimatorCullingMode.AlwaysAnimate;
+        public float speed { get; set; } = 1f;
+
+        public void SetFloat(string name, float value) => _floats[StringToHash(name)] = value;
+        public void SetBool(string name, bool value) => _bools[StringToHash(name)] = value;
+        public bool GetBool(string name) => _bools.TryGetValue(StringToHash(name), out var v) && v;
+        public void SetTrigger(string name) => _triggers.Add(StringToHash(name));
+
+        public int layerCount => _layerNames.Length;
+
+        public int GetLayerIndex(string layerName) => Array.IndexOf(_layerNames, layerName);
+
+        public string GetLayerName(int layerIndex) => IsLayer(layerIndex) ? _layerNames[layerIndex] : null;
+
+        public float GetLayerWeight(int layerIndex) => IsLayer(layerIndex) ? _layerWeights[layerIndex] : 0f;
+
+        public void SetLayerWeight(int layerIndex, float weight)
+        {
+            if (IsLayer(layerIndex)) _layerWeights[layerIndex] = weight;
+        }
+
+        bool IsLayer(int index)
+        {
+            if (index >= 0 && index < _layerNames.Length) return true;
+            Debug.LogError("Animator '" + name + "': invalid layer index " + index);
+            return false;
+        }
+
+        // No states are loaded, so every layer stands in its empty state.
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
+        {
+            IsLayer(layerIndex);
+            return default;
+        }
+
+        // No states, so no transitions between them.
+        public bool IsInTransition(int layerIndex) => false;
+
+        // No clips are loaded, so no clip plays on any layer.
+        public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex) => Array.Empty<AnimatorClipInfo>();
+
+        // A human rig maps its bones; there is none here.
+        public Transform GetBoneTransform(HumanBodyBones humanBoneId) => null;
+    }
+}
