@@ -32,6 +32,12 @@ namespace EntityStates
             }
         }
 
+        public TeamIndex GetTeam()
+        {
+            TeamComponent team = teamComponent;
+            return team ? team.teamIndex : TeamIndex.None;
+        }
+
         public Ray GetAimRay()
         {
             InputBankTest bank = inputBank;

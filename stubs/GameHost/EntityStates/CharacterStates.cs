@@ -49,12 +49,13 @@ namespace EntityStates
                 direction.moveVector = move.sqrMagnitude > 0f ? move : direction.moveVector;
             if (body)
             {
-                if (bank.sprint.justPressed)
-                    body.isSprinting = !body.isSprinting;
+                if (bank.sprint.down)
+                    body.isSprinting = true;
                 if (move.sqrMagnitude < 0.01f)
                     body.isSprinting = false;
-                if (motor && bank.jump.justPressed && (motor.isGrounded || motor.jumpCount < body.maxJumpCount))
+                if (motor && bank.jump.down && !bank.jump.hasPressBeenClaimed && (motor.isGrounded || motor.jumpCount < body.maxJumpCount))
                 {
+                    bank.jump.hasPressBeenClaimed = true;
                     motor.Motor.ForceUnground();
                     motor.velocity = new Vector3(motor.velocity.x, body.jumpPower, motor.velocity.z);
                     motor.jumpCount++;
@@ -63,18 +64,22 @@ namespace EntityStates
             SkillLocator skills = skillLocator;
             if (!skills)
                 return;
-            Use(skills.primary, bank.skill1);
-            Use(skills.secondary, bank.skill2);
-            Use(skills.utility, bank.skill3);
-            Use(skills.special, bank.skill4);
+            Use(skills.primary, ref bank.skill1);
+            Use(skills.secondary, ref bank.skill2);
+            Use(skills.utility, ref bank.skill3);
+            Use(skills.special, ref bank.skill4);
         }
 
-        static void Use(GenericSkill skill, InputBankTest.ButtonState button)
+        /// <summary>A held button keeps using its skill; a skill that needs a key press is used once per press (the press is claimed).</summary>
+        static void Use(GenericSkill skill, ref InputBankTest.ButtonState button)
         {
-            if (!skill || !skill.skillDef)
+            if (!skill || !skill.skillDef || !button.down)
                 return;
-            if (skill.skillDef.mustKeyPress ? button.justPressed : button.down)
-                skill.ExecuteIfReady();
+            bool mustKeyPress = skill.skillDef.mustKeyPress;
+            if (mustKeyPress && button.hasPressBeenClaimed)
+                return;
+            if (skill.ExecuteIfReady() && mustKeyPress)
+                button.hasPressBeenClaimed = true;
         }
     }
 

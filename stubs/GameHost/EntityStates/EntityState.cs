@@ -118,9 +118,9 @@ namespace EntityStates
             UnityEngine.Object.Destroy(obj);
         }
 
-        T Get<T>() where T : Component
+        T Get<T>()
         {
-            return outer ? outer.GetComponent<T>() : null;
+            return outer ? outer.GetComponent<T>() : default;
         }
 
         public Transform GetModelTransform()

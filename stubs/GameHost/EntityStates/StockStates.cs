@@ -47,7 +47,15 @@ namespace EntityStates.Assassin.Weapon
 
 namespace EntityStates.Merc
 {
-    internal static class NamespaceShell { }
+    public partial class Assaulter : BaseState
+    {
+        public static float smallHopVelocity;
+    }
+
+    public partial class GroundLight : BaseSkillState
+    {
+        public static float hitPauseDuration;
+    }
 }
 
 namespace EntityStates.Toolbot

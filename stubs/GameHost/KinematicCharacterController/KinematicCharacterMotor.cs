@@ -1,5 +1,6 @@
 // Stand-in for the kinematic character controller library: a capsule moved each fixed step by the velocity its controller
 // asks for, grounded and stopped by the colliders the physics stand-in knows (simple ray probes, no physics engine).
+using System;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -54,12 +55,16 @@ namespace KinematicCharacterController
         public CharacterGroundingReport GroundingStatus;
         public CharacterGroundingReport LastGroundingStatus;
 
+        [NonSerialized]
         Vector3 baseVelocity;
+        [NonSerialized]
         float mustUngroundTimer;
 
         public ICharacterController CharacterController { get; set; }
         public Vector3 TransientPosition { get; private set; }
-        public Vector3 InitialTickPosition { get; private set; }
+        public Quaternion TransientRotation => transform.rotation;
+        public Vector3 InitialTickPosition { get; set; }
+        public Vector3 InitialSimulationPosition { get; private set; }
 
         void Awake()
         {
@@ -106,7 +111,7 @@ namespace KinematicCharacterController
 
         void Simulate(float deltaTime)
         {
-            InitialTickPosition = TransientPosition = transform.position;
+            InitialSimulationPosition = InitialTickPosition = TransientPosition = transform.position;
             CharacterController.BeforeCharacterUpdate(deltaTime);
             LastGroundingStatus = GroundingStatus;
             ProbeGround(deltaTime);
@@ -172,10 +177,39 @@ namespace KinematicCharacterController
                 CharacterController.OnMovementHit(hit.collider, hit.normal, hit.point, ref report);
                 float allowed = Mathf.Max(0f, hit.distance - reach - SkinWidth);
                 TransientPosition += direction * allowed;
-                return velocity - Vector3.Project(velocity, hit.normal) * (Vector3.Dot(velocity, hit.normal) < 0f ? 1f : 0f);
+                float into = Vector3.Dot(velocity, hit.normal);
+                return into < 0f ? velocity - hit.normal * into : velocity;
             }
             TransientPosition += step;
             return velocity;
+        }
+
+        /// <summary>
+        /// Sweeps the capsule, placed at the given pose, along a direction: fills hits with the valid colliders it meets
+        /// (nearest first), returns how many, and gives the nearest.
+        /// </summary>
+        public int CharacterCollisionsSweep(Vector3 position, Quaternion rotation, Vector3 direction, float distance, out RaycastHit closestHit, RaycastHit[] hits, float inflate = 0f, bool acceptOnlyStableGroundLayer = false)
+        {
+            closestHit = default;
+            float radius = Radius + inflate;
+            float half = Capsule ? Mathf.Max(0f, Capsule.height * 0.5f * transform.lossyScale.y - Radius) : 0f;
+            Vector3 center = position + rotation * (Capsule ? Vector3.Scale(Capsule.center, transform.lossyScale) : Vector3.zero);
+            Vector3 axis = rotation * Vector3.up;
+            int count = 0;
+            var found = new System.Collections.Generic.List<RaycastHit>();
+            foreach (RaycastHit hit in Physics.CapsuleCastAll(center + axis * half, center - axis * half, radius, direction, distance, CollidableLayers, QueryTriggerInteraction.Ignore))
+                if (hit.collider && !hit.collider.transform.IsChildOf(transform) && (CharacterController == null || CharacterController.IsColliderValidForCollisions(hit.collider)))
+                    found.Add(hit);
+            found.Sort((a, b) => a.distance.CompareTo(b.distance));
+            foreach (RaycastHit hit in found)
+            {
+                if (count >= hits.Length)
+                    break;
+                hits[count++] = hit;
+            }
+            if (found.Count > 0)
+                closestHit = found[0];
+            return count;
         }
 
         bool FirstHit(Vector3 origin, Vector3 direction, float distance, out RaycastHit nearest)

@@ -76,11 +76,17 @@ namespace RoR2
 
         [SerializeField]
         HurtBox _mainHurtBox;
+        [NonSerialized]
         bool statsDirty = true;
+        [NonSerialized]
         List<TimedBuff> timedBuffs = new List<TimedBuff>();
+        [NonSerialized]
         int[] buffs = Array.Empty<int>();
+        [NonSerialized]
         bool sprinting;
+        [NonSerialized]
         GameObject masterObject;
+        [NonSerialized]
         Inventory watchedInventory;
 
         public float maxHealth { get; private set; }

@@ -19,14 +19,17 @@ namespace RoR2
         public bool preventGameOver = true;
         public uint money;
         /// <summary>Set by whatever makes this master a boss (a boss group).</summary>
+        [NonSerialized]
         internal bool isBoss;
 
         [SerializeField]
         TeamIndex _teamIndex = TeamIndex.Monster;
         [SerializeField]
         BaseAI[] aiComponents = Array.Empty<BaseAI>();
+        [NonSerialized]
         GameObject bodyInstanceObject;
 
+        [field: NonSerialized]
         public Loadout loadout { get; private set; } = new Loadout();
 
         public TeamIndex teamIndex
@@ -82,7 +85,7 @@ namespace RoR2
 
         void ApplyLoadout(CharacterBody body)
         {
-            BodyLoadoutManager chosen = loadout != null ? loadout.bodyLoadoutManager : null;
+            var chosen = loadout != null ? loadout.bodyLoadoutManager : null;
             if (chosen == null)
                 return;
             body.skinIndex = chosen.GetSkinIndex(body.bodyIndex);

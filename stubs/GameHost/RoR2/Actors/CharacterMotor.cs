@@ -8,10 +8,11 @@ using UnityEngine;
 
 namespace RoR2
 {
-    /// <summary>Who is lifting a body against gravity; a body with any channelled granter does not fall.</summary>
+    /// <summary>What is lifting a body against gravity; a body with any granter (its own channelled one, or one of its surroundings) does not fall.</summary>
     [Serializable]
     public partial struct CharacterGravityParameters
     {
+        public int environmentalAntiGravityGranterCount;
         public int channeledAntiGravityGranterCount;
     }
 
@@ -62,7 +63,9 @@ namespace RoR2
         public Rigidbody[] ignoredRigidbodies;
         public int jumpCount;
 
+        [NonSerialized]
         readonly List<WalkSpeedPenaltyModifier> walkSpeedPenalties = new List<WalkSpeedPenaltyModifier>();
+        [NonSerialized]
         Vector3 lastPosition;
 
         public event HitGroundDelegate onHitGroundAuthority;
@@ -72,7 +75,7 @@ namespace RoR2
         public Vector3 estimatedVelocity { get; private set; }
 
         public bool isGrounded => Motor && Motor.GroundingStatus.IsStableOnGround;
-        public bool useGravity => gravityParameters.channeledAntiGravityGranterCount <= 0;
+        public bool useGravity => gravityParameters.channeledAntiGravityGranterCount + gravityParameters.environmentalAntiGravityGranterCount <= 0;
         public bool hasEffectiveAuthority => Util.HasEffectiveAuthority(gameObject);
 
         /// <summary>The product of (1 - penalty) over the walk speed penalties in force.</summary>
@@ -127,16 +130,23 @@ namespace RoR2
             Vector3 target = moveDirection * walkSpeed;
             if (isFlying)
             {
-                velocity = Vector3.MoveTowards(velocity, target, acceleration * deltaTime);
+                velocity = MoveTowards(velocity, target, acceleration * deltaTime);
                 return;
             }
             if (!isGrounded)
                 acceleration *= disableAirControlUntilCollision ? 0f : airControl;
-            Vector3 horizontal = Vector3.MoveTowards(new Vector3(velocity.x, 0f, velocity.z), new Vector3(target.x, 0f, target.z), acceleration * deltaTime);
+            Vector3 horizontal = MoveTowards(new Vector3(velocity.x, 0f, velocity.z), new Vector3(target.x, 0f, target.z), acceleration * deltaTime);
             float vertical = velocity.y;
             if (useGravity && !isGrounded)
                 vertical += (useCustomGravity ? CustomGravity : Physics.gravity.y) * gravityMultiplier * gravityScale * deltaTime;
             velocity = new Vector3(horizontal.x, vertical, horizontal.z);
+        }
+
+        static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDelta)
+        {
+            Vector3 offset = target - current;
+            float distance = offset.magnitude;
+            return distance <= maxDelta || distance == 0f ? target : current + offset / distance * maxDelta;
         }
 
         public override void BeforeCharacterUpdate(float deltaTime)
@@ -209,10 +219,12 @@ namespace RoR2
     /// <summary>The input a body is given this moment: movement, aim and its buttons.</summary>
     public partial class InputBankTest : MonoBehaviour
     {
+        /// <summary>A button: held now, held before; a press can be claimed by what it set off, so it acts only once.</summary>
         public partial struct ButtonState
         {
             public bool down;
             public bool wasDown;
+            public bool hasPressBeenClaimed;
 
             public bool justPressed => down && !wasDown;
             public bool justReleased => !down && wasDown;
@@ -221,6 +233,8 @@ namespace RoR2
             {
                 wasDown = down;
                 down = newState;
+                if (justPressed)
+                    hasPressBeenClaimed = false;
             }
         }
 

@@ -18,8 +18,10 @@ namespace RoR2
         public SerializableEntityStateType initialStateType;
         public SerializableEntityStateType mainStateType;
 
+        [NonSerialized]
         EntityState nextState;
 
+        [field: NonSerialized]
         public EntityState state { get; private set; }
 
         void Start()
@@ -130,7 +132,7 @@ namespace RoR2
         [SerializeField]
         EntityStateMachine[] stateMachines = Array.Empty<EntityStateMachine>();
 
-        public override int GetNetworkChannel()
+        public int GetNetworkChannel()
         {
             return 0;
         }

@@ -1,4 +1,5 @@
 // Stand-in for the game's HealthComponent: health, shield and barrier of a body; damage, healing, regeneration and death.
+using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -21,7 +22,9 @@ namespace RoR2
         public float barrier;
         public bool godMode;
 
+        [NonSerialized]
         bool filled;
+        [NonSerialized]
         CharacterBody cachedBody;
 
         public CharacterBody body => cachedBody ? cachedBody : cachedBody = GetComponent<CharacterBody>();

@@ -11,6 +11,9 @@ namespace RoR2
         public Transform modelTransform;
         public Transform modelBaseTransform;
         public bool autoUpdateModelTransform = true;
+        /// <summary>Whether the model stays with the body when it dies, and outlives it (no ragdoll or corpse is made here).</summary>
+        public bool dontReleaseModelOnDeath;
+        public bool preserveModel;
 
         [SerializeField]
         Transform modelParentTransform;

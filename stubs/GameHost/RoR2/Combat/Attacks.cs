@@ -6,23 +6,20 @@ using UnityEngine;
 
 namespace RoR2
 {
+    /// <summary>Whether an attack may hit its own attacker; here an attack never does.</summary>
     public enum AttackerFiltering
     {
         Default,
-        NeverHitSelf,
-        AlwaysHitSelf
+        NeverHitSelf
     }
 
     internal static class AttackRules
     {
-        /// <summary>Whether an attacker of the given team may hurt the victim: never an ally, and never itself unless told to.</summary>
-        internal static bool MayHurt(TeamIndex attackerTeam, GameObject attacker, HealthComponent victim, AttackerFiltering filtering = AttackerFiltering.Default)
+        /// <summary>Whether an attacker of the given team may hurt the victim: never an ally, never itself.</summary>
+        internal static bool MayHurt(TeamIndex attackerTeam, GameObject attacker, HealthComponent victim)
         {
-            if (!victim || !victim.alive)
+            if (!victim || !victim.alive || (attacker && victim.gameObject == attacker))
                 return false;
-            bool self = attacker && victim.gameObject == attacker;
-            if (self)
-                return filtering == AttackerFiltering.AlwaysHitSelf;
             TeamIndex victimTeam = TeamComponent.GetObjectTeam(victim.gameObject);
             return attackerTeam == TeamIndex.None || victimTeam == TeamIndex.None || attackerTeam != victimTeam;
         }
@@ -99,9 +96,9 @@ namespace RoR2
         {
             if (maxSpread <= 0f)
                 return direction;
-            float angle = UnityEngine.Random.Range(minSpread, maxSpread);
+            float angle = Util.RandomRange(minSpread, maxSpread);
             Vector3 side = Vector3.Cross(direction, Mathf.Abs(direction.y) < 0.99f ? Vector3.up : Vector3.right).normalized;
-            side = Quaternion.AngleAxis(UnityEngine.Random.Range(0f, 360f), direction) * side;
+            side = Quaternion.AngleAxis(Util.RandomRange(0f, 360f), direction) * side;
             return Quaternion.AngleAxis(angle, side) * direction;
         }
 
@@ -125,7 +122,7 @@ namespace RoR2
                     entityObject = target.health.gameObject
                 });
             }
-            LayerMask worldMask = (LayerMask)(hitMask.value & ~LayerIndex.entityPrecise.mask.value | stopperMask.value & ~LayerIndex.entityPrecise.mask.value);
+            LayerMask worldMask = (hitMask.value | stopperMask.value) & ~LayerIndex.entityPrecise.mask.value;
             foreach (RaycastHit worldHit in Physics.RaycastAll(origin, direction, maxDistance, worldMask, queryTriggerInteraction))
             {
                 if (!worldHit.collider || worldHit.collider.GetComponent<HurtBox>() || (owner && worldHit.collider.transform.IsChildOf(owner.transform)))
@@ -181,7 +178,8 @@ namespace RoR2
                 procCoefficient = bulletAttack.procCoefficient,
                 procChainMask = bulletAttack.procChainMask,
                 damageType = bulletAttack.damageType,
-                damageColorIndex = bulletAttack.damageColorIndex
+                damageColorIndex = bulletAttack.damageColorIndex,
+                inflictedHurtbox = hurtBox
             };
             AttackRules.Deal(damageInfo, victim);
             return true;
@@ -223,21 +221,22 @@ namespace RoR2
 
         public Result Fire()
         {
-            var nearest = new Dictionary<HealthComponent, Vector3>();
+            var nearest = new Dictionary<HealthComponent, (Vector3 point, HurtBox hurtBox)>();
             foreach (CombatTargets.Target target in CombatTargets.All())
             {
                 Vector3 point = CombatTargets.ClosestPoint(target, position);
-                if ((point - position).magnitude > radius || !AttackRules.MayHurt(teamIndex, attacker, target.health, attackerFiltering))
+                if ((point - position).magnitude > radius || !AttackRules.MayHurt(teamIndex, attacker, target.health))
                     continue;
-                if (!nearest.TryGetValue(target.health, out Vector3 known) || (point - position).sqrMagnitude < (known - position).sqrMagnitude)
-                    nearest[target.health] = point;
+                if (!nearest.TryGetValue(target.health, out var known) || (point - position).sqrMagnitude < (known.point - position).sqrMagnitude)
+                    nearest[target.health] = (point, target.hurtBox);
             }
             var points = new List<Vector3>();
-            foreach (KeyValuePair<HealthComponent, Vector3> pair in nearest)
+            foreach (var pair in nearest)
             {
-                float distance = (pair.Value - position).magnitude;
+                Vector3 at = pair.Value.point;
+                float distance = (at - position).magnitude;
                 float factor = Falloff(distance);
-                Vector3 away = pair.Value - position;
+                Vector3 away = at - position;
                 Vector3 push = (away.sqrMagnitude > 0f ? away.normalized : Vector3.up) * baseForce * factor + bonusForce;
                 DamageInfo damageInfo = new DamageInfo
                 {
@@ -245,17 +244,18 @@ namespace RoR2
                     inflictor = inflictor,
                     damage = baseDamage * factor,
                     crit = crit,
-                    position = pair.Value,
+                    position = at,
                     force = push,
                     procCoefficient = procCoefficient,
                     procChainMask = procChainMask,
                     damageType = new DamageTypeCombo(damageType.damageType | DamageType.AOE),
-                    damageColorIndex = damageColorIndex
+                    damageColorIndex = damageColorIndex,
+                    inflictedHurtbox = pair.Value.hurtBox
                 };
                 AttackRules.Deal(damageInfo, pair.Key);
                 if (impactEffect != EffectIndex.Invalid)
-                    EffectManager.SpawnEffect(impactEffect, new EffectData { origin = pair.Value }, true);
-                points.Add(pair.Value);
+                    EffectManager.SpawnEffect(impactEffect, new EffectData { origin = at }, true);
+                points.Add(at);
             }
             return new Result { hitCount = points.Count, hitPoints = points.ToArray() };
         }
@@ -301,32 +301,39 @@ namespace RoR2
 
         readonly HashSet<HealthComponent> ignoredHealthComponents = new HashSet<HealthComponent>();
 
+        /// <summary>Lets the victims already hit be hit again.</summary>
+        internal void ResetIgnoredHealthComponents()
+        {
+            ignoredHealthComponents.Clear();
+        }
+
         public bool Fire()
         {
             if (!hitBoxGroup)
                 return false;
-            var victims = new Dictionary<HealthComponent, Vector3>();
+            var victims = new Dictionary<HealthComponent, (Vector3 point, HurtBox hurtBox)>();
             foreach (CombatTargets.Target target in CombatTargets.All())
             {
                 if (victims.Count + ignoredHealthComponents.Count >= maximumOverlapTargets && !victims.ContainsKey(target.health))
                     break;
                 if (ignoredHealthComponents.Contains(target.health) || victims.ContainsKey(target.health))
                     continue;
-                if (!AttackRules.MayHurt(teamIndex, attacker, target.health, AttackerFiltering.NeverHitSelf))
+                if (!AttackRules.MayHurt(teamIndex, attacker, target.health))
                     continue;
                 if (target.hurtBox && filterCallback != null && !filterCallback(target.hurtBox))
                     continue;
                 foreach (HitBox hitBox in hitBoxGroup.hitBoxes)
                     if (hitBox && hitBox.gameObject.activeInHierarchy && Overlaps(hitBox.transform, target, out Vector3 point))
                     {
-                        victims[target.health] = point;
+                        victims[target.health] = (point, target.hurtBox);
                         break;
                     }
             }
-            foreach (KeyValuePair<HealthComponent, Vector3> pair in victims)
+            foreach (var pair in victims)
             {
                 ignoredHealthComponents.Add(pair.Key);
-                Vector3 away = pair.Key.transform.position - (attacker ? attacker.transform.position : pair.Value);
+                Vector3 at = pair.Value.point;
+                Vector3 away = pair.Key.transform.position - (attacker ? attacker.transform.position : at);
                 away.y = 0f;
                 DamageInfo damageInfo = new DamageInfo
                 {
@@ -334,16 +341,17 @@ namespace RoR2
                     inflictor = inflictor,
                     damage = damage,
                     crit = isCrit,
-                    position = pair.Value,
+                    position = at,
                     force = forceVector + (away.sqrMagnitude > 0f ? away.normalized : Vector3.zero) * pushAwayForce,
                     procCoefficient = procCoefficient,
                     procChainMask = procChainMask,
                     damageType = damageType,
-                    damageColorIndex = damageColorIndex
+                    damageColorIndex = damageColorIndex,
+                    inflictedHurtbox = pair.Value.hurtBox
                 };
                 AttackRules.Deal(damageInfo, pair.Key);
                 if (hitEffectPrefab)
-                    EffectManager.SimpleEffect(hitEffectPrefab, pair.Value, Quaternion.identity, true);
+                    EffectManager.SimpleEffect(hitEffectPrefab, at, Quaternion.identity, true);
             }
             return victims.Count > 0;
         }

@@ -76,6 +76,8 @@ namespace RoR2
         public DamageColorIndex damageColorIndex;
         public DotController.DotIndex dotIndex = DotController.DotIndex.None;
         public ProcChainMask procChainMask;
+        /// <summary>The hurt box the hit landed on, when it landed on one.</summary>
+        public HurtBox inflictedHurtbox;
         /// <summary>Set when the victim turns the hit away (for example while invincible); a rejected hit deals nothing.</summary>
         public bool rejected;
     }

@@ -107,6 +107,7 @@ namespace RoR2
             EffectComponent component = instance.GetComponent<EffectComponent>();
             if (component)
             {
+                component.effectIndex = effectIndex;
                 component.effectData = effectData.Clone();
                 if (component.applyScale)
                     instance.transform.localScale = Vector3.one * effectData.scale;
@@ -147,6 +148,7 @@ namespace RoR2
     /// <summary>Sits on an effect prefab: holds the data it was spawned with and plays its sound when it starts.</summary>
     public partial class EffectComponent : MonoBehaviour
     {
+        public EffectIndex effectIndex = EffectIndex.Invalid;
         public EffectData effectData;
         public bool applyScale;
         public string soundName;
@@ -217,6 +219,7 @@ namespace RoR2
     {
         public float duration;
 
+        [NonSerialized]
         float age;
 
         void FixedUpdate()

@@ -55,6 +55,7 @@ namespace RoR2
         public int bullseyeCount;
         public HurtBox[] ignoreDeactivateHurtboxes;
 
+        [NonSerialized]
         int deactivatorCounter;
 
         public int hurtBoxesDeactivatorCounter

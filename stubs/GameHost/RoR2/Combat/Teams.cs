@@ -26,6 +26,7 @@ namespace RoR2
 
         [SerializeField]
         TeamIndex _teamIndex = TeamIndex.None;
+        [NonSerialized]
         bool listed;
 
         public TeamIndex teamIndex
@@ -110,6 +111,7 @@ namespace RoR2
         const int MaxLevel = 99;
 
         static TeamManager current;
+        [NonSerialized]
         readonly ulong[] experience = new ulong[TeamComponent.TeamCount];
 
         /// <summary>The one team manager; made on first use when nothing has made it yet.</summary>
@@ -155,7 +157,7 @@ namespace RoR2
                 }
         }
 
-        internal uint GetTeamLevel(TeamIndex teamIndex)
+        public uint GetTeamLevel(TeamIndex teamIndex)
         {
             if (!IsTeam(teamIndex))
                 return 1;
@@ -171,9 +173,31 @@ namespace RoR2
             return level;
         }
 
+        /// <summary>Sets a team's experience to the least that gives the level.</summary>
+        public void SetTeamLevel(TeamIndex teamIndex, uint newLevel)
+        {
+            if (!IsTeam(teamIndex))
+                return;
+            double total = 0;
+            double need = FirstLevelExperience;
+            for (uint level = 1; level < newLevel && level < MaxLevel; level++)
+            {
+                total += need;
+                need *= LevelGrowth;
+            }
+            experience[(int)teamIndex] = 0;
+            GiveTeamExperience(teamIndex, (ulong)System.Math.Ceiling(total));
+            foreach (TeamComponent member in TeamComponent.GetTeamMembers(teamIndex))
+            {
+                CharacterBody body = member.GetComponent<CharacterBody>();
+                if (body)
+                    body.MarkAllStatsDirty();
+            }
+        }
+
         static bool IsTeam(TeamIndex teamIndex)
         {
-            return teamIndex > TeamIndex.None && (int)teamIndex < TeamCount;
+            return teamIndex > TeamIndex.None && (int)teamIndex < TeamComponent.TeamCount;
         }
     }
 }

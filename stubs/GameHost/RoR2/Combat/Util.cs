@@ -30,12 +30,20 @@ namespace RoR2
             return forward == Vector3.zero ? Quaternion.identity : Quaternion.LookRotation(forward, upwards);
         }
 
+        static readonly System.Random random = new System.Random();
+
+        /// <summary>A random number from min to max.</summary>
+        internal static float RandomRange(float min, float max)
+        {
+            return min + (float)random.NextDouble() * (max - min);
+        }
+
         /// <summary>Rolls a chance given in percent (0 to 100).</summary>
         public static bool CheckRoll(float percentChance, CharacterMaster effectOriginMaster = null)
         {
             if (percentChance <= 0f)
                 return false;
-            return percentChance >= 100f || Random.Range(0f, 100f) < percentChance;
+            return percentChance >= 100f || RandomRange(0f, 100f) < percentChance;
         }
 
         public static uint PlaySound(string soundString, GameObject gameObject)

@@ -6,6 +6,15 @@ using UnityEngine;
 
 namespace RoR2
 {
+    public enum SkillSlot
+    {
+        None = -1,
+        Primary,
+        Secondary,
+        Utility,
+        Special
+    }
+
     /// <summary>
     /// One skill slot of a body. It holds its family's default skill (or the loadout's pick), unless an override of higher
     /// priority is set; it counts its cooldown down each step and ExecuteIfReady starts the skill's state.
@@ -32,13 +41,18 @@ namespace RoR2
         [SerializeField]
         SkillFamily _skillFamily;
 
+        [NonSerialized]
         List<SkillOverride> overrides = new List<SkillOverride>();
+        [NonSerialized]
         int bonusStockFromBody;
 
         public SkillFamily skillFamily => _skillFamily;
         public SkillDef defaultSkillDef => _skillFamily ? _skillFamily.defaultSkillDef : null;
+        [field: NonSerialized]
         public SkillDef baseSkill { get; private set; }
+        [field: NonSerialized]
         public SkillDef skillDef { get; private set; }
+        [field: NonSerialized]
         public SkillDef.BaseSkillInstanceData skillInstanceData { get; private set; }
 
         public CharacterBody characterBody => GetComponent<CharacterBody>();
@@ -130,6 +144,11 @@ namespace RoR2
             return skillDef && skillDef.IsReady(this);
         }
 
+        public bool CanExecute()
+        {
+            return skillDef && skillDef.CanExecute(this);
+        }
+
         public bool ExecuteIfReady()
         {
             if (!skillDef || !skillDef.CanExecute(this))
@@ -142,6 +161,12 @@ namespace RoR2
         {
             stock = maxStock;
             rechargeStopwatch = 0f;
+        }
+
+        /// <summary>Ends the cooldown: the slot is full again.</summary>
+        public void Reset()
+        {
+            ResetStock();
         }
 
         /// <summary>
