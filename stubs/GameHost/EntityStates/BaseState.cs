@@ -9,12 +9,11 @@ namespace EntityStates
         /// <summary>The motor's velocity, kept while a hit pauses the state (animation is not played here).</summary>
         public partial struct HitStopCachedState
         {
-            public Vector3 characterVelocity;
+            internal Vector3 characterVelocity;
         }
 
         public float damageStat;
         public float attackSpeedStat = 1f;
-        public float critStat;
         public float moveSpeedStat;
 
         public bool isGrounded => characterMotor && characterMotor.isGrounded;
@@ -27,7 +26,6 @@ namespace EntityStates
             {
                 damageStat = body.damage;
                 attackSpeedStat = body.attackSpeed;
-                critStat = body.crit;
                 moveSpeedStat = body.moveSpeed;
             }
         }

@@ -104,7 +104,8 @@ namespace EntityStates
     /// <summary>A dead body's state: stops the motor and, unless a subclass says otherwise, destroys the body after a while on the server.</summary>
     public partial class GenericCharacterDeath : BaseState
     {
-        public float bodyPreservationDuration = 1f;
+        /// <summary>Seconds a dead body stays before it is destroyed.</summary>
+        const float BodyPreservationDuration = 1f;
 
         protected virtual bool shouldAutoDestroy => true;
 
@@ -120,7 +121,7 @@ namespace EntityStates
         public override void FixedUpdate()
         {
             base.FixedUpdate();
-            if (NetworkServer.active && shouldAutoDestroy && fixedAge >= bodyPreservationDuration)
+            if (NetworkServer.active && shouldAutoDestroy && fixedAge >= BodyPreservationDuration)
                 DestroyBodyAsapServer();
         }
 
@@ -143,7 +144,7 @@ namespace EntityStates
     /// <summary>Holds a frozen body until the time is up, then hands over to the main state.</summary>
     public partial class FrozenState : BaseState
     {
-        public float freezeDuration = 0.35f;
+        internal float freezeDuration = 0.35f;
 
         public override void FixedUpdate()
         {
@@ -168,7 +169,7 @@ namespace EntityStates
 
     public partial class StunState : BaseState
     {
-        public float stunDuration = 0.35f;
+        internal float stunDuration = 0.35f;
 
         public override void FixedUpdate()
         {
@@ -184,7 +185,7 @@ namespace EntityStates
 
     public partial class ShockState : BaseState
     {
-        public float shockDuration = 1f;
+        internal float shockDuration = 1f;
 
         public override void FixedUpdate()
         {

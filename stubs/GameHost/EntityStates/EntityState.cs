@@ -161,13 +161,5 @@ namespace EntityStates
         public void PlayAnimation(string layerName, string animationStateName, string playbackRateParam, float duration, float transitionDuration = 0f)
         {
         }
-
-        public void PlayCrossfade(string layerName, string animationStateName, float crossfadeDuration)
-        {
-        }
-
-        public void PlayCrossfade(string layerName, string animationStateName, string playbackRateParam, float duration, float crossfadeDuration)
-        {
-        }
     }
 }

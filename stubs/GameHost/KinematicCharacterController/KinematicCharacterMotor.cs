@@ -32,11 +32,9 @@ namespace KinematicCharacterController
     /// <summary>What the last ground probe found under the capsule.</summary>
     public partial struct CharacterGroundingReport
     {
-        public bool FoundAnyGround;
         public bool IsStableOnGround;
         public Vector3 GroundNormal;
         public Vector3 GroundPoint;
-        public Collider GroundCollider;
     }
 
     /// <summary>
@@ -148,10 +146,8 @@ namespace KinematicCharacterController
             Vector3 foot = TransientPosition - Vector3.up * FootOffset;
             if (!FirstHit(foot + Vector3.up * lift, Vector3.down, lift + GroundProbeDistance, out RaycastHit hit))
                 return;
-            GroundingStatus.FoundAnyGround = true;
             GroundingStatus.GroundNormal = hit.normal;
             GroundingStatus.GroundPoint = hit.point;
-            GroundingStatus.GroundCollider = hit.collider;
             HitStabilityReport report = new HitStabilityReport { IsStable = Vector3.Angle(hit.normal, Vector3.up) <= MaxStableSlopeAngle };
             CharacterController.ProcessHitStabilityReport(hit.collider, hit.normal, hit.point, TransientPosition, transform.rotation, ref report);
             GroundingStatus.IsStableOnGround = report.IsStable;

@@ -63,8 +63,6 @@ namespace RoR2
         public float baseRegen = 1f;
         public float levelRegen = 0.2f;
         public float baseMoveSpeed = 7f;
-        public float baseAcceleration = 80f;
-        public float baseJumpPower = 15f;
         public int baseJumpCount = 1;
         public float baseDamage = 12f;
         public float levelDamage = 2.4f;
@@ -73,6 +71,10 @@ namespace RoR2
         public float baseCrit = 1f;
         public float baseArmor;
         public float levelArmor;
+        [SerializeField]
+        float baseAcceleration = 80f;
+        [SerializeField]
+        float baseJumpPower = 15f;
 
         [SerializeField]
         HurtBox _mainHurtBox;
@@ -94,7 +96,7 @@ namespace RoR2
         public float moveSpeed { get; private set; }
         public float acceleration { get; private set; }
         public float jumpPower { get; private set; }
-        public int maxJumpCount { get; private set; }
+        internal int maxJumpCount { get; private set; }
         public float damage { get; private set; }
         public float attackSpeed { get; private set; }
         public float crit { get; private set; }

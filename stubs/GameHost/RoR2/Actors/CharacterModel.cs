@@ -137,7 +137,7 @@ namespace RoR2
             characterModel.OverlaysChanged();
         }
 
-        public void RemoveFromCharacterModel()
+        internal void RemoveFromCharacterModel()
         {
             CharacterModel model = assignedCharacterModel;
             assignedCharacterModel = null;

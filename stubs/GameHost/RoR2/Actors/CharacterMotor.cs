@@ -223,11 +223,10 @@ namespace RoR2
         public partial struct ButtonState
         {
             public bool down;
-            public bool wasDown;
+            internal bool wasDown;
             public bool hasPressBeenClaimed;
 
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
 
             public void PushState(bool newState)
             {

@@ -38,7 +38,7 @@ namespace RoR2
         /// <summary>No body stat, buff or item here grants shield, so a body has none at full health (a shield set directly still counts).</summary>
         public float fullShield => 0f;
         public float fullCombinedHealth => fullHealth + fullShield;
-        public float fullBarrier => fullCombinedHealth;
+        internal float fullBarrier => fullCombinedHealth;
         public float combinedHealth => health + shield;
 
         /// <summary>Called when the body's stats change: fills the body on the first call, and keeps health within the new maximum.</summary>

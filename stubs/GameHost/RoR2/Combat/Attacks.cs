@@ -52,11 +52,10 @@ namespace RoR2
         {
             public Vector3 direction;
             public Vector3 point;
-            public Vector3 surfaceNormal;
             public float distance;
             public Collider collider;
             public HurtBox hitHurtBox;
-            public GameObject entityObject;
+            internal GameObject entityObject;
 
             public HurtBox hurtBox => hitHurtBox;
         }
@@ -115,7 +114,6 @@ namespace RoR2
                 {
                     direction = direction,
                     point = point,
-                    surfaceNormal = -direction,
                     distance = Mathf.Max(0f, distance),
                     collider = target.collider,
                     hitHurtBox = target.hurtBox,
@@ -127,7 +125,7 @@ namespace RoR2
             {
                 if (!worldHit.collider || worldHit.collider.GetComponent<HurtBox>() || (owner && worldHit.collider.transform.IsChildOf(owner.transform)))
                     continue;
-                hits.Add(new BulletHit { direction = direction, point = worldHit.point, surfaceNormal = worldHit.normal, distance = worldHit.distance, collider = worldHit.collider, entityObject = worldHit.collider.gameObject });
+                hits.Add(new BulletHit { direction = direction, point = worldHit.point, distance = worldHit.distance, collider = worldHit.collider, entityObject = worldHit.collider.gameObject });
             }
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             var struck = new HashSet<HealthComponent>();
@@ -199,7 +197,6 @@ namespace RoR2
         public partial struct Result
         {
             public int hitCount;
-            public Vector3[] hitPoints;
         }
 
         public GameObject attacker;
@@ -230,7 +227,7 @@ namespace RoR2
                 if (!nearest.TryGetValue(target.health, out var known) || (point - position).sqrMagnitude < (known.point - position).sqrMagnitude)
                     nearest[target.health] = (point, target.hurtBox);
             }
-            var points = new List<Vector3>();
+            int hitCount = 0;
             foreach (var pair in nearest)
             {
                 Vector3 at = pair.Value.point;
@@ -255,9 +252,9 @@ namespace RoR2
                 AttackRules.Deal(damageInfo, pair.Key);
                 if (impactEffect != EffectIndex.Invalid)
                     EffectManager.SpawnEffect(impactEffect, new EffectData { origin = at }, true);
-                points.Add(at);
+                hitCount++;
             }
-            return new Result { hitCount = points.Count, hitPoints = points.ToArray() };
+            return new Result { hitCount = hitCount };
         }
 
         /// <summary>Linear: full at the centre down to none at the edge; sweet spot: full within a quarter of the radius, a quarter beyond.</summary>
@@ -301,11 +298,6 @@ namespace RoR2
 
         readonly HashSet<HealthComponent> ignoredHealthComponents = new HashSet<HealthComponent>();
 
-        /// <summary>Lets the victims already hit be hit again.</summary>
-        internal void ResetIgnoredHealthComponents()
-        {
-            ignoredHealthComponents.Clear();
-        }
 
         public bool Fire()
         {

@@ -15,7 +15,6 @@ namespace RoR2.Projectile
     {
         public Collider collider;
         public Vector3 estimatedPointOfImpact;
-        public Vector3 estimatedImpactNormal;
     }
 
     public interface IProjectileImpactBehavior
@@ -32,8 +31,8 @@ namespace RoR2.Projectile
         public GameObject owner;
         public GameObject target;
         public bool useSpeedOverride;
+        /// <summary>The game's fuse override; no fuse time can be given here, so it changes nothing.</summary>
         public bool useFuseOverride;
-        public float fuseOverride;
         public float damage;
         public float force;
         public bool crit;
@@ -139,9 +138,6 @@ namespace RoR2.Projectile
             ProjectileTargetComponent targetComponent = instance.GetComponent<ProjectileTargetComponent>();
             if (targetComponent && fireProjectileInfo.target)
                 targetComponent.target = fireProjectileInfo.target.transform;
-            ProjectileImpactExplosion explosion = instance.GetComponent<ProjectileImpactExplosion>();
-            if (explosion && fireProjectileInfo.useFuseOverride)
-                explosion.lifetime = fireProjectileInfo.fuseOverride;
         }
     }
 
@@ -252,14 +248,14 @@ namespace RoR2.Projectile
                 found = true;
                 nearest = distance;
                 victim = target.health;
-                impact = new ProjectileImpactInfo { collider = target.collider, estimatedPointOfImpact = point, estimatedImpactNormal = -direction };
+                impact = new ProjectileImpactInfo { collider = target.collider, estimatedPointOfImpact = point };
             }
             if (length > 0f && Physics.Raycast(from, direction, out RaycastHit worldHit, length + radius, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)
                 && worldHit.distance < nearest && !worldHit.collider.transform.IsChildOf(transform))
             {
                 found = true;
                 victim = null;
-                impact = new ProjectileImpactInfo { collider = worldHit.collider, estimatedPointOfImpact = worldHit.point, estimatedImpactNormal = worldHit.normal };
+                impact = new ProjectileImpactInfo { collider = worldHit.collider, estimatedPointOfImpact = worldHit.point };
             }
             if (!found)
                 return;
@@ -377,8 +373,8 @@ namespace RoR2.Projectile
     }
 
     /// <summary>
-    /// Explodes when it hits an enemy (if detonateOnEnemy) or the world (if destroyOnWorld), at once or timerAfterImpact
-    /// seconds later, or when its lifetime runs out.
+    /// Explodes when it hits an enemy (if detonateOnEnemy or destroyOnEnemy) or the world (if destroyOnWorld): at once, or
+    /// with timerAfterImpact when its lifetime runs out; it also explodes when its lifetime runs out without a hit.
     /// </summary>
     public partial class ProjectileImpactExplosion : ProjectileExplosion, IProjectileImpactBehavior
     {
@@ -390,12 +386,9 @@ namespace RoR2.Projectile
         public bool destroyOnWorld;
         public bool detonateOnEnemy;
         public bool timerAfterImpact;
-        public float lifetimeAfterImpact;
 
         [NonSerialized]
         float age;
-        [NonSerialized]
-        float fuse = -1f;
         [NonSerialized]
         bool hasImpacted;
 
@@ -407,18 +400,10 @@ namespace RoR2.Projectile
 
         void FixedUpdate()
         {
-            float deltaTime = Time.fixedDeltaTime;
-            age += deltaTime;
-            if (fuse >= 0f)
-            {
-                fuse -= deltaTime;
-                if (fuse <= 0f)
-                    Detonate();
-                return;
-            }
+            age += Time.fixedDeltaTime;
             if (lifetime > 0f && age >= lifetime)
             {
-                if (expiredEffect)
+                if (expiredEffect && !hasImpacted)
                     EffectManager.SpawnEffect(expiredEffect, new EffectData { origin = transform.position }, true);
                 Detonate();
             }
@@ -435,9 +420,7 @@ namespace RoR2.Projectile
             hasImpacted = true;
             if (impactEffect)
                 EffectManager.SpawnEffect(impactEffect, new EffectData { origin = impactInfo.estimatedPointOfImpact }, true);
-            if (timerAfterImpact)
-                fuse = Mathf.Max(0.0001f, lifetimeAfterImpact);
-            else
+            if (!timerAfterImpact)
                 Detonate();
         }
     }
@@ -495,7 +478,6 @@ namespace RoR2.Projectile
     {
         public float damageCoefficient = 1f;
         public float fireFrequency = 60f;
-        public float resetInterval = -1f;
         public Vector3 forceVector;
         public GameObject impactEffect;
 
@@ -503,8 +485,6 @@ namespace RoR2.Projectile
         OverlapAttack attack;
         [NonSerialized]
         float untilFire;
-        [NonSerialized]
-        float untilReset;
 
         void Start()
         {
@@ -526,22 +506,11 @@ namespace RoR2.Projectile
                 forceVector = forceVector,
                 hitEffectPrefab = impactEffect
             };
-            untilReset = resetInterval;
         }
 
         void FixedUpdate()
         {
-            float deltaTime = Time.fixedDeltaTime;
-            if (resetInterval > 0f)
-            {
-                untilReset -= deltaTime;
-                if (untilReset <= 0f)
-                {
-                    untilReset = resetInterval;
-                    attack.ResetIgnoredHealthComponents();
-                }
-            }
-            untilFire -= deltaTime;
+            untilFire -= Time.fixedDeltaTime;
             if (untilFire > 0f || fireFrequency <= 0f)
                 return;
             untilFire = 1f / fireFrequency;
@@ -580,7 +549,6 @@ namespace RoR2.Projectile
     public partial class ProjectileStickOnImpact : MonoBehaviour, IProjectileImpactBehavior
     {
         public bool ignoreCharacters;
-        public bool ignoreWorld;
 
         [NonSerialized]
         Transform stuckTo;
@@ -597,7 +565,7 @@ namespace RoR2.Projectile
             if (stuck)
                 return;
             HealthComponent victim = ProjectileController.VictimOf(impactInfo);
-            if (victim ? ignoreCharacters : ignoreWorld)
+            if (victim && ignoreCharacters)
                 return;
             stuck = true;
             stuckTo = impactInfo.collider ? impactInfo.collider.transform : victim ? victim.transform : null;
@@ -622,7 +590,7 @@ namespace RoR2.Projectile
     /// <summary>The visible stand-in of a projectile: follows it and goes when it goes.</summary>
     public partial class ProjectileGhostController : MonoBehaviour
     {
-        public Transform projectileTransform;
+        internal Transform projectileTransform;
 
         void LateUpdate()
         {

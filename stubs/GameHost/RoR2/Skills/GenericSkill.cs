@@ -128,8 +128,6 @@ namespace RoR2
                 }
             if (chosen == skillDef)
                 return;
-            if (skillDef)
-                skillDef.OnUnassigned(this);
             skillDef = chosen;
             skillInstanceData = skillDef ? skillDef.OnAssigned(this) : null;
             rechargeStopwatch = 0f;

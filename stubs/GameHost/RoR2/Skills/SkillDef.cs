@@ -41,10 +41,6 @@ namespace RoR2.Skills
             return null;
         }
 
-        public virtual void OnUnassigned(GenericSkill skillSlot)
-        {
-        }
-
         /// <summary>Ready when the slot holds the stock the skill needs.</summary>
         public virtual bool IsReady(GenericSkill skillSlot)
         {
@@ -81,7 +77,7 @@ namespace RoR2.Skills
         }
     }
 
-    /// <summary>The skills one slot may hold; the default variant is what a slot gets unless a loadout picks another.</summary>
+    /// <summary>The skills one slot may hold; the first (default) variant is what a slot gets unless a loadout picks another.</summary>
     public partial class SkillFamily : ScriptableObject
     {
         [Serializable]
@@ -93,9 +89,8 @@ namespace RoR2.Skills
         }
 
         public Variant[] variants = Array.Empty<Variant>();
-        public uint defaultVariantIndex;
 
-        public SkillDef defaultSkillDef => variants != null && defaultVariantIndex < variants.Length ? variants[defaultVariantIndex].skillDef : null;
+        public SkillDef defaultSkillDef => variants != null && variants.Length > 0 ? variants[0].skillDef : null;
     }
 }
 
@@ -106,9 +101,9 @@ namespace RoR2
     {
         public partial class Node
         {
-            public readonly string name;
-            public readonly bool isFolder;
-            public readonly Node parent;
+            internal readonly string name;
+            internal readonly bool isFolder;
+            internal readonly Node parent;
 
             public Node(string name, bool isFolder, Node parent = null)
             {
