@@ -7,25 +7,23 @@ namespace UnityEngine
     // A controller asset: only its name is known here (no states or clips are loaded).
     public partial class RuntimeAnimatorController : Object { }
 
-    // A rig description: none is human here (no bone mapping is loaded).
-    public partial class Avatar : Object
-    {
-        public bool isHuman => false;
-    }
+    // A rig description; none is loaded here.
+    public partial class Avatar : Object { }
 
     public partial struct AnimatorStateInfo
     {
-        internal int _fullPathHash, _shortNameHash;
-        internal float _normalizedTime, _length;
-
-        public int fullPathHash => _fullPathHash;
-        public int shortNameHash => _shortNameHash;
-        public float normalizedTime => _normalizedTime;
-        public float length => _length;
+        public int fullPathHash { get; }
+        public int shortNameHash { get; }
+        public float normalizedTime { get; }
+        public float length { get; }
     }
+
+    // A motion asset: only its name is known here (no curves are loaded).
+    public partial class AnimationClip : Object { }
 
     public partial struct AnimatorClipInfo
     {
+        public AnimationClip clip => null;
         public float weight => 0f;
     }
 
@@ -33,17 +31,13 @@ namespace UnityEngine
     {
         const string BaseLayer = "Base Layer";
 
-        sealed class Layer
-        {
-            internal string Name;
-            internal float Weight;
-            internal AnimatorStateInfo State;
-        }
-
+        // Parameters are run-time state: a copy of the animator (Instantiate) starts without them.
         readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
         readonly Dictionary<int, bool> _bools = new Dictionary<int, bool>();
         readonly HashSet<int> _triggers = new HashSet<int>();
-        readonly List<Layer> _layers = new List<Layer>();
+        // Per layer: its name and weight.
+        string[] _layerNames = Array.Empty<string>();
+        float[] _layerWeights = Array.Empty<float>();
         RuntimeAnimatorController _controller;
 
         // Hash of a state or parameter name (CRC-32 of its UTF-8 bytes), the same for the same name.
@@ -62,51 +56,55 @@ namespace UnityEngine
         public RuntimeAnimatorController runtimeAnimatorController
         {
             get => _controller;
-            set
+            internal set
             {
                 _controller = value;
-                _layers.Clear();
-                if (value) _layers.Add(new Layer { Name = BaseLayer, Weight = 1f });
+                bool any = value;
+                _layerNames = any ? new[] { BaseLayer } : Array.Empty<string>();
+                _layerWeights = any ? new[] { 1f } : Array.Empty<float>();
             }
         }
 
-        public Avatar avatar { get; set; }
-        public bool isHuman => avatar && avatar.isHuman;
+        // No rig is loaded, so there is no avatar and no human bone mapping.
+        public Avatar avatar => null;
+        public bool isHuman => false;
         public bool isInitialized => _controller;
         public AnimatorCullingMode cullingMode { get; set; } = AnimatorCullingMode.AlwaysAnimate;
         public float speed { get; set; } = 1f;
 
         public void SetFloat(string name, float value) => _floats[StringToHash(name)] = value;
-        public float GetFloat(string name) => _floats.TryGetValue(StringToHash(name), out var v) ? v : 0f;
         public void SetBool(string name, bool value) => _bools[StringToHash(name)] = value;
         public bool GetBool(string name) => _bools.TryGetValue(StringToHash(name), out var v) && v;
         public void SetTrigger(string name) => _triggers.Add(StringToHash(name));
 
-        public int layerCount => _layers.Count;
+        public int layerCount => _layerNames.Length;
 
-        public int GetLayerIndex(string layerName) => _layers.FindIndex(l => l.Name == layerName);
+        public int GetLayerIndex(string layerName) => Array.IndexOf(_layerNames, layerName);
 
-        public string GetLayerName(int layerIndex) => LayerAt(layerIndex)?.Name;
+        public string GetLayerName(int layerIndex) => IsLayer(layerIndex) ? _layerNames[layerIndex] : null;
 
-        public float GetLayerWeight(int layerIndex) => LayerAt(layerIndex)?.Weight ?? 0f;
+        public float GetLayerWeight(int layerIndex) => IsLayer(layerIndex) ? _layerWeights[layerIndex] : 0f;
 
         public void SetLayerWeight(int layerIndex, float weight)
         {
-            var layer = LayerAt(layerIndex);
-            if (layer != null) layer.Weight = weight;
+            if (IsLayer(layerIndex)) _layerWeights[layerIndex] = weight;
         }
 
-        Layer LayerAt(int index)
+        bool IsLayer(int index)
         {
-            if (index >= 0 && index < _layers.Count) return _layers[index];
+            if (index >= 0 && index < _layerNames.Length) return true;
             Debug.LogError("Animator '" + name + "': invalid layer index " + index);
-            return null;
+            return false;
         }
 
-        // The state set last by Play or CrossFade on that layer (an empty state before).
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => LayerAt(layerIndex)?.State ?? default;
+        // No states are loaded, so every layer stands in its empty state.
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
+        {
+            IsLayer(layerIndex);
+            return default;
+        }
 
-        // No transition is blended here: CrossFade switches at once.
+        // No states, so no transitions between them.
         public bool IsInTransition(int layerIndex) => false;
 
         // No clips are loaded, so no clip plays on any layer.
@@ -114,24 +112,5 @@ namespace UnityEngine
 
         // A human rig maps its bones; there is none here.
         public Transform GetBoneTransform(HumanBodyBones humanBoneId) => null;
-
-        public void Play(string stateName, int layer = -1, float normalizedTime = 0f)
-        {
-            var target = LayerAt(layer < 0 ? 0 : layer);
-            if (target == null) return;
-            string shortName = stateName.Contains('.') ? stateName.Substring(stateName.LastIndexOf('.') + 1) : stateName;
-            string fullPath = stateName.Contains('.') ? stateName : target.Name + "." + stateName;
-            target.State = new AnimatorStateInfo
-            {
-                _fullPathHash = StringToHash(fullPath),
-                _shortNameHash = StringToHash(shortName),
-                _normalizedTime = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime
-            };
-        }
-
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1) => Play(stateName, layer);
-
-        // Evaluates the controller for deltaTime: triggers are consumed; with no clips nothing moves.
-        public void Update(float deltaTime) => _triggers.Clear();
     }
 }

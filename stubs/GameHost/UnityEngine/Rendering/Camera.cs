@@ -30,25 +30,26 @@ namespace UnityEngine
         public float farClipPlane { get; set; } = 1000f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public float depth { get; set; }
+        public float depth { get; }
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public int cullingMask { get; set; } = -1;
-        public DepthTextureMode depthTextureMode { get; set; }
+        public DepthTextureMode depthTextureMode { get; }
         public RenderTexture targetTexture { get; set; }
-        public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
+        // The game's cameras render deferred.
+        public RenderingPath renderingPath { get; set; } = RenderingPath.DeferredShading;
         public bool allowHDR { get; set; } = true;
         public bool forceIntoRenderTexture { get; set; }
-        public StereoTargetEyeMask stereoTargetEye { get; set; } = StereoTargetEyeMask.Both;
-        public TransparencySortMode transparencySortMode { get; set; }
-        public Vector3 transparencySortAxis { get; set; } = new Vector3(0f, 0f, 1f);
-        public CameraType cameraType { get; set; } = CameraType.Game;
+        public StereoTargetEyeMask stereoTargetEye { get; set; }
+        public TransparencySortMode transparencySortMode { get; }
+        public Vector3 transparencySortAxis { get; } = new Vector3(0f, 0f, 1f);
+        public CameraType cameraType { get; } = CameraType.Game;
 
         // The viewport, in parts of the target (0..1).
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
 
-        // The project's rendering path stands at its default, forward.
-        public RenderingPath actualRenderingPath => renderingPath == RenderingPath.UsePlayerSettings ? RenderingPath.Forward : renderingPath;
+        // Every path is available with no graphics device to fall back from.
+        public RenderingPath actualRenderingPath => renderingPath;
 
         int TargetWidth => targetTexture ? targetTexture.width : Screen.width;
         int TargetHeight => targetTexture ? targetTexture.height : Screen.height;
@@ -106,12 +107,11 @@ namespace UnityEngine
         {
             if (other == null) throw new ArgumentNullException(nameof(other));
             fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane;
-            orthographic = other.orthographic; orthographicSize = other.orthographicSize; depth = other.depth;
+            orthographic = other.orthographic; orthographicSize = other.orthographicSize;
             clearFlags = other.clearFlags; backgroundColor = other.backgroundColor; cullingMask = other.cullingMask;
-            depthTextureMode = other.depthTextureMode; targetTexture = other.targetTexture; renderingPath = other.renderingPath;
+            targetTexture = other.targetTexture; renderingPath = other.renderingPath;
             allowHDR = other.allowHDR; forceIntoRenderTexture = other.forceIntoRenderTexture; stereoTargetEye = other.stereoTargetEye;
-            transparencySortMode = other.transparencySortMode; transparencySortAxis = other.transparencySortAxis;
-            cameraType = other.cameraType; rect = other.rect; _aspect = other._aspect;
+            rect = other.rect; _aspect = other._aspect;
             transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
             gameObject.layer = other.gameObject.layer;
         }

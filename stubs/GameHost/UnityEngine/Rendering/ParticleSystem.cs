@@ -18,7 +18,7 @@ namespace UnityEngine
             internal float constantMin, constantMax, curveMultiplier;
             internal AnimationCurve curve;
 
-            public MinMaxCurve(float constant)
+            internal MinMaxCurve(float constant)
             {
                 mode = CurveMode.Constant; constantMin = constantMax = constant; curveMultiplier = 1f; curve = null;
             }
@@ -31,12 +31,6 @@ namespace UnityEngine
             public MinMaxCurve(float multiplier, AnimationCurve curve)
             {
                 mode = CurveMode.Curve; constantMin = constantMax = 0f; curveMultiplier = multiplier; this.curve = curve;
-            }
-
-            public float constant
-            {
-                get => constantMax;
-                set => constantMin = constantMax = value;
             }
 
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
@@ -68,16 +62,14 @@ namespace UnityEngine
 
         public partial struct MinMaxGradient
         {
-            public Gradient gradient;
-            public Color color;
+            internal Gradient gradient;
 
-            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient { gradient = gradient, color = new Color(1f, 1f, 1f, 1f) };
-            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient { color = color };
+            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient { gradient = gradient };
         }
 
         public partial struct Burst
         {
-            public float time;
+            internal float time;
             public MinMaxCurve count;
 
             public short minCount => (short)count.constantMin;
@@ -87,8 +79,7 @@ namespace UnityEngine
         public partial struct Particle
         {
             public Vector3 position, velocity, rotation3D;
-            public float remainingLifetime, startLifetime;
-            internal float startSize;
+            internal float remainingLifetime, startLifetime, startSize;
 
             // The size now: the start size, scaled by the size-over-lifetime curve when that module is on.
             public Vector3 GetCurrentSize3D(ParticleSystem system)
@@ -114,11 +105,12 @@ namespace UnityEngine
             public Vector3 rotation3D { get => _rotation3D; set { _rotation3D = value; _hasRotation = true; } }
         }
 
-        // The settings of all modules, shared by the module views below.
+        // The settings of all modules, shared by the module views below (copied with the system by Instantiate).
+        [Serializable]
         internal sealed class Data
         {
             internal float Duration = 5f, SimulationSpeed = 1f, GravityModifier, StartDelayMultiplier;
-            internal bool Loop = true, PlayOnAwake = true;
+            internal bool Loop = true, PlayOnAwake = true, StartRotation3D;
             internal int MaxParticles = 1000;
             internal MinMaxCurve StartLifetime = 5f, StartSpeed = 5f, StartSize = 1f, StartRotationX = 0f, StartRotationY = 0f, StartRotationZ = 0f;
             internal ParticleSystemSimulationSpace SimulationSpace = ParticleSystemSimulationSpace.Local;
@@ -137,6 +129,7 @@ namespace UnityEngine
             internal SizeData Size = new SizeData();
         }
 
+        [Serializable]
         internal sealed class SizeData
         {
             internal bool Enabled, SeparateAxes;
@@ -161,9 +154,9 @@ namespace UnityEngine
             public MinMaxCurve startRotationX { get => d.StartRotationX; set => d.StartRotationX = value; }
             public MinMaxCurve startRotationY { get => d.StartRotationY; set => d.StartRotationY = value; }
             public MinMaxCurve startRotationZ { get => d.StartRotationZ; set => d.StartRotationZ = value; }
-            public MinMaxCurve startRotation { get => d.StartRotationZ; set => d.StartRotationZ = value; }
+            public bool startRotation3D { get => d.StartRotation3D; set => d.StartRotation3D = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => d.SimulationSpace; set => d.SimulationSpace = value; }
-            public Transform customSimulationSpace { get => d.CustomSimulationSpace; set => d.CustomSimulationSpace = value; }
+            public Transform customSimulationSpace => d.CustomSimulationSpace;
             public ParticleSystemScalingMode scalingMode { get => d.ScalingMode; set => d.ScalingMode = value; }
             public ParticleSystemStopAction stopAction { get => d.StopAction; set => d.StopAction = value; }
             public ParticleSystemCullingMode cullingMode { get => d.CullingMode; set => d.CullingMode = value; }
@@ -250,14 +243,20 @@ namespace UnityEngine
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(_data);
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(_data.Size);
 
+        // The older spellings of main.scalingMode and main.maxParticles.
+        public ParticleSystemScalingMode scalingMode { get => _data.ScalingMode; set => _data.ScalingMode = value; }
+        public int maxParticles { get => _data.MaxParticles; set => _data.MaxParticles = Math.Max(0, value); }
+
         public bool isPlaying => _playing;
         public int particleCount => _particles.Count;
 
         // Playback time in seconds since the system started (within the current loop).
-        public float time
+        public float time => _time;
+
+        // A particle system always comes with its renderer, as in the engine.
+        internal override void OnAttached()
         {
-            get => _time;
-            set => _time = Math.Max(0f, value);
+            if (!GetComponent<ParticleSystemRenderer>()) gameObject.AddComponent<ParticleSystemRenderer>().addedWithSystem = true;
         }
 
         ParticleSystem[] WithChildren(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
@@ -281,13 +280,6 @@ namespace UnityEngine
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) system._particles.Clear();
                 if (system._particles.Count == 0) { system._playing = false; system._time = 0f; }
             }
-        }
-
-        public void Clear() => Clear(true);
-
-        public void Clear(bool withChildren)
-        {
-            foreach (var system in WithChildren(withChildren)) system._particles.Clear();
         }
 
         public int GetParticles(Particle[] particles)
@@ -371,8 +363,8 @@ namespace UnityEngine
                 position = e._hasPosition ? e._position : origin,
                 velocity = e._hasVelocity ? e._velocity : forward * speed,
                 rotation3D = e._hasRotation ? e._rotation3D : new Vector3(
-                    _data.StartRotationX.Evaluate(lerp, (float)_random.NextDouble()) * Mathf.Rad2Deg,
-                    _data.StartRotationY.Evaluate(lerp, (float)_random.NextDouble()) * Mathf.Rad2Deg,
+                    _data.StartRotation3D ? _data.StartRotationX.Evaluate(lerp, (float)_random.NextDouble()) * Mathf.Rad2Deg : 0f,
+                    _data.StartRotation3D ? _data.StartRotationY.Evaluate(lerp, (float)_random.NextDouble()) * Mathf.Rad2Deg : 0f,
                     _data.StartRotationZ.Evaluate(lerp, (float)_random.NextDouble()) * Mathf.Rad2Deg),
                 startLifetime = lifetime,
                 remainingLifetime = lifetime,

@@ -6,10 +6,10 @@ namespace UnityEngine
 {
     public partial class Texture : Object
     {
-        protected int _width, _height;
+        private protected int _width, _height;
 
-        public virtual int width { get => _width; set => throw new NotSupportedException("this texture's size is fixed"); }
-        public virtual int height { get => _height; set => throw new NotSupportedException("this texture's size is fixed"); }
+        public int width => _width;
+        public int height => _height;
         public virtual TextureDimension dimension => TextureDimension.Tex2D;
         public virtual bool isDataSRGB => false;
         public virtual int mipmapCount => 1;
@@ -18,7 +18,7 @@ namespace UnityEngine
         public int anisoLevel { get; set; } = 1;
 
         // Number of levels of a full mip chain down to 1x1.
-        protected static int FullMipCount(int w, int h)
+        private protected static int FullMipCount(int w, int h)
         {
             int levels = 1, size = Math.Max(w, h);
             while (size > 1) { size >>= 1; levels++; }
@@ -54,13 +54,11 @@ namespace UnityEngine
         readonly bool _mipChain, _linear;
         bool _readable = true;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
-            if (width <= 0 || height <= 0) throw new ArgumentException("texture size must be positive");
+            if (width < 0 || height < 0) throw new ArgumentException("texture size must not be negative");
             _width = width;
             _height = height;
             format = textureFormat;
@@ -76,12 +74,13 @@ namespace UnityEngine
         public override int mipmapCount => _mipChain ? FullMipCount(_width, _height) : 1;
         public override bool isDataSRGB => !_linear && format != TextureFormat.RGBAHalf && format != TextureFormat.RGBAFloat;
 
+        // Made once, and again after the host drops every object.
         static Texture2D _white, _black, _gray, _normal;
-        public static Texture2D whiteTexture => _white ??= Solid("white", new Color(1f, 1f, 1f, 1f));
-        public static Texture2D blackTexture => _black ??= Solid("black", new Color(0f, 0f, 0f, 1f));
-        public static Texture2D grayTexture => _gray ??= Solid("gray", new Color(.5f, .5f, .5f, 1f));
+        public static Texture2D whiteTexture => _white ? _white : _white = Solid("white", new Color(1f, 1f, 1f, 1f));
+        public static Texture2D blackTexture => _black ? _black : _black = Solid("black", new Color(0f, 0f, 0f, 1f));
+        public static Texture2D grayTexture => _gray ? _gray : _gray = Solid("gray", new Color(.5f, .5f, .5f, 1f));
         // A flat tangent-space normal: (0, 0, 1) packed into 0..1.
-        public static Texture2D normalTexture => _normal ??= Solid("normal", new Color(.5f, .5f, 1f, 1f));
+        public static Texture2D normalTexture => _normal ? _normal : _normal = Solid("normal", new Color(.5f, .5f, 1f, 1f));
 
         static Texture2D Solid(string name, Color c)
         {
@@ -161,7 +160,6 @@ namespace UnityEngine
 
         // The upload to the GPU; the pixels stay where they are. makeNoLongerReadable drops CPU access as the engine does.
         public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
 
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
@@ -226,7 +224,7 @@ namespace UnityEngine
         Color[] _pixels;
         readonly RenderTextureReadWrite _readWrite;
 
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default, RenderTextureReadWrite.Default) { }
+        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Default) { }
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
 
@@ -248,31 +246,13 @@ namespace UnityEngine
             set { _active = value; value?.Pixels(); }
         }
 
-        public override int width
-        {
-            get => _width;
-            set { CheckNotCreated(); _width = value; }
-        }
-
-        public override int height
-        {
-            get => _height;
-            set { CheckNotCreated(); _height = value; }
-        }
-
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
+        public int depth { get; }
+        public RenderTextureFormat format { get; }
         public int antiAliasing { get; set; } = 1;
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
         public override int mipmapCount => useMipMap ? FullMipCount(_width, _height) : 1;
-        public override bool isDataSRGB => _readWrite != RenderTextureReadWrite.Linear
-            && (format == RenderTextureFormat.ARGB32 || format == RenderTextureFormat.Default);
-
-        void CheckNotCreated()
-        {
-            if (_pixels != null) throw new InvalidOperationException("Setting the size of a render texture that is already created");
-        }
+        public override bool isDataSRGB => _readWrite != RenderTextureReadWrite.Linear && format == RenderTextureFormat.ARGB32;
 
         public bool IsCreated() => _pixels != null;
 
@@ -328,13 +308,13 @@ namespace UnityEngine
             }
         }
 
-        public TextureFormat format { get; }
+        readonly TextureFormat format;
         public override TextureDimension dimension => TextureDimension.Cube;
         public override int mipmapCount => _faces[0].Length;
 
         public void SetPixels(Color[] colors, CubemapFace face, int miplevel)
         {
-            if (face < CubemapFace.PositiveX || face > CubemapFace.NegativeZ) throw new ArgumentException("no such cubemap face");
+            if ((int)face < 0 || (int)face > 5) throw new ArgumentException("no such cubemap face");
             if (miplevel < 0 || miplevel >= mipmapCount) throw new ArgumentException("no mip level " + miplevel);
             var dst = _faces[(int)face][miplevel];
             if (colors == null || colors.Length < dst.Length) throw new ArgumentException("SetPixels needs " + dst.Length + " colours");
