@@ -19,14 +19,17 @@ namespace RoR2
         public bool preventGameOver = true;
         public uint money;
         /// <summary>Set by whatever makes this master a boss (a boss group).</summary>
+        [NonSerialized]
         internal bool isBoss;
 
         [SerializeField]
         TeamIndex _teamIndex = TeamIndex.Monster;
         [SerializeField]
         BaseAI[] aiComponents = Array.Empty<BaseAI>();
+        [NonSerialized]
         GameObject bodyInstanceObject;
 
+        [field: NonSerialized]
         public Loadout loadout { get; private set; } = new Loadout();
 
         public TeamIndex teamIndex
@@ -55,11 +58,6 @@ namespace RoR2
             return bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
         }
 
-        public GameObject GetBodyObject()
-        {
-            return bodyInstanceObject ? bodyInstanceObject : null;
-        }
-
         /// <summary>Makes a body from bodyPrefab at the given place, on this master's team, with its loadout's skills and skin.</summary>
         internal CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {
@@ -82,7 +80,7 @@ namespace RoR2
 
         void ApplyLoadout(CharacterBody body)
         {
-            BodyLoadoutManager chosen = loadout != null ? loadout.bodyLoadoutManager : null;
+            var chosen = loadout != null ? loadout.bodyLoadoutManager : null;
             if (chosen == null)
                 return;
             body.skinIndex = chosen.GetSkinIndex(body.bodyIndex);
