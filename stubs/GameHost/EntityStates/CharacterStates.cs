@@ -49,12 +49,13 @@ namespace EntityStates
                 direction.moveVector = move.sqrMagnitude > 0f ? move : direction.moveVector;
             if (body)
             {
-                if (bank.sprint.justPressed)
-                    body.isSprinting = !body.isSprinting;
+                if (bank.sprint.down)
+                    body.isSprinting = true;
                 if (move.sqrMagnitude < 0.01f)
                     body.isSprinting = false;
-                if (motor && bank.jump.justPressed && (motor.isGrounded || motor.jumpCount < body.maxJumpCount))
+                if (motor && bank.jump.down && !bank.jump.hasPressBeenClaimed && (motor.isGrounded || motor.jumpCount < body.maxJumpCount))
                 {
+                    bank.jump.hasPressBeenClaimed = true;
                     motor.Motor.ForceUnground();
                     motor.velocity = new Vector3(motor.velocity.x, body.jumpPower, motor.velocity.z);
                     motor.jumpCount++;
@@ -63,18 +64,22 @@ namespace EntityStates
             SkillLocator skills = skillLocator;
             if (!skills)
                 return;
-            Use(skills.primary, bank.skill1);
-            Use(skills.secondary, bank.skill2);
-            Use(skills.utility, bank.skill3);
-            Use(skills.special, bank.skill4);
+            Use(skills.primary, ref bank.skill1);
+            Use(skills.secondary, ref bank.skill2);
+            Use(skills.utility, ref bank.skill3);
+            Use(skills.special, ref bank.skill4);
         }
 
-        static void Use(GenericSkill skill, InputBankTest.ButtonState button)
+        /// <summary>A held button keeps using its skill; a skill that needs a key press is used once per press (the press is claimed).</summary>
+        static void Use(GenericSkill skill, ref InputBankTest.ButtonState button)
         {
-            if (!skill || !skill.skillDef)
+            if (!skill || !skill.skillDef || !button.down)
                 return;
-            if (skill.skillDef.mustKeyPress ? button.justPressed : button.down)
-                skill.ExecuteIfReady();
+            bool mustKeyPress = skill.skillDef.mustKeyPress;
+            if (mustKeyPress && button.hasPressBeenClaimed)
+                return;
+            if (skill.ExecuteIfReady() && mustKeyPress)
+                button.hasPressBeenClaimed = true;
         }
     }
 
@@ -99,7 +104,8 @@ namespace EntityStates
     /// <summary>A dead body's state: stops the motor and, unless a subclass says otherwise, destroys the body after a while on the server.</summary>
     public partial class GenericCharacterDeath : BaseState
     {
-        public float bodyPreservationDuration = 1f;
+        /// <summary>Seconds a dead body stays before it is destroyed.</summary>
+        const float BodyPreservationDuration = 1f;
 
         protected virtual bool shouldAutoDestroy => true;
 
@@ -115,7 +121,7 @@ namespace EntityStates
         public override void FixedUpdate()
         {
             base.FixedUpdate();
-            if (NetworkServer.active && shouldAutoDestroy && fixedAge >= bodyPreservationDuration)
+            if (NetworkServer.active && shouldAutoDestroy && fixedAge >= BodyPreservationDuration)
                 DestroyBodyAsapServer();
         }
 
@@ -138,7 +144,7 @@ namespace EntityStates
     /// <summary>Holds a frozen body until the time is up, then hands over to the main state.</summary>
     public partial class FrozenState : BaseState
     {
-        public float freezeDuration = 0.35f;
+        internal float freezeDuration = 0.35f;
 
         public override void FixedUpdate()
         {
@@ -163,7 +169,7 @@ namespace EntityStates
 
     public partial class StunState : BaseState
     {
-        public float stunDuration = 0.35f;
+        internal float stunDuration = 0.35f;
 
         public override void FixedUpdate()
         {
@@ -179,7 +185,7 @@ namespace EntityStates
 
     public partial class ShockState : BaseState
     {
-        public float shockDuration = 1f;
+        internal float shockDuration = 1f;
 
         public override void FixedUpdate()
         {
