@@ -118,9 +118,9 @@ namespace EntityStates
             UnityEngine.Object.Destroy(obj);
         }
 
-        T Get<T>() where T : Component
+        T Get<T>()
         {
-            return outer ? outer.GetComponent<T>() : null;
+            return outer ? outer.GetComponent<T>() : default;
         }
 
         public Transform GetModelTransform()
@@ -159,14 +159,6 @@ namespace EntityStates
         }
 
         public void PlayAnimation(string layerName, string animationStateName, string playbackRateParam, float duration, float transitionDuration = 0f)
-        {
-        }
-
-        public void PlayCrossfade(string layerName, string animationStateName, float crossfadeDuration)
-        {
-        }
-
-        public void PlayCrossfade(string layerName, string animationStateName, string playbackRateParam, float duration, float crossfadeDuration)
         {
         }
     }
