@@ -18,11 +18,5 @@ namespace R2API
 
         public static bool HasModdedDamageType(DamageInfo damageInfo, ModdedDamageType moddedDamageType)
             => carried.TryGetValue(damageInfo, out var types) && types.Contains(moddedDamageType);
-
-        // An attack hands its modded damage types on to the DamageInfo of each hit.
-        internal static void CopyModdedDamageTypes(object from, object to)
-        {
-            if (carried.TryGetValue(from, out var types)) carried.GetOrCreateValue(to).UnionWith(types);
-        }
     }
 }
