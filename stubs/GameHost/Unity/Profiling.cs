@@ -20,7 +20,6 @@ namespace Unity.Profiling
 
     public enum ProfilerMarkerDataUnit
     {
-        Undefined = 0
     }
 
     public partial struct ProfilerRecorder : IDisposable

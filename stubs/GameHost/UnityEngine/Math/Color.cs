@@ -46,8 +46,8 @@ namespace UnityEngine
 
         public float maxColorComponent => Math.Max(Math.Max(r, g), b);
 
-        // Hue, saturation and value in [0, 1] to an opaque RGB colour; with hdr off the channels are clamped to [0, 1].
-        public static Color HSVToRGB(float H, float S, float V, bool hdr)
+        // Hue, saturation and value in [0, 1] to an opaque RGB colour.
+        public static Color HSVToRGB(float H, float S, float V)
         {
             if (S == 0f) return new Color(V, V, V, 1f);
             if (V == 0f) return black;
@@ -57,31 +57,19 @@ namespace UnityEngine
             float p = V * (1f - S);
             float q = V * (1f - S * f);
             float t = V * (1f - S * (1f - f));
-            Color c;
             switch (sector)
             {
-                case 0: c = new Color(V, t, p); break;
-                case 1: c = new Color(q, V, p); break;
-                case 2: c = new Color(p, V, t); break;
-                case 3: c = new Color(p, q, V); break;
-                case 4: c = new Color(t, p, V); break;
-                default: c = new Color(V, p, q); break;
+                case 0: return new Color(V, t, p);
+                case 1: return new Color(q, V, p);
+                case 2: return new Color(p, V, t);
+                case 3: return new Color(p, q, V);
+                case 4: return new Color(t, p, V);
+                default: return new Color(V, p, q);
             }
-            if (!hdr)
-            {
-                c.r = Mathf.Clamp01(c.r);
-                c.g = Mathf.Clamp01(c.g);
-                c.b = Mathf.Clamp01(c.b);
-            }
-            return c;
         }
 
-        public static Color HSVToRGB(float H, float S, float V) => HSVToRGB(H, S, V, true);
-
         public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
-        public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
         public static Color operator *(Color a, float f) => new Color(a.r * f, a.g * f, a.b * f, a.a * f);
-        public static Color operator *(float f, Color a) => new Color(a.r * f, a.g * f, a.b * f, a.a * f);
         public static Color operator /(Color a, float f) => new Color(a.r / f, a.g / f, a.b / f, a.a / f);
 
         // Equal when the channels agree up to float noise.

@@ -36,7 +36,7 @@ namespace UnityEngine
         public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
         public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
 
-        public Quaternion normalized
+        internal Quaternion normalized
         {
             get
             {

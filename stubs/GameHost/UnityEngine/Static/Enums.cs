@@ -24,7 +24,7 @@ namespace UnityEngine
     public enum FullScreenMode { Windowed = 3 }
 
     [System.Flags]
-    public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32, HideAndDontSave = 61 }
+    public enum HideFlags { DontUnloadUnusedAsset = 32, HideAndDontSave = 61 }
 
     public enum HumanBodyBones { LeftFoot = 5, RightFoot = 6 }
 
