@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's enumerations that the plug-ins name (values as the code uses them; nothing reads them but the stand-ins).
+// Stand-in for UnityEngine's enumerations that the plug-ins name, with the values they use.
 namespace UnityEngine
 {
     public enum AnimatorCullingMode { AlwaysAnimate = 0 }
