@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's enumerations that the plug-ins name (values as the code uses them; nothing reads them but the stand-ins).
+// Stand-in for UnityEngine's enumerations that the plug-ins name, with the values they use.
 namespace UnityEngine
 {
     public enum AnimatorCullingMode { AlwaysAnimate = 0 }
@@ -24,7 +24,7 @@ namespace UnityEngine
     public enum FullScreenMode { Windowed = 3 }
 
     [System.Flags]
-    public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32, HideAndDontSave = 61 }
+    public enum HideFlags { DontUnloadUnusedAsset = 32, HideAndDontSave = 61 }
 
     public enum HumanBodyBones { LeftFoot = 5, RightFoot = 6 }
 
