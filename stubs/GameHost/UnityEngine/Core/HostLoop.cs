@@ -37,20 +37,20 @@ namespace UnityEngine
             {
                 tick++;
                 foreach (var mb in Lifecycle.Behaviours())
-                    if (mb.started && mb.isActiveAndEnabled) Lifecycle.Call(mb, Lifecycle.For(mb.GetType()).FixedUpdate);
+                    if (mb.started && mb.isActiveAndEnabled) Lifecycle.Call(mb, mb.messages.FixedUpdate);
                 Coroutines.ResumeFixedUpdate(tick);
                 Lifecycle.RunPendingStarts();
             }
 
             tick++;
             foreach (var mb in Lifecycle.Behaviours())
-                if (mb.started && mb.isActiveAndEnabled) Lifecycle.Call(mb, Lifecycle.For(mb.GetType()).Update);
+                if (mb.started && mb.isActiveAndEnabled) Lifecycle.Call(mb, mb.messages.Update);
             Coroutines.ResumeUpdate(frame);
             Lifecycle.RunPendingStarts();
 
             tick++;
             foreach (var mb in Lifecycle.Behaviours())
-                if (mb.started && mb.isActiveAndEnabled) Lifecycle.Call(mb, Lifecycle.For(mb.GetType()).LateUpdate);
+                if (mb.started && mb.isActiveAndEnabled) Lifecycle.Call(mb, mb.messages.LateUpdate);
 
             tick++;
             Coroutines.ResumeEndOfFrame(tick);

@@ -74,8 +74,8 @@ namespace UnityEngine
 
         internal static void Register(MonoBehaviour b)
         {
-            var order = For(b.GetType()).executionOrder;
-            b.updateSequence = ((long)order << 32) + nextSequence++;
+            b.messages = For(b.GetType());
+            b.updateSequence = ((long)b.messages.executionOrder << 32) + nextSequence++;
             int index = behaviours.Count;
             while (index > 0 && behaviours[index - 1].updateSequence > b.updateSequence) index--;
             behaviours.Insert(index, b);
@@ -100,7 +100,7 @@ namespace UnityEngine
             {
                 c.awoken = true;
                 c.OnAwake();
-                if (c is MonoBehaviour mb) Call(mb, For(mb.GetType()).Awake);
+                if (c is MonoBehaviour mb) Call(mb, mb.messages.Awake);
             }
             if (c.destroyed || !c.gameObject.activeInHierarchy) return;
             if (c is Behaviour b && b.enabledFlag) Enable(b);
@@ -111,7 +111,7 @@ namespace UnityEngine
             b.OnEnabled();
             if (b is MonoBehaviour mb)
             {
-                Call(mb, For(mb.GetType()).OnEnable);
+                Call(mb, mb.messages.OnEnable);
                 if (!mb.started && !pendingStart.Contains(mb)) pendingStart.Add(mb);
             }
         }
@@ -119,7 +119,7 @@ namespace UnityEngine
         internal static void Disable(Behaviour b)
         {
             b.OnDisabled();
-            if (b is MonoBehaviour mb) Call(mb, For(mb.GetType()).OnDisable);
+            if (b is MonoBehaviour mb) Call(mb, mb.messages.OnDisable);
         }
 
         // Runs Start for the behaviours that are enabled and have not started; a Start that is a coroutine is started as one.
@@ -133,7 +133,7 @@ namespace UnityEngine
                 {
                     if (mb.started || !mb.isActiveAndEnabled) continue;
                     mb.started = true;
-                    var result = Call(mb, For(mb.GetType()).Start);
+                    var result = Call(mb, mb.messages.Start);
                     if (result is IEnumerator routine && mb.isActiveAndEnabled) mb.StartCoroutine(routine);
                 }
             }
@@ -163,7 +163,7 @@ namespace UnityEngine
             if (c is MonoBehaviour mb)
             {
                 Coroutines.StopAll(mb);
-                if (c.awoken) Call(mb, For(mb.GetType()).OnDestroy);
+                if (c.awoken) Call(mb, mb.messages.OnDestroy);
                 behaviours.Remove(mb);
                 pendingStart.Remove(mb);
                 snapshotStale = true;
@@ -190,7 +190,7 @@ namespace UnityEngine
                 if (c is MonoBehaviour mb)
                 {
                     Coroutines.StopAll(mb);
-                    if (c.awoken) Call(mb, For(mb.GetType()).OnDestroy);
+                    if (c.awoken) Call(mb, mb.messages.OnDestroy);
                     behaviours.Remove(mb);
                     pendingStart.Remove(mb);
                     snapshotStale = true;

@@ -9,6 +9,8 @@ namespace UnityEngine
         internal bool started;
         // Position in the update order (DefaultExecutionOrder, then creation).
         internal long updateSequence;
+        // The Unity messages its type declares.
+        internal Lifecycle.Messages messages;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {

@@ -8,8 +8,8 @@ namespace UnityEngine
     public partial class Object
     {
         static int nextInstanceId;
-        // Every object that exists and is not destroyed, by instance id (FindObjectsOfType, Resources.FindObjectsOfTypeAll).
-        internal static readonly Dictionary<int, Object> Live = new Dictionary<int, Object>();
+        // Every object that exists and is not destroyed, in creation order (FindObjectsOfType, Resources.FindObjectsOfTypeAll).
+        internal static readonly SortedDictionary<int, Object> Live = new SortedDictionary<int, Object>();
 
         int instanceId;
         string objectName = "";
@@ -158,7 +158,7 @@ namespace UnityEngine
         // Every live object of the type, in creation order.
         internal static IEnumerable<Object> LiveObjects(Type type)
         {
-            return Live.Values.Where(o => type.IsInstanceOfType(o) && !o.destroyed).OrderBy(o => o.instanceId).ToList();
+            return Live.Values.Where(o => type.IsInstanceOfType(o) && !o.destroyed).ToList();
         }
     }
 }

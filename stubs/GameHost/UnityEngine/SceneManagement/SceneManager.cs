@@ -198,19 +198,19 @@ namespace UnityEngine.SceneManagement
             }
         }
 
+        // Single: the new scene is active first (what the old scenes' OnDestroy creates lands in it), then the old scenes go.
         static void FinishLoad(string sceneName, LoadSceneMode mode)
         {
-            if (mode == LoadSceneMode.Single)
-                foreach (var old in loaded.ToList()) Unload(old);
             var data = NewScene(sceneName);
-            loaded.Add(data);
             var scene = new Scene(data.handle);
-            if (mode == LoadSceneMode.Single || active == null || !active.isLoaded)
+            var previous = GetActiveScene();
+            if (mode == LoadSceneMode.Single)
             {
-                var previous = GetActiveScene();
                 active = data;
-                activeSceneChanged?.Invoke(previous, scene);
+                foreach (var old in loaded.ToList()) Unload(old);
             }
+            loaded.Add(data);
+            if (mode == LoadSceneMode.Single) activeSceneChanged?.Invoke(previous, scene);
             sceneLoaded?.Invoke(scene, mode);
         }
 
