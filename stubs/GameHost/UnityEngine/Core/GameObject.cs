@@ -18,17 +18,18 @@ namespace UnityEngine
 
         public GameObject() : this("New Game Object") { }
 
-        public GameObject(string name) : this(name, typeof(Transform)) { }
+        public GameObject(string name) : this(typeof(Transform), name, true) { }
 
         public GameObject(string name, params Type[] components)
-            : this(name, components != null && components.Contains(typeof(RectTransform)) ? typeof(RectTransform) : typeof(Transform))
+            : this(components != null && components.Contains(typeof(RectTransform)) ? typeof(RectTransform) : typeof(Transform), name, true)
         {
             if (components == null) return;
             foreach (var type in components)
                 if (type != typeof(Transform) && type != typeof(RectTransform)) AddComponent(type);
         }
 
-        internal GameObject(string name, Type transformType, bool inActiveScene = true)
+        // The transform type comes first so that no call meant for (name, components) can land here.
+        internal GameObject(Type transformType, string name, bool inActiveScene)
         {
             this.name = name;
             transformComponent = (Transform)Activator.CreateInstance(transformType, true);
@@ -40,7 +41,7 @@ namespace UnityEngine
         // A new inactive prefab-like GameObject outside every scene (what a game asset load hands out).
         internal static GameObject NewPrefab(string name)
         {
-            var go = new GameObject(name, typeof(Transform), false);
+            var go = new GameObject(typeof(Transform), name, false);
             go.activeSelfFlag = false;
             return go;
         }

@@ -34,7 +34,7 @@ namespace UnityEngine
         // Builds the copy of one GameObject and its children, kept inactive (its root) so that no message runs before the fields are in.
         static GameObject CopyTree(GameObject source, GameObject parentClone, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(source.name, source.transform.GetType(), parentClone is null);
+            var go = new GameObject(source.transform.GetType(), source.name, parentClone is null);
             go.isPrefabAsset = false;
             go.activeSelfFlag = !(parentClone is null) && source.activeSelfFlag;
             go.layer = source.layer;
