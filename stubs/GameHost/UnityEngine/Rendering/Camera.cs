@@ -44,6 +44,7 @@ namespace UnityEngine
         public TransparencySortMode transparencySortMode { get; }
         public Vector3 transparencySortAxis { get; } = new Vector3(0f, 0f, 1f);
         public CameraType cameraType { get; } = CameraType.Game;
+        public int targetDisplay { get; }
 
         // The viewport, in parts of the target (0..1).
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);

@@ -10,7 +10,11 @@ namespace UnityEngine.UI
 
     public partial class Image : Graphic { }
 
-    public partial class Button : MonoBehaviour { }
+    public partial class Button : MonoBehaviour
+    {
+        // What a click runs; nothing clicks here but the code that invokes it.
+        public UnityEngine.Events.UnityEvent onClick { get; } = new UnityEngine.Events.UnityEvent();
+    }
 }
 
 namespace UnityEngine
