@@ -233,6 +233,19 @@ namespace UnityEngine
             return _positions[index];
         }
 
+        // The box around the line's points.
+        public override Bounds bounds
+        {
+            get
+            {
+                if (_positions.Length == 0) return base.bounds;
+                Vector3 At(int i) => useWorldSpace ? _positions[i] : transform.TransformPoint(_positions[i]);
+                var box = new Bounds(At(0), Vector3.zero);
+                for (int i = 1; i < _positions.Length; i++) box.Encapsulate(At(i));
+                return box;
+            }
+        }
+
         // Sets as many points as the line has (positionCount is not changed).
         public void SetPositions(Vector3[] positions)
         {
