@@ -193,7 +193,7 @@ namespace KinematicCharacterController
             Vector3 axis = rotation * Vector3.up;
             int count = 0;
             var found = new System.Collections.Generic.List<RaycastHit>();
-            foreach (RaycastHit hit in Physics.CapsuleCastAll(center + axis * half, center - axis * half, radius, direction, distance, CollidableLayers, QueryTriggerInteraction.Ignore))
+            foreach (RaycastHit hit in Physics.CapsuleCastAll(center + axis * half, center - axis * half, radius, direction, distance, CollidableLayers.value, QueryTriggerInteraction.Ignore))
                 if (hit.collider && !hit.collider.transform.IsChildOf(transform) && (CharacterController == null || CharacterController.IsColliderValidForCollisions(hit.collider)))
                     found.Add(hit);
             found.Sort((a, b) => a.distance.CompareTo(b.distance));
@@ -212,7 +212,7 @@ namespace KinematicCharacterController
         {
             nearest = default;
             bool found = false;
-            foreach (RaycastHit hit in Physics.RaycastAll(origin, direction, distance, CollidableLayers, QueryTriggerInteraction.Ignore))
+            foreach (RaycastHit hit in Physics.RaycastAll(origin, direction, distance, CollidableLayers.value, QueryTriggerInteraction.Ignore))
             {
                 if (!hit.collider || hit.collider.transform.IsChildOf(transform) || !CharacterController.IsColliderValidForCollisions(hit.collider))
                     continue;

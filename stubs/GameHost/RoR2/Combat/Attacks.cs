@@ -121,7 +121,7 @@ namespace RoR2
                 });
             }
             LayerMask worldMask = (hitMask.value | stopperMask.value) & ~LayerIndex.entityPrecise.mask.value;
-            foreach (RaycastHit worldHit in Physics.RaycastAll(origin, direction, maxDistance, worldMask, queryTriggerInteraction))
+            foreach (RaycastHit worldHit in Physics.RaycastAll(origin, direction, maxDistance, worldMask.value, queryTriggerInteraction))
             {
                 if (!worldHit.collider || worldHit.collider.GetComponent<HurtBox>() || (owner && worldHit.collider.transform.IsChildOf(owner.transform)))
                     continue;

@@ -21,25 +21,49 @@ namespace RoR2
         public bool isDebuff;
         public bool isHidden;
 
-        public BuffIndex buffIndex { get; set; } = BuffIndex.None;
+        BuffIndex index = BuffIndex.None;
+
+        /// <summary>The buff's place in the catalog (None until it is registered).</summary>
+        public BuffIndex buffIndex
+        {
+            get
+            {
+                BuffCatalog.EnsureCurrent();
+                return index;
+            }
+            set => index = value;
+        }
     }
 
-    /// <summary>Gives every buff of the game and of the plug-ins an index; built when the game loads (or on first use).</summary>
+    /// <summary>
+    /// Gives every buff of the game and then of the plug-ins an index, in the order they were registered; a buff registered
+    /// later is added at the end, so indices given out stay as they are.
+    /// </summary>
     public static partial class BuffCatalog
     {
-        static BuffDef[] buffDefs;
+        static BuffDef[] buffDefs = Array.Empty<BuffDef>();
+        static int registered = -1;
 
-        static BuffDef[] defs => buffDefs ?? Init();
+        static BuffDef[] defs
+        {
+            get
+            {
+                EnsureCurrent();
+                return buffDefs;
+            }
+        }
 
         internal static int buffCount => defs.Length;
 
-        /// <summary>Indexes the game's own buffs, then those the plug-ins registered.</summary>
-        internal static BuffDef[] Init()
+        /// <summary>Rebuilds the index when a buff was registered or a definition was destroyed (and the game's remade).</summary>
+        internal static void EnsureCurrent()
         {
+            if (registered == HostContent.buffDefs.Count && Array.TrueForAll(buffDefs, def => def))
+                return;
+            registered = HostContent.buffDefs.Count;
             buffDefs = RoR2Content.Buffs.all.Concat(DLC1Content.Buffs.all).Concat(HostContent.buffDefs).Where(def => def).Distinct().ToArray();
             for (int i = 0; i < buffDefs.Length; i++)
                 buffDefs[i].buffIndex = (BuffIndex)i;
-            return buffDefs;
         }
 
         public static BuffDef GetBuffDef(BuffIndex buffIndex)
@@ -72,7 +96,18 @@ namespace RoR2
     {
         public ItemTag[] tags = Array.Empty<ItemTag>();
 
-        public ItemIndex itemIndex { get; set; } = ItemIndex.None;
+        ItemIndex index = ItemIndex.None;
+
+        /// <summary>The item's place in the catalog (None until it is registered).</summary>
+        public ItemIndex itemIndex
+        {
+            get
+            {
+                ItemCatalog.EnsureCurrent();
+                return index;
+            }
+            set => index = value;
+        }
 
         public bool ContainsTag(ItemTag tag)
         {
@@ -80,24 +115,34 @@ namespace RoR2
         }
     }
 
-    /// <summary>Gives every item of the game and of the plug-ins an index; built when the game loads (or on first use).</summary>
+    /// <summary>Gives every item of the game and then of the plug-ins an index, as BuffCatalog does for buffs.</summary>
     public static partial class ItemCatalog
     {
-        static ItemDef[] itemDefs;
+        static ItemDef[] itemDefs = Array.Empty<ItemDef>();
+        static int registered = -1;
 
-        static ItemDef[] defs => itemDefs ?? Init();
+        static ItemDef[] defs
+        {
+            get
+            {
+                EnsureCurrent();
+                return itemDefs;
+            }
+        }
 
         internal static int itemCount => defs.Length;
 
         public static IEnumerable<ItemIndex> allItems => Enumerable.Range(0, defs.Length).Select(i => (ItemIndex)i);
 
-        /// <summary>Indexes the game's own items, then those the plug-ins registered.</summary>
-        internal static ItemDef[] Init()
+        /// <summary>Rebuilds the index when an item was registered or a definition was destroyed (and the game's remade).</summary>
+        internal static void EnsureCurrent()
         {
+            if (registered == HostContent.itemDefs.Count && Array.TrueForAll(itemDefs, def => def))
+                return;
+            registered = HostContent.itemDefs.Count;
             itemDefs = RoR2Content.Items.all.Concat(HostContent.itemDefs).Where(def => def).Distinct().ToArray();
             for (int i = 0; i < itemDefs.Length; i++)
                 itemDefs[i].itemIndex = (ItemIndex)i;
-            return itemDefs;
         }
 
         public static ItemDef GetItemDef(ItemIndex itemIndex)

@@ -1,6 +1,7 @@
 // Stand-in for the game's own content packs: blank definitions, named after their members, for the buffs, items, endings and
 // artifacts the plug-ins name. The catalogs index them ahead of the plug-ins' own; what a buff or item does lives in the
-// rules that read it (CharacterBody.RecalculateStats, HealthComponent.TakeDamage, DotController).
+// rules that read it (CharacterBody.RecalculateStats, HealthComponent.TakeDamage, DotController). A definition is made
+// again when it was destroyed (HostLoop.Reset drops every object), so the game's content outlives a reset.
 using UnityEngine;
 
 namespace RoR2
@@ -9,78 +10,85 @@ namespace RoR2
     {
         public static partial class Buffs
         {
-            public static readonly BuffDef HiddenInvincibility = Buff(nameof(HiddenInvincibility), false, false);
-            public static readonly BuffDef Immune = Buff(nameof(Immune), false, false);
-            public static readonly BuffDef Slow50 = Buff(nameof(Slow50), false, true);
-            public static readonly BuffDef Bleeding = Buff(nameof(Bleeding), true, true);
+            static BuffDef hiddenInvincibility, immune, slow50, bleeding;
 
-            internal static readonly BuffDef[] all = { HiddenInvincibility, Immune, Slow50, Bleeding };
+            public static BuffDef HiddenInvincibility => Buff(ref hiddenInvincibility, nameof(HiddenInvincibility), false, false);
+            public static BuffDef Immune => Buff(ref immune, nameof(Immune), false, false);
+            public static BuffDef Slow50 => Buff(ref slow50, nameof(Slow50), false, true);
+            public static BuffDef Bleeding => Buff(ref bleeding, nameof(Bleeding), true, true);
 
-            internal static BuffDef Buff(string name, bool canStack, bool isDebuff)
+            internal static BuffDef[] all => new[] { HiddenInvincibility, Immune, Slow50, Bleeding };
+
+            internal static BuffDef Buff(ref BuffDef def, string name, bool canStack, bool isDebuff)
             {
-                BuffDef def = ScriptableObject.CreateInstance<BuffDef>();
-                def.name = name;
-                def.canStack = canStack;
-                def.isDebuff = isDebuff;
+                if (!def)
+                {
+                    def = Blank<BuffDef>(name);
+                    def.canStack = canStack;
+                    def.isDebuff = isDebuff;
+                }
                 return def;
             }
         }
 
         public static partial class Items
         {
-            public static readonly ItemDef BoostHp = Item(nameof(BoostHp));
-            public static readonly ItemDef BoostDamage = Item(nameof(BoostDamage));
-            public static readonly ItemDef Syringe = Item(nameof(Syringe));
-            public static readonly ItemDef Hoof = Item(nameof(Hoof));
-            public static readonly ItemDef CritGlasses = Item(nameof(CritGlasses));
-            public static readonly ItemDef HealOnCrit = Item(nameof(HealOnCrit));
-            public static readonly ItemDef BleedOnHit = Item(nameof(BleedOnHit));
-            public static readonly ItemDef SecondarySkillMagazine = Item(nameof(SecondarySkillMagazine));
+            static ItemDef boostHp, boostDamage, syringe, hoof, critGlasses, healOnCrit, bleedOnHit, secondarySkillMagazine;
 
-            internal static readonly ItemDef[] all = { BoostHp, BoostDamage, Syringe, Hoof, CritGlasses, HealOnCrit, BleedOnHit, SecondarySkillMagazine };
+            public static ItemDef BoostHp => Item(ref boostHp, nameof(BoostHp));
+            public static ItemDef BoostDamage => Item(ref boostDamage, nameof(BoostDamage));
+            public static ItemDef Syringe => Item(ref syringe, nameof(Syringe));
+            public static ItemDef Hoof => Item(ref hoof, nameof(Hoof));
+            public static ItemDef CritGlasses => Item(ref critGlasses, nameof(CritGlasses));
+            public static ItemDef HealOnCrit => Item(ref healOnCrit, nameof(HealOnCrit));
+            public static ItemDef BleedOnHit => Item(ref bleedOnHit, nameof(BleedOnHit));
+            public static ItemDef SecondarySkillMagazine => Item(ref secondarySkillMagazine, nameof(SecondarySkillMagazine));
 
-            static ItemDef Item(string name)
+            internal static ItemDef[] all => new[] { BoostHp, BoostDamage, Syringe, Hoof, CritGlasses, HealOnCrit, BleedOnHit, SecondarySkillMagazine };
+
+            static ItemDef Item(ref ItemDef def, string name)
             {
-                ItemDef def = ScriptableObject.CreateInstance<ItemDef>();
-                def.name = name;
+                if (!def)
+                    def = Blank<ItemDef>(name);
                 return def;
             }
         }
 
         public static partial class GameEndings
         {
-            public static readonly GameEndingDef MainEnding = Ending(nameof(MainEnding), true);
-            public static readonly GameEndingDef ObliterationEnding = Ending(nameof(ObliterationEnding), false);
+            static GameEndingDef mainEnding, obliterationEnding;
 
-            internal static GameEndingDef Ending(string name, bool isWin)
+            public static GameEndingDef MainEnding => Ending(ref mainEnding, nameof(MainEnding), true);
+            public static GameEndingDef ObliterationEnding => Ending(ref obliterationEnding, nameof(ObliterationEnding), false);
+
+            internal static GameEndingDef Ending(ref GameEndingDef def, string name, bool isWin)
             {
-                GameEndingDef def = ScriptableObject.CreateInstance<GameEndingDef>();
-                def.name = name;
-                def.isWin = isWin;
+                if (!def)
+                {
+                    def = Blank<GameEndingDef>(name);
+                    def.isWin = isWin;
+                }
                 return def;
             }
         }
 
         public static partial class Artifacts
         {
-            public static readonly ArtifactDef MixEnemy = Artifact(nameof(MixEnemy));
+            static ArtifactDef mixEnemy;
 
-            static ArtifactDef Artifact(string name)
-            {
-                ArtifactDef def = ScriptableObject.CreateInstance<ArtifactDef>();
-                def.name = name;
-                return def;
-            }
+            public static ArtifactDef MixEnemy => mixEnemy ? mixEnemy : mixEnemy = Blank<ArtifactDef>(nameof(MixEnemy));
         }
 
-        /// <summary>The monster cards of the mixed-enemies artifact: the game fills it from its assets, so it stays empty here.</summary>
-        public static readonly DirectorCardCategorySelection mixEnemyMonsterCards = Blank();
+        static DirectorCardCategorySelection mixEnemyCards;
 
-        static DirectorCardCategorySelection Blank()
+        /// <summary>The monster cards of the mixed-enemies artifact: the game fills it from its assets, so it stays empty here.</summary>
+        public static DirectorCardCategorySelection mixEnemyMonsterCards => mixEnemyCards ? mixEnemyCards : mixEnemyCards = Blank<DirectorCardCategorySelection>(nameof(mixEnemyMonsterCards));
+
+        internal static T Blank<T>(string name) where T : ScriptableObject
         {
-            DirectorCardCategorySelection cards = ScriptableObject.CreateInstance<DirectorCardCategorySelection>();
-            cards.name = nameof(mixEnemyMonsterCards);
-            return cards;
+            T def = ScriptableObject.CreateInstance<T>();
+            def.name = name;
+            return def;
         }
     }
 
@@ -88,14 +96,18 @@ namespace RoR2
     {
         public static partial class Buffs
         {
-            public static readonly BuffDef Fracture = RoR2Content.Buffs.Buff(nameof(Fracture), true, true);
+            static BuffDef fracture;
 
-            internal static readonly BuffDef[] all = { Fracture };
+            public static BuffDef Fracture => RoR2Content.Buffs.Buff(ref fracture, nameof(Fracture), true, true);
+
+            internal static BuffDef[] all => new[] { Fracture };
         }
 
         public static partial class GameEndings
         {
-            public static readonly GameEndingDef VoidEnding = RoR2Content.GameEndings.Ending(nameof(VoidEnding), true);
+            static GameEndingDef voidEnding;
+
+            public static GameEndingDef VoidEnding => RoR2Content.GameEndings.Ending(ref voidEnding, nameof(VoidEnding), true);
         }
     }
 }

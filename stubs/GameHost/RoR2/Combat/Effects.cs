@@ -50,19 +50,26 @@ namespace RoR2
         }
     }
 
-    /// <summary>Indexes the effect prefabs the plug-ins registered; built when the game loads (or on first use).</summary>
+    /// <summary>Indexes the effect prefabs the plug-ins registered, in order; one registered later is added at the end, and a destroyed one drops out.</summary>
     public static partial class EffectCatalog
     {
-        static EffectDef[] effectDefs;
+        static EffectDef[] effectDefs = Array.Empty<EffectDef>();
+        static int registered = -1;
 
-        static EffectDef[] defs => effectDefs ?? Init();
-
-        internal static EffectDef[] Init()
+        static EffectDef[] defs
         {
-            effectDefs = HostContent.effectPrefabs.Where(prefab => prefab).Distinct().Select(prefab => new EffectDef(prefab)).ToArray();
-            for (int i = 0; i < effectDefs.Length; i++)
-                effectDefs[i].index = (EffectIndex)i;
-            return effectDefs;
+            get
+            {
+                if (registered != HostContent.effectPrefabs.Count || !Array.TrueForAll(effectDefs, def => def.prefab))
+                {
+                    registered = HostContent.effectPrefabs.Count;
+                    var kept = effectDefs.Where(def => def.prefab).ToDictionary(def => def.prefab);
+                    effectDefs = HostContent.effectPrefabs.Where(prefab => prefab).Distinct().Select(prefab => kept.TryGetValue(prefab, out EffectDef def) ? def : new EffectDef(prefab)).ToArray();
+                    for (int i = 0; i < effectDefs.Length; i++)
+                        effectDefs[i].index = (EffectIndex)i;
+                }
+                return effectDefs;
+            }
         }
 
         public static EffectIndex FindEffectIndexFromPrefab(GameObject effectPrefab)

@@ -250,7 +250,7 @@ namespace RoR2.Projectile
                 victim = target.health;
                 impact = new ProjectileImpactInfo { collider = target.collider, estimatedPointOfImpact = point };
             }
-            if (length > 0f && Physics.Raycast(from, direction, out RaycastHit worldHit, length + radius, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)
+            if (length > 0f && Physics.Raycast(from, direction, out RaycastHit worldHit, length + radius, LayerIndex.world.mask.value, QueryTriggerInteraction.Ignore)
                 && worldHit.distance < nearest && !worldHit.collider.transform.IsChildOf(transform))
             {
                 found = true;
