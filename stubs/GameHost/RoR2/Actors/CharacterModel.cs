@@ -62,7 +62,7 @@ namespace RoR2
                 UpdateMaterials();
         }
 
-        /// <summary>Shown renderers wear their default material followed by the overlays' materials; a hidden model's renderers are off.</summary>
+        /// <summary>Renderers wear their default material followed by the materials of the overlays, which a hidden model does not show.</summary>
         void UpdateMaterials()
         {
             bool shown = visibility >= VisibilityLevel.Visible;
@@ -74,10 +74,7 @@ namespace RoR2
             activeOverlayCount = overlays.Count;
             foreach (RendererInfo info in baseRendererInfos)
             {
-                if (!info.renderer)
-                    continue;
-                info.renderer.enabled = shown;
-                if (!info.defaultMaterial)
+                if (!info.renderer || !info.defaultMaterial)
                     continue;
                 var materials = new List<Material> { info.defaultMaterial };
                 if (!info.ignoreOverlays)
