@@ -50,19 +50,26 @@ namespace RoR2
         }
     }
 
-    /// <summary>Indexes the effect prefabs the plug-ins registered; built when the game loads (or on first use).</summary>
+    /// <summary>Indexes the effect prefabs the plug-ins registered, in order; one registered later is added at the end, and a destroyed one drops out.</summary>
     public static partial class EffectCatalog
     {
-        static EffectDef[] effectDefs;
+        static EffectDef[] effectDefs = Array.Empty<EffectDef>();
+        static int registered = -1;
 
-        static EffectDef[] defs => effectDefs ?? Init();
-
-        internal static EffectDef[] Init()
+        static EffectDef[] defs
         {
-            effectDefs = HostContent.effectPrefabs.Where(prefab => prefab).Distinct().Select(prefab => new EffectDef(prefab)).ToArray();
-            for (int i = 0; i < effectDefs.Length; i++)
-                effectDefs[i].index = (EffectIndex)i;
-            return effectDefs;
+            get
+            {
+                if (registered != HostContent.effectPrefabs.Count || !Array.TrueForAll(effectDefs, def => def.prefab))
+                {
+                    registered = HostContent.effectPrefabs.Count;
+                    var kept = effectDefs.Where(def => def.prefab).ToDictionary(def => def.prefab);
+                    effectDefs = HostContent.effectPrefabs.Where(prefab => prefab).Distinct().Select(prefab => kept.TryGetValue(prefab, out EffectDef def) ? def : new EffectDef(prefab)).ToArray();
+                    for (int i = 0; i < effectDefs.Length; i++)
+                        effectDefs[i].index = (EffectIndex)i;
+                }
+                return effectDefs;
+            }
         }
 
         public static EffectIndex FindEffectIndexFromPrefab(GameObject effectPrefab)
@@ -107,6 +114,7 @@ namespace RoR2
             EffectComponent component = instance.GetComponent<EffectComponent>();
             if (component)
             {
+                component.effectIndex = effectIndex;
                 component.effectData = effectData.Clone();
                 if (component.applyScale)
                     instance.transform.localScale = Vector3.one * effectData.scale;
@@ -147,6 +155,7 @@ namespace RoR2
     /// <summary>Sits on an effect prefab: holds the data it was spawned with and plays its sound when it starts.</summary>
     public partial class EffectComponent : MonoBehaviour
     {
+        public EffectIndex effectIndex = EffectIndex.Invalid;
         public EffectData effectData;
         public bool applyScale;
         public string soundName;
@@ -217,6 +226,7 @@ namespace RoR2
     {
         public float duration;
 
+        [NonSerialized]
         float age;
 
         void FixedUpdate()

@@ -9,8 +9,9 @@ namespace UnityEngine
     {
         Material[] _materials = Array.Empty<Material>();
         // Materials this renderer copied for itself through material/materials.
-        readonly HashSet<Material> _instances = new HashSet<Material>();
-        readonly MaterialPropertyBlock _block = new MaterialPropertyBlock();
+        [NonSerialized] HashSet<Material> _instances = new HashSet<Material>();
+        // Set at run time only: a copy of the renderer (Instantiate) starts without one, as in the engine.
+        [NonSerialized] PropertySheet _block = PropertySheet.Empty;
 
         public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }
@@ -18,7 +19,7 @@ namespace UnityEngine
         public bool receiveShadows { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public Transform probeAnchor { get; set; }
+        public Transform probeAnchor { get; }
 
         // Nothing is baked into lightmaps here.
         public int lightmapIndex => -1;
@@ -68,7 +69,6 @@ namespace UnityEngine
                 _materials = list;
                 return (Material[])list.Clone();
             }
-            set => sharedMaterials = value;
         }
 
         Material Own(Material m)
@@ -79,13 +79,9 @@ namespace UnityEngine
             return copy;
         }
 
-        public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.Sheet.CopyFrom(_block.Sheet);
+        public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.Sheet = _block;
 
-        public void SetPropertyBlock(MaterialPropertyBlock properties)
-        {
-            if (properties == null) _block.Clear();
-            else _block.Sheet.CopyFrom(properties.Sheet);
-        }
+        public void SetPropertyBlock(MaterialPropertyBlock properties) => _block = properties == null ? PropertySheet.Empty : properties.Sheet;
 
         // The world-space box around what this renderer shows.
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
@@ -126,7 +122,7 @@ namespace UnityEngine
 
         public Mesh sharedMesh { get; set; }
         public Transform rootBone { get; set; }
-        public SkinQuality quality { get; set; } = SkinQuality.Auto;
+        public SkinQuality quality { get; set; }
         public bool updateWhenOffscreen { get; set; }
 
         public Transform[] bones
@@ -237,6 +233,19 @@ namespace UnityEngine
             return _positions[index];
         }
 
+        // The box around the line's points.
+        public override Bounds bounds
+        {
+            get
+            {
+                if (_positions.Length == 0) return base.bounds;
+                Vector3 At(int i) => useWorldSpace ? _positions[i] : transform.TransformPoint(_positions[i]);
+                var box = new Bounds(At(0), Vector3.zero);
+                for (int i = 1; i < _positions.Length; i++) box.Encapsulate(At(i));
+                return box;
+            }
+        }
+
         // Sets as many points as the line has (positionCount is not changed).
         public void SetPositions(Vector3[] positions)
         {
@@ -277,7 +286,7 @@ namespace UnityEngine
         public float minVertexDistance { get; set; } = 0.1f;
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
+        public float widthMultiplier { get; } = 1f;
         public Color startColor { get; set; } = new Color(1f, 1f, 1f, 1f);
         public Color endColor { get; set; } = new Color(1f, 1f, 1f, 1f);
     }
@@ -289,10 +298,20 @@ namespace UnityEngine
 
     public partial class ParticleSystemRenderer : Renderer
     {
+        // Added by its particle system; a copied renderer that arrives later (Instantiate) replaces it.
+        internal bool addedWithSystem;
+
+        internal override void OnAttached()
+        {
+            foreach (var other in GetComponents<ParticleSystemRenderer>())
+                if (other != this && other.addedWithSystem) DestroyImmediate(other);
+        }
+
         public ParticleSystemRenderMode renderMode { get; set; } = ParticleSystemRenderMode.Billboard;
+        public ParticleSystemRenderSpace alignment { get; } = ParticleSystemRenderSpace.View;
         public Mesh mesh { get; set; }
-        public float lengthScale { get; set; } = 2f;
-        public float velocityScale { get; set; }
+        public float lengthScale { get; } = 2f;
+        public float velocityScale { get; }
     }
 
     // Cloth simulation does not run here; the component only marks where the game would simulate it.

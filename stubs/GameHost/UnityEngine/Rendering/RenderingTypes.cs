@@ -7,21 +7,21 @@ namespace UnityEngine.Rendering
     public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
     public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1 }
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
+    public enum CullMode { Back = 2 }
     public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3 }
     public enum DefaultReflectionMode { Skybox = 0, Custom = 1 }
-    public enum ShaderPropertyType { Color = 0, Vector = 1, Float = 2, Texture = 4 }
+    public enum ShaderPropertyType { Color = 0, Vector = 1, Texture = 4 }
     public enum TextureDimension { Tex2D = 2, Cube = 4 }
     public enum GraphicsDeviceType { Null = 4 }
     public enum CameraEvent { BeforeLighting = 5, BeforeImageEffectsOpaque = 12, BeforeImageEffects = 18, BeforeReflections = 21 }
     public enum BuiltinShaderType { DeferredShading = 0 }
-    public enum BuiltinShaderMode { Disabled = 0, UseBuiltin = 1, UseCustom = 2 }
+    public enum BuiltinShaderMode { UseBuiltin = 1 }
 
     // A list of render commands; none are recorded here.
     public partial class CommandBuffer
     {
-        public string name { get; set; } = "";
+        public string name => "";
         public int sizeInBytes => 0;
     }
 
@@ -51,7 +51,7 @@ namespace UnityEngine.Rendering
                 Check(rgb, coefficient);
                 return _c == null ? 0f : _c[rgb * 9 + coefficient];
             }
-            set
+            internal set
             {
                 Check(rgb, coefficient);
                 // Copy on write: a struct copy must not share its storage with the original.
