@@ -117,6 +117,9 @@ namespace UnityEngine
 
         public float slopeLimit { get; set; } = 45f;
 
+        // Whether the last move ended on ground; nothing moves the controller in the stand-in, so it never has.
+        public bool isGrounded => false;
+
         internal override PhysicsShape WorldShape() => CapsuleCollider.CapsuleWorldShape(transform, center, radius, height, 1);
     }
 
