@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's Rigidbody: keeps a body's mass and velocities and applies forces to them; no simulation moves it (a set position moves the transform).
+// Stand-in for UnityEngine's Rigidbody and Joint: a body keeps its mass and velocities and takes forces; no simulation moves it (a set position moves the transform).
 namespace UnityEngine
 {
     public partial class Rigidbody : Component
@@ -33,5 +33,10 @@ namespace UnityEngine
             if (isKinematic) return;
             if (mode == ForceMode.Acceleration) velocity += force * Time.fixedDeltaTime;
         }
+    }
+
+    // A joint between bodies; nothing is simulated, so it only marks the link.
+    public partial class Joint : Component
+    {
     }
 }
