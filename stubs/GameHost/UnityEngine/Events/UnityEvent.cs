@@ -1,6 +1,7 @@
-// Stand-in for UnityEngine.Events: UnityAction delegates and UnityEvents that keep listeners added in code and call them in order.
+// Stand-in for UnityEngine.Events: UnityAction delegates and UnityEvents that call their persistent listeners (a target and a method name, as a prefab would carry them) and then those added in code.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 
 namespace UnityEngine.Events
 {
@@ -11,7 +12,43 @@ namespace UnityEngine.Events
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
     [Serializable]
-    public partial class UnityEvent
+    public abstract partial class UnityEventBase
+    {
+        [Serializable]
+        internal sealed class PersistentCall
+        {
+            internal Object target;
+            internal string methodName;
+        }
+
+        // The stand-in's assets carry no serialized listeners; the stand-in parts that build a game object add them here.
+        internal readonly List<PersistentCall> persistentCalls = new List<PersistentCall>();
+
+        internal void AddPersistentListener(Object target, string methodName) => persistentCalls.Add(new PersistentCall { target = target, methodName = methodName });
+
+        public int GetPersistentEventCount() => persistentCalls.Count;
+
+        public string GetPersistentMethodName(int index) => persistentCalls[index].methodName;
+
+        public Object GetPersistentTarget(int index) => persistentCalls[index].target;
+
+        // Calls each persistent listener's method on its target: one taking the event's arguments, or none.
+        protected void InvokePersistent(object[] args, Type[] argTypes)
+        {
+            foreach (var call in persistentCalls.ToArray())
+            {
+                if (!call.target) continue;
+                const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+                var type = call.target.GetType();
+                var method = type.GetMethod(call.methodName, flags, null, argTypes, null);
+                if (method != null) method.Invoke(call.target, args);
+                else type.GetMethod(call.methodName, flags, null, Type.EmptyTypes, null)?.Invoke(call.target, null);
+            }
+        }
+    }
+
+    [Serializable]
+    public partial class UnityEvent : UnityEventBase
     {
         [NonSerialized] readonly List<UnityAction> listeners = new List<UnityAction>();
 
@@ -21,12 +58,13 @@ namespace UnityEngine.Events
 
         public void Invoke()
         {
+            InvokePersistent(null, Type.EmptyTypes);
             foreach (var call in listeners.ToArray()) call();
         }
     }
 
     [Serializable]
-    public partial class UnityEvent<T0>
+    public partial class UnityEvent<T0> : UnityEventBase
     {
         [NonSerialized] readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
 
@@ -36,6 +74,7 @@ namespace UnityEngine.Events
 
         public void Invoke(T0 arg0)
         {
+            InvokePersistent(new object[] { arg0 }, new[] { typeof(T0) });
             foreach (var call in listeners.ToArray()) call(arg0);
         }
     }
