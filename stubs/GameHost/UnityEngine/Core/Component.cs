@@ -40,41 +40,21 @@ namespace UnityEngine
             else owner.name = value;
         }
 
-        public string tag
-        {
-            get => owner.tag;
-            set => owner.tag = value;
-        }
-
         public bool CompareTag(string tag) => owner.CompareTag(tag);
 
         public T GetComponent<T>() => owner.GetComponent<T>();
 
-        public Component GetComponent(Type type) => owner.GetComponent(type);
-
         public T[] GetComponents<T>() => owner.GetComponents<T>();
-
-        public void GetComponents<T>(List<T> results) => owner.GetComponents(results);
-
-        public Component[] GetComponents(Type type) => owner.GetComponents(type);
 
         public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>(false);
 
         public T GetComponentInChildren<T>(bool includeInactive) => owner.GetComponentInChildren<T>(includeInactive);
 
-        public Component GetComponentInChildren(Type type) => owner.GetComponentInChildren(type);
-
         public T[] GetComponentsInChildren<T>() => owner.GetComponentsInChildren<T>(false);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive) => owner.GetComponentsInChildren<T>(includeInactive);
 
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => owner.GetComponentsInChildren(includeInactive, results);
-
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => owner.GetComponentsInChildren(type, includeInactive);
-
-        public T GetComponentInParent<T>() => owner.GetComponentInParent<T>(false);
-
-        public T GetComponentInParent<T>(bool includeInactive) => owner.GetComponentInParent<T>(includeInactive);
+        public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
 
         internal override void DestroyNow()
         {
@@ -125,24 +105,13 @@ namespace UnityEngine
             return default;
         }
 
-        internal static object First(GameObject go, Type type) => go.components.FirstOrDefault(type.IsInstanceOfType);
-
         internal static IEnumerable<T> All<T>(GameObject go) => go.components.OfType<T>().ToList();
-
-        internal static IEnumerable<object> All(GameObject go, Type type) => go.components.Where(type.IsInstanceOfType).ToList();
 
         // Depth first over the GameObject and its children; inactive GameObjects (and what is under them) count only when asked for.
         internal static IEnumerable<T> InChildren<T>(GameObject go, bool includeInactive)
         {
             var results = new List<T>();
             Walk(go.transform, includeInactive, c => { if (c is T t) results.Add(t); });
-            return results;
-        }
-
-        internal static IEnumerable<object> InChildren(GameObject go, Type type, bool includeInactive)
-        {
-            var results = new List<object>();
-            Walk(go.transform, includeInactive, c => { if (type.IsInstanceOfType(c)) results.Add(c); });
             return results;
         }
 
@@ -162,13 +131,5 @@ namespace UnityEngine
             return results;
         }
 
-        internal static IEnumerable<object> InParent(GameObject go, Type type, bool includeInactive)
-        {
-            var results = new List<object>();
-            for (var t = go.transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy)
-                    results.AddRange(t.gameObject.components.Where(type.IsInstanceOfType));
-            return results;
-        }
     }
 }

@@ -48,8 +48,6 @@ namespace UnityEngine
 
         public Transform transform => transformComponent;
 
-        public GameObject gameObject => this;
-
         public int layer { get; set; }
 
         public string tag { get; set; } = "Untagged";
@@ -100,45 +98,17 @@ namespace UnityEngine
 
         public T GetComponent<T>() => ComponentSearch.First<T>(this);
 
-        public Component GetComponent(Type type) => (Component)ComponentSearch.First(this, type);
-
         public T[] GetComponents<T>() => ComponentSearch.All<T>(this).ToArray();
-
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            results.AddRange(ComponentSearch.All<T>(this));
-        }
-
-        public Component[] GetComponents(Type type) => ComponentSearch.All(this, type).Cast<Component>().ToArray();
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
         public T GetComponentInChildren<T>(bool includeInactive) => ComponentSearch.InChildren<T>(this, includeInactive).FirstOrDefault();
 
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-
-        public Component GetComponentInChildren(Type type, bool includeInactive)
-            => (Component)ComponentSearch.InChildren(this, type, includeInactive).FirstOrDefault();
-
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive) => ComponentSearch.InChildren<T>(this, includeInactive).ToArray();
 
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            results.AddRange(ComponentSearch.InChildren<T>(this, includeInactive));
-        }
-
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-            => ComponentSearch.InChildren(this, type, includeInactive).Cast<Component>().ToArray();
-
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-
-        public T GetComponentInParent<T>(bool includeInactive) => ComponentSearch.InParent<T>(this, includeInactive).FirstOrDefault();
-
-        public Component GetComponentInParent(Type type) => (Component)ComponentSearch.InParent(this, type, false).FirstOrDefault();
+        public T GetComponentInParent<T>() => ComponentSearch.InParent<T>(this, false).FirstOrDefault();
 
         // The first active GameObject in a loaded scene with this name, or, for a path "a/b", the child b of a root a.
         public static GameObject Find(string name)

@@ -83,9 +83,7 @@ namespace UnityEngine
             HostLoop.QueueDestroy(obj, Time.time + Math.Max(0f, t));
         }
 
-        public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
-
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
+        public static void DestroyImmediate(Object obj)
         {
             if (!obj) return;
             if (obj is Transform) { Debug.LogError("Destroying the transform component is not allowed."); return; }
@@ -123,19 +121,10 @@ namespace UnityEngine
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType<T>(includeInactive).FirstOrDefault();
+        public static T[] FindObjectsOfType<T>() where T : Object => LiveSceneObjects(typeof(T)).Cast<T>().ToArray();
 
-        public static Object FindObjectOfType(Type type) => FindObjectsOfType(type).FirstOrDefault();
-
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
-
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
-            => LiveSceneObjects(typeof(T), includeInactive).Cast<T>().ToArray();
-
-        public static Object[] FindObjectsOfType(Type type) => LiveSceneObjects(type, false).ToArray();
-
-        // Objects of the type that live in a scene (not prefab-like assets); components and GameObjects must be active unless inactive ones are asked for.
-        static IEnumerable<Object> LiveSceneObjects(Type type, bool includeInactive)
+        // Objects of the type that live in a scene (not prefab-like assets); components and GameObjects must be active (and behaviours enabled).
+        static IEnumerable<Object> LiveSceneObjects(Type type)
         {
             foreach (var obj in LiveObjects(type))
             {
@@ -145,12 +134,8 @@ namespace UnityEngine
                     yield return obj;
                     continue;
                 }
-                if (go.isPrefabAsset) continue;
-                if (!includeInactive)
-                {
-                    if (!go.activeInHierarchy) continue;
-                    if (obj is Behaviour b && !b.enabled) continue;
-                }
+                if (go.transform.root.gameObject.isPrefabAsset || !go.activeInHierarchy) continue;
+                if (obj is Behaviour b && !b.enabled) continue;
                 yield return obj;
             }
         }

@@ -139,10 +139,6 @@ namespace UnityEngine
 
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
-
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
 
         public void LookAt(Vector3 worldPosition, Vector3 worldUp)
@@ -156,8 +152,6 @@ namespace UnityEngine
             get => parentTransform;
             set => SetParent(value, true);
         }
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {

@@ -5,8 +5,6 @@ using System.Reflection;
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
-
     public delegate void UnityAction<T0>(T0 arg0);
 
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
@@ -33,7 +31,7 @@ namespace UnityEngine.Events
         public Object GetPersistentTarget(int index) => persistentCalls[index].target;
 
         // Calls each persistent listener's method on its target: one taking the event's arguments, or none.
-        protected void InvokePersistent(object[] args, Type[] argTypes)
+        private protected void InvokePersistent(object[] args, Type[] argTypes)
         {
             foreach (var call in persistentCalls.ToArray())
             {
@@ -50,17 +48,7 @@ namespace UnityEngine.Events
     [Serializable]
     public partial class UnityEvent : UnityEventBase
     {
-        [NonSerialized] readonly List<UnityAction> listeners = new List<UnityAction>();
-
-        public void AddListener(UnityAction call) => listeners.Add(call);
-
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
-
-        public void Invoke()
-        {
-            InvokePersistent(null, Type.EmptyTypes);
-            foreach (var call in listeners.ToArray()) call();
-        }
+        public void Invoke() => InvokePersistent(null, Type.EmptyTypes);
     }
 
     [Serializable]

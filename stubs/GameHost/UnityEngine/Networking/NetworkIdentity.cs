@@ -17,8 +17,6 @@ namespace UnityEngine.Networking
 
         internal static NetworkInstanceId Zero => new NetworkInstanceId(0);
 
-        public bool IsEmpty() => value == 0;
-
         public bool Equals(NetworkInstanceId other) => value == other.value;
 
         public override bool Equals(object obj) => obj is NetworkInstanceId other && Equals(other);
@@ -36,14 +34,11 @@ namespace UnityEngine.Networking
     {
         [NonSerialized] internal NetworkInstanceId id;
         [NonSerialized] internal bool spawned;
-        [NonSerialized] internal bool authority;
         [NonSerialized] internal NetworkConnection authorityOwner;
 
         public NetworkInstanceId netId => id;
 
         internal bool isServer => spawned && NetworkServer.active;
-
-        public bool hasAuthority => spawned && authority;
 
         // The connection whose client has authority over this object (null: the server holds it).
         public NetworkConnection clientAuthorityOwner => authorityOwner;
@@ -61,7 +56,6 @@ namespace UnityEngine.Networking
             if (conn == null || (authorityOwner != null && authorityOwner != conn)) return false;
             authorityOwner = conn;
             conn.clientOwnedObjects.Add(id);
-            authority = conn.hostId == -1;
             return true;
         }
 
@@ -70,7 +64,6 @@ namespace UnityEngine.Networking
             if (!isServer || conn == null || authorityOwner != conn) return false;
             conn.clientOwnedObjects.Remove(id);
             authorityOwner = null;
-            authority = true;
             return true;
         }
 
@@ -84,8 +77,6 @@ namespace UnityEngine.Networking
         NetworkIdentity netIdentity => identity ? identity : identity = GetComponent<NetworkIdentity>();
 
         public NetworkInstanceId netId => netIdentity ? netIdentity.netId : NetworkInstanceId.Zero;
-
-        public bool hasAuthority => netIdentity && netIdentity.hasAuthority;
 
         public NetworkConnection connectionToClient => netIdentity ? netIdentity.connectionToClient : null;
 
@@ -106,6 +97,5 @@ namespace UnityEngine.Networking
 
         public virtual float GetNetworkSendInterval() => 0.1f;
 
-        public virtual int GetNetworkChannel() => 0;
     }
 }

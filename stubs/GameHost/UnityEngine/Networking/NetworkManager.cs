@@ -10,8 +10,6 @@ namespace UnityEngine.Networking
 
     public partial class NetworkManager : MonoBehaviour
     {
-        public static NetworkManager singleton;
-
         // The scene the server last switched to.
         public static string networkSceneName { get; internal set; } = "";
 
@@ -27,11 +25,6 @@ namespace UnityEngine.Networking
         public int networkPort = 7777;
 
         public ConnectionConfig connectionConfig { get; } = new ConnectionConfig();
-
-        internal override void OnAwake()
-        {
-            if (!singleton) singleton = this;
-        }
 
         // Starts the one local host: server and client at once.
         public NetworkClient StartHost()
@@ -59,7 +52,6 @@ namespace UnityEngine.Networking
 
         internal static void Reset()
         {
-            singleton = null;
             networkSceneName = "";
             loadingSceneAsync = null;
         }

@@ -20,7 +20,12 @@ namespace UnityEngine.Networking
         public NetworkConnection conn;
         public NetworkReader reader;
 
-        public TMsg ReadMessage<TMsg>() where TMsg : MessageBase, new() => reader.ReadMessage<TMsg>();
+        public TMsg ReadMessage<TMsg>() where TMsg : MessageBase, new()
+        {
+            var msg = new TMsg();
+            msg.Deserialize(reader);
+            return msg;
+        }
     }
 
     public partial class NetworkConnection
@@ -190,7 +195,6 @@ namespace UnityEngine.Networking
             if (identity.spawned) return;
             identity.id = new NetworkInstanceId(++nextNetId);
             identity.spawned = true;
-            identity.authority = true;
             identity.connectionToClient = NetworkServer.ConnectionList.FirstOrDefault();
             NetworkServer.spawnedObjects[identity.id] = identity;
             var behaviours = obj.GetComponents<NetworkBehaviour>();

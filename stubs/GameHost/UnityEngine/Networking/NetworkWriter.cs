@@ -82,13 +82,6 @@ namespace UnityEngine.Networking
 
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadPackedUInt32());
 
-        public TMsg ReadMessage<TMsg>() where TMsg : MessageBase, new()
-        {
-            var msg = new TMsg();
-            msg.Deserialize(this);
-            return msg;
-        }
-
         uint ReadPackedUInt32()
         {
             uint value = 0;

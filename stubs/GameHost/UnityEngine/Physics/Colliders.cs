@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine's colliders: boxes, spheres, capsules and mesh triangles that the physics queries test for real; nothing is simulated.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -15,7 +16,7 @@ namespace UnityEngine
 
         public PhysicMaterial sharedMaterial { get; set; }
 
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
+        public Rigidbody attachedRigidbody => ComponentSearch.InParent<Rigidbody>(gameObject, true).FirstOrDefault();
 
         public Bounds bounds => WorldShape()?.WorldBounds ?? new Bounds(transform.position, Vector3.zero);
 
@@ -107,8 +108,6 @@ namespace UnityEngine
     // Stand-in for UnityEngine's CharacterController: an upright capsule that queries see; nothing moves it here.
     public partial class CharacterController : Collider
     {
-        public Vector3 center { get; set; }
-
         public float radius { get; set; } = 0.5f;
 
         public float height { get; set; } = 2f;
@@ -120,7 +119,7 @@ namespace UnityEngine
         // Whether the last move ended on ground; nothing moves the controller in the stand-in, so it never has.
         public bool isGrounded => false;
 
-        internal override PhysicsShape WorldShape() => CapsuleCollider.CapsuleWorldShape(transform, center, radius, height, 1);
+        internal override PhysicsShape WorldShape() => CapsuleCollider.CapsuleWorldShape(transform, Vector3.zero, radius, height, 1);
     }
 
     public partial class MeshCollider : Collider

@@ -15,7 +15,5 @@ namespace UnityEngine
         public int triangleIndex { get; internal set; }
 
         public Transform transform => collider ? collider.transform : null;
-
-        public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
     }
 }

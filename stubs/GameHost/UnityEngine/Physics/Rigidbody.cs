@@ -21,12 +21,6 @@ namespace UnityEngine
             set => transform.position = value;
         }
 
-        public Quaternion rotation
-        {
-            get => transform.rotation;
-            set => transform.rotation = value;
-        }
-
         // Changes the velocity as one fixed step of the acceleration would (a kinematic body takes none).
         public void AddForce(Vector3 force, ForceMode mode)
         {

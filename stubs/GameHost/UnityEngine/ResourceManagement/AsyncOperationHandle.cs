@@ -8,7 +8,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
     {
         None = 0,
         Succeeded = 1,
-        Failed = 2,
     }
 
     // What a handle points at: one load and its result; released handles stop being valid.
@@ -31,8 +30,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public bool IsDone => IsValid() && operation.status != AsyncOperationStatus.None;
 
         public AsyncOperationStatus Status => IsValid() ? operation.status : AsyncOperationStatus.None;
-
-        public object Result => IsValid() ? operation.result : null;
 
         public string DebugName => IsValid() ? operation.debugName : "InvalidHandle";
 
@@ -58,25 +55,11 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 
         public bool IsValid() => operation != null && !operation.released;
 
-        public bool IsDone => IsValid() && operation.status != AsyncOperationStatus.None;
-
         public AsyncOperationStatus Status => IsValid() ? operation.status : AsyncOperationStatus.None;
 
         public TObject Result => IsValid() && operation.result is TObject result ? result : default;
 
-        public string DebugName => IsValid() ? operation.debugName : "InvalidHandle";
-
         public TObject WaitForCompletion() => Result;
-
-        // A handler added to a finished load runs at once.
-        public event Action<AsyncOperationHandle<TObject>> Completed
-        {
-            add
-            {
-                if (value != null && IsDone) value(this);
-            }
-            remove { }
-        }
 
         public static implicit operator AsyncOperationHandle(AsyncOperationHandle<TObject> handle) => new AsyncOperationHandle(handle.operation);
 
@@ -88,7 +71,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 
         object IEnumerator.Current => null;
 
-        bool IEnumerator.MoveNext() => IsValid() && !IsDone;
+        bool IEnumerator.MoveNext() => IsValid() && operation.status == AsyncOperationStatus.None;
 
         void IEnumerator.Reset() { }
     }
