@@ -43,7 +43,7 @@ namespace UnityEngine.Networking
         // The connection whose client has authority over this object (null: the server holds it).
         public NetworkConnection clientAuthorityOwner => authorityOwner;
 
-        public NetworkConnection connectionToClient { get; internal set; }
+        [field: NonSerialized] public NetworkConnection connectionToClient { get; internal set; }
 
         // Gives a client authority over the object; on the host, the local client's connection keeps the authority here.
         public bool AssignClientAuthority(NetworkConnection conn)

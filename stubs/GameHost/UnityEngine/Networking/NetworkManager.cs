@@ -1,4 +1,5 @@
 // Stand-in for UnityEngine.Networking's NetworkManager: starts and stops the local host and changes the networked scene through SceneManager.
+using System;
 using UnityEngine.SceneManagement;
 
 namespace UnityEngine.Networking
@@ -20,7 +21,7 @@ namespace UnityEngine.Networking
 
         public string offlineScene = "";
 
-        public NetworkClient client { get; private set; }
+        [field: NonSerialized] public NetworkClient client { get; private set; }
 
         public int networkPort = 7777;
 

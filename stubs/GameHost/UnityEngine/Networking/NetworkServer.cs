@@ -81,7 +81,11 @@ namespace UnityEngine.Networking
         // Gives the object a network id and starts it on the server and the local client.
         public static void Spawn(GameObject obj)
         {
-            if (!active) throw new InvalidOperationException("SpawnObject for " + (obj ? obj.name : "null") + ", NetworkServer is not active. Cannot spawn objects without an active server.");
+            if (!active)
+            {
+                Debug.LogError("SpawnObject for " + (obj ? obj.name : "null") + ", NetworkServer is not active. Cannot spawn objects without an active server.");
+                return;
+            }
             NetworkHost.Spawn(obj);
         }
 
@@ -189,9 +193,12 @@ namespace UnityEngine.Networking
 
         internal static void Spawn(GameObject obj)
         {
-            if (!obj) throw new ArgumentNullException(nameof(obj));
-            var identity = obj.GetComponent<NetworkIdentity>();
-            if (!identity) throw new InvalidOperationException("SpawnObject " + obj.name + " has no NetworkIdentity. Please add a NetworkIdentity to " + obj.name);
+            var identity = obj ? obj.GetComponent<NetworkIdentity>() : null;
+            if (!identity)
+            {
+                Debug.LogError("SpawnObject " + (obj ? obj.name : "null") + " has no NetworkIdentity. Please add a NetworkIdentity to it.");
+                return;
+            }
             if (identity.spawned) return;
             identity.id = new NetworkInstanceId(++nextNetId);
             identity.spawned = true;
