@@ -91,6 +91,13 @@ public partial class AkAudioListener : MonoBehaviour
     public partial class BaseListenerList
     {
         public List<AkAudioListener> ListenerList { get; } = new List<AkAudioListener>();
+
+        public ulong[] GetListenerIds()
+        {
+            var ids = new ulong[ListenerList.Count];
+            for (int i = 0; i < ids.Length; i++) ids[i] = ListenerList[i].GetAkGameObjectID();
+            return ids;
+        }
     }
 
     public static BaseListenerList DefaultListeners { get; } = new BaseListenerList();

@@ -43,5 +43,7 @@ namespace RoR2.CharacterAI
         public ButtonPressType buttonPressType;
         public bool shouldFireEquipment;
         public bool shouldSprint;
+        /// <summary>When not negative, the AI keeps this driver for that many seconds before choosing again.</summary>
+        public float driverUpdateTimerOverride = -1f;
     }
 }

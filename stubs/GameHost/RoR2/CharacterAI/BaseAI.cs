@@ -14,6 +14,8 @@ namespace RoR2.CharacterAI
             public GameObject gameObject;
             public CharacterBody characterBody;
             public HurtBox bestHurtBox;
+            /// <summary>Whether the owner's body sees the target past world geometry.</summary>
+            public bool hasLoS;
 
             public Target(BaseAI owner) { this.owner = owner; }
 
@@ -21,6 +23,9 @@ namespace RoR2.CharacterAI
             {
                 characterBody = gameObject ? gameObject.GetComponent<CharacterBody>() : null;
                 bestHurtBox = characterBody ? characterBody.mainHurtBox : null;
+                CharacterBody eye = owner.master ? owner.master.GetBody() : null;
+                hasLoS = gameObject && eye && !Physics.Linecast(eye.corePosition,
+                    characterBody ? characterBody.corePosition : gameObject.transform.position, LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
             }
 
             public void Reset()
@@ -28,6 +33,7 @@ namespace RoR2.CharacterAI
                 gameObject = null;
                 characterBody = null;
                 bestHurtBox = null;
+                hasLoS = false;
             }
         }
 
@@ -51,6 +57,8 @@ namespace RoR2.CharacterAI
         protected string selectedSkilldriverName;
 
         CharacterMaster master;
+        AISkillDriver currentDriver;
+        float driverTimer;
 
         /// <summary>How far the AI looks for enemies without full vision.</summary>
         const float VisionDistance = 60f;
@@ -140,15 +148,26 @@ namespace RoR2.CharacterAI
             }
         }
 
-        void Drive(CharacterBody body)
+        AISkillDriver ChooseDriver(CharacterBody body)
         {
-            AISkillDriver chosen = null;
             foreach (AISkillDriver driver in skillDrivers)
             {
                 if (!driver || !driver.enabled) continue;
                 Target target = driver.moveTargetType == AISkillDriver.TargetType.CurrentLeader ? leader : currentEnemy;
-                if (GameObjectPassesSkillDriverFilters(target, driver, out float _) && SkillReady(body, driver)) { chosen = driver; break; }
+                if (GameObjectPassesSkillDriverFilters(target, driver, out float _) && SkillReady(body, driver)) return driver;
             }
+            return null;
+        }
+
+        void Drive(CharacterBody body)
+        {
+            driverTimer -= Time.fixedDeltaTime;
+            if (!currentDriver || !currentDriver.enabled || driverTimer <= 0f)
+            {
+                currentDriver = ChooseDriver(body);
+                driverTimer = currentDriver ? currentDriver.driverUpdateTimerOverride : 0f;
+            }
+            AISkillDriver chosen = currentDriver;
             selectedSkilldriverName = chosen ? chosen.customName : null;
             InputBankTest input = body.inputBank;
             input.moveVector = Vector3.zero;

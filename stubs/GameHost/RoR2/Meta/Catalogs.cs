@@ -73,7 +73,6 @@ namespace RoR2
         internal static void Init(IEnumerable<SurvivorDef> defs)
         {
             allSurvivorDefs = defs.Where(d => d).Distinct().OrderBy(d => d.desiredSortPosition).ToArray();
-            for (int i = 0; i < allSurvivorDefs.Length; i++) allSurvivorDefs[i].survivorIndex = i;
         }
     }
 
@@ -128,7 +127,7 @@ namespace RoR2
         internal static void Init(IEnumerable<MusicTrackDef> defs)
         {
             int index = 0;
-            foreach (MusicTrackDef def in defs.Where(d => d).Distinct()) def.catalogIndex = (MusicTrackIndex)index++;
+            foreach (MusicTrackDef def in defs.Where(d => d).Distinct()) def.catalogIndex = index++;
         }
     }
 

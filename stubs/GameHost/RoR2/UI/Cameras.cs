@@ -38,6 +38,10 @@ namespace RoR2
 
         private ICameraStateProvider overrideCam;
 
+        public NetworkUser viewer => localUserViewer != null ? localUserViewer.currentNetworkUser : null;
+
+        public bool hasOverride => overrideCam != null;
+
         /// <summary>Where the camera sits relative to the body it follows.</summary>
         static readonly Vector3 FollowOffset = new Vector3(0f, 2f, -6f);
         const float DefaultFov = 60f;
@@ -108,9 +112,11 @@ namespace RoR2
     /// <summary>The camera of a rig; its render callbacks raise the global camera events.</summary>
     public partial class SceneCamera : MonoBehaviour
     {
-        public static event Action<SceneCamera> onSceneCameraPreCull;
-        public static event Action<SceneCamera> onSceneCameraPreRender;
-        public static event Action<SceneCamera> onSceneCameraPostRender;
+        public delegate void SceneCameraDelegate(SceneCamera sceneCamera);
+
+        public static event SceneCameraDelegate onSceneCameraPreCull;
+        public static event SceneCameraDelegate onSceneCameraPreRender;
+        public static event SceneCameraDelegate onSceneCameraPostRender;
 
         public Camera camera { get; private set; }
         public CameraRigController cameraRigController { get; private set; }

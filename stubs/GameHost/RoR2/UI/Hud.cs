@@ -16,7 +16,7 @@ namespace RoR2.UI
         public CharacterMaster targetMaster;
         internal LocalUser localUser;
 
-        public GameObject targetBodyObject => targetMaster ? targetMaster.GetBodyObject() : null;
+        public GameObject targetBodyObject => targetMaster && targetMaster.GetBody() ? targetMaster.GetBody().gameObject : null;
 
         internal static HUD Create(LocalUser user)
         {

@@ -89,8 +89,24 @@ namespace RoR2
         }
     }
 
+    /// <summary>A chest: bought through its purchase interaction, it opens and drops one item.</summary>
     public partial class ChestBehavior : MonoBehaviour
     {
+        public bool isChestOpened { get; private set; }
+
+        void Awake()
+        {
+            var purchase = GetComponent<PurchaseInteraction>();
+            if (purchase) purchase.onPurchase.AddListener(_ => Open());
+        }
+
+        void Open()
+        {
+            if (isChestOpened || !NetworkServer.active) return;
+            isChestOpened = true;
+            PickupIndex pickup = PickupCatalog.RandomItemPickup(RoR2Application.rng);
+            if (pickup != PickupIndex.none) PickupDropletController.CreatePickupDroplet(pickup, transform.position + Vector3.up * 1.5f, Vector3.up * 15f + transform.forward * 3f, this);
+        }
     }
 
     /// <summary>An altar that, once bought, makes the teleporter open a portal of its kind.</summary>
@@ -217,17 +233,19 @@ namespace RoR2
         PickupIndex pickupIndex;
         Vector3 velocity;
         float age;
+        ChestBehavior chest;
 
         /// <summary>After this long in the air a droplet lands where it is.</summary>
         const float MaxFlightTime = 3f;
 
-        internal static void CreatePickupDroplet(PickupIndex pickupIndex, Vector3 position, Vector3 velocity)
+        internal static void CreatePickupDroplet(PickupIndex pickupIndex, Vector3 position, Vector3 velocity, ChestBehavior chest = null)
         {
             var go = new GameObject("PickupDroplet");
             go.transform.position = position;
             var droplet = go.AddComponent<PickupDropletController>();
             droplet.pickupIndex = pickupIndex;
             droplet.velocity = velocity;
+            droplet.chest = chest;
         }
 
         void FixedUpdate()
@@ -245,7 +263,7 @@ namespace RoR2
             }
             else transform.position = from + step;
             if (!landed) return;
-            if (NetworkServer.active) GenericPickupController.Create(pickupIndex, transform.position);
+            if (NetworkServer.active) GenericPickupController.Create(pickupIndex, transform.position).chestGeneratedFrom = chest;
             Destroy(gameObject);
         }
     }
@@ -256,6 +274,7 @@ namespace RoR2
         public static event Action<CharacterBody, UniquePickup> onPickupConsumed;
 
         public PickupIndex pickupIndex;
+        public ChestBehavior chestGeneratedFrom;
 
         /// <summary>How close a body's core must come to take the pickup.</summary>
         const float PickupRadius = 2f;

@@ -42,6 +42,8 @@ namespace RoR2
                 if (body.characterMotor.Motor) body.characterMotor.Motor.SetPosition(args.targetPosition, true);
             }
             body.transform.position = args.targetPosition;
+            var network = body.GetComponent<Networking.CharacterNetworkTransform>();
+            if (network) network.OnTeleported();
             NotifyHandlers(body.gameObject, old, args.targetPosition);
             if (args.resetStateMachines)
                 foreach (EntityStateMachine machine in body.GetComponents<EntityStateMachine>()) machine.SetNextStateToMain();
@@ -141,8 +143,8 @@ namespace RoR2
                 destination = explicitDestination.position;
                 if (!useExactExplicitPositionAndRotation && destinationIdealRadius > 0f)
                 {
-                    float angle = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
-                    destination += new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * UnityEngine.Random.Range(0f, destinationIdealRadius);
+                    float angle = RoR2Application.rng.nextNormalizedFloat * Mathf.PI * 2f;
+                    destination += new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * RoR2Application.rng.nextNormalizedFloat * destinationIdealRadius;
                 }
             }
             else if (SceneInfo.instance && SceneInfo.instance.groundNodes)

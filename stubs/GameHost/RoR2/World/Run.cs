@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using RoR2.Networking;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
 
 namespace RoR2
