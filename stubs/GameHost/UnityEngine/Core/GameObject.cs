@@ -18,17 +18,18 @@ namespace UnityEngine
 
         public GameObject() : this("New Game Object") { }
 
-        public GameObject(string name) : this(name, typeof(Transform)) { }
+        public GameObject(string name) : this(typeof(Transform), name, true) { }
 
         public GameObject(string name, params Type[] components)
-            : this(name, components != null && components.Contains(typeof(RectTransform)) ? typeof(RectTransform) : typeof(Transform))
+            : this(components != null && components.Contains(typeof(RectTransform)) ? typeof(RectTransform) : typeof(Transform), name, true)
         {
             if (components == null) return;
             foreach (var type in components)
                 if (type != typeof(Transform) && type != typeof(RectTransform)) AddComponent(type);
         }
 
-        internal GameObject(string name, Type transformType, bool inActiveScene = true)
+        // The transform type comes first so that no call meant for (name, components) can land here.
+        internal GameObject(Type transformType, string name, bool inActiveScene)
         {
             this.name = name;
             transformComponent = (Transform)Activator.CreateInstance(transformType, true);
@@ -40,7 +41,7 @@ namespace UnityEngine
         // A new inactive prefab-like GameObject outside every scene (what a game asset load hands out).
         internal static GameObject NewPrefab(string name)
         {
-            var go = new GameObject(name, typeof(Transform), false);
+            var go = new GameObject(typeof(Transform), name, false);
             go.activeSelfFlag = false;
             return go;
         }
@@ -101,12 +102,6 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => (Component)ComponentSearch.First(this, type);
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>() => ComponentSearch.All<T>(this).ToArray();
 
         public void GetComponents<T>(List<T> results)
@@ -144,10 +139,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive) => ComponentSearch.InParent<T>(this, includeInactive).FirstOrDefault();
 
         public Component GetComponentInParent(Type type) => (Component)ComponentSearch.InParent(this, type, false).FirstOrDefault();
-
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-
-        public T[] GetComponentsInParent<T>(bool includeInactive) => ComponentSearch.InParent<T>(this, includeInactive).ToArray();
 
         // The first active GameObject in a loaded scene with this name, or, for a path "a/b", the child b of a root a.
         public static GameObject Find(string name)
