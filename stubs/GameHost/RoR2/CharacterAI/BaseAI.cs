@@ -25,7 +25,7 @@ namespace RoR2.CharacterAI
                 bestHurtBox = characterBody ? characterBody.mainHurtBox : null;
                 CharacterBody eye = owner.master ? owner.master.GetBody() : null;
                 hasLoS = gameObject && eye && !Physics.Linecast(eye.corePosition,
-                    characterBody ? characterBody.corePosition : gameObject.transform.position, LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
+                    characterBody ? characterBody.corePosition : gameObject.transform.position, LayerIndex.world.mask.value, QueryTriggerInteraction.Ignore);
             }
 
             public void Reset()
@@ -126,7 +126,7 @@ namespace RoR2.CharacterAI
             if (separationSqrMagnitude < skillDriver.minDistance * skillDriver.minDistance ||
                 separationSqrMagnitude > skillDriver.maxDistance * skillDriver.maxDistance) return false;
             if (skillDriver.selectionRequiresTargetLoS &&
-                Physics.Linecast(body.corePosition, position, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) return false;
+                Physics.Linecast(body.corePosition, position, LayerIndex.world.mask.value, QueryTriggerInteraction.Ignore)) return false;
             return true;
         }
 

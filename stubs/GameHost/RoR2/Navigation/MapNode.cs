@@ -27,7 +27,7 @@ namespace RoR2.Navigation
 
         public bool TestNoCeiling()
         {
-            return !Physics.Raycast(transform.position, Vector3.up, out RaycastHit _, CeilingTestDistance, LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
+            return !Physics.Raycast(transform.position, Vector3.up, out RaycastHit _, CeilingTestDistance, LayerIndex.world.mask.value, QueryTriggerInteraction.Ignore);
         }
 
         /// <summary>A character controller sized to a hull, used to test whether a hull fits and can walk between points.</summary>
@@ -57,7 +57,7 @@ namespace RoR2.Navigation
             public Vector3 GetGroundPosition(Vector3 footPosition)
             {
                 Vector3 origin = footPosition + Vector3.up * testCharacterController.height * 0.5f;
-                if (Physics.Raycast(origin, Vector3.down, out RaycastHit hit, testCharacterController.height * 2f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                if (Physics.Raycast(origin, Vector3.down, out RaycastHit hit, testCharacterController.height * 2f, LayerIndex.world.mask.value, QueryTriggerInteraction.Ignore))
                     return hit.point;
                 return footPosition;
             }
@@ -67,7 +67,7 @@ namespace RoR2.Navigation
             {
                 float radius = testCharacterController.radius;
                 Vector3 half = Vector3.up * Mathf.Max(0f, testCharacterController.height * 0.5f - radius);
-                return !Physics.CheckCapsule(centerOfCapsule - half, centerOfCapsule + half, radius, LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
+                return !Physics.CheckCapsule(centerOfCapsule - half, centerOfCapsule + half, radius, LayerIndex.world.mask.value, QueryTriggerInteraction.Ignore);
             }
 
             /// <summary>
@@ -134,7 +134,7 @@ namespace RoR2.Navigation
                 for (int b = 0; b < nodes.Length; b++)
                 {
                     Vector3 to = nodes[b].transform.position;
-                    bool seen = a == b || !Physics.Linecast(from, to, LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
+                    bool seen = a == b || !Physics.Linecast(from, to, LayerIndex.world.mask.value, QueryTriggerInteraction.Ignore);
                     sight[a][b] = seen;
                     float distance = Vector3.Distance(from, to);
                     if (a == b || !seen || distance > range) continue;

@@ -256,7 +256,7 @@ namespace RoR2
             Vector3 from = transform.position;
             Vector3 step = velocity * dt;
             bool landed = age >= MaxFlightTime;
-            if (velocity.y < 0f && Physics.Raycast(from, step.normalized, out RaycastHit hit, step.magnitude, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+            if (velocity.y < 0f && Physics.Raycast(from, step.normalized, out RaycastHit hit, step.magnitude, LayerIndex.world.mask.value, QueryTriggerInteraction.Ignore))
             {
                 transform.position = hit.point;
                 landed = true;
