@@ -35,12 +35,42 @@ namespace RoR2
             onCharacterDeathGlobal?.Invoke(damageReport);
         }
 
-        /// <summary>On-hit effects of the attacker's items against an enemy victim.</summary>
+        /// <summary>Each BleedOnHit stack gives this chance (in percent) to bleed, so ten stacks always do.</summary>
+        const float BleedChancePerStack = 10f;
+        const float BleedDuration = 3f;
+        /// <summary>Health a critical hit restores per HealOnCrit stack.</summary>
+        const float HealPerCritStack = 8f;
+
+        /// <summary>
+        /// On-hit effects of the attacker's items against an enemy victim, scaled by the hit's proc
+        /// coefficient: BleedOnHit may make the victim bleed; HealOnCrit heals the attacker on a
+        /// critical hit.
+        /// </summary>
         public void OnHitEnemy(DamageInfo damageInfo, GameObject victim)
         {
+            if (damageInfo == null || damageInfo.procCoefficient <= 0f || !damageInfo.attacker || !victim) return;
+            CharacterBody attacker = damageInfo.attacker.GetComponent<CharacterBody>();
+            Inventory inventory = attacker ? attacker.inventory : null;
+            if (!inventory) return;
+            int bleed = inventory.GetItemCount(RoR2Content.Items.BleedOnHit);
+            if (bleed > 0 && Util.CheckRoll(BleedChancePerStack * bleed * damageInfo.procCoefficient, attacker.master))
+            {
+                var dot = new InflictDotInfo
+                {
+                    victimObject = victim,
+                    attackerObject = damageInfo.attacker,
+                    dotIndex = DotController.DotIndex.Bleed,
+                    duration = BleedDuration * damageInfo.procCoefficient,
+                    damageMultiplier = 1f
+                };
+                DotController.InflictDot(ref dot);
+            }
+            int healOnCrit = inventory.GetItemCount(RoR2Content.Items.HealOnCrit);
+            if (healOnCrit > 0 && damageInfo.crit && attacker.healthComponent)
+                attacker.healthComponent.Heal(HealPerCritStack * healOnCrit * damageInfo.procCoefficient, damageInfo.procChainMask);
         }
 
-        /// <summary>On-hit effects that apply to anything hit.</summary>
+        /// <summary>On-hit effects that apply to anything hit; none of the catalogued items has one.</summary>
         public void OnHitAll(DamageInfo damageInfo, GameObject hitObject)
         {
         }
