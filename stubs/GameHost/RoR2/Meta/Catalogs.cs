@@ -89,6 +89,7 @@ namespace RoR2
         {
             sceneDefs = defs.Where(d => d).Distinct().ToArray();
             for (int i = 0; i < sceneDefs.Length; i++) sceneDefs[i].sceneDefIndex = i;
+            mostRecentSceneDef = null;
         }
 
         public static SceneDef GetSceneDefFromSceneName(string sceneName)

@@ -25,11 +25,13 @@ namespace RoR2
         /// Starts the game once the plug-ins are loaded (called by the runner): builds every catalog
         /// from the registered content, finds the achievements, creates the application, network
         /// manager and sound bank loader, signs in one local user, opens the title scene and
-        /// raises onLoad. A second call does nothing.
+        /// raises onLoad. A second call does nothing while the application object lives (after
+        /// HostLoop.Reset the game can be loaded again).
         /// </summary>
         public static void LoadGame()
         {
-            if (loadFinished || isLoading) return;
+            if (isLoading || instance) return;
+            loadFinished = false;
             isLoading = true;
             var root = new GameObject("Application");
             DontDestroyOnLoad(root);
