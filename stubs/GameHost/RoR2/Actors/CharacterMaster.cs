@@ -58,6 +58,11 @@ namespace RoR2
             return bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
         }
 
+        public GameObject GetBodyObject()
+        {
+            return bodyInstanceObject ? bodyInstanceObject : null;
+        }
+
         /// <summary>Makes a body from bodyPrefab at the given place, on this master's team, with its loadout's skills and skin.</summary>
         internal CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {

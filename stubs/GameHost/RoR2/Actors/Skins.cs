@@ -107,6 +107,12 @@ namespace RoR2
             return path.Length == 0 ? root : root.Find(path);
         }
 
+        /// <summary>The skin's parameters: from an asset address in the game (none here), else its own.</summary>
+        public (string address, SkinDefParams parameters) GetSkinParams()
+        {
+            return (null, skinDefParams);
+        }
+
         internal void Apply(GameObject modelObject)
         {
             if (!modelObject)
@@ -161,6 +167,9 @@ namespace RoR2
 
         public SkinDef[] skins = Array.Empty<SkinDef>();
 
+        /// <summary>Raised with the skin's index after a skin was applied.</summary>
+        public event Action<int> onSkinApplied;
+
         [field: NonSerialized]
         public int currentSkinIndex { get; private set; } = -1;
 
@@ -178,6 +187,7 @@ namespace RoR2
                 return;
             currentSkinIndex = skinIndex;
             skins[skinIndex].Apply(gameObject);
+            onSkinApplied?.Invoke(skinIndex);
         }
 
         public IEnumerator ApplySkinAsync(int skinIndex, SkinApplicationMode mode)
