@@ -96,6 +96,12 @@ namespace RoR2
             lastPosition = transform.position;
         }
 
+        void Start()
+        {
+            if (!Motor)
+                SetupCharacterMotor(GetComponent<KinematicCharacterMotor>());
+        }
+
         public WalkSpeedPenaltyModifier AddWalkSpeedPenalty(float penalty)
         {
             WalkSpeedPenaltyModifier modifier = new WalkSpeedPenaltyModifier { penalty = penalty };
