@@ -19,32 +19,58 @@ namespace EntityStates
         Death
     }
 
-    /// <summary>A state type kept as a value, so a machine or a skill can make a fresh state of it.</summary>
+    /// <summary>A state type kept as a value (its type and the type's name), so a machine or a skill can make a fresh state of it.</summary>
     [Serializable]
     public partial struct SerializableEntityStateType
     {
         public string typeName;
 
+        [NonSerialized]
+        Type type;
+
         public SerializableEntityStateType(Type stateType)
         {
-            typeName = stateType == null ? null : stateType.AssemblyQualifiedName;
+            typeName = null;
+            type = null;
+            this.stateType = stateType;
         }
 
         public SerializableEntityStateType(string typeName)
         {
             this.typeName = typeName;
+            type = null;
         }
 
+        /// <summary>The state type: the one given, else the one the name finds among the loaded assemblies (null for none, or for a type that is no EntityState).</summary>
         public Type stateType
         {
             get
             {
-                if (string.IsNullOrEmpty(typeName))
-                    return null;
-                Type type = Type.GetType(typeName);
-                return type != null && typeof(EntityState).IsAssignableFrom(type) ? type : null;
+                Type found = type ?? Resolve(typeName);
+                return found != null && typeof(EntityState).IsAssignableFrom(found) ? found : null;
             }
-            set { typeName = value == null ? null : value.AssemblyQualifiedName; }
+            set
+            {
+                type = value;
+                typeName = value == null ? null : value.AssemblyQualifiedName;
+            }
+        }
+
+        static Type Resolve(string name)
+        {
+            if (string.IsNullOrEmpty(name))
+                return null;
+            Type found = Type.GetType(name, false);
+            if (found != null)
+                return found;
+            string fullName = name.Split(',')[0].Trim();
+            foreach (System.Reflection.Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                found = assembly.GetType(fullName, false);
+                if (found != null)
+                    return found;
+            }
+            return null;
         }
     }
 
