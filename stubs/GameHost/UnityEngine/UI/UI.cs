@@ -4,13 +4,17 @@ namespace UnityEngine.UI
     // What UI elements that show something share.
     public abstract partial class Graphic : MonoBehaviour
     {
-        public virtual Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
+        public Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
         public bool raycastTarget { get; set; } = true;
     }
 
     public partial class Image : Graphic { }
 
-    public partial class Button : MonoBehaviour { }
+    public partial class Button : MonoBehaviour
+    {
+        // What a click runs; nothing clicks here but the code that invokes it.
+        public UnityEngine.Events.UnityEvent onClick { get; } = new UnityEngine.Events.UnityEvent();
+    }
 }
 
 namespace UnityEngine
