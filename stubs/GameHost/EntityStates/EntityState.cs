@@ -144,6 +144,11 @@ namespace EntityStates
             UnityEngine.Object.Destroy(obj);
         }
 
+        protected static void Destroy(UnityEngine.Object obj, float t)
+        {
+            UnityEngine.Object.Destroy(obj, t);
+        }
+
         T Get<T>()
         {
             return outer ? outer.GetComponent<T>() : default;

@@ -106,11 +106,11 @@ namespace RoR2.Projectile
             FireProjectileImmediateServer(fireProjectileInfo);
         }
 
-        /// <summary>Spawns the projectile now; on this one host the client's prediction and fast-forward have nothing to do.</summary>
-        public void FireProjectileImmediateServer(FireProjectileInfo fireProjectileInfo, NetworkConnection clientAuthorityOwner = null, ushort predictionId = 0, double fastForwardTime = 0.0)
+        /// <summary>Spawns the projectile now and gives it back; on this one host the client's prediction and fast-forward have nothing to do.</summary>
+        public GameObject FireProjectileImmediateServer(FireProjectileInfo fireProjectileInfo, NetworkConnection clientAuthorityOwner = null, ushort predictionId = 0, double fastForwardTime = 0.0)
         {
             if (!fireProjectileInfo.projectilePrefab)
-                return;
+                return null;
             GameObject instance = Instantiate(fireProjectileInfo.projectilePrefab, fireProjectileInfo.position, fireProjectileInfo.rotation);
             ProjectileController controller = instance.GetComponent<ProjectileController>();
             if (controller)
@@ -138,6 +138,7 @@ namespace RoR2.Projectile
             ProjectileTargetComponent targetComponent = instance.GetComponent<ProjectileTargetComponent>();
             if (targetComponent && fireProjectileInfo.target)
                 targetComponent.target = fireProjectileInfo.target.transform;
+            return instance;
         }
     }
 
