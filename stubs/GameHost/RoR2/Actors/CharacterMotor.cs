@@ -1,4 +1,4 @@
-// Stand-in for the game's CharacterMotor, CharacterDirection and InputBankTest: walking, gravity and landing of a body,
+// Stand-in for the game's CharacterMotor, RigidbodyMotor, CharacterDirection and InputBankTest: walking, gravity and landing of a body,
 // its facing, and the input it is given (by a player, an AI or a plug-in).
 using System;
 using System.Collections.Generic;
@@ -197,6 +197,12 @@ namespace RoR2
             MovementHitInfo info = new MovementHitInfo { velocity = velocity, hitCollider = hitCollider, hitNormal = hitNormal, hitPoint = hitPoint };
             onMovementHit?.Invoke(ref info);
         }
+    }
+
+    /// <summary>The motor of a body moved through its rigidbody (such as a flyer); nothing is simulated here, it keeps the body's mass.</summary>
+    public partial class RigidbodyMotor : MonoBehaviour
+    {
+        public float mass = 100f;
     }
 
     /// <summary>Turns a body to face where it is told, about its up axis.</summary>
