@@ -179,6 +179,7 @@ namespace RoR2
                 damageColorIndex = bulletAttack.damageColorIndex,
                 inflictedHurtbox = hurtBox
             };
+            R2API.DamageAPI.CopyModdedDamageTypes(bulletAttack, damageInfo);
             AttackRules.Deal(damageInfo, victim);
             return true;
         }
@@ -249,6 +250,7 @@ namespace RoR2
                     damageColorIndex = damageColorIndex,
                     inflictedHurtbox = pair.Value.hurtBox
                 };
+                R2API.DamageAPI.CopyModdedDamageTypes(this, damageInfo);
                 AttackRules.Deal(damageInfo, pair.Key);
                 if (impactEffect != EffectIndex.Invalid)
                     EffectManager.SpawnEffect(impactEffect, new EffectData { origin = at }, true);
@@ -341,6 +343,7 @@ namespace RoR2
                     damageColorIndex = damageColorIndex,
                     inflictedHurtbox = pair.Value.hurtBox
                 };
+                R2API.DamageAPI.CopyModdedDamageTypes(this, damageInfo);
                 AttackRules.Deal(damageInfo, pair.Key);
                 if (hitEffectPrefab)
                     EffectManager.SimpleEffect(hitEffectPrefab, at, Quaternion.identity, true);

@@ -1,0 +1,12 @@
+// Stand-in (part D's side of R2API's DamageAPI): an attack hands the modded damage types it carries on to the DamageInfo of each hit.
+namespace R2API
+{
+    public static partial class DamageAPI
+    {
+        internal static void CopyModdedDamageTypes(object from, object to)
+        {
+            if (carried.TryGetValue(from, out var types))
+                carried.GetOrCreateValue(to).UnionWith(types);
+        }
+    }
+}
