@@ -16,7 +16,7 @@ namespace RoR2.UI
         public CharacterMaster targetMaster;
         internal LocalUser localUser;
 
-        public GameObject targetBodyObject => targetMaster && targetMaster.GetBody() ? targetMaster.GetBody().gameObject : null;
+        public GameObject targetBodyObject => targetMaster ? targetMaster.GetBodyObject() : null;
 
         internal static HUD Create(LocalUser user)
         {
