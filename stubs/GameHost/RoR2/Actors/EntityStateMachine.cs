@@ -1,6 +1,5 @@
 // Stand-in for the game's entity state machines: runs one EntityState at a time with interrupt priorities; the network, death and hurt helpers around it.
 using System;
-using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using EntityStates;
 using UnityEngine;
@@ -131,11 +130,6 @@ namespace RoR2
     {
         [SerializeField]
         EntityStateMachine[] stateMachines = Array.Empty<EntityStateMachine>();
-
-        public int GetNetworkChannel()
-        {
-            return 0;
-        }
     }
 
     /// <summary>On death, puts the death state on its machine and idles the others.</summary>
