@@ -19,7 +19,10 @@ namespace UnityEngine.AddressableAssets
             return new AsyncOperationHandle<TObject>(operation);
         }
 
-        public static void Release<TObject>(AsyncOperationHandle<TObject> handle)
+        public static void Release<TObject>(AsyncOperationHandle<TObject> handle) => Release((AsyncOperationHandle)handle);
+
+        // The handle stops being valid; the blank asset stays for other handles to the same key.
+        public static void Release(AsyncOperationHandle handle)
         {
             if (!handle.IsValid()) throw new InvalidOperationException("Attempting to use an invalid operation handle");
             handle.operation.released = true;
