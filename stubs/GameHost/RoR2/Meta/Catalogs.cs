@@ -73,7 +73,6 @@ namespace RoR2
         internal static void Init(IEnumerable<SurvivorDef> defs)
         {
             allSurvivorDefs = defs.Where(d => d).Distinct().OrderBy(d => d.desiredSortPosition).ToArray();
-            for (int i = 0; i < allSurvivorDefs.Length; i++) allSurvivorDefs[i].survivorIndex = i;
         }
     }
 
@@ -90,6 +89,7 @@ namespace RoR2
         {
             sceneDefs = defs.Where(d => d).Distinct().ToArray();
             for (int i = 0; i < sceneDefs.Length; i++) sceneDefs[i].sceneDefIndex = i;
+            mostRecentSceneDef = null;
         }
 
         public static SceneDef GetSceneDefFromSceneName(string sceneName)
@@ -128,7 +128,7 @@ namespace RoR2
         internal static void Init(IEnumerable<MusicTrackDef> defs)
         {
             int index = 0;
-            foreach (MusicTrackDef def in defs.Where(d => d).Distinct()) def.catalogIndex = (MusicTrackIndex)index++;
+            foreach (MusicTrackDef def in defs.Where(d => d).Distinct()) def.catalogIndex = index++;
         }
     }
 

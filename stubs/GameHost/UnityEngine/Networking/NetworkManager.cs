@@ -1,4 +1,5 @@
 // Stand-in for UnityEngine.Networking's NetworkManager: starts and stops the local host and changes the networked scene through SceneManager.
+using System;
 using UnityEngine.SceneManagement;
 
 namespace UnityEngine.Networking
@@ -10,8 +11,6 @@ namespace UnityEngine.Networking
 
     public partial class NetworkManager : MonoBehaviour
     {
-        public static NetworkManager singleton;
-
         // The scene the server last switched to.
         public static string networkSceneName { get; internal set; } = "";
 
@@ -22,16 +21,11 @@ namespace UnityEngine.Networking
 
         public string offlineScene = "";
 
-        public NetworkClient client { get; private set; }
+        [field: NonSerialized] public NetworkClient client { get; private set; }
 
         public int networkPort = 7777;
 
         public ConnectionConfig connectionConfig { get; } = new ConnectionConfig();
-
-        internal override void OnAwake()
-        {
-            if (!singleton) singleton = this;
-        }
 
         // Starts the one local host: server and client at once.
         public NetworkClient StartHost()
@@ -59,7 +53,6 @@ namespace UnityEngine.Networking
 
         internal static void Reset()
         {
-            singleton = null;
             networkSceneName = "";
             loadingSceneAsync = null;
         }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's Rigidbody: keeps a body's mass and velocities and applies forces to them; no simulation moves it (a set position moves the transform).
+// Stand-in for UnityEngine's Rigidbody and Joint: a body keeps its mass and velocities and takes forces; no simulation moves it (a set position moves the transform).
 namespace UnityEngine
 {
     public partial class Rigidbody : Component
@@ -21,17 +21,16 @@ namespace UnityEngine
             set => transform.position = value;
         }
 
-        public Quaternion rotation
-        {
-            get => transform.rotation;
-            set => transform.rotation = value;
-        }
-
         // Changes the velocity as one fixed step of the acceleration would (a kinematic body takes none).
         public void AddForce(Vector3 force, ForceMode mode)
         {
             if (isKinematic) return;
             if (mode == ForceMode.Acceleration) velocity += force * Time.fixedDeltaTime;
         }
+    }
+
+    // A joint between bodies; nothing is simulated, so it only marks the link.
+    public partial class Joint : Component
+    {
     }
 }
