@@ -17,6 +17,7 @@ namespace BepInEx.Configuration
 
     public sealed partial class ConfigEntry<T> : IConfigEntry
     {
+        readonly T defaultValue;
         T value;
 
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
@@ -24,7 +25,7 @@ namespace BepInEx.Configuration
             ConfigFile = configFile;
             Definition = definition;
             Description = description;
-            DefaultValue = defaultValue;
+            this.defaultValue = defaultValue;
             value = Clamp(defaultValue);
         }
 
@@ -33,8 +34,6 @@ namespace BepInEx.Configuration
         public ConfigDefinition Definition { get; }
 
         public ConfigDescription Description { get; }
-
-        public T DefaultValue { get; }
 
         public T Value
         {
@@ -54,7 +53,7 @@ namespace BepInEx.Configuration
 
         string IConfigEntry.Text => ConfigValues.ToText(value);
 
-        string IConfigEntry.DefaultText => ConfigValues.ToText(DefaultValue);
+        string IConfigEntry.DefaultText => ConfigValues.ToText(defaultValue);
 
         // A value that can't be read leaves the setting as it was.
         void IConfigEntry.Load(string text)

@@ -144,7 +144,7 @@ namespace BepInEx.Configuration
             AcceptableValues = acceptableValues;
         }
 
-        public string Description { get; }
+        internal string Description { get; }
 
         public AcceptableValueBase AcceptableValues { get; }
     }
