@@ -97,5 +97,8 @@ namespace UnityEngine.Networking
 
         public virtual float GetNetworkSendInterval() => 0.1f;
 
+        // The channel the behaviour's state goes on: the default reliable one (0).
+        public virtual int GetNetworkChannel() => 0;
+
     }
 }
