@@ -32,7 +32,7 @@ namespace UnityEngine.Networking
     {
         // The other end of a local host connection: the client's end for the server's, and back.
         internal NetworkConnection peer;
-        // Where messages sent to this end go: the server's handlers or the local client's.
+        // Where messages that arrive at this end go: the server's handlers for the server's end (nothing registers client handlers).
         internal Dictionary<short, NetworkMessageDelegate> receiverHandlers;
 
         // -1 for the local host's connections, as for the engine's local connections.
@@ -104,7 +104,6 @@ namespace UnityEngine.Networking
     public partial class NetworkClient
     {
         internal static NetworkClient local;
-        internal readonly Dictionary<short, NetworkMessageDelegate> handlerTable = new Dictionary<short, NetworkMessageDelegate>();
 
         public static bool active { get; internal set; }
 
@@ -165,9 +164,8 @@ namespace UnityEngine.Networking
             var client = new NetworkClient { connection = clientEnd };
             serverEnd.peer = clientEnd;
             clientEnd.peer = serverEnd;
-            // The server's end receives what the client sends; the client's end what the server sends.
-            serverEnd.receiverHandlers = NetworkServerHandlers();
-            clientEnd.receiverHandlers = client.handlerTable;
+            // The server's end receives what the client sends.
+            serverEnd.receiverHandlers = NetworkServer.handlers;
             NetworkServer.ConnectionList.Clear();
             NetworkServer.ConnectionList.Add(serverEnd);
             NetworkClient.local = client;
@@ -176,8 +174,6 @@ namespace UnityEngine.Networking
             SpawnSceneObjects();
             return client;
         }
-
-        static Dictionary<short, NetworkMessageDelegate> NetworkServerHandlers() => NetworkServer.handlers;
 
         internal static void Stop()
         {
