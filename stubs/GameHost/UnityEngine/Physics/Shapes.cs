@@ -237,34 +237,137 @@ namespace UnityEngine
         internal override bool OverlapsBox(Vector3 c, Quaternion rot, Vector3 h) => Geometry.ObbOverlapsObb(center, rotation, half, c, rot, h);
     }
 
-    // A mesh collider's triangles in world space; only front faces stop a ray, as with Unity's default.
+    // A mesh collider's triangles in world space, in a bounding-volume tree; only front faces stop a ray, as with Unity's default.
     internal sealed class MeshShape : PhysicsShape
     {
+        const int LeafSize = 4;
         readonly Vector3[] vertices;
         readonly int[] triangles;
         readonly Bounds bounds;
+        // The tree: a node is a leaf over order[start .. start + count) when count > 0, else its children are node + 1 and right.
+        readonly int[] order;
+        readonly List<Vector3> nodeMin = new List<Vector3>(), nodeMax = new List<Vector3>();
+        readonly List<int> nodeStart = new List<int>(), nodeCount = new List<int>(), nodeRight = new List<int>();
 
         internal MeshShape(Vector3[] worldVertices, int[] triangles)
         {
             vertices = worldVertices;
             this.triangles = triangles;
-            if (vertices.Length == 0)
+            order = new int[triangles.Length / 3];
+            for (int i = 0; i < order.Length; i++) order[i] = i;
+            if (order.Length == 0)
             {
                 bounds = new Bounds(Vector3.zero, Vector3.zero);
                 return;
             }
-            Vector3 min = vertices[0], max = vertices[0];
-            foreach (var v in vertices)
+            var centroids = new Vector3[order.Length];
+            for (int i = 0; i < order.Length; i++)
             {
-                min = Geometry.Min(min, v);
-                max = Geometry.Max(max, v);
+                Triangle(i, out var a, out var b, out var c);
+                centroids[i] = (a + b + c) / 3f;
             }
-            bounds = new Bounds((min + max) * 0.5f, max - min);
+            Build(0, order.Length, centroids);
+            bounds = new Bounds((nodeMin[0] + nodeMax[0]) * 0.5f, nodeMax[0] - nodeMin[0]);
+        }
+
+        int Build(int start, int count, Vector3[] centroids)
+        {
+            int node = nodeMin.Count;
+            Vector3 min = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue), max = -min;
+            Vector3 cmin = min, cmax = max;
+            for (int i = start; i < start + count; i++)
+            {
+                Triangle(order[i], out var a, out var b, out var c);
+                min = Geometry.Min(min, Geometry.Min(a, Geometry.Min(b, c)));
+                max = Geometry.Max(max, Geometry.Max(a, Geometry.Max(b, c)));
+                cmin = Geometry.Min(cmin, centroids[order[i]]);
+                cmax = Geometry.Max(cmax, centroids[order[i]]);
+            }
+            nodeMin.Add(min);
+            nodeMax.Add(max);
+            nodeStart.Add(start);
+            nodeCount.Add(count);
+            nodeRight.Add(-1);
+            if (count <= LeafSize) return node;
+            // Split at the median along the axis where the centroids spread most.
+            var spread = cmax - cmin;
+            int axis = spread.x >= spread.y && spread.x >= spread.z ? 0 : spread.y >= spread.z ? 1 : 2;
+            var keys = new float[count];
+            var items = new int[count];
+            for (int i = 0; i < count; i++)
+            {
+                items[i] = order[start + i];
+                var c = centroids[items[i]];
+                keys[i] = axis == 0 ? c.x : axis == 1 ? c.y : c.z;
+            }
+            Array.Sort(keys, items);
+            Array.Copy(items, 0, order, start, count);
+            int half = count / 2;
+            nodeCount[node] = 0;
+            Build(start, half, centroids);
+            nodeRight[node] = Build(start + half, count - half, centroids);
+            return node;
+        }
+
+        // Calls visit for each triangle in the leaves whose box passes the test; visit returns false to stop.
+        void Visit(Func<Vector3, Vector3, bool> boxTest, Func<int, bool> visit)
+        {
+            if (order.Length == 0) return;
+            var stack = new Stack<int>();
+            stack.Push(0);
+            while (stack.Count > 0)
+            {
+                int node = stack.Pop();
+                if (!boxTest(nodeMin[node], nodeMax[node])) continue;
+                if (nodeCount[node] > 0)
+                {
+                    for (int i = nodeStart[node]; i < nodeStart[node] + nodeCount[node]; i++)
+                        if (!visit(order[i])) return;
+                }
+                else
+                {
+                    stack.Push(nodeRight[node]);
+                    stack.Push(node + 1);
+                }
+            }
+        }
+
+        // Whether the ray's stretch from 0 to tmax passes through the box grown by pad.
+        static bool RayTouchesBox(Vector3 o, Vector3 d, float tmax, Vector3 min, Vector3 max, float pad)
+        {
+            float t0 = 0f, t1 = tmax;
+            for (int axis = 0; axis < 3; axis++)
+            {
+                float oi = axis == 0 ? o.x : axis == 1 ? o.y : o.z;
+                float di = axis == 0 ? d.x : axis == 1 ? d.y : d.z;
+                float lo = (axis == 0 ? min.x : axis == 1 ? min.y : min.z) - pad;
+                float hi = (axis == 0 ? max.x : axis == 1 ? max.y : max.z) + pad;
+                if (Math.Abs(di) < 1e-12f)
+                {
+                    if (oi < lo || oi > hi) return false;
+                    continue;
+                }
+                float a = (lo - oi) / di, b = (hi - oi) / di;
+                if (a > b) (a, b) = (b, a);
+                t0 = Math.Max(t0, a);
+                t1 = Math.Min(t1, b);
+                if (t0 > t1) return false;
+            }
+            return true;
+        }
+
+        static bool BoxesTouch(Vector3 min, Vector3 max, Vector3 lo, Vector3 hi)
+            => lo.x <= max.x && hi.x >= min.x && lo.y <= max.y && hi.y >= min.y && lo.z <= max.z && hi.z >= min.z;
+
+        static float BoxDistanceSq(Vector3 p, Vector3 min, Vector3 max)
+        {
+            float dx = Math.Max(Math.Max(min.x - p.x, 0f), p.x - max.x);
+            float dy = Math.Max(Math.Max(min.y - p.y, 0f), p.y - max.y);
+            float dz = Math.Max(Math.Max(min.z - p.z, 0f), p.z - max.z);
+            return dx * dx + dy * dy + dz * dz;
         }
 
         internal override Bounds WorldBounds => bounds;
-
-        int TriangleCount => triangles.Length / 3;
 
         void Triangle(int i, out Vector3 a, out Vector3 b, out Vector3 c)
         {
@@ -273,68 +376,69 @@ namespace UnityEngine
             c = vertices[triangles[i * 3 + 2]];
         }
 
-        static bool SegmentMayTouchTriangle(Vector3 lo, Vector3 hi, Vector3 a, Vector3 b, Vector3 c)
-        {
-            var tmin = Geometry.Min(a, Geometry.Min(b, c));
-            var tmax = Geometry.Max(a, Geometry.Max(b, c));
-            return lo.x <= tmax.x && hi.x >= tmin.x && lo.y <= tmax.y && hi.y >= tmin.y && lo.z <= tmax.z && hi.z >= tmin.z;
-        }
-
         internal override bool Raycast(Vector3 o, Vector3 d, float max, out float t, out Vector3 normal, out int triangle)
         {
-            t = float.PositiveInfinity;
-            normal = Vector3.zero;
-            triangle = -1;
-            var end = o + d * (float.IsInfinity(max) ? 1e7f : max);
-            Vector3 lo = Geometry.Min(o, end), hi = Geometry.Max(o, end);
-            for (int i = 0; i < TriangleCount; i++)
+            float best = max;
+            int hitTriangle = -1;
+            var hitNormal = Vector3.zero;
+            Visit((lo, hi) => RayTouchesBox(o, d, best, lo, hi, 0f), i =>
             {
                 Triangle(i, out var a, out var b, out var c);
-                if (!SegmentMayTouchTriangle(lo, hi, a, b, c)) continue;
-                if (Geometry.RayTriangle(o, d, a, b, c, false, out float th) && th < t && th <= max)
+                if (Geometry.RayTriangle(o, d, a, b, c, false, out float th) && th <= best && (hitTriangle < 0 || th < best))
                 {
-                    t = th;
-                    triangle = i;
-                    normal = Vector3.Cross(b - a, c - a).normalized;
+                    best = th;
+                    hitTriangle = i;
+                    hitNormal = Vector3.Cross(b - a, c - a).normalized;
                 }
-            }
+                return true;
+            });
+            t = best;
+            normal = hitNormal;
+            triangle = hitTriangle;
             return triangle >= 0;
         }
 
         // The triangle grown by r: its front face lifted by r, and a capsule round each edge.
         internal override bool SphereCast(Vector3 o, Vector3 d, float r, float max, out float t, out Vector3 normal, out Vector3 point, out int triangle)
         {
-            t = float.PositiveInfinity;
-            normal = point = Vector3.zero;
-            triangle = -1;
-            if (Distance(o) < r) return false;
-            var end = o + d * (float.IsInfinity(max) ? 1e7f : max);
-            var pad = new Vector3(r, r, r);
-            Vector3 lo = Geometry.Min(o, end) - pad, hi = Geometry.Max(o, end) + pad;
-            for (int i = 0; i < TriangleCount; i++)
+            float best = max;
+            int hitTriangle = -1;
+            Vector3 hitNormal = Vector3.zero, hitPoint = Vector3.zero;
+            if (OverlapsSphere(o, r))
+            {
+                t = 0f;
+                normal = point = Vector3.zero;
+                triangle = -1;
+                return false;
+            }
+            Visit((lo, hi) => RayTouchesBox(o, d, best, lo, hi, r), i =>
             {
                 Triangle(i, out var a, out var b, out var c);
-                if (!SegmentMayTouchTriangle(lo, hi, a, b, c)) continue;
                 var n = Vector3.Cross(b - a, c - a).normalized;
-                if (n.sqrMagnitude == 0f) continue;
+                if (n.sqrMagnitude == 0f) return true;
                 var lift = n * r;
-                if (Geometry.RayTriangle(o, d, a + lift, b + lift, c + lift, false, out float tf) && tf < t && tf <= max)
+                if (Geometry.RayTriangle(o, d, a + lift, b + lift, c + lift, false, out float tf) && tf <= best && (hitTriangle < 0 || tf < best))
                 {
-                    t = tf;
-                    triangle = i;
-                    normal = n;
-                    point = o + d * tf - lift;
+                    best = tf;
+                    hitTriangle = i;
+                    hitNormal = n;
+                    hitPoint = o + d * tf - lift;
                 }
                 foreach (var (ea, eb) in new[] { (a, b), (b, c), (c, a) })
-                    if (Geometry.RayCapsule(o, d, ea, eb, r, out float te) && te < t && te <= max)
+                    if (Geometry.RayCapsule(o, d, ea, eb, r, out float te) && te <= best && (hitTriangle < 0 || te < best))
                     {
-                        t = te;
-                        triangle = i;
+                        best = te;
+                        hitTriangle = i;
                         var hit = o + d * te;
-                        point = Geometry.ClosestPointOnSegment(hit, ea, eb);
-                        normal = (hit - point).normalized;
+                        hitPoint = Geometry.ClosestPointOnSegment(hit, ea, eb);
+                        hitNormal = (hit - hitPoint).normalized;
                     }
-            }
+                return true;
+            });
+            t = best;
+            normal = hitNormal;
+            point = hitPoint;
+            triangle = hitTriangle;
             return triangle >= 0;
         }
 
@@ -342,7 +446,7 @@ namespace UnityEngine
         {
             var best = p;
             float bestDistance = float.PositiveInfinity;
-            for (int i = 0; i < TriangleCount; i++)
+            Visit((lo, hi) => BoxDistanceSq(p, lo, hi) < bestDistance, i =>
             {
                 Triangle(i, out var a, out var b, out var c);
                 var q = Geometry.ClosestPointOnTriangle(p, a, b, c);
@@ -352,46 +456,48 @@ namespace UnityEngine
                     bestDistance = distance;
                     best = q;
                 }
-            }
+                return true;
+            });
             return best;
         }
 
         internal override bool OverlapsSphere(Vector3 center, float r)
         {
-            var pad = new Vector3(r, r, r);
-            Vector3 lo = center - pad, hi = center + pad;
-            for (int i = 0; i < TriangleCount; i++)
+            bool found = false;
+            Visit((lo, hi) => BoxDistanceSq(center, lo, hi) <= r * r, i =>
             {
                 Triangle(i, out var a, out var b, out var c);
-                if (!SegmentMayTouchTriangle(lo, hi, a, b, c)) continue;
-                if ((Geometry.ClosestPointOnTriangle(center, a, b, c) - center).sqrMagnitude <= r * r) return true;
-            }
-            return false;
+                found = (Geometry.ClosestPointOnTriangle(center, a, b, c) - center).sqrMagnitude <= r * r;
+                return !found;
+            });
+            return found;
         }
 
         internal override bool OverlapsCapsule(Vector3 p, Vector3 q, float r)
         {
             var pad = new Vector3(r, r, r);
             Vector3 lo = Geometry.Min(p, q) - pad, hi = Geometry.Max(p, q) + pad;
-            for (int i = 0; i < TriangleCount; i++)
+            bool found = false;
+            Visit((min, max) => BoxesTouch(min, max, lo, hi), i =>
             {
                 Triangle(i, out var a, out var b, out var c);
-                if (!SegmentMayTouchTriangle(lo, hi, a, b, c)) continue;
-                if (SegmentDistance(p, q, x => Geometry.ClosestPointOnTriangle(x, a, b, c)) <= r) return true;
-            }
-            return false;
+                found = SegmentDistance(p, q, x => Geometry.ClosestPointOnTriangle(x, a, b, c)) <= r;
+                return !found;
+            });
+            return found;
         }
 
         internal override bool OverlapsBox(Vector3 center, Quaternion rotation, Vector3 half)
         {
             var box = new BoxShape(center, rotation, half).WorldBounds;
-            for (int i = 0; i < TriangleCount; i++)
+            bool found = false;
+            Visit((min, max) => BoxesTouch(min, max, box.min, box.max), i =>
             {
                 Triangle(i, out var a, out var b, out var c);
-                if (!SegmentMayTouchTriangle(box.min, box.max, a, b, c)) continue;
-                if (Geometry.ObbOverlapsTriangle(center, rotation, half, a, b, c)) return true;
-            }
-            return false;
+                found = Geometry.ObbOverlapsTriangle(center, rotation, half, a, b, c);
+                return !found;
+            });
+            return found;
         }
     }
 }
