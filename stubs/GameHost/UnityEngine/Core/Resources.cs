@@ -9,6 +9,7 @@ namespace UnityEngine
     {
         // Every loaded object of the type, in scenes or not, active or not.
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.LiveObjects(typeof(T)).Cast<T>().ToArray();
+        public static Object[] FindObjectsOfTypeAll(Type type) => Object.LiveObjects(type).ToArray();
     }
 
     public sealed partial class AssetBundle : Object

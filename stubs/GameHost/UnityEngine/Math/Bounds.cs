@@ -68,5 +68,6 @@ namespace UnityEngine
         public override int GetHashCode() => HashCode.Combine(m_center, m_extents);
 
         public override string ToString() => $"Center: {m_center}, Extents: {m_extents}";
+        public string ToString(string format) => "Center: " + m_center.ToString(format) + ", Extents: " + m_extents.ToString(format);
     }
 }

@@ -87,6 +87,7 @@ namespace UnityEngine
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);
 
         public override string ToString() => string.Format(System.Globalization.CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
+        public string ToString(string format) => "RGBA(" + r.ToString(format, System.Globalization.CultureInfo.InvariantCulture) + ", " + g.ToString(format, System.Globalization.CultureInfo.InvariantCulture) + ", " + b.ToString(format, System.Globalization.CultureInfo.InvariantCulture) + ", " + a.ToString(format, System.Globalization.CultureInfo.InvariantCulture) + ")";
     }
 
     [Serializable]

@@ -13,6 +13,13 @@ namespace UnityEngine
 
         internal static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
+        // One index runs down the columns: 0-3 is the first column.
+        public float this[int index]
+        {
+            get => this[index % 4, index / 4];
+            set => this[index % 4, index / 4] = value;
+        }
+
         public float this[int row, int column]
         {
             get

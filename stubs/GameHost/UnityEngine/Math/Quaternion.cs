@@ -214,5 +214,6 @@ namespace UnityEngine
         public override int GetHashCode() => HashCode.Combine(x, y, z, w);
 
         public override string ToString() => string.Format(System.Globalization.CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
+        public string ToString(string format) => "(" + x.ToString(format, System.Globalization.CultureInfo.InvariantCulture) + ", " + y.ToString(format, System.Globalization.CultureInfo.InvariantCulture) + ", " + z.ToString(format, System.Globalization.CultureInfo.InvariantCulture) + ", " + w.ToString(format, System.Globalization.CultureInfo.InvariantCulture) + ")";
     }
 }

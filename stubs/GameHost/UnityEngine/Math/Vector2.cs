@@ -56,5 +56,6 @@ namespace UnityEngine
         public override int GetHashCode() => HashCode.Combine(x, y);
 
         public override string ToString() => string.Format(System.Globalization.CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
+        public string ToString(string format) => "(" + x.ToString(format, System.Globalization.CultureInfo.InvariantCulture) + ", " + y.ToString(format, System.Globalization.CultureInfo.InvariantCulture) + ")";
     }
 }
