@@ -59,6 +59,7 @@ namespace EntityStates
                     motor.Motor.ForceUnground();
                     motor.velocity = new Vector3(motor.velocity.x, body.jumpPower, motor.velocity.z);
                     motor.jumpCount++;
+                    body.OnJump();
                 }
             }
             SkillLocator skills = skillLocator;

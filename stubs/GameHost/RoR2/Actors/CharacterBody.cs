@@ -43,6 +43,8 @@ namespace RoR2
         public static event Action<CharacterBody> onBodyStartGlobal;
 
         public event Action onInventoryChanged;
+        /// <summary>Raised when the body jumps.</summary>
+        public event Action onJump;
 
         public string baseNameToken;
         public string subtitleNameToken;
@@ -275,6 +277,8 @@ namespace RoR2
         }
 
         /// <summary>Ties the body to the master that spawned it.</summary>
+        internal void OnJump() => onJump?.Invoke();
+
         internal void SetMaster(CharacterMaster newMaster)
         {
             masterObject = newMaster ? newMaster.gameObject : null;

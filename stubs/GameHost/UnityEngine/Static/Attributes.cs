@@ -8,6 +8,15 @@ namespace UnityEngine
     {
     }
 
+    // A component type that a component needs on its object; nothing adds it here.
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed partial class RequireComponent : Attribute
+    {
+        public RequireComponent(Type requiredComponent) { this.requiredComponent = requiredComponent; }
+
+        public Type requiredComponent;
+    }
+
     // Lower orders run their messages earlier in a frame than higher ones.
     [AttributeUsage(AttributeTargets.Class)]
     public sealed partial class DefaultExecutionOrder : Attribute
