@@ -29,7 +29,7 @@ namespace Pantheon
         internal bool hitCallback;
         //--OverlapAttack--//
 
-        internal float hopVelocity = Merc.Assaulter.smallHopVelocity;
+        internal float hopVelocity = EntityStates.Merc.Assaulter.smallHopVelocity;
         internal float damage; //% of damage to deal
         internal string animParameter = "";
         internal GameObject hitEffectPrefab; //hit effect
@@ -51,7 +51,7 @@ namespace Pantheon
             animator = GetModelAnimator();
             isInHitPause = false;
             // Subclasses overwrite this value after calling base.OnEnter.
-            hitPauseDuration = Merc.GroundLight.hitPauseDuration / attackSpeedStat;
+            hitPauseDuration = EntityStates.Merc.GroundLight.hitPauseDuration / attackSpeedStat;
 
             // Crit is rolled once per state, so every hit of that state shares the result.
             crit = RollCrit();

@@ -155,7 +155,7 @@ internal sealed class AsteriusRunProgress
   if(!target||uniqueVictims<=0)return;
   // A caller-supplied positive count overrides local tracking. Otherwise the streak continues only
   // on the same target within four seconds and restarts at 1 otherwise.
-  ConsecutiveHits=(uint)(canonicalConsecutive>0?canonicalConsecutive:PrimaryTarget==target&&now-LastPrimaryAt<=4f?ConsecutiveHits+1:1);
+  ConsecutiveHits=(uint)(canonicalConsecutive>0?(uint)canonicalConsecutive:PrimaryTarget==target&&now-LastPrimaryAt<=4f?ConsecutiveHits+1:1);
   PrimaryTarget=target;LastPrimaryAt=now;BestConsecutiveHits=Math.Max(BestConsecutiveHits,ConsecutiveHits);
   if(ConsecutiveHits>=20)Completed|=AsteriusMilestone.RendingRhythm;
   if(defaultPrimary){LargestSwing=Math.Max(LargestSwing,(uint)uniqueVictims);if(uniqueVictims>=3)Completed|=AsteriusMilestone.Chainwheel;}

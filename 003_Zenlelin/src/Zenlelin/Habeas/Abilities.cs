@@ -75,7 +75,8 @@ namespace Zenlelin.Habeas
             Vector3 direction = length > .0001f ? segment / length : transform.forward;
             // The box sweep is cut short at the wall hit, so enemies behind the wall are not
             // damaged on this tick.
-            bool wall = length > 0f && Physics.Raycast(previous, direction, out RaycastHit wallHit, length, LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
+            RaycastHit wallHit = default;
+            bool wall = length > 0f && Physics.Raycast(previous, direction, out wallHit, length, LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
             float distance = wall ? wallHit.distance : length;
             var orientation = Util.QuaternionSafeLookRotation(transform.forward);
             // The cast distance is at least 0.01, so a stationary wave still sweeps its box.

@@ -18,6 +18,27 @@ internal static class Combat
         return !Physics.Linecast(from, target.corePosition, LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
     }
 
+    internal static bool Finite(Vector3 value)
+    {
+        return !float.IsNaN(value.x) && !float.IsNaN(value.y) && !float.IsNaN(value.z)
+            && !float.IsInfinity(value.x) && !float.IsInfinity(value.y) && !float.IsInfinity(value.z);
+    }
+
+    /// <summary>
+    /// Whether the target still passes Target's test for this aim: a living enemy within range,
+    /// in sight of the aim origin and inside the cone.
+    /// </summary>
+    internal static bool ValidTarget(CharacterBody owner, CharacterBody target, Ray aim, float range)
+    {
+        if (!owner || !owner.teamComponent || !Enemy(owner.teamComponent.teamIndex, target))
+        {
+            return false;
+        }
+
+        Vector3 delta = target.corePosition - aim.origin;
+        return delta.magnitude <= range && Visible(aim.origin, target) && Vector3.Dot(aim.direction, delta.normalized) >= 0.7f;
+    }
+
     internal static CharacterBody Target(CharacterBody owner, Ray aim, float range)
     {
         CharacterBody best = null;

@@ -1,3 +1,4 @@
+using RoR2;
 using UnityEngine;
 
 namespace Zenlelin.Habeas

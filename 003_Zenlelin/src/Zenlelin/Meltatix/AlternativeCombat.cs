@@ -37,7 +37,7 @@ namespace Zenlelin.Meltatix
         /// by an earlier sweep is skipped. Returns how many hits were accepted, not how many
         /// colliders overlapped.
         /// </summary>
-        internal static int Sweep(CharacterBody owner, Vector3 from, Vector3 to, Vector3 direction, float radius, float coefficient, float proc, HashSet<HealthComponent> hit, float stagger, float push, int maxTargets = int.MaxValue)
+        internal static int Sweep(CharacterBody owner, Vector3 from, Vector3 to, Vector3 direction, float radius, float coefficient, float proc, HashSet<HealthComponent> hit, float stagger, float push = 250f, int maxTargets = int.MaxValue)
         {
             if (!NetworkServer.active) return 0;
             var count = 0;

@@ -118,7 +118,7 @@ namespace Zenlelin.Meltatix
                 return 0;
             int hits = AlternativeCombat.Melee(characterBody,
                 coefficient * (useRiposte && Empowered ? CombatTuning.RiposteMultiplier.Value : 1f),
-                proc, reach, width, stagger, hitForce: 250f, maxTargets: MaxTargets);
+                proc, reach, width, stagger, push: 250f, maxTargets: MaxTargets);
             if (hits > 0 && shield)
             {
                 shield.AlternativeMeleeHitCount += hits;
@@ -346,7 +346,7 @@ namespace Zenlelin.Meltatix
             return damage && ((uint)damage.damageType.damageType & ExcludedDamageTypes) == 0;
         }
 
-        internal static bool TryRedirect(CharacterBody owner, ProjectileController projectile)
+        internal static bool TryRedirect(CharacterBody owner, ProjectileController projectile, float radius = 4f, float? angle = null)
         {
             // Redirecting changes ownership and team, so it runs only on the server. It applies
             // only to projectiles launched by a team other than the owner's and other than
@@ -357,11 +357,11 @@ namespace Zenlelin.Meltatix
                 TeamComponent.GetObjectTeam(projectile.owner) == TeamIndex.Neutral)
                 return false;
             Vector3 origin = projectile.transform.position - owner.corePosition;
-            // 16 is 4 squared, the same 4 m radius as the overlap sphere. The projectile must also
-            // be inside the guard cone, flying toward the owner (positive dot product with
-            // -origin), and visible with no world geometry between.
-            if (origin.sqrMagnitude > 16f ||
-                !ShieldController.WithinGuardCone(owner.inputBank.aimDirection, origin) ||
+            // The radius is the caller's overlap sphere (4 m for Deflection). The projectile must
+            // also be inside the guard cone (or the given cone width), flying toward the owner
+            // (positive dot product with -origin), and visible with no world geometry between.
+            if (origin.sqrMagnitude > radius * radius ||
+                !(angle.HasValue ? MeltatixDashGuard.WithinCone(owner.inputBank.aimDirection, origin, angle.Value) : ShieldController.WithinGuardCone(owner.inputBank.aimDirection, origin)) ||
                 Vector3.Dot(projectile.transform.forward, -origin) <= 0f ||
                 Physics.Linecast(owner.corePosition, projectile.transform.position, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 return false;

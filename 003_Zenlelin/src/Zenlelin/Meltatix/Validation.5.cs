@@ -36,7 +36,7 @@ internal sealed partial class Validation : MonoBehaviour
             if (report.attackerBody == owner
                 && report.victimBody == observed
                 && report.damageDealt > 0f
-                && report.damageInfo.dotIndex == DotIndex.None)
+                && report.damageInfo.dotIndex == DotController.DotIndex.None)
             {
                 hits++;
             }

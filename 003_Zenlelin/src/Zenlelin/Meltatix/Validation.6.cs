@@ -15,7 +15,6 @@ using Object = UnityEngine.Object;
 
 namespace Zenlelin.Meltatix
 {
-    [DefaultExecutionOrder(11000)]
     sealed partial class Validation : MonoBehaviour
     {
         IEnumerator LegionChecks(CharacterBody owner, CharacterBody enemy, Vector3 origin)
@@ -319,7 +318,7 @@ namespace Zenlelin.Meltatix
 
                 // The polish checks run inside this coroutine so they share the same finally
                 // cleanup.
-                var polish = LegionPolishChecks(owner, enemy, origin);
+                var polish = PolishChecks(owner, enemy, origin);
                 while (polish.MoveNext()) yield return polish.Current;
 
                 // Owner death must remove all generated soldiers immediately rather than leaving

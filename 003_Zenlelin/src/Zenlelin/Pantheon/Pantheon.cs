@@ -281,6 +281,10 @@ namespace Zenlelin.Pantheon
         public float Duration { get; private set; }
         public float Progress => Duration > 0.001f
             ? Mathf.Clamp01(fixedAge / Duration) : 0f;
+        /// <summary>The cast direction as the authority chose it, for visuals.</summary>
+        internal Vector3 PresentationDirection => direction;
+        /// <summary>Asteria's primary swings alternate forehand and backhand.</summary>
+        internal bool PresentationBackhand { get; private set; }
 
         public int PoseKind
         {
@@ -306,6 +310,12 @@ namespace Zenlelin.Pantheon
             base.OnEnter();
             Spec = KitCatalog.Get(SkillId);
             controller = GetComponent<PantheonCombatController>();
+            if (controller && controller.Hero == HeroId.Asteria && Spec.Slot == 0)
+            {
+                var swings = GetComponent<AsteriaSwingSequence>();
+                if (!swings) swings = gameObject.AddComponent<AsteriaSwingSequence>();
+                PresentationBackhand = swings.TakeNext();
+            }
             // Remote copies keep the direction deserialized from the authority. Only the first
             // setup computes its own direction, using the move input for slot 2 and otherwise the
             // aim.

@@ -224,6 +224,11 @@ namespace Zenlelin.Pantheon {
             if(records.Count>64)records.RemoveAt(0);SetDirtyBit(1u);
         }
         public void Emit(int kind,Vector3 from,Vector3 to,float radius,Element element,float duration,bool follow=false,int skillId=-1,string sound=null,string lane="impact"){if(!NetworkServer.active)return;records.Add(new VisualRecord{Id=++nextVisual,Kind=kind,Skill=skillId,From=from,To=to,Radius=radius,Element=element,Duration=duration,Until=Time.time+duration,Follow=follow,Sound=sound??"",Lane=lane});if(records.Count>64)records.RemoveAt(0);SetDirtyBit(1u);}
+        /// <summary>
+        /// Server only: drops the skill's records, so its visuals retire on the next LateUpdate
+        /// here and on every client.
+        /// </summary>
+        public void CancelSkillVisuals(int skillId){if(!NetworkServer.active)return;if(records.RemoveAll(r=>r.Skill==skillId)>0)SetDirtyBit(1u);}
         void LateUpdate(){
             records.RemoveAll(r=>r.Until<=Time.time);
             // A visual whose record has expired or been dropped by the 64 cap is retired and

@@ -4,7 +4,7 @@ namespace Zenlelin.Pantheon
     /// <summary>
     /// Values are fixed explicitly, so reordering members keeps each phase's number.
     /// </summary>
-    public enum TiamatGrabPhase : int { Reach=0, Rush=1, Hold=2, Slam=3, Recover=4, Descend=5 }
+    public enum TiamatGrabPhase : int { None=-1, Reach=0, Rush=1, Hold=2, Slam=3, Recover=4, Descend=5 }
     public interface ITiamatGrabPose { TiamatGrabPhase GrabPhase { get; } float PhaseProgress { get; } Vector3 GrabDirection { get; } }
 
     /// <summary>

@@ -134,6 +134,9 @@ internal sealed partial class Validation : MonoBehaviour {
         }
     }
     IEnumerator LocomotionSequenceChecks(Vector3 origin) {
+#if OTHER_VERSION
+        // Another version's checks: its StateMachine, Modification, CustomStateMachine and baseName
+        // are not part of this plug-in, so the block stays out of the build.
         var prefab = GameObject.Find("Body(Clone)");
         for (var i = 0; i < 2; i++) { Check(StateMachine.instancesList.TryGetValue(prefab, out var list) && list != null && list.Count == 2, "SA state locomotion: inherited effect states are singular per owner"); yield return null; }
         var gameObject = prefab.transform.Find("ModelBase")?.Find("mdlHuntress")?.gameObject; var body = gameObject?.GetComponent<CharacterBody>();
@@ -156,6 +159,8 @@ internal sealed partial class Validation : MonoBehaviour {
             foreach (var i in inputs) { i.skill2.down = oldY > 0; i.skill1.down = false; i.skill3.down = false; i.skill4.down = false; InputBankTest.PreUpdate.Invoke(i, null); }
             yield return null; yield return null; yield return null; Check(false, $"{baseName}: locomotion dodge ends on every expired required condition", false);
         }
+#endif
+        yield break;
     }
     void MaterialPolishChecks() {
         Check(MaterialPolish.ModelRoots.Count == 10, "Material polish: ten enabled hero models registered");

@@ -18,7 +18,7 @@ namespace Zenlelin.Pantheon
         /// before the next is spawned, so captures never overlap.
         /// </summary>
         IEnumerator<object> Run(Vector3 origin) {
-            var bodies = new Dictionary<string, GameObject>(KitCatalog.Heroes.ToDictionary(h => h.Key, h => h.Body));
+            var bodies = new Dictionary<string, GameObject>(KitCatalog.Heroes.ToDictionary(h => h.Key, h => Content.Bodies[h.Id]));
             // Dictionary.Add throws on a key already taken from KitCatalog, so a legacy body must
             // not share a name with a catalog hero.
             foreach (var entry in LegacyModules.Bodies)

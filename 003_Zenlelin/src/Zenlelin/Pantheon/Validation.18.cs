@@ -152,10 +152,10 @@ namespace Zenlelin.Pantheon
             // make GetMethod return null and throw here, which RunChecks records as a failure.
             typeof(PreGameController).GetMethod("StartRun", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(PreGameController.instance, null);
             deadline = Time.realtimeSinceStartup + 90f;
-            while ((!Run.instance || !Stage.instance || !SceneInfo.instance || SceneInfo.instance.sceneDef.sceneType != SceneType.Stage) && Time.realtimeSinceStartup < deadline) yield return null;
+            while ((!RoR2.Run.instance || !Stage.instance || !SceneInfo.instance || SceneInfo.instance.sceneDef.sceneType != SceneType.Stage) && Time.realtimeSinceStartup < deadline) yield return null;
             yield return new WaitForSeconds(5f);
-            Check(Run.instance && Stage.instance, "Actual gameplay stage loaded");
-            if (!Run.instance || !Stage.instance) yield break;
+            Check(RoR2.Run.instance && Stage.instance, "Actual gameplay stage loaded");
+            if (!RoR2.Run.instance || !Stage.instance) yield break;
             // Disables the combat directors and removes every non-player body, so only the spawned
             // test bodies fight.
             foreach (var director in UnityEngine.Object.FindObjectsOfType<CombatDirector>()) director.enabled = false;
@@ -236,7 +236,7 @@ namespace Zenlelin.Pantheon
             while (afterHabeas.MoveNext()) yield return afterHabeas.Current;
             Stage before = Stage.instance;
             SceneDef next = SceneCatalog.GetSceneDefFromSceneName("golemplains");
-            Run.instance.AdvanceStage(next);
+            RoR2.Run.instance.AdvanceStage(next);
             deadline = Time.realtimeSinceStartup + 90f;
             while ((Stage.instance == before || !Stage.instance || !SceneInfo.instance || SceneInfo.instance.sceneDef != next) && Time.realtimeSinceStartup < deadline) yield return null;
             yield return new WaitForSeconds(3f);

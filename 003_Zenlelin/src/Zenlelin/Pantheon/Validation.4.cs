@@ -8,7 +8,6 @@ using RoR2;
 using R2API;
 using EntityStates;
 using Zenlelin.Asterius;
-using Zenlelin.Binbo;
 
 namespace Zenlelin.Pantheon {
     sealed partial class Validation : MonoBehaviour {

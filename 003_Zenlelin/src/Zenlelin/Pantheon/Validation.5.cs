@@ -17,9 +17,7 @@ using UnityEngine.Networking;
 using UnityEngine.Rendering.PostProcessing;
 
 namespace Zenlelin.Pantheon {
-    [DefaultExecutionOrder(11000)]
     sealed partial class Validation : MonoBehaviour {
-        readonly Queue<Action> captures = new Queue<Action>();
 
     IEnumerator HabeasLightChecks(CharacterBody owner, CharacterBody enemy)
     {

@@ -19,35 +19,6 @@ namespace Zenlelin.Pantheon;
 
 internal sealed partial class Validation : MonoBehaviour
 {
-    [Serializable]
-    private sealed class LegacyLocomotionMetadata
-    {
-        public string hero;
-        public string phase;
-        public string capturedAtUtc;
-        public bool grounded;
-        public bool sprinting;
-        public bool gliding;
-        public Vector3 velocity;
-        public bool actualStateVerified;
-    }
-
-    private struct LegacyMotionCase
-    {
-        public readonly string Name;
-        public readonly Func<EntityState> State;
-        public readonly bool Airborne;
-        public readonly float[] Frames;
-
-        public LegacyMotionCase(string name, Func<EntityState> state, bool airborne, float[] frames)
-        {
-            Name = name;
-            State = state;
-            Airborne = airborne;
-            Frames = frames;
-        }
-    }
-
     /// <summary>
     /// Returns how many of the 960x540 pixels change when the ghost's renderers are hidden. A value
     /// of zero means the ghost drew nothing visible from this camera.
