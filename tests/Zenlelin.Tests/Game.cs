@@ -1,8 +1,11 @@
-// Starts the game for the job tests as stubs/GameRunner does: a fresh game folder, the plug-ins through the
-// Chainloader, then RoR2Application.LoadGame. The vanilla bodies the survivors clone are not game assets here, so
-// the test hands the Addressables stand-in minimal prefabs carrying just the components the plug-in code reads.
+// Starts the game for the job tests as stubs/GameRunner does: a fresh game folder, the three plug-in assemblies through
+// the Chainloader, then RoR2Application.LoadGame. The plug-ins keep their content in static state and the game starts
+// them once per process (a second Awake would register everything twice), so the test process has one shared start:
+// Game.Shared(). Its configuration leaves one hero out (VOID) to test the config job. The vanilla prefabs the survivors
+// clone are not game assets here, so the test hands the Addressables stand-in minimal prefabs carrying just the
+// components the plug-in code reads (class Vanilla). A job that needs a process of its own runs stubs/GameRunner.
 using System;
-using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -17,23 +20,57 @@ using RoR2.Skills;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
+using Xunit;
 
 namespace Zenlelin.Tests
 {
+    /// <summary>The tests that share the one game start run one at a time.</summary>
+    [CollectionDefinition("game", DisableParallelization = true)]
+    public class GameCollection { }
+
+    /// <summary>A stand-alone build of a legacy module, which Pantheon declares incompatible.</summary>
+    [BepInPlugin("com.Zenlelin.Meltatix", "Meltatix", "0.2.2")]
+    public class StandaloneMeltatix : BaseUnityPlugin { }
+
     static class Game
     {
         internal static readonly Assembly Plugin = typeof(Zenlelin.Pantheon.Plugin).Assembly;
+        static readonly string[] Runner = { "Zenlelin", "Oathfall", "PrismantleBoss" };
+        static bool started;
 
-        /// <summary>The game folder of the last start.</summary>
+        /// <summary>The log of a start beside a stand-alone Meltatix, made before the shared start.</summary>
+        internal static string IncompatibleStartLog { get; private set; }
+
+        /// <summary>The game folder.</summary>
         internal static string Root { get; private set; }
 
         internal static string ConfigPath(string guid) => Path.Combine(Paths.ConfigPath, guid + ".cfg");
 
         /// <summary>
-        /// One game start. <paramref name="prepare"/> runs in the new game folder before the plug-ins load
-        /// (e.g. to write a config file).
+        /// The shared start: the runner's plug-ins with VOID switched off in com.Zenlelin.Pantheon.cfg, then a run as
+        /// Zariel on a flat stage. Before it, a start beside a stand-alone Meltatix (Pantheon is skipped, so its Awake
+        /// does not run) is recorded for the incompatibility test.
         /// </summary>
-        internal static void Start(Action prepare = null, params Assembly[] plugins)
+        internal static void Shared()
+        {
+            if (started) return;
+            started = true;
+            Start(null, Plugin, typeof(Game).Assembly);
+            IncompatibleStartLog = Log;
+            Start(() =>
+            {
+                Directory.CreateDirectory(Paths.ConfigPath);
+                File.WriteAllText(ConfigPath(Zenlelin.Pantheon.Plugin.Guid), "[Survivors]\nEnable VOID = false\n");
+            }, Runner.Select(Assembly.Load).ToArray());
+            StartRun(SurvivorCatalog.allSurvivorDefs.First(s => s.name == "ZenlelinPantheonZariel"));
+            var ground = new GameObject("Ground") { layer = LayerIndex.world.intVal };
+            ground.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
+            ground.transform.position = Vector3.down * 2f;
+            TeleportHelper.TeleportBody(Player, Vector3.zero);
+            Step(10);
+        }
+
+        static void Start(Action prepare, params Assembly[] plugins)
         {
             HostLoop.Reset();
             Root = Path.Combine(Path.GetTempPath(), "zenlelin-tests", Guid.NewGuid().ToString("N"));
@@ -41,34 +78,31 @@ namespace Zenlelin.Tests
             Paths.GameRootPath = Root;
             prepare?.Invoke();
             Vanilla.Provide();
-            Chainloader.LoadPlugins(plugins.Length > 0 ? plugins : new[] { Plugin });
+            Chainloader.LoadPlugins(plugins);
             R2API.ContentAddition.AddSceneDef(Vanilla.Stage());
             RoR2Application.LoadGame();
         }
 
         /// <summary>Hosts a one-player game and starts a run with the survivor, as the character select screen does.</summary>
-        internal static CharacterBody StartRun(SurvivorDef survivor)
+        static void StartRun(SurvivorDef survivor)
         {
             NetworkManagerSystem.singleton.desiredHost = new HostDescription(new HostDescription.HostingParameters { listen = false, maxPlayers = 1 });
             for (int i = 0; i < 100 && !(PreGameController.instance && NetworkUser.readOnlyLocalPlayersList.Count > 0); i++) Step();
             NetworkUser.readOnlyLocalPlayersList[0].SetSurvivorPreferenceClient(survivor);
             typeof(PreGameController).GetMethod("StartRun", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(PreGameController.instance, null);
             for (int i = 0; i < 100 && !Player; i++) Step();
-            return Player;
         }
 
-        internal static CharacterBody Player => NetworkUser.readOnlyLocalPlayersList.Count > 0 && NetworkUser.readOnlyLocalPlayersList[0].master
-            ? NetworkUser.readOnlyLocalPlayersList[0].master.GetBody() : null;
+        internal static CharacterBody Player => NetworkUser.readOnlyLocalPlayersList[0].master ? NetworkUser.readOnlyLocalPlayersList[0].master.GetBody() : null;
 
         internal static void Step(int frames = 1)
         {
             for (int i = 0; i < frames; i++) HostLoop.Step();
         }
 
-        internal static string Log => File.Exists(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"))
-            ? File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log")) : "";
+        internal static string Log => File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
 
-        /// <summary>Spawns a body of the prefab at the position on the team, as a master summon would.</summary>
+        /// <summary>Spawns a body of the prefab standing at the position on the team.</summary>
         internal static CharacterBody Spawn(GameObject bodyPrefab, Vector3 position, TeamIndex team)
         {
             var body = UnityEngine.Object.Instantiate(bodyPrefab, position, Quaternion.identity).GetComponent<CharacterBody>();
@@ -77,11 +111,42 @@ namespace Zenlelin.Tests
             Step();
             return body;
         }
+
+        /// <summary>Runs stubs/GameRunner in a fresh game folder with the launch flags; returns its output and the folder.</summary>
+        internal static (string output, string folder) Run(params string[] args)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "zenlelin-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true, RedirectStandardError = true };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "GameRunner.dll"));
+            foreach (string arg in args) start.ArgumentList.Add(arg);
+            using var process = Process.Start(start);
+            var error = process.StandardError.ReadToEndAsync();
+            string output = process.StandardOutput.ReadToEnd() + error.Result;
+            process.WaitForExit();
+            return (output, folder);
+        }
     }
 
     /// <summary>The minimal vanilla prefabs the survivors clone (MercBody, MercDisplay).</summary>
     static class Vanilla
     {
+        static GameObject holder;
+
+        // A prefab kept, as PrefabAPI keeps its clones, under an inactive holder: active itself, so its copies are.
+        static GameObject Prefab(string name)
+        {
+            if (!holder)
+            {
+                holder = new GameObject("VanillaPrefabs");
+                holder.SetActive(false);
+                UnityEngine.Object.DontDestroyOnLoad(holder);
+            }
+            var prefab = new GameObject(name);
+            prefab.transform.SetParent(holder.transform, false);
+            return prefab;
+        }
+
         internal static void Provide()
         {
             Addressables.Provide("RoR2/Base/Merc/MercBody.prefab", MercBody());
@@ -102,19 +167,19 @@ namespace Zenlelin.Tests
                 Addressables.Provide(projectile, Projectile(projectile));
             foreach (var effect in new[] { "RoR2/Base/Nullifier/NullifierDeathBombExplosion.prefab", "RoR2/DLC1/VoidJailer/VoidJailerDeathBombExplosion.prefab" })
             {
-                var prefab = GameObject.NewPrefab(effect);
+                var prefab = Prefab(effect);
                 prefab.AddComponent<EffectComponent>();
                 prefab.AddComponent<VFXAttributes>();
                 Addressables.Provide(effect, prefab);
             }
-            var master = GameObject.NewPrefab("CommandoMonsterMaster");
+            var master = Prefab("CommandoMonsterMaster");
             master.AddComponent<NetworkIdentity>();
             master.AddComponent<Inventory>();
             master.AddComponent<CharacterMaster>();
             master.AddComponent<RoR2.CharacterAI.BaseAI>();
             Addressables.Provide("Prefabs/CharacterMasters/CommandoMonsterMaster", master);
             // The barrier effect Pantheon's guard visual copies its visual subtree from.
-            var barrier = GameObject.NewPrefab("EngiBubbleShield");
+            var barrier = Prefab("EngiBubbleShield");
             var collision = new GameObject("Collision");
             collision.transform.SetParent(barrier.transform, false);
             var visual = new GameObject("ActiveVisual");
@@ -126,7 +191,7 @@ namespace Zenlelin.Tests
 
         static GameObject MercBody()
         {
-            var root = GameObject.NewPrefab("MercBody");
+            var root = Prefab("MercBody");
             root.AddComponent<NetworkIdentity>();
             var capsule = root.AddComponent<CapsuleCollider>();
             root.AddComponent<KinematicCharacterMotor>().Capsule = capsule;
@@ -195,7 +260,7 @@ namespace Zenlelin.Tests
         // A plain flying projectile that explodes on impact.
         static GameObject Projectile(string key)
         {
-            var root = GameObject.NewPrefab(key);
+            var root = Prefab(key);
             root.AddComponent<NetworkIdentity>();
             root.AddComponent<TeamFilter>();
             root.AddComponent<Rigidbody>();
@@ -219,7 +284,7 @@ namespace Zenlelin.Tests
 
         static GameObject MercDisplay()
         {
-            var root = GameObject.NewPrefab("MercDisplay");
+            var root = Prefab("MercDisplay");
             var model = new GameObject("mdlMerc");
             model.transform.SetParent(root.transform, false);
             model.AddComponent<Animator>();
