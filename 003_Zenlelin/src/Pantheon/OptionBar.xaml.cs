@@ -6,7 +6,7 @@ namespace Pantheon
 {
 	public partial class OptionBar : UserControl
 	{
-		public Page page;
+		public Pages.Page page;
 
 		public OptionBar()
 		{

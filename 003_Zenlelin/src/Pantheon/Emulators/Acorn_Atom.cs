@@ -347,7 +347,7 @@ namespace Pantheon.Emulators
 
                 switch (mediaType)
                 {
-                    case MediaType.MEDIA_Tape:
+                    case MEDIA_CASSETTE:
                         {
                             // A comma in the file name means two files from the same tape image.
                             // The first name goes into file and the second into file2. Only file
@@ -370,7 +370,7 @@ namespace Pantheon.Emulators
                         }
                         break;
 
-                    case MediaType.MEDIA_Disk:
+                    case MEDIA_DISKETTE:
                         {
                             // Get DOS ROM I/O Functions
                             byte[] dos = new byte[4096];
@@ -608,7 +608,7 @@ namespace Pantheon.Emulators
 
             switch (mediaType)
             {
-                case MediaType.MEDIA_Tape: state += "Cassette"; break;
+                case MEDIA_CASSETTE: state += "Cassette"; break;
             }
 
             return state;
@@ -635,7 +635,7 @@ namespace Pantheon.Emulators
                 if (checkState == null)
                 {
                     checkState = new Acorn_Atom(programElem);
-                    checkState.Initialize(null);
+                    checkState.Initialize((byte[])null);
                 }
                 checkState.SetSnapshot(snapshot);
             }
@@ -920,7 +920,7 @@ namespace Pantheon.Emulators
                 return;
             }
 
-            if (mediaType == MediaType.MEDIA_Tape && cpu.ProgramCounter() == 0xCD18)
+            if (mediaType == MEDIA_CASSETTE && cpu.ProgramCounter() == 0xCD18)
             {
                 // A tape image is copied straight into RAM rather than read through the emulated
                 // tape. GetStart gives the offset in the image and GetLength the byte count. A
@@ -955,7 +955,7 @@ namespace Pantheon.Emulators
                 loadPhase = -1;
             }
 
-            if (mediaType == MediaType.MEDIA_Disk)
+            if (mediaType == MEDIA_DISKETTE)
             {
                 if (cpu.ProgramCounter() == 0xCD18)
                 {

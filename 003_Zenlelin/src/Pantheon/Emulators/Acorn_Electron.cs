@@ -8,9 +8,7 @@ using System.Xml;
 using System.Windows.Controls;
 using DPoint = System.Drawing.Point;
 using Pantheon.Utils;
-using Pantheon.Utils.Xml;
 using D = Pantheon.Utils.DOM;
-using H = Pantheon.Utils.Helper;
 using Text = Pantheon.Utils.Text;
 
 namespace Pantheon.Emulators
@@ -725,7 +723,7 @@ namespace Pantheon.Emulators
                 if (checkState == null)
                 {
                     checkState = new Acorn_Electron(programElem);
-                    checkState.Initialize(null);
+                    checkState.Initialize((byte[])null);
 
                     checkState.autoRun = autoRun;
                     checkState.autoChain = autoChain;

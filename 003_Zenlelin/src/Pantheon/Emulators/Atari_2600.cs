@@ -612,7 +612,7 @@ namespace Pantheon.Emulators
                 if (checkState == null)
                 {
                     checkState = new Atari_2600(programElem);
-                    checkState.Initialize(null);
+                    checkState.Initialize((byte[])null);
                     checkState.banking = banking;
                 }
 

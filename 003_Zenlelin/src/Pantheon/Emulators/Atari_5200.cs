@@ -14,6 +14,7 @@ namespace Pantheon.Emulators
 
         const int CPU_CLOCK = 1792080;
         const int CPU_CYCLES_PER_FRAME = 29868;
+        const int FRAMES_PER_SECOND = CPU_CLOCK / CPU_CYCLES_PER_FRAME;
 
         const uint MEMORY_START = 0x0000;
         const uint MEMORY_AMOUNT = 0x10000;
@@ -276,12 +277,12 @@ namespace Pantheon.Emulators
 
         public override void KeyPressed(int index)
         {
-            keyboard.keyStatus[index] = (byte)Keyboard.Status.PRESSING;
+            keyboard.keyStatus[index] = (byte)Keyboard.KEY_PRESSED;
         }
 
         public override void KeyReleased(int index)
         {
-            keyboard.keyStatus[index] = (byte)Keyboard.Status.RELEASING;
+            keyboard.keyStatus[index] = (byte)Keyboard.KEY_RELEASED;
         }
 
         public override List<Option> GetOptions()
@@ -798,7 +799,7 @@ namespace Pantheon.Emulators
                 if (checkState == null)
                 {
                     checkState = new Atari_5200(programElem);
-                    checkState.Initialize(null);
+                    checkState.Initialize((byte[])null);
                     // cartridgeType has to match before SetSnapshot, because it decides whether
                     // the two bank bytes are read.
                     checkState.cartridgeType = cartridgeType;

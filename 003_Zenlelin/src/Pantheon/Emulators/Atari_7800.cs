@@ -753,7 +753,7 @@ namespace Pantheon.Emulators
 					// A second, ROM-less instance is built only to decode a snapshot, so the data
 					// blocks can flag values that differ from the current state.
 					this.checkState = new Atari_7800( this.programElem );
-					this.checkState.Initialize( null );
+					this.checkState.Initialize( (byte[])null );
 				}
 
 				this.checkState.SetSnapshot( snapshot );

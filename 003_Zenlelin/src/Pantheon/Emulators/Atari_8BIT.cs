@@ -93,6 +93,12 @@ namespace Pantheon.Emulators
         public const uint PIA_START = 0xD300;
         public const uint PIA_AMOUNT = 0x100;
 
+        // Media, by the values Device reads from <Media>; a prepared RAM program (exe/com) comes as a snapshot.
+        public const int FILE_CARTRIDGE = MEDIA_CARTRIDGE;
+        public const int FILE_CASSETTE = MEDIA_CASSETTE;
+        public const int FILE_DISKETTE = MEDIA_DISKETTE;
+        public const int FILE_PRGPRENA = MEDIA_SNAPSHOT;
+
         // OS variants.
         public const int OS_REV_A = 1;
         public const int OS_REV_B = 2;
@@ -1332,7 +1338,7 @@ namespace Pantheon.Emulators
                 if (checkState == null)
                 {
                     checkState = new Atari_8BIT(this.programElem);
-                    checkState.Initialize(null);
+                    checkState.Initialize((byte[])null);
                     checkState.writeableDisk = this.writeableDisk;
                     checkState.programROM = this.programROM;
                 }
@@ -1738,7 +1744,7 @@ namespace Pantheon.Emulators
                     // When no diskette is mounted, DSKINV is answered with status 0x80 in DSTATS
                     // ($0303), and the sign flag is set to match.
                     memory.WriteByte(0x303, 0x80);
-                    cpu.SetFlag_Sign(0x80);
+                    ((MOS6502)cpu).SetFlag_Sign(0x80);
                     return 3;
 
                 case VECTOR_CSOPIV: return 3; // Cassette open for input
@@ -1808,7 +1814,7 @@ namespace Pantheon.Emulators
                                     break;
                                 case 0x53:
                                     memory.WriteByte(0x303, 1); //DSTATS
-                                    cpu.SetFlag_Sign(0);
+                                    ((MOS6502)cpu).SetFlag_Sign(0);
                                     return external;
                                 case 0x57:
                                     // Writes and puts are accepted only on the disk chosen as
@@ -1830,7 +1836,7 @@ namespace Pantheon.Emulators
                                             // bytes will fail inside OverwriteDisk's Array.Copy.
                                             OverwriteDisk(oldPos, sectorsTransfered);
                                             external = DISK_READ_DELAY;
-                                            cpu.registerY = 64;
+                                            ((MOS6502)cpu).registerY = 64;
                                         }
                                     break;
                                 case 0x50:
@@ -1843,7 +1849,7 @@ namespace Pantheon.Emulators
                                                     programROM[programROM_ReadPos++] = memory.ReadByte_Mapped(currentPosInMem++);
                                             OverwriteDisk(oldPos, sectorsTransfered);
                                             external = DISK_READ_DELAY;
-                                            cpu.registerY = 64;
+                                            ((MOS6502)cpu).registerY = 64;
                                         }
                                     break;
                             }
@@ -1856,7 +1862,7 @@ namespace Pantheon.Emulators
                             if (singleDrive && commandID == 0x53)
                             {
                                 memory.WriteByte(0x303, 0); //DSTATS
-                                cpu.SetFlag_Sign(0);
+                                ((MOS6502)cpu).SetFlag_Sign(0);
                                 return external;
                             }
                             break;
@@ -1893,19 +1899,19 @@ namespace Pantheon.Emulators
                             // address, the PC is moved there directly.
                             if (siovFix && siovJump == 0)
                             {
-                                cpu.SetFlag_Sign(0xFF);
+                                ((MOS6502)cpu).SetFlag_Sign(0xFF);
                                 return external;
                             }
                             else if (siovFix && siovJump != 0)
                             {
-                                cpu.programCounter = siovJump;
+                                ((MOS6502)cpu).programCounter = siovJump;
                                 return 0;
                             }
                             break;
                     }
                     // Last chance fix for flicker
                     memory.WriteByte(0x0303, 1); //DSTATS
-                    cpu.SetFlag_Sign(0);
+                    ((MOS6502)cpu).SetFlag_Sign(0);
                     return external;
 
                 case VECTOR_SETVBV: // Clock fix
@@ -1913,9 +1919,9 @@ namespace Pantheon.Emulators
                     // revision. The timer value in X is divided by 3 there, so a value of 90
                     // becomes 30.
                     if (osRevision == OS_REV_B && cpu.ProgramCounter() == 0xEF79)
-                        cpu.registerX /= 3;
+                        ((MOS6502)cpu).registerX /= 3;
                     if (osRevision == OS_REV_2 && cpu.ProgramCounter() == 0xFD18)
-                        cpu.registerX /= 3;
+                        ((MOS6502)cpu).registerX /= 3;
                     break;
 
                 case 0xC66E:
@@ -1932,7 +1938,7 @@ namespace Pantheon.Emulators
                                 if (startFix && startAddress != 0)
                                 {
                                     memory.WriteByte(ADDRESS_COLDST, 0);
-                                    cpu.JSR(startAddress);
+                                    ((MOS6502)cpu).JSR(startAddress);
                                     startAddress = 0;
                                     // Returning -1 after cpu.JSR tells the core that the emulator
                                     // has already redirected the PC. The INITAD address
@@ -1944,14 +1950,14 @@ namespace Pantheon.Emulators
                                 ExtractCOMFile(programROM);
                                 if (jumpAddress != 0)
                                 {
-                                    cpu.JSR(jumpAddress);
+                                    ((MOS6502)cpu).JSR(jumpAddress);
                                     jumpAddress = 0;
                                     return -1;
                                 }
                                 else if (startAddress != 0)
                                 {
                                     memory.WriteByte(ADDRESS_COLDST, 0);
-                                    cpu.JSR(startAddress);
+                                    ((MOS6502)cpu).JSR(startAddress);
                                     startAddress = 0;
                                     return -1;
                                 }
@@ -1964,7 +1970,7 @@ namespace Pantheon.Emulators
                 case 0xFF73: // XL CIOV beg: Disable BASIC
                     if (osRevision == OS_REV_2)
                     {
-                        cpu.ClearFlag_Carry();
+                        ((MOS6502)cpu).ClearFlag_Carry();
                         return 3;
                     }
                     break;

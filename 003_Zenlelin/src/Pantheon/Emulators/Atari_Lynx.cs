@@ -286,7 +286,7 @@ namespace Pantheon.Emulators
                     // checkState is dropped whenever no snapshot is passed, and rebuilt on the
                     // next request that brings one.
                     checkState = new Atari_Lynx(this.programElem);
-                    checkState.Initialize(null);
+                    checkState.Initialize((byte[])null);
                 }
 
                 checkState.SetSnapshot(snapshot);

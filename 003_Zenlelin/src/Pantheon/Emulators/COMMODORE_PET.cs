@@ -1,16 +1,6 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Pantheon.Core.Hardware.Controls;
-using Pantheon.Core.Hardware.CPU;
-using Pantheon.Core.Hardware.Display;
-using Pantheon.Core.Hardware.Managers;
-using Pantheon.Core.Hardware.ROMS;
-using Pantheon.Core.Hardware.Sound;
-using Pantheon.Core.Hardware.VIA;
-using Pantheon.Debugging;
-using Pantheon.UI;
-using Pantheon.UI.Hardware;
 using Pantheon.Utils;
 using System;
 using System.Collections.Generic;
@@ -504,10 +494,10 @@ namespace Pantheon.Emulators {
             }
         }
 
-        public override List<DebuggerControlsManager.Control> GetControls(int index) {
+        public override List<Control> GetControls(int index) {
             switch (index) {
                 case 4:
-                    List<DebuggerControlsManager.Control> controls = base.GetControls(index);
+                    List<Control> controls = base.GetControls(index);
                     return controls;
                 default:
                     return base.GetControls(index);
@@ -588,7 +578,7 @@ namespace Pantheon.Emulators {
             if (snapshot != null) {
                 if (checkState == null) {
                     checkState = new Commodore_PET(programElem);
-                    checkState.Initialize(null);
+                    checkState.Initialize((byte[])null);
                 }
                 checkState.SetSnapshot(snapshot);
             }

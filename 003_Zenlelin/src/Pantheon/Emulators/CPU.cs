@@ -14,6 +14,11 @@ namespace Pantheon.Emulators
         public const uint HALT = 0x10;
         public const uint RUN = 0x20;
         public const uint FROZEN = 0x40;
+        // The names the Sinclair ULAs use for the same states.
+        public const uint INTERRUPT = IRQ_MASKABLE;
+        public const uint ZX_INT = IRQ_MASKABLE;
+        public const uint NMI_INT = IRQ_NONMASKABLE;
+        public const uint HALTED = HALT;
         /// <summary>
         /// A new processor starts in RESET rather than NONE or RUN.
         /// </summary>

@@ -492,7 +492,7 @@ namespace Pantheon.Emulators
                 if (checkState == null)
                 {
                     checkState = new Coleco_Vision(programElem);
-                    checkState.Initialize(null);
+                    checkState.Initialize((byte[])null);
                 }
 
                 checkState.SetSnapshot(snapshot);

@@ -566,7 +566,7 @@ namespace Pantheon.Emulators
             {
                 ProgramLine pl = programCode[i];
 
-                switch (Text.FindHex(pl.Instruction, " $"))
+                switch ((uint)Text.FindHex(pl.Instruction, " $"))
                 {
                     case PROCESSOR_PORT_DIRECTION:
                         pl.Comment += "; PROCESSOR_PORT_DIRECTION";
@@ -764,7 +764,7 @@ namespace Pantheon.Emulators
                 if (checkState == null)
                 {
                     checkState = new Commodore_Plus4(programElem);
-                    checkState.Initialize(null);
+                    checkState.Initialize((byte[])null);
                     checkState.mediaType = mediaType;
                     checkState.allowDirectMode = allowDirectMode;
                 }

@@ -1366,7 +1366,7 @@ namespace Pantheon.Emulators
                 if (checkState == null)
                 {
                     checkState = new Commodore_VIC20(programElem);
-                    checkState.Initialize(null);
+                    checkState.Initialize((byte[])null);
                     checkState.serialRead = this.serialRead;
                 }
 

@@ -57,6 +57,21 @@ namespace Pantheon.Emulators
         public int speedBoost = 1;
 
         /* *
+         * The CPU states the chips request, by their names.
+         */
+        public class State
+        {
+            public const uint IRQ = CPU.IRQ_NONMASKABLE;
+            public const uint WSYNC = CPU.HALT;
+            public const uint NONE = CPU.RUN;
+        }
+
+        public class CpuState
+        {
+            public const uint IRQPROCESSED = CPU.IRQ_MASKABLE;
+        }
+
+        /* *
          * Constructor with the game data root.
          */
         public Device(XmlElement programElem)

@@ -6,6 +6,7 @@ using System.Net;
 using System.IO;
 using System.Threading;
 using Ionic.Zip;
+using ZipFile = Ionic.Zip.ZipFile;
 using System.IO.Compression;
 using Pantheon.Utils;
 

@@ -5,6 +5,7 @@ using System.Xml;
 
 using Pantheon.Utils;
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework;
 
 namespace Pantheon.Emulators
 {
@@ -355,7 +356,7 @@ namespace Pantheon.Emulators
 
             // The display is registered on the device here; the Sound instance is created and
             // registered at the end of the constructor.
-            this.display = new Display(SCREEN_WIDTH, SCREEN_HEIGHT, null, SCREEN_ASPECT_RATIO, false);
+            this.display = new Display(SCREEN_WIDTH, SCREEN_HEIGHT, (Color[])null, SCREEN_ASPECT_RATIO, false);
             this.device.display = this.display;
 
             float soundVolume = 1;
@@ -442,7 +443,7 @@ namespace Pantheon.Emulators
                 // for lines below this height.
                 if (DOM.HasAttribute(graphicsProgramElem, "displayHeight"))
                 {
-                    this.display = new Display(SCREEN_WIDTH, DOM.GetAttributeInt(graphicsProgramElem, "displayHeight"), null, SCREEN_ASPECT_RATIO, false);
+                    this.display = new Display(SCREEN_WIDTH, DOM.GetAttributeInt(graphicsProgramElem, "displayHeight"), (Color[])null, SCREEN_ASPECT_RATIO, false);
                     this.device.display = this.display;
                 }
                 if (DOM.HasAttribute(graphicsProgramElem, "increaseWindowScanLineAt"))

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Pantheon.Utils;
 
@@ -301,7 +302,7 @@ namespace Pantheon.Emulators
           checkState = new Jupiter_ACE(programElem);
           // A second instance is built with no media to decode a snapshot, so the debugger can
           // mark values that differ from the live machine.
-          checkState.Initialize(null);
+          checkState.Initialize((byte[])null);
         }
         checkState.SetSnapshot(snapshot);
       }

@@ -1,4 +1,3 @@
-using Pantheon.Devices;
 using System;
 
 namespace Pantheon.Emulators

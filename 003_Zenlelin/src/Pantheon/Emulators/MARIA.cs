@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework;
 using Pantheon.Utils;
 using Pantheon.Emulators;
 

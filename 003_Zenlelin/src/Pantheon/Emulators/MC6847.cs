@@ -1,4 +1,5 @@
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework;
 using System.Collections.Generic;
 using System.Xml;
 
@@ -33,6 +34,12 @@ namespace Pantheon.Emulators
         public Device device;
         public Memory memory;
         public Display display;
+
+        // The palette slots the display modes draw with.
+        private class MCC109
+        {
+            public enum Color { BLACK = 0, GREEN = 1, DARK_GREEN = 2, DARK_ORANGE = 6, ORANGE = 9 }
+        }
 
         // SB-Software colors
         public Color[] palette = new Color[]

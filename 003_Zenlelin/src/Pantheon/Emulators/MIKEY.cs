@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Xml;
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework;
 using Pantheon.Utils;
 
 namespace Pantheon.Emulators
@@ -171,23 +172,23 @@ namespace Pantheon.Emulators
         public byte[] audioVolume = new byte[AUDIO_CHANNELS];
         public byte[] audioOutput = new byte[AUDIO_CHANNELS];
         public uint[] audioWaveShaper = new uint[AUDIO_CHANNELS];
-        public Microsoft.Xna.Framework.Graphics.Color[] palette = new Microsoft.Xna.Framework.Graphics.Color[SCREEN_COLORS]
-        {  new Microsoft.Xna.Framework.Graphics.Color(0, 0, 0),
-        new Microsoft.Xna.Framework.Graphics.Color(0, 0, 0),
-        new Microsoft.Xna.Framework.Graphics.Color(0, 0, 0),
-        new Microsoft.Xna.Framework.Graphics.Color(0, 0, 0),
-        new Microsoft.Xna.Framework.Graphics.Color(0, 0, 0),
-        new Microsoft.Xna.Framework.Graphics.Color(0, 0, 0),
-        new Microsoft.Xna.Framework.Graphics.Color(0, 0, 0),
-        new Microsoft.Xna.Framework.Graphics.Color(0, 0, 0),
-        new Microsoft.Xna.Framework.Graphics.Color(0, 0, 0),
-        new Microsoft.Xna.Framework.Graphics.Color(0, 0, 0),
-        new Microsoft.Xna.Framework.Graphics.Color(0, 0, 0),
-        new Microsoft.Xna.Framework.Graphics.Color(0, 0, 0),
-        new Microsoft.Xna.Framework.Graphics.Color(0, 0, 0),
-        new Microsoft.Xna.Framework.Graphics.Color(0, 0, 0),
-        new Microsoft.Xna.Framework.Graphics.Color(0, 0, 0),
-        new Microsoft.Xna.Framework.Graphics.Color(0, 0, 0) };
+        public Microsoft.Xna.Framework.Color[] palette = new Microsoft.Xna.Framework.Color[SCREEN_COLORS]
+        {  new Microsoft.Xna.Framework.Color(0, 0, 0),
+        new Microsoft.Xna.Framework.Color(0, 0, 0),
+        new Microsoft.Xna.Framework.Color(0, 0, 0),
+        new Microsoft.Xna.Framework.Color(0, 0, 0),
+        new Microsoft.Xna.Framework.Color(0, 0, 0),
+        new Microsoft.Xna.Framework.Color(0, 0, 0),
+        new Microsoft.Xna.Framework.Color(0, 0, 0),
+        new Microsoft.Xna.Framework.Color(0, 0, 0),
+        new Microsoft.Xna.Framework.Color(0, 0, 0),
+        new Microsoft.Xna.Framework.Color(0, 0, 0),
+        new Microsoft.Xna.Framework.Color(0, 0, 0),
+        new Microsoft.Xna.Framework.Color(0, 0, 0),
+        new Microsoft.Xna.Framework.Color(0, 0, 0),
+        new Microsoft.Xna.Framework.Color(0, 0, 0),
+        new Microsoft.Xna.Framework.Color(0, 0, 0),
+        new Microsoft.Xna.Framework.Color(0, 0, 0) };
         public const int MICROSECOND_CYCLES = 16;
 
         // UART
@@ -282,7 +283,7 @@ namespace Pantheon.Emulators
                 }
             }
 
-            display = new Display(SCREEN_WIDTH, SCREEN_HEIGHT, null, SCREEN_ASPECT_RATIO, false);
+            display = new Display(SCREEN_WIDTH, SCREEN_HEIGHT, (Microsoft.Xna.Framework.Color[])null, SCREEN_ASPECT_RATIO, false);
             display.rotation = rotation;
             device.display = display;
         }
@@ -929,7 +930,7 @@ namespace Pantheon.Emulators
                     ((Atari_Lynx)device).DisableMemorySpace();
                 }
 
-                Microsoft.Xna.Framework.Graphics.Color pixel = Microsoft.Xna.Framework.Graphics.Color.Black;
+                Microsoft.Xna.Framework.Color pixel = Microsoft.Xna.Framework.Color.Black;
                 // Past 0xFFB0 a full 80-byte row would cross 0xFFFF, so the row is not drawn and
                 // the surface position does not advance.
                 if (address <= 0xFFB0)

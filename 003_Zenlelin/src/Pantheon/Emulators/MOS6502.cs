@@ -11,6 +11,16 @@ namespace Pantheon.Emulators
     public class MOS6502 : CPU
     {
         // CPU states
+        public const uint CPU_STATE_RESET = RESET;
+        public const uint CPU_STATE_INTERRUPT = IRQ_MASKABLE;
+        public const uint CPU_STATE_NMI = IRQ_NONMASKABLE;
+        public const uint CPU_STATE_BREAK = HALT;
+        public const uint CPU_STATE_ACTIVE = RUN;
+        // A step ends in the active state; nothing pending means the next step executes an instruction.
+        public const uint STATE_EXECUTION_ENDED = RUN;
+        public const uint STATE_PRE_EXEC_INS = RUN;
+        public const uint STATE_EXECUTE = NONE;
+        public const uint STATE_FETCH_INS = NONE;
         private const uint STACK_START = 0x0100;
         /// <summary>
         /// Used only by Preassemble, to drop ranges that start below this address when

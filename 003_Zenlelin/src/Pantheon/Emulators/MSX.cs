@@ -797,7 +797,7 @@ namespace Pantheon.Emulators {
             if (snapshot != null) {
                 if (checkState == null) {
                     checkState = new MSX(programElem);
-                    checkState.Initialize(null);
+                    checkState.Initialize((byte[])null);
                 }
                 checkState.SetSnapshot(snapshot);
             } else {

@@ -979,7 +979,7 @@ namespace Pantheon.Emulators
                 if (checkState == null)
                 {
                     checkState = new MSX2(programElem);
-                    checkState.Initialize(null);
+                    checkState.Initialize((byte[])null);
                     checkState.writeableDisk = writeableDisk;
                 }
                 checkState.SetSnapshot(snapshot);

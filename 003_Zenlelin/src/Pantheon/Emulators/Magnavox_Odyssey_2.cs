@@ -398,7 +398,7 @@ namespace Pantheon.Emulators
                 if (checkState == null)
                 {
                     checkState = new Magnavox_Odyssey_2(programElem);
-                    checkState.Initialize(null);
+                    checkState.Initialize((byte[])null);
                 }
                 checkState.SetSnapshot(snapshot);
             }

@@ -441,7 +441,7 @@ namespace Pantheon.Emulators
                 if(checkState == null)
                 {
                     checkState = new Mattel_Intellivision(programElem);
-                    checkState.Initialize(null);
+                    checkState.Initialize((byte[])null);
                 }
                 checkState.SetSnapshot(snapshot);
             }

@@ -409,7 +409,7 @@ public class Memory
     /// Swaps length bytes between this memory and mem2. The offsets are not masked, so both ranges
     /// must lie inside their arrays.
     /// </summary>
-    public void Exchange(uint address, Memory mem2, uint address2, uint length, bool withStatus)
+    public void Exchange(uint address, Memory mem2, uint address2, uint length, bool withStatus = false)
     {
         // The scratch buffer is kept between calls and only replaced when a longer swap needs more
         // room.

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Pantheon.Utils;
-using Pantheon.Windows;
 
 namespace Pantheon.Emulators
 {

@@ -1102,7 +1102,7 @@ namespace Pantheon.Emulators
                     // The comparison instance is initialised without a cartridge, which keeps it
                     // small. It reads only saved state, never game code.
                     this.checkState = new SNK_NeoGeoPocket(this.programElem);
-                    this.checkState.Initialize(null);
+                    this.checkState.Initialize((byte[])null);
                 }
                 this.checkState.SetSnapshot(snapshot);
             }

@@ -927,7 +927,7 @@ namespace Pantheon.Emulators
           if (!this.spriteCollisionDisabled && !dontCollide && (spriteType == 2 || spriteType == 3 || spriteType == 4 || spriteType == 6 || spriteType == 7))
           {
             ushort depositAddress = (ushort) ((int) scb + ((int) this.collisionDepOffset < 32768 ? (int) this.collisionDepOffset : -65536 + (int) this.collisionDepOffset));
-            this.memory.WriteByte((int) depositAddress, (byte) (((int) this.memory.ReadByte((int) depositAddress) & 240) + (int) collisionDepth));
+            this.memory.WriteByte(depositAddress, (byte) (((int) this.memory.ReadByte((int) depositAddress) & 240) + (int) collisionDepth));
           }
           // Bit 7 of the deposit byte is set when no pixel fell inside the visible area.
           // anyPixelDrawn is never reset between sprites, so after the first visible sprite, later
@@ -935,7 +935,7 @@ namespace Pantheon.Emulators
           if (this.everOnDetectionEnabled)
           {
             ushort depositAddress = (ushort) ((int) scb + ((int) this.collisionDepOffset < 32768 ? (int) this.collisionDepOffset : -65536 + (int) this.collisionDepOffset));
-            this.memory.WriteByte((int) depositAddress, (byte) (((int) this.memory.ReadByte((int) depositAddress) & 127) + (anyPixelDrawn ? 0 : 128)));
+            this.memory.WriteByte(depositAddress, (byte) (((int) this.memory.ReadByte((int) depositAddress) & 127) + (anyPixelDrawn ? 0 : 128)));
           }
         }
       }

@@ -491,7 +491,7 @@ namespace Pantheon.Emulators
                 if (checkState == null)
                 {
                     checkState = new Sega_GameGear(programElem);
-                    checkState.Initialize(null);
+                    checkState.Initialize((byte[])null);
                 }
                 checkState.SetSnapshot(snapshot);
             }

@@ -435,7 +435,7 @@ namespace Pantheon.Emulators {
 					cpu.Disassemble(programCode, ROM_SYSTEM_START, ROM_SYSTEM_AMOUNT, "------ KERNEL ------",
 						RAM_START, RAM_AMOUNT, "------ RAM ------");
 				else
-					cpu.Disassemble(programCode, ROM_CARTRIDGE_START, (uint) (programROM != null ? programROM.Length: ROM_CARTRIDGE_AMOUNT), "------ CARTRIDGE ------",
+					cpu.Disassemble(programCode, ROM_CARTRIDGE_START, (uint) (programROM != null ? (uint) programROM.Length: ROM_CARTRIDGE_AMOUNT), "------ CARTRIDGE ------",
 						RAM_START, RAM_AMOUNT, "------ RAM ------");
 			} else {
 				cpu2.Disassemble(programCode, 0, Z80_RAM_AMOUNT, "------ RAM ------",
@@ -627,7 +627,7 @@ namespace Pantheon.Emulators {
 			if(snapshot != null) {
 				if(checkState == null) {
 					checkState = new Sega_MegaDrive(programElem);
-					checkState.Initialize(null);
+					checkState.Initialize((byte[])null);
 				}
 				checkState.SetSnapshot(snapshot);
 			} else

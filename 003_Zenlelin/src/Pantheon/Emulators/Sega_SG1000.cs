@@ -156,12 +156,12 @@ namespace Pantheon.Emulators
 
         public override void KeyPressed(int index)
         {
-            keyboard.keyStatus[index] = (byte)eKeyStatus.PRESSING;
+            keyboard.keyStatus[index] = (byte)Keyboard.KEY_PRESSED;
         }
 
         public override void KeyReleased(int index)
         {
-            keyboard.keyStatus[index] = (byte)eKeyStatus.RELEASING;
+            keyboard.keyStatus[index] = (byte)Keyboard.KEY_RELEASED;
         }
 
         public override List<Option> GetOptions()
@@ -332,7 +332,7 @@ namespace Pantheon.Emulators
                 if (checkState == null)
                 {
                     checkState = new Sega_SG1000(this.programElem);
-                    checkState.Initialize(null);
+                    checkState.Initialize((byte[])null);
                 }
                 checkState.SetSnapshot(snapshot);
             }

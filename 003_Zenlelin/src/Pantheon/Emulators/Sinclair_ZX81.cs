@@ -297,7 +297,7 @@ namespace Pantheon.Emulators
 					// A separate instance, lazily created once and reused, holds the snapshot
 					// state so the debugger can compare it with the live state.
 					checkState = new Sinclair_ZX81(this.programElem);
-					checkState.Initialize(null);
+					checkState.Initialize((byte[])null);
 				}
 				checkState.SetSnapshot(snapshot);
 			} else {

@@ -718,7 +718,7 @@ namespace Pantheon.Emulators
                 if (checkState == null)
                 {
                     checkState = new Sinclair_ZXSpectrum(programElem);
-                    checkState.Initialize(null);
+                    checkState.Initialize((byte[])null);
                 }
                 checkState.SetSnapshot(snapshot);
             }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework;
 using Pantheon.Utils;
 using System.Xml;
 
@@ -1073,7 +1074,7 @@ namespace Pantheon.Emulators
 
                             // Keyboard rows are mixed into a joystick read only when the written
                             // value equals the complement of the active keyboard columns.
-                            if (val == ((Commodore_Plus4)device).activeKeyboardColumns ^ 0xff) {
+                            if (val == (((Commodore_Plus4)device).activeKeyboardColumns ^ 0xff)) {
                                 for (int column = 0; column < 8; column++) {
                                     for (int row = 0; row < 8; row++) {
                                         int tmp2 = 0x01 << row;
@@ -1102,7 +1103,7 @@ namespace Pantheon.Emulators
                                 keyboardLatch |= 0x80;
                             }
 
-                            if (val == ((Commodore_Plus4)device).activeKeyboardColumns ^ 0xff) {
+                            if (val == (((Commodore_Plus4)device).activeKeyboardColumns ^ 0xff)) {
                                 for (int column = 0; column < 8; column++) {
                                     for (int row = 0; row < 8; row++) {
                                         int tmp2 = 0x01 << row;

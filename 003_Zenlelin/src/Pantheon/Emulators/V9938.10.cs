@@ -8,79 +8,8 @@ namespace Pantheon.Emulators
 	/// <summary>
 	/// V9938/V9958 emulation routines.
 	/// </summary>
-	public class V9938
+	public partial class V9938
 	{
-		// Used to set the videoMemoryMode property. The actual value is selected
-		// at run-time using the VDP's internal state.
-		private const UInt32 VIDEO_MEM_32K = (UInt32)0x8000;
-		private const UInt32 VIDEO_MEM_128K = (UInt32)0x20000;
-
-		// offsets for the visible part of the screen (as the VDP has extended beyond this range)
-		private const int HORIZONTAL_VISIBLE_START = 63;
-		private const int VERTICAL_VISIBLE_START = 40;
-
-		// graphics 4 mode number
-		private const int GRAPHICS_MODE_4 = 12;
-
-		// IRQ control/status register 0 flags
-		private Boolean generateIRQ = false;
-		private Boolean generateLineIRQ = false;
-		private byte lineIRQPosition = 0;
-
-		// active display and video mode status
-		private Boolean displayActive = false;
-		private byte videoMode;
-		private UInt32 videoMemoryAddress = 0;
-		private UInt32 displayStartLine = 0;
-
-		// display scan position
-		private int verticalPos = 0;
-		private int horizontalPos = 0;
-
-		private byte backgroundColor = 0;
-		private byte textColor = 0;
-		private byte inverseBackgroundColor = 0;
-		private byte inverseTextColor = 0;
-
-		// sprite status
-		private Boolean spritesActive = false;
-		private Boolean bigSprites = false;
-		private Boolean scaleSprites = false;
-		private Boolean collisionDetected = false;
-
-		// table base pointers (used to access video memory)
-		private UInt32 colourTable;
-		private UInt32 patternNameTable;
-		private UInt32 patternGeneratorTable;
-		private UInt32 spriteAttributeTable;
-		private UInt32 spriteGeneratorTable;
-
-		// registers being read from/modified via the VDP
-		private byte activeStatusRegister;
-		private byte activeControlRegister;
-		private byte activePaletteRegister;
-
-		// command processor registers
-		private byte commandRegister = 0;
-		private byte argumentRegister = 0;
-		private byte colorRegister = 0;
-		private UInt32 sourceX = 0;
-		private UInt32 sourceY = 0;
-		private UInt32 destinationX = 0;
-		private UInt32 destinationY = 0;
-		private UInt32 sizeX = 0;
-		private UInt32 sizeY = 0;
-		private UInt32 currentX = 0;
-		private UInt32 currentY = 0;
-		private Boolean commandExecution = false;
-
-		// user-accessible vdp state
-		public Display display = new Display();
-
-		// internal VDP state
-		private UInt32 videoMemoryMode = VIDEO_MEM_32K;
-		public byte[] videoMemory = new byte[VIDEO_MEM_128K];  // 128k video RAM
-
 		// Gets VDP state as a string.
 		public Boolean GetStatus(List<DataValue> dataBlock, V9938 checkState)
 		{

@@ -1,6 +1,5 @@
 using System;
 using System.IO.Compression;
-using System.Runtime.Remoting.Messaging;
 using System.Timers;
 using System.Xml.Linq;
 using Pantheon.Utils;

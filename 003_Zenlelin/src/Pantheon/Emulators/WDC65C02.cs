@@ -15,6 +15,17 @@ namespace Pantheon.Emulators
         const uint RESET_ADDRESS = 0xFFFC;
         const uint IRQ_ADDRESS = 0xFFFE;
 
+        const uint CPUSTATE_INIT = RESET;           // the CPU states, as the values Run tests
+        const uint CPUSTATE_IRQ = IRQ_MASKABLE;
+        const uint CPUSTATE_NMI = IRQ_NONMASKABLE;
+        const uint CPUSTATE_SINGLESTEP = HALT;
+        const uint CPUSTATE_RUNNING = RUN;
+
+        public class State
+        {
+            public const uint WAR = CPUSTATE_SINGLESTEP;    // halted while Suzy draws sprites
+        }
+
         const byte FLAG_CARRY = 0x01;               // bit value of each flag in the Status register
         const byte FLAG_ZERO = 0x02;
         const byte FLAG_IRQ_DISABLE = 0x04;

@@ -15,6 +15,13 @@ namespace Pantheon.Emulators {
 	/// </summary>
 	public class SMD_VDP {
 		/// <summary>
+		/// The port numbers of Port_Reading and Port_Writing.
+		/// </summary>
+		public const int PORT_DATA = 0x00;
+		public const int PORT_CONTROL = 0x01;
+		public const int PORT_V_COUNTER = 0x02;
+		public const int PORT_H_COUNTER = 0x03;
+		/// <summary>
 		/// Video memory mask.
 		/// </summary>
 		private const ushort VIDEO_MEM_MASK = 0xffff;
@@ -259,7 +266,7 @@ namespace Pantheon.Emulators {
 		public SMD_VDP(Device device, bool pal) {
 			this.device = device;
 			this.pal = pal;
-			display = new Display(SCREEN_WIDTH, SCREEN_HEIGHT, null, SCREEN_ASPECT_RATIO, false);
+			display = new Display(SCREEN_WIDTH, SCREEN_HEIGHT, (Color[])null, SCREEN_ASPECT_RATIO, false);
 
 			device.display = display;
 
@@ -1062,7 +1069,7 @@ namespace Pantheon.Emulators {
 					SCREEN_WIDTH = columns40Mode ? 320 : 256;
 					SCREEN_HEIGHT = rows30Mode ? VERTICAL_VISIBLE_END : 224;
 					if (SCREEN_WIDTH != display.width || SCREEN_HEIGHT != display.height) {
-						display = new Display(SCREEN_WIDTH, SCREEN_HEIGHT, null, SCREEN_ASPECT_RATIO, false);
+						display = new Display(SCREEN_WIDTH, SCREEN_HEIGHT, (Color[])null, SCREEN_ASPECT_RATIO, false);
 						device.display = display;
 					}
 					display.surfacePos = 0;
@@ -2306,7 +2313,7 @@ namespace Pantheon.Emulators {
 			int h = snapshot.ReadInt();
 			// A new display is made only when the stored size differs from the current one.
 			if (w != display.width || h != display.height) {
-				display = new Display(w, h, null, SCREEN_ASPECT_RATIO, false);
+				display = new Display(w, h, (Color[])null, SCREEN_ASPECT_RATIO, false);
 				device.display = display;
 			}
 			return true;

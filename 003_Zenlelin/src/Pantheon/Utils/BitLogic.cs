@@ -12,6 +12,15 @@ namespace Pantheon.Utils
         public const uint BIT_6 = 0x40;
         public const uint BIT_7 = 0x80;
 
+        public const uint BIT0 = BIT_0;
+        public const uint BIT1 = BIT_1;
+        public const uint BIT2 = BIT_2;
+        public const uint BIT3 = BIT_3;
+        public const uint BIT4 = BIT_4;
+        public const uint BIT5 = BIT_5;
+        public const uint BIT6 = BIT_6;
+        public const uint BIT7 = BIT_7;
+
         public const uint BIT_8 = 0x100;
         public const uint BIT_9 = 0x200;
         public const uint BIT_10 = 0x400;

@@ -54,7 +54,7 @@ namespace Pantheon.Utils {
 		/// the rightmost place, and any other character is copied as it is. Example: val 5 with
 		/// format "1-1-1" gives "1-0-1".
 		/// </summary>
-		public static String ToBinary(byte val, String format) {
+		public static String ToBinary(byte val, String format = "11111111") {
 			String str = "";
 			for (int i = 0; i < format.Length; i++) {
 				if (format[format.Length - 1 - i] == '1') {

@@ -403,7 +403,7 @@ namespace Pantheon.XNA
                         display.height = GraphicsDevice.Viewport.Height;
                         display.contentWidth = 1024;
                         display.contentHeight = 768;
-                        display.spriteBatch.Begin(SpriteBlendMode.AlphaBlend, SpriteSortMode.Deferred, SaveStateMode.None);
+                        display.spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend);
                         switch (activeContent)
                         {
                             case Content.LEGAL_ISSUES:
@@ -417,9 +417,8 @@ namespace Pantheon.XNA
                                     // to the emulator screen. With Deferred sorting, sprites are
                                     // sent at End, using the sampler state current at that moment.
                                     display.spriteBatch.End();
-                                    display.spriteBatch.Begin(SpriteBlendMode.AlphaBlend, SpriteSortMode.Deferred, SaveStateMode.None);
-                                    GraphicsDevice.SamplerStates[0].MinFilter = TextureFilter.None;
-                                    GraphicsDevice.SamplerStates[0].MagFilter = TextureFilter.None;
+                                    display.spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend);
+                                    GraphicsDevice.SamplerStates[0] = SamplerState.PointClamp;
                                     DisplayDeviceScreen();
                                     // The screen batch must end before the post-process pass,
                                     // because that pass works on what has already been rendered.
@@ -436,9 +435,8 @@ namespace Pantheon.XNA
                                     // Overlays and messages are drawn in a fresh batch in the
                                     // fixed 1024x768 space with linear filtering, after the screen
                                     // was drawn with point filtering.
-                                    display.spriteBatch.Begin(SpriteBlendMode.AlphaBlend, SpriteSortMode.Deferred, SaveStateMode.None);
-                                    GraphicsDevice.SamplerStates[0].MinFilter = TextureFilter.Linear;
-                                    GraphicsDevice.SamplerStates[0].MagFilter = TextureFilter.Linear;
+                                    display.spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend);
+                                    GraphicsDevice.SamplerStates[0] = SamplerState.LinearClamp;
                                 }
                                 break;
                         }
@@ -523,10 +521,10 @@ namespace Pantheon.XNA
                 // screenImg1 first.
                 if (screenImg1 == null || screenImg1.Width != emuDisplay.width || screenImg1.Height != emuDisplay.height || screenImg1.IsDisposed)
                 {
-                    screenImg1 = new Texture2D(GraphicsDevice, emuDisplay.width, emuDisplay.height, 1, TextureUsage.None, SurfaceFormat.Color);
-                    screenImg2 = new Texture2D(GraphicsDevice, emuDisplay.width, emuDisplay.height, 1, TextureUsage.None, SurfaceFormat.Color);
-                    screenImg3 = new Texture2D(GraphicsDevice, emuDisplay.width, emuDisplay.height, 1, TextureUsage.None, SurfaceFormat.Color);
-                    screenImg4 = new Texture2D(GraphicsDevice, emuDisplay.width, emuDisplay.height, 1, TextureUsage.None, SurfaceFormat.Color);
+                    screenImg1 = new Texture2D(GraphicsDevice, emuDisplay.width, emuDisplay.height, false, SurfaceFormat.Color);
+                    screenImg2 = new Texture2D(GraphicsDevice, emuDisplay.width, emuDisplay.height, false, SurfaceFormat.Color);
+                    screenImg3 = new Texture2D(GraphicsDevice, emuDisplay.width, emuDisplay.height, false, SurfaceFormat.Color);
+                    screenImg4 = new Texture2D(GraphicsDevice, emuDisplay.width, emuDisplay.height, false, SurfaceFormat.Color);
                     activeScreenImg = screenImg2;
                     inactiveScreenImg = screenImg4;
                 }
@@ -538,7 +536,7 @@ namespace Pantheon.XNA
                 // While the debugger runs, the last finished frame is drawn dimmed (gray) and the
                 // partly rendered current surface is drawn over it at full brightness. This shows
                 // how far the emulated frame has progressed.
-                if (page.emulator.debugger != null && page.emulator.debugger.state == Debugger.DebuggerState.RUNNING)
+                if (page.emulator.debugger != null && page.emulator.debugger.state == Debugger.State.RUN_MODE)
                 {
                     if (emuDisplay.rotation == 0)
                     {
@@ -590,11 +588,12 @@ namespace Pantheon.XNA
         {
             Emulators.Display emuDisplay = page.Device_GetDisplay();
             if (emuDisplay != null) {
-                Texture2D screenImg = new Texture2D(GraphicsDevice, emuDisplay.width, emuDisplay.height, 1, TextureUsage.None, SurfaceFormat.Color);
+                Texture2D screenImg = new Texture2D(GraphicsDevice, emuDisplay.width, emuDisplay.height, false, SurfaceFormat.Color);
                 // Same surface choice as the display: the finished frame, not the one being
                 // written. The file name is fixed, so each screenshot overwrites the previous one.
                 screenImg.SetData(emuDisplay.activeSurface == emuDisplay.primarySurface ? emuDisplay.secondarySurface : emuDisplay.primarySurface);
-                screenImg.Save("ScreenShot.png", ImageFileFormat.Png);
+                using (System.IO.Stream file = System.IO.File.Create("ScreenShot.png"))
+                    screenImg.SaveAsPng(file, emuDisplay.width, emuDisplay.height);
             }
         }
 
@@ -723,13 +722,13 @@ namespace Pantheon.XNA
             int y = 80;
             // Each line is either "TEXT:" followed by tab-separated cells, or "BAR:" followed by
             // tab-separated numbers. Other lines only advance y by 20.
-            foreach (String line in Text.SplitString(dStatus, "\n"))
+            foreach (String line in Utils.Text.SplitString(dStatus, "\n"))
             {
                 String line2 = line;
                 if (line2.StartsWith("TEXT:"))
                 {
                     line2 = line2.Substring(5);
-                    String[] parts = Text.SplitString(line2, "\t");
+                    String[] parts = Utils.Text.SplitString(line2, "\t");
                     int x = 80;
                     for (int a = 0; a < parts.Length; a++)
                     {
@@ -749,7 +748,7 @@ namespace Pantheon.XNA
                 if (line2.StartsWith("BAR:"))
                 {
                     line2 = line2.Substring(4);
-                    String[] parts = Text.SplitString(line2, "\t");
+                    String[] parts = Utils.Text.SplitString(line2, "\t");
                     int x = 80;
                     for (int a = 0; a < parts.Length; a++)
                     {

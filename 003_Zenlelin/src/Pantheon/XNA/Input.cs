@@ -195,7 +195,7 @@ namespace Pantheon.XNA
                     return "ESCAPE";
                 case Keys.Execute:
                     return "EXEC";
-                case Keys.ExSel:
+                case Keys.Exsel:
                     return "EXSEL";
                 case Keys.F:
                     return "F";
@@ -586,7 +586,7 @@ namespace Pantheon.XNA
             }
             if (str == "EXSEL")
             {
-                return Keys.ExSel;
+                return Keys.Exsel;
             }
             if (str == "F")
             {
@@ -1253,7 +1253,7 @@ namespace Pantheon.XNA
                     return newstate ? newScanKeyboardState[27] : oldScanKeyboardState[27];
                 case Keys.Execute:
                     return newstate ? newScanKeyboardState[43] : oldScanKeyboardState[43];
-                case Keys.ExSel:
+                case Keys.Exsel:
                     return newstate ? newScanKeyboardState[248] : oldScanKeyboardState[248];
                 case Keys.F:
                     return newstate ? newScanKeyboardState[MapVirtualKey(33, 1)] : oldScanKeyboardState[MapVirtualKey(33, 1)];
