@@ -32,5 +32,25 @@ namespace Pantheon.Tests
 			Assert.NotNull(Navigation.GetTitle("Atari_7800", "Demo"));
 			Assert.Null(Navigation.GetTitle("Atari_7800", "Missing"));
 		}
+
+		[Fact]
+		public void InitializeFailsWhenAPlatformFileIsMissing()
+		{
+			string dir = Directory.CreateTempSubdirectory().FullName;
+			Directory.CreateDirectory(Path.Combine(dir, "XML"));
+			File.WriteAllText(Path.Combine(dir, "XML", "Navigation.xml"),
+				"<Pantheon><Platforms><Platform id=\"Atari_Lynx\"/><Platform id=\"MSX\"/></Platforms></Pantheon>");
+			File.WriteAllText(Path.Combine(dir, "XML", "Atari_Lynx.xml"), "<Platform/>");
+			string previous = Directory.GetCurrentDirectory();
+			Directory.SetCurrentDirectory(dir);
+			try
+			{
+				Assert.False(Navigation.Initialize());
+			}
+			finally
+			{
+				Directory.SetCurrentDirectory(previous);
+			}
+		}
 	}
 }

@@ -9,7 +9,18 @@ namespace Pantheon.Utils {
 
 
 		[System.Runtime.InteropServices.DllImport("User32.dll", EntryPoint="MessageBox")]
-		public static extern uint MessageBox(int hWnd, String text, String caption, uint type);
+		private static extern uint User32_MessageBox(int hWnd, String text, String caption, uint type);
+
+		/// <summary>
+		/// The Windows message box; where user32 is absent the message goes to the error output.
+		/// </summary>
+		public static uint MessageBox(int hWnd, String text, String caption, uint type) {
+			if (!OperatingSystem.IsWindows()) {
+				Console.Error.WriteLine(caption + ": " + text);
+				return 0;
+			}
+			return User32_MessageBox(hWnd, text, caption, type);
+		}
 
 		/// <summary>
 		/// Pads or cuts str to exactly length characters; null counts as empty. Example: ("ab", 4,

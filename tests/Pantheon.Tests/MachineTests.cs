@@ -1,0 +1,28 @@
+using System.Xml;
+using Pantheon.Emulators;
+using Xunit;
+
+namespace Pantheon.Tests
+{
+	public class MachineTests
+	{
+		[Fact]
+		public void LynxFrameRunsTheProgramInMemory()
+		{
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml("<Title><Name>Power On</Name><Controller>Joystick</Controller></Title>");
+			Atari_Lynx lynx = new Atari_Lynx(doc.DocumentElement);
+			Assert.True(lynx.Initialize(new byte[0x400]));
+
+			// SEI; LDA #$42; STA $10; LDX #$05; loop: INX; STX $11; CPX #$09; BNE loop; BRA *
+			lynx.memory.WriteArray(0x0200, new byte[] { 0x78, 0xA9, 0x42, 0x85, 0x10, 0xA2, 0x05, 0xE8, 0x86, 0x11, 0xE0, 0x09, 0xD0, 0xF9, 0x80, 0xFE });
+			lynx.cpu.ProgramCounter(0x0200);
+			Assert.True(lynx.Run());
+
+			WDC65C02 cpu = (WDC65C02)lynx.cpu;
+			Assert.Equal(0x42, lynx.memory.ReadByte(0x10));
+			Assert.Equal(0x09, lynx.memory.ReadByte(0x11));
+			Assert.Equal(((byte)0x42, (byte)0x09, 0x020Eu), (cpu.accumulator, cpu.registerX, cpu.ProgramCounter()));
+		}
+	}
+}
