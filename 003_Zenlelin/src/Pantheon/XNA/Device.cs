@@ -413,12 +413,11 @@ namespace Pantheon.XNA
                                 break;
                             case Content.DEVICE_SCREEN:
                                 {
-                                    // Restart the batch so the point-filter sampler state applies
-                                    // to the emulator screen. With Deferred sorting, sprites are
-                                    // sent at End, using the sampler state current at that moment.
+                                    // Restart the batch with the point-filter sampler state for
+                                    // the emulator screen. With Deferred sorting, sprites are
+                                    // sent at End, using the sampler state the batch was begun with.
                                     display.spriteBatch.End();
-                                    display.spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend);
-                                    GraphicsDevice.SamplerStates[0] = SamplerState.PointClamp;
+                                    display.spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp);
                                     DisplayDeviceScreen();
                                     // The screen batch must end before the post-process pass,
                                     // because that pass works on what has already been rendered.
@@ -435,8 +434,7 @@ namespace Pantheon.XNA
                                     // Overlays and messages are drawn in a fresh batch in the
                                     // fixed 1024x768 space with linear filtering, after the screen
                                     // was drawn with point filtering.
-                                    display.spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend);
-                                    GraphicsDevice.SamplerStates[0] = SamplerState.LinearClamp;
+                                    display.spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.LinearClamp);
                                 }
                                 break;
                         }

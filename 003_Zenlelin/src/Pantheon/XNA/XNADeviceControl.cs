@@ -69,8 +69,9 @@ namespace Pantheon.XNA
             {
                 if (frameTarget != null) frameTarget.Dispose();
                 if (effectTarget != null) effectTarget.Dispose();
-                frameTarget = new RenderTarget2D(GraphicsDevice, ClientSize.Width, ClientSize.Height);
-                effectTarget = new RenderTarget2D(GraphicsDevice, ClientSize.Width, ClientSize.Height);
+                // ApplyEffect binds a target again after drawing into the other, so both keep their contents.
+                frameTarget = new RenderTarget2D(GraphicsDevice, ClientSize.Width, ClientSize.Height, false, SurfaceFormat.Color, DepthFormat.None, 0, RenderTargetUsage.PreserveContents);
+                effectTarget = new RenderTarget2D(GraphicsDevice, ClientSize.Width, ClientSize.Height, false, SurfaceFormat.Color, DepthFormat.None, 0, RenderTargetUsage.PreserveContents);
             }
 
             GraphicsDevice.SetRenderTarget(frameTarget);
