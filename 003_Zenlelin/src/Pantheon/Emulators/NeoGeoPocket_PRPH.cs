@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using Pantheon.Utils;
 using System.Xml;
 using Pantheon.Emulators;
+using Z80 = Pantheon.Emulators.ZilogZ80;
 
 namespace Pantheon.Emulators
 {
