@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using System.Xml;
 using Pantheon.Emulators;
 using Xunit;
@@ -54,20 +56,20 @@ namespace Pantheon.Tests
 		{
 			ZilogZ80 cpu = Run(steps, program);
 			Assert.Equal(a, cpu.registerA);
-			Assert.Equal(f, cpu.registerF);
+			Assert.Equal(f, (byte)cpu.registerAF);
 		}
 
 		[Fact]
 		public void FlagRegisterFixKeepsBits3And5()
 		{
 			byte[] program = { 0x3E, 0x28, 0xB7 }; // LD A,$28; OR A
-			Assert.Equal(0x04, Run(2, program).registerF);
+			Assert.Equal(0x04, (byte)Run(2, program).registerAF);
 			ZilogZ80 cpu = (ZilogZ80)new Bench().cpu;
 			cpu.flagRegisterFix = true;
 			cpu.memory.WriteArray(0, program);
 			cpu.Run();
 			cpu.Run();
-			Assert.Equal(0x2C, cpu.registerF);
+			Assert.Equal(0x2C, (byte)cpu.registerAF);
 		}
 
 		[Fact]
@@ -76,15 +78,15 @@ namespace Pantheon.Tests
 			// LD HL,$FFFF; LD DE,1; ADD HL,DE: carry out of bit 15
 			ZilogZ80 cpu = Run(3, 0x21, 0xFF, 0xFF, 0x11, 0x01, 0x00, 0x19);
 			Assert.Equal(0, cpu.registerHL);
-			Assert.Equal(0x01 | 0x10, cpu.registerF & 0x13);
+			Assert.Equal(0x01 | 0x10, (byte)cpu.registerAF & 0x13);
 			// LD HL,$8000; LD DE,1; OR A; SBC HL,DE: signed overflow
 			cpu = Run(4, 0x21, 0x00, 0x80, 0x11, 0x01, 0x00, 0xB7, 0xED, 0x52);
 			Assert.Equal(0x7FFF, cpu.registerHL);
-			Assert.Equal(0x16, cpu.registerF);
+			Assert.Equal(0x16, (byte)cpu.registerAF);
 			// SCF; LD HL,$7FFF; LD BC,0; ADC HL,BC
 			cpu = Run(4, 0x37, 0x21, 0xFF, 0x7F, 0x01, 0x00, 0x00, 0xED, 0x4A);
 			Assert.Equal(0x8000, cpu.registerHL);
-			Assert.Equal(0x94, cpu.registerF);
+			Assert.Equal(0x94, (byte)cpu.registerAF);
 		}
 
 		[Theory]
@@ -99,7 +101,7 @@ namespace Pantheon.Tests
 			for (int i = 0; i < 4; i++)
 				cpu.Run();
 			Assert.Equal(0x7FFF, cpu.registerHL);
-			Assert.Equal(overflow, cpu.registerF & 0x04);
+			Assert.Equal(overflow, (byte)cpu.registerAF & 0x04);
 		}
 
 		[Fact]
@@ -114,7 +116,7 @@ namespace Pantheon.Tests
 				cpu.Run();
 			Assert.Equal(new byte[] { 1, 2, 3, 4, 0 }, cpu.memory.cell[0x2000..0x2005]);
 			Assert.Equal((0, 0x1004, 0x2004), (cpu.registerBC, cpu.registerHL, cpu.registerDE));
-			Assert.Equal(0, cpu.registerF & 0x04);
+			Assert.Equal(0, (byte)cpu.registerAF & 0x04);
 			Assert.Equal(CPU.HALT, cpu.state);
 			Assert.Equal(3 * 10 + 3 * 21 + 16 + 4, cpu.totalCyclesSpent);
 
@@ -125,7 +127,7 @@ namespace Pantheon.Tests
 			for (int i = 0; i < 6; i++)
 				cpu.Run();
 			Assert.Equal((0x1003, 2), (cpu.registerHL, cpu.registerBC));
-			Assert.Equal(0x40 | 0x04, cpu.registerF & 0x44);
+			Assert.Equal(0x40 | 0x04, (byte)cpu.registerAF & 0x44);
 			Assert.Equal(0x000A, cpu.programCounter);
 		}
 
@@ -143,7 +145,7 @@ namespace Pantheon.Tests
 				0xDD, 0xCB, 0x05, 0x7E);    // BIT 7,(IX+5)
 			Assert.Equal(0x5C, cpu.memory.cell[0x3005]);
 			Assert.Equal(0x5A, cpu.registerB);
-			Assert.Equal(0x40, cpu.registerF & 0x40);
+			Assert.Equal(0x40, (byte)cpu.registerAF & 0x40);
 			Assert.Equal(14 + 14 + 7 + 19 + 19 + 23 + 23 + 20, cpu.totalCyclesSpent);
 		}
 
@@ -220,6 +222,20 @@ namespace Pantheon.Tests
 			Assert.Equal((0x0066, 11, false), (cpu.programCounter, cpu.cyclesSpent, cpu.interruptEnabled));
 			cpu.Run();
 			Assert.Equal((0x0001, true), (cpu.programCounter, cpu.interruptEnabled));
+		}
+
+		[Fact]
+		public void DisassemblyListsPortsAndTargetsInHex()
+		{
+			// IN A,($BE); LD A,(IX-5); DJNZ to itself
+			ZilogZ80 cpu = Run(0);
+			cpu.memory.WriteArray(0x100, new byte[] { 0xDB, 0xBE, 0xDD, 0x7E, 0xFB, 0x10, 0xFE });
+			cpu.programCounter = 0x100;
+			List<ProgramLine> lines = new List<ProgramLine>();
+			cpu.Disassemble(lines, 0x100, 7);
+			Assert.Equal(new[] { "IN A,($BE)", "LD A,(IX-$05)", "DJNZ $0105" }, lines.Select(line => line.Instruction));
+			Assert.Equal(new[] { "$0100", "$0102", "$0105" }, lines.Select(line => line.Location));
+			Assert.Equal("13/8", lines[2].Time);
 		}
 	}
 }

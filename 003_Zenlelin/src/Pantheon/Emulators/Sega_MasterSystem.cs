@@ -42,8 +42,8 @@ namespace Pantheon.Emulators
         const byte IO_PORT_A = 0xC0;            //0xDC
         const byte IO_PORT_B = 0xC1;            //0xDD
 
-        public SMS_VDP vdp = null;
-        public SN76489 sn76489 = null;
+        SMS_VDP vdp = null;
+        SN76489 sn76489 = null;
         /// <summary>
         /// Sports Pad nibble counters of ports A and B: each change of the port's TH output moves
         /// to the next nibble (X high, X low, Y high, Y low). The VDP sets them back to 0 every
@@ -52,8 +52,8 @@ namespace Pantheon.Emulators
         public int trackball1Counter = 0;
         public int trackball2Counter = 0;
 
-        public Option pauseBtn;
-        public Option resetBtn;
+        Option pauseBtn;
+        Option resetBtn;
 
         bool domestic = false;
         byte cartBanks = 0;

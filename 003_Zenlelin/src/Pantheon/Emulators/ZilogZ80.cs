@@ -176,11 +176,11 @@ namespace Pantheon.Emulators
 
         // 8-bit halves of the register pairs
         public byte registerA { get { return (byte)(registerAF >> 8); } set { registerAF = (ushort)((value << 8) | (registerAF & 0xFF)); } }
-        public byte registerF { get { return (byte)registerAF; } set { registerAF = (ushort)((registerAF & 0xFF00) | value); } }
+        private byte registerF { get { return (byte)registerAF; } set { registerAF = (ushort)((registerAF & 0xFF00) | value); } }
         public byte registerB { get { return (byte)(registerBC >> 8); } set { registerBC = (ushort)((value << 8) | (registerBC & 0xFF)); } }
-        public byte registerC { get { return (byte)registerBC; } set { registerBC = (ushort)((registerBC & 0xFF00) | value); } }
-        public byte registerH { get { return (byte)(registerHL >> 8); } set { registerHL = (ushort)((value << 8) | (registerHL & 0xFF)); } }
-        public byte registerL { get { return (byte)registerHL; } set { registerHL = (ushort)((registerHL & 0xFF00) | value); } }
+        private byte registerC { get { return (byte)registerBC; } set { registerBC = (ushort)((registerBC & 0xFF00) | value); } }
+        private byte registerH { get { return (byte)(registerHL >> 8); } set { registerHL = (ushort)((value << 8) | (registerHL & 0xFF)); } }
+        private byte registerL { get { return (byte)registerHL; } set { registerHL = (ushort)((registerHL & 0xFF00) | value); } }
 
         /// <summary>
         /// The interrupt page as an address (I * 256): the base of the IM 2 vector table, which
