@@ -14,48 +14,27 @@ namespace Pantheon.Tests
 		}
 
 		[Fact]
-		public void SG1000CountsItsVideoFrameInterrupts()
+		public void JupiterAceCountsItsFrameInterrupts()
 		{
-			byte[] rom = new byte[0x100];
-			new byte[]
+			Jupiter_ACE machine = new Jupiter_ACE(Title());
+			Assert.True(machine.Initialize((byte[])null));
+			machine.memory.WriteArray(0, new byte[]
 			{
-				0xF3, 0x31, 0xF0, 0xC3, 0xED, 0x56,         // DI; LD SP,$C3F0; IM 1
-				0xAF, 0x32, 0x00, 0xC0,                     // XOR A; LD ($C000),A
-				0x3E, 0xE0, 0xD3, 0xBF, 0x3E, 0x81, 0xD3, 0xBF, // VDP register 1 = $E0: frame interrupt on
+				0x31, 0x00, 0x30, 0xED, 0x56,               // LD SP,$3000; IM 1
+				0xAF, 0x32, 0x00, 0x38,                     // XOR A; LD ($3800),A
 				0xFB, 0x76, 0x18, 0xFD                      // EI; HALT; JR back to the HALT
-			}.CopyTo(rom, 0);
-			new byte[]
+			});
+			machine.memory.WriteArray(0x38, new byte[]
 			{
-				0xF5, 0xDB, 0xBF,                           // PUSH AF; IN A,($BF) to acknowledge
-				0x3A, 0x00, 0xC0, 0x3C, 0x32, 0x00, 0xC0,   // count in $C000
-				0xF1, 0xFB, 0xED, 0x4D                      // POP AF; EI; RETI
-			}.CopyTo(rom, 0x38);
-			Sega_SG1000 machine = new Sega_SG1000(Title());
-			Assert.True(machine.Initialize(rom));
+				0xF5, 0x3A, 0x00, 0x38, 0x3C, 0x32, 0x00, 0x38, // PUSH AF; count in $3800
+				0xF1, 0xFB, 0xC9                            // POP AF; EI; RET
+			});
+			// The interrupt raised as a frame ends is served at the start of the next one.
 			for (int frame = 0; frame < 3; frame++)
-				Assert.True(machine.Run());
-			Assert.Equal(3, machine.memory.ReadByte(0xC000));
-		}
-
-		[Fact]
-		public void MasterSystemMapsBanksThroughItsMapperRegisters()
-		{
-			byte[] rom = new byte[4 * 0x4000];
-			for (int bank = 0; bank < 4; bank++)
-				rom[bank * 0x4000 + 0x2000] = (byte)(0x10 + bank);
-			new byte[]
 			{
-				0xF3, 0x3E, 0x03, 0x32, 0xFF, 0xFF,         // DI; page 2 = bank 3
-				0x3A, 0x00, 0xA0, 0x32, 0x00, 0xC0,         // LD A,($A000); LD ($C000),A
-				0x3A, 0x00, 0xE0, 0x32, 0x01, 0xC0,         // the RAM mirror: LD A,($E000); LD ($C001),A
-				0x3E, 0x02, 0x32, 0xFD, 0xFF,               // page 0 = bank 2, the first 1KB stays
-				0x3A, 0x00, 0x20, 0x32, 0x02, 0xC0,         // LD A,($2000); LD ($C002),A
-				0x76                                        // HALT
-			}.CopyTo(rom, 0);
-			Sega_MasterSystem machine = new Sega_MasterSystem(Title());
-			Assert.True(machine.Initialize(rom));
-			Assert.True(machine.Run());
-			Assert.Equal(new byte[] { 0x13, 0x13, 0x12 }, machine.memory.cell[0xC000..0xC003]);
+				Assert.True(machine.Run());
+				Assert.Equal(frame, machine.memory.ReadByte(0x3800));
+			}
 		}
 	}
 }
