@@ -220,6 +220,8 @@ namespace Pantheon.Emulators
         /// </summary>
         public override bool ChangeState(uint newState)
         {
+            if ((newState & (RESET | IRQ_MASKABLE | IRQ_NONMASKABLE | HALT | RUN)) != newState)
+                return false;
             if (newState == IRQ_MASKABLE && !interruptEnabled && !delayedInterrupts)
             {
                 if (haltFix && state == HALT)
