@@ -215,8 +215,9 @@ namespace Pantheon.Emulators
         // States
 
         /// <summary>
-        /// Requests are kept in pendingState and taken by the next Run. A maskable interrupt is
-        /// refused (false) while interrupts are disabled, unless delayedInterrupts keeps it.
+        /// Reset, NMI, maskable interrupt, HALT and RUN requests are kept in pendingState and taken
+        /// by the next Run; other states are refused. A maskable interrupt is refused (false) while
+        /// interrupts are disabled, unless delayedInterrupts keeps it or haltFix ends a HALT with it.
         /// </summary>
         public override bool ChangeState(uint newState)
         {
