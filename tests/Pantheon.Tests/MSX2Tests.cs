@@ -1,0 +1,36 @@
+using System;
+using System.Xml;
+using Pantheon.Emulators;
+using Xunit;
+
+namespace Pantheon.Tests
+{
+	public class MSX2Tests
+	{
+		[Fact]
+		public void ProgramPlaysANoteOnMsxMusic()
+		{
+			XmlDocument document = new XmlDocument();
+			document.LoadXml("<Title><Name>Test</Name><Controller>keyboard</Controller><Sound msxMusic=\"\"/></Title>");
+			MSX2 machine = new MSX2(document.DocumentElement);
+			Assert.True(machine.Initialize((byte[])null));
+			machine.memory.WriteArray(0, new byte[]
+			{
+				0xF3,                                       // DI
+				0x3E, 0x30, 0xD3, 0x7C, 0x3E, 0x10, 0xD3, 0x7D, // channel 0: violin, volume 0
+				0x3E, 0x10, 0xD3, 0x7C, 0x3E, 0x22, 0xD3, 0x7D, // F-number 0x122
+				0x3E, 0x20, 0xD3, 0x7C, 0x3E, 0x19, 0xD3, 0x7D, // block 4, key on
+				0x18, 0xFE                                  // JR to itself
+			});
+
+			Assert.True(machine.Run());
+
+			// The melody output is the first of the chip's two channels, the last two of the machine.
+			SoundChannel melody = machine.sound.channel[machine.sound.Channels - 2];
+			float peak = 0;
+			while (melody.HasNextEvent())
+				peak = Math.Max(peak, Math.Abs((float)melody.GetNextEvent().value));
+			Assert.True(peak > 0.1f);
+		}
+	}
+}
