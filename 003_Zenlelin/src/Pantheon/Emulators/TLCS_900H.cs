@@ -74,7 +74,7 @@ namespace Pantheon.Emulators
         /// </summary>
         private uint[] register = new uint[20];
         public uint programCounter;
-        private byte registerF;
+        internal byte registerF;
         private byte registerF_;
         /// <summary>
         /// IFF2-0: interrupts below this level wait.
