@@ -154,7 +154,7 @@ namespace Pantheon.Emulators
         }
 
         /// <summary>
-        /// Fills the fixed layout the debugger shows; rows 14, 21, 30 and 36 are spacers. Status
+        /// Fills the fixed layout the debugger shows; rows 14, 31 and 35 are spacers. Status
         /// marks a difference from checkState, which must be a TLCS_900H when it is not null.
         /// </summary>
         public override bool GetStatus(List<DataValue> dataBlock, CPU checkState)
@@ -583,15 +583,17 @@ namespace Pantheon.Emulators
                 string name = ALU_NAMES[(op >> 4) & 7];
                 return (op & 8) == 0 ? name + " " + Register3(r, size) + "," + operand : name + " " + operand + "," + Register3(r, size);
             }
+            if (size == LONG && op >= 0x40 && (op >> 3) != 14)      // MUL...DIVS, INC, DEC, shifts: bytes and words only
+                return "DB " + Hex((uint)op, 2);
             switch (op >> 3)
             {
                 case 0:
-                    if (op == 0x04) return "PUSH" + suffix + " " + operand;
-                    if (op == 0x06) return "RLD A," + operand;
-                    if (op == 0x07) return "RRD A," + operand;
+                    if (op == 0x04 && size != LONG) return "PUSH" + suffix + " " + operand;
+                    if (op == 0x06 && size == BYTE) return "RLD A," + operand;
+                    if (op == 0x07 && size == BYTE) return "RRD A," + operand;
                     break;
                 case 2:
-                    if (pointer >= 0)
+                    if (pointer >= 0 && size != LONG)
                         return BLOCK_NAMES[r] + suffix + ((op & 4) == 0 ? " (X" + WORD_NAMES[pointer - 1 & 7] + "+),(X" + WORD_NAMES[pointer] + "+)" : " " + (size == BYTE ? "A" : "WA") + ",(X" + WORD_NAMES[pointer] + "+)");
                     break;
                 case 3:
