@@ -103,6 +103,33 @@ namespace Pantheon.Tests
 		}
 
 		[Fact]
+		public void PlayerDmaReadsEachLineFromPmbaseAtItsResolution()
+		{
+			// (DMACTL, address of line 40's player 0 byte, lines showing it)
+			foreach (var (dmactl, address, lines) in new[] { (0x18, 0x4400u + 40, new[] { 40 }), (0x08, 0x4200u + 20, new[] { 40, 41 }) })
+			{
+				Atari_8BIT atari = Machine();
+				atari.memory.WriteByte(address, 0x81);
+				atari.memory.WriteArray(0x3000, new byte[] { 0x4C, 0x00, 0x30 });
+				atari.cpu.ProgramCounter(0x3000);
+				Write(atari, 0xD407, 0x40);
+				Write(atari, 0xD01D, 0x02);
+				Write(atari, 0xD000, 58);
+				Write(atari, 0xD012, 0x1C);
+				Write(atari, 0xD01A, 0x00);
+				Write(atari, 0xD400, (byte)dmactl);
+				Assert.True(atari.Run());
+				Assert.True(atari.Run());
+
+				// GRAFP0 $81 at HPOSP0 58: its first and last colour clocks, 10 and 17 clocks into the screen.
+				Color player = atari.display.palette[0x1C];
+				foreach (int line in Enumerable.Range(38, 6))
+					Assert.Equal(lines.Contains(line) ? new[] { 20, 21, 34, 35 } : new int[0],
+						Enumerable.Range(0, 320).Where(x => Row(atari, line)[x] == player));
+			}
+		}
+
+		[Fact]
 		public void DmaAndWsyncTakeTheirCyclesFromTheCpu()
 		{
 			Atari_8BIT atari = Machine();
@@ -190,6 +217,26 @@ namespace Pantheon.Tests
 			atari.KeyReleased(a);
 			atari.pokey.Update();
 			Assert.Equal(0xF7, atari.memory.ReadByte_Mapped(0xD20F));
+		}
+
+		[Fact]
+		public void PotScanCountsALineAStepUntilEachStickPosition()
+		{
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml("<Title><Name>Test</Name><Controller>Joystick</Controller></Title>");
+			Atari_5200 atari = new Atari_5200(doc.DocumentElement);
+			Assert.True(atari.Initialize(new byte[0x8000]));
+			// The 5200 stick's x and y are POT0 and POT1: pushed left x is 1, y rests at 114.
+			atari.controller.player[0].left = true;
+			atari.pokey.Update();
+			atari.memory.WriteByte_Mapped(0xE80B, 0);
+			atari.pokey.Run(114);
+			Assert.Equal(0xFE, atari.memory.ReadByte_Mapped(0xE808));
+			atari.pokey.Run(114 * 112);
+			Assert.Equal(0xFE, atari.memory.ReadByte_Mapped(0xE808));
+			atari.pokey.Run(114);
+			Assert.Equal(0x00, atari.memory.ReadByte_Mapped(0xE808));
+			Assert.Equal((1, 114), (atari.memory.ReadByte_Mapped(0xE800), atari.memory.ReadByte_Mapped(0xE801)));
 		}
 	}
 }
