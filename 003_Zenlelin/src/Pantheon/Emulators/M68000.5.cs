@@ -674,7 +674,7 @@ namespace Pantheon.Emulators
                     break;
 
                 case Instruction.BRA:
-                    if (condition == Condition.True) // idle
+                    if (condition == Condition.TRUE) // idle
                         cycles += 6;
                     else // 16bit reference
                     {

@@ -299,6 +299,7 @@ namespace Pantheon.Emulators
                             if ((opcodeLow & 0x40) == 0x00)
                             { // NBCD
                                 this.instruction = Instruction.NBCD;
+                                this.operationSize = Size.BYTE;
                                 this.parameterSrc = opcodeLow & 0x3F;
                             }
                             else
@@ -330,6 +331,7 @@ namespace Pantheon.Emulators
                             else
                             {
                                 this.instruction = Instruction.TAS;
+                                this.operationSize = Size.BYTE;
                                 this.parameterSrc = opcodeLow & 0x3F;
                             }
                         }
