@@ -582,7 +582,8 @@ namespace Pantheon.Emulators
         }
 
         /// <summary>
-        /// The mnemonic with its condition and size: "MOVE.L", "BEQ", "DBF", "SNE".
+        /// The mnemonic with its condition, and the size for the instructions that have one:
+        /// "MOVE.L", "BEQ", "DBF", "SNE".
         /// </summary>
         private string InstructionName()
         {
@@ -596,30 +597,44 @@ namespace Pantheon.Emulators
                     return "S" + CONDITION_NAMES[(int)condition];
                 case Instruction.MOVEUSP:
                     return "MOVE";
-                case Instruction.ABCD:
-                case Instruction.SBCD:
-                case Instruction.NBCD:
-                case Instruction.BCHG:
-                case Instruction.BCLR:
-                case Instruction.BSET:
-                case Instruction.BTST:
-                case Instruction.CHK:
-                case Instruction.DIVS:
-                case Instruction.DIVU:
-                case Instruction.MULS:
-                case Instruction.MULU:
-                case Instruction.EXG:
-                case Instruction.SWAP:
-                case Instruction.MOVEQ:
-                case Instruction.TAS:
-                case Instruction.LINK:
-                    return instruction.ToString();
-            }
-            switch (operationSize)
-            {
-                case Size.BYTE: return instruction + ".B";
-                case Size.WORD: return instruction + ".W";
-                case Size.LONG: return instruction + ".L";
+                case Instruction.ADD:
+                case Instruction.ADDA:
+                case Instruction.ADDQ:
+                case Instruction.ADDX:
+                case Instruction.AND:
+                case Instruction.ASL:
+                case Instruction.ASR:
+                case Instruction.CLR:
+                case Instruction.CMP:
+                case Instruction.CMPA:
+                case Instruction.CMPM:
+                case Instruction.EOR:
+                case Instruction.EXT:
+                case Instruction.LSL:
+                case Instruction.LSR:
+                case Instruction.MOVE:
+                case Instruction.MOVEM:
+                case Instruction.MOVEP:
+                case Instruction.NEG:
+                case Instruction.NEGX:
+                case Instruction.NOT:
+                case Instruction.OR:
+                case Instruction.ROL:
+                case Instruction.ROR:
+                case Instruction.ROXL:
+                case Instruction.ROXR:
+                case Instruction.SUB:
+                case Instruction.SUBA:
+                case Instruction.SUBQ:
+                case Instruction.SUBX:
+                case Instruction.TST:
+                    switch (operationSize)
+                    {
+                        case Size.BYTE: return instruction + ".B";
+                        case Size.WORD: return instruction + ".W";
+                        case Size.LONG: return instruction + ".L";
+                    }
+                    break;
             }
             return instruction.ToString();
         }

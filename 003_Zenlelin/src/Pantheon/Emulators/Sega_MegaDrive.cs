@@ -1182,7 +1182,7 @@ namespace Pantheon.Emulators {
 						// The hook fires once per byte. The port is written only when the byte
 						// count reaches the current instruction's operand size.
 						dataSize++;
-						if(dataSize == ((M68000) cpu).operationSize) {
+						if(dataSize == (int) ((M68000) cpu).operationSize) {
 							// A byte write is repeated into all four bytes and a word write into
 							// both halves, so the VDP always receives a 32-bit value along with
 							// the actual size.
@@ -1204,7 +1204,7 @@ namespace Pantheon.Emulators {
 					case VDP_CONTROL_3:
 					case VDP_CONTROL_3 + 0x100000:
 						dataSize++;
-						if(dataSize == ((M68000) cpu).operationSize) {
+						if(dataSize == (int) ((M68000) cpu).operationSize) {
 							vdp.Port_Writing(SMD_VDP.PORT_CONTROL, (uint) (dataSize == 4 ? (int) memory.ReadDoubleWord(location) :
 								(dataSize == 2 ? memory.ReadWord(location) << 16 | memory.ReadWord(location) :
 								memory.ReadByte(location) << 24 | memory.ReadByte(location) << 16 | memory.ReadByte(location) << 8 | memory.ReadByte(location))), dataSize);
