@@ -37,6 +37,7 @@ namespace Zenlelin.Tests
         internal static readonly Assembly Plugin = typeof(Zenlelin.Pantheon.Plugin).Assembly;
         static readonly string[] Runner = { "Zenlelin", "Oathfall", "PrismantleBoss" };
         static bool started;
+        static Exception failure;
 
         /// <summary>The log of a start beside a stand-alone Meltatix, made before the shared start.</summary>
         internal static string IncompatibleStartLog { get; private set; }
@@ -53,8 +54,15 @@ namespace Zenlelin.Tests
         /// </summary>
         internal static void Shared()
         {
+            if (failure != null) throw new InvalidOperationException("The shared game start failed.", failure);
             if (started) return;
             started = true;
+            try { StartShared(); }
+            catch (Exception e) { failure = e; throw; }
+        }
+
+        static void StartShared()
+        {
             Start(null, Plugin, typeof(Game).Assembly);
             IncompatibleStartLog = Log;
             Start(() =>
@@ -128,7 +136,10 @@ namespace Zenlelin.Tests
         }
     }
 
-    /// <summary>The minimal vanilla prefabs the survivors clone (MercBody, MercDisplay).</summary>
+    /// <summary>
+    /// The minimal vanilla prefabs the plug-in clones: MercBody and MercDisplay, the projectiles, effects and soldier
+    /// master the legacy modules copy, and the barrier whose visual the guard effect takes.
+    /// </summary>
     static class Vanilla
     {
         static GameObject holder;
@@ -201,8 +212,8 @@ namespace Zenlelin.Tests
             root.AddComponent<TeamComponent>();
             root.AddComponent<HealthComponent>();
             var body = root.AddComponent<CharacterBody>();
-                        var main = Machine(root, "Body", typeof(GenericCharacterMain), typeof(GenericCharacterMain));
-            var weapon = Machine(root, "Weapon", typeof(Idle), typeof(Idle));
+            var main = Machine(root, "Body", typeof(GenericCharacterMain));
+            var weapon = Machine(root, "Weapon", typeof(Idle));
             var network = root.AddComponent<NetworkStateMachine>();
             typeof(NetworkStateMachine).GetField("stateMachines", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(network, new[] { main, weapon });
             var death = root.AddComponent<CharacterDeathBehavior>();
@@ -313,12 +324,11 @@ namespace Zenlelin.Tests
                 Bone("finger2.1" + side, Bone("hand" + side, Bone("lower_arm" + side, Bone("upper_arm" + side, Bone("clavicle" + side, chest, .25f), 0f), -.3f), -.25f), -.08f);
         }
 
-        static EntityStateMachine Machine(GameObject root, string name, Type main, Type initial)
+        static EntityStateMachine Machine(GameObject root, string name, Type state)
         {
             var machine = root.AddComponent<EntityStateMachine>();
             machine.customName = name;
-            machine.mainStateType = new SerializableEntityStateType(main);
-            machine.initialStateType = new SerializableEntityStateType(initial);
+            machine.initialStateType = machine.mainStateType = new SerializableEntityStateType(state);
             return machine;
         }
     }
