@@ -36,5 +36,26 @@ namespace Pantheon.Tests
 				Assert.Equal(frame, machine.memory.ReadByte(0x3800));
 			}
 		}
+
+		[Fact]
+		public void MasterSystemMapsBanksThroughItsMapperRegisters()
+		{
+			byte[] rom = new byte[4 * 0x4000];
+			for (int bank = 0; bank < 4; bank++)
+				rom[bank * 0x4000 + 0x2000] = (byte)(0x10 + bank);
+			new byte[]
+			{
+				0xF3, 0x3E, 0x03, 0x32, 0xFF, 0xFF,         // DI; page 2 = bank 3
+				0x3A, 0x00, 0xA0, 0x32, 0x00, 0xC0,         // LD A,($A000); LD ($C000),A
+				0x3A, 0x00, 0xE0, 0x32, 0x01, 0xC0,         // the RAM mirror: LD A,($E000); LD ($C001),A
+				0x3E, 0x02, 0x32, 0xFD, 0xFF,               // page 0 = bank 2, the first 1KB stays
+				0x3A, 0x00, 0x20, 0x32, 0x02, 0xC0,         // LD A,($2000); LD ($C002),A
+				0x76                                        // HALT
+			}.CopyTo(rom, 0);
+			Sega_MasterSystem machine = new Sega_MasterSystem(Title());
+			Assert.True(machine.Initialize(rom));
+			Assert.True(machine.Run());
+			Assert.Equal(new byte[] { 0x13, 0x13, 0x12 }, machine.memory.cell[0xC000..0xC003]);
+		}
 	}
 }
