@@ -234,14 +234,14 @@ namespace Zenlelin.PrismantleBoss {
    }
   }
   /// <summary>
-  /// Runs Run() as a hand-driven stack of nested coroutines instead of handing them to Unity, so an
+  /// Runs Scenario() as a hand-driven stack of nested coroutines instead of handing them to Unity, so an
   /// exception at any depth is caught here, counted as a failure, and still ends in Finish(). A
   /// yielded IEnumerator is pushed and stepped here, while any other yield value, such as a
   /// realtime wait, goes to Unity.
   /// </summary>
   IEnumerator Guarded(){
    var stack = new Stack<IEnumerator>();
-   stack.Push(Run());
+   stack.Push(Scenario());
    while(!finished && stack.Count > 0){
     var top = stack.Peek();
     bool moved;

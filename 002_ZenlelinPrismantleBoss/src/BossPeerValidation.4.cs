@@ -19,7 +19,7 @@ namespace Zenlelin.PrismantleBoss
 {
     internal sealed partial class BossPeerValidation : MonoBehaviour
     {
-        IEnumerator Run()
+        IEnumerator Scenario()
         {
             float until = Time.realtimeSinceStartup + 90;
             while ((SurvivorCatalog.survivorCount == 0
@@ -335,9 +335,9 @@ namespace Zenlelin.PrismantleBoss
                         {
                             seen = true;
                             float age = state.PresentationAge;
-                            windup |= state.Phase == PrismantleTelegraph.Phase.Windup;
-                            impact |= state.Phase == PrismantleTelegraph.Phase.Impact;
-                            recovery |= state.Phase == PrismantleTelegraph.Phase.Recovery;
+                            windup |= state.Phase == 0;
+                            impact |= state.Phase == 1;
+                            recovery |= state.Phase == 2;
                             monotonicAge &= age >= lastAge;
                             lastAge = age;
                             // A dot product above .999 allows about 2.6 degrees between the
