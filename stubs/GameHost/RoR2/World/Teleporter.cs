@@ -212,4 +212,10 @@ namespace RoR2
             }
         }
     }
+
+    /// <summary>What a body's death grants; a boss body carries the table its boss reward is drawn from.</summary>
+    public partial class DeathRewards : MonoBehaviour
+    {
+        public ScriptableObject bossDropTable;
+    }
 }
