@@ -12,7 +12,6 @@ namespace Zenlelin.PrismantleBoss
     /// the body, its model and its registered hurt boxes are still there. Complete once the body
     /// was seen dying or gone and all three are cleaned up.
     /// </summary>
-    [DefaultExecutionOrder(30000)]
     internal sealed class BossDeathWitness : MonoBehaviour
     {
         CharacterBody body;

@@ -19,6 +19,9 @@ namespace UnityEngine.AddressableAssets
             return new AsyncOperationHandle<TObject>(operation);
         }
 
+        // For tests only: a game asset a test built (the parts the plug-in reads) served under its key in place of the blank one.
+        internal static void Provide<TObject>(string key, TObject asset) where TObject : Object => loaded[(typeof(TObject), key)] = asset;
+
         public static void Release<TObject>(AsyncOperationHandle<TObject> handle) => Release((AsyncOperationHandle)handle);
 
         // The handle stops being valid; the blank asset stays for other handles to the same key.
