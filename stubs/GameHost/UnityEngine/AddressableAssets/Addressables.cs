@@ -19,7 +19,7 @@ namespace UnityEngine.AddressableAssets
             return new AsyncOperationHandle<TObject>(operation);
         }
 
-        // For tests only: a game asset a test built (the parts the plug-in reads) served under its key in place of the blank one.
+        // For tests only: the asset the game would hand out for this key (a minimal prefab a test builds).
         internal static void Provide<TObject>(string key, TObject asset) where TObject : Object => loaded[(typeof(TObject), key)] = asset;
 
         public static void Release<TObject>(AsyncOperationHandle<TObject> handle) => Release((AsyncOperationHandle)handle);
