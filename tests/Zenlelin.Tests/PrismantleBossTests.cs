@@ -1,0 +1,197 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using R2API;
+using RoR2;
+using RoR2.CharacterAI;
+using RoR2.Networking;
+using RoR2.Projectile;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.Networking;
+using UnityEngine.SceneManagement;
+using Xunit;
+using Zenlelin.PrismantleBoss;
+
+namespace Zenlelin.Tests
+{
+    /// <summary>The Prismantle boss plug-in (002), started through the Chainloader after 003 as the game runner starts it.</summary>
+    [Collection("Game")]
+    public sealed class PrismantleBossTests : IDisposable
+    {
+        const string Enabled = "[Boss Monsters]\nEnabled = true\n[Prismantle Behemoth]\nEnabled = true\n";
+        readonly string root = Path.Combine(Path.GetTempPath(), "prismantle-" + Guid.NewGuid().ToString("N"));
+
+        /// <summary>
+        /// The game start with the boss's config file; the vanilla prefabs the boss is cloned from are
+        /// blank in the stand-in, so the test gives them the parts PrismantleContent reads. A stage
+        /// SceneDef (Oathfall's, which its own plug-in would register) joins the content before load.
+        /// </summary>
+        void Start(string config, string stage = null, int stageOrder = 0)
+        {
+            HostLoop.Reset();
+            Paths.GameRootPath = root;
+            Directory.CreateDirectory(Paths.ConfigPath);
+            File.WriteAllText(Path.Combine(Paths.ConfigPath, PrismantlePlugin.Guid + ".cfg"), config);
+            ProvideVanillaPrefabs();
+            Chainloader.LoadPlugins(new[] { "Zenlelin", "PrismantleBoss" }.Select(Assembly.Load));
+            if (stage != null) ContentAddition.AddSceneDef(Stage(stage, stageOrder));
+            RoR2Application.LoadGame();
+            NetworkManagerSystem.singleton.desiredHost = new HostDescription(new HostDescription.HostingParameters { listen = false, maxPlayers = 1 });
+            HostLoop.Step();
+        }
+
+        static void ProvideVanillaPrefabs()
+        {
+            var body = GameObject.NewPrefab("NullifierBody");
+            var model = GameObject.NewPrefab("mdlNullifier");
+            model.transform.SetParent(body.transform, false);
+            body.AddComponent<CharacterBody>();
+            body.AddComponent<HealthComponent>();
+            body.AddComponent<ModelLocator>().modelTransform = model.transform;
+            foreach (var name in new[] { "Body", "Weapon" }) body.AddComponent<EntityStateMachine>().customName = name;
+            body.AddComponent<NetworkStateMachine>();
+            body.AddComponent<CharacterDeathBehavior>();
+            body.AddComponent<SetStateOnHurt>();
+            body.AddComponent<SkillLocator>().special = body.AddComponent<GenericSkill>();
+            body.AddComponent<DeathRewards>();
+            Addressables.Provide("RoR2/Base/Nullifier/NullifierBody.prefab", body);
+            var titan = GameObject.NewPrefab("TitanBody").AddComponent<CharacterBody>();
+            titan.baseMaxHealth = 2100;
+            titan.levelMaxHealth = 630;
+            titan.gameObject.AddComponent<DeathRewards>().bossDropTable = ScriptableObject.CreateInstance<ScriptableObject>();
+            Addressables.Provide("RoR2/Base/Titan/TitanBody.prefab", titan.gameObject);
+            var master = GameObject.NewPrefab("NullifierMaster");
+            master.AddComponent<CharacterMaster>();
+            master.AddComponent<AISkillDriver>();
+            Addressables.Provide("RoR2/Base/Nullifier/NullifierMaster.prefab", master);
+            var bolt = GameObject.NewPrefab("MageFireboltBasic");
+            bolt.AddComponent<ProjectileController>();
+            bolt.AddComponent<ProjectileSimple>();
+            bolt.AddComponent<ProjectileDamage>();
+            Addressables.Provide("RoR2/Base/Mage/MageFireboltBasic.prefab", bolt);
+        }
+
+        static SceneDef Stage(string name, int stageOrder)
+        {
+            var scene = ScriptableObject.CreateInstance<SceneDef>();
+            scene.name = scene.cachedName = name;
+            scene.sceneType = SceneType.Stage;
+            scene.stageOrder = stageOrder;
+            return scene;
+        }
+
+        /// <summary>The stage's own director objects in a scene of that name, as a stage builds them: its info and its monster pool.</summary>
+        static ClassicStageInfo EnterStage(string name, DirectorCardCategorySelection monsters)
+        {
+            SceneManager.SetActiveScene(SceneManager.CreateScene(name));
+            var stage = new GameObject("SceneInfo");
+            stage.AddComponent<SceneInfo>();
+            var classic = stage.AddComponent<ClassicStageInfo>();
+            if (monsters)
+            {
+                var pool = ScriptableObject.CreateInstance<DccsPool>();
+                pool.poolCategories = new[] { new DccsPool.Category { name = "Standard", categoryWeight = 1, alwaysIncluded = new[] { new DccsPool.PoolEntry { dccs = monsters, weight = 1 } } } };
+                classic.SetMonsterDCCSP(pool);
+            }
+            HostLoop.Step();
+            return classic;
+        }
+
+        static bool HoldsPrismantle(DirectorCardCategorySelection selection) => selection && selection.categories
+            .Any(c => c.name == "Champions" && c.cards.Any(card => card.spawnCard == PrismantleContent.SpawnCard));
+
+        public void Dispose()
+        {
+            HostLoop.Reset();
+            if (Directory.Exists(root)) Directory.Delete(root, true);
+        }
+
+        [Fact]
+        public void LoadsAfterPantheonOnlyWhenPantheonIsThere()
+        {
+            Start(Enabled);
+            var order = Chainloader.PluginInfos.Keys.ToList();
+            Assert.True(order.IndexOf("com.Zenlelin.Pantheon") < order.IndexOf(PrismantlePlugin.Guid));
+            Assert.True(Chainloader.PluginInfos[PrismantlePlugin.Guid].Instance);
+            HostLoop.Reset();
+            Chainloader.LoadPlugins(new[] { typeof(PrismantlePlugin).Assembly });
+            Assert.False(Chainloader.PluginInfos.ContainsKey(PrismantlePlugin.Guid));
+        }
+
+        [Fact]
+        public void BuildsAndRegistersTheBoss()
+        {
+            Start("");
+            var body = BodyCatalog.FindBodyPrefab("ZenlelinPrismantleBody").GetComponent<CharacterBody>();
+            Assert.Equal((2100f, 630f, true), (body.baseMaxHealth, body.levelMaxHealth, body.isChampion));
+            Assert.Equal(typeof(PrismantleDeath), body.GetComponent<CharacterDeathBehavior>().deathState.stateType);
+            var skills = body.GetComponent<SkillLocator>();
+            Assert.Equal(new[] { "PrismantlePrismVolley", "PrismantleShatterclaw", "PrismantleBasaltRush" },
+                new[] { skills.primary, skills.secondary, skills.utility }.Select(s => s.skillFamily.variants[0].skillDef.skillName));
+            Assert.Equal(3, body.GetComponents<GenericSkill>().Length);
+            var master = MasterCatalog.FindMasterPrefab("ZenlelinPrismantleMaster");
+            Assert.Equal(body.gameObject, master.GetComponent<CharacterMaster>().bodyPrefab);
+            Assert.Equal(new[] { SkillSlot.Secondary, SkillSlot.Utility, SkillSlot.Primary, SkillSlot.None, SkillSlot.None },
+                master.GetComponents<AISkillDriver>().Select(d => d.skillSlot));
+            var card = PrismantleContent.SpawnCard;
+            Assert.Equal((master, 600, HullClassification.Golem), (card.prefab, card.directorCreditCost, card.hullSize));
+            Assert.False(PrismantlePlugin.SpawnEnabled);
+        }
+
+        [Theory]
+        [InlineData("pantheon_oathfall", 1, Enabled, true)]
+        [InlineData("tier3stage", 3, Enabled, true)]
+        [InlineData("tier2stage", 2, Enabled, false)]
+        [InlineData("pantheon_oathfall", 1, Enabled + "Oathfall = false\n", false)]
+        [InlineData("tier3stage", 3, Enabled + "Third tier stages = false\n", false)]
+        [InlineData("pantheon_oathfall", 1, "[Boss Monsters]\nEnabled = true\n", false)]
+        public void AddsTheBossCardToEligibleStagePools(string scene, int stageOrder, string config, bool added)
+        {
+            Start(config, scene, stageOrder);
+            var shared = ScriptableObject.CreateInstance<DirectorCardCategorySelection>();
+            shared.categories = new[] { new DirectorCardCategorySelection.Category { name = "Champions", selectionWeight = 1, cards = new DirectorCard[0] } };
+            var classic = EnterStage(scene, shared);
+            var owned = PrismantlePoolLifetime.Current(classic).poolCategories[0].alwaysIncluded[0].dccs;
+            Assert.Equal(added, HoldsPrismantle(owned));
+            Assert.Equal(added, classic.monsterSelection.Count == 1);
+            // The shared pool asset is never edited: the stage gets its own copy.
+            Assert.False(HoldsPrismantle(shared));
+        }
+
+        [Fact]
+        public void AddsTheCardOnceAcrossRebuildsAndGivesThePoolBackOnTeardown()
+        {
+            Start(Enabled, "pantheon_oathfall", 1);
+            var classic = EnterStage("pantheon_oathfall", ScriptableObject.CreateInstance<DirectorCardCategorySelection>());
+            typeof(ClassicStageInfo).GetMethod("RebuildCards", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(classic, new object[2]);
+            Assert.Equal(1, PrismantleDirector.CountCards(PrismantlePoolLifetime.Current(classic), null));
+            // The plug-in's teardown puts the stage's own pool back and rebuilds its cards without the boss.
+            UnityEngine.Object.DestroyImmediate(Chainloader.PluginInfos[PrismantlePlugin.Guid].Instance.gameObject);
+            var pool = PrismantlePoolLifetime.Current(classic);
+            Assert.True(pool && PrismantleDirector.CountCards(pool, null) == 0 && classic.monsterSelection.Count == 0);
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void ForcesPrismantleAsOathfallTeleporterBoss(bool force)
+        {
+            Start(Enabled + "Force teleporter boss on Oathfall = " + force + "\n", "pantheon_oathfall", 1);
+            // A stage without a monster pool: no boss is drawn unless one is forced.
+            EnterStage("pantheon_oathfall", null);
+            var teleporter = new GameObject("Teleporter");
+            teleporter.AddComponent<CombatDirector>();
+            var interaction = teleporter.AddComponent<TeleporterInteraction>();
+            HostLoop.Step();
+            int before = PrismantleDirector.ForcedSelections;
+            interaction.OnInteractionBegin(null);
+            var bosses = interaction.bossGroup.combatSquad.readOnlyMembersList;
+            Assert.Equal(force, bosses.Count == 1 && bosses[0].bodyPrefab == PrismantleContent.Body);
+            Assert.Equal(force ? 1 : 0, PrismantleDirector.ForcedSelections - before);
+        }
+    }
+}
