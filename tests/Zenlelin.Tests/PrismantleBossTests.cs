@@ -22,26 +22,27 @@ namespace Zenlelin.Tests
     [Collection("Game")]
     public sealed class PrismantleBossTests : IDisposable
     {
+        const string Stage = "teststage", Oathfall = "pantheon_oathfall";
         const string Enabled = "[Boss Monsters]\nEnabled = true\n[Prismantle Behemoth]\nEnabled = true\n";
-        readonly string root = Path.Combine(Path.GetTempPath(), "prismantle-" + Guid.NewGuid().ToString("N"));
 
         /// <summary>
-        /// The game start with the boss's config file; the vanilla prefabs the boss is cloned from are
-        /// blank in the stand-in, so the test gives them the parts PrismantleContent reads. A stage
-        /// SceneDef (Oathfall's, which its own plug-in would register) joins the content before load.
+        /// The game start with the boss's config file and a host. The vanilla prefabs the boss is cloned
+        /// from are blank in the stand-in, so the test gives them the parts PrismantleContent reads. The
+        /// test stage gets the tier asked for, and Oathfall's base name when it stands for Oathfall.
         /// </summary>
-        void Start(string config, string stage = null, int stageOrder = 0)
+        static void Start(string config, int stageOrder = 1, string baseName = null)
         {
-            HostLoop.Reset();
-            Paths.GameRootPath = root;
-            Directory.CreateDirectory(Paths.ConfigPath);
-            File.WriteAllText(Path.Combine(Paths.ConfigPath, PrismantlePlugin.Guid + ".cfg"), config);
-            ProvideVanillaPrefabs();
-            Chainloader.LoadPlugins(new[] { "Zenlelin", "PrismantleBoss" }.Select(Assembly.Load));
-            if (stage != null) ContentAddition.AddSceneDef(Stage(stage, stageOrder));
-            RoR2Application.LoadGame();
+            Game.Start(() =>
+            {
+                Directory.CreateDirectory(Paths.ConfigPath);
+                File.WriteAllText(Game.ConfigPath(PrismantlePlugin.Guid), config);
+                ProvideVanillaPrefabs();
+            }, Game.Plugin, typeof(PrismantlePlugin).Assembly);
+            var stage = SceneCatalog.FindSceneDef(Stage);
+            stage.stageOrder = stageOrder;
+            stage.baseSceneNameOverride = baseName;
             NetworkManagerSystem.singleton.desiredHost = new HostDescription(new HostDescription.HostingParameters { listen = false, maxPlayers = 1 });
-            HostLoop.Step();
+            Game.Step();
         }
 
         static void ProvideVanillaPrefabs()
@@ -75,19 +76,10 @@ namespace Zenlelin.Tests
             Addressables.Provide("RoR2/Base/Mage/MageFireboltBasic.prefab", bolt);
         }
 
-        static SceneDef Stage(string name, int stageOrder)
-        {
-            var scene = ScriptableObject.CreateInstance<SceneDef>();
-            scene.name = scene.cachedName = name;
-            scene.sceneType = SceneType.Stage;
-            scene.stageOrder = stageOrder;
-            return scene;
-        }
-
         /// <summary>The stage's own director objects in a scene of that name, as a stage builds them: its info and its monster pool.</summary>
-        static ClassicStageInfo EnterStage(string name, DirectorCardCategorySelection monsters)
+        static ClassicStageInfo EnterStage(DirectorCardCategorySelection monsters)
         {
-            SceneManager.SetActiveScene(SceneManager.CreateScene(name));
+            SceneManager.SetActiveScene(SceneManager.CreateScene(Stage));
             var stage = new GameObject("SceneInfo");
             stage.AddComponent<SceneInfo>();
             var classic = stage.AddComponent<ClassicStageInfo>();
@@ -107,7 +99,7 @@ namespace Zenlelin.Tests
         public void Dispose()
         {
             HostLoop.Reset();
-            if (Directory.Exists(root)) Directory.Delete(root, true);
+            Directory.Delete(Game.Root, true);
         }
 
         [Fact]
@@ -143,18 +135,18 @@ namespace Zenlelin.Tests
         }
 
         [Theory]
-        [InlineData("pantheon_oathfall", 1, Enabled, true)]
-        [InlineData("tier3stage", 3, Enabled, true)]
-        [InlineData("tier2stage", 2, Enabled, false)]
-        [InlineData("pantheon_oathfall", 1, Enabled + "Oathfall = false\n", false)]
-        [InlineData("tier3stage", 3, Enabled + "Third tier stages = false\n", false)]
-        [InlineData("pantheon_oathfall", 1, "[Boss Monsters]\nEnabled = true\n", false)]
-        public void AddsTheBossCardToEligibleStagePools(string scene, int stageOrder, string config, bool added)
+        [InlineData(Oathfall, 1, Enabled, true)]
+        [InlineData(null, 3, Enabled, true)]
+        [InlineData(null, 2, Enabled, false)]
+        [InlineData(Oathfall, 1, Enabled + "Oathfall = false\n", false)]
+        [InlineData(null, 3, Enabled + "Third tier stages = false\n", false)]
+        [InlineData(Oathfall, 1, "[Boss Monsters]\nEnabled = true\n", false)]
+        public void AddsTheBossCardToEligibleStagePools(string baseName, int stageOrder, string config, bool added)
         {
-            Start(config, scene, stageOrder);
+            Start(config, stageOrder, baseName);
             var shared = ScriptableObject.CreateInstance<DirectorCardCategorySelection>();
             shared.categories = new[] { new DirectorCardCategorySelection.Category { name = "Champions", selectionWeight = 1, cards = new DirectorCard[0] } };
-            var classic = EnterStage(scene, shared);
+            var classic = EnterStage(shared);
             var owned = PrismantlePoolLifetime.Current(classic).poolCategories[0].alwaysIncluded[0].dccs;
             Assert.Equal(added, HoldsPrismantle(owned));
             Assert.Equal(added, classic.monsterSelection.Count == 1);
@@ -165,8 +157,8 @@ namespace Zenlelin.Tests
         [Fact]
         public void AddsTheCardOnceAcrossRebuildsAndGivesThePoolBackOnTeardown()
         {
-            Start(Enabled, "pantheon_oathfall", 1);
-            var classic = EnterStage("pantheon_oathfall", ScriptableObject.CreateInstance<DirectorCardCategorySelection>());
+            Start(Enabled, 1, Oathfall);
+            var classic = EnterStage(ScriptableObject.CreateInstance<DirectorCardCategorySelection>());
             typeof(ClassicStageInfo).GetMethod("RebuildCards", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(classic, new object[2]);
             Assert.Equal(1, PrismantleDirector.CountCards(PrismantlePoolLifetime.Current(classic), null));
             // The plug-in's teardown puts the stage's own pool back and rebuilds its cards without the boss.
@@ -176,13 +168,14 @@ namespace Zenlelin.Tests
         }
 
         [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void ForcesPrismantleAsOathfallTeleporterBoss(bool force)
+        [InlineData(true, Oathfall, true)]
+        [InlineData(false, Oathfall, false)]
+        [InlineData(true, null, false)]
+        public void ForcesPrismantleAsOathfallTeleporterBoss(bool force, string baseName, bool forced)
         {
-            Start(Enabled + "Force teleporter boss on Oathfall = " + force + "\n", "pantheon_oathfall", 1);
+            Start(Enabled + "Force teleporter boss on Oathfall = " + force + "\n", 1, baseName);
             // A stage without a monster pool: no boss is drawn unless one is forced.
-            EnterStage("pantheon_oathfall", null);
+            EnterStage(null);
             var teleporter = new GameObject("Teleporter");
             teleporter.AddComponent<CombatDirector>();
             var interaction = teleporter.AddComponent<TeleporterInteraction>();
@@ -190,8 +183,8 @@ namespace Zenlelin.Tests
             int before = PrismantleDirector.ForcedSelections;
             interaction.OnInteractionBegin(null);
             var bosses = interaction.bossGroup.combatSquad.readOnlyMembersList;
-            Assert.Equal(force, bosses.Count == 1 && bosses[0].bodyPrefab == PrismantleContent.Body);
-            Assert.Equal(force ? 1 : 0, PrismantleDirector.ForcedSelections - before);
+            Assert.Equal(forced, bosses.Count == 1 && bosses[0].bodyPrefab == PrismantleContent.Body);
+            Assert.Equal(forced ? 1 : 0, PrismantleDirector.ForcedSelections - before);
         }
     }
 }
