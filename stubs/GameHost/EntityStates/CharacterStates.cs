@@ -199,3 +199,11 @@ namespace EntityStates
         }
     }
 }
+
+namespace RoR2
+{
+    /// <summary>A body's entrance state; the plug-ins only test whether a body is still in it.</summary>
+    public partial class SpawnState : EntityStates.EntityState
+    {
+    }
+}

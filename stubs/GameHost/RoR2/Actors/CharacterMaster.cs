@@ -45,6 +45,8 @@ namespace RoR2
         }
 
         public Inventory inventory => GetComponent<Inventory>();
+
+        public void GiveMoney(uint amount) => money += amount;
         public MinionOwnership minionOwnership => GetComponent<MinionOwnership>();
 
         void Awake()

@@ -16,6 +16,8 @@ namespace RoR2
 
         public bool canSave;
         public Loadout loadout = new Loadout();
+        /// <summary>Lunar coins held, and all ever collected.</summary>
+        public uint coins, totalCollectedCoins;
 
         readonly List<string> unlocks = new List<string>();
         readonly List<string> achievements = new List<string>();

@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine's Matrix4x4: a row-major 4x4 float matrix for column vectors (translation in the last column).
 using System;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -202,6 +203,16 @@ namespace UnityEngine
             return true;
         }
         public override bool Equals(object other) => other is Matrix4x4 m && Equals(m);
+
+        /// <summary>Four rows of four formatted values, tab-separated, each row ending in a newline.</summary>
+        public string ToString(string format)
+        {
+            var text = new System.Text.StringBuilder();
+            for (int row = 0; row < 4; row++)
+                text.Append(string.Join("\t", new[] { this[row, 0], this[row, 1], this[row, 2], this[row, 3] }
+                    .Select(v => v.ToString(format, System.Globalization.CultureInfo.InvariantCulture)))).Append('\n');
+            return text.ToString();
+        }
         public override int GetHashCode() => HashCode.Combine(HashCode.Combine(m00, m01, m02, m03, m10, m11, m12, m13), HashCode.Combine(m20, m21, m22, m23, m30, m31, m32, m33));
     }
 }

@@ -51,7 +51,7 @@ namespace UnityEngine.Rendering
                 Check(rgb, coefficient);
                 return _c == null ? 0f : _c[rgb * 9 + coefficient];
             }
-            internal set
+            set
             {
                 Check(rgb, coefficient);
                 // Copy on write: a struct copy must not share its storage with the original.
