@@ -70,7 +70,7 @@ internal sealed partial class OathfallValidation : MonoBehaviour {
     }
     IEnumerator NewtClientPurchaseGuarded(string phase){
         newtClientBusy=true;
-        var routine=NewtClientPurchase(phase);
+        var routine=RunNewtClientFixture(phase);
         // The inner routine is stepped by hand because C# forbids yield inside a try that has a
         // catch. An exception becomes a FAIL signal instead of ending the coroutine silently.
         try{while(true){bool move;try{move=routine.MoveNext();}
@@ -256,5 +256,5 @@ internal sealed partial class OathfallValidation : MonoBehaviour {
     /// <summary>
     /// Any full-pad-| phase is consumed, but a client coroutine starts only on non-host full runs.
     /// </summary>
-    public bool HandlePadPhase(string phase){if(string.IsNullOrEmpty(phase)||!phase.StartsWith("full-pad-|",StringComparison.Ordinal))return false;if(!host&&full)StartCoroutine(PadClientGuarded(phase));return true;}
+    public bool HandlePadPhase(string phase){if(string.IsNullOrEmpty(phase)||!phase.StartsWith("full-pad-|",StringComparison.Ordinal))return false;if(!host&&full)StartCoroutine(RunPadClient(phase));return true;}
 }

@@ -115,17 +115,21 @@ namespace Zenlelin.Pantheon.Oathfall {
           body.AddBuff(RoR2Content.Buffs.HiddenInvincibility);yield return new WaitForSecondsRealtime(2);
           // Each episode is stepped by hand and every yielded value is passed on, so nested
           // WaitForSecondsRealtime still reaches Unity's scheduler.
-          for(int i=0;i<OathfallJumpPads.Pads.Length;i++){System.Collections.IEnumerator episode=RunPadHostEpisode(body,i,false);while(episode.MoveNext())yield return episode.Current;if(failures>before)yield break;}
+          for(int i=0;i<OathfallJumpPads.Pads.Length;i++){System.Collections.IEnumerator episode=PairedPad(i,body,false);while(episode.MoveNext())yield return episode.Current;if(failures>before)yield break;}
           body=null;
         }finally{if(master){master.DestroyBody();NetworkServer.Destroy(master.gameObject);}}
       }
       // The client Sjorn must not be authoritative on the server, otherwise the remote path would
       // not be tested.
       Check(player&&player.name.StartsWith("ZenlelinSjornBody",StringComparison.Ordinal)&&!Util.HasEffectiveAuthority(player.gameObject),"PAD actual authenticated client-owned Sjorn");
-      if(player&&player.name.StartsWith("ZenlelinSjornBody",StringComparison.Ordinal))for(int i=0;i<OathfallJumpPads.Pads.Length;i++){System.Collections.IEnumerator episode=RunPadHostEpisode(player,i,true);while(episode.MoveNext())yield return episode.Current;if(failures>before)yield break;}
+      if(player&&player.name.StartsWith("ZenlelinSjornBody",StringComparison.Ordinal))for(int i=0;i<OathfallJumpPads.Pads.Length;i++){System.Collections.IEnumerator episode=PairedPad(i,player,true);while(episode.MoveNext())yield return episode.Current;if(failures>before)yield break;}
       Write("PAD MATRIX COMPLETE failuresAdded="+(failures-before)+" all10serverHeroes+actualClientSjorn expected88 episodes; no observer pose writes");
       }
     }
+    // Out of the build: another version's pad-network episode (OathfallOpeningPad, OpeningPadClone,
+    // NetworkTransformReceiveHook, OwnerIngress...), which this plug-in lacks; PairedPad, PadClient
+    // and ValidatePadFlight run the episodes.
+#if OATHFALL_PAD_NETWORK
     private System.Collections.IEnumerator ObservePad(CharacterBody body,OathfallPadInfo pad,bool owner,string phase){
       float budget=PadObservationBudget(body,pad);float start=Time.realtimeSinceStartup;float highest=body.footPosition.y;float lowest=body.footPosition.y;float anchorError=Vector3.Distance(body.footPosition,pad.anchor.origin);float destinationError;Vector3 previous=body.footPosition;bool launchedCenter=!Physics.Raycast(pad.anchor.origin+Vector3.up*.15f,Vector3.down,.85f,TerrainMask)||!FullscaleNavAdapter.SupportedHull(OathfallStageTerrain.Plan,OathfallPlugin.Geometry.transform,pad.anchor.origin+Vector3.up*.15f,body.hullClassification);bool airborne=false;float descent=0;bool receiverEntered=false;
       NetworkTransformReceiveHook receiveHook=owner?null:new NetworkTransformReceiveHook(body);
@@ -279,6 +283,7 @@ namespace Zenlelin.Pantheon.Oathfall {
       if(pad.acceptedPadEvidence&&pad.projectile&&pad.settlementCenter==confirmationPad&&projectileArtifactMutation!=null)Write("PAD projectile actual artifact smoke", PadProjectileArtifactSmoke.Inspect(DirectorCore.instance,projectileArtifactMutation));
       Check(failures==before,"PAD authenticated episode "+pad.settlementCenter+" kind="+pad.anchor.id+" settlementPad="+pad.anchor.settlementPad+" hull="+pad.anchor.testedHull+" owner="+(clientOwner?"client":"host")+" eventID="+pad.anchor.id+(clientOwner?" requestCounter="+pad.clientRequestCounter:"")+" noTeleportOrWaypoint");
     }
+#endif
     /// <summary>
     /// Disposes witnesses from a copy, so the list itself is not being enumerated while each one is
     /// disposed.

@@ -8,7 +8,6 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using On.RoR2.Artifacts;
 using On.RoR2.UI;
-using Pantheon;
 using R2API;
 using R2API.ContentManagement;
 using R2API.Networking;

@@ -134,7 +134,7 @@ namespace Zenlelin.Pantheon.Oathfall {
         /// Renders one diagnostic frame from a temporary camera and frees the camera and its target
         /// even if the capture throws.
         /// </summary>
-        private void CaptureOwnedVista(string name, Vector3 position, Vector3 target, float fov, Camera native) {
+        private void CaptureOwnedVista(string name, Vector3 position, Vector3 target, float fov, Camera native = null) {
             RenderTexture previousRT = RenderTexture.active;
             GameObject cameraObject = new GameObject("Oathfall owned diagnostic camera " + name);
             Camera camera = cameraObject.AddComponent<Camera>();

@@ -99,7 +99,7 @@ double maxDelta=double.NegativeInfinity;int clippedPairs=0;int inspected=0;
 for(int triangle=start;triangle<start+triangleCount*3;triangle+=3)
 {
 // Bank triangles with no XZ area cannot be compared against a floor plane and are skipped.
-inspected++;var t=new[]{vertices[triangles[triangle]],vertices[triangles[triangle+1]],vertices[triangles[triangle+2]]};var tu=new WestBankXZ(t[0].x,t[0].z),tv=new WestBankXZ(t[1].x,t[1].z),tw=new WestBankXZ(t[2].x,t[2].z);if(Math.Abs(WestBankCross(tu,tv,tw))<2e-10)continue;
+inspected++;var t=new[]{vertices[triangles[triangle]],vertices[triangles[triangle+1]],vertices[triangles[triangle+2]]};WestBankXZ tu=new WestBankXZ(t[0].x,t[0].z),tv=new WestBankXZ(t[1].x,t[1].z),tw=new WestBankXZ(t[2].x,t[2].z);if(Math.Abs(WestBankCross(tu,tv,tw))<2e-10)continue;
 // Clip against every original floor triangle that overlaps its bounds.
 float bMinX=t.Min(p=>p.x),bMaxX=t.Max(p=>p.x),bMinZ=t.Min(p=>p.z),bMaxZ=t.Max(p=>p.z);
 // Twice the signed area of the clipped polygon. Sliver overlaps below 2e-10 are ignored.

@@ -318,6 +318,14 @@ namespace Zenlelin.Pantheon.Oathfall
 			{
 				QualitySettings.shadows=shadows;QualitySettings.shadowDistance=shadowDistance;QualitySettings.lodBias=lod;QualitySettings.masterTextureLimit=textures;QualitySettings.pixelLightCount=pixelLights;
 			}
+			/// <summary>
+			/// Writes the row's five fields: the stress values Matches expects, or this snapshot.
+			/// </summary>
+			internal void Apply(bool stress)
+			{
+				if(!stress){Restore();return;}
+				QualitySettings.shadows=ShadowQuality.Disable;QualitySettings.shadowDistance=20f;QualitySettings.lodBias=.6f;QualitySettings.masterTextureLimit=1;QualitySettings.pixelLightCount=1;
+			}
 			internal bool Matches(bool stress)
 			{
 				// In stress mode the live settings must equal fixed values: shadows 0, distance

@@ -16,8 +16,8 @@ using UnityEngine.SceneManagement;
 using UnityEngine.ResourceManagement.ResourceProviders;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.PostProcessing;
-using static Zenlelin.Pantheon.Oathfall.FullscaleNavDraft;
-using static Zenlelin.Pantheon.Oathfall.FullscaleDraft;
+using Zenlelin.Pantheon.Oathfall.FullscaleNavDraft;
+using Zenlelin.Pantheon.Oathfall.FullscaleDraft;
 
 namespace Zenlelin.Pantheon.Oathfall
 {

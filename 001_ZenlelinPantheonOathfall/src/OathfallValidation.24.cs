@@ -71,8 +71,7 @@ namespace Zenlelin.Pantheon.Oathfall
                 // This snapshot only feeds lightDrift. Drift marks the result as confounded but
                 // never sets unsupported.
                 var lightStates = lights
-                    .Select(l => new AmbientSHLight(l, l.type, l.intensity, l.range, l.color, l.shadows,
-                        l.cullingMask, l.renderingLayerMask, l.bakingOutput, l.enabled, l.baseColor.maxColorComponent))
+                    .Select(l => new AmbientSHLight(l))
                     .ToArray();
                 var actor = OathfallValidationNativeLighting.SelectActor(tp.transform.position);
                 // Only renderers on the error shader or with a render queue outside 2000..2450 are
@@ -93,7 +92,7 @@ namespace Zenlelin.Pantheon.Oathfall
                     Check(false, "AMBIENTSH requested three-image coverage unsupported before mutation");
                     yield break;
                 }
-                var bases = renderers.Where(r => OathfallPlugin.IsTeleporterCleanSurface(r.sharedMaterial)).ToArray();
+                var bases = renderers.Where(new Lambdas().IsTeleporterBase).ToArray();
                 if (bases.Length == 0)
                 {
                     Write("AMBIENTSH UNSUPPORTED reason=no-active-native-TP-base-matTeleporterClean noMutation=True");
@@ -182,7 +181,7 @@ namespace Zenlelin.Pantheon.Oathfall
                         unsupported = unsupported ?? "cpu-sh-not-retained-" + phase;
                     else if (requireUnmutated && !guards.Matches())
                         unsupported = unsupported ?? "non-sh-settings-mutated-" + phase;
-                    if (lightStates.Any(l => !l.Matches()))
+                    if (lightStates.Any(l => !l.Exact()))
                         lightDrift = true;
                 };
                 // On every cull while armed, the camera is forced to view 1 with a 58 degree field

@@ -16,7 +16,7 @@ namespace Zenlelin.Pantheon.Oathfall
         /// verdict in padLastPass. It yields once per frame. The owner steers the body itself,
         /// while the observer only reads replicated motion and never writes pose or input.
         /// </summary>
-        private IEnumerator<object> ValidatePadFlight(OathfallTrialPad pad,
+        private IEnumerator<object> ValidatePadFlight(OathfallPadInfo pad,
             CharacterBody body, bool owner, string phase)
         {
             var callback = false;
@@ -80,12 +80,11 @@ namespace Zenlelin.Pantheon.Oathfall
             // of travel. For example, 4 + 5 + 20 × 0.02 = 9.4 m.
             var flightEndDistanceBound = 4f + nativeBrakingDistance +
                 initialHorizontal * Time.fixedDeltaTime;
-            // Courts that contain the destination within 0.95 m of their height and have an
-            // enabled estimate collider. An empty result fails the contract.
+            // Courts that contain the destination within 0.95 m of their centre height. An empty
+            // result fails the contract.
             var destinationCourts = Enumerable.ToArray(OathfallStageTerrain.Plan.courts
-                .Where(court => court.BoundsContains(pad.anchor.destination) &&
-                    Mathf.Abs(court.height - pad.anchor.destination.y) <= 0.95f &&
-                    court.EstimateCollider != null && court.EstimateCollider.enabled));
+                .Where(court => PadCourtContains(court, pad.anchor.destination) &&
+                    Mathf.Abs(court.center.y - pad.anchor.destination.y) <= 0.95f));
             var nativeTransform = body.GetComponent<CharacterNetworkTransform>();
             // Only observers trace the clock. The using block also accepts the null the owner
             // gets.
@@ -486,7 +485,7 @@ namespace Zenlelin.Pantheon.Oathfall
                                         // result replaces the footprint test.
                                         renderedContactObserved =
                                             (acceptedDestinationError || sweepAccepted) &&
-                                            destinationCourts.Any(court => court.BoundsContains(foot));
+                                            destinationCourts.Any(court => PadCourtContains(court, foot));
                                         acceptedDestinationError = renderedContactObserved;
                                     }
                                     Write((owner
@@ -543,7 +542,7 @@ namespace Zenlelin.Pantheon.Oathfall
                             // timer, so arrival needs 0.25 s of unbroken rest.
                             if (acceptedDestinationError && stoppedSample &&
                                 destinationDistance <= flightEndDistanceBound &&
-                                destinationCourts.Any(court => court.BoundsContains(foot)) &&
+                                destinationCourts.Any(court => PadCourtContains(court, foot)) &&
                                 PadFloor(foot, body, out _))
                             {
                                 if (stoppedAt < 0f)

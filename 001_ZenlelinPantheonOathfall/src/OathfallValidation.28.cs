@@ -10,7 +10,6 @@ using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
 using UnityEngine.Audio;
 using UnityEngine.AddressableAssets;
-using Pantheon;
 using RoR2.Audio;
 using RoR2.ExpansionManagement;
 using RoR2.Mecanim;
@@ -222,7 +221,7 @@ namespace Zenlelin.Pantheon.Oathfall
 
             // The client passes clientOwner and the host passes !clientOwner, so each side tells
             // ObservePad whether the other side owns the body.
-            IEnumerator observe = ObservePad(body, pad, clientOwner, phase);
+            IEnumerator observe = ValidatePadFlight(pad, body, clientOwner, phase);
             try
             {
                 while (observe.MoveNext())
@@ -336,7 +335,7 @@ namespace Zenlelin.Pantheon.Oathfall
             }));
             Signal("pad-go", phase);
 
-            IEnumerator observe = ObservePad(body, pad, !clientOwner, phase);
+            IEnumerator observe = ValidatePadFlight(pad, body, !clientOwner, phase);
             try
             {
                 while (observe.MoveNext())

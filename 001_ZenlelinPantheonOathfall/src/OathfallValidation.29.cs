@@ -74,7 +74,7 @@ namespace Zenlelin.Pantheon.Oathfall
             // with a floor of 260 seconds. For example, a 1000-unit route gives 1000 / 6 * 1.35 +
             // 45 = 270 seconds, while a 600-unit route gives 180 seconds and is raised to 260.
             float perBodyBudget = Mathf.Max(
-                260f, routes.Max(route => RangeEsternStagingDependency.RoutedLength(route)) /
+                260f, routes.Max(route => new Lambdas().BatchRouteLength(route)) /
                     6f * 1.35f + 45f);
 
             CaptureTraversalInteractables();

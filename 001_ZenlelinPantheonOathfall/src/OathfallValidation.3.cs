@@ -7,9 +7,7 @@ using UnityEngine;
 using UnityEngine.Networking;
 using KinematicCharacterController;
 using HG;
-using Pantheon;
 using Unity;
-using static Zenlelin.Pantheon.Oathfall.OathfallRefreshVisualPolish;
 
 namespace Zenlelin.Pantheon.Oathfall
 {

@@ -157,7 +157,7 @@ namespace Zenlelin.Pantheon.Oathfall
             List<TraversalFixture> fixtures = new List<TraversalFixture>();
             Dictionary<int, Vector3> ambientBefore = new Dictionary<int, Vector3>();
             bool ambientSeen = false, ambientMoved = false;
-            float longestRoute = routes.Max(route => OathfallRouteTrigonometry.RoundedPathLength(route));
+            float longestRoute = routes.Max(route => new Lambdas().RouteLength(route));
             float traversalBegin = Time.realtimeSinceStartup;
             // Worked case: a 1200 m longest route gives 1200 / 6 × 1.35 + 45 = 315 s, never less
             // than 260 s, and it must end 300 s before the diagnostic deadline.

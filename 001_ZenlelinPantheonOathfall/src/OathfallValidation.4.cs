@@ -532,7 +532,7 @@ namespace Zenlelin.Pantheon.Oathfall
             }
             else
             {
-                var five = TraverseFixtureBodies();
+                var five = TraversalValidation();
                 while (five.MoveNext()) yield return five.Current;
                 if (failures > before) yield break;
                 var branches = TraverseLivingBranches(false);

@@ -23,7 +23,7 @@ namespace Zenlelin.Pantheon.Oathfall
             // at coroutine start.
             yield return null;
             LogLightingVariant("grade=Flat", "settled-default");
-            OathfallPlugin.AnalyzeSettledOutput(this, "grade=Flat");
+            AnalyzeSettledOutput(this, "grade=Flat");
             CaptureLightingVariants(GetComponent<Camera>(), "fixed-flat-grade");
         }
 

@@ -222,7 +222,7 @@ namespace Zenlelin.Pantheon.Oathfall
 
         private IEnumerator GuardLivingLifecycleObservation()
         {
-            var routine = ObserveLivingLifecycle();
+            var routine = LivingClientLifecycle();
             while (true)
             {
                 bool canContinue;

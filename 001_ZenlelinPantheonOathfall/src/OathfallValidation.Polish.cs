@@ -129,7 +129,7 @@ internal sealed partial class OathfallValidation : MonoBehaviour {
             || System.Array.IndexOf(args, "--oathfall-client") < 0) return;
         regionalAudioLifecycleStarted = true;
         regionalAudioLifecycleRoutine =
-            ObserveRegionalAudioClientLifecycle(noOutputDiagnostic);
+            ObserveRegionalAudioCoverage(noOutputDiagnostic);
         regionalAudioLifecycleCoroutine = StartCoroutine(
             GuardRegionalAudioClientLifecycle());
     }
@@ -163,6 +163,10 @@ internal sealed partial class OathfallValidation : MonoBehaviour {
         regionalAudioLifecycleCoroutine = null;
         }
     }
+    // Out of the build: another version's regional-audio observer and unload check (ClientMarker,
+    // fortress and corridor ambients, Rego, Gunsmith portal), which this plug-in lacks;
+    // ObserveRegionalAudioCoverage and CheckRegionalAudioUnloaded cover this plug-in's voices.
+#if OATHFALL_OTHER_REGIONAL_AUDIO
     System.Collections.IEnumerator ObserveRegionalAudioClientLifecycle(
         bool noOutputDiagnostic) {
         float started = Time.realtimeSinceStartup;
@@ -215,6 +219,7 @@ internal sealed partial class OathfallValidation : MonoBehaviour {
             yield return null;
         }
     }
+#endif
     void PrepareRegionalAudioClientExit(string phase) {
         if (host || !full || !regionalAudioLifecycleStarted
             || string.IsNullOrEmpty(phase)) return;
@@ -231,6 +236,7 @@ internal sealed partial class OathfallValidation : MonoBehaviour {
         DisposeRegionalAudioLifecycleObserver();
         CaptureRegionalAudioBeforeUnload();
     }
+#if OATHFALL_OTHER_REGIONAL_AUDIO
     System.Collections.IEnumerator CheckRegionalAudioClientUnloaded() {
         if (host) yield break;
         // The level has up to 60 s of wall-clock time to drop both ambient markers and the
@@ -247,6 +253,7 @@ internal sealed partial class OathfallValidation : MonoBehaviour {
         Check(absent,
             "REGIONAL AUDIO client AK::Country_Fort and Play_env_gooWaterfall_loop released after autonomous TP exit");
     }
+#endif
     /// <summary>
     /// Both fields are cleared before stopping, so the guard's finally then finds a null routine
     /// and does not dispose it a second time; the try/finally still disposes the iterator if
