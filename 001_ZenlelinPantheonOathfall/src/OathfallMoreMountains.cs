@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
+using BepInEx;
 using BepInEx.Bootstrap;
 using RoR2;
 using UnityEngine;

@@ -54,8 +54,8 @@ namespace Zenlelin.Pantheon.Oathfall {
                     throw new InvalidOperationException("Actual steep owned cliff contact required");
                 // Counts existing bundles by name prefix, including inactive ones. The count is
                 // also used as the new bundle's suffix.
-                int attached = 0; foreach (OathfallNativeLandmarkArt art in geometry.GetComponentsInChildren<OathfallNativeLandmarkArt>(true))
-                    if (art.name.StartsWith("OathfallNativeCliffRoots-", StringComparison.Ordinal)) attached++;
+                int attached = 0; foreach (OathfallNativeLandmarkArt bundle in geometry.GetComponentsInChildren<OathfallNativeLandmarkArt>(true))
+                    if (bundle.name.StartsWith("OathfallNativeCliffRoots-", StringComparison.Ordinal)) attached++;
                 if (attached >= 2) throw new InvalidOperationException("Two cliff-root bundle budget exhausted");
                 outward.Normalize();
                 // The tangent is horizontal and runs along the face. Its length before normalizing

@@ -5,10 +5,10 @@ using UnityEngine;using UnityEngine.SceneManagement;
 namespace Zenlelin.Pantheon.Oathfall {
 internal sealed class OathfallSurfaceArt:MonoBehaviour{
  readonly List<UnityEngine.Object>owned=new List<UnityEngine.Object>();
- internal static void Build(GameObject geometry,Material source){
+ internal static void Build(GameObject geometry,Material sourceMaterial){
   var art=geometry.AddComponent<OathfallSurfaceArt>();
   Material[] surfaces=new Material[5];
-  for(int i=0;i<surfaces.Length;i++)surfaces[i]=art.Surface(source,i);
+  for(int i=0;i<surfaces.Length;i++)surfaces[i]=art.Surface(sourceMaterial,i);
   art.ConfigureGroundBlend(surfaces[0]);
   var cliff=OathfallCliffTransition.Build(geometry,surfaces[3]);
   // Weights are keyed by world position, so matching positions in different chunks get identical

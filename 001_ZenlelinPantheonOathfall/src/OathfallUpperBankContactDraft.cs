@@ -91,8 +91,8 @@ namespace Zenlelin.Pantheon.Oathfall
             // Authorize only the upward-facing roof triangles.
             for (int i = 1740; i < 2568; i += 3)
             {
-                Vector3 a = roofP[roofI[i]], b = roofP[roofI[i + 1]], c = roofP[roofI[i + 2]];
-                if (Vector3.Cross(b - a, c - a).y > 0f) keys.Add(new Key { a = a, b = b, c = c });
+                Vector3 a = roofP[roofI[i]], b = roofP[roofI[i + 1]], third = roofP[roofI[i + 2]];
+                if (Vector3.Cross(b - a, third - a).y > 0f) keys.Add(new Key { a = a, b = b, c = third });
             }
             Mesh om = owner.OriginalRender; Vector3[] ov = om.vertices; int[] oi = om.GetTriangles(0); Color[] colors = om.colors;
             owner.authorized = new bool[ov.Length]; owner.weights = new float[ov.Length];
