@@ -5,7 +5,6 @@
 // before the SHA-256 check of the game's assemblies, at the authored terrain the packaged placeholder lacks.
 // (Start lines written here until the shared start-up helper Game.cs of branch int-003 is merged.)
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -58,20 +57,20 @@ public class OathfallTests : IDisposable
         purchase.onPurchase.AddPersistentListener(portal, "GrantPortalEntry");
         GameObject body = Body(statue, "mdlNewtStatue", -1f);
         body.AddComponent<MeshCollider>().sharedMesh = body.GetComponent<MeshFilter>().sharedMesh;
-        Provide(OathfallNewtAltars.PrefabKey, statue);
+        Addressables.Provide(OathfallNewtAltars.PrefabKey, statue);
         foreach (string key in OathfallNativeGroves.AssetKeys)
         {
             GameObject fern = GameObject.NewPrefab(Path.GetFileNameWithoutExtension(key));
             var material = new Material(Shader.Find("SpeedtreeOverride/SpeedtreeCustom"));
             material.SetTexture("_MainTex", Texture2D.whiteTexture); material.SetFloat("_Cutoff", .3f); material.SetFloat("_Cull", 0f);
             Body(fern, fern.name + "_LOD0", 0f).AddComponent<MeshRenderer>().sharedMaterial = material;
-            Provide(key, fern);
+            Addressables.Provide(key, fern);
         }
         foreach (string song in new[] { "muSong14", "muSong23" })
         {
             var track = ScriptableObject.CreateInstance<MusicTrackDef>();
             track.cachedName = song;
-            Provide("RoR2/Base/Common/MusicTrackDefs/" + song + ".asset", track);
+            Addressables.Provide("RoR2/Base/Common/MusicTrackDefs/" + song + ".asset", track);
         }
     }
 
@@ -85,9 +84,6 @@ public class OathfallTests : IDisposable
         body.AddComponent<MeshFilter>().sharedMesh = mesh;
         return body;
     }
-
-    static void Provide<T>(string key, T asset) where T : UnityEngine.Object =>
-        ((Dictionary<(Type, string), UnityEngine.Object>)typeof(Addressables).GetField("loaded", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))[(typeof(T), key)] = asset;
 
     // A one-player run as the runner starts it; cleared stands for the stages the run has already cleared.
     static Run StartRun(int cleared)
