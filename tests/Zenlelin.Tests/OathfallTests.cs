@@ -1,5 +1,5 @@
 // The Oathfall stage plug-in's jobs. Oathfall asks for Pantheon 0.7.14 exactly; 003 declares 0.6.1, so the
-// Chainloader skips Oathfall and Oathfall's Awake refuses it (VersionCheckStaysInForce). The job tests start just
+// Chainloader skips Oathfall and Oathfall's Awake refuses it (VersionAndAssemblyChecksStayInForce). The job tests start just
 // behind that check: the game starts as the runner starts it, a Pantheon record of the version Oathfall asks for
 // stands in the Chainloader's list, and the plug-in is added as the Chainloader adds it. The stage builder stops
 // before the SHA-256 check of the game's assemblies, at the authored terrain the packaged placeholder lacks.
