@@ -9,7 +9,18 @@ namespace Pantheon.Utils {
 
 
 		[System.Runtime.InteropServices.DllImport("User32.dll", EntryPoint="MessageBox")]
-		public static extern uint MessageBox(int hWnd, String text, String caption, uint type);
+		private static extern uint User32_MessageBox(int hWnd, String text, String caption, uint type);
+
+		/// <summary>
+		/// The Windows message box; where user32 is absent the message goes to the error output.
+		/// </summary>
+		public static uint MessageBox(int hWnd, String text, String caption, uint type) {
+			if (!OperatingSystem.IsWindows()) {
+				Console.Error.WriteLine(caption + ": " + text);
+				return 0;
+			}
+			return User32_MessageBox(hWnd, text, caption, type);
+		}
 
 		/// <summary>
 		/// Pads or cuts str to exactly length characters; null counts as empty. Example: ("ab", 4,
@@ -54,7 +65,7 @@ namespace Pantheon.Utils {
 		/// the rightmost place, and any other character is copied as it is. Example: val 5 with
 		/// format "1-1-1" gives "1-0-1".
 		/// </summary>
-		public static String ToBinary(byte val, String format) {
+		public static String ToBinary(byte val, String format = "11111111") {
 			String str = "";
 			for (int i = 0; i < format.Length; i++) {
 				if (format[format.Length - 1 - i] == '1') {
