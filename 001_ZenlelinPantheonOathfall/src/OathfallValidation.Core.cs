@@ -127,11 +127,13 @@ namespace Zenlelin.Pantheon.Oathfall
 
         /// <summary>
         /// Called by the plug-in while it builds the stage, before the scene is ready, so the
-        /// snapshot gives the structural preflight views and audits.
+        /// snapshot gives the structural preflight views and audits. An exception here is a failed
+        /// check, not a failed stage build.
         /// </summary>
         internal void CaptureTerrainPreview()
         {
-            Snapshot("oathfall-preflight");
+            try { Snapshot("oathfall-preflight"); }
+            catch (Exception exception) { Check(false, "ART preflight snapshot exception " + exception); }
         }
 
         /// <summary>
@@ -304,7 +306,7 @@ namespace Zenlelin.Pantheon.Oathfall
             if (full)
             {
                 BeginLivingLifecycleObservation();
-                BeginRegionalAudioClientLifecycle(Requested("--oathfall-no-output-audio"));
+                BeginRegionalAudioClientLifecycle();
             }
             IEnumerator step = CaptureSettledLighting();
             while (step.MoveNext()) yield return step.Current;
