@@ -54,7 +54,7 @@ namespace Zenlelin.Pantheon.Oathfall {
             previous=foot;yield return null;}
         }finally{if(received!=null){received.Dispose();padSnapshotWitnesses.Remove(received);}}}
       // There is no retry inside this method. A timeout leaves padSetupReady false, and
-      // RunPadHostEpisode decides whether to retry.
+      // PairedPad and PadClient end the episode.
       bool ready=padSetupReady;Check(ready,"PAD private before-input readiness acceptedGroundedApproach>=2(remote) renderedGroundedSupportedStable025 "+phase+" body="+(body?body.netId.Value:0)+" expected="+expected+" actual="+(body?body.footPosition.ToString():"missing")+" timeoutNoRetry=True writes=False");
     }
     /// <summary>

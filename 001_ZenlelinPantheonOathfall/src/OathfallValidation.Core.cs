@@ -25,7 +25,6 @@ namespace Zenlelin.Pantheon.Oathfall
         // Matches the body hull's foot clearance and the pad capsule radius the route checks use.
         private const float DetourSpacing = .75f;
 
-        internal static OathfallValidation Instance { get; private set; }
         private bool host, full, lifecycleOnly, interactionsOnly, DetourProbeRequested;
         private ulong? requestedSeed;
         private int failures;
@@ -61,7 +60,6 @@ namespace Zenlelin.Pantheon.Oathfall
 
         private void Awake()
         {
-            Instance = this;
             host = Requested("--oathfall-host");
             full = Requested("--oathfall-full");
             lifecycleOnly = Requested("--oathfall-lifecycle-only");
@@ -387,11 +385,6 @@ namespace Zenlelin.Pantheon.Oathfall
             if (host) Signal("host-done", "failures=" + failures);
             File.AppendAllText(output, "RESULT " + (failures == 0 ? "PASS" : "FAIL") + " failures=" + failures + "\n");
             Application.Quit();
-        }
-
-        private void OnDestroy()
-        {
-            if (Instance == this) Instance = null;
         }
 
         /// <summary>
