@@ -41,6 +41,7 @@ internal static class OathfallWestRootBanks
         if (RoofFlags.Length != 2380 || roofs != 1090 || FloorBindings.Length != 1194) throw new InvalidOperationException("Authored west bank roof flags=" + RoofFlags.Length + " roofs=" + roofs + " bindings=" + FloorBindings.Length);
     }
     internal static uint FloatBits(float value) => BitConverter.SingleToUInt32Bits(value);
+    internal static bool Finite(float value) => !float.IsNaN(value) && !float.IsInfinity(value);
     internal static void Apply(GameObject geometry)
     {
         ValidateAuthored();
