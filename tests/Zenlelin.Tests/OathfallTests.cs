@@ -103,9 +103,10 @@ public class OathfallTests : IDisposable
         Paths.GameRootPath = Directory.CreateTempSubdirectory("oathfall").FullName;
         Chainloader.LoadPlugins(new[] { Assembly.Load("Zenlelin"), typeof(OathfallPlugin).Assembly });
         Assert.False(Chainloader.PluginInfos.ContainsKey(OathfallPlugin.Guid));
-        Chainloader.PluginInfos["com.Zenlelin.Pantheon"] = new PluginInfo { Metadata = new BepInPlugin("com.Zenlelin.Pantheon", "Pantheon", "0.6.1") };
         new GameObject(OathfallPlugin.Guid).AddComponent<OathfallPlugin>();
-        Assert.Contains("requires matching Pantheon 0.7.14; found 0.6.1", File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log")));
+        string log = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
+        Assert.Contains("needs com.Zenlelin.Pantheon v0.7.14 or newer, but v0.6.1 is loaded", log);
+        Assert.Contains("requires matching Pantheon 0.7.14; found 0.6.1", log);
         Assert.DoesNotContain(RoR2.ContentManagement.HostContent.sceneDefs, scene => scene.cachedName == OathfallPlugin.SceneName);
         // The stage builder's SHA-256 check of the game's assemblies refuses the stand-in's.
         var verify = typeof(OathfallPlugin).GetMethod("VerifyNavigationRuntimeAssembly", BindingFlags.NonPublic | BindingFlags.Static);
