@@ -25,7 +25,6 @@ namespace Zenlelin.Pantheon.Oathfall
         // Matches the body hull's foot clearance and the pad capsule radius the route checks use.
         private const float DetourSpacing = .75f;
 
-        internal static OathfallValidation Instance { get; private set; }
         private bool host, full, lifecycleOnly, interactionsOnly, DetourProbeRequested;
         private ulong? requestedSeed;
         private int failures;
@@ -61,7 +60,6 @@ namespace Zenlelin.Pantheon.Oathfall
 
         private void Awake()
         {
-            Instance = this;
             host = Requested("--oathfall-host");
             full = Requested("--oathfall-full");
             lifecycleOnly = Requested("--oathfall-lifecycle-only");
@@ -127,11 +125,13 @@ namespace Zenlelin.Pantheon.Oathfall
 
         /// <summary>
         /// Called by the plug-in while it builds the stage, before the scene is ready, so the
-        /// snapshot gives the structural preflight views and audits.
+        /// snapshot gives the structural preflight views and audits. An exception here is a failed
+        /// check, not a failed stage build.
         /// </summary>
         internal void CaptureTerrainPreview()
         {
-            Snapshot("oathfall-preflight");
+            try { Snapshot("oathfall-preflight"); }
+            catch (Exception exception) { Check(false, "ART preflight snapshot exception " + exception); }
         }
 
         /// <summary>
@@ -304,7 +304,7 @@ namespace Zenlelin.Pantheon.Oathfall
             if (full)
             {
                 BeginLivingLifecycleObservation();
-                BeginRegionalAudioClientLifecycle(Requested("--oathfall-no-output-audio"));
+                BeginRegionalAudioClientLifecycle();
             }
             IEnumerator step = CaptureSettledLighting();
             while (step.MoveNext()) yield return step.Current;
@@ -385,11 +385,6 @@ namespace Zenlelin.Pantheon.Oathfall
             if (host) Signal("host-done", "failures=" + failures);
             File.AppendAllText(output, "RESULT " + (failures == 0 ? "PASS" : "FAIL") + " failures=" + failures + "\n");
             Application.Quit();
-        }
-
-        private void OnDestroy()
-        {
-            if (Instance == this) Instance = null;
         }
 
         /// <summary>
