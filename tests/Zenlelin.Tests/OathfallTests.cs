@@ -3,7 +3,7 @@
 // behind that check: the game starts as the runner starts it, a Pantheon record of the version Oathfall asks for
 // stands in the Chainloader's list, and the plug-in is added as the Chainloader adds it. The stage builder stops
 // before the SHA-256 check of the game's assemblies, at the authored terrain the packaged placeholder lacks.
-// (Start lines written here until the shared start-up helper Game.cs of branch int-003 is merged.)
+// (Start lines of their own rather than Game.Start, which has no place between the Chainloader and the game load.)
 using System;
 using System.IO;
 using System.Linq;
@@ -42,6 +42,7 @@ public class OathfallTests : IDisposable
         UnityEngine.Object.DontDestroyOnLoad(host);
         info.Instance = host.AddComponent<OathfallPlugin>();
         ProvideNativeAssets();
+        R2API.ContentAddition.AddSceneDef(Zenlelin.Tests.Vanilla.Stage());
         RoR2Application.LoadGame();
     }
 
@@ -85,7 +86,8 @@ public class OathfallTests : IDisposable
         return body;
     }
 
-    // A one-player run as the runner starts it; cleared stands for the stages the run has already cleared.
+    // A one-player run as the runner starts it, with a native first stage to pick; cleared stands for the stages the
+    // run has already cleared.
     static Run StartRun(int cleared)
     {
         NetworkManagerSystem.singleton.desiredHost = new HostDescription(new HostDescription.HostingParameters { listen = false, maxPlayers = 1 });
@@ -101,10 +103,10 @@ public class OathfallTests : IDisposable
     {
         HostLoop.Reset();
         Paths.GameRootPath = Directory.CreateTempSubdirectory("oathfall").FullName;
-        Chainloader.LoadPlugins(new[] { Assembly.Load("Zenlelin"), typeof(OathfallPlugin).Assembly });
+        Chainloader.LoadPlugins(new[] { Zenlelin.Tests.Game.Plugin, typeof(OathfallPlugin).Assembly });
         Assert.False(Chainloader.PluginInfos.ContainsKey(OathfallPlugin.Guid));
         new GameObject(OathfallPlugin.Guid).AddComponent<OathfallPlugin>();
-        string log = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
+        string log = Zenlelin.Tests.Game.Log;
         Assert.Contains("needs com.Zenlelin.Pantheon v0.7.14 or newer, but v0.6.1 is loaded", log);
         Assert.Contains("requires matching Pantheon 0.7.14; found 0.6.1", log);
         Assert.DoesNotContain(RoR2.ContentManagement.HostContent.sceneDefs, scene => scene.cachedName == OathfallPlugin.SceneName);
@@ -143,7 +145,7 @@ public class OathfallTests : IDisposable
     {
         StartGame(enabled);
         Run run = StartRun(cleared);
-        Assert.Equal(forced, run.nextStageScene == OathfallPlugin.Scene);
+        Assert.Equal(forced ? OathfallPlugin.SceneName : "teststage", run.nextStageScene.cachedName);
     }
 
     [Fact]
