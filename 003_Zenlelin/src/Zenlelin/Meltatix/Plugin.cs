@@ -26,6 +26,8 @@ public sealed class Plugin:UnityEngine.MonoBehaviour
         Logger.LogInfo("Meltatix "+Version+" by Zenlelin: 15 skills, formation orders, optional challenges and local accessibility settings.");
         gameObject.AddComponent<MeltatixHUDManager>();
         Progression.Install();
+        MeltatixLoadoutMigration.Install();
+        MeltatixMeleeWindows.Install();
         MeltatixDiagnostics.Install();
         Validation.Attach(gameObject);
     }
@@ -37,6 +39,6 @@ public sealed class Plugin:UnityEngine.MonoBehaviour
     /// <summary>
     /// The onLoad unsubscribe is harmless even if the handler was never attached.
     /// </summary>
-    void OnDestroy(){CombatContent.Dispose();Progression.Dispose();MeltatixDiagnostics.Dispose();GameplaySettings.Dispose();RoR2Application.onLoad-=RegisterNetworkRequirement;}
+    void OnDestroy(){CombatContent.Dispose();MeltatixLoadoutMigration.Dispose();MeltatixMeleeWindows.Dispose();Progression.Dispose();MeltatixDiagnostics.Dispose();GameplaySettings.Dispose();RoR2Application.onLoad-=RegisterNetworkRequirement;}
 }
 }

@@ -71,6 +71,7 @@ namespace Zenlelin.Pantheon
    RoR2.RoR2Application.onLoad += NetworkRequirement;
    RoR2.RoR2Application.onLoad += PreloadVisuals;
    FeedbackBanks.Install();
+   TiamatReplicaAttachment.Install();
    Validation.Attach(gameObject);
    Logger.LogInfo("Pantheon 0.6.1: ten survivor designs in one plugin by Zenlelin; Summoner remains separate.");
   }
@@ -96,6 +97,7 @@ namespace Zenlelin.Pantheon
   void OnDestroy()
   {
    FeedbackBanks.Dispose();
+   TiamatReplicaAttachment.Dispose();
    NativeVfx.Dispose();
    Progression.Dispose();
    Combat.Dispose();
