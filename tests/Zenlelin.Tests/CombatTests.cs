@@ -10,7 +10,7 @@ using Zenlelin.Pantheon;
 namespace Zenlelin.Tests
 {
     /// <summary>The run as Zariel: skills, progression, gliding and the combat snapshot peers receive.</summary>
-    [Collection("game")]
+    [Collection("Game")]
     public class CombatTests : System.IDisposable
     {
         readonly CharacterBody zariel;

@@ -1,9 +1,11 @@
 // Starts the game for the job tests as stubs/GameRunner does: a fresh game folder, the three plug-in assemblies through
 // the Chainloader, then RoR2Application.LoadGame. The plug-ins keep their content in static state and the game starts
 // them once per process (a second Awake would register everything twice), so the test process has one shared start:
-// Game.Shared(). Its configuration leaves one hero out (VOID) to test the config job. The vanilla prefabs the survivors
-// clone are not game assets here, so the test hands the Addressables stand-in minimal prefabs carrying just the
-// components the plug-in code reads (class Vanilla). A job that needs a process of its own runs stubs/GameRunner.
+// Game.Shared(). Its configuration leaves one hero out (VOID) to test the config job. Oathfall asks for Pantheon 0.7.14
+// exactly while 003 declares 0.6.1, so the Chainloader skips it and its own Awake refuses it; the shared start then adds
+// it just behind that check, as only a test may. The vanilla prefabs the plug-ins clone are not game assets here, so
+// the test hands the Addressables stand-in minimal prefabs carrying just the components the plug-in code reads (class
+// Vanilla). A job that needs a process of its own runs stubs/GameRunner.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -11,9 +13,11 @@ using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using EntityStates;
 using KinematicCharacterController;
 using RoR2;
+using RoR2.CharacterAI;
 using RoR2.Networking;
 using RoR2.Projectile;
 using RoR2.Skills;
@@ -21,11 +25,13 @@ using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
 using Xunit;
+using Zenlelin.Pantheon.Oathfall;
+using Zenlelin.PrismantleBoss;
 
 namespace Zenlelin.Tests
 {
-    /// <summary>The tests that share the one game start run one at a time.</summary>
-    [CollectionDefinition("game", DisableParallelization = true)]
+    /// <summary>The tests share the one game start, so they run one at a time.</summary>
+    [CollectionDefinition("Game", DisableParallelization = true)]
     public class GameCollection { }
 
     /// <summary>A stand-alone build of a legacy module, which Pantheon declares incompatible.</summary>
@@ -35,7 +41,7 @@ namespace Zenlelin.Tests
     static class Game
     {
         internal static readonly Assembly Plugin = typeof(Zenlelin.Pantheon.Plugin).Assembly;
-        static readonly string[] Runner = { "Zenlelin", "Oathfall", "PrismantleBoss" };
+        static readonly string[] RunnerPlugins = { "Zenlelin", "Oathfall", "PrismantleBoss" };
         static bool started;
         static Exception failure;
 
@@ -48,9 +54,10 @@ namespace Zenlelin.Tests
         internal static string ConfigPath(string guid) => Path.Combine(Paths.ConfigPath, guid + ".cfg");
 
         /// <summary>
-        /// The shared start: the runner's plug-ins with VOID switched off in com.Zenlelin.Pantheon.cfg, then a run as
-        /// Zariel on a flat stage. Before it, a start beside a stand-alone Meltatix (Pantheon is skipped, so its Awake
-        /// does not run) is recorded for the incompatibility test.
+        /// The shared start: the runner's plug-ins with VOID switched off in com.Zenlelin.Pantheon.cfg and Oathfall's
+        /// first stage opted into (so its native assets load with the game), Oathfall behind its version check, then
+        /// the game. Before it, a start beside a stand-alone Meltatix (Pantheon is skipped, so its Awake does not
+        /// run, and so is the boss plug-in that needs it) is recorded for the tests of the Chainloader's rules.
         /// </summary>
         internal static void Shared()
         {
@@ -63,45 +70,108 @@ namespace Zenlelin.Tests
 
         static void StartShared()
         {
-            Start(null, Plugin, typeof(Game).Assembly);
+            NewFolder();
+            Chainloader.LoadPlugins(new[] { Plugin, typeof(Game).Assembly, typeof(PrismantlePlugin).Assembly });
             IncompatibleStartLog = Log;
-            Start(() =>
-            {
-                Directory.CreateDirectory(Paths.ConfigPath);
-                File.WriteAllText(ConfigPath(Zenlelin.Pantheon.Plugin.Guid), "[Survivors]\nEnable VOID = false\n");
-            }, Runner.Select(Assembly.Load).ToArray());
-            StartRun(SurvivorCatalog.allSurvivorDefs.First(s => s.name == "ZenlelinPantheonZariel"));
-            var ground = new GameObject("Ground") { layer = LayerIndex.world.intVal };
-            ground.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
-            ground.transform.position = Vector3.down * 2f;
-            TeleportHelper.TeleportBody(Player, Vector3.zero);
-            Step(10);
+            NewFolder();
+            Directory.CreateDirectory(Paths.ConfigPath);
+            File.WriteAllText(ConfigPath(Zenlelin.Pantheon.Plugin.Guid), "[Survivors]\nEnable VOID = false\n");
+            File.WriteAllText(ConfigPath(OathfallPlugin.Guid), "[Stage]\nEnabledFirstStage = true\n");
+            Vanilla.Provide();
+            Chainloader.LoadPlugins(RunnerPlugins.Select(Assembly.Load));
+            AddOathfall();
+            R2API.ContentAddition.AddSceneDef(Vanilla.Stage());
+            RoR2Application.LoadGame();
+            // The other tests' runs start on the test stage.
+            OathfallFirstStage = false;
         }
 
-        static void Start(Action prepare, params Assembly[] plugins)
+        // An empty world and a fresh game folder.
+        static void NewFolder()
         {
             HostLoop.Reset();
             Root = Path.Combine(Path.GetTempPath(), "zenlelin-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Root);
             Paths.GameRootPath = Root;
-            prepare?.Invoke();
-            Vanilla.Provide();
-            Chainloader.LoadPlugins(plugins);
-            R2API.ContentAddition.AddSceneDef(Vanilla.Stage());
-            RoR2Application.LoadGame();
         }
 
-        /// <summary>Hosts a one-player game and starts a run with the survivor, as the character select screen does.</summary>
-        static void StartRun(SurvivorDef survivor)
+        /// <summary>
+        /// Oathfall, which the Chainloader skipped: first its own Awake against the loaded Pantheon (refused; the
+        /// object is dropped), then, with a record of the Pantheon version it asks for standing in the Chainloader's
+        /// list while it wakes, the plug-in added as the Chainloader adds it, before the game loads (its native assets
+        /// load on RoR2Application.onLoad).
+        /// </summary>
+        static void AddOathfall()
         {
+            var refused = new GameObject(OathfallPlugin.Guid);
+            refused.AddComponent<OathfallPlugin>();
+            UnityEngine.Object.DestroyImmediate(refused);
+            var pantheon = Chainloader.PluginInfos[Zenlelin.Pantheon.Plugin.Guid];
+            Chainloader.PluginInfos[pantheon.Metadata.GUID] = new PluginInfo { Metadata = new BepInPlugin(pantheon.Metadata.GUID, "Pantheon", OathfallPlugin.Version) };
+            var info = Chainloader.PluginInfos[OathfallPlugin.Guid] = new PluginInfo { Metadata = typeof(OathfallPlugin).GetCustomAttribute<BepInPlugin>(), Location = typeof(OathfallPlugin).Assembly.Location };
+            var host = new GameObject(OathfallPlugin.Guid);
+            UnityEngine.Object.DontDestroyOnLoad(host);
+            info.Instance = host.AddComponent<OathfallPlugin>();
+            Chainloader.PluginInfos[pantheon.Metadata.GUID] = pantheon;
+        }
+
+        /// <summary>Oathfall's first-stage switch in its config.</summary>
+        internal static bool OathfallFirstStage
+        {
+            set
+            {
+                Chainloader.PluginInfos[OathfallPlugin.Guid].Instance.Config.TryGetEntry("Stage", "EnabledFirstStage", out ConfigEntry<bool> entry);
+                entry.Value = value;
+            }
+        }
+
+        /// <summary>Leaves the session (and its run) for the title screen.</summary>
+        internal static void Leave()
+        {
+            NetworkManagerSystem.singleton.desiredHost = HostDescription.none;
+            Step();
+        }
+
+        /// <summary>Leaves the session and hosts a new one-player game, up to its lobby.</summary>
+        internal static void Host()
+        {
+            Leave();
             NetworkManagerSystem.singleton.desiredHost = new HostDescription(new HostDescription.HostingParameters { listen = false, maxPlayers = 1 });
             for (int i = 0; i < 100 && !(PreGameController.instance && NetworkUser.readOnlyLocalPlayersList.Count > 0); i++) Step();
-            NetworkUser.readOnlyLocalPlayersList[0].SetSurvivorPreferenceClient(survivor);
-            typeof(PreGameController).GetMethod("StartRun", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(PreGameController.instance, null);
-            for (int i = 0; i < 100 && !Player; i++) Step();
         }
 
-        internal static CharacterBody Player => NetworkUser.readOnlyLocalPlayersList[0].master ? NetworkUser.readOnlyLocalPlayersList[0].master.GetBody() : null;
+        /// <summary>
+        /// Hosts a new game and starts a run with the survivor (null: the default one), as the character select
+        /// screen does; stagesCleared stands for the stages the run has already cleared when it picks its first.
+        /// </summary>
+        internal static Run NewRun(SurvivorDef survivor, int stagesCleared = 0)
+        {
+            Host();
+            if (survivor) NetworkUser.readOnlyLocalPlayersList[0].SetSurvivorPreferenceClient(survivor);
+            typeof(PreGameController).GetMethod("StartRun", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(PreGameController.instance, null);
+            Run.instance.stageClearCount = stagesCleared;
+            Step();
+            return Run.instance;
+        }
+
+        static CharacterBody LocalBody => NetworkUser.readOnlyLocalPlayersList.Count > 0 && NetworkUser.readOnlyLocalPlayersList[0].master ? NetworkUser.readOnlyLocalPlayersList[0].master.GetBody() : null;
+
+        /// <summary>The player of a run as Zariel on a flat stage; the run starts if none is going.</summary>
+        internal static CharacterBody Player
+        {
+            get
+            {
+                if (LocalBody && LocalBody.name.StartsWith("ZenlelinPantheonZarielBody")) return LocalBody;
+                NewRun(SurvivorCatalog.allSurvivorDefs.First(s => s.name == "ZenlelinPantheonZariel"));
+                for (int i = 0; i < 100 && !LocalBody; i++) Step();
+                var ground = new GameObject("Ground") { layer = LayerIndex.world.intVal };
+                ground.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
+                ground.transform.position = Vector3.down * 2f;
+                TeleportHelper.TeleportBody(LocalBody, Vector3.zero);
+                Step(10);
+                return LocalBody;
+            }
+        }
 
         internal static void Step(int frames = 1)
         {
@@ -121,7 +191,7 @@ namespace Zenlelin.Tests
         }
 
         /// <summary>Runs stubs/GameRunner in a fresh game folder with the launch flags; returns its output and the folder.</summary>
-        internal static (string output, string folder) Run(params string[] args)
+        internal static (string output, string folder) Runner(params string[] args)
         {
             string folder = Path.Combine(Path.GetTempPath(), "zenlelin-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -137,8 +207,10 @@ namespace Zenlelin.Tests
     }
 
     /// <summary>
-    /// The minimal vanilla prefabs the plug-in clones: MercBody and MercDisplay, the projectiles, effects and soldier
-    /// master the legacy modules copy, and the barrier whose visual the guard effect takes.
+    /// The minimal vanilla assets the plug-ins read: MercBody and MercDisplay, the projectiles, effects and soldier
+    /// master the legacy modules copy, and the barrier whose visual the guard effect takes (003); the Newt statue, two
+    /// ferns and the music pair Oathfall's load checks (001); the Nullifier, Titan and firebolt the boss is built
+    /// from (002).
     /// </summary>
     static class Vanilla
     {
@@ -171,7 +243,7 @@ namespace Zenlelin.Tests
                 child.SetParent(pool, false);
                 pool = child;
             }
-            pool.gameObject.AddComponent<MeshFilter>().sharedMesh = Disc();
+            pool.gameObject.AddComponent<MeshFilter>().sharedMesh = Triangle(0f, 0f);
             Addressables.Provide("RoR2/DLC1/VoidRaidCrab/VoidRaidCrabMultiBeamDotZone.prefab", zone);
             foreach (var projectile in new[] { "RoR2/DLC1/VoidMegaCrab/MegaCrabBlackCannonProjectile.prefab", "RoR2/DLC1/VoidJailer/VoidJailerDeathBombProjectile.prefab",
                 "RoR2/DLC1/ElementalRingVoid/ElementalRingVoidBlackHole.prefab" })
@@ -195,9 +267,81 @@ namespace Zenlelin.Tests
             collision.transform.SetParent(barrier.transform, false);
             var visual = new GameObject("ActiveVisual");
             visual.transform.SetParent(collision.transform, false);
-            visual.AddComponent<MeshFilter>().sharedMesh = Disc();
+            visual.AddComponent<MeshFilter>().sharedMesh = Triangle(0f, 0f);
             visual.AddComponent<MeshRenderer>();
             Addressables.Provide("RoR2/Base/Engi/EngiBubbleShield.prefab", barrier);
+            OathfallAssets();
+            BossPrefabs();
+        }
+
+        // Oathfall's load checks the few native assets it reads (the Newt statue, two ferns, the Sky Meadow music
+        // pair), so they carry only what the checks read.
+        static void OathfallAssets()
+        {
+            var statue = Prefab("NewtStatue");
+            var purchase = statue.AddComponent<PurchaseInteraction>();
+            var portal = statue.AddComponent<PortalStatueBehavior>();
+            statue.AddComponent<NetworkIdentity>();
+            purchase.costType = CostTypeIndex.LunarCoin; purchase.cost = 1; portal.portalType = PortalStatueBehavior.PortalType.Shop;
+            purchase.onPurchase.AddPersistentListener(portal, "GrantPortalEntry");
+            var body = Part(statue, "mdlNewtStatue", Triangle(-1f, 2f));
+            body.AddComponent<MeshCollider>().sharedMesh = body.GetComponent<MeshFilter>().sharedMesh;
+            Addressables.Provide(OathfallNewtAltars.PrefabKey, statue);
+            foreach (string key in OathfallNativeGroves.AssetKeys)
+            {
+                var fern = Prefab(Path.GetFileNameWithoutExtension(key));
+                var material = new Material(Shader.Find("SpeedtreeOverride/SpeedtreeCustom"));
+                material.SetTexture("_MainTex", Texture2D.whiteTexture); material.SetFloat("_Cutoff", .3f); material.SetFloat("_Cull", 0f);
+                Part(fern, fern.name + "_LOD0", Triangle(0f, 2f)).AddComponent<MeshRenderer>().sharedMaterial = material;
+                Addressables.Provide(key, fern);
+            }
+            foreach (string song in new[] { "muSong14", "muSong23" })
+            {
+                var track = ScriptableObject.CreateInstance<MusicTrackDef>();
+                track.cachedName = song;
+                Addressables.Provide("RoR2/Base/Common/MusicTrackDefs/" + song + ".asset", track);
+            }
+        }
+
+        // The parts PrismantleContent reads of the prefabs the boss is cloned from.
+        static void BossPrefabs()
+        {
+            var body = Prefab("NullifierBody");
+            var model = new GameObject("mdlNullifier");
+            model.transform.SetParent(body.transform, false);
+            body.AddComponent<CharacterBody>();
+            body.AddComponent<HealthComponent>();
+            body.AddComponent<ModelLocator>().modelTransform = model.transform;
+            foreach (var name in new[] { "Body", "Weapon" }) body.AddComponent<EntityStateMachine>().customName = name;
+            body.AddComponent<NetworkStateMachine>();
+            body.AddComponent<CharacterDeathBehavior>();
+            body.AddComponent<SetStateOnHurt>();
+            body.AddComponent<SkillLocator>().special = body.AddComponent<GenericSkill>();
+            body.AddComponent<DeathRewards>();
+            Addressables.Provide("RoR2/Base/Nullifier/NullifierBody.prefab", body);
+            var titan = Prefab("TitanBody").AddComponent<CharacterBody>();
+            titan.baseMaxHealth = 2100;
+            titan.levelMaxHealth = 630;
+            titan.gameObject.AddComponent<DeathRewards>().bossDropTable = ScriptableObject.CreateInstance<ScriptableObject>();
+            Addressables.Provide("RoR2/Base/Titan/TitanBody.prefab", titan.gameObject);
+            var master = Prefab("NullifierMaster");
+            master.AddComponent<CharacterMaster>();
+            master.AddComponent<AISkillDriver>();
+            Addressables.Provide("RoR2/Base/Nullifier/NullifierMaster.prefab", master);
+            var bolt = Prefab("MageFireboltBasic");
+            bolt.AddComponent<ProjectileController>();
+            bolt.AddComponent<ProjectileSimple>();
+            bolt.AddComponent<ProjectileDamage>();
+            Addressables.Provide("RoR2/Base/Mage/MageFireboltBasic.prefab", bolt);
+        }
+
+        // A child of the prefab carrying the mesh.
+        static GameObject Part(GameObject prefab, string name, Mesh mesh)
+        {
+            var part = new GameObject(name);
+            part.transform.SetParent(prefab.transform, false);
+            part.AddComponent<MeshFilter>().sharedMesh = mesh;
+            return part;
         }
 
         static GameObject MercBody()
@@ -260,10 +404,10 @@ namespace Zenlelin.Tests
             return root;
         }
 
-        // A one-triangle mesh half a unit across.
-        static Mesh Disc()
+        // A one-triangle mesh a unit across, its lowest edge at bottom and its far corner height above it.
+        static Mesh Triangle(float bottom, float height)
         {
-            var mesh = new Mesh { vertices = new[] { new Vector3(-.5f, 0f, -.5f), new Vector3(.5f, 0f, -.5f), new Vector3(0f, 0f, .5f) }, triangles = new[] { 0, 1, 2 } };
+            var mesh = new Mesh { vertices = new[] { new Vector3(-.5f, bottom, -.5f), new Vector3(.5f, bottom, -.5f), new Vector3(0f, bottom + height, .5f) }, triangles = new[] { 0, 1, 2 } };
             mesh.RecalculateBounds();
             return mesh;
         }

@@ -1,7 +1,6 @@
 // The Oathfall validation harness's own rule. A test process carries neither --pantheon-validate nor a peer role, so
-// Attach must add nothing; the harness is then added as Attach adds it, and with no survivor registered its first check
-// fails, which ends the run with the RESULT FAIL line and a quit.
-using System;
+// Attach must add nothing; the harness is then added as Attach adds it, outside any session: the game is ready, but no
+// host invites it, so that check fails, which ends the run with the RESULT FAIL line and a quit.
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -9,28 +8,32 @@ using UnityEngine;
 using Xunit;
 using Zenlelin.Pantheon.Oathfall;
 
-[Collection("Game")]
-public class OathfallValidationTests : IDisposable
+namespace Zenlelin.Tests
 {
-    public void Dispose() => HostLoop.Reset();
-
-    [Fact]
-    public void AttachesOnlyWhenAskedAndAFailedCheckEndsTheRunWithResultFail()
+    [Collection("Game")]
+    public class OathfallValidationTests
     {
-        HostLoop.Reset();
-        Paths.GameRootPath = Directory.CreateTempSubdirectory("oathfall-validation").FullName;
-        var plugin = new GameObject(OathfallPlugin.Guid);
-        OathfallValidation.Attach(plugin);
-        Assert.Null(plugin.GetComponent<OathfallValidation>());
+        public OathfallValidationTests() => Game.Shared();
 
-        plugin.AddComponent<OathfallValidation>();
-        string log = Path.Combine(Paths.BepInExRootPath, "oathfall-client-validation.txt");
-        // The harness waits 300 s of real time for the catalogs before it gives up.
-        for (int frame = 0; frame < 16000 && !File.ReadLines(log).Last().StartsWith("RESULT"); frame += 500)
-            for (int step = 0; step < 500; step++) HostLoop.Step();
-        string[] lines = File.ReadAllLines(log);
-        Assert.Contains(lines, l => l.Contains("FAIL STARTUP native catalogs and network manager ready"));
-        Assert.Equal("RESULT FAIL failures=1", lines.Last());
-        Assert.True(Application.QuitRequested);
+        [Fact]
+        public void AttachesOnlyWhenAskedAndAFailedCheckEndsTheRunWithResultFail()
+        {
+            Game.Leave();
+            var plugin = new GameObject(OathfallPlugin.Guid);
+            OathfallValidation.Attach(plugin);
+            Assert.Null(plugin.GetComponent<OathfallValidation>());
+
+            plugin.AddComponent<OathfallValidation>();
+            string log = Path.Combine(Paths.BepInExRootPath, "oathfall-client-validation.txt");
+            // The harness waits 120 s of real time for the host's invitation before it gives up.
+            for (int frame = 0; frame < 16000 && !File.ReadLines(log).Last().StartsWith("RESULT"); frame += 500) Game.Step(500);
+            string[] lines = File.ReadAllLines(log);
+            Assert.Contains(lines, l => l.Contains("PASS STARTUP native catalogs and network manager ready"));
+            Assert.Contains(lines, l => l.Contains("FAIL CLIENT host invitation received"));
+            Assert.Equal("RESULT FAIL failures=1", lines.Last());
+            Assert.True(Application.QuitRequested);
+            Object.Destroy(plugin);
+            Game.Step();
+        }
     }
 }

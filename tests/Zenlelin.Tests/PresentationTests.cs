@@ -9,7 +9,7 @@ using Zenlelin.Pantheon;
 namespace Zenlelin.Tests
 {
     /// <summary>Models, looks and saved loadouts.</summary>
-    [Collection("game")]
+    [Collection("Game")]
     public class PresentationTests
     {
         public PresentationTests() => Game.Shared();
@@ -49,19 +49,15 @@ namespace Zenlelin.Tests
         [Fact]
         public void OldMeltatixLoadoutIsMigratedWhenAProfileIsRead()
         {
-            MeltatixLoadoutMigration.Install();
-            try
-            {
-                // Standard of Resolve still filed as a special: the layout before the defensive slot took it.
-                var profile = UserProfile.FromXml(new XDocument(new XElement("UserProfile", new XElement("viewedViewables", "Other.Viewable"),
-                    new XElement("loadout", new XElement("BodyLoadouts", new XElement("BodyLoadout", new XAttribute("bodyName", "ZenlelinMeltatixBody"),
-                        new XElement("SkillPreference", new XAttribute("skillFamily", "ZenlelinMeltatixUtilityFamily"), "ZenlelinMeltatixDeflection"),
-                        new XElement("SkillPreference", new XAttribute("skillFamily", "ZenlelinMeltatixSpecialFamily"), "ZenlelinMeltatixStandardOfResolve")))))));
-                Assert.True(profile.HasViewedViewable(MeltatixLoadoutMigration.Marker));
-                Assert.True(profile.HasViewedViewable(MeltatixLoadoutMigration.Marker + ".PreviousDefense.ZenlelinMeltatixDeflection"));
-                Assert.True(profile.HasViewedViewable("Other.Viewable"));
-            }
-            finally { MeltatixLoadoutMigration.Dispose(); }
+            // Standard of Resolve still filed as a special: the layout before the defensive slot took it. The hook
+            // is the one the Meltatix module installs as it starts.
+            var profile = UserProfile.FromXml(new XDocument(new XElement("UserProfile", new XElement("viewedViewables", "Other.Viewable"),
+                new XElement("loadout", new XElement("BodyLoadouts", new XElement("BodyLoadout", new XAttribute("bodyName", "ZenlelinMeltatixBody"),
+                    new XElement("SkillPreference", new XAttribute("skillFamily", "ZenlelinMeltatixUtilityFamily"), "ZenlelinMeltatixDeflection"),
+                    new XElement("SkillPreference", new XAttribute("skillFamily", "ZenlelinMeltatixSpecialFamily"), "ZenlelinMeltatixStandardOfResolve")))))));
+            Assert.True(profile.HasViewedViewable(MeltatixLoadoutMigration.Marker));
+            Assert.True(profile.HasViewedViewable(MeltatixLoadoutMigration.Marker + ".PreviousDefense.ZenlelinMeltatixDeflection"));
+            Assert.True(profile.HasViewedViewable("Other.Viewable"));
         }
     }
 }

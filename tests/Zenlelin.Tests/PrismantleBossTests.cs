@@ -1,15 +1,10 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
-using BepInEx;
 using BepInEx.Bootstrap;
 using RoR2;
 using RoR2.CharacterAI;
-using RoR2.Networking;
-using RoR2.Projectile;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 using UnityEngine.SceneManagement;
 using Xunit;
 using Zenlelin.PrismantleBoss;
@@ -21,57 +16,29 @@ namespace Zenlelin.Tests
     public sealed class PrismantleBossTests : IDisposable
     {
         const string Stage = "teststage", Oathfall = "pantheon_oathfall";
-        const string Enabled = "[Boss Monsters]\nEnabled = true\n[Prismantle Behemoth]\nEnabled = true\n";
+
+        public PrismantleBossTests() => Game.Shared();
 
         /// <summary>
-        /// The game start with the boss's config file and a host. The vanilla prefabs the boss is cloned
-        /// from are blank in the stand-in, so the test gives them the parts PrismantleContent reads. The
-        /// test stage gets the tier asked for, and Oathfall's base name when it stands for Oathfall.
+        /// A new hosted game with the boss's config switches set as asked (both enable switches on unless said
+        /// otherwise). The test stage gets the tier asked for, and Oathfall's base name when it stands for Oathfall.
         /// </summary>
-        static void Start(string config, int stageOrder = 1, string baseName = null)
+        static void Start(int stageOrder = 1, string baseName = null, bool prismantle = true, bool oathfall = true, bool thirdTier = true, bool force = false)
         {
-            Game.Start(() =>
-            {
-                Directory.CreateDirectory(Paths.ConfigPath);
-                File.WriteAllText(Game.ConfigPath(PrismantlePlugin.Guid), config);
-                ProvideVanillaPrefabs();
-            }, Game.Plugin, typeof(PrismantlePlugin).Assembly);
+            Configure(true, prismantle, oathfall, thirdTier, force);
             var stage = SceneCatalog.FindSceneDef(Stage);
             stage.stageOrder = stageOrder;
             stage.baseSceneNameOverride = baseName;
-            NetworkManagerSystem.singleton.desiredHost = new HostDescription(new HostDescription.HostingParameters { listen = false, maxPlayers = 1 });
-            Game.Step();
+            Game.Host();
         }
 
-        static void ProvideVanillaPrefabs()
+        static void Configure(bool bosses, bool prismantle, bool oathfall, bool thirdTier, bool force)
         {
-            var body = GameObject.NewPrefab("NullifierBody");
-            var model = GameObject.NewPrefab("mdlNullifier");
-            model.transform.SetParent(body.transform, false);
-            body.AddComponent<CharacterBody>();
-            body.AddComponent<HealthComponent>();
-            body.AddComponent<ModelLocator>().modelTransform = model.transform;
-            foreach (var name in new[] { "Body", "Weapon" }) body.AddComponent<EntityStateMachine>().customName = name;
-            body.AddComponent<NetworkStateMachine>();
-            body.AddComponent<CharacterDeathBehavior>();
-            body.AddComponent<SetStateOnHurt>();
-            body.AddComponent<SkillLocator>().special = body.AddComponent<GenericSkill>();
-            body.AddComponent<DeathRewards>();
-            Addressables.Provide("RoR2/Base/Nullifier/NullifierBody.prefab", body);
-            var titan = GameObject.NewPrefab("TitanBody").AddComponent<CharacterBody>();
-            titan.baseMaxHealth = 2100;
-            titan.levelMaxHealth = 630;
-            titan.gameObject.AddComponent<DeathRewards>().bossDropTable = ScriptableObject.CreateInstance<ScriptableObject>();
-            Addressables.Provide("RoR2/Base/Titan/TitanBody.prefab", titan.gameObject);
-            var master = GameObject.NewPrefab("NullifierMaster");
-            master.AddComponent<CharacterMaster>();
-            master.AddComponent<AISkillDriver>();
-            Addressables.Provide("RoR2/Base/Nullifier/NullifierMaster.prefab", master);
-            var bolt = GameObject.NewPrefab("MageFireboltBasic");
-            bolt.AddComponent<ProjectileController>();
-            bolt.AddComponent<ProjectileSimple>();
-            bolt.AddComponent<ProjectileDamage>();
-            Addressables.Provide("RoR2/Base/Mage/MageFireboltBasic.prefab", bolt);
+            PrismantlePlugin.EnableBossMonsters.Value = bosses;
+            PrismantlePlugin.EnablePrismantle.Value = prismantle;
+            PrismantlePlugin.OnOathfall.Value = oathfall;
+            PrismantlePlugin.OnThirdTier.Value = thirdTier;
+            PrismantlePlugin.ForceOnOathfall.Value = force;
         }
 
         /// <summary>The stage's own director objects in a scene of that name, as a stage builds them: its info and its monster pool.</summary>
@@ -87,35 +54,35 @@ namespace Zenlelin.Tests
                 pool.poolCategories = new[] { new DccsPool.Category { name = "Standard", categoryWeight = 1, alwaysIncluded = new[] { new DccsPool.PoolEntry { dccs = monsters, weight = 1 } } } };
                 classic.SetMonsterDCCSP(pool);
             }
-            HostLoop.Step();
+            Game.Step();
             return classic;
         }
 
         static bool HoldsPrismantle(DirectorCardCategorySelection selection) => selection && selection.categories
             .Any(c => c.name == "Champions" && c.cards.Any(card => card.spawnCard == PrismantleContent.SpawnCard));
 
+        // Back to the shared start's configuration (the defaults) and the test stage as registered.
         public void Dispose()
         {
-            HostLoop.Reset();
-            Directory.Delete(Game.Root, true);
+            Configure(false, false, true, true, false);
+            var stage = SceneCatalog.FindSceneDef(Stage);
+            stage.stageOrder = 1;
+            stage.baseSceneNameOverride = null;
         }
 
         [Fact]
         public void LoadsAfterPantheonOnlyWhenPantheonIsThere()
         {
-            Start(Enabled);
             var order = Chainloader.PluginInfos.Keys.ToList();
             Assert.True(order.IndexOf("com.Zenlelin.Pantheon") < order.IndexOf(PrismantlePlugin.Guid));
             Assert.True(Chainloader.PluginInfos[PrismantlePlugin.Guid].Instance);
-            HostLoop.Reset();
-            Chainloader.LoadPlugins(new[] { typeof(PrismantlePlugin).Assembly });
-            Assert.False(Chainloader.PluginInfos.ContainsKey(PrismantlePlugin.Guid));
+            // Beside a stand-alone Meltatix, Pantheon is skipped and the boss with it.
+            Assert.Contains("Could not load [Pantheon Boss Monsters - Zenlelin Mods 0.1.3] because its dependency com.Zenlelin.Pantheon is missing", Game.IncompatibleStartLog);
         }
 
         [Fact]
         public void BuildsAndRegistersTheBoss()
         {
-            Start("");
             var body = BodyCatalog.FindBodyPrefab("ZenlelinPrismantleBody").GetComponent<CharacterBody>();
             Assert.Equal((2100f, 630f, true), (body.baseMaxHealth, body.levelMaxHealth, body.isChampion));
             Assert.Equal(typeof(PrismantleDeath), body.GetComponent<CharacterDeathBehavior>().deathState.stateType);
@@ -133,15 +100,15 @@ namespace Zenlelin.Tests
         }
 
         [Theory]
-        [InlineData(Oathfall, 1, Enabled, true)]
-        [InlineData(null, 3, Enabled, true)]
-        [InlineData(null, 2, Enabled, false)]
-        [InlineData(Oathfall, 1, Enabled + "Oathfall = false\n", false)]
-        [InlineData(null, 3, Enabled + "Third tier stages = false\n", false)]
-        [InlineData(Oathfall, 1, "[Boss Monsters]\nEnabled = true\n", false)]
-        public void AddsTheBossCardToEligibleStagePools(string baseName, int stageOrder, string config, bool added)
+        [InlineData(Oathfall, 1, true, true, true, true)]
+        [InlineData(null, 3, true, true, true, true)]
+        [InlineData(null, 2, true, true, true, false)]
+        [InlineData(Oathfall, 1, true, false, true, false)]
+        [InlineData(null, 3, true, true, false, false)]
+        [InlineData(Oathfall, 1, false, true, true, false)]
+        public void AddsTheBossCardToEligibleStagePools(string baseName, int stageOrder, bool prismantle, bool oathfall, bool thirdTier, bool added)
         {
-            Start(config, stageOrder, baseName);
+            Start(stageOrder, baseName, prismantle, oathfall, thirdTier);
             var shared = ScriptableObject.CreateInstance<DirectorCardCategorySelection>();
             shared.categories = new[] { new DirectorCardCategorySelection.Category { name = "Champions", selectionWeight = 1, cards = new DirectorCard[0] } };
             var classic = EnterStage(shared);
@@ -155,13 +122,15 @@ namespace Zenlelin.Tests
         [Fact]
         public void AddsTheCardOnceAcrossRebuildsAndGivesThePoolBackOnTeardown()
         {
-            Start(Enabled, 1, Oathfall);
+            Start(1, Oathfall);
             var classic = EnterStage(ScriptableObject.CreateInstance<DirectorCardCategorySelection>());
             typeof(ClassicStageInfo).GetMethod("RebuildCards", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(classic, new object[2]);
             Assert.Equal(1, PrismantleDirector.CountCards(PrismantlePoolLifetime.Current(classic), null));
-            // The plug-in's teardown puts the stage's own pool back and rebuilds its cards without the boss.
-            UnityEngine.Object.DestroyImmediate(Chainloader.PluginInfos[PrismantlePlugin.Guid].Instance.gameObject);
+            // The director's part of the plug-in's teardown (the plug-in itself stays for the other tests) puts the
+            // stage's own pool back and rebuilds its cards without the boss.
+            PrismantleDirector.Dispose();
             var pool = PrismantlePoolLifetime.Current(classic);
+            PrismantleDirector.Install();
             Assert.True(pool && PrismantleDirector.CountCards(pool, null) == 0 && classic.monsterSelection.Count == 0);
         }
 
@@ -171,13 +140,13 @@ namespace Zenlelin.Tests
         [InlineData(true, null, false)]
         public void ForcesPrismantleAsOathfallTeleporterBoss(bool force, string baseName, bool forced)
         {
-            Start(Enabled + "Force teleporter boss on Oathfall = " + force + "\n", 1, baseName);
+            Start(1, baseName, force: force);
             // A stage without a monster pool: no boss is drawn unless one is forced.
             EnterStage(null);
             var teleporter = new GameObject("Teleporter");
             teleporter.AddComponent<CombatDirector>();
             var interaction = teleporter.AddComponent<TeleporterInteraction>();
-            HostLoop.Step();
+            Game.Step();
             int before = PrismantleDirector.ForcedSelections;
             interaction.OnInteractionBegin(null);
             var bosses = interaction.bossGroup.combatSquad.readOnlyMembersList;

@@ -6,7 +6,7 @@ using Xunit;
 namespace Zenlelin.Tests
 {
     /// <summary>The plug-in's start: its survivors, its configuration and the Chainloader's rules about it.</summary>
-    [Collection("game")]
+    [Collection("Game")]
     public class StartTests
     {
         public StartTests() => Game.Shared();
@@ -51,7 +51,7 @@ namespace Zenlelin.Tests
         public void FailedContentRegistrationEndsTheValidationRun()
         {
             // In the runner the vanilla MercBody is a blank asset, so building the first hero fails.
-            var (output, folder) = Game.Run("--pantheon-validate", "--frames", "5");
+            var (output, folder) = Game.Runner("--pantheon-validate", "--frames", "5");
             string report = File.ReadAllText(Path.Combine(folder, "BepInEx", "pantheon-validation.txt"));
             Assert.StartsWith("FAIL Content registration: System.NullReferenceException", report);
             Assert.EndsWith("RESULT FAIL failures=1\n", report);
