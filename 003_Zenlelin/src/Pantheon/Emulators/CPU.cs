@@ -409,5 +409,29 @@ namespace Pantheon.Emulators
             totalCyclesSpent = snapshot.ReadLong();
             return true;
         }
+
+        /// <summary>
+        /// Records a call for the debugger. Code that drops return addresses would grow the list
+        /// for ever, so only the latest entries are kept after the first one.
+        /// </summary>
+        protected void AddCallStack(uint from, uint to)
+        {
+            if (callStackFrom.Count >= 64)
+            {
+                callStackFrom.RemoveAt(1);
+                callStackTo.RemoveAt(1);
+            }
+            callStackFrom.Add(from);
+            callStackTo.Add(to);
+        }
+
+        protected void RemoveCallStack()
+        {
+            if (callStackFrom.Count > 1)
+            {
+                callStackFrom.RemoveAt(callStackFrom.Count - 1);
+                callStackTo.RemoveAt(callStackTo.Count - 1);
+            }
+        }
     }
 }

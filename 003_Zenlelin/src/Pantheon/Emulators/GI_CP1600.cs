@@ -107,26 +107,6 @@ namespace Pantheon.Emulators
             return true;
         }
 
-        private void AddCallStack(uint from, uint to)
-        {
-            // Only the latest entries are kept after the first one.
-            if (callStackFrom.Count >= 64)
-            {
-                callStackFrom.RemoveAt(1);
-                callStackTo.RemoveAt(1);
-            }
-            callStackFrom.Add(from);
-            callStackTo.Add(to);
-        }
-
-        private void RemoveCallStack()
-        {
-            if (callStackFrom.Count > 1)
-            {
-                callStackFrom.RemoveAt(callStackFrom.Count - 1);
-                callStackTo.RemoveAt(callStackTo.Count - 1);
-            }
-        }
 
         ////////////////////////
         // Memory and flags
