@@ -11,28 +11,32 @@ namespace Pantheon.Emulators
     /// controller, 8KB of video RAM, 8KB of work RAM echoed at E000h, the sprite table at FE00h,
     /// and GB_VDSC at FF00h for the display, the sound, the timer, the joypad, the serial port
     /// and the interrupts (IF/IE). There is no boot ROM: the machine starts in the state the boot
-    /// ROM leaves, at the cartridge entry 0100h.
+    /// ROM leaves, at the cartridge entry 0100h. The Game Boy Color builds on this machine.
     /// </summary>
     public class Nintendo_GameBoy : Device
     {
         const byte DEVICE_ID = 17;
         const byte RELEASE = 1;
 
-        const int CPU_CLOCK = 4194304;
+        protected const int CPU_CLOCK = 4194304;
         /// <summary>
         /// 154 lines of 456 cycles.
         /// </summary>
         const int FRAME_CYCLES = 70224;
 
-        const uint MEMORY_START = 0x0000;
-        const uint MEMORY_AMOUNT = 0x10000;
-        const uint VRAM_START = 0x8000;
+        protected const uint MEMORY_START = 0x0000;
+        protected const uint MEMORY_AMOUNT = 0x10000;
+        protected const uint VRAM_START = 0x8000;
         const uint WORK_RAM_START = 0xC000;
         const uint ECHO_START = 0xE000, ECHO_AMOUNT = 0x1E00;
-        const uint REGISTERS_START = 0xFF00;
+        protected const uint REGISTERS_START = 0xFF00;
         const uint HIGH_RAM_START = 0xFF80;
         const uint INTERRUPT_ENABLE = 0xFFFF;
 
+        /// <summary>
+        /// The CPU's AF, BC, DE and HL as the boot ROM leaves them.
+        /// </summary>
+        static readonly ushort[] BOOT_CPU_REGISTERS = { 0x01B0, 0x0013, 0x00D8, 0x014D };
         /// <summary>
         /// The I/O registers as the boot ROM leaves them (address, value). The NRx4 registers are
         /// only stored: written through the sound unit they would start their channels.
@@ -47,16 +51,32 @@ namespace Pantheon.Emulators
         };
         static readonly ushort[] BOOT_TRIGGER_REGISTERS = { 0xFF14, 0xBF, 0xFF19, 0xBF, 0xFF1E, 0xBF, 0xFF23, 0xBF };
 
+        /// <summary>
+        /// The Color keeps its GBC_VDSC in a vdsc of its own and overrides every member that calls
+        /// the chip.
+        /// </summary>
         public GB_VDSC vdsc;
         public GB_Cartridge cartridge;
         public Option selectBtn, startBtn;
 
-        int frameCycles;
+        readonly byte deviceID;
+        readonly ushort[] bootCPURegisters, bootRegisters;
+        protected int frameCycles;
         int prevBanks = -1;
-        Nintendo_GameBoy checkState = null;
+        protected Nintendo_GameBoy checkState = null;
 
-        public Nintendo_GameBoy(XmlElement programElem) : base(programElem)
+        public Nintendo_GameBoy(XmlElement programElem) : this(programElem, DEVICE_ID, BOOT_CPU_REGISTERS, BOOT_REGISTERS)
         {
+        }
+
+        /// <summary>
+        /// A machine of this family with its snapshot ID and the registers its boot ROM leaves.
+        /// </summary>
+        protected Nintendo_GameBoy(XmlElement programElem, byte deviceID, ushort[] bootCPURegisters, ushort[] bootRegisters) : base(programElem)
+        {
+            this.deviceID = deviceID;
+            this.bootCPURegisters = bootCPURegisters;
+            this.bootRegisters = bootRegisters;
             FRAME_TIME_MS = 1000.0 * FRAME_CYCLES / CPU_CLOCK;
 
             selectBtn = new Option(this, Option.Type.BUTTON, Option.Status.RELEASED, "Select", "Select button");
@@ -72,22 +92,30 @@ namespace Pantheon.Emulators
             cartridge = new GB_Cartridge(this, programROM);
             cpu = new SharpLR35902(this);
             controller = new Controller(DOM.GetChild(programElem, "Controller"));
-            vdsc = new GB_VDSC(this, REGISTERS_START);
+            CreateChip();
 
             SharpLR35902 lr35902 = (SharpLR35902)cpu;
-            lr35902.registerAF = 0x01B0;
-            lr35902.registerBC = 0x0013;
-            lr35902.registerDE = 0x00D8;
-            lr35902.registerHL = 0x014D;
+            lr35902.registerAF = bootCPURegisters[0];
+            lr35902.registerBC = bootCPURegisters[1];
+            lr35902.registerDE = bootCPURegisters[2];
+            lr35902.registerHL = bootCPURegisters[3];
             lr35902.stackPointer = 0xFFFE;
             lr35902.programCounter = 0x0100;
-            for (int i = 0; i < BOOT_REGISTERS.Length; i += 2)
-                memory.WriteByte_Mapped(BOOT_REGISTERS[i], (byte)BOOT_REGISTERS[i + 1]);
+            for (int i = 0; i < bootRegisters.Length; i += 2)
+                memory.WriteByte_Mapped(bootRegisters[i], (byte)bootRegisters[i + 1]);
             for (int i = 0; i < BOOT_TRIGGER_REGISTERS.Length; i += 2)
                 memory.WriteByte(BOOT_TRIGGER_REGISTERS[i], (byte)BOOT_TRIGGER_REGISTERS[i + 1]);
             // Without a cartridge the boot ROM finds no valid header and stops there.
             if (programROM == null) cpu.ChangeState(CPU.HALT);
             return true;
+        }
+
+        /// <summary>
+        /// The display and sound chip at FF00h; the Color has its own.
+        /// </summary>
+        protected virtual void CreateChip()
+        {
+            vdsc = new GB_VDSC(this, REGISTERS_START);
         }
 
         public override double GetCurrentTimeMS()
@@ -146,13 +174,22 @@ namespace Pantheon.Emulators
         }
 
         /// <summary>
-        /// The listing is out of date once the PC leaves it or another ROM bank is mapped.
+        /// The listing is out of date once the PC leaves it or another bank is mapped.
         /// </summary>
         public override bool IsProgramCodeDirty()
         {
-            bool dirty = !cpu.Program_InsidePreassembledCode() || prevBanks != cartridge.GetBanks();
-            prevBanks = cartridge.GetBanks();
+            int banks = GetBanks();
+            bool dirty = !cpu.Program_InsidePreassembledCode() || prevBanks != banks;
+            prevBanks = banks;
             return dirty;
+        }
+
+        /// <summary>
+        /// The mapped banks the listing depends on: the cartridge's ROM banks.
+        /// </summary>
+        protected virtual int GetBanks()
+        {
+            return cartridge.GetBanks();
         }
 
         public override string GetDebugTitle()
@@ -186,13 +223,20 @@ namespace Pantheon.Emulators
                 // compared to find changed values.
                 if (checkState == null)
                 {
-                    checkState = new Nintendo_GameBoy(programElem);
+                    checkState = (Nintendo_GameBoy)Activator.CreateInstance(GetType(), programElem);
                     checkState.Initialize((byte[])null);
                 }
                 checkState.SetSnapshot(snapshot);
             }
             else checkState = null;
+            return GetDataBlock(index, dataBlock);
+        }
 
+        /// <summary>
+        /// The debugger's block by its index, changes marked against checkState.
+        /// </summary>
+        protected virtual bool GetDataBlock(int index, List<DataValue> dataBlock)
+        {
             switch (index)
             {
                 case 0: return cpu.GetStatus(dataBlock, checkState?.cpu);
@@ -204,15 +248,10 @@ namespace Pantheon.Emulators
             return false;
         }
 
-        public override string GetStatus()
-        {
-            return SoundStatus(sound);
-        }
-
         /// <summary>
         /// The sound channels' queued events, volumes and play positions for the status bar.
         /// </summary>
-        internal static string SoundStatus(Sound sound)
+        public override string GetStatus()
         {
             if (sound == null) return null;
 
@@ -243,18 +282,17 @@ namespace Pantheon.Emulators
 
         public override bool CheckSnapshot(byte deviceID, byte release)
         {
-            return deviceID == DEVICE_ID && release == RELEASE;
+            return deviceID == this.deviceID && release == RELEASE;
         }
 
         public override bool GetSnapshot(Snapshot snapshot)
         {
             bool success = false;
 
-            snapshot.Write(DEVICE_ID);
+            snapshot.Write(deviceID);
             snapshot.Write(RELEASE);
             snapshot.Write(frameCycles);
-            if (cartridge.GetSnapshot(snapshot) && cpu.GetSnapshot(snapshot) && vdsc.GetSnapshot(snapshot)
-                && memory.GetSnapshot(snapshot) && display.GetSnapshot(snapshot) && sound.GetSnapshot(snapshot))
+            if (GetSnapshotOfParts(snapshot) && display.GetSnapshot(snapshot) && sound.GetSnapshot(snapshot))
             {
                 success = true;
             }
@@ -270,13 +308,25 @@ namespace Pantheon.Emulators
             snapshot.ReadByte();
             snapshot.ReadByte();
             frameCycles = snapshot.ReadInt();
-            if (cartridge.SetSnapshot(snapshot) && cpu.SetSnapshot(snapshot) && vdsc.SetSnapshot(snapshot)
-                && memory.SetSnapshot(snapshot) && display.SetSnapshot(snapshot) && sound.SetSnapshot(snapshot))
+            if (SetSnapshotOfParts(snapshot) && display.SetSnapshot(snapshot) && sound.SetSnapshot(snapshot))
             {
                 success = true;
             }
             snapshot.Close();
             return success;
+        }
+
+        /// <summary>
+        /// What the snapshot holds between the frame cycles and the display.
+        /// </summary>
+        protected virtual bool GetSnapshotOfParts(Snapshot snapshot)
+        {
+            return cartridge.GetSnapshot(snapshot) && cpu.GetSnapshot(snapshot) && vdsc.GetSnapshot(snapshot) && memory.GetSnapshot(snapshot);
+        }
+
+        protected virtual bool SetSnapshotOfParts(Snapshot snapshot)
+        {
+            return cartridge.SetSnapshot(snapshot) && cpu.SetSnapshot(snapshot) && vdsc.SetSnapshot(snapshot) && memory.SetSnapshot(snapshot);
         }
 
         /// <summary>
@@ -286,7 +336,7 @@ namespace Pantheon.Emulators
         public override void Memory_Reading(uint location)
         {
             if (location >= REGISTERS_START && (location < HIGH_RAM_START || location == INTERRUPT_ENABLE))
-                vdsc.Memory_Reading(location);
+                ChipReading(location);
         }
 
         public override void Memory_Writing(uint location)
@@ -294,13 +344,23 @@ namespace Pantheon.Emulators
             if (location < VRAM_START || (location >= GB_Cartridge.RAM_START && location < WORK_RAM_START))
                 cartridge.Memory_Writing(location);
             else if (location >= REGISTERS_START && (location < HIGH_RAM_START || location == INTERRUPT_ENABLE))
-                vdsc.Memory_Writing(location);
+                ChipWriting(location);
+        }
+
+        protected virtual void ChipReading(uint location)
+        {
+            vdsc.Memory_Reading(location);
+        }
+
+        protected virtual void ChipWriting(uint location)
+        {
+            vdsc.Memory_Writing(location);
         }
 
         /// <summary>
         /// A STOP lasts until a key is pressed.
         /// </summary>
-        internal static bool KeyPressed(Controller controller, Option selectBtn, Option startBtn)
+        protected bool AnyKeyPressed()
         {
             Controller.Commands player = controller.player[0];
             return player.up || player.down || player.left || player.right || player.button1 || player.button2 ||
@@ -310,14 +370,14 @@ namespace Pantheon.Emulators
         /// <summary>
         /// One CPU step and the cycles it took on the chip and the cartridge clock.
         /// </summary>
-        private bool Step()
+        protected virtual bool Step()
         {
             if (!cpu.Run()) return false;
             int cycles = cpu.cyclesSpent;
             frameCycles -= cycles;
             vdsc.Run(cycles);
             cartridge.Run(cycles);
-            if (((SharpLR35902)cpu).stopped && KeyPressed(controller, selectBtn, startBtn))
+            if (((SharpLR35902)cpu).stopped && AnyKeyPressed())
                 cpu.ChangeState(CPU.RUN);
             return true;
         }
