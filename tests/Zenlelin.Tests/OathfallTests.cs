@@ -1,7 +1,7 @@
-// The Oathfall stage plug-in's jobs. Oathfall asks for Pantheon 0.7.14 exactly; 003 declares 0.6.1, so the
-// Chainloader skips Oathfall and Oathfall's Awake refuses it (VersionAndAssemblyChecksStayInForce). The other tests run
-// just behind that check, where the shared start (Game.Shared) adds the plug-in. The stage builder stops before the
-// SHA-256 check of the game's assemblies, at the authored terrain the packaged placeholder lacks.
+// The Oathfall stage plug-in's jobs. Oathfall asks for its bundled Pantheon, 0.7.14, and loads beside it through the
+// Chainloader in the shared start (Game.Shared); beside an older Pantheon the Chainloader skips it
+// (VersionAndAssemblyChecksStayInForce). The stage builder stops before the SHA-256 check of the game's assemblies, at
+// the authored terrain the packaged placeholder lacks.
 using System;
 using System.IO;
 using System.Linq;
@@ -27,10 +27,8 @@ namespace Zenlelin.Tests
         [Fact]
         public void VersionAndAssemblyChecksStayInForce()
         {
-            string log = Game.Log;
-            Assert.Contains("needs com.Zenlelin.Pantheon v0.7.14 or newer, but v0.6.1 is loaded", log);
-            Assert.Contains("requires matching Pantheon 0.7.14; found 0.6.1", log);
-            // The refused Awake registered nothing: the one scene is the plug-in's added behind the check.
+            Assert.Contains("Could not load [Oathfall - Zenlelin Mods 0.7.14] because it needs com.Zenlelin.Pantheon v0.7.14 or newer, but v0.7.13 is loaded", Game.OlderPantheonStartLog);
+            // The refused start registered nothing: the one scene is the plug-in's from the shared start.
             Assert.Single(RoR2.ContentManagement.HostContent.sceneDefs, scene => scene.cachedName == OathfallPlugin.SceneName);
             // The stage builder's SHA-256 check of the game's assemblies refuses the stand-in's.
             var verify = typeof(OathfallPlugin).GetMethod("VerifyNavigationRuntimeAssembly", BindingFlags.NonPublic | BindingFlags.Static);
@@ -53,9 +51,9 @@ namespace Zenlelin.Tests
         public void FirstStageForcedOnlyWhenEnabledBeforeAnyStageClearedAndItsLoaderFailsSafe()
         {
             Game.OathfallFirstStage = false;
-            Assert.Equal("teststage", Game.NewRun(null).nextStageScene.cachedName);
+            Assert.Equal("golemplains", Game.NewRun(null).nextStageScene.cachedName);
             Game.OathfallFirstStage = true;
-            Assert.Equal("teststage", Game.NewRun(null, 1).nextStageScene.cachedName);
+            Assert.Equal("golemplains", Game.NewRun(null, 1).nextStageScene.cachedName);
             Assert.Equal(OathfallPlugin.SceneName, Game.NewRun(null).nextStageScene.cachedName);
             for (int i = 0; i < 20 && OathfallPlugin.LastBootstrapError == null; i++) Game.Step();
             Assert.Equal(OathfallPlugin.SceneName, OathfallPlugin.LoadedScene.name);

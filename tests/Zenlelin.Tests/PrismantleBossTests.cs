@@ -15,7 +15,7 @@ namespace Zenlelin.Tests
     [Collection("Game")]
     public sealed class PrismantleBossTests : IDisposable
     {
-        const string Stage = "teststage", Oathfall = "pantheon_oathfall";
+        const string Stage = "golemplains", Oathfall = "pantheon_oathfall";
 
         public PrismantleBossTests() => Game.Shared();
 

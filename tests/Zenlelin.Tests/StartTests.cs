@@ -37,26 +37,24 @@ namespace Zenlelin.Tests
             Assert.Contains("Enable Zariel = true", config);
             Assert.Contains("Enable Sjorn = true", config);
             // One digit per catalog hero, then the four legacy modules, so peers with another selection don't match.
-            Assert.Contains("com.Zenlelin.Pantheon.roster.1110111111;0.6.1", NetworkModCompatibilityHelper.networkModList);
+            Assert.Contains("com.Zenlelin.Pantheon.roster.1110111111;0.7.14", NetworkModCompatibilityHelper.networkModList);
         }
 
         [Fact]
         public void StandaloneLegacyModuleKeepsPantheonOut()
         {
-            Assert.Contains("Could not load [Pantheon - Zenlelin Mods 0.6.1] because it is incompatible with com.Zenlelin.Meltatix", Game.IncompatibleStartLog);
+            Assert.Contains("Could not load [Pantheon - Zenlelin Mods 0.7.14] because it is incompatible with com.Zenlelin.Meltatix", Game.IncompatibleStartLog);
             Assert.Contains("Loading [Meltatix 0.2.2]", Game.IncompatibleStartLog);
         }
 
         [Fact]
-        public void FailedContentRegistrationEndsTheValidationRun()
+        public void RunnerStartsARunWithTheChosenSurvivorAliveOnTheFirstStage()
         {
-            // In the runner the vanilla MercBody is a blank asset, so building the first hero fails.
-            var (output, folder) = Game.Runner("--pantheon-validate", "--frames", "5");
-            string report = File.ReadAllText(Path.Combine(folder, "BepInEx", "pantheon-validation.txt"));
-            Assert.StartsWith("FAIL Content registration: System.NullReferenceException", report);
-            Assert.EndsWith("RESULT FAIL failures=1\n", report);
-            Assert.Contains("Frames run: 0 (the game quit)", output);
-            Assert.Contains("Survivors: 0", output);
+            var (output, _) = Game.Runner("--survivor", "ZenlelinPantheonZariel", "--frames", "60");
+            Assert.Contains("Survivors: 10 (", output);
+            Assert.Contains("Run with ZenlelinPantheonZariel: running, stage golemplains", output);
+            Assert.Contains("Bodies alive: 1 (ZenlelinPantheonZarielBody(Clone))", output);
+            Assert.DoesNotContain("Exception", output);
         }
     }
 }

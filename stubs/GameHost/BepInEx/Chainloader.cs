@@ -31,6 +31,8 @@ namespace BepInEx.Bootstrap
         {
             PluginInfos.Clear();
             HostContent.Clear();
+            // The game's own content is there before any plug-in.
+            Vanilla.Load();
             if (File.Exists(ManualLogSource.DiskLogPath)) File.Delete(ManualLogSource.DiskLogPath);
             if (!listening)
             {

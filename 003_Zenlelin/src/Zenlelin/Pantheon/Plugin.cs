@@ -20,7 +20,7 @@ namespace Zenlelin.Pantheon
  [BepInIncompatibility("com.Zenlelin.Asterius")]
  public sealed class Plugin : BaseUnityPlugin
  {
-  public const string Guid = "com.Zenlelin.Pantheon", Version = "0.6.1";
+  public const string Guid = "com.Zenlelin.Pantheon", Version = "0.7.14";
   internal static ManualLogSource Log;
   /// <summary>
   /// Read by other parts of the plugin after Awake binds them.
@@ -73,7 +73,7 @@ namespace Zenlelin.Pantheon
    FeedbackBanks.Install();
    TiamatReplicaAttachment.Install();
    Validation.Attach(gameObject);
-   Logger.LogInfo("Pantheon 0.6.1: ten survivor designs in one plugin by Zenlelin; Summoner remains separate.");
+   Logger.LogInfo("Pantheon " + Version + ": ten survivor designs in one plugin by Zenlelin; Summoner remains separate.");
   }
 
   static void NetworkRequirement()

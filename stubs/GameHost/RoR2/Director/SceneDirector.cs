@@ -1,6 +1,7 @@
 // Stand-in for the game's scene population: MasterSummon makes a master and its body; the scene director places the teleporter and spends the stage's starting credits; a loaded stage scene gets the objects a stage scene holds.
 using System;
 using System.Linq;
+using RoR2.ContentManagement;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
@@ -120,7 +121,8 @@ namespace RoR2
             var director = new GameObject("Director");
             SceneManager.MoveGameObjectToScene(director, scene);
             director.AddComponent<DirectorCore>();
-            director.AddComponent<SceneDirector>();
+            var sceneDirector = director.AddComponent<SceneDirector>();
+            if (Vanilla.sceneDefs.Contains(def)) sceneDirector.teleporterSpawnCard = Vanilla.teleporterSpawnCard;
             director.AddComponent<CombatDirector>();
         }
     }

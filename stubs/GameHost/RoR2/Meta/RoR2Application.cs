@@ -1,5 +1,6 @@
-// Stand-in for the game's application object: LoadGame builds the catalogs from what the plug-ins registered, signs in the local user and raises onLoad; the object then raises onUpdate every frame.
+// Stand-in for the game's application object: LoadGame builds the catalogs from the game's content and what the plug-ins registered, signs in the local user and raises onLoad; the object then raises onUpdate every frame.
 using System;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using RoR2.ContentManagement;
 using RoR2.Networking;
@@ -41,10 +42,10 @@ namespace RoR2
             root.AddComponent<MusicController>();
             root.AddComponent<SoundbankLoader>();
 
-            BodyCatalog.Init(HostContent.bodyPrefabs);
-            MasterCatalog.Init(HostContent.masterPrefabs);
+            BodyCatalog.Init(Vanilla.bodyPrefabs.Concat(HostContent.bodyPrefabs));
+            MasterCatalog.Init(Vanilla.masterPrefabs.Concat(HostContent.masterPrefabs));
             SurvivorCatalog.Init(HostContent.survivorDefs);
-            SceneCatalog.Init(HostContent.sceneDefs);
+            SceneCatalog.Init(Vanilla.sceneDefs.Concat(HostContent.sceneDefs));
             UnlockableCatalog.Init(HostContent.unlockableDefs);
             MusicTrackCatalog.Init(HostContent.musicTrackDefs);
             GameModeCatalog.Init();

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.AddressableAssets: the game's assets are not here, so a load hands out a blank object of the asked type named after its key (the same one for the same key).
+// Stand-in for UnityEngine.AddressableAssets: a load hands out the game's own content for its key (RoR2.ContentManagement.Vanilla); any other asset is not here, so it loads as a blank object of the asked type named after its key (the same one for the same key).
 using System;
 using System.Collections.Generic;
 using UnityEngine.ResourceManagement.AsyncOperations;
@@ -19,7 +19,7 @@ namespace UnityEngine.AddressableAssets
             return new AsyncOperationHandle<TObject>(operation);
         }
 
-        // For tests only: the asset the game would hand out for this key (a minimal prefab a test builds).
+        // The game's own asset for this key (RoR2.ContentManagement.Vanilla).
         internal static void Provide<TObject>(string key, TObject asset) where TObject : Object => loaded[(typeof(TObject), key)] = asset;
 
         public static void Release<TObject>(AsyncOperationHandle<TObject> handle) => Release((AsyncOperationHandle)handle);

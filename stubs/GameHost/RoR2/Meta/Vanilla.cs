@@ -1,0 +1,320 @@
+// Stand-in for the game's own content: the vanilla bodies, masters, projectiles, effects, props, music, teleporter and
+// first stage that the plug-ins clone or look up, keyed by the game's addresses. The game's art is not here, so each
+// asset carries just the components and values the plug-in code reads. The game loads it before the plug-ins: every
+// asset is served by Addressables, and the bodies, masters and stages stand in their catalogs beside what the
+// plug-ins register. It is built again when it was destroyed (HostLoop.Reset drops every object).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using EntityStates;
+using KinematicCharacterController;
+using RoR2.CharacterAI;
+using RoR2.Projectile;
+using RoR2.Skills;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.Networking;
+
+namespace RoR2.ContentManagement
+{
+    /// <summary>
+    /// The vanilla assets the plug-ins read: MercBody and MercDisplay, the projectiles, effects and soldier master
+    /// that survivors copy, and the barrier whose visual a guard effect takes; the Newt statue, two ferns and a music
+    /// pair; the Nullifier, Titan and firebolt; the teleporter and the first stage.
+    /// </summary>
+    internal static class Vanilla
+    {
+        static GameObject holder;
+
+        internal static readonly List<GameObject> bodyPrefabs = new List<GameObject>();
+        internal static readonly List<GameObject> masterPrefabs = new List<GameObject>();
+        internal static readonly List<SceneDef> sceneDefs = new List<SceneDef>();
+
+        /// <summary>The teleporter every vanilla stage's scene director places.</summary>
+        internal static InteractableSpawnCard teleporterSpawnCard;
+
+        // A prefab kept under an inactive holder, named after its file: active itself, so its copies are.
+        static GameObject Prefab(string key)
+        {
+            var prefab = new GameObject(Path.GetFileNameWithoutExtension(key));
+            prefab.transform.SetParent(holder.transform, false);
+            return prefab;
+        }
+
+        /// <summary>Loads the game's content once, and again after everything was dropped.</summary>
+        internal static void Load()
+        {
+            if (holder) return;
+            holder = new GameObject("VanillaPrefabs");
+            holder.SetActive(false);
+            UnityEngine.Object.DontDestroyOnLoad(holder);
+            bodyPrefabs.Clear();
+            masterPrefabs.Clear();
+            sceneDefs.Clear();
+            Addressables.Provide("RoR2/Base/Merc/MercBody.prefab", Body(MercBody()));
+            Addressables.Provide("RoR2/Base/Merc/MercDisplay.prefab", MercDisplay());
+            // The void zone Habeas' corrupted ground takes its pool mesh from.
+            var zone = Projectile("RoR2/DLC1/VoidRaidCrab/VoidRaidCrabMultiBeamDotZone.prefab");
+            var pool = zone.transform;
+            foreach (var part in new[] { "FX", "ScaledOnImpact", "TeamAreaIndicator, GroundOnly", "Mesh" })
+            {
+                var child = new GameObject(part).transform;
+                child.SetParent(pool, false);
+                pool = child;
+            }
+            pool.gameObject.AddComponent<MeshFilter>().sharedMesh = Triangle(0f, 0f);
+            Addressables.Provide("RoR2/DLC1/VoidRaidCrab/VoidRaidCrabMultiBeamDotZone.prefab", zone);
+            foreach (var projectile in new[] { "RoR2/DLC1/VoidMegaCrab/MegaCrabBlackCannonProjectile.prefab", "RoR2/DLC1/VoidJailer/VoidJailerDeathBombProjectile.prefab",
+                "RoR2/DLC1/ElementalRingVoid/ElementalRingVoidBlackHole.prefab" })
+                Addressables.Provide(projectile, Projectile(projectile));
+            foreach (var effect in new[] { "RoR2/Base/Nullifier/NullifierDeathBombExplosion.prefab", "RoR2/DLC1/VoidJailer/VoidJailerDeathBombExplosion.prefab" })
+            {
+                var prefab = Prefab(effect);
+                prefab.AddComponent<EffectComponent>();
+                prefab.AddComponent<VFXAttributes>();
+                Addressables.Provide(effect, prefab);
+            }
+            var master = Prefab("CommandoMonsterMaster");
+            master.AddComponent<NetworkIdentity>();
+            master.AddComponent<Inventory>();
+            master.AddComponent<CharacterMaster>();
+            master.AddComponent<BaseAI>();
+            Addressables.Provide("Prefabs/CharacterMasters/CommandoMonsterMaster", Master(master));
+            // The barrier effect Pantheon's guard visual copies its visual subtree from.
+            var barrier = Prefab("EngiBubbleShield");
+            var collision = new GameObject("Collision");
+            collision.transform.SetParent(barrier.transform, false);
+            var visual = new GameObject("ActiveVisual");
+            visual.transform.SetParent(collision.transform, false);
+            visual.AddComponent<MeshFilter>().sharedMesh = Triangle(0f, 0f);
+            visual.AddComponent<MeshRenderer>();
+            Addressables.Provide("RoR2/Base/Engi/EngiBubbleShield.prefab", barrier);
+            Props();
+            BossPrefabs();
+            FirstStage();
+        }
+
+        // The Newt statue, two ferns and the Sky Meadow music pair, with what a stage that places them reads.
+        static void Props()
+        {
+            var statue = Prefab("NewtStatue");
+            var purchase = statue.AddComponent<PurchaseInteraction>();
+            var portal = statue.AddComponent<PortalStatueBehavior>();
+            statue.AddComponent<NetworkIdentity>();
+            purchase.costType = CostTypeIndex.LunarCoin; purchase.cost = 1; portal.portalType = PortalStatueBehavior.PortalType.Shop;
+            purchase.onPurchase.AddPersistentListener(portal, "GrantPortalEntry");
+            var body = Part(statue, "mdlNewtStatue", Triangle(-1f, 2f));
+            body.AddComponent<MeshCollider>().sharedMesh = body.GetComponent<MeshFilter>().sharedMesh;
+            Addressables.Provide("RoR2/Base/NewtStatue/NewtStatue.prefab", statue);
+            foreach (string key in new[] { "RoR2/Base/blackbeach/spmBbFern3Directional_opt.spm", "RoR2/Base/dampcave/spmDCFern1_opt.spm" })
+            {
+                var fern = Prefab(key);
+                var material = new Material(Shader.Find("SpeedtreeOverride/SpeedtreeCustom"));
+                material.SetTexture("_MainTex", Texture2D.whiteTexture); material.SetFloat("_Cutoff", .3f); material.SetFloat("_Cull", 0f);
+                Part(fern, fern.name + "_LOD0", Triangle(0f, 2f)).AddComponent<MeshRenderer>().sharedMaterial = material;
+                Addressables.Provide(key, fern);
+            }
+            foreach (string song in new[] { "muSong14", "muSong23" })
+            {
+                var track = ScriptableObject.CreateInstance<MusicTrackDef>();
+                track.cachedName = song;
+                Addressables.Provide("RoR2/Base/Common/MusicTrackDefs/" + song + ".asset", track);
+            }
+        }
+
+        // The Nullifier, the Titan and the firebolt, with the parts a boss cloned from them reads.
+        static void BossPrefabs()
+        {
+            var body = Prefab("NullifierBody");
+            var model = new GameObject("mdlNullifier");
+            model.transform.SetParent(body.transform, false);
+            body.AddComponent<CharacterBody>();
+            body.AddComponent<HealthComponent>();
+            body.AddComponent<ModelLocator>().modelTransform = model.transform;
+            foreach (var name in new[] { "Body", "Weapon" }) body.AddComponent<EntityStateMachine>().customName = name;
+            body.AddComponent<NetworkStateMachine>();
+            body.AddComponent<CharacterDeathBehavior>();
+            body.AddComponent<SetStateOnHurt>();
+            body.AddComponent<SkillLocator>().special = body.AddComponent<GenericSkill>();
+            body.AddComponent<DeathRewards>();
+            Addressables.Provide("RoR2/Base/Nullifier/NullifierBody.prefab", Body(body));
+            var titan = Prefab("TitanBody").AddComponent<CharacterBody>();
+            titan.baseMaxHealth = 2100;
+            titan.levelMaxHealth = 630;
+            titan.gameObject.AddComponent<DeathRewards>().bossDropTable = ScriptableObject.CreateInstance<ScriptableObject>();
+            Addressables.Provide("RoR2/Base/Titan/TitanBody.prefab", Body(titan.gameObject));
+            var master = Prefab("NullifierMaster");
+            master.AddComponent<CharacterMaster>();
+            master.AddComponent<AISkillDriver>();
+            Addressables.Provide("RoR2/Base/Nullifier/NullifierMaster.prefab", Master(master));
+            var bolt = Prefab("MageFireboltBasic");
+            bolt.AddComponent<ProjectileController>();
+            bolt.AddComponent<ProjectileSimple>();
+            bolt.AddComponent<ProjectileDamage>();
+            Addressables.Provide("RoR2/Base/Mage/MageFireboltBasic.prefab", bolt);
+        }
+
+        // A child of the prefab carrying the mesh.
+        static GameObject Part(GameObject prefab, string name, Mesh mesh)
+        {
+            var part = new GameObject(name);
+            part.transform.SetParent(prefab.transform, false);
+            part.AddComponent<MeshFilter>().sharedMesh = mesh;
+            return part;
+        }
+
+        static GameObject MercBody()
+        {
+            var root = Prefab("MercBody");
+            root.AddComponent<NetworkIdentity>();
+            var capsule = root.AddComponent<CapsuleCollider>();
+            root.AddComponent<KinematicCharacterMotor>().Capsule = capsule;
+            root.AddComponent<CharacterMotor>();
+            root.AddComponent<CharacterDirection>();
+            root.AddComponent<InputBankTest>();
+            root.AddComponent<TeamComponent>();
+            root.AddComponent<HealthComponent>();
+            var body = root.AddComponent<CharacterBody>();
+            var main = Machine(root, "Body", typeof(GenericCharacterMain));
+            var weapon = Machine(root, "Weapon", typeof(Idle));
+            var network = root.AddComponent<NetworkStateMachine>();
+            typeof(NetworkStateMachine).GetField("stateMachines", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(network, new[] { main, weapon });
+            var death = root.AddComponent<CharacterDeathBehavior>();
+            death.deathStateMachine = main; death.idleStateMachine = new[] { weapon };
+            var skills = root.AddComponent<SkillLocator>();
+            var slots = new GenericSkill[4];
+            for (int i = 0; i < 4; i++)
+            {
+                var family = ScriptableObject.CreateInstance<SkillFamily>();
+                family.variants = new[] { new SkillFamily.Variant { skillDef = ScriptableObject.CreateInstance<SkillDef>() } };
+                slots[i] = root.AddComponent<GenericSkill>();
+                typeof(GenericSkill).GetField("_skillFamily", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(slots[i], family);
+            }
+            skills.primary = slots[0]; skills.secondary = slots[1]; skills.utility = slots[2]; skills.special = slots[3];
+
+            var modelBase = new GameObject("ModelBase");
+            modelBase.transform.SetParent(root.transform, false);
+            var model = new GameObject("mdlMerc");
+            model.transform.SetParent(modelBase.transform, false);
+            model.AddComponent<Animator>();
+            model.AddComponent<ChildLocator>();
+            Skeleton(model.transform);
+            var characterModel = model.AddComponent<CharacterModel>();
+            characterModel.body = body;
+            model.AddComponent<ModelSkinController>();
+            var hurtBoxes = model.AddComponent<HurtBoxGroup>();
+            var hurt = new GameObject("HurtBox");
+            hurt.transform.SetParent(model.transform, false);
+            hurt.layer = LayerIndex.entityPrecise.intVal;
+            hurt.AddComponent<CapsuleCollider>();
+            var hurtBox = hurt.AddComponent<HurtBox>();
+            hurtBox.healthComponent = root.GetComponent<HealthComponent>();
+            hurtBox.isBullseye = true;
+            hurtBoxes.hurtBoxes = new[] { hurtBox };
+            hurtBoxes.mainHurtBox = hurtBox;
+            var swordBox = new GameObject("SwordHitbox");
+            swordBox.transform.SetParent(model.transform, false);
+            var sword = model.AddComponent<HitBoxGroup>();
+            sword.groupName = "Sword";
+            sword.hitBoxes = new[] { swordBox.AddComponent<HitBox>() };
+            var locator = root.AddComponent<ModelLocator>();
+            locator.modelTransform = model.transform;
+            locator.modelBaseTransform = modelBase.transform;
+            return root;
+        }
+
+        // A one-triangle mesh a unit across, its lowest edge at bottom and its far corner height above it.
+        static Mesh Triangle(float bottom, float height)
+        {
+            var mesh = new Mesh { vertices = new[] { new Vector3(-.5f, bottom, -.5f), new Vector3(.5f, bottom, -.5f), new Vector3(0f, bottom + height, .5f) }, triangles = new[] { 0, 1, 2 } };
+            mesh.RecalculateBounds();
+            return mesh;
+        }
+
+        // A plain flying projectile that explodes on impact.
+        static GameObject Projectile(string key)
+        {
+            var root = Prefab(key);
+            root.AddComponent<NetworkIdentity>();
+            root.AddComponent<TeamFilter>();
+            root.AddComponent<Rigidbody>();
+            root.AddComponent<SphereCollider>();
+            root.AddComponent<ProjectileController>();
+            root.AddComponent<ProjectileDamage>();
+            root.AddComponent<ProjectileSimple>();
+            root.AddComponent<ProjectileImpactExplosion>();
+            return root;
+        }
+
+        static GameObject Body(GameObject prefab)
+        {
+            bodyPrefabs.Add(prefab);
+            return prefab;
+        }
+
+        static GameObject Master(GameObject prefab)
+        {
+            masterPrefabs.Add(prefab);
+            return prefab;
+        }
+
+        // The first stage, whose scene director places the teleporter.
+        static void FirstStage()
+        {
+            var teleporter = Prefab("Teleporter1");
+            teleporter.AddComponent<NetworkIdentity>();
+            teleporter.AddComponent<CombatDirector>();
+            teleporter.AddComponent<TeleporterInteraction>();
+            teleporterSpawnCard = ScriptableObject.CreateInstance<InteractableSpawnCard>();
+            teleporterSpawnCard.name = "iscTeleporter";
+            teleporterSpawnCard.prefab = teleporter;
+            Addressables.Provide("RoR2/Base/Teleporters/iscTeleporter.asset", teleporterSpawnCard);
+            var stage = ScriptableObject.CreateInstance<SceneDef>();
+            stage.name = stage.cachedName = "golemplains";
+            stage.sceneType = SceneType.Stage;
+            stage.stageOrder = 1;
+            sceneDefs.Add(stage);
+            Addressables.Provide("RoR2/Base/golemplains/golemplains.asset", stage);
+        }
+
+        static GameObject MercDisplay()
+        {
+            var root = Prefab("MercDisplay");
+            var model = new GameObject("mdlMerc");
+            model.transform.SetParent(root.transform, false);
+            model.AddComponent<Animator>();
+            model.AddComponent<CharacterModel>();
+            return root;
+        }
+
+        // A humanoid rig with the bone names the supplied models bind to.
+        static void Skeleton(Transform model)
+        {
+            Transform Bone(string name, Transform parent, float up)
+            {
+                var bone = new GameObject(name).transform;
+                bone.SetParent(parent, false);
+                bone.localPosition = new Vector3(name.EndsWith(".l") ? -.15f : name.EndsWith(".r") ? .15f : 0f, up, 0f);
+                return bone;
+            }
+            var pelvis = Bone("pelvis", Bone("ROOT", model, 0f), 1f);
+            foreach (var side in new[] { ".l", ".r" })
+            {
+                Bone("toe" + side, Bone("foot" + side, Bone("calf" + side, Bone("thigh" + side, pelvis, -.1f), -.45f), -.45f), -.05f);
+            }
+            var chest = Bone("chest", Bone("stomach", pelvis, .2f), .25f);
+            Bone("head", Bone("neck", chest, .3f), .1f);
+            foreach (var side in new[] { ".l", ".r" })
+                Bone("finger2.1" + side, Bone("hand" + side, Bone("lower_arm" + side, Bone("upper_arm" + side, Bone("clavicle" + side, chest, .25f), 0f), -.3f), -.25f), -.08f);
+        }
+
+        static EntityStateMachine Machine(GameObject root, string name, Type state)
+        {
+            var machine = root.AddComponent<EntityStateMachine>();
+            machine.customName = name;
+            machine.initialStateType = machine.mainStateType = new SerializableEntityStateType(state);
+            return machine;
+        }
+    }
+}
