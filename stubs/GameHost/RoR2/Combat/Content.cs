@@ -59,7 +59,7 @@ namespace RoR2
             static GameEndingDef mainEnding, obliterationEnding;
 
             public static GameEndingDef MainEnding => Ending(ref mainEnding, nameof(MainEnding), true);
-            public static GameEndingDef ObliterationEnding => Ending(ref obliterationEnding, nameof(ObliterationEnding), false);
+            public static GameEndingDef ObliterationEnding => Ending(ref obliterationEnding, nameof(ObliterationEnding), true);
 
             internal static GameEndingDef Ending(ref GameEndingDef def, string name, bool isWin)
             {

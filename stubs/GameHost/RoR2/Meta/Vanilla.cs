@@ -21,7 +21,7 @@ namespace RoR2.ContentManagement
     /// <summary>
     /// The vanilla assets the plug-ins read: MercBody and MercDisplay, the projectiles, effects and soldier master
     /// that survivors copy, and the barrier whose visual a guard effect takes; the Newt statue, two ferns and a music
-    /// pair; the Nullifier, Titan and firebolt; the teleporter and the first stage.
+    /// pair; the Nullifier, Titan and firebolt; the main camera; the teleporter and the first stage.
     /// </summary>
     internal static class Vanilla
     {
@@ -90,6 +90,11 @@ namespace RoR2.ContentManagement
             visual.AddComponent<MeshFilter>().sharedMesh = Triangle(0f, 0f);
             visual.AddComponent<MeshRenderer>();
             Addressables.Provide("RoR2/Base/Engi/EngiBubbleShield.prefab", barrier);
+            // The main camera, whose post-processing layer holds the effects' resources.
+            var camera = Prefab("Main Camera");
+            camera.AddComponent<Camera>();
+            camera.AddComponent<UnityEngine.Rendering.PostProcessing.PostProcessLayer>().Init(ScriptableObject.CreateInstance<UnityEngine.Rendering.PostProcessing.PostProcessResources>());
+            Addressables.Provide("RoR2/Base/Core/Camera/Main Camera.prefab", camera);
             Props();
             BossPrefabs();
             FirstStage();

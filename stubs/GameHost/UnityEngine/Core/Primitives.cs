@@ -1,16 +1,20 @@
-// Stand-in for Unity's built-in primitives: a GameObject.CreatePrimitive object gets the matching collider and a mesh (the cube with its real vertices).
+// Stand-in for Unity's built-in primitives: a GameObject.CreatePrimitive object gets the matching collider and a mesh (the cube with its real vertices) drawn with the default material.
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
     internal static class Primitives
     {
+        static Material defaultMaterial;
+
         internal static void Build(GameObject go, PrimitiveType type)
         {
             var mesh = new Mesh { name = type.ToString() };
             if (type == PrimitiveType.Cube) FillCube(mesh);
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
-            go.AddComponent<MeshRenderer>();
+            // As in Unity, every primitive shares the built-in default material.
+            if (!defaultMaterial) defaultMaterial = new Material(Shader.Find("Standard")) { name = "Default-Material" };
+            go.AddComponent<MeshRenderer>().sharedMaterial = defaultMaterial;
             if (type == PrimitiveType.Cube) go.AddComponent<BoxCollider>();
             else if (type == PrimitiveType.Sphere) go.AddComponent<SphereCollider>();
             else go.AddComponent<CapsuleCollider>();
