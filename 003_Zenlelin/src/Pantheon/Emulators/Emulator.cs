@@ -169,91 +169,7 @@ namespace Pantheon.Emulators
                 if (downloading && ActiveStateTime() < DOWNLOADING_STATE_TIME) System.Threading.Thread.Sleep(DOWNLOADING_STATE_TIME - ActiveStateTime());
             }
             SetState(ProgramState.INITIALIZING);
-            switch (page.platform)
-            {
-                case "Acorn_Atom":
-                    device = new Acorn_Atom(page.programElem);
-                    break;
-                case "Acorn_BBC":
-                    device = new Acorn_BBC(page.programElem);
-                    break;
-                case "Acorn_Electron":
-                    device = new Acorn_Electron(page.programElem);
-                    break;
-                case "Atari_2600":
-                    device = new Atari_2600(page.programElem);
-                    break;
-                case "Atari_5200":
-                    device = new Atari_5200(page.programElem);
-                    break;
-                case "Atari_7800":
-                    device = new Atari_7800(page.programElem);
-                    break;
-                case "Atari_Lynx":
-                    device = new Atari_Lynx(page.programElem);
-                    break;
-                case "Atari_8BIT":
-                    device = new Atari_8BIT(page.programElem);
-                    break;
-                case "Coleco_Vision":
-                    device = new Coleco_Vision(page.programElem);
-                    break;
-                case "Commodore_PET":
-                    device = new Commodore_PET(page.programElem);
-                    break;
-                case "Commodore_VIC20":
-                    device = new Commodore_VIC20(page.programElem);
-                    break;
-                case "Commodore_Plus4":
-                    device = new Commodore_Plus4(page.programElem);
-                    break;
-                case "Jupiter_ACE":
-                    device = new Jupiter_ACE(page.programElem);
-                    break;
-                case "Magnavox_Odyssey_2":
-                    device = new Magnavox_Odyssey_2(page.programElem);
-                    break;
-                case "Mattel_Intellivision":
-                    device = new Mattel_Intellivision(page.programElem);
-                    break;
-                case "MSX":
-                    switch (DOM.GetChildValue(page.programElem, "Hardware"))
-                    {
-                        case "MSX2": device = new MSX2(page.programElem); break;
-                        default: device = new MSX(page.programElem); break;
-                    }
-                    break;
-                case "Nintendo_GameBoy":
-                    device = new Nintendo_GameBoy(page.programElem);
-                    break;
-                case "Nintendo_GameBoyColor":
-                    device = new Nintendo_GameBoyColor(page.programElem);
-                    break;
-                case "Sega_SG1000":
-                    device = new Sega_SG1000(page.programElem);
-                    break;
-                case "Sega_MasterSystem":
-                    device = new Sega_MasterSystem(page.programElem);
-                    break;
-                case "Sega_Genesis":
-                    device = new Sega_MegaDrive(page.programElem);
-                    break;
-                case "Sega_GameGear":
-                    device = new Sega_GameGear(page.programElem);
-                    break;
-                case "Sinclair_ZX81":
-                    device = new Sinclair_ZX81(page.programElem);
-                    break;
-                case "Sinclair_ZXSpectrum":
-                    device = new Sinclair_ZXSpectrum(page.programElem);
-                    break;
-                case "Sinclair_QL":
-                    device = new Sinclair_QL(page.programElem);
-                    break;
-                case "SNK_NeoGeoPocket":
-                    device = new SNK_NeoGeoPocket(page.programElem);
-                    break;
-            }
+            device = CreateDevice(page.platform, page.programElem);
             /* *
              * ROM data.
              */
@@ -410,6 +326,100 @@ namespace Pantheon.Emulators
             }            
             device.Terminate();
             SetState(ProgramState.TERMINATED);
+        }
+
+        /* *
+         * The machine for a platform, as Run picks it; null for an unknown platform.
+         */
+        internal static Device CreateDevice(string platform, XmlElement programElem)
+        {
+            Device device = null;
+            switch (platform)
+            {
+                case "Acorn_Atom":
+                    device = new Acorn_Atom(programElem);
+                    break;
+                case "Acorn_BBC":
+                    device = new Acorn_BBC(programElem);
+                    break;
+                case "Acorn_Electron":
+                    device = new Acorn_Electron(programElem);
+                    break;
+                case "Atari_2600":
+                    device = new Atari_2600(programElem);
+                    break;
+                case "Atari_5200":
+                    device = new Atari_5200(programElem);
+                    break;
+                case "Atari_7800":
+                    device = new Atari_7800(programElem);
+                    break;
+                case "Atari_Lynx":
+                    device = new Atari_Lynx(programElem);
+                    break;
+                case "Atari_8BIT":
+                    device = new Atari_8BIT(programElem);
+                    break;
+                case "Coleco_Vision":
+                    device = new Coleco_Vision(programElem);
+                    break;
+                case "Commodore_PET":
+                    device = new Commodore_PET(programElem);
+                    break;
+                case "Commodore_VIC20":
+                    device = new Commodore_VIC20(programElem);
+                    break;
+                case "Commodore_Plus4":
+                    device = new Commodore_Plus4(programElem);
+                    break;
+                case "Jupiter_ACE":
+                    device = new Jupiter_ACE(programElem);
+                    break;
+                case "Magnavox_Odyssey_2":
+                    device = new Magnavox_Odyssey_2(programElem);
+                    break;
+                case "Mattel_Intellivision":
+                    device = new Mattel_Intellivision(programElem);
+                    break;
+                case "MSX":
+                    switch (DOM.GetChildValue(programElem, "Hardware"))
+                    {
+                        case "MSX2": device = new MSX2(programElem); break;
+                        default: device = new MSX(programElem); break;
+                    }
+                    break;
+                case "Nintendo_GameBoy":
+                    device = new Nintendo_GameBoy(programElem);
+                    break;
+                case "Nintendo_GameBoyColor":
+                    device = new Nintendo_GameBoyColor(programElem);
+                    break;
+                case "Sega_SG1000":
+                    device = new Sega_SG1000(programElem);
+                    break;
+                case "Sega_MasterSystem":
+                    device = new Sega_MasterSystem(programElem);
+                    break;
+                case "Sega_Genesis":
+                    device = new Sega_MegaDrive(programElem);
+                    break;
+                case "Sega_GameGear":
+                    device = new Sega_GameGear(programElem);
+                    break;
+                case "Sinclair_ZX81":
+                    device = new Sinclair_ZX81(programElem);
+                    break;
+                case "Sinclair_ZXSpectrum":
+                    device = new Sinclair_ZXSpectrum(programElem);
+                    break;
+                case "Sinclair_QL":
+                    device = new Sinclair_QL(programElem);
+                    break;
+                case "SNK_NeoGeoPocket":
+                    device = new SNK_NeoGeoPocket(programElem);
+                    break;
+            }
+            return device;
         }
 
         /* *
