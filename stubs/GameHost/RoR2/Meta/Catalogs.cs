@@ -142,7 +142,11 @@ namespace RoR2
             var classic = new GameObject("ClassicRun");
             classic.SetActive(false);
             UnityEngine.Object.DontDestroyOnLoad(classic);
-            gameModes = new[] { classic.AddComponent<Run>() };
+            var run = classic.AddComponent<Run>();
+            // Its lobby background, a vanilla asset, given directly and by address.
+            run.lobbyBackgroundPrefabRef = new UnityEngine.AddressableAssets.AssetReferenceGameObject { AssetGUID = ContentManagement.Vanilla.classicLobbyBackground };
+            run.lobbyBackgroundPrefab = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>(run.lobbyBackgroundPrefabRef.AssetGUID).WaitForCompletion();
+            gameModes = new[] { run };
         }
 
         public static Run GetGameModePrefabComponent(GameModeIndex index)

@@ -98,6 +98,7 @@ namespace RoR2.ContentManagement
             Props();
             BossPrefabs();
             FirstStage();
+            LobbyBackground();
         }
 
         // The Newt statue, two ferns and the Sky Meadow music pair, with what a stage that places them reads.
@@ -321,5 +322,11 @@ namespace RoR2.ContentManagement
             machine.initialStateType = machine.mainStateType = new SerializableEntityStateType(state);
             return machine;
         }
+
+        /// <summary>The address of the classic run's lobby background.</summary>
+        internal const string classicLobbyBackground = "RoR2/Base/ClassicRun/ClassicRunLobbyBackground.prefab";
+
+        // The classic run's lobby background, which the game mode names directly and by address.
+        static void LobbyBackground() => Addressables.Provide(classicLobbyBackground, Prefab(classicLobbyBackground));
     }
 }

@@ -77,10 +77,14 @@ namespace RoR2.Networking
 
         public float serverFixedTime => _unpredictedServerFixedTimeSmoothed;
 
+        bool hostPending;
+
         /// <summary>
-        /// Setting a host description starts a host (server and local client, one network user per
-        /// local user, then the lobby); none stops the session. A remote address cannot be reached
-        /// from the single process: the request is dropped and the client reported disconnected.
+        /// Setting a host description asks for a host (server and local client, one network user per
+        /// local user, then the lobby), which the manager starts in its next update as the game's does,
+        /// unless a server runs by then (one started by hand stands as that host); none stops the
+        /// session. A remote address cannot be reached from the single process: the request is
+        /// dropped and the client reported disconnected.
         /// </summary>
         public HostDescription desiredHost
         {
@@ -88,9 +92,9 @@ namespace RoR2.Networking
             set
             {
                 _desiredHost = value;
+                hostPending = value.isHost;
                 if (value.isNone) { if (NetworkServer.active || NetworkClient.active) Disconnect(); }
-                else if (value.isHost) { if (!NetworkServer.active) BeginHost(value.hostingParameters); }
-                else
+                else if (!value.isHost)
                 {
                     _desiredHost = HostDescription.none;
                     onClientDisconnectGlobal?.Invoke(null);
@@ -157,6 +161,8 @@ namespace RoR2.Networking
 
         void Update()
         {
+            if (hostPending && !NetworkServer.active) BeginHost(_desiredHost.hostingParameters);
+            hostPending = false;
             if (sceneChange == null) return;
             sceneChange.allowSceneActivation = true;
             if (!sceneChange.isDone) return;
