@@ -107,7 +107,7 @@ namespace Zenlelin.Tests
         internal static void Leave()
         {
             NetworkManagerSystem.singleton.desiredHost = HostDescription.none;
-            Step();
+            Step(2);
         }
 
         /// <summary>Leaves the session and hosts a new one-player game, up to its lobby.</summary>

@@ -77,24 +77,31 @@ namespace RoR2.Networking
 
         public float serverFixedTime => _unpredictedServerFixedTimeSmoothed;
 
-        /// <summary>
-        /// Setting a host description starts a host (server and local client, one network user per
-        /// local user, then the lobby); none stops the session. A remote address cannot be reached
-        /// from the single process: the request is dropped and the client reported disconnected.
-        /// </summary>
+        HostDescription actedUponDesiredHost;
+
+        /// <summary>The host description the manager acts on at its next update.</summary>
         public HostDescription desiredHost
         {
             get => _desiredHost;
-            set
+            set => _desiredHost = value;
+        }
+
+        /// <summary>
+        /// A new host description starts a host (server and local client, one network user per
+        /// local user, then the lobby) unless a server already runs; none stops the session. A remote
+        /// address cannot be reached from the single process: the request is dropped and the client
+        /// reported disconnected.
+        /// </summary>
+        void UpdateDesiredHost()
+        {
+            if (actedUponDesiredHost.Equals(_desiredHost)) return;
+            HostDescription value = actedUponDesiredHost = _desiredHost;
+            if (value.isNone) { if (NetworkServer.active || NetworkClient.active) Disconnect(); }
+            else if (value.isHost) { if (!NetworkServer.active) BeginHost(value.hostingParameters); }
+            else
             {
-                _desiredHost = value;
-                if (value.isNone) { if (NetworkServer.active || NetworkClient.active) Disconnect(); }
-                else if (value.isHost) { if (!NetworkServer.active) BeginHost(value.hostingParameters); }
-                else
-                {
-                    _desiredHost = HostDescription.none;
-                    onClientDisconnectGlobal?.Invoke(null);
-                }
+                _desiredHost = actedUponDesiredHost = HostDescription.none;
+                onClientDisconnectGlobal?.Invoke(null);
             }
         }
 
@@ -118,28 +125,32 @@ namespace RoR2.Networking
             ServerChangeScene(LobbyScene);
         }
 
-        /// <summary>Starts a server without a local client; true when it is running.</summary>
+        /// <summary>Starts a server without a local client, then the lobby; true when it is running.</summary>
         public new bool StartServer(ConnectionConfig config, int maxConnections)
         {
             this.maxConnections = maxConnections;
             bool started = base.StartServer(config, maxConnections);
-            if (started) onStartServerGlobal?.Invoke();
+            if (started) { onStartServerGlobal?.Invoke(); ServerChangeScene(LobbyScene); }
             return started;
         }
 
-        /// <summary>Ends the session: run and users go, server and client stop, and the offline scene opens (StopHost changes to it).</summary>
+        /// <summary>Ends the session: server and client stop, and the offline scene opens (StopHost changes to it).</summary>
         protected void Disconnect()
         {
             _desiredHost = HostDescription.none;
+            StopHost();
+        }
+
+        /// <summary>The server stops: the run, the lobby and the users go.</summary>
+        public override void OnStopServer()
+        {
             if (Run.instance) DestroyImmediate(Run.instance.gameObject);
             if (PreGameController.instance) DestroyImmediate(PreGameController.instance.gameObject);
             foreach (NetworkUser user in new List<NetworkUser>(NetworkUser.readOnlyInstancesList)) if (user) DestroyImmediate(user.gameObject);
-            bool wasServer = NetworkServer.active;
-            bool wasClient = NetworkClient.active;
-            StopHost();
-            if (wasServer) onStopServerGlobal?.Invoke();
-            if (wasClient) onStopClientGlobal?.Invoke();
+            onStopServerGlobal?.Invoke();
         }
+
+        public override void OnStopClient() => onStopClientGlobal?.Invoke();
 
         /// <summary>Changes scene through ChangeSceneImplementation; the operation is driven until done.</summary>
         public override void ServerChangeScene(string newSceneName)
@@ -157,6 +168,7 @@ namespace RoR2.Networking
 
         void Update()
         {
+            UpdateDesiredHost();
             if (sceneChange == null) return;
             sceneChange.allowSceneActivation = true;
             if (!sceneChange.isDone) return;

@@ -37,12 +37,19 @@ namespace UnityEngine.Networking
         // Starts a server without a local client; no remote peer can connect to the stand-in.
         public bool StartServer(ConnectionConfig config, int maxConnections) => NetworkHost.StartServer();
 
+        // The server's and the client's stop hooks run first, while both are still up.
         public void StopHost()
         {
+            if (NetworkServer.active) OnStopServer();
+            if (NetworkClient.active) OnStopClient();
             NetworkHost.Stop();
             client = null;
             if (!string.IsNullOrEmpty(offlineScene)) ServerChangeScene(offlineScene);
         }
+
+        public virtual void OnStopServer() { }
+
+        public virtual void OnStopClient() { }
 
         // Loads the scene (in the next frame) and records it as the network scene.
         public virtual void ServerChangeScene(string newSceneName)
