@@ -61,7 +61,7 @@ namespace Zenlelin.Pantheon
     /// <summary>CombatVisual kinds as the Raven Queen and Zues checks name them.</summary>
     internal static class VisualTier
     {
-        internal const int Volley = 2, Strike = 3, Impact = 7;
+        internal const int Volley = 5, Strike = 0, Impact = 7;
     }
 
     internal static class PatientParticleState

@@ -145,7 +145,7 @@ namespace Zenlelin.Pantheon
                 FieldInfo positionField = null;
                 if (projectile != null)
                 {
-                    positionField = projectile.GetType().GetField("Position", BindingFlags.Instance | BindingFlags.NonPublic);
+                    positionField = projectile.GetType().GetField("Position", BindingFlags.Instance | BindingFlags.Public);
                     var from = (Vector3)positionField.GetValue(projectile);
                     var start = Time.fixedTime;
                     // Sample the travel over four fixed frames.

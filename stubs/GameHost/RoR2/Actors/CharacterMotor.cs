@@ -102,6 +102,19 @@ namespace RoR2
                 SetupCharacterMotor(GetComponent<KinematicCharacterMotor>());
         }
 
+        // The KinematicCharacterMotor runs only while this motor is enabled: a disabled motor neither moves nor falls.
+        void OnEnable()
+        {
+            if (Motor)
+                Motor.enabled = true;
+        }
+
+        void OnDisable()
+        {
+            if (Motor)
+                Motor.enabled = false;
+        }
+
         public WalkSpeedPenaltyModifier AddWalkSpeedPenalty(float penalty)
         {
             WalkSpeedPenaltyModifier modifier = new WalkSpeedPenaltyModifier { penalty = penalty };

@@ -98,6 +98,9 @@ namespace RoR2.ContentManagement
             Props();
             BossPrefabs();
             FirstStage();
+            WispBody();
+            JailerFlightLoop();
+            MercSwordSlash();
         }
 
         // The Newt statue, two ferns and the Sky Meadow music pair, with what a stage that places them reads.
@@ -320,6 +323,69 @@ namespace RoR2.ContentManagement
             machine.customName = name;
             machine.initialStateType = machine.mainStateType = new SerializableEntityStateType(state);
             return machine;
+        }
+
+        // The Lesser Wisp: a flying body without a motor, its hurtbox a sphere on its model.
+        static void WispBody()
+        {
+            var root = Prefab("WispBody");
+            root.AddComponent<NetworkIdentity>();
+            root.AddComponent<SphereCollider>();
+            root.AddComponent<TeamComponent>();
+            var health = root.AddComponent<HealthComponent>();
+            root.AddComponent<CharacterBody>().baseMaxHealth = 35f;
+            root.AddComponent<CharacterDeathBehavior>().deathStateMachine = Machine(root, "Body", typeof(GenericCharacterMain));
+            Machine(root, "Weapon", typeof(Idle));
+            var model = new GameObject("mdlWisp1Mouth");
+            model.transform.SetParent(root.transform, false);
+            var hurt = new GameObject("HurtBox");
+            hurt.transform.SetParent(model.transform, false);
+            hurt.layer = LayerIndex.entityPrecise.intVal;
+            hurt.AddComponent<SphereCollider>();
+            var hurtBox = hurt.AddComponent<HurtBox>();
+            hurtBox.healthComponent = health;
+            hurtBox.isBullseye = true;
+            var group = model.AddComponent<HurtBoxGroup>();
+            group.hurtBoxes = new[] { hurtBox };
+            group.mainHurtBox = hurtBox;
+            root.AddComponent<ModelLocator>().modelTransform = model.transform;
+            Addressables.Provide("RoR2/Base/Wisp/WispBody.prefab", Body(root));
+        }
+
+        // The Void Jailer's death bomb flies with its loop sound.
+        static void JailerFlightLoop()
+        {
+            var controller = holder.transform.Find("VoidJailerDeathBombProjectile").GetComponent<ProjectileController>();
+            typeof(ProjectileController).GetField("flightSoundLoop", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(controller, ScriptableObject.CreateInstance<Audio.LoopSoundDef>());
+        }
+
+        // Mercenary's sword swipe: one crescent mesh particle, lying locally, its convex edge at the mesh's lowest y.
+        static void MercSwordSlash()
+        {
+            var slash = Prefab("MercSwordSlash");
+            var swipe = slash.AddComponent<ParticleSystem>();
+            var main = swipe.main; main.loop = false; main.startSpeed = 0f;
+            var emission = swipe.emission; emission.rateOverTimeMultiplier = 0f; emission.SetBursts(new[] { new ParticleSystem.Burst { count = 1f } });
+            var points = new List<Vector3>();
+            var triangles = new List<int>();
+            for (int i = 0; i < 5; i++)
+            {
+                float angle = (i - 2) * 30f * Mathf.Deg2Rad;
+                points.Add(new Vector3(Mathf.Sin(angle), -Mathf.Cos(angle), 0f));
+                points.Add(new Vector3(Mathf.Sin(angle) * .8f, -Mathf.Cos(angle) * .8f, 0f));
+                if (i > 0) triangles.AddRange(new[] { 2 * i - 2, 2 * i - 1, 2 * i, 2 * i - 1, 2 * i + 1, 2 * i });
+            }
+            var mesh = new Mesh { vertices = points.ToArray(), triangles = triangles.ToArray() };
+            mesh.RecalculateBounds();
+            var renderer = slash.GetComponent<ParticleSystemRenderer>();
+            renderer.renderMode = ParticleSystemRenderMode.Mesh;
+            renderer.alignment = ParticleSystemRenderSpace.Local;
+            renderer.mesh = mesh;
+            var material = new Material(Shader.Find("Hopoo Games/FX/Cloud Remap")) { name = "matMercSwipe1" };
+            material.SetTexture("_MainTex", new Texture2D(1, 1, TextureFormat.RGBA32, false));
+            material.SetColor("_TintColor", Color.white);
+            renderer.sharedMaterial = material;
+            Addressables.Provide("RoR2/Base/Merc/MercSwordSlash.prefab", slash);
         }
     }
 }

@@ -175,7 +175,8 @@ namespace UnityEngine
 
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
 
-        // Interpolates along the shorter arc at constant angular speed; the result is normalized.
+        // Interpolates along the shorter arc at constant angular speed, linearly below about 36 degrees apart as the
+        // engine does; the result is normalized.
         public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
         {
             a = a.normalized;
@@ -187,7 +188,7 @@ namespace UnityEngine
                 dot = -dot;
             }
             float wa, wb;
-            if (dot > 0.9995f)
+            if (dot >= 0.95f)
             {
                 wa = 1f - t;
                 wb = t;

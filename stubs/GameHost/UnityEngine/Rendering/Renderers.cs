@@ -308,7 +308,7 @@ namespace UnityEngine
         }
 
         public ParticleSystemRenderMode renderMode { get; set; } = ParticleSystemRenderMode.Billboard;
-        public ParticleSystemRenderSpace alignment { get; } = ParticleSystemRenderSpace.View;
+        public ParticleSystemRenderSpace alignment { get; set; } = ParticleSystemRenderSpace.View;
         public Mesh mesh { get; set; }
         public float lengthScale { get; } = 2f;
         public float velocityScale { get; }
