@@ -21,7 +21,8 @@ namespace RoR2.ContentManagement
     /// <summary>
     /// The vanilla assets the plug-ins read: MercBody and MercDisplay, the projectiles, effects and soldier master
     /// that survivors copy, and the barrier whose visual a guard effect takes; the Newt statue, two ferns and a music
-    /// pair; the Nullifier, Titan and firebolt; the main camera; the teleporter and the first stage.
+    /// pair; the Nullifier, Titan and firebolt; the main camera; the teleporter and the first stage; the Lesser Wisp and the
+    /// effect prefabs that cosmetic effects are copied from.
     /// </summary>
     internal static class Vanilla
     {
@@ -101,6 +102,7 @@ namespace RoR2.ContentManagement
             WispBody();
             JailerFlightLoop();
             MercSwordSlash();
+            Effects();
         }
 
         // The Newt statue, two ferns and the Sky Meadow music pair, with what a stage that places them reads.
@@ -386,6 +388,41 @@ namespace RoR2.ContentManagement
             material.SetColor("_TintColor", Color.white);
             renderer.sharedMaterial = material;
             Addressables.Provide("RoR2/Base/Merc/MercSwordSlash.prefab", slash);
+        }
+
+        // The game's effect prefabs that effects are copied from: each one particle system (the engine's defaults and a
+        // burst of one as it starts) drawn with a textured material.
+        static void Effects()
+        {
+            var texture = new Texture2D(1, 1, TextureFormat.RGBA32, false);
+            foreach (var name in ("Base/BeetleGuard/BeetleGuardSunderPop Base/ChainLightning/ChainLightningOrbEffect " +
+                "Base/Common/VFX/GenericLargeFootstepDust Base/Common/VFX/ShieldBreakEffect Base/Common/VFX/StoneImpact " +
+                "Base/Common/VoidDeathBombGhost Base/Croco/CrocoLeapAcidGhost Base/Croco/CrocoSpitGhost " +
+                "Base/ElementalRings/FireTornadoGhost Base/Engi/EngiBubbleShieldGhost Base/Fruit/FruitHealEffect " +
+                "Base/LemurianBruiser/OmniExplosionVFXLemurianBruiserFireballImpact Base/Loader/LoaderGroundSlam " +
+                "Base/Loader/LoaderHookGhost Base/LunarSkillReplacements/LunarNeedleExplosionEffect " +
+                "Base/LunarSkillReplacements/LunarNeedleGhost Base/LunarSkillReplacements/LunarSecondaryGhost " +
+                "Base/Mage/ChargeMageIceBomb Base/Mage/ChargeMageLightningBomb Base/Mage/MageEarthExplosion " +
+                "Base/Mage/MageFireboltGhost Base/Mage/MageFlamethrowerEffect Base/Mage/MageIceBombGhost " +
+                "Base/Mage/MageIceExplosion Base/Mage/MageLightningBombGhost Base/Mage/MageLightningboltGhost " +
+                "Base/Mage/OmniImpactVFXLightningMage Base/Merc/MercAssaulterEffect Base/Merc/MercSwordFinisherSlash " +
+                "Base/Merc/MercSwordSlashWhirlwind Base/Merc/OmniImpactVFXSlashMerc Base/Nullifier/NullifierExplosion " +
+                "Base/Tonic/TonicBuffEffect DLC1/VoidSurvivor/VoidBlinkVfx DLC1/VoidSurvivor/VoidBlinkVfxCorrupted " +
+                "DLC1/VoidSurvivor/VoidSurvivorBeamChargeCorrupt DLC1/VoidSurvivor/VoidSurvivorBeamCorrupt " +
+                "DLC1/VoidSurvivor/VoidSurvivorCorruptDiskGhost DLC1/VoidSurvivor/VoidSurvivorMegaBlasterBigGhostCorrupted " +
+                "DLC1/VoidSurvivor/VoidSurvivorMegaBlasterExplosionCorrupted DLC1/VoidSurvivor/VoidSurvivorMegaBlasterSmallGhost " +
+                "Junk/Huntress/ArrowGhost Junk/Mage/TracerMageFireLaser Junk/Mage/TracerMageIceLaser " +
+                "Junk/TPHealNova/TPHealNovaEffect").Split(' '))
+            {
+                var effect = Prefab(name);
+                var material = new Material(Shader.Find("Hopoo Games/FX/Cloud Remap")) { name = "mat" + effect.name };
+                material.SetTexture("_MainTex", texture);
+                material.SetColor("_TintColor", Color.white);
+                var particles = effect.AddComponent<ParticleSystem>();
+                particles.emission.SetBursts(new[] { new ParticleSystem.Burst { count = 1f } });
+                particles.GetComponent<ParticleSystemRenderer>().sharedMaterial = material;
+                Addressables.Provide("RoR2/" + name + ".prefab", effect);
+            }
         }
     }
 }

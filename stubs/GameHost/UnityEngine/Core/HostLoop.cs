@@ -21,7 +21,7 @@ namespace UnityEngine
 
         internal static void QueueDestroy(Object target, float time) => pendingDestroys.Add(new PendingDestroy { target = target, time = time });
 
-        // One frame: time moves by one fixed step of real time (FixedUpdate runs once per fixed step the scaled clock made, none while timeScale is 0); scene loads finish; Start, FixedUpdate, Update, coroutines, LateUpdate,
+        // One frame: time moves by one fixed step of real time (FixedUpdate runs once per fixed step the scaled clock made, none while timeScale is 0); scene loads finish; Start, FixedUpdate, Update, coroutines, particles, LateUpdate,
         // end-of-frame coroutines, then the destroys asked for this frame.
         public static void Step()
         {
@@ -47,6 +47,7 @@ namespace UnityEngine
                 if (mb.started && mb.isActiveAndEnabled) Lifecycle.Call(mb, mb.messages.Update);
             Coroutines.ResumeUpdate(frame);
             Lifecycle.RunPendingStarts();
+            ParticleSystem.StepAll(Time.deltaTime);
 
             tick++;
             foreach (var mb in Lifecycle.Behaviours())

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's ParticleSystem: modules keep their settings; particles are emitted, aged and moved when
-// the code emits or simulates (no frame-by-frame simulation and nothing drawn).
+// the code emits or simulates, and each frame while the system plays (nothing drawn).
 using System;
 using System.Collections.Generic;
 
@@ -253,10 +253,28 @@ namespace UnityEngine
         // Playback time in seconds since the system started (within the current loop).
         public float time => _time;
 
+        // Every particle system there is, for the frame's simulation.
+        static readonly List<ParticleSystem> all = new List<ParticleSystem>();
+
         // A particle system always comes with its renderer, as in the engine.
         internal override void OnAttached()
         {
+            all.Add(this);
             if (!GetComponent<ParticleSystemRenderer>()) gameObject.AddComponent<ParticleSystemRenderer>().addedWithSystem = true;
+        }
+
+        internal override void OnDetached() => all.Remove(this);
+
+        // The engine's frame: each playing system of an active object moves on by the frame's time; one that emits no
+        // more stops playing when its last particle is gone.
+        internal static void StepAll(float deltaTime)
+        {
+            foreach (var system in all.ToArray())
+                if (system && system._playing && system.gameObject.activeInHierarchy)
+                {
+                    system.Advance(deltaTime * system._data.SimulationSpeed);
+                    if (!system._emitting && system._particles.Count == 0) system._playing = false;
+                }
         }
 
         // Starts playing when its object first wakes, unless told not to.
