@@ -21,7 +21,8 @@ namespace RoR2.ContentManagement
     /// <summary>
     /// The vanilla assets the plug-ins read: MercBody and MercDisplay, the projectiles, effects and soldier master
     /// that survivors copy, and the barrier whose visual a guard effect takes; the Newt statue, two ferns and a music
-    /// pair; the Nullifier, Titan and firebolt; the main camera; the teleporter and the first stage.
+    /// pair; the Nullifier, Titan and firebolt; the main camera; the teleporter and the first stage; the Lesser Wisp and the
+    /// effect prefabs that cosmetic effects are copied from.
     /// </summary>
     internal static class Vanilla
     {
@@ -99,6 +100,10 @@ namespace RoR2.ContentManagement
             BossPrefabs();
             FirstStage();
             LobbyBackground();
+            WispBody();
+            JailerFlightLoop();
+            MercSwordSlash();
+            Effects();
         }
 
         // The Newt statue, two ferns and the Sky Meadow music pair, with what a stage that places them reads.
@@ -328,5 +333,103 @@ namespace RoR2.ContentManagement
 
         // The classic run's lobby background, which the game mode names directly and by address.
         static void LobbyBackground() => Addressables.Provide(classicLobbyBackground, Prefab(classicLobbyBackground));
+
+        // The Lesser Wisp: a flying body without a motor, its hurtbox a sphere on its model.
+        static void WispBody()
+        {
+            var root = Prefab("WispBody");
+            root.AddComponent<NetworkIdentity>();
+            root.AddComponent<SphereCollider>();
+            root.AddComponent<TeamComponent>();
+            var health = root.AddComponent<HealthComponent>();
+            root.AddComponent<CharacterBody>().baseMaxHealth = 35f;
+            root.AddComponent<CharacterDeathBehavior>().deathStateMachine = Machine(root, "Body", typeof(GenericCharacterMain));
+            Machine(root, "Weapon", typeof(Idle));
+            var model = new GameObject("mdlWisp1Mouth");
+            model.transform.SetParent(root.transform, false);
+            var hurt = new GameObject("HurtBox");
+            hurt.transform.SetParent(model.transform, false);
+            hurt.layer = LayerIndex.entityPrecise.intVal;
+            hurt.AddComponent<SphereCollider>();
+            var hurtBox = hurt.AddComponent<HurtBox>();
+            hurtBox.healthComponent = health;
+            hurtBox.isBullseye = true;
+            var group = model.AddComponent<HurtBoxGroup>();
+            group.hurtBoxes = new[] { hurtBox };
+            group.mainHurtBox = hurtBox;
+            root.AddComponent<ModelLocator>().modelTransform = model.transform;
+            Addressables.Provide("RoR2/Base/Wisp/WispBody.prefab", Body(root));
+        }
+
+        // The Void Jailer's death bomb flies with its loop sound.
+        static void JailerFlightLoop()
+        {
+            var controller = holder.transform.Find("VoidJailerDeathBombProjectile").GetComponent<ProjectileController>();
+            typeof(ProjectileController).GetField("flightSoundLoop", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(controller, ScriptableObject.CreateInstance<Audio.LoopSoundDef>());
+        }
+
+        // Mercenary's sword swipe: one crescent mesh particle, lying locally, its convex edge at the mesh's lowest y.
+        static void MercSwordSlash()
+        {
+            var slash = Prefab("MercSwordSlash");
+            var swipe = slash.AddComponent<ParticleSystem>();
+            var main = swipe.main; main.loop = false; main.startSpeed = 0f;
+            var emission = swipe.emission; emission.rateOverTimeMultiplier = 0f; emission.SetBursts(new[] { new ParticleSystem.Burst { count = 1f } });
+            var points = new List<Vector3>();
+            var triangles = new List<int>();
+            for (int i = 0; i < 5; i++)
+            {
+                float angle = (i - 2) * 30f * Mathf.Deg2Rad;
+                points.Add(new Vector3(Mathf.Sin(angle), -Mathf.Cos(angle), 0f));
+                points.Add(new Vector3(Mathf.Sin(angle) * .8f, -Mathf.Cos(angle) * .8f, 0f));
+                if (i > 0) triangles.AddRange(new[] { 2 * i - 2, 2 * i - 1, 2 * i, 2 * i - 1, 2 * i + 1, 2 * i });
+            }
+            var mesh = new Mesh { vertices = points.ToArray(), triangles = triangles.ToArray() };
+            mesh.RecalculateBounds();
+            var renderer = slash.GetComponent<ParticleSystemRenderer>();
+            renderer.renderMode = ParticleSystemRenderMode.Mesh;
+            renderer.alignment = ParticleSystemRenderSpace.Local;
+            renderer.mesh = mesh;
+            var material = new Material(Shader.Find("Hopoo Games/FX/Cloud Remap")) { name = "matMercSwipe1" };
+            material.SetTexture("_MainTex", new Texture2D(1, 1, TextureFormat.RGBA32, false));
+            material.SetColor("_TintColor", Color.white);
+            renderer.sharedMaterial = material;
+            Addressables.Provide("RoR2/Base/Merc/MercSwordSlash.prefab", slash);
+        }
+
+        // The game's effect prefabs that effects are copied from: each one particle system (the engine's defaults and a
+        // burst of one as it starts) drawn with a textured material.
+        static void Effects()
+        {
+            var texture = new Texture2D(1, 1, TextureFormat.RGBA32, false);
+            foreach (var name in ("Base/BeetleGuard/BeetleGuardSunderPop Base/ChainLightning/ChainLightningOrbEffect " +
+                "Base/Common/VFX/GenericLargeFootstepDust Base/Common/VFX/ShieldBreakEffect Base/Common/VFX/StoneImpact " +
+                "Base/Common/VoidDeathBombGhost Base/Croco/CrocoLeapAcidGhost Base/Croco/CrocoSpitGhost " +
+                "Base/ElementalRings/FireTornadoGhost Base/Engi/EngiBubbleShieldGhost Base/Fruit/FruitHealEffect " +
+                "Base/LemurianBruiser/OmniExplosionVFXLemurianBruiserFireballImpact Base/Loader/LoaderGroundSlam " +
+                "Base/Loader/LoaderHookGhost Base/LunarSkillReplacements/LunarNeedleExplosionEffect " +
+                "Base/LunarSkillReplacements/LunarNeedleGhost Base/LunarSkillReplacements/LunarSecondaryGhost " +
+                "Base/Mage/ChargeMageIceBomb Base/Mage/ChargeMageLightningBomb Base/Mage/MageEarthExplosion " +
+                "Base/Mage/MageFireboltGhost Base/Mage/MageFlamethrowerEffect Base/Mage/MageIceBombGhost " +
+                "Base/Mage/MageIceExplosion Base/Mage/MageLightningBombGhost Base/Mage/MageLightningboltGhost " +
+                "Base/Mage/OmniImpactVFXLightningMage Base/Merc/MercAssaulterEffect Base/Merc/MercSwordFinisherSlash " +
+                "Base/Merc/MercSwordSlashWhirlwind Base/Merc/OmniImpactVFXSlashMerc Base/Nullifier/NullifierExplosion " +
+                "Base/Tonic/TonicBuffEffect DLC1/VoidSurvivor/VoidBlinkVfx DLC1/VoidSurvivor/VoidBlinkVfxCorrupted " +
+                "DLC1/VoidSurvivor/VoidSurvivorBeamChargeCorrupt DLC1/VoidSurvivor/VoidSurvivorBeamCorrupt " +
+                "DLC1/VoidSurvivor/VoidSurvivorCorruptDiskGhost DLC1/VoidSurvivor/VoidSurvivorMegaBlasterBigGhostCorrupted " +
+                "DLC1/VoidSurvivor/VoidSurvivorMegaBlasterExplosionCorrupted DLC1/VoidSurvivor/VoidSurvivorMegaBlasterSmallGhost " +
+                "Junk/Huntress/ArrowGhost Junk/Mage/TracerMageFireLaser Junk/Mage/TracerMageIceLaser " +
+                "Junk/TPHealNova/TPHealNovaEffect").Split(' '))
+            {
+                var effect = Prefab(name);
+                var material = new Material(Shader.Find("Hopoo Games/FX/Cloud Remap")) { name = "mat" + effect.name };
+                material.SetTexture("_MainTex", texture);
+                material.SetColor("_TintColor", Color.white);
+                var particles = effect.AddComponent<ParticleSystem>();
+                particles.emission.SetBursts(new[] { new ParticleSystem.Burst { count = 1f } });
+                particles.GetComponent<ParticleSystemRenderer>().sharedMaterial = material;
+                Addressables.Provide("RoR2/" + name + ".prefab", effect);
+            }
+        }
     }
 }
