@@ -124,6 +124,10 @@ namespace KinematicCharacterController
             if (GroundingStatus.IsStableOnGround && velocity.y < 0f)
                 velocity.y = 0f;
             velocity = Move(velocity, deltaTime);
+            // A grounded capsule steps up onto a stable ledge lower than its radius that the move carried its foot into.
+            Vector3 foot = TransientPosition - Vector3.up * FootOffset;
+            if (GroundingStatus.IsStableOnGround && FirstHit(foot + Vector3.up * Radius, Vector3.down, Radius, out RaycastHit ledge) && Vector3.Angle(ledge.normal, Vector3.up) <= MaxStableSlopeAngle)
+                TransientPosition += Vector3.up * (ledge.point.y - foot.y);
             baseVelocity = velocity;
             transform.position = TransientPosition;
             CharacterController.AfterCharacterUpdate(deltaTime);

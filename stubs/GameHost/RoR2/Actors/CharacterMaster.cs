@@ -82,6 +82,9 @@ namespace RoR2
             bodyInstanceObject = instance;
             ApplyLoadout(body);
             body.SetMaster(this);
+            // A body comes in with its stats and full health.
+            body.RecalculateStats();
+            if (NetworkServer.active && instance.GetComponent<NetworkIdentity>()) NetworkServer.Spawn(instance);
             return body;
         }
 

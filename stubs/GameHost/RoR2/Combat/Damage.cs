@@ -17,7 +17,7 @@ namespace RoR2
         AOE = 1u << 6,
         FallDamage = 1u << 7,
         VoidDeath = 1u << 8,
-        SuperBleedOnCrit = 1u << 9
+        SuperBleedOnCrit = 1u << 31
     }
 
     /// <summary>A hit's damage types; a DamageType converts to it.</summary>

@@ -43,6 +43,7 @@ namespace RoR2
             if (summoner && summoner.master && master.minionOwnership) master.minionOwnership.SetOwner(summoner.master);
             if (inventoryToCopy && master.inventory) master.inventory.CopyItemsFrom(inventoryToCopy, inventoryItemCopyFilter ?? (_ => true));
             preSpawnSetupCallback?.Invoke(master);
+            if (NetworkServer.active && go.GetComponent<NetworkIdentity>()) NetworkServer.Spawn(go);
             master.Respawn(position, rotation);
             return master;
         }

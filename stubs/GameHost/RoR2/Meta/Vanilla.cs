@@ -104,6 +104,10 @@ namespace RoR2.ContentManagement
             JailerFlightLoop();
             MercSwordSlash();
             Effects();
+            MercParts();
+            Monsters();
+            ProjectileLayers();
+            MasterOwnership();
         }
 
         // The Newt statue, two ferns and the Sky Meadow music pair, with what a stage that places them reads.
@@ -430,6 +434,92 @@ namespace RoR2.ContentManagement
                 particles.GetComponent<ParticleSystemRenderer>().sharedMaterial = material;
                 Addressables.Provide("RoR2/" + name + ".prefab", effect);
             }
+        }
+
+        // What copies of the Mercenary read beyond its body: its double jump, its model standing on the capsule's foot
+        // with the hurt box around its body and the sword's hit box before it, its animator's controller and rig, and
+        // the sword's bone in its right hand.
+        static void MercParts()
+        {
+            var merc = bodyPrefabs.Find(b => b.name == "MercBody");
+            merc.GetComponent<CharacterBody>().baseJumpCount = 2;
+            var model = merc.GetComponent<ModelLocator>().modelTransform;
+            model.parent.localPosition = Vector3.down;
+            model.Find("HurtBox").localPosition = Vector3.up;
+            var sword = model.Find("SwordHitbox");
+            sword.localPosition = new Vector3(0f, 1f, 1.5f);
+            sword.localScale = new Vector3(3f, 2.5f, 3.5f);
+            var animator = model.GetComponent<Animator>();
+            animator.runtimeAnimatorController = new RuntimeAnimatorController { name = "animMerc" };
+            animator.avatar = new Avatar { name = "mdlMercAvatar" };
+            new GameObject("SwordBase").transform.SetParent(Array.Find(model.GetComponentsInChildren<Transform>(true), t => t.name == "hand.r"), false);
+        }
+
+        // The Beetle and the Stone Golem that plug-ins spawn as fixtures: a small and a large walker, with their health,
+        // collision capsule and hurt boxes (x, y, z and radius in the model, whose base stands on the foot; the first is
+        // the main one).
+        static void Monsters()
+        {
+            Monster("Beetle", 80f, .6f, 1.2f, new Vector4(0f, .6f, 0f, .6f));
+            Monster("Golem", 480f, 1f, 4f, new Vector4(0f, 2.6f, 0f, 1f), new Vector4(0f, 3.7f, .2f, .45f), new Vector4(-.5f, .8f, 0f, .4f), new Vector4(.5f, .8f, 0f, .4f));
+        }
+
+        static void Monster(string name, float health, float radius, float height, params Vector4[] hurt)
+        {
+            var root = Prefab(name + "Body");
+            root.AddComponent<NetworkIdentity>();
+            var capsule = root.AddComponent<CapsuleCollider>();
+            capsule.radius = radius;
+            capsule.height = height;
+            root.AddComponent<KinematicCharacterMotor>().Capsule = capsule;
+            root.AddComponent<CharacterMotor>();
+            root.AddComponent<CharacterDirection>();
+            root.AddComponent<InputBankTest>();
+            root.AddComponent<TeamComponent>();
+            var healthComponent = root.AddComponent<HealthComponent>();
+            var body = root.AddComponent<CharacterBody>();
+            body.baseMaxHealth = health;
+            body.levelMaxHealth = health * .3f;
+            Machine(root, "Body", typeof(GenericCharacterMain));
+            Machine(root, "Weapon", typeof(Idle));
+            var modelBase = new GameObject("ModelBase").transform;
+            modelBase.SetParent(root.transform, false);
+            modelBase.localPosition = Vector3.down * height / 2f;
+            var model = new GameObject("mdl" + name);
+            model.transform.SetParent(modelBase, false);
+            model.AddComponent<CharacterModel>().body = body;
+            var group = model.AddComponent<HurtBoxGroup>();
+            group.hurtBoxes = Array.ConvertAll(hurt, shape =>
+            {
+                var box = new GameObject("HurtBox") { layer = LayerIndex.entityPrecise.intVal };
+                box.transform.SetParent(model.transform, false);
+                box.transform.localPosition = shape;
+                box.AddComponent<SphereCollider>().radius = shape.w;
+                var hurtBox = box.AddComponent<HurtBox>();
+                hurtBox.healthComponent = healthComponent;
+                hurtBox.hurtBoxGroup = group;
+                return hurtBox;
+            });
+            group.mainHurtBox = group.hurtBoxes[0];
+            group.mainHurtBox.isBullseye = true;
+            var locator = root.AddComponent<ModelLocator>();
+            locator.modelTransform = model.transform;
+            locator.modelBaseTransform = modelBase;
+            Addressables.Provide("RoR2/Base/" + name + "/" + name + "Body.prefab", Body(root));
+        }
+
+        // The game's projectiles fly on the projectile layer.
+        static void ProjectileLayers()
+        {
+            foreach (var projectile in holder.GetComponentsInChildren<Projectile.ProjectileController>(true))
+                projectile.gameObject.layer = LayerIndex.projectile.intVal;
+        }
+
+        // A master of the game knows the master that owns it as a minion.
+        static void MasterOwnership()
+        {
+            foreach (var master in masterPrefabs)
+                if (!master.GetComponent<MinionOwnership>()) master.AddComponent<MinionOwnership>();
         }
     }
 }

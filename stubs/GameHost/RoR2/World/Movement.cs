@@ -24,9 +24,10 @@ namespace RoR2
             public bool teleportMinions;
         }
 
+        /// <summary>Moves the body so that its feet stand at the position.</summary>
         public static void TeleportBody(CharacterBody body, Vector3 targetFootPosition)
         {
-            TeleportBody(new TeleportBodyArgs { body = body, targetPosition = targetFootPosition });
+            if (body) TeleportBody(new TeleportBodyArgs { body = body, targetPosition = targetFootPosition + body.transform.position - body.footPosition });
         }
 
         /// <summary>Moves the body (and its motor) to the position, stops it and tells its teleport handlers.</summary>
@@ -58,7 +59,7 @@ namespace RoR2
         public static void TeleportGameObject(GameObject gameObject, Vector3 newPosition)
         {
             CharacterBody body = gameObject.GetComponent<CharacterBody>();
-            if (body) { TeleportBody(body, newPosition); return; }
+            if (body) { TeleportBody(new TeleportBodyArgs { body = body, targetPosition = newPosition }); return; }
             Vector3 old = gameObject.transform.position;
             gameObject.transform.position = newPosition;
             NotifyHandlers(gameObject, old, newPosition);

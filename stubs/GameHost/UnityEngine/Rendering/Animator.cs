@@ -65,8 +65,8 @@ namespace UnityEngine
             }
         }
 
-        // No rig is loaded, so there is no avatar and no human bone mapping.
-        public Avatar avatar => null;
+        // The rig the model was imported with (the game's content sets it); no human bone mapping is loaded.
+        public Avatar avatar { get; set; }
         public bool isHuman => false;
         public bool isInitialized => _controller;
         public AnimatorCullingMode cullingMode { get; set; } = AnimatorCullingMode.AlwaysAnimate;
