@@ -14,6 +14,15 @@ namespace EntityStates
     {
         /// <summary>Whether the model's root motion moves the body (no animation runs here, so it stays as set).</summary>
         public bool useRootMotion;
+
+        /// <summary>Each frame the model's animator learns whether the body stands on the ground.</summary>
+        public override void Update()
+        {
+            base.Update();
+            Animator animator = GetModelAnimator();
+            if (animator)
+                animator.SetBool("isGrounded", isGrounded);
+        }
     }
 
     /// <summary>The usual main state of a body: the input bank drives the motor, the facing, jumps, sprinting and the four skills.</summary>

@@ -133,6 +133,9 @@ namespace RoR2
                 death.OnDeath();
             if (body)
                 body.OnDeathServer();
+            DeathRewards rewards = GetComponent<DeathRewards>();
+            if (rewards)
+                rewards.OnKilledServer(report);
             GlobalEventManager.RaiseCharacterDeath(report);
         }
 

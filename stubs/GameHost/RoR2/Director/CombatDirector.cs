@@ -1,4 +1,4 @@
-// Stand-in for the game's combat director: earns monster credit in waves, spends it on the stage's monster cards and spawns their masters near the players; can spawn a boss into a boss group.
+// Stand-in for the game's combat director: earns monster credit in waves, spends it on the stage's monster cards and spawns their masters near the players, worth gold and experience by their cost; can spawn a boss into a boss group.
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -127,6 +127,12 @@ namespace RoR2
             monsterCredit -= card.cost;
             spawnCountInCurrentWave++;
             CharacterMaster master = spawned.GetComponent<CharacterMaster>();
+            DeathRewards rewards = master && master.GetBody() ? master.GetBody().GetComponent<DeathRewards>() : null;
+            if (rewards)
+            {
+                rewards.expReward = (uint)Mathf.Max(1f, card.cost * expRewardCoefficient);
+                rewards.goldReward = (uint)Mathf.Max(1f, card.cost * expRewardCoefficient * 2f * goldRewardCoefficient);
+            }
             if (asBoss && master && bossGroup) bossGroup.AddBossMemberServer(master);
             onSpawnedServer?.Invoke(spawned);
             onSpawnedWithDirectorServer?.Invoke(spawned);

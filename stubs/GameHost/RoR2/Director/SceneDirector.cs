@@ -1,4 +1,4 @@
-// Stand-in for the game's scene population: MasterSummon makes a master and its body; the scene director places the teleporter and spends the stage's starting credits; a loaded stage scene gets the objects a stage scene holds.
+// Stand-in for the game's scene population: MasterSummon makes a master and its body; the scene director places the teleporter and spends the stage's starting credits; a loaded stage scene gets the objects a stage scene holds (a vanilla stage also its ground and monster pool).
 using System;
 using System.Linq;
 using RoR2.ContentManagement;
@@ -107,7 +107,7 @@ namespace RoR2
         }
     }
 
-    /// <summary>What the stand-in puts into a scene it loads for a catalogued stage: the scene info, the stage's director settings and the directors.</summary>
+    /// <summary>What the stand-in puts into a scene it loads for a catalogued stage: the scene info, the stage's director settings and the directors, and a vanilla stage's ground.</summary>
     internal static class StageScene
     {
         internal static void Populate(Scene scene)
@@ -117,7 +117,9 @@ namespace RoR2
             var info = new GameObject("SceneInfo");
             SceneManager.MoveGameObjectToScene(info, scene);
             info.AddComponent<SceneInfo>();
-            info.AddComponent<ClassicStageInfo>();
+            var classic = info.AddComponent<ClassicStageInfo>();
+            if (Vanilla.monsterPools.TryGetValue(def, out DccsPool pool)) classic.SetMonsterDCCSP(pool);
+            if (Vanilla.stageTerrain.TryGetValue(def, out GameObject terrain)) SceneManager.MoveGameObjectToScene(UnityEngine.Object.Instantiate(terrain), scene);
             var director = new GameObject("Director");
             SceneManager.MoveGameObjectToScene(director, scene);
             director.AddComponent<DirectorCore>();

@@ -1,5 +1,5 @@
-// Stand-in for the game's own content: the vanilla bodies, masters, projectiles, effects, props, music, teleporter and
-// first stage that the plug-ins clone or look up, keyed by the game's addresses. The game's art is not here, so each
+// Stand-in for the game's own content: the vanilla bodies, masters, projectiles, effects, props, music, teleporter,
+// first stage and third-tier stage that the plug-ins clone or look up, keyed by the game's addresses. The game's art is not here, so each
 // asset carries just the components and values the plug-in code reads. The game loads it before the plug-ins: every
 // asset is served by Addressables, and the bodies, masters and stages stand in their catalogs beside what the
 // plug-ins register. It is built again when it was destroyed (HostLoop.Reset drops every object).
@@ -21,7 +21,7 @@ namespace RoR2.ContentManagement
     /// <summary>
     /// The vanilla assets the plug-ins read: MercBody and MercDisplay, the projectiles, effects and soldier master
     /// that survivors copy, and the barrier whose visual a guard effect takes; the Newt statue, two ferns and a music
-    /// pair; the Nullifier, Titan and firebolt; the main camera; the teleporter and the first stage.
+    /// pair; the Nullifier, Titan and firebolt; the main camera; the teleporter, the first stage and the third-tier stage.
     /// </summary>
     internal static class Vanilla
     {
@@ -52,6 +52,8 @@ namespace RoR2.ContentManagement
             bodyPrefabs.Clear();
             masterPrefabs.Clear();
             sceneDefs.Clear();
+            monsterPools.Clear();
+            stageTerrain.Clear();
             Addressables.Provide("RoR2/Base/Merc/MercBody.prefab", Body(MercBody()));
             Addressables.Provide("RoR2/Base/Merc/MercDisplay.prefab", MercDisplay());
             // The void zone Habeas' corrupted ground takes its pool mesh from.
@@ -98,6 +100,9 @@ namespace RoR2.ContentManagement
             Props();
             BossPrefabs();
             FirstStage();
+            TierThreeStage();
+            NullifierParts();
+            FireboltParts();
         }
 
         // The Newt statue, two ferns and the Sky Meadow music pair, with what a stage that places them reads.
@@ -178,6 +183,7 @@ namespace RoR2.ContentManagement
             root.AddComponent<CharacterMotor>();
             root.AddComponent<CharacterDirection>();
             root.AddComponent<InputBankTest>();
+            root.AddComponent<Interactor>();
             root.AddComponent<TeamComponent>();
             root.AddComponent<HealthComponent>();
             var body = root.AddComponent<CharacterBody>();
@@ -320,6 +326,123 @@ namespace RoR2.ContentManagement
             machine.customName = name;
             machine.initialStateType = machine.mainStateType = new SerializableEntityStateType(state);
             return machine;
+        }
+
+        /// <summary>The monster pool each vanilla stage's ClassicStageInfo draws its cards from.</summary>
+        internal static readonly Dictionary<SceneDef, DccsPool> monsterPools = new Dictionary<SceneDef, DccsPool>();
+
+        /// <summary>The ground of a vanilla stage's scene, which bodies stand on.</summary>
+        internal static readonly Dictionary<SceneDef, GameObject> stageTerrain = new Dictionary<SceneDef, GameObject>();
+
+        // The third-tier stage frozenwall, whose scene director places the teleporter, with its monster pool and its
+        // ground: a flat slab whose top is at height 0.
+        static void TierThreeStage()
+        {
+            var stage = ScriptableObject.CreateInstance<SceneDef>();
+            stage.name = stage.cachedName = "frozenwall";
+            stage.sceneType = SceneType.Stage;
+            stage.stageOrder = 3;
+            sceneDefs.Add(stage);
+            Addressables.Provide("RoR2/Base/frozenwall/frozenwall.asset", stage);
+            var monsters = ScriptableObject.CreateInstance<DirectorCardCategorySelection>();
+            monsters.name = "dccsFrozenWallMonsters";
+            monsters.categories = new[]
+            {
+                new DirectorCardCategorySelection.Category { name = "Champions", selectionWeight = 2f, cards = Array.Empty<DirectorCard>() },
+                new DirectorCardCategorySelection.Category { name = "Minibosses", selectionWeight = 2f, cards = Array.Empty<DirectorCard>() },
+                new DirectorCardCategorySelection.Category { name = "Basic Monsters", selectionWeight = 4f, cards = Array.Empty<DirectorCard>() }
+            };
+            var pool = ScriptableObject.CreateInstance<DccsPool>();
+            pool.name = "dpFrozenWallMonsters";
+            pool.poolCategories = new[] { new DccsPool.Category { name = "Standard", categoryWeight = 1f, alwaysIncluded = new[] { new DccsPool.PoolEntry { dccs = monsters, weight = 1f } } } };
+            monsterPools[stage] = pool;
+            Addressables.Provide("RoR2/Base/frozenwall/dpFrozenWallMonsters.asset", pool);
+            var ground = Prefab("FrozenWallTerrain");
+            ground.layer = LayerIndex.world.intVal;
+            var slab = ground.AddComponent<BoxCollider>();
+            slab.size = new Vector3(1000f, 1f, 1000f); slab.center = new Vector3(0f, -.5f, 0f);
+            stageTerrain[stage] = ground;
+        }
+
+        // What the Nullifier's body walks and is drawn with: the capsule, motor, input and team of a walking body; a
+        // model at its feet with a four-legged rig, a body mesh skinned to it and an armour mesh, an animator standing in
+        // its Body layer's Idle state and a hurt box. Its master has the AI and inventory a monster master has.
+        static void NullifierParts()
+        {
+            var root = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Nullifier/NullifierBody.prefab").WaitForCompletion();
+            root.AddComponent<NetworkIdentity>();
+            var capsule = root.AddComponent<CapsuleCollider>();
+            capsule.radius = 2f; capsule.height = 5f;
+            root.AddComponent<KinematicCharacterMotor>().Capsule = capsule;
+            root.AddComponent<CharacterMotor>();
+            root.AddComponent<CharacterDirection>();
+            root.AddComponent<InputBankTest>();
+            root.AddComponent<TeamComponent>();
+            var model = root.GetComponent<ModelLocator>().modelTransform;
+            model.localPosition = new Vector3(0f, -2.5f, 0f);
+            var controller = new RuntimeAnimatorController { name = "animNullifier", layers = new[] { "Body" }, defaultStates = new[] { "Idle" } };
+            model.gameObject.AddComponent<Animator>().runtimeAnimatorController = controller;
+            Transform Bone(string name, Transform parent, Vector3 at)
+            {
+                var bone = new GameObject(name).transform;
+                bone.SetParent(parent, false);
+                bone.localPosition = at;
+                return bone;
+            }
+            var pelvis = Bone("Base", Bone("ROOT", model, Vector3.zero), new Vector3(0f, 3f, 0f));
+            var bones = new List<Transform> { pelvis };
+            var vertices = new List<Vector3> { new Vector3(-1f, 3f, -1f), new Vector3(1f, 3f, -1f), new Vector3(0f, 3.5f, 1f) };
+            foreach (var end in new[] { "front", "back" })
+                foreach (var side in new[] { ".l", ".r" })
+                {
+                    float x = side == ".l" ? -1.3f : 1.3f, z = end == "front" ? 1.4f : -1.4f;
+                    var thigh = Bone(end + "Thigh" + side, pelvis, new Vector3(x, -.2f, z));
+                    var foot = Bone(end + "Foot" + side, Bone(end + "Calf" + side, thigh, new Vector3(x * .3f, -1.2f, 0f)), new Vector3(0f, -1.3f, 0f));
+                    Bone(end + "Toe" + side + "_end", Bone(end + "Toe" + side, foot, new Vector3(0f, -.2f, .3f)), new Vector3(0f, 0f, .4f));
+                    bones.Add(thigh);
+                    vertices.AddRange(new[] { new Vector3(x, 2.8f, z), new Vector3(x * 1.3f, 1.6f, z), new Vector3(x * 1.3f, .3f, z + .3f) });
+                }
+            var weights = new BoneWeight[vertices.Count];
+            for (int i = 0; i < weights.Length; i++) weights[i] = new BoneWeight { boneIndex0 = i / 3, weight0 = 1f };
+            var mesh = new Mesh { name = "meshNullifier", vertices = vertices.ToArray(), triangles = new[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14 }, boneWeights = weights };
+            mesh.RecalculateBounds();
+            var material = new Material(Shader.Find("Hopoo Games/Deferred/Standard"));
+            var infos = new List<CharacterModel.RendererInfo>();
+            foreach (var (name, shape) in new[] { ("NullifierMesh", mesh), ("NullifierArmorMesh", Triangle(2.5f, 1.5f)) })
+            {
+                var renderer = new GameObject(name).AddComponent<SkinnedMeshRenderer>();
+                renderer.transform.SetParent(model, false);
+                renderer.sharedMesh = shape; renderer.bones = bones.ToArray(); renderer.rootBone = pelvis; renderer.sharedMaterial = material;
+                infos.Add(new CharacterModel.RendererInfo { renderer = renderer, defaultMaterial = material });
+            }
+            var characterModel = model.gameObject.AddComponent<CharacterModel>();
+            characterModel.body = root.GetComponent<CharacterBody>();
+            characterModel.baseRendererInfos = infos.ToArray();
+            var hurt = new GameObject("HurtBox");
+            hurt.transform.SetParent(pelvis, false);
+            hurt.layer = LayerIndex.entityPrecise.intVal;
+            hurt.AddComponent<CapsuleCollider>().radius = 2f;
+            var hurtBox = hurt.AddComponent<HurtBox>();
+            hurtBox.healthComponent = root.GetComponent<HealthComponent>();
+            hurtBox.isBullseye = true;
+            var group = model.gameObject.AddComponent<HurtBoxGroup>();
+            group.hurtBoxes = new[] { hurtBox };
+            group.mainHurtBox = hurtBox;
+            var master = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Nullifier/NullifierMaster.prefab").WaitForCompletion();
+            master.AddComponent<NetworkIdentity>();
+            master.AddComponent<Inventory>();
+            master.AddComponent<BaseAI>();
+        }
+
+        // What makes the firebolt a projectile that flies and explodes on impact, as the plain projectiles above.
+        static void FireboltParts()
+        {
+            var bolt = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Mage/MageFireboltBasic.prefab").WaitForCompletion();
+            bolt.AddComponent<NetworkIdentity>();
+            bolt.AddComponent<TeamFilter>();
+            bolt.AddComponent<Rigidbody>();
+            bolt.AddComponent<SphereCollider>();
+            bolt.AddComponent<ProjectileImpactExplosion>();
         }
     }
 }

@@ -24,9 +24,11 @@ namespace RoR2
             public bool teleportMinions;
         }
 
+        /// <summary>Moves the body so that its feet stand at the position.</summary>
         public static void TeleportBody(CharacterBody body, Vector3 targetFootPosition)
         {
-            TeleportBody(new TeleportBodyArgs { body = body, targetPosition = targetFootPosition });
+            Vector3 footOffset = body ? body.transform.position - body.footPosition : Vector3.zero;
+            TeleportBody(new TeleportBodyArgs { body = body, targetPosition = targetFootPosition + footOffset });
         }
 
         /// <summary>Moves the body (and its motor) to the position, stops it and tells its teleport handlers.</summary>

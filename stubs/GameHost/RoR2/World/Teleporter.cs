@@ -1,4 +1,4 @@
-// Stand-in for the game's teleporter event: interacting starts the charge and the boss; players in the zone charge it; once charged and the boss is down, interacting again leaves the stage.
+// Stand-in for the game's teleporter event: interacting starts the charge and the boss; players in the zone charge it; once charged and the boss is down, interacting again leaves the stage. A killed body's rewards.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -213,9 +213,19 @@ namespace RoR2
         }
     }
 
-    /// <summary>What a body's death grants; a boss body carries the table its boss reward is drawn from.</summary>
+    /// <summary>What a body's death grants its killer: gold and experience (the director that spawned it sets them); a boss body carries the table its boss reward is drawn from.</summary>
     public partial class DeathRewards : MonoBehaviour
     {
         public ScriptableObject bossDropTable;
+        public uint goldReward;
+        public uint expReward;
+
+        /// <summary>The killer's master gets the gold and the killer's team the experience.</summary>
+        internal void OnKilledServer(DamageReport damageReport)
+        {
+            if (!damageReport.attackerBody) return;
+            if (damageReport.attackerMaster) damageReport.attackerMaster.GiveMoney(goldReward);
+            TeamManager.instance.GiveTeamExperience(TeamComponent.GetObjectTeam(damageReport.attacker), expReward);
+        }
     }
 }

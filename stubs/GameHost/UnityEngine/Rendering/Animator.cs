@@ -4,8 +4,13 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    // A controller asset: only its name is known here (no states or clips are loaded).
-    public partial class RuntimeAnimatorController : Object { }
+    // A controller asset: its layers with the state each starts in, when known (no clips are loaded).
+    public partial class RuntimeAnimatorController : Object
+    {
+        // Parallel: each layer's name and its default state; a blank controller has none and brings a base layer.
+        internal string[] layers;
+        internal string[] defaultStates;
+    }
 
     // A rig description; none is loaded here.
     public partial class Avatar : Object { }
@@ -16,6 +21,12 @@ namespace UnityEngine
         public int shortNameHash { get; }
         public float normalizedTime { get; }
         public float length { get; }
+
+        internal AnimatorStateInfo(int fullPathHash, int shortNameHash) : this()
+        {
+            this.fullPathHash = fullPathHash;
+            this.shortNameHash = shortNameHash;
+        }
     }
 
     // A motion asset: only its name is known here (no curves are loaded).
@@ -38,6 +49,8 @@ namespace UnityEngine
         // Per layer: its name and weight.
         string[] _layerNames = Array.Empty<string>();
         float[] _layerWeights = Array.Empty<float>();
+        // Per layer: the state it stands in (null: its empty state).
+        string[] _states = Array.Empty<string>();
         RuntimeAnimatorController _controller;
 
         // Hash of a state or parameter name (CRC-32 of its UTF-8 bytes), the same for the same name.
@@ -52,7 +65,7 @@ namespace UnityEngine
             return (int)(crc ^ 0xFFFFFFFFu);
         }
 
-        // A controller brings its base layer; a blank controller brings no others.
+        // A controller brings its layers, each in its default state; a blank controller brings only its base layer.
         public RuntimeAnimatorController runtimeAnimatorController
         {
             get => _controller;
@@ -60,8 +73,10 @@ namespace UnityEngine
             {
                 _controller = value;
                 bool any = value;
-                _layerNames = any ? new[] { BaseLayer } : Array.Empty<string>();
-                _layerWeights = any ? new[] { 1f } : Array.Empty<float>();
+                _layerNames = !any ? Array.Empty<string>() : value.layers ?? new[] { BaseLayer };
+                _layerWeights = new float[_layerNames.Length];
+                Array.Fill(_layerWeights, 1f);
+                _states = any && value.defaultStates != null ? (string[])value.defaultStates.Clone() : new string[_layerNames.Length];
             }
         }
 
@@ -97,14 +112,14 @@ namespace UnityEngine
             return false;
         }
 
-        // No states are loaded, so every layer stands in its empty state.
+        // The layer's state, hashed by its path (layer.state) and its name; an empty state reads as zeros.
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
         {
-            IsLayer(layerIndex);
-            return default;
+            if (!IsLayer(layerIndex) || _states[layerIndex] == null) return default;
+            return new AnimatorStateInfo(StringToHash(_layerNames[layerIndex] + "." + _states[layerIndex]), StringToHash(_states[layerIndex]));
         }
 
-        // No states, so no transitions between them.
+        // No clips play, so a state is entered at once, without a transition.
         public bool IsInTransition(int layerIndex) => false;
 
         // No clips are loaded, so no clip plays on any layer.
