@@ -168,12 +168,16 @@ namespace Zenlelin.Tests
             return body;
         }
 
-        /// <summary>Runs stubs/GameRunner in a fresh game folder with the launch flags; returns its output and the folder.</summary>
+        /// <summary>
+        /// Runs stubs/GameRunner in a fresh game folder with the launch flags (the boss harnesses write to its prismantle
+        /// folder); returns its output and the folder.
+        /// </summary>
         internal static (string output, string folder) Runner(params string[] args)
         {
             string folder = Path.Combine(Path.GetTempPath(), "zenlelin-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true, RedirectStandardError = true };
+            start.Environment["PRISMANTLE_OUTPUT"] = Path.Combine(folder, "prismantle");
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "GameRunner.dll"));
             foreach (string arg in args) start.ArgumentList.Add(arg);
             using var process = Process.Start(start);

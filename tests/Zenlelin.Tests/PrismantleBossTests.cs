@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx.Bootstrap;
@@ -152,6 +153,18 @@ namespace Zenlelin.Tests
             var bosses = interaction.bossGroup.combatSquad.readOnlyMembersList;
             Assert.Equal(forced, bosses.Count == 1 && bosses[0].bodyPrefab == PrismantleContent.Body);
             Assert.Equal(forced ? 1 : 0, PrismantleDirector.ForcedSelections - before);
+        }
+
+        // The encounter harness's tier-3 route under the runner: the vanilla frozenwall stage, its teleporter and the
+        // boss card in its director's deck, through to the RESULT line.
+        [Fact]
+        public void EncounterHarnessRunsItsTierThreeRouteToItsResult()
+        {
+            var (output, folder) = Game.Runner("-batchmode", "--prismantle-encounter-test", "--prismantle-encounter-tier3-only", "--frames", "3000");
+            string[] result = File.ReadAllLines(Path.Combine(folder, "prismantle", "result.txt"));
+            Assert.Contains(result, line => line.EndsWith("PASS Prismantle card is valid/available in actual native director deck tier3-frozenwall"));
+            Assert.Contains("RESULT PASS failures=0", result.Last());
+            Assert.Contains("(the game quit)", output);
         }
     }
 }
