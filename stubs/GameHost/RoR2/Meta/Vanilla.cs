@@ -68,9 +68,12 @@ namespace RoR2.ContentManagement
             }
             pool.gameObject.AddComponent<MeshFilter>().sharedMesh = Triangle(0f, 0f);
             Addressables.Provide("RoR2/DLC1/VoidRaidCrab/VoidRaidCrabMultiBeamDotZone.prefab", zone);
-            foreach (var projectile in new[] { "RoR2/DLC1/VoidMegaCrab/MegaCrabBlackCannonProjectile.prefab", "RoR2/DLC1/VoidJailer/VoidJailerDeathBombProjectile.prefab",
-                "RoR2/DLC1/ElementalRingVoid/ElementalRingVoidBlackHole.prefab" })
+            foreach (var projectile in new[] { "RoR2/DLC1/VoidMegaCrab/MegaCrabBlackCannonProjectile.prefab", "RoR2/DLC1/ElementalRingVoid/ElementalRingVoidBlackHole.prefab" })
                 Addressables.Provide(projectile, Projectile(projectile));
+            // The Void Jailer's death bomb flies with its loop sound.
+            var bomb = Projectile("RoR2/DLC1/VoidJailer/VoidJailerDeathBombProjectile.prefab");
+            typeof(ProjectileController).GetField("flightSoundLoop", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(bomb.GetComponent<ProjectileController>(), ScriptableObject.CreateInstance<Audio.LoopSoundDef>());
+            Addressables.Provide("RoR2/DLC1/VoidJailer/VoidJailerDeathBombProjectile.prefab", bomb);
             foreach (var effect in new[] { "RoR2/Base/Nullifier/NullifierDeathBombExplosion.prefab", "RoR2/DLC1/VoidJailer/VoidJailerDeathBombExplosion.prefab" })
             {
                 var prefab = Prefab(effect);
@@ -103,16 +106,10 @@ namespace RoR2.ContentManagement
             FirstStage();
             LobbyBackground();
             WispBody();
-            JailerFlightLoop();
             MercSwordSlash();
             Effects();
-            MercParts();
             Monsters();
-            ProjectileLayers();
-            MasterOwnership();
             TierThreeStage();
-            NullifierParts();
-            FireboltParts();
         }
 
         // The Newt statue, two ferns and the Sky Meadow music pair, with what a stage that places them reads.
@@ -143,22 +140,10 @@ namespace RoR2.ContentManagement
             }
         }
 
-        // The Nullifier, the Titan and the firebolt, with the parts a boss cloned from them reads.
+        // The Nullifier and its master, the Titan and the firebolt, with the parts a boss cloned from them reads.
         static void BossPrefabs()
         {
-            var body = Prefab("NullifierBody");
-            var model = new GameObject("mdlNullifier");
-            model.transform.SetParent(body.transform, false);
-            body.AddComponent<CharacterBody>();
-            body.AddComponent<HealthComponent>();
-            body.AddComponent<ModelLocator>().modelTransform = model.transform;
-            foreach (var name in new[] { "Body", "Weapon" }) body.AddComponent<EntityStateMachine>().customName = name;
-            body.AddComponent<NetworkStateMachine>();
-            body.AddComponent<CharacterDeathBehavior>();
-            body.AddComponent<SetStateOnHurt>();
-            body.AddComponent<SkillLocator>().special = body.AddComponent<GenericSkill>();
-            body.AddComponent<DeathRewards>();
-            Addressables.Provide("RoR2/Base/Nullifier/NullifierBody.prefab", Body(body));
+            Addressables.Provide("RoR2/Base/Nullifier/NullifierBody.prefab", Body(NullifierBody()));
             var titan = Prefab("TitanBody").AddComponent<CharacterBody>();
             titan.baseMaxHealth = 2100;
             titan.levelMaxHealth = 630;
@@ -167,418 +152,31 @@ namespace RoR2.ContentManagement
             var master = Prefab("NullifierMaster");
             master.AddComponent<CharacterMaster>();
             master.AddComponent<AISkillDriver>();
+            master.AddComponent<NetworkIdentity>();
+            master.AddComponent<Inventory>();
+            master.AddComponent<BaseAI>();
             Addressables.Provide("RoR2/Base/Nullifier/NullifierMaster.prefab", Master(master));
-            var bolt = Prefab("MageFireboltBasic");
-            bolt.AddComponent<ProjectileController>();
-            bolt.AddComponent<ProjectileSimple>();
-            bolt.AddComponent<ProjectileDamage>();
-            Addressables.Provide("RoR2/Base/Mage/MageFireboltBasic.prefab", bolt);
+            Addressables.Provide("RoR2/Base/Mage/MageFireboltBasic.prefab", Projectile("MageFireboltBasic"));
         }
 
-        // A child of the prefab carrying the mesh.
-        static GameObject Part(GameObject prefab, string name, Mesh mesh)
+        // The Nullifier's body: what a boss cloned from it reads, and it walks and is drawn with the parts of a walking
+        // body, a model at its feet with a four-legged rig, a body mesh skinned to it and an armour mesh, an animator
+        // standing in its Body layer's Idle state and a hurt box.
+        static GameObject NullifierBody()
         {
-            var part = new GameObject(name);
-            part.transform.SetParent(prefab.transform, false);
-            part.AddComponent<MeshFilter>().sharedMesh = mesh;
-            return part;
-        }
-
-        static GameObject MercBody()
-        {
-            var root = Prefab("MercBody");
-            root.AddComponent<NetworkIdentity>();
-            var capsule = root.AddComponent<CapsuleCollider>();
-            root.AddComponent<KinematicCharacterMotor>().Capsule = capsule;
-            root.AddComponent<CharacterMotor>();
-            root.AddComponent<CharacterDirection>();
-            root.AddComponent<InputBankTest>();
-            root.AddComponent<Interactor>();
-            root.AddComponent<TeamComponent>();
+            var root = Prefab("NullifierBody");
+            var model = new GameObject("mdlNullifier").transform;
+            model.SetParent(root.transform, false);
+            root.AddComponent<CharacterBody>();
             root.AddComponent<HealthComponent>();
-            var body = root.AddComponent<CharacterBody>();
-            var main = Machine(root, "Body", typeof(GenericCharacterMain));
-            var weapon = Machine(root, "Weapon", typeof(Idle));
-            var network = root.AddComponent<NetworkStateMachine>();
-            typeof(NetworkStateMachine).GetField("stateMachines", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(network, new[] { main, weapon });
-            var death = root.AddComponent<CharacterDeathBehavior>();
-            death.deathStateMachine = main; death.idleStateMachine = new[] { weapon };
-            var skills = root.AddComponent<SkillLocator>();
-            var slots = new GenericSkill[4];
-            for (int i = 0; i < 4; i++)
-            {
-                var family = ScriptableObject.CreateInstance<SkillFamily>();
-                family.variants = new[] { new SkillFamily.Variant { skillDef = ScriptableObject.CreateInstance<SkillDef>() } };
-                slots[i] = root.AddComponent<GenericSkill>();
-                typeof(GenericSkill).GetField("_skillFamily", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(slots[i], family);
-            }
-            skills.primary = slots[0]; skills.secondary = slots[1]; skills.utility = slots[2]; skills.special = slots[3];
-
-            var modelBase = new GameObject("ModelBase");
-            modelBase.transform.SetParent(root.transform, false);
-            var model = new GameObject("mdlMerc");
-            model.transform.SetParent(modelBase.transform, false);
-            model.AddComponent<Animator>();
-            model.AddComponent<ChildLocator>();
-            Skeleton(model.transform);
-            var characterModel = model.AddComponent<CharacterModel>();
-            characterModel.body = body;
-            model.AddComponent<ModelSkinController>();
-            var hurtBoxes = model.AddComponent<HurtBoxGroup>();
-            var hurt = new GameObject("HurtBox");
-            hurt.transform.SetParent(model.transform, false);
-            hurt.layer = LayerIndex.entityPrecise.intVal;
-            hurt.AddComponent<CapsuleCollider>();
-            var hurtBox = hurt.AddComponent<HurtBox>();
-            hurtBox.healthComponent = root.GetComponent<HealthComponent>();
-            hurtBox.isBullseye = true;
-            hurtBoxes.hurtBoxes = new[] { hurtBox };
-            hurtBoxes.mainHurtBox = hurtBox;
-            var swordBox = new GameObject("SwordHitbox");
-            swordBox.transform.SetParent(model.transform, false);
-            var sword = model.AddComponent<HitBoxGroup>();
-            sword.groupName = "Sword";
-            sword.hitBoxes = new[] { swordBox.AddComponent<HitBox>() };
-            var locator = root.AddComponent<ModelLocator>();
-            locator.modelTransform = model.transform;
-            locator.modelBaseTransform = modelBase.transform;
-            return root;
-        }
-
-        // A one-triangle mesh a unit across, its lowest edge at bottom and its far corner height above it.
-        static Mesh Triangle(float bottom, float height)
-        {
-            var mesh = new Mesh { vertices = new[] { new Vector3(-.5f, bottom, -.5f), new Vector3(.5f, bottom, -.5f), new Vector3(0f, bottom + height, .5f) }, triangles = new[] { 0, 1, 2 } };
-            mesh.RecalculateBounds();
-            return mesh;
-        }
-
-        // A plain flying projectile that explodes on impact.
-        static GameObject Projectile(string key)
-        {
-            var root = Prefab(key);
-            root.AddComponent<NetworkIdentity>();
-            root.AddComponent<TeamFilter>();
-            root.AddComponent<Rigidbody>();
-            root.AddComponent<SphereCollider>();
-            root.AddComponent<ProjectileController>();
-            root.AddComponent<ProjectileDamage>();
-            root.AddComponent<ProjectileSimple>();
-            root.AddComponent<ProjectileImpactExplosion>();
-            return root;
-        }
-
-        static GameObject Body(GameObject prefab)
-        {
-            bodyPrefabs.Add(prefab);
-            return prefab;
-        }
-
-        static GameObject Master(GameObject prefab)
-        {
-            masterPrefabs.Add(prefab);
-            return prefab;
-        }
-
-        // The first stage, whose scene director places the teleporter.
-        static void FirstStage()
-        {
-            var teleporter = Prefab("Teleporter1");
-            teleporter.AddComponent<NetworkIdentity>();
-            teleporter.AddComponent<CombatDirector>();
-            teleporter.AddComponent<TeleporterInteraction>();
-            teleporterSpawnCard = ScriptableObject.CreateInstance<InteractableSpawnCard>();
-            teleporterSpawnCard.name = "iscTeleporter";
-            teleporterSpawnCard.prefab = teleporter;
-            Addressables.Provide("RoR2/Base/Teleporters/iscTeleporter.asset", teleporterSpawnCard);
-            var stage = ScriptableObject.CreateInstance<SceneDef>();
-            stage.name = stage.cachedName = "golemplains";
-            stage.sceneType = SceneType.Stage;
-            stage.stageOrder = 1;
-            sceneDefs.Add(stage);
-            Addressables.Provide("RoR2/Base/golemplains/golemplains.asset", stage);
-        }
-
-        static GameObject MercDisplay()
-        {
-            var root = Prefab("MercDisplay");
-            var model = new GameObject("mdlMerc");
-            model.transform.SetParent(root.transform, false);
-            model.AddComponent<Animator>();
-            model.AddComponent<CharacterModel>();
-            return root;
-        }
-
-        // A humanoid rig with the bone names the supplied models bind to.
-        static void Skeleton(Transform model)
-        {
-            Transform Bone(string name, Transform parent, float up)
-            {
-                var bone = new GameObject(name).transform;
-                bone.SetParent(parent, false);
-                bone.localPosition = new Vector3(name.EndsWith(".l") ? -.15f : name.EndsWith(".r") ? .15f : 0f, up, 0f);
-                return bone;
-            }
-            var pelvis = Bone("pelvis", Bone("ROOT", model, 0f), 1f);
-            foreach (var side in new[] { ".l", ".r" })
-            {
-                Bone("toe" + side, Bone("foot" + side, Bone("calf" + side, Bone("thigh" + side, pelvis, -.1f), -.45f), -.45f), -.05f);
-            }
-            var chest = Bone("chest", Bone("stomach", pelvis, .2f), .25f);
-            Bone("head", Bone("neck", chest, .3f), .1f);
-            foreach (var side in new[] { ".l", ".r" })
-                Bone("finger2.1" + side, Bone("hand" + side, Bone("lower_arm" + side, Bone("upper_arm" + side, Bone("clavicle" + side, chest, .25f), 0f), -.3f), -.25f), -.08f);
-        }
-
-        static EntityStateMachine Machine(GameObject root, string name, Type state)
-        {
-            var machine = root.AddComponent<EntityStateMachine>();
-            machine.customName = name;
-            machine.initialStateType = machine.mainStateType = new SerializableEntityStateType(state);
-            return machine;
-        }
-
-        /// <summary>The address of the classic run's lobby background.</summary>
-        internal const string classicLobbyBackground = "RoR2/Base/ClassicRun/ClassicRunLobbyBackground.prefab";
-
-        // The classic run's lobby background, which the game mode names directly and by address.
-        static void LobbyBackground() => Addressables.Provide(classicLobbyBackground, Prefab(classicLobbyBackground));
-
-        // The Lesser Wisp: a flying body without a motor, its hurtbox a sphere on its model.
-        static void WispBody()
-        {
-            var root = Prefab("WispBody");
-            root.AddComponent<NetworkIdentity>();
-            root.AddComponent<SphereCollider>();
-            root.AddComponent<TeamComponent>();
-            var health = root.AddComponent<HealthComponent>();
-            root.AddComponent<CharacterBody>().baseMaxHealth = 35f;
-            root.AddComponent<CharacterDeathBehavior>().deathStateMachine = Machine(root, "Body", typeof(GenericCharacterMain));
-            Machine(root, "Weapon", typeof(Idle));
-            var model = new GameObject("mdlWisp1Mouth");
-            model.transform.SetParent(root.transform, false);
-            var hurt = new GameObject("HurtBox");
-            hurt.transform.SetParent(model.transform, false);
-            hurt.layer = LayerIndex.entityPrecise.intVal;
-            hurt.AddComponent<SphereCollider>();
-            var hurtBox = hurt.AddComponent<HurtBox>();
-            hurtBox.healthComponent = health;
-            hurtBox.isBullseye = true;
-            var group = model.AddComponent<HurtBoxGroup>();
-            group.hurtBoxes = new[] { hurtBox };
-            group.mainHurtBox = hurtBox;
-            root.AddComponent<ModelLocator>().modelTransform = model.transform;
-            Addressables.Provide("RoR2/Base/Wisp/WispBody.prefab", Body(root));
-        }
-
-        // The Void Jailer's death bomb flies with its loop sound.
-        static void JailerFlightLoop()
-        {
-            var controller = holder.transform.Find("VoidJailerDeathBombProjectile").GetComponent<ProjectileController>();
-            typeof(ProjectileController).GetField("flightSoundLoop", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(controller, ScriptableObject.CreateInstance<Audio.LoopSoundDef>());
-        }
-
-        // Mercenary's sword swipe: one crescent mesh particle, lying locally, its convex edge at the mesh's lowest y.
-        static void MercSwordSlash()
-        {
-            var slash = Prefab("MercSwordSlash");
-            var swipe = slash.AddComponent<ParticleSystem>();
-            var main = swipe.main; main.loop = false; main.startSpeed = 0f;
-            var emission = swipe.emission; emission.rateOverTimeMultiplier = 0f; emission.SetBursts(new[] { new ParticleSystem.Burst { count = 1f } });
-            var points = new List<Vector3>();
-            var triangles = new List<int>();
-            for (int i = 0; i < 5; i++)
-            {
-                float angle = (i - 2) * 30f * Mathf.Deg2Rad;
-                points.Add(new Vector3(Mathf.Sin(angle), -Mathf.Cos(angle), 0f));
-                points.Add(new Vector3(Mathf.Sin(angle) * .8f, -Mathf.Cos(angle) * .8f, 0f));
-                if (i > 0) triangles.AddRange(new[] { 2 * i - 2, 2 * i - 1, 2 * i, 2 * i - 1, 2 * i + 1, 2 * i });
-            }
-            var mesh = new Mesh { vertices = points.ToArray(), triangles = triangles.ToArray() };
-            mesh.RecalculateBounds();
-            var renderer = slash.GetComponent<ParticleSystemRenderer>();
-            renderer.renderMode = ParticleSystemRenderMode.Mesh;
-            renderer.alignment = ParticleSystemRenderSpace.Local;
-            renderer.mesh = mesh;
-            var material = new Material(Shader.Find("Hopoo Games/FX/Cloud Remap")) { name = "matMercSwipe1" };
-            material.SetTexture("_MainTex", new Texture2D(1, 1, TextureFormat.RGBA32, false));
-            material.SetColor("_TintColor", Color.white);
-            renderer.sharedMaterial = material;
-            Addressables.Provide("RoR2/Base/Merc/MercSwordSlash.prefab", slash);
-        }
-
-        // The game's effect prefabs that effects are copied from: each one particle system (the engine's defaults and a
-        // burst of one as it starts) drawn with a textured material.
-        static void Effects()
-        {
-            var texture = new Texture2D(1, 1, TextureFormat.RGBA32, false);
-            foreach (var name in ("Base/BeetleGuard/BeetleGuardSunderPop Base/ChainLightning/ChainLightningOrbEffect " +
-                "Base/Common/VFX/GenericLargeFootstepDust Base/Common/VFX/ShieldBreakEffect Base/Common/VFX/StoneImpact " +
-                "Base/Common/VoidDeathBombGhost Base/Croco/CrocoLeapAcidGhost Base/Croco/CrocoSpitGhost " +
-                "Base/ElementalRings/FireTornadoGhost Base/Engi/EngiBubbleShieldGhost Base/Fruit/FruitHealEffect " +
-                "Base/LemurianBruiser/OmniExplosionVFXLemurianBruiserFireballImpact Base/Loader/LoaderGroundSlam " +
-                "Base/Loader/LoaderHookGhost Base/LunarSkillReplacements/LunarNeedleExplosionEffect " +
-                "Base/LunarSkillReplacements/LunarNeedleGhost Base/LunarSkillReplacements/LunarSecondaryGhost " +
-                "Base/Mage/ChargeMageIceBomb Base/Mage/ChargeMageLightningBomb Base/Mage/MageEarthExplosion " +
-                "Base/Mage/MageFireboltGhost Base/Mage/MageFlamethrowerEffect Base/Mage/MageIceBombGhost " +
-                "Base/Mage/MageIceExplosion Base/Mage/MageLightningBombGhost Base/Mage/MageLightningboltGhost " +
-                "Base/Mage/OmniImpactVFXLightningMage Base/Merc/MercAssaulterEffect Base/Merc/MercSwordFinisherSlash " +
-                "Base/Merc/MercSwordSlashWhirlwind Base/Merc/OmniImpactVFXSlashMerc Base/Nullifier/NullifierExplosion " +
-                "Base/Tonic/TonicBuffEffect DLC1/VoidSurvivor/VoidBlinkVfx DLC1/VoidSurvivor/VoidBlinkVfxCorrupted " +
-                "DLC1/VoidSurvivor/VoidSurvivorBeamChargeCorrupt DLC1/VoidSurvivor/VoidSurvivorBeamCorrupt " +
-                "DLC1/VoidSurvivor/VoidSurvivorCorruptDiskGhost DLC1/VoidSurvivor/VoidSurvivorMegaBlasterBigGhostCorrupted " +
-                "DLC1/VoidSurvivor/VoidSurvivorMegaBlasterExplosionCorrupted DLC1/VoidSurvivor/VoidSurvivorMegaBlasterSmallGhost " +
-                "Junk/Huntress/ArrowGhost Junk/Mage/TracerMageFireLaser Junk/Mage/TracerMageIceLaser " +
-                "Junk/TPHealNova/TPHealNovaEffect").Split(' '))
-            {
-                var effect = Prefab(name);
-                var material = new Material(Shader.Find("Hopoo Games/FX/Cloud Remap")) { name = "mat" + effect.name };
-                material.SetTexture("_MainTex", texture);
-                material.SetColor("_TintColor", Color.white);
-                var particles = effect.AddComponent<ParticleSystem>();
-                particles.emission.SetBursts(new[] { new ParticleSystem.Burst { count = 1f } });
-                particles.GetComponent<ParticleSystemRenderer>().sharedMaterial = material;
-                Addressables.Provide("RoR2/" + name + ".prefab", effect);
-            }
-        }
-
-        // What copies of the Mercenary read beyond its body: its double jump, its model standing on the capsule's foot
-        // with the hurt box around its body and the sword's hit box before it, its animator's controller and rig, and
-        // the sword's bone in its right hand.
-        static void MercParts()
-        {
-            var merc = bodyPrefabs.Find(b => b.name == "MercBody");
-            merc.GetComponent<CharacterBody>().baseJumpCount = 2;
-            var model = merc.GetComponent<ModelLocator>().modelTransform;
-            model.parent.localPosition = Vector3.down;
-            model.Find("HurtBox").localPosition = Vector3.up;
-            var sword = model.Find("SwordHitbox");
-            sword.localPosition = new Vector3(0f, 1f, 1.5f);
-            sword.localScale = new Vector3(3f, 2.5f, 3.5f);
-            var animator = model.GetComponent<Animator>();
-            animator.runtimeAnimatorController = new RuntimeAnimatorController { name = "animMerc" };
-            animator.avatar = new Avatar { name = "mdlMercAvatar" };
-            new GameObject("SwordBase").transform.SetParent(Array.Find(model.GetComponentsInChildren<Transform>(true), t => t.name == "hand.r"), false);
-        }
-
-        // The Beetle and the Stone Golem that plug-ins spawn as fixtures: a small and a large walker, with their health,
-        // collision capsule and hurt boxes (x, y, z and radius in the model, whose base stands on the foot; the first is
-        // the main one).
-        static void Monsters()
-        {
-            Monster("Beetle", 80f, .6f, 1.2f, new Vector4(0f, .6f, 0f, .6f));
-            Monster("Golem", 480f, 1f, 4f, new Vector4(0f, 2.6f, 0f, 1f), new Vector4(0f, 3.7f, .2f, .45f), new Vector4(-.5f, .8f, 0f, .4f), new Vector4(.5f, .8f, 0f, .4f));
-        }
-
-        static void Monster(string name, float health, float radius, float height, params Vector4[] hurt)
-        {
-            var root = Prefab(name + "Body");
-            root.AddComponent<NetworkIdentity>();
-            var capsule = root.AddComponent<CapsuleCollider>();
-            capsule.radius = radius;
-            capsule.height = height;
-            root.AddComponent<KinematicCharacterMotor>().Capsule = capsule;
-            root.AddComponent<CharacterMotor>();
-            root.AddComponent<CharacterDirection>();
-            root.AddComponent<InputBankTest>();
-            root.AddComponent<TeamComponent>();
-            var healthComponent = root.AddComponent<HealthComponent>();
-            var body = root.AddComponent<CharacterBody>();
-            body.baseMaxHealth = health;
-            body.levelMaxHealth = health * .3f;
-            Machine(root, "Body", typeof(GenericCharacterMain));
-            Machine(root, "Weapon", typeof(Idle));
-            var modelBase = new GameObject("ModelBase").transform;
-            modelBase.SetParent(root.transform, false);
-            modelBase.localPosition = Vector3.down * height / 2f;
-            var model = new GameObject("mdl" + name);
-            model.transform.SetParent(modelBase, false);
-            model.AddComponent<CharacterModel>().body = body;
-            var group = model.AddComponent<HurtBoxGroup>();
-            group.hurtBoxes = Array.ConvertAll(hurt, shape =>
-            {
-                var box = new GameObject("HurtBox") { layer = LayerIndex.entityPrecise.intVal };
-                box.transform.SetParent(model.transform, false);
-                box.transform.localPosition = shape;
-                box.AddComponent<SphereCollider>().radius = shape.w;
-                var hurtBox = box.AddComponent<HurtBox>();
-                hurtBox.healthComponent = healthComponent;
-                hurtBox.hurtBoxGroup = group;
-                return hurtBox;
-            });
-            group.mainHurtBox = group.hurtBoxes[0];
-            group.mainHurtBox.isBullseye = true;
-            var locator = root.AddComponent<ModelLocator>();
-            locator.modelTransform = model.transform;
-            locator.modelBaseTransform = modelBase;
-            Addressables.Provide("RoR2/Base/" + name + "/" + name + "Body.prefab", Body(root));
-        }
-
-        // The game's projectiles fly on the projectile layer.
-        static void ProjectileLayers()
-        {
-            foreach (var projectile in holder.GetComponentsInChildren<Projectile.ProjectileController>(true))
-                projectile.gameObject.layer = LayerIndex.projectile.intVal;
-        }
-
-        // A master of the game knows the master that owns it as a minion.
-        static void MasterOwnership()
-        {
-            foreach (var master in masterPrefabs)
-                if (!master.GetComponent<MinionOwnership>()) master.AddComponent<MinionOwnership>();
-        }
-
-        /// <summary>The monster pool each vanilla stage's ClassicStageInfo draws its cards from.</summary>
-        internal static readonly Dictionary<SceneDef, DccsPool> monsterPools = new Dictionary<SceneDef, DccsPool>();
-
-        /// <summary>The ground of a vanilla stage's scene, which bodies stand on.</summary>
-        internal static readonly Dictionary<SceneDef, GameObject> stageTerrain = new Dictionary<SceneDef, GameObject>();
-
-        // The third-tier stage frozenwall, whose scene director places the teleporter, with its monster pool and its
-        // ground: a flat slab whose top is at height 0.
-        static void TierThreeStage()
-        {
-            var stage = ScriptableObject.CreateInstance<SceneDef>();
-            stage.name = stage.cachedName = "frozenwall";
-            stage.sceneType = SceneType.Stage;
-            stage.stageOrder = 3;
-            sceneDefs.Add(stage);
-            Addressables.Provide("RoR2/Base/frozenwall/frozenwall.asset", stage);
-            var monsters = ScriptableObject.CreateInstance<DirectorCardCategorySelection>();
-            monsters.name = "dccsFrozenWallMonsters";
-            monsters.categories = new[]
-            {
-                new DirectorCardCategorySelection.Category { name = "Champions", selectionWeight = 2f, cards = Array.Empty<DirectorCard>() },
-                new DirectorCardCategorySelection.Category { name = "Minibosses", selectionWeight = 2f, cards = Array.Empty<DirectorCard>() },
-                new DirectorCardCategorySelection.Category { name = "Basic Monsters", selectionWeight = 4f, cards = Array.Empty<DirectorCard>() }
-            };
-            var pool = ScriptableObject.CreateInstance<DccsPool>();
-            pool.name = "dpFrozenWallMonsters";
-            pool.poolCategories = new[] { new DccsPool.Category { name = "Standard", categoryWeight = 1f, alwaysIncluded = new[] { new DccsPool.PoolEntry { dccs = monsters, weight = 1f } } } };
-            monsterPools[stage] = pool;
-            Addressables.Provide("RoR2/Base/frozenwall/dpFrozenWallMonsters.asset", pool);
-            var ground = Prefab("FrozenWallTerrain");
-            ground.layer = LayerIndex.world.intVal;
-            var slab = ground.AddComponent<BoxCollider>();
-            slab.size = new Vector3(1000f, 1f, 1000f); slab.center = new Vector3(0f, -.5f, 0f);
-            stageTerrain[stage] = ground;
-        }
-
-        // What the Nullifier's body walks and is drawn with: the capsule, motor, input and team of a walking body; a
-        // model at its feet with a four-legged rig, a body mesh skinned to it and an armour mesh, an animator standing in
-        // its Body layer's Idle state and a hurt box. Its master has the AI and inventory a monster master has.
-        static void NullifierParts()
-        {
-            var root = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Nullifier/NullifierBody.prefab").WaitForCompletion();
-            root.AddComponent<NetworkIdentity>();
-            var capsule = root.AddComponent<CapsuleCollider>();
-            capsule.radius = 2f; capsule.height = 5f;
-            root.AddComponent<KinematicCharacterMotor>().Capsule = capsule;
-            root.AddComponent<CharacterMotor>();
-            root.AddComponent<CharacterDirection>();
-            root.AddComponent<InputBankTest>();
-            root.AddComponent<TeamComponent>();
-            var model = root.GetComponent<ModelLocator>().modelTransform;
+            root.AddComponent<ModelLocator>().modelTransform = model;
+            foreach (var name in new[] { "Body", "Weapon" }) root.AddComponent<EntityStateMachine>().customName = name;
+            root.AddComponent<NetworkStateMachine>();
+            root.AddComponent<CharacterDeathBehavior>();
+            root.AddComponent<SetStateOnHurt>();
+            root.AddComponent<SkillLocator>().special = root.AddComponent<GenericSkill>();
+            root.AddComponent<DeathRewards>();
+            Walker(root, 2f, 5f);
             model.localPosition = new Vector3(0f, -2.5f, 0f);
             var controller = new RuntimeAnimatorController { name = "animNullifier", layers = new[] { "Body" }, defaultStates = new[] { "Idle" } };
             model.gameObject.AddComponent<Animator>().runtimeAnimatorController = controller;
@@ -618,31 +216,375 @@ namespace RoR2.ContentManagement
             var characterModel = model.gameObject.AddComponent<CharacterModel>();
             characterModel.body = root.GetComponent<CharacterBody>();
             characterModel.baseRendererInfos = infos.ToArray();
-            var hurt = new GameObject("HurtBox");
-            hurt.transform.SetParent(pelvis, false);
-            hurt.layer = LayerIndex.entityPrecise.intVal;
-            hurt.AddComponent<CapsuleCollider>().radius = 2f;
-            var hurtBox = hurt.AddComponent<HurtBox>();
-            hurtBox.healthComponent = root.GetComponent<HealthComponent>();
-            hurtBox.isBullseye = true;
-            var group = model.gameObject.AddComponent<HurtBoxGroup>();
-            group.hurtBoxes = new[] { hurtBox };
-            group.mainHurtBox = hurtBox;
-            var master = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Nullifier/NullifierMaster.prefab").WaitForCompletion();
-            master.AddComponent<NetworkIdentity>();
-            master.AddComponent<Inventory>();
-            master.AddComponent<BaseAI>();
+            var hurtBox = AddHurtBox<CapsuleCollider>(pelvis, root.GetComponent<HealthComponent>(), Vector3.zero);
+            hurtBox.GetComponent<CapsuleCollider>().radius = 2f;
+            AddHurtBoxGroup(model.gameObject, hurtBox);
+            return root;
         }
 
-        // What makes the firebolt a projectile that flies and explodes on impact, as the plain projectiles above.
-        static void FireboltParts()
+        // A child of the prefab carrying the mesh.
+        static GameObject Part(GameObject prefab, string name, Mesh mesh)
         {
-            var bolt = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Mage/MageFireboltBasic.prefab").WaitForCompletion();
-            bolt.AddComponent<NetworkIdentity>();
-            bolt.AddComponent<TeamFilter>();
-            bolt.AddComponent<Rigidbody>();
-            bolt.AddComponent<SphereCollider>();
-            bolt.AddComponent<ProjectileImpactExplosion>();
+            var part = new GameObject(name);
+            part.transform.SetParent(prefab.transform, false);
+            part.AddComponent<MeshFilter>().sharedMesh = mesh;
+            return part;
         }
+
+        static GameObject MercBody()
+        {
+            var root = Prefab("MercBody");
+            Walker(root, .5f, 2f);
+            root.AddComponent<Interactor>();
+            root.AddComponent<HealthComponent>();
+            var body = root.AddComponent<CharacterBody>();
+            body.baseJumpCount = 2;
+            var main = Machine(root, "Body", typeof(GenericCharacterMain));
+            var weapon = Machine(root, "Weapon", typeof(Idle));
+            var network = root.AddComponent<NetworkStateMachine>();
+            typeof(NetworkStateMachine).GetField("stateMachines", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(network, new[] { main, weapon });
+            var death = root.AddComponent<CharacterDeathBehavior>();
+            death.deathStateMachine = main; death.idleStateMachine = new[] { weapon };
+            var skills = root.AddComponent<SkillLocator>();
+            var slots = new GenericSkill[4];
+            for (int i = 0; i < 4; i++)
+            {
+                var family = ScriptableObject.CreateInstance<SkillFamily>();
+                family.variants = new[] { new SkillFamily.Variant { skillDef = ScriptableObject.CreateInstance<SkillDef>() } };
+                slots[i] = root.AddComponent<GenericSkill>();
+                typeof(GenericSkill).GetField("_skillFamily", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(slots[i], family);
+            }
+            skills.primary = slots[0]; skills.secondary = slots[1]; skills.utility = slots[2]; skills.special = slots[3];
+
+            // The model stands on the capsule's foot, with the hurt box around the body and the sword's hit box before it.
+            var modelBase = new GameObject("ModelBase");
+            modelBase.transform.SetParent(root.transform, false);
+            modelBase.transform.localPosition = Vector3.down;
+            var model = new GameObject("mdlMerc");
+            model.transform.SetParent(modelBase.transform, false);
+            var animator = model.AddComponent<Animator>();
+            animator.runtimeAnimatorController = new RuntimeAnimatorController { name = "animMerc" };
+            animator.avatar = new Avatar { name = "mdlMercAvatar" };
+            model.AddComponent<ChildLocator>();
+            Skeleton(model.transform);
+            var characterModel = model.AddComponent<CharacterModel>();
+            characterModel.body = body;
+            model.AddComponent<ModelSkinController>();
+            AddHurtBoxGroup(model, AddHurtBox<CapsuleCollider>(model.transform, root.GetComponent<HealthComponent>(), Vector3.up));
+            var swordBox = new GameObject("SwordHitbox");
+            swordBox.transform.SetParent(model.transform, false);
+            swordBox.transform.localPosition = new Vector3(0f, 1f, 1.5f);
+            swordBox.transform.localScale = new Vector3(3f, 2.5f, 3.5f);
+            var sword = model.AddComponent<HitBoxGroup>();
+            sword.groupName = "Sword";
+            sword.hitBoxes = new[] { swordBox.AddComponent<HitBox>() };
+            var locator = root.AddComponent<ModelLocator>();
+            locator.modelTransform = model.transform;
+            locator.modelBaseTransform = modelBase.transform;
+            return root;
+        }
+
+        // A one-triangle mesh a unit across, its lowest edge at bottom and its far corner height above it.
+        static Mesh Triangle(float bottom, float height)
+        {
+            var mesh = new Mesh { vertices = new[] { new Vector3(-.5f, bottom, -.5f), new Vector3(.5f, bottom, -.5f), new Vector3(0f, bottom + height, .5f) }, triangles = new[] { 0, 1, 2 } };
+            mesh.RecalculateBounds();
+            return mesh;
+        }
+
+        // A plain flying projectile that explodes on impact, on the projectile layer.
+        static GameObject Projectile(string key)
+        {
+            var root = Prefab(key);
+            root.layer = LayerIndex.projectile.intVal;
+            root.AddComponent<NetworkIdentity>();
+            root.AddComponent<TeamFilter>();
+            root.AddComponent<Rigidbody>();
+            root.AddComponent<SphereCollider>();
+            root.AddComponent<ProjectileController>();
+            root.AddComponent<ProjectileDamage>();
+            root.AddComponent<ProjectileSimple>();
+            root.AddComponent<ProjectileImpactExplosion>();
+            return root;
+        }
+
+        static GameObject Body(GameObject prefab)
+        {
+            bodyPrefabs.Add(prefab);
+            return prefab;
+        }
+
+        // A master of the game knows the master that owns it as a minion.
+        static GameObject Master(GameObject prefab)
+        {
+            prefab.AddComponent<MinionOwnership>();
+            masterPrefabs.Add(prefab);
+            return prefab;
+        }
+
+        // The first stage, whose scene director places the teleporter.
+        static void FirstStage()
+        {
+            var teleporter = Prefab("Teleporter1");
+            teleporter.AddComponent<NetworkIdentity>();
+            teleporter.AddComponent<CombatDirector>();
+            teleporter.AddComponent<TeleporterInteraction>();
+            teleporterSpawnCard = ScriptableObject.CreateInstance<InteractableSpawnCard>();
+            teleporterSpawnCard.name = "iscTeleporter";
+            teleporterSpawnCard.prefab = teleporter;
+            Addressables.Provide("RoR2/Base/Teleporters/iscTeleporter.asset", teleporterSpawnCard);
+            var stage = ScriptableObject.CreateInstance<SceneDef>();
+            stage.name = stage.cachedName = "golemplains";
+            stage.sceneType = SceneType.Stage;
+            stage.stageOrder = 1;
+            sceneDefs.Add(stage);
+            Addressables.Provide("RoR2/Base/golemplains/golemplains.asset", stage);
+        }
+
+        static GameObject MercDisplay()
+        {
+            var root = Prefab("MercDisplay");
+            var model = new GameObject("mdlMerc");
+            model.transform.SetParent(root.transform, false);
+            model.AddComponent<Animator>();
+            model.AddComponent<CharacterModel>();
+            return root;
+        }
+
+        // A humanoid rig with the bone names the supplied models bind to, the sword's bone in its right hand.
+        static void Skeleton(Transform model)
+        {
+            Transform Bone(string name, Transform parent, float up)
+            {
+                var bone = new GameObject(name).transform;
+                bone.SetParent(parent, false);
+                bone.localPosition = new Vector3(name.EndsWith(".l") ? -.15f : name.EndsWith(".r") ? .15f : 0f, up, 0f);
+                return bone;
+            }
+            var pelvis = Bone("pelvis", Bone("ROOT", model, 0f), 1f);
+            foreach (var side in new[] { ".l", ".r" })
+            {
+                Bone("toe" + side, Bone("foot" + side, Bone("calf" + side, Bone("thigh" + side, pelvis, -.1f), -.45f), -.45f), -.05f);
+            }
+            var chest = Bone("chest", Bone("stomach", pelvis, .2f), .25f);
+            Bone("head", Bone("neck", chest, .3f), .1f);
+            foreach (var side in new[] { ".l", ".r" })
+            {
+                var hand = Bone("hand" + side, Bone("lower_arm" + side, Bone("upper_arm" + side, Bone("clavicle" + side, chest, .25f), 0f), -.3f), -.25f);
+                Bone("finger2.1" + side, hand, -.08f);
+                if (side == ".r") Bone("SwordBase", hand, 0f);
+            }
+        }
+
+        static EntityStateMachine Machine(GameObject root, string name, Type state)
+        {
+            var machine = root.AddComponent<EntityStateMachine>();
+            machine.customName = name;
+            machine.initialStateType = machine.mainStateType = new SerializableEntityStateType(state);
+            return machine;
+        }
+
+        // What a walking body moves with: its network identity, a collision capsule of the radius and height, the
+        // motors, the facing, the input bank and its team.
+        static void Walker(GameObject root, float radius, float height)
+        {
+            root.AddComponent<NetworkIdentity>();
+            var capsule = root.AddComponent<CapsuleCollider>();
+            capsule.radius = radius;
+            capsule.height = height;
+            root.AddComponent<KinematicCharacterMotor>().Capsule = capsule;
+            root.AddComponent<CharacterMotor>();
+            root.AddComponent<CharacterDirection>();
+            root.AddComponent<InputBankTest>();
+            root.AddComponent<TeamComponent>();
+        }
+
+        // A hurt box of the health component, hit precisely, with its collider at the position under the parent.
+        static HurtBox AddHurtBox<TCollider>(Transform parent, HealthComponent health, Vector3 position) where TCollider : Collider
+        {
+            var box = new GameObject("HurtBox") { layer = LayerIndex.entityPrecise.intVal };
+            box.transform.SetParent(parent, false);
+            box.transform.localPosition = position;
+            box.AddComponent<TCollider>();
+            var hurtBox = box.AddComponent<HurtBox>();
+            hurtBox.healthComponent = health;
+            return hurtBox;
+        }
+
+        // The model's hurt boxes; the first is the main one and the bullseye.
+        static HurtBoxGroup AddHurtBoxGroup(GameObject model, params HurtBox[] hurtBoxes)
+        {
+            var group = model.AddComponent<HurtBoxGroup>();
+            group.hurtBoxes = hurtBoxes;
+            group.mainHurtBox = hurtBoxes[0];
+            hurtBoxes[0].isBullseye = true;
+            return group;
+        }
+
+        // An effect's material: the cloud-remap shader with the texture, untinted.
+        static Material EffectMaterial(string name, Texture2D texture)
+        {
+            var material = new Material(Shader.Find("Hopoo Games/FX/Cloud Remap")) { name = name };
+            material.SetTexture("_MainTex", texture);
+            material.SetColor("_TintColor", Color.white);
+            return material;
+        }
+
+        /// <summary>The address of the classic run's lobby background.</summary>
+        internal const string classicLobbyBackground = "RoR2/Base/ClassicRun/ClassicRunLobbyBackground.prefab";
+
+        // The classic run's lobby background, which the game mode names directly and by address.
+        static void LobbyBackground() => Addressables.Provide(classicLobbyBackground, Prefab(classicLobbyBackground));
+
+        // The Lesser Wisp: a flying body without a motor, its hurtbox a sphere on its model.
+        static void WispBody()
+        {
+            var root = Prefab("WispBody");
+            root.AddComponent<NetworkIdentity>();
+            root.AddComponent<SphereCollider>();
+            root.AddComponent<TeamComponent>();
+            var health = root.AddComponent<HealthComponent>();
+            root.AddComponent<CharacterBody>().baseMaxHealth = 35f;
+            root.AddComponent<CharacterDeathBehavior>().deathStateMachine = Machine(root, "Body", typeof(GenericCharacterMain));
+            Machine(root, "Weapon", typeof(Idle));
+            var model = new GameObject("mdlWisp1Mouth");
+            model.transform.SetParent(root.transform, false);
+            AddHurtBoxGroup(model, AddHurtBox<SphereCollider>(model.transform, health, Vector3.zero));
+            root.AddComponent<ModelLocator>().modelTransform = model.transform;
+            Addressables.Provide("RoR2/Base/Wisp/WispBody.prefab", Body(root));
+        }
+
+        // Mercenary's sword swipe: one crescent mesh particle, lying locally, its convex edge at the mesh's lowest y.
+        static void MercSwordSlash()
+        {
+            var slash = Prefab("MercSwordSlash");
+            var swipe = slash.AddComponent<ParticleSystem>();
+            var main = swipe.main; main.loop = false; main.startSpeed = 0f;
+            var emission = swipe.emission; emission.rateOverTimeMultiplier = 0f; emission.SetBursts(new[] { new ParticleSystem.Burst { count = 1f } });
+            var points = new List<Vector3>();
+            var triangles = new List<int>();
+            for (int i = 0; i < 5; i++)
+            {
+                float angle = (i - 2) * 30f * Mathf.Deg2Rad;
+                points.Add(new Vector3(Mathf.Sin(angle), -Mathf.Cos(angle), 0f));
+                points.Add(new Vector3(Mathf.Sin(angle) * .8f, -Mathf.Cos(angle) * .8f, 0f));
+                if (i > 0) triangles.AddRange(new[] { 2 * i - 2, 2 * i - 1, 2 * i, 2 * i - 1, 2 * i + 1, 2 * i });
+            }
+            var mesh = new Mesh { vertices = points.ToArray(), triangles = triangles.ToArray() };
+            mesh.RecalculateBounds();
+            var renderer = slash.GetComponent<ParticleSystemRenderer>();
+            renderer.renderMode = ParticleSystemRenderMode.Mesh;
+            renderer.alignment = ParticleSystemRenderSpace.Local;
+            renderer.mesh = mesh;
+            renderer.sharedMaterial = EffectMaterial("matMercSwipe1", new Texture2D(1, 1, TextureFormat.RGBA32, false));
+            Addressables.Provide("RoR2/Base/Merc/MercSwordSlash.prefab", slash);
+        }
+
+        // The game's effect prefabs that effects are copied from: each one particle system (the engine's defaults and a
+        // burst of one as it starts) drawn with a textured material.
+        static void Effects()
+        {
+            var texture = new Texture2D(1, 1, TextureFormat.RGBA32, false);
+            foreach (var name in ("Base/BeetleGuard/BeetleGuardSunderPop Base/ChainLightning/ChainLightningOrbEffect " +
+                "Base/Common/VFX/GenericLargeFootstepDust Base/Common/VFX/ShieldBreakEffect Base/Common/VFX/StoneImpact " +
+                "Base/Common/VoidDeathBombGhost Base/Croco/CrocoLeapAcidGhost Base/Croco/CrocoSpitGhost " +
+                "Base/ElementalRings/FireTornadoGhost Base/Engi/EngiBubbleShieldGhost Base/Fruit/FruitHealEffect " +
+                "Base/LemurianBruiser/OmniExplosionVFXLemurianBruiserFireballImpact Base/Loader/LoaderGroundSlam " +
+                "Base/Loader/LoaderHookGhost Base/LunarSkillReplacements/LunarNeedleExplosionEffect " +
+                "Base/LunarSkillReplacements/LunarNeedleGhost Base/LunarSkillReplacements/LunarSecondaryGhost " +
+                "Base/Mage/ChargeMageIceBomb Base/Mage/ChargeMageLightningBomb Base/Mage/MageEarthExplosion " +
+                "Base/Mage/MageFireboltGhost Base/Mage/MageFlamethrowerEffect Base/Mage/MageIceBombGhost " +
+                "Base/Mage/MageIceExplosion Base/Mage/MageLightningBombGhost Base/Mage/MageLightningboltGhost " +
+                "Base/Mage/OmniImpactVFXLightningMage Base/Merc/MercAssaulterEffect Base/Merc/MercSwordFinisherSlash " +
+                "Base/Merc/MercSwordSlashWhirlwind Base/Merc/OmniImpactVFXSlashMerc Base/Nullifier/NullifierExplosion " +
+                "Base/Tonic/TonicBuffEffect DLC1/VoidSurvivor/VoidBlinkVfx DLC1/VoidSurvivor/VoidBlinkVfxCorrupted " +
+                "DLC1/VoidSurvivor/VoidSurvivorBeamChargeCorrupt DLC1/VoidSurvivor/VoidSurvivorBeamCorrupt " +
+                "DLC1/VoidSurvivor/VoidSurvivorCorruptDiskGhost DLC1/VoidSurvivor/VoidSurvivorMegaBlasterBigGhostCorrupted " +
+                "DLC1/VoidSurvivor/VoidSurvivorMegaBlasterExplosionCorrupted DLC1/VoidSurvivor/VoidSurvivorMegaBlasterSmallGhost " +
+                "Junk/Huntress/ArrowGhost Junk/Mage/TracerMageFireLaser Junk/Mage/TracerMageIceLaser " +
+                "Junk/TPHealNova/TPHealNovaEffect").Split(' '))
+            {
+                var effect = Prefab(name);
+                var particles = effect.AddComponent<ParticleSystem>();
+                particles.emission.SetBursts(new[] { new ParticleSystem.Burst { count = 1f } });
+                particles.GetComponent<ParticleSystemRenderer>().sharedMaterial = EffectMaterial("mat" + effect.name, texture);
+                Addressables.Provide("RoR2/" + name + ".prefab", effect);
+            }
+        }
+
+        // The Beetle and the Stone Golem that plug-ins spawn as fixtures: a small and a large walker, with their health,
+        // collision capsule and hurt boxes (x, y, z and radius in the model, whose base stands on the foot; the first is
+        // the main one).
+        static void Monsters()
+        {
+            Monster("Beetle", 80f, .6f, 1.2f, new Vector4(0f, .6f, 0f, .6f));
+            Monster("Golem", 480f, 1f, 4f, new Vector4(0f, 2.6f, 0f, 1f), new Vector4(0f, 3.7f, .2f, .45f), new Vector4(-.5f, .8f, 0f, .4f), new Vector4(.5f, .8f, 0f, .4f));
+        }
+
+        static void Monster(string name, float health, float radius, float height, params Vector4[] hurt)
+        {
+            var root = Prefab(name + "Body");
+            Walker(root, radius, height);
+            var healthComponent = root.AddComponent<HealthComponent>();
+            var body = root.AddComponent<CharacterBody>();
+            body.baseMaxHealth = health;
+            body.levelMaxHealth = health * .3f;
+            Machine(root, "Body", typeof(GenericCharacterMain));
+            Machine(root, "Weapon", typeof(Idle));
+            var modelBase = new GameObject("ModelBase").transform;
+            modelBase.SetParent(root.transform, false);
+            modelBase.localPosition = Vector3.down * height / 2f;
+            var model = new GameObject("mdl" + name);
+            model.transform.SetParent(modelBase, false);
+            model.AddComponent<CharacterModel>().body = body;
+            var group = AddHurtBoxGroup(model, Array.ConvertAll(hurt, shape =>
+            {
+                var hurtBox = AddHurtBox<SphereCollider>(model.transform, healthComponent, shape);
+                hurtBox.GetComponent<SphereCollider>().radius = shape.w;
+                return hurtBox;
+            }));
+            foreach (var hurtBox in group.hurtBoxes) hurtBox.hurtBoxGroup = group;
+            var locator = root.AddComponent<ModelLocator>();
+            locator.modelTransform = model.transform;
+            locator.modelBaseTransform = modelBase;
+            Addressables.Provide("RoR2/Base/" + name + "/" + name + "Body.prefab", Body(root));
+        }
+
+        /// <summary>The monster pool each vanilla stage's ClassicStageInfo draws its cards from.</summary>
+        internal static readonly Dictionary<SceneDef, DccsPool> monsterPools = new Dictionary<SceneDef, DccsPool>();
+
+        /// <summary>The ground of a vanilla stage's scene, which bodies stand on.</summary>
+        internal static readonly Dictionary<SceneDef, GameObject> stageTerrain = new Dictionary<SceneDef, GameObject>();
+
+        // The third-tier stage frozenwall, whose scene director places the teleporter, with its monster pool and its
+        // ground: a flat slab whose top is at height 0.
+        static void TierThreeStage()
+        {
+            var stage = ScriptableObject.CreateInstance<SceneDef>();
+            stage.name = stage.cachedName = "frozenwall";
+            stage.sceneType = SceneType.Stage;
+            stage.stageOrder = 3;
+            sceneDefs.Add(stage);
+            Addressables.Provide("RoR2/Base/frozenwall/frozenwall.asset", stage);
+            var monsters = ScriptableObject.CreateInstance<DirectorCardCategorySelection>();
+            monsters.name = "dccsFrozenWallMonsters";
+            monsters.categories = new[]
+            {
+                new DirectorCardCategorySelection.Category { name = "Champions", selectionWeight = 2f, cards = Array.Empty<DirectorCard>() },
+                new DirectorCardCategorySelection.Category { name = "Minibosses", selectionWeight = 2f, cards = Array.Empty<DirectorCard>() },
+                new DirectorCardCategorySelection.Category { name = "Basic Monsters", selectionWeight = 4f, cards = Array.Empty<DirectorCard>() }
+            };
+            var pool = ScriptableObject.CreateInstance<DccsPool>();
+            pool.name = "dpFrozenWallMonsters";
+            pool.poolCategories = new[] { new DccsPool.Category { name = "Standard", categoryWeight = 1f, alwaysIncluded = new[] { new DccsPool.PoolEntry { dccs = monsters, weight = 1f } } } };
+            monsterPools[stage] = pool;
+            Addressables.Provide("RoR2/Base/frozenwall/dpFrozenWallMonsters.asset", pool);
+            var ground = Prefab("FrozenWallTerrain");
+            ground.layer = LayerIndex.world.intVal;
+            var slab = ground.AddComponent<BoxCollider>();
+            slab.size = new Vector3(1000f, 1f, 1000f); slab.center = new Vector3(0f, -.5f, 0f);
+            stageTerrain[stage] = ground;
+        }
+
     }
 }
