@@ -317,6 +317,7 @@ namespace Zenlelin.Pantheon.Oathfall {
                 Debug.LogWarning("[Oathfall] Route-facing cascade NOT ATTEMPTED: no qualifying original underroot group; original selection retained, candidateAccepted=False");
             }
             if (rock.points.Count == 0) return;
+            Add("Wet-rock-cascade-backing", wet, material, false, false);
             Material water = OathfallWaterSurface.Create("Oathfall-native-rock-cascade-flow", reduced, true);
             resources.Add(water);
             // UVs are reassigned from world position after every ribbon is built, so the pattern
