@@ -78,8 +78,8 @@ namespace Zenlelin.Pantheon.Oathfall
                 // rejected. The same predicate is re-run in retain, so a target that later falls
                 // outside this range counts as lost.
                 var opaque = new Func<Renderer, bool>(r => r
-                    && r.material.shader.name != "Hidden/InternalErrorShader"
-                    && r.material.renderQueue >= 2000 && r.material.renderQueue <= 2450);
+                    && r.sharedMaterial.shader.name != "Hidden/InternalErrorShader"
+                    && r.sharedMaterial.renderQueue >= 2000 && r.sharedMaterial.renderQueue <= 2450);
                 var targets = new List<Renderer>();
                 var renderers = tp.GetComponentsInChildren<Renderer>(true)
                     .Where(opaque)
