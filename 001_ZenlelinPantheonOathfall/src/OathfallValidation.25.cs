@@ -39,10 +39,9 @@ sealed partial class OathfallValidation : MonoBehaviour {
         // The preset is re-applied before every cull of the native camera, but the effective
         // settings are inspected once per frame. ReferenceEquals compares the instance only, so
         // other cameras are ignored.
-        void preCull(Camera camera){if(!pin||!ReferenceEquals(camera,native))return;original.Apply(stress);frames++;if(lastFrame!=Time.frameCount){allFrameSettings&=InspectEffectiveGraphicsProbeSettings(native,native.transform,eyes[viewIndex],aims[viewIndex],stress);lastFrame=Time.frameCount;}}
-        // One post-render of the native camera ends the pin for the current view and marks it
-        // done.
-        void postRender(Camera camera){if(!pin||!ReferenceEquals(camera,native))return;frames=2;pin=false;}
+        void preCull(Camera camera){if(!pin||!ReferenceEquals(camera,native))return;original.Apply(stress);if(lastFrame!=Time.frameCount){frames++;allFrameSettings&=InspectEffectiveGraphicsProbeSettings(native,native.transform,eyes[viewIndex],aims[viewIndex],stress);lastFrame=Time.frameCount;}}
+        // The post-render of the second counted native frame ends the pin for the current view.
+        void postRender(Camera camera){if(!pin||!ReferenceEquals(camera,native))return;if(frames>=2)pin=false;}
         try{
             // The stress row lowers these quality fields before the first pinned frame;
             // original.Restore() in finally undoes them.
