@@ -196,7 +196,7 @@ namespace Zenlelin.Pantheon.Oathfall
                     Write("FIXTURE FULL native body=" + body.name + " master=" + master.netId + " invulnerable=true AIoff movement=inputbank/nativeCharacterMotor; no flight/jump/teleport/collider edits");
                 }
                 float authorityDeadline = Time.realtimeSinceStartup + 5f;
-                while (fixtures.Any(f => f.body && f.body.GetComponent<EntityStateMachine>()?.state is not RoR2.SpawnState) && Time.realtimeSinceStartup < authorityDeadline) yield return null;
+                while (fixtures.Any(f => f.body && f.body.GetComponent<EntityStateMachine>()?.state is RoR2.SpawnState) && Time.realtimeSinceStartup < authorityDeadline) yield return null;
                 bool allSteerable = fixtures.All(f => f.body && f.body.GetComponent<EntityStateMachine>()?.state is not RoR2.SpawnState && f.body.healthComponent.alive && f.body.healthComponent.godMode && f.body.HasBuff(RoR2Content.Buffs.HiddenInvincibility) && Util.HasEffectiveAuthority(f.body.gameObject) && f.body.characterMotor && f.body.inputBank);
                 Check(allSteerable, "FULL all walking fixtures own input after actual native body-start event, AI cannot overwrite steering");
                 // Leaving here still runs the finally block, which destroys every spawned fixture.
