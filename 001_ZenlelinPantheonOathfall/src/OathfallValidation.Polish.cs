@@ -209,8 +209,7 @@ internal sealed partial class OathfallValidation : MonoBehaviour {
             }
             if (Time.realtimeSinceStartup - started > 180f
                 || OathfallValidation.Instance != this || pass) {
-                if (!pass && Time.realtimeSinceStartup - started <= 180f
-                    && OathfallValidation.Instance == this) {
+                if (!pass && OathfallValidation.Instance == this) {
                     Check(false,
                         "REGIONAL AUDIO private client lifecycle observer reached host-control final absence or timed out without exact emitter, Rego, or Gunsmith Portal evidence");
                 }
