@@ -135,7 +135,7 @@ namespace Zenlelin.PrismantleBoss {
             if (!Require(check, NetworkServer.active && body.healthComponent.alive, "attack cycle requires live server-authoritative body; refusing passive false proof")) yield break;
             EntityStateMachine weapon = body.GetComponents<RoR2.EntityStateMachine>().FirstOrDefault(s => s.customName == "Weapon");
             // Each AI component's enabled flag is recorded so it can be restored per component.
-            var ai = body.GetComponents<BaseAI>().ToArray(); bool[] autonomy = ai.Select(a => a.enabled).ToArray(); MovementSnapshot movementBefore = new MovementSnapshot(body);
+            var ai = (body.master ? body.master.GetComponents<BaseAI>() : new BaseAI[0]).Concat(body.GetComponents<BaseAI>()).ToArray(); bool[] autonomy = ai.Select(a => a.enabled).ToArray(); MovementSnapshot movementBefore = new MovementSnapshot(body);
             Vector3 aimBefore = body.inputBank.aimDirection, moveBefore = body.inputBank.moveVector; bool hiddenAdded = false; int hurtCounter = -1; bool hurtCounterChanged = false;
             RoR2.HurtBoxGroup group = assets.Root.GetComponentInChildren<RoR2.HurtBoxGroup>(true);
             SetStateOnHurt reaction = body.GetComponent<SetStateOnHurt>(); bool reactionBefore = reaction && reaction.enabled;
