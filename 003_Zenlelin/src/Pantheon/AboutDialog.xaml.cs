@@ -12,13 +12,15 @@ namespace Pantheon {
             InitializeComponent();
 
             // The readme is read from the current working directory, which can differ from the
-            // program's folder; a missing file throws here.
-            FileStream file = new FileStream(Path.Combine(Environment.CurrentDirectory, "ReadMe.txt"), FileMode.Open);
-            if (file == null)
+            // program's folder; if the file is missing there, the text is left empty.
+            string path = Path.Combine(Environment.CurrentDirectory, "ReadMe.txt");
+            if (!File.Exists(path))
                 return;
 
-            StreamReader reader = new StreamReader(file);
-            ReadMe.Text = reader.ReadToEnd();
+            using (FileStream file = new FileStream(path, FileMode.Open, FileAccess.Read)) {
+                using (StreamReader reader = new StreamReader(file))
+                    ReadMe.Text = reader.ReadToEnd();
+            }
         }
     }
 }
