@@ -690,7 +690,11 @@ namespace Pantheon
                     // only one list shows a highlighted hit.
                     if (current != findListView)
                     {
+                        ListView matchView = findListView;
+                        int matchRow = findListViewRow;
                         current.SelectedIndex = -1;
+                        findListView = matchView;
+                        findListViewRow = matchRow;
                     }
                 }
                 else
