@@ -36,6 +36,7 @@ namespace Pantheon
         private int currentTitle;
         private int totalTitles;
         private bool updating;
+        private BackgroundWorker worker;
 
         /// <summary>
         /// Bound by the ListView. A plain List raises no change events, so Update() refreshes the
@@ -84,6 +85,9 @@ namespace Pantheon
                 return;
             }
 
+            if (worker != null && worker.IsBusy)
+                return;
+
             // Don't try verifying the file MD5 if the platform folders do NOT exist
             bool verifyDownload = System.IO.Directory.Exists(Application.FOLDER_);
 
@@ -96,6 +100,7 @@ namespace Pantheon
             status = Status.WORKING;
 
             BackgroundWorker bgworker = new BackgroundWorker();
+            worker = bgworker;
             // Runs on a pool thread, so every UI change goes through Dispatcher.BeginInvoke. The
             // status field is written from the UI thread and polled here.
             bgworker.DoWork += ((s, args) =>
@@ -138,7 +143,7 @@ namespace Pantheon
                             dlitem.title = DOM.GetChildValue(titleElem, "Name");
                             dlitem.url = DOM.GetValue(downloadElem);
                             // Newest item goes on top, so the list shows the latest work first.
-                            downloadList.Insert(0, dlitem);
+                            Dispatcher.Invoke(new Action(() => downloadList.Insert(0, dlitem)));
 
                             // With dest "*" the package unpacks several files named in the
                             // comma-separated "files" attribute. Only the first listed file
@@ -256,7 +261,7 @@ namespace Pantheon
                             manualdlItem.url = DOM.GetValue(manualElem);
                             // Index 1 places the manual directly under its title's download row,
                             // which was just inserted at index 0.
-                            downloadList.Insert(1, manualdlItem);
+                            Dispatcher.Invoke(new Action(() => downloadList.Insert(1, manualdlItem)));
 
                             // Existence is checked on the fixed "Manual.txt" name under the
                             // platform id and the sanitized title folder.
@@ -326,7 +331,11 @@ namespace Pantheon
                     // status READY, so the next click starts a new run.
                     status = Status.FINSIHED;
                 }
-                catch (Exception) { }
+                catch (Exception ex)
+                {
+                    status = Status.READY;
+                    Dispatcher.BeginInvoke(new Action(() => System.Windows.MessageBox.Show(this, ex.Message, Title)));
+                }
             });
 
             bgworker.RunWorkerAsync();
