@@ -195,7 +195,7 @@ namespace Pantheon.Emulators
                                 if (device.controller.force)
                                     return Utils.BitLogic.GetByte(true, !(((portB_value >> 6) & 1) == 0 && light), true, true, ((portB_value >> 6) & 1) != 0 || !device.controller.cursor.button, true, true, false);
                                 else
-                                    return Utils.BitLogic.GetByte(true, true, true, true, ((portB_value >> 6) & 1) == 0 && light, ((portB_value >> 6) & 1) != 0 || !device.controller.cursor.button, true, false);
+                                    return Utils.BitLogic.GetByte(true, true, true, true, !(((portB_value >> 6) & 1) == 0 && light), ((portB_value >> 6) & 1) != 0 || !device.controller.cursor.button, true, false);
                             }
                             // A joystick maps up, down, left and right to bits 0 to 3 and its two
                             // buttons to bits 4 and 5. swappedButtons exchanges the buttons. Any
