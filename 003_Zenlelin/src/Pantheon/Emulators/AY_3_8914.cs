@@ -219,9 +219,8 @@ namespace Pantheon.Emulators
                 }
 
                 noise_Counter++;
-                // noise_Counter is never reset, so this masked value matches on two consecutive
-                // ticks out of every 64. The shift register therefore steps twice per 64 ticks
-                // whatever noiseFrequency holds.
+                // The counter is halved and resets on each match, so a period of F steps the
+                // shift register every 2F ticks, and every tick when F is 0.
                 if (((noise_Counter >> 1) & 0x1F) == (noiseFrequency & 0x1F))
                 {
                     // The shift register moves right and is XORed with 0x14000 when the previous
@@ -229,6 +228,7 @@ namespace Pantheon.Emulators
                     // with noise true so the sequence never sticks at zero.
                     random = (random >> 1) ^ (noise ? 0x14000 : 0);
                     noise = (random & 0x0001) == 1;
+                    noise_Counter = 0;
                 }
 
                 envelope_Counter++;
