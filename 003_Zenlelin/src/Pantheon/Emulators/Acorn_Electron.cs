@@ -889,7 +889,7 @@ namespace Pantheon.Emulators
             // ROM
             if (location < MAPPED_IO_START)
             {
-                if ((ula.keyboardScanEnabled) && (location >= ROM_PAGED_START && location <= ROM_SYSTEM_START))
+                if ((ula.keyboardScanEnabled) && (location >= ROM_PAGED_START && location < ROM_SYSTEM_START))
                 {
                     byte data = 0x00;
 
@@ -1448,9 +1448,9 @@ namespace Pantheon.Emulators
                 }
                 else if (autoRun || autoChain)
                 {
-                    // This loop uses a different phase test from Run, which calls CheckAutoRun
+                    // This loop uses the same phase test as Run, which calls CheckAutoRun
                     // only while autoRunPhase > 0.
-                    if (autoRunPhase < 2)
+                    if (autoRunPhase > 0)
                     {
                         CheckAutoRun();
                     }
