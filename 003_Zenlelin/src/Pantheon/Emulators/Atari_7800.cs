@@ -253,10 +253,10 @@ namespace Pantheon.Emulators
 				{
 					// PAL- and NTSC-games with 16KB ROM:
 					case "1x16":
-						// ROM_CARTRIDGE_START is a field that grows with +=, so it holds the right
-						// address only while this case runs once per instance. 0x4000 + 0x8000 =
+						// ROM_CARTRIDGE_START is set from ROM_START on every call, so it holds the
+						// right address however often this case runs. 0x4000 + 0x8000 =
 						// 0xC000 for a 16K image.
-						this.ROM_CARTRIDGE_START += CARTRIDGE_32K;
+						this.ROM_CARTRIDGE_START = ROM_START + CARTRIDGE_32K;
 						this.ROM_CARTRIDGE_AMOUNT = CARTRIDGE_16K;
 
 						this.memory.WriteArray
@@ -270,7 +270,7 @@ namespace Pantheon.Emulators
 
 					// PAL- and NTSC-games with 32KB ROM:
 					case "1x32":
-						this.ROM_CARTRIDGE_START += CARTRIDGE_16K;
+						this.ROM_CARTRIDGE_START = ROM_START + CARTRIDGE_16K;
 						this.ROM_CARTRIDGE_AMOUNT = CARTRIDGE_32K;
 
 						this.memory.WriteArray
