@@ -925,8 +925,19 @@ namespace Pantheon.Emulators
                     break;
                 case 8:
                     if (help != null)
-                        if (disk4 != null)
+                    {
+                        if (inverse != null)
+                        {
+                            if (disk3 != null)
+                                ActivateDisk(3);
+                        }
+                        else if (disk4 != null)
                             ActivateDisk(4);
+                    }
+                    break;
+                case 9:
+                    if (help != null && inverse != null && disk4 != null)
+                        ActivateDisk(4);
                     break;
             }
         }
@@ -1508,7 +1519,11 @@ namespace Pantheon.Emulators
                 }
             }
             if (activeDisk != 0)
+            {
+                if (writeableDisk != -1)
+                    overwritten = new List<OverwrittenData>();
                 ActivateDisk(snapshot.ReadInt());
+            }
             if (writeableDisk != -1)
             {
                 int writingsCount = snapshot.ReadInt();
@@ -1553,7 +1568,10 @@ namespace Pantheon.Emulators
             if (disk4 != null)
                 disk4.Enabled = (disk == 4);
             activeDisk = disk;
-            this.programROM = ExtractATRFile(programROM);
+            if (!DOM.HasAttribute(DOM.GetChild(programElem, "Media"), "raw"))
+                this.programROM = ExtractATRFile(programROM);
+            else
+                this.programROM = programROM;
             if (writeableDisk == activeDisk)
                 UpdateDisk();
         }
