@@ -473,7 +473,7 @@ namespace Pantheon.Emulators
                 return;
             }
 
-            if (mikeySpace_Enabled && location < ROM_SYSTEM_START)
+            if (mikeySpace_Enabled && location >= MIKEY_START && location < ROM_SYSTEM_START)
             {
                 mikey.Memory_Reading(location);
                 return;
@@ -507,7 +507,7 @@ namespace Pantheon.Emulators
                 return;
             }
 
-            if (mikeySpace_Enabled && location < ROM_SYSTEM_START)
+            if (mikeySpace_Enabled && location >= MIKEY_START && location < ROM_SYSTEM_START)
             {
                 mikey.Memory_Writing(location);
                 return;
