@@ -1293,7 +1293,7 @@ namespace Pantheon.Emulators {
                             if (index > 0 && index < 32) {
                                 index += 64;
                             }
-                            else if (index > 64 && cf < 96) {
+                            else if (index > 64 && index < 96) {
                                 index -= 64;
                             }
                         }
