@@ -155,9 +155,9 @@ namespace Pantheon.Emulators
 
             if (programROM != null)
             {
-                if (superGameModule && programROM.Length > 32 * 1024)
+                if (programROM.Length > 32 * 1024)
                 {
-                    // A cartridge over 32 KB is only banked when the expansion module is enabled.
+                    // A cartridge over 32 KB is always banked.
                     // A leading 0x55 0xAA marks the linear layout, where the first 32 KB is mapped
                     // straight in and a later bank is copied to 0xC000.
                     if (programROM[0] == 0x55 && programROM[1] == 0xAA) // linear
