@@ -1312,6 +1312,7 @@ namespace Pantheon.Emulators
                 }
                 if (allowDirectMode)
                 {
+                    directMode = false;
                     // A "U1 ..." or "#U1..." command reads a raw sector. The track and sector come
                     // from fields 3/4 (space-separated) or 2/3 (comma-separated). Reads then run
                     // straight through the image from sectorPosition and ignore sector links.
