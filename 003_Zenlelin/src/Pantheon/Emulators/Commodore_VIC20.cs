@@ -508,8 +508,8 @@ namespace Pantheon.Emulators
                     if (DOM.HasAttribute(fix, "address"))
                     {
                         // The Fix value is a string of hex byte pairs applied from address upward.
-                        // Example: "A9 00" without spaces is 0xA9, 0x00. Addresses up to the image
-                        // length patch the image itself, and higher addresses patch emulated
+                        // Example: "A9 00" without spaces is 0xA9, 0x00. Addresses below the image
+                        // length patch the image itself, and other addresses patch emulated
                         // memory. This runs before the media switch, so cartridges are loaded from
                         // the patched image.
                         uint address = (uint)DOM.GetAttributeInt(fix, "address");
@@ -519,7 +519,7 @@ namespace Pantheon.Emulators
                         {
                             int value = Convert.ToInt32("0x" + data.Substring(i, 2), 16);
 
-                            if (address > this.programROM.Length)
+                            if (address >= this.programROM.Length)
                             {
                                 memory.WriteByte(address, (byte)value);
                             }
