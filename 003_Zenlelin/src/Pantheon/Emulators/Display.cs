@@ -37,6 +37,7 @@ namespace Pantheon.Emulators
             this.height = height;
             this.aspectRatio = aspectRatio;
             this.palette = palette;
+            colors = palette != null ? palette.Length : 0;
             primarySurface = new Color[width * height];
             secondarySurface = new Color[width * height];
             activeSurface = primarySurface;
@@ -62,8 +63,7 @@ namespace Pantheon.Emulators
             this.aspectRatio = aspectRatio;
             if (palette != null)
             {
-                // colors is set only here and in Change, so a Display built from a Color[] palette
-                // keeps colors at 0 and GetColorIndex then always returns -1.
+                // colors holds the number of palette entries that GetColorIndex searches.
                 colors = palette.Length / 3;
                 this.palette = new Color[colors];
                 for (int i = 0; i < colors; i++)
