@@ -175,7 +175,7 @@ namespace Pantheon.Emulators
             try
             {
                 // Open input stream.
-                FileStream fileStream = new FileStream(Path.Combine(Application.FOLDER, file), FileMode.Open);
+                FileStream fileStream = new FileStream(Path.Combine(Application.FOLDER, file), FileMode.Open, FileAccess.Read);
                 if (fileStream == null) return null;
 
                 // Read the data stream.
@@ -258,6 +258,7 @@ namespace Pantheon.Emulators
 
                 // Create file path
                 if (!CreateProgramFolder(destFolder)) return false;
+                List<string> extracted = new List<string>();
 
                 try
                 {
@@ -298,11 +299,11 @@ namespace Pantheon.Emulators
                                     dataStream.Position = _at;
                                     break;
                                 }
-                                // Resets to the position before this read, then advances the scan
-                                // by one byte, so the window slides one byte at a time. For
+                                // Moves to one byte past the start of this read, so the window
+                                // slides one byte at a time. For
                                 // example, a signature at offset 3 is found on the fourth
                                 // iteration, and the stream is rewound to 3.
-                                dataStream.Position = _at++;
+                                dataStream.Position = ++_at;
                             }
 
                             // Set the new.
@@ -357,13 +358,14 @@ namespace Pantheon.Emulators
                                         continue;
 
                                     // Write the file.
+                                    string outFile = Path.Combine(outFolder, destFile.Equals("*") ? entryFile : destFile);
+                                    if (!File.Exists(outFile)) extracted.Add(outFile);
                                     FileStream outStream = (destFile.Equals("*"))
                                         ? new FileStream(Path.Combine(outFolder, entryFile), FileMode.CreateNew)
                                         : new FileStream(Path.Combine(outFolder, destFile), FileMode.Append);
-                                    zip.Entries.ElementAt(u).Extract(outStream);
-
                                     // Close output stream.
-                                    outStream.Close();
+                                    try { zip.Entries.ElementAt(u).Extract(outStream); }
+                                    finally { outStream.Close(); }
                                 }
                             }
                         }
@@ -372,10 +374,11 @@ namespace Pantheon.Emulators
                 }
                 catch (Exception e) { Console.WriteLine(e.Message); }
 
-                // Called with the relative destFolder rather than a path combined with
-                // Application.FOLDER. Any failure is swallowed.
-                try { File.Delete(destFolder); }
-                catch (Exception) { }
+                // Removes the files this call extracted, so a retry can create them again. Any
+                // failure is swallowed.
+                foreach (string file in extracted)
+                    try { File.Delete(file); }
+                    catch (Exception) { }
             }
             else
             {
@@ -397,7 +400,7 @@ namespace Pantheon.Emulators
 
                     // Read Package.
                     if ((package != null) && File.Exists(Path.Combine(Path.Combine(Application.FOLDER, destFolder.Substring(0, destFolder.LastIndexOf("/"))), package)))
-                        stream_data = new FileStream(Path.Combine(Path.Combine(Application.FOLDER, destFolder.Substring(0, destFolder.LastIndexOf("/"))), package), FileMode.Open);
+                        stream_data = new FileStream(Path.Combine(Path.Combine(Application.FOLDER, destFolder.Substring(0, destFolder.LastIndexOf("/"))), package), FileMode.Open, FileAccess.Read);
                     else
                     {
                         WebRequest request = WebRequest.Create(sourceURL);
@@ -460,7 +463,7 @@ namespace Pantheon.Emulators
                                             dataStream.Position = _at;
                                             break;
                                         }
-                                        dataStream.Position = _at++;
+                                        dataStream.Position = ++_at;
                                     }
 
                                     // Set the new.
@@ -902,7 +905,7 @@ namespace Pantheon.Emulators
                 try
                 {
                     // Any read failure on either copy counts as a mismatch.
-                    FileStream fileStream_1 = new FileStream(Path.Combine(Application.FOLDER, fileList[ix]), FileMode.Open);
+                    FileStream fileStream_1 = new FileStream(Path.Combine(Application.FOLDER, fileList[ix]), FileMode.Open, FileAccess.Read);
                     if (fileStream_1 == null) return false;
 
                     // Read the data stream.
@@ -926,7 +929,7 @@ namespace Pantheon.Emulators
                 {
                     // The reference copy is read from Application.FOLDER_ under the same relative
                     // path.
-                    FileStream fileStream_2 = new FileStream(Path.Combine(Application.FOLDER_, fileList[ix]), FileMode.Open);
+                    FileStream fileStream_2 = new FileStream(Path.Combine(Application.FOLDER_, fileList[ix]), FileMode.Open, FileAccess.Read);
                     if (fileStream_2 == null) return false;
 
                     // Read the data stream.
