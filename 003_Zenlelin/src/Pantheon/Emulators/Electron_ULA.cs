@@ -262,9 +262,8 @@ namespace Pantheon.Emulators
                     inputOuputMode = (miscControl >> 1) & 0x03;
                     displayMode = (miscControl >> 3) & 0x07;
                     cassetteMotorOn = BitLogic.IsSet(0x40, miscControl);
-                    // Only a low-bit pattern of 0x02 counts as save; every other value counts as
-                    // load.
-                    cassetteLoad = (miscControl & 0x03) != 0x02;
+                    // Only I/O mode 2 counts as save; every other mode counts as load.
+                    cassetteLoad = inputOuputMode != 0x02;
 
                     // Switching the motor on starts the first byte after 9 bit-times. At 1200 baud
                     // that is 1000000 / 1200 = 833 (integer division), times 9 = 7497 cycles.
