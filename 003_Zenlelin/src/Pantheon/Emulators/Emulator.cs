@@ -139,7 +139,7 @@ namespace Pantheon.Emulators
                     if (!System.IO.File.Exists(page.Program_GetManualPath()))
                     {
                         downloading = true;
-                        if (state != ProgramState.DOWNLOADING)
+                        if (state != ProgramState.DOWNLOADING || timer == null)
                         {
                             SetState(ProgramState.DOWNLOADING);
                         }
@@ -223,7 +223,7 @@ namespace Pantheon.Emulators
                     }
                 }
             }
-            SetState(ProgramState.READY);
+            if (state != ProgramState.TERMINATING) SetState(ProgramState.READY);
             // Reboots skip the minimum initialising time. The READY switch keeps the timer
             // running, so this counts from INITIALIZING.
             if (!reboot && ActiveStateTime() < INITIALIZING_STATE_TIME)
@@ -613,6 +613,7 @@ namespace Pantheon.Emulators
             }
             catch (System.Exception)
             {
+                return false;
             }
             return true;
         }
@@ -631,7 +632,7 @@ namespace Pantheon.Emulators
             {
                 // During the cooldown the file is assumed valid and is not reopened.
                 if (loadSaveMutex > 0) return true;
-                FileStream file = new FileStream(Application.FOLDER + "/" + Downloader.GetValidFilePath(page.platform + "/" + page.program) + "/Status.dat", FileMode.Open);
+                FileStream file = new FileStream(Application.FOLDER + "/" + Downloader.GetValidFilePath(page.platform + "/" + page.program) + "/Status.dat", FileMode.Open, FileAccess.Read);
                 if (file == null) return false;
                 byte[] data = new byte[6];
                 int length = file.Read(data, 0, data.Length);
@@ -654,7 +655,7 @@ namespace Pantheon.Emulators
             loadSaveMutex = 60;
             try
             {
-                FileStream file = new FileStream(Application.FOLDER + "/" + Downloader.GetValidFilePath(page.platform + "/" + page.program) + "/Status.dat", FileMode.Open);
+                FileStream file = new FileStream(Application.FOLDER + "/" + Downloader.GetValidFilePath(page.platform + "/" + page.program) + "/Status.dat", FileMode.Open, FileAccess.Read);
                 if (file == null) return false;
                 int length = 0;
                 byte[] data = new byte[4096];
