@@ -1935,6 +1935,7 @@ namespace Pantheon.Emulators
 			scrollY = snapshot.ReadByte();
 			scrollX = snapshot.ReadByte();
 			windowY = snapshot.ReadByte();
+			windowY_ = windowY;
 			windowX = snapshot.ReadByte();
 			if (windowFix) windowScanLine = snapshot.ReadByte();
 
