@@ -182,7 +182,7 @@ namespace Pantheon.Emulators
                 // is treated as a first byte again.
                 portFirstByteReceived = 0xffffffff;
                 
-                byte data;
+                byte data = 0;
                 if (videoMemoryActive)
                 {
                     // Video memory reads go through a one-byte read-ahead. The caller gets the
@@ -193,7 +193,7 @@ namespace Pantheon.Emulators
                     readAheadBuffer = videoMemory[videoMemoryAddress];
                     videoMemoryAddress = (ushort)((videoMemoryAddress + 1) & VIDEO_MEM_MASK);
                 }
-                else
+                else if (paletteMemoryAddress != 0xff)
                 {
                     data = paletteMemory[paletteMemoryAddress];
                     paletteMemoryAddress = (byte)((paletteMemoryAddress + 1) & PALETTE_MEM_MASK);
