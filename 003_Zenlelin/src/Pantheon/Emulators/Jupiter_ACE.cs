@@ -660,17 +660,19 @@ namespace Pantheon.Emulators
 
               case LOAD_PHASE_LOAD:
                 // A call address, when given, takes priority over typing execCommand. The phase
-                // stays at LOAD, so each time the CPU passes 0x059B again it jumps back to the
-                // routine.
-                if (callRoutine != 0)
+                // then moves on, so the routine is entered only once.
+                if (callRoutine != 0 || execCommand == null)
                 {
-                  ((ZilogZ80)cpu).programCounter = callRoutine;
+                  if (callRoutine != 0)
+                    ((ZilogZ80)cpu).programCounter = callRoutine;
+                  if (pressEnter)
+                    loadPhase = LOAD_PHASE_CONFIRM;
+                  else
+                    loadPhase = LOAD_PHASE_DONE;
                   break;
                 }
                 // type execCommand
                 memory.WriteByte(0x26E0, 0);
-                // Throws if neither exec nor call was given in the media settings, because
-                // execCommand is then null.
                 for (uint e = 0; e < execCommand.Length; e++)
                 {
                   byte c = (byte)execCommand[(int)e];
