@@ -519,6 +519,7 @@ namespace Pantheon.Emulators
             // V is cleared once and then set if the sign bit changes on any single shift step, so
             // it stays set once any step overflows.
             Clear_Overflow();
+            Clear_Carry();
 
             for (int i = 0; i < shifts; i++)
             {
@@ -597,6 +598,7 @@ namespace Pantheon.Emulators
             shifts = ((parameterDest & 0x08) == 0x08) ? (int)dataRegister[(parameterDest & 7)] & 0x3F : ((parameterDest == 0) ? 8 : parameterDest);
 
             Clear_Overflow();
+            Clear_Carry();
 
             for (int i = 0; i < shifts; i++)
             {
