@@ -675,7 +675,7 @@ namespace Pantheon.Emulators
 			}
 			else
 			{
-				int division = (int)dest / (int)src;
+				long division = (long)dest / (long)src;
 
 				// A quotient outside the signed 16-bit range sets Overflow and leaves the
 				// destination unchanged.
@@ -1201,7 +1201,7 @@ namespace Pantheon.Emulators
 			// 0x10 when the low digit produced a carry, so the upper digit depends on the result
 			// of the lower one.
 			int difference2 = (int)(((TRAP08_EXCEPTION) - (int)(dest & 0xf0)) - ((carry) ? 0x10 : 0));
-			if (difference2 < 0x0a)
+			if (difference2 < 0xa0)
 				carry = true;
 			else
 			{
