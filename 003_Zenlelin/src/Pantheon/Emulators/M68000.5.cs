@@ -386,6 +386,7 @@ namespace Pantheon.Emulators
             // Get_Extend in this method sees the incoming X, not the one this instruction
             // produces.
             uint res = dst - src - (Get_Extend() ? 1u : 0u);
+            bool zero = Get_Zero();
             SetParameterValue(res);
             switch (operationSize)
             {
@@ -428,6 +429,8 @@ namespace Pantheon.Emulators
                         Clear_Overflow();
                     break;
             }
+            if (!zero)
+                Clear_Zero();
             cyclesSpent = 4 + EXECUTION_TIME[parameterSrc] + EXECUTION_TIME[parameterDest];
 
             if (operationSize == Size.LONG)
