@@ -737,7 +737,7 @@ namespace Pantheon.Emulators
 						ss = ss.Substring(1, ss.IndexOf(",rA") - 1);
 						try
 						{
-							return (int)(Convert.ToInt32("0x" + ss, ADDR_REG_INDIRECT) + offset);
+							return (int)(offset + Convert.ToInt32("0x" + ss, ADDR_REG_INDIRECT) * (instruction[1] == '-' ? -1 : 1));
 						}
 						catch (Exception ex)
 						{
@@ -756,7 +756,7 @@ namespace Pantheon.Emulators
 
 				// Moves on to the second operand, or stops with null when the parenthesised
 				// operand ends the line.
-				instruction = instruction.IndexOf(")") + 1 == instruction.Length ? null : instruction.Substring(instruction.IndexOf(")") + 2);
+				instruction = instruction.IndexOf(")") + 2 >= instruction.Length ? null : instruction.Substring(instruction.IndexOf(")") + 2);
 			}
 			else if (instruction.IndexOf(",") != -1)
 			{
@@ -799,7 +799,7 @@ namespace Pantheon.Emulators
 						ss = ss.Substring(1, ss.IndexOf(",rA") - 1);
 						try
 						{
-							return (int)(Convert.ToInt32("0x" + ss, ADDR_REG_INDIRECT) + offset);
+							return (int)(offset + Convert.ToInt32("0x" + ss, ADDR_REG_INDIRECT) * (instruction[1] == '-' ? -1 : 1));
 						}
 						catch (Exception ex)
 						{
