@@ -871,13 +871,13 @@ public class MARIA
 						switch ((HORIZONTAL_VISIBLE - dList.start) % 4)
 						{
 						case 1:
-							dList.dataBit = -4;
+							dList.dataBit = (dList.graphicsMode == MODE_320A) ? -3 : -4;
 							break;
 						case 2:
-							dList.dataBit = -6;
+							dList.dataBit = (dList.graphicsMode == MODE_320A) ? -5 : -6;
 							break;
 						case 3:
-							dList.dataBit = -8;
+							dList.dataBit = (dList.graphicsMode == MODE_320A) ? -7 : -8;
 							break;
 						};
 						break;
@@ -957,13 +957,13 @@ public class MARIA
 						switch ((HORIZONTAL_VISIBLE - tDList.start) % 4)
 						{
 						case 1:
-							tDList.dataBit = -4;
+							tDList.dataBit = (tDList.graphicsMode == MODE_320A) ? -3 : -4;
 							break;
 						case 2:
-							tDList.dataBit = -6;
+							tDList.dataBit = (tDList.graphicsMode == MODE_320A) ? -5 : -6;
 							break;
 						case 3:
-							tDList.dataBit = -8;
+							tDList.dataBit = (tDList.graphicsMode == MODE_320A) ? -7 : -8;
 							break;
 						}
 						break;
@@ -1642,7 +1642,7 @@ public class MARIA
 	public bool GetDisplayList(List<DataValue> dataBlock, MARIA checkState)
 	{
 		// Add empty lines
-		for (int i = 0; i < 400; i++)
+		for (int i = 0; i < DISPLAY_LISTS * 11 + 16; i++)
 		{
 			DataValue dataValue = new DataValue();
 			dataValue.Status = false;
