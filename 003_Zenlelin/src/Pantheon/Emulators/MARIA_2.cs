@@ -1124,9 +1124,9 @@ namespace Pantheon.Emulators
 
                                     switch ((HORIZONTAL_VISIBLE - dl.start) % 4)
                                     {
-                                        case 1: dl.dataBit = -4; break;
-                                        case 2: dl.dataBit = -6; break;
-                                        case 3: dl.dataBit = -8; break;
+                                        case 1: dl.dataBit = (dl.graphicsMode == MODE_320A) ? -3 : -4; break;
+                                        case 2: dl.dataBit = (dl.graphicsMode == MODE_320A) ? -5 : -6; break;
+                                        case 3: dl.dataBit = (dl.graphicsMode == MODE_320A) ? -7 : -8; break;
                                     }
                                 }
                                 break;
@@ -1843,7 +1843,7 @@ namespace Pantheon.Emulators
         /// </summary>
         public bool GetDisplayList(List<DataValue> dataBlock, MARIA_2 checkState)
         {
-            for (int i = 0; i < DISPLAY_LISTS * 6 + 16; i++)
+            for (int i = 0; i < DISPLAY_LISTS * 11 + 16; i++)
             {
               DataValue value = new DataValue();
               value.Status = false;
