@@ -391,9 +391,9 @@ namespace Pantheon.Emulators
                     byte readValue1 = audioTimers[(location - memoryLocation - AUDIO0_VOLUME) / 0x8].dynamicControl;
                     // The low nibble comes from the timer's dynamic control. Bits 8-11 of
                     // audioWaveShaper shifted right by 4 fill the high nibble, giving back what
-                    // the write handler stored from bits 4-7. The low 8 bits of the shaper also
-                    // fall into this shift, and the byte cast then discards anything above bit 7.
-                    readValue1 = (byte)((readValue1 & 0x0F) | (audioWaveShaper[(location - memoryLocation - AUDIO0_VOLUME) / 0x8u] >> 4));
+                    // the write handler stored from bits 4-7. The shifted value is masked to the
+                    // high nibble, so the low 8 bits of the shaper do not reach the low nibble.
+                    readValue1 = (byte)((readValue1 & 0x0F) | ((audioWaveShaper[(location - memoryLocation - AUDIO0_VOLUME) / 0x8u] >> 4) & 0xF0));
                     memory.WriteByte(location, readValue1);
                     break;
 
@@ -418,10 +418,8 @@ namespace Pantheon.Emulators
                     break;
                 case SERIAL_CTRL:
                     byte value = 0;
-                    // serialTxCountdown & 11 is non-zero for most counts still in progress, and
-                    // for -1, so the transmitter bits are set in those cases. At 0 the expression
-                    // is 0; it is also 0 at 4.
-                    value |= (byte)(((serialTxCountdown & SERIAL_WORD_LEN) != 0) ? 0xA0 : 0);
+                    // The transmitter bits are set only while the transmit countdown is idle (-1).
+                    value |= (byte)((serialTxCountdown < 0) ? 0xA0 : 0);
                     value |= (byte)((serialRxReady != 0) ? 0x40 : 0);
                     value |= (byte)(serialRxOverrunError ? 0x08 : 0);
                     value |= (byte)(serialRxFramingError ? 0x04 : 0);
