@@ -1226,9 +1226,8 @@ namespace Pantheon.Emulators
 
         private void AAX_IndexedIndirect()
         {
-            // The address used is the byte read from the indirect pointer location, not the
-            // pointer itself, so the target is always below 0x100.
-            uint address = memory.ReadByte_Mapped(memory.Address_IndexedIndirect(programCounter + 1, registerX));
+            // The address used is the target that the indirect pointer holds.
+            uint address = memory.Address_IndexedIndirect(programCounter + 1, registerX);
 
             if (fixUndocumentedInstructions) // Vic 20 and C64
                 AND(registerX);
@@ -3118,8 +3117,6 @@ namespace Pantheon.Emulators
         private void TXS()
         {
             stackPointer = registerX;
-            // This sets N and Z from the new stack pointer.
-            SetFlag_SignZero(stackPointer);
             programCounter += 1;
             cyclesSpent = 2;
         }
