@@ -319,10 +319,8 @@ namespace Pantheon.Emulators {
                     // Cartridge
                     int bankSize;
                     if (programElem.GetChild("Memory_Banking") != null && programElem.GetChild("Memory_Banking").HasAttribute("size")) {
-                        // The size attribute also sets cartBank, so a size of 0 or 1 picks the
-                        // page layout below unless a bank attribute overrides it. The ROM is cut
-                        // or zero-padded to that size.
-                        bankSize = cartBank = programElem.GetChild("Memory_Banking").GetAttributeInt("size");
+                        // The ROM is cut or zero-padded to that size.
+                        bankSize = programElem.GetChild("Memory_Banking").GetAttributeInt("size");
                         byte[] cleanProgramROM = new byte[bankSize];
                         Array.Copy(programROM, 0, cleanProgramROM, 0, cleanProgramROM.Length < programROM.Length ? cleanProgramROM.Length : programROM.Length);
                         programROM = cleanProgramROM;
@@ -1558,7 +1556,7 @@ namespace Pantheon.Emulators {
                 if (location >= 0x6000 && location < 0x6800) {
                     int newBank = (int)(memory.ReadByte(location)&(programROM.Length/0x4000-1));
                     bool sramEnabled = ((memory.ReadByte(location) & sramMask) == sramMask);
-                    memory.WriteByte(location, programROM[activeBank1 * 0x4000 + 0x2000 + (location & 0x07FF)]);
+                    memory.WriteByte(location, activeBank1 != -1 ? programROM[activeBank1 * 0x4000 + 0x2000 + (location & 0x07FF)] : sram.ReadByte(location & 0x07FF));
                     if (sramEnabled) {
                         if (activeSRAM == false) {
                             // The 2KB SRAM is mirrored eight times to fill the 16KB page: 8 x
@@ -1591,7 +1589,7 @@ namespace Pantheon.Emulators {
                 if (location >= 0x7000 && location < 0x7800) {
                     int newBank = (int)(memory.ReadByte(location)&(programROM.Length/0x4000-1));
                     bool sramEnabled = ((memory.ReadByte(location) & sramMask) == sramMask);
-                    memory.WriteByte(location, programROM[activeBank1 * 0x4000 + 0x3000 + (location & 0x07FF)]);
+                    memory.WriteByte(location, activeBank1 != -1 ? programROM[activeBank1 * 0x4000 + 0x3000 + (location & 0x07FF)] : sram.ReadByte(location & 0x07FF));
                     if (sramEnabled) {
                         if (activeSRAM == false) {
                             memory.WriteArray(MEMORY_BANK_2 + 0x0000, sram.cell, 0x0000, 0x0800);
@@ -2448,8 +2446,9 @@ namespace Pantheon.Emulators {
                 case 0x7014: {
                         byte[] file = null;
                         file = Downloader.Load("MSX/" + programTitle + "/" + fileName, 0);
+                        if (file == null) break;
                         // loadTime is 16 per byte of file, counting passes through 0x6EF7 before
-                        // the load finishes. A missing file leaves file null and throws here.
+                        // the load finishes.
                         loadTime = file.Length * 16;
                         // File header: bytes 1-2 load address, bytes 5-6 exec address, data from
                         // byte 7. Offsets wrap in ushort or uint arithmetic.
@@ -2506,6 +2505,7 @@ namespace Pantheon.Emulators {
                                     address++;
                                 }
                                 byte[] file = Downloader.Load("MSX/" + programTitle + "/" + fileName, 0);
+                                if (file == null) break;
                                 memory.WriteArray(0x8000, file);
                                 memory.WriteWord(0xF6C2, (ushort)(0x8000 + file.Length));
                                 memory.WriteWord(0xF6C4, (ushort)(0x8000 + file.Length));
