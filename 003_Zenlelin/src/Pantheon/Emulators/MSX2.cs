@@ -372,7 +372,7 @@ namespace Pantheon.Emulators
                             for (int j = 0; j < content.Length;  j += 2)
                             {
                                 int nr = Convert.ToInt32("0x" + content.Substring(j, 2), 16);
-                                if (address > this.programROM.Length)
+                                if (address >= this.programROM.Length)
                                     memory.WriteByte(address, (byte)nr);
                                 else
                                     this.programROM[(int)address] = (byte)nr;
@@ -1330,7 +1330,10 @@ namespace Pantheon.Emulators
             // saved writes. init is false, so no reset is requested.
             if (activeDisk != 0)
             {
+                int previousDisk = activeDisk;
+                activeDisk = 0;
                 ActivateDisk(snapshot.ReadInt(), false);
+                if (activeDisk == 0) activeDisk = previousDisk;
             }
             else if (writeableDisk != -1)
             {
@@ -2449,7 +2452,7 @@ namespace Pantheon.Emulators
                         {
                             int newBank = memory.ReadByte(location) & (programROM.Length / 0x4000 - 1);
                             bool newSRAM = (memory.ReadByte(location) & sramMask) == sramMask;
-                            memory.WriteByte(location, programROM[activeBank1 * 0x4000 + (location & 0x7FF) + 0x2000]);
+                            memory.WriteByte(location, activeBank1 == -1 ? sram.ReadByte(location & 0x7FF) : programROM[activeBank1 * 0x4000 + (location & 0x7FF) + 0x2000]);
                             // On page 1 the 2KB SRAM is repeated eight times to fill 16KB.
                             if (newSRAM)
                             {
@@ -2491,7 +2494,7 @@ namespace Pantheon.Emulators
                             int newBank = memory.ReadByte(location) & (programROM.Length / 0x4000 - 1);
                             bool newSRAM = (memory.ReadByte(location) & sramMask) == sramMask;
 
-                            memory.WriteByte(location, programROM[activeBank1 * 0x4000 + (location & 0x7FF) + 0x3000]);
+                            memory.WriteByte(location, activeBank1 == -1 ? sram.ReadByte(location & 0x7FF) : programROM[activeBank1 * 0x4000 + (location & 0x7FF) + 0x3000]);
                             if (newSRAM)
                             {
                                 if (!activeSRAM)
@@ -3323,6 +3326,7 @@ namespace Pantheon.Emulators
                         byte[] content = null;
 
                         content = Downloader.Load("MSX/" + programTitle + "/" + fileName, 0);
+                        if (content == null) break;
 
                         // Delay counter used at 0x6EF7, 16 loop turns per file byte. A 1KB file
                         // waits 16384 turns.
@@ -3407,6 +3411,7 @@ namespace Pantheon.Emulators
                             }
 
                             content = Downloader.Load("MSX/" + programTitle + "/" + fileName, 0);
+                            if (content == null) break;
                             memory.WriteArray(MEMORY_BANK_2, content);
 
                             memory.WriteWord(0xF6C2, (ushort)(0x8000 + content.Length));
