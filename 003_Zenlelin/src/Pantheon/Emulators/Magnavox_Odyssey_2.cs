@@ -563,11 +563,11 @@ namespace Pantheon.Emulators
             else
             {
                 // Only 1x4K cartridges are readable as data here, and only while port1 bit 1 is
-                // set. Port 2 gives the high byte of the index into programROM and the bus address
-                // gives the low byte. For example, port2 = $0C and location $34 reads
+                // set. The low four bits of port 2 give the high bits of the index into programROM
+                // and the bus address gives the low byte. For example, port2 = $0C and location $34 reads
                 // programROM[$0C34].
                 if ((banking == BANKING_1x4K) && (BitLogic.IsSet(2, ((Intel_8048)cpu).port1)))
-                    return programROM[((((Intel_8048)cpu).port2 << 8) & 0xFF00) + ((int)location & 0xFF)];
+                    return programROM[((((Intel_8048)cpu).port2 << 8) & 0x0F00) + ((int)location & 0xFF)];
             }
 
             return 0;
