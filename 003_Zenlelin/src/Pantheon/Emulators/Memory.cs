@@ -521,7 +521,7 @@ public class Memory
 
             jmpaddr = (ushort)(real_high * 256 + real_low);
 
-            next_jmpaddr = (ushort)(address + 1);
+            next_jmpaddr = (ushort)(jmpaddr + 1);
 
             real_low = cell[jmpaddr & accessMask];
             real_high = cell[next_jmpaddr & accessMask];
@@ -562,7 +562,7 @@ public class Memory
 
             jmpaddr = (ushort)(real_high * 256 + real_low);
 
-            next_jmpaddr = (ushort)((address + 1));
+            next_jmpaddr = (ushort)((jmpaddr + 1));
             if ((next_jmpaddr % 0x100) == 0)
                 next_jmpaddr -= 0x100;
 
