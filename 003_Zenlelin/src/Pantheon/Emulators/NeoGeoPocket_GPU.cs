@@ -697,7 +697,7 @@ namespace Pantheon.Emulators
 			// Out of window
 			if (windowWidthFix && !inFront)
 			{
-				for (Int32 x = 0; x < windowStart; x++)
+				for (Int32 x = 0; x < windowStart && x < display.width; x++)
 				{
 					display.activeSurface[y + x] = Color.Black;
 				}
