@@ -332,9 +332,9 @@ namespace Pantheon.Emulators
                     case 3: pendDMA3IRQ = true; break;
                 }
                 // The channel's start vector register is cleared on completion, so later timer
-                // matches stop retriggering it. This write uses the unmapped path, so the cached
-                // dmaNStartVector field is not cleared by it.
-                memory.WriteByte(DMA0_START_VECTOR + num, 0x00); //Clear DMA vector
+                // matches stop retriggering it. This write uses the mapped path, so the cached
+                // dmaNStartVector field is cleared by it as well.
+                memory.WriteByte_Mapped(DMA0_START_VECTOR + num, 0x00); //Clear DMA vector
             }
         }
 
