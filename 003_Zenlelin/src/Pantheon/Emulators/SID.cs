@@ -258,6 +258,14 @@ namespace Pantheon.Emulators
         {
             switch ((location - memoryLocation) & 0x1F)
             {
+                case PADDLE_X:
+                    if (device.controller.type == Controller.Type.PADDLE)
+                        memory.WriteByte(location, (byte)paddle0Pos);
+                    break;
+                case PADDLE_Y:
+                    if (device.controller.type == Controller.Type.PADDLE)
+                        memory.WriteByte(location, (byte)paddle1Pos);
+                    break;
                 case CHANNEL_3_WAVE: memory.WriteByte(location, waveChannel3); break;
                 // Multiplies by 0x10, the numeric value of that constant, so envelope 15 reads
                 // back as 240.
