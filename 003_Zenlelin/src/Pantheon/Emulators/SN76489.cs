@@ -153,6 +153,7 @@ namespace Pantheon.Emulators
 					else {
 						// noise has local frequency
 						useChannel2Freq  = false;
+						if (generated) { channelFrequency[3] = (1 << (val & 0x03)) * 16; }
 						// Noise rate shift 0-2 divides the tone base rate by 16, 32 or 64.
 						// Example: inputClock 3579545 gives 3579545/32*2 = 223722, so shift 0
 						// gives 13982 (integer division, then widened to float).
@@ -192,6 +193,7 @@ namespace Pantheon.Emulators
 					else {
 						// noise has local frequency
 						useChannel2Freq = false;
+						if (generated) { channelFrequency[3] = (1 << (val & 0x03)) * 16; }
 						float freq = (inputClock / 32 * 2) / ((1 << (val & 0x03)) * 16);
 						device.sound.AddEvent(channel, device.GetCurrentTimeMS(), SoundEvent.Target.FREQUENCY, freq);
 					}
@@ -261,6 +263,7 @@ namespace Pantheon.Emulators
 					else {
 						// noise has local frequency
 						useChannel2Freq = false;
+						if (generated) { channelFrequency[3] = (1 << (val & 0x03)) * 16; }
 						float freq = (inputClock / 32 * 2) / ((1 << (val & 0x03)) * 16);
 						device.sound.AddEvent(channel, device.GetCurrentTimeMS(), SoundEvent.Target.FREQUENCY, freq);
 					}
@@ -299,6 +302,7 @@ namespace Pantheon.Emulators
 					else {
 						// noise has local frequency
 						useChannel2Freq = false;
+						if (generated) { channelFrequency[3] = (1 << (val & 0x03)) * 16; }
 						float freq = (inputClock / 32 * 2) / ((1 << (val & 0x03)) * 16);
 						device.sound.AddEvent(channel, device.GetCurrentTimeMS(), SoundEvent.Target.FREQUENCY, freq);
 					}
@@ -365,9 +369,9 @@ namespace Pantheon.Emulators
 						}					
 					}
 					else {
-						// The noise register shifts when half the counter matches the low 5 bits
+						// The noise register shifts when half the counter matches the low 10 bits
 						// of its frequency value.
-						if (((channelCounter[i] >> 1) & 0x001F) == (channelFrequency[i] & 0x001F)) {
+						if (((channelCounter[i] >> 1) & 0x03FF) == (channelFrequency[i] & 0x03FF)) {
 							int feedback = ((channelValue[i] & (1 << tapBit1)) >> tapBit1) ^ ((channelValue[i] & (1 << tapBit2)) >> tapBit2);
 							channelValue[i] = (channelValue[i] >> 1) | (feedback << feedbackBit);
 							channelCounter[i] = 0;
