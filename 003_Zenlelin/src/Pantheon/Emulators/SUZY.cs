@@ -794,6 +794,8 @@ namespace Pantheon.Emulators
                       transparent = true;
                       break;
                   }
+                  if (!this.spriteCollisionDisabled && !dontCollide && pen != 0 && pen != 14)
+                    collide = true;
                   break;
                 case 3:
                   if (pen == 0 || pen == 15)
@@ -1020,8 +1022,8 @@ namespace Pantheon.Emulators
     }
 
     /// <summary>
-    /// The field order must match SetSnapshot exactly. N and P are written in the order N, P but
-    /// read as P, N, so their values swap on restore.
+    /// The field order must match SetSnapshot exactly. N and P are written and read in the order
+    /// N, P.
     /// </summary>
     public bool GetSnapshot(Snapshot snapshot)
     {
@@ -1103,8 +1105,8 @@ namespace Pantheon.Emulators
       this.math_K = snapshot.ReadByte();
       this.math_L = snapshot.ReadByte();
       this.math_M = snapshot.ReadByte();
-      this.math_P = snapshot.ReadByte();
       this.math_N = snapshot.ReadByte();
+      this.math_P = snapshot.ReadByte();
       this.mathOperationEndCycle = snapshot.ReadLong();
       return true;
     }
