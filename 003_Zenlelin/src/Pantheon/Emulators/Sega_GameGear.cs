@@ -148,7 +148,7 @@ namespace Pantheon.Emulators
                             int dataValue = Convert.ToInt32("0x" + fixData.Substring(i, 2), 16);
                             // Fix bytes past the end of the ROM are written into emulated memory
                             // instead of the ROM image. The data is read as pairs of hex digits.
-                            if (fixAddress > programROM.Length)
+                            if (fixAddress >= programROM.Length)
                             {
                                 memory.WriteByte(fixAddress, (byte)dataValue);
                             }
