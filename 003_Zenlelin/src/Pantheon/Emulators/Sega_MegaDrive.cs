@@ -210,10 +210,10 @@ namespace Pantheon.Emulators {
 			}
 
 			if(programROM != null) {
-				// The region code at offset 0x1f0 of the header is checked here. 'E', 'J' or '8'
+				// The region code at offset 0x1f0 of the header is checked here. 'E' or '8'
 				// there selects PAL timing. The settings below can override the result either way.
 				if(programROM[0x01f0] != 0x55 && programROM[0x01f1] != 0x55 && programROM[0x01f2] != 0x55) {
-					if(programROM[0x01f0] == 'E' || programROM[0x01f0] == 'J')
+					if(programROM[0x01f0] == 'E')
 						pal = true;
 					else if(programROM[0x01f0] == '8')
 						pal = true;
