@@ -408,6 +408,7 @@ namespace Pantheon.Emulators
                     Array.Copy(biosROM, bios128KROM, biosROM.Length);
                 if (DOM.HasAttribute(DOM.GetChild(programElem, "Hardware"), "defaultPage"))
                     ramPage = DOM.GetAttributeInt(DOM.GetChild(programElem, "Hardware"), "defaultPage");
+                bios128K = programROM == null || startIn128KMode;
                 if (programROM == null || startIn128KMode)
                     memory.WriteArray(ROM_START, bios128KROM);
                 else
@@ -1041,8 +1042,8 @@ namespace Pantheon.Emulators
                         int newRamPage = val & 7;
                         if (ramPage != newRamPage)
                         {
-                            memory.WriteToArray(RAM_START + RAM_AMOUNT, memory2.cell, (uint)(ramPage * MEMORY_BANK_SIZE), MEMORY_BANK_SIZE);
-                            memory.WriteArray(RAM_START + RAM_AMOUNT, memory2.cell, (uint)(newRamPage * MEMORY_BANK_SIZE), MEMORY_BANK_SIZE);
+                            memory.WriteToArray(MEMORY_BANK_3, memory2.cell, (uint)(ramPage * MEMORY_BANK_SIZE), MEMORY_BANK_SIZE);
+                            memory.WriteArray(MEMORY_BANK_3, memory2.cell, (uint)(newRamPage * MEMORY_BANK_SIZE), MEMORY_BANK_SIZE);
                             ramPage = newRamPage;
                         }
                         secondScreen = BitLogic.IsSet(8, val);
@@ -1660,7 +1661,7 @@ namespace Pantheon.Emulators
             }
             else
             {
-                if (BitLogic.BitSet((UInt32)0x20, programROM[12]) || DOM.HasAttribute(DOM.GetChild(programElem, "Media"), "compressed"))
+                if (fileType == SNAPSHOT_Z80 && (BitLogic.BitSet((UInt32)0x20, programROM[12]) || DOM.HasAttribute(DOM.GetChild(programElem, "Media"), "compressed")))
                     programROM = ExtractZ80(programROM);
             }
             activeTape = tape;
