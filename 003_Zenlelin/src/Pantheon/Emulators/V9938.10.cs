@@ -103,10 +103,10 @@ namespace Pantheon.Emulators
 			dataBlock[++i].Data = null;
 
 			dataBlock[++i].Data = "PatNam Table";
-			// In modes below graphics 4 the register is shifted by 10 and only bit 15 survives the
-			// 0x8000 mask. From graphics 4 up, the low four bits give 1KB steps, so 0x0F gives
+			// In modes below graphics 4 the register is shifted by 10 and kept within the 32KB
+			// address range. From graphics 4 up, the low four bits give 1KB steps, so 0x0F gives
 			// $03C00.
-			dataBlock[i].Value = ("$" + (videoMode < GRAPHICS_MODE_4 ? (((patternNameTable << 10) & VIDEO_MEM_32K)).ToString("X5") : (((patternNameTable & 0xF) << 10)).ToString("X5")));
+			dataBlock[i].Value = ("$" + (videoMode < GRAPHICS_MODE_4 ? (((patternNameTable << 10) & (VIDEO_MEM_32K - 1))).ToString("X5") : (((patternNameTable & 0xF) << 10)).ToString("X5")));
 			dataBlock[i].Status = (checkState != null && patternNameTable != checkState.patternNameTable);
 
 			if (videoMode < GRAPHICS_MODE_4)
