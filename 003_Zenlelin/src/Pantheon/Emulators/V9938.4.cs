@@ -136,12 +136,17 @@ namespace Pantheon.Emulators
           }
         }
       }
-      // A positive or zero scroll needs no fill. A negative scroll leaves the rightmost -scrollX
-      // pixels unwritten, so they are painted with the background colour. For example, a scrollX
-      // of -3 fills pixels 253 to 255.
-      if (scrollX >= 0)
+      // A zero scroll needs no fill. A positive scroll leaves the leftmost scrollX pixels
+      // unwritten, and a negative scroll leaves the rightmost -scrollX pixels unwritten, so they
+      // are painted with the background colour. For example, a scrollX of -3 fills pixels 253 to 255.
+      if (scrollX == 0)
       {
         return;
+      }
+      for (int i = 0; i < scrollX; i++)
+      {
+        display.activeSurface[offset + i * 2] = palette[backgroundColor];
+        display.activeSurface[offset + i * 2 + 1] = palette[backgroundColor];
       }
       for (int i = 0; i < -scrollX; i++)
       {
@@ -161,11 +166,11 @@ namespace Pantheon.Emulators
         int y = row * 8;
         for (int line = 0; line < 8; line++)
         {
-          for (int i = 0; i < 8; i++)
+          for (int i = 0; i < 16; i++)
           {
-            // The borders are written at the first and last 8 surface cells of each line.
+            // The borders are written at the first and last 16 surface cells of each line.
             display.activeSurface[(y + line) * display.width + i] = ntscPalette[backgroundColor];
-            display.activeSurface[(y + line) * display.width + (248 + i)] = ntscPalette[backgroundColor];
+            display.activeSurface[(y + line) * display.width + (496 + i)] = ntscPalette[backgroundColor];
           }
         }
         for (int column = 0; column < 40; column++)
@@ -240,7 +245,7 @@ namespace Pantheon.Emulators
           for (int i = 0; i < 8; i++)
           {
             display.activeSurface[(y + line) * display.width + i] = ntscPalette[backgroundColor];
-            display.activeSurface[(y + line) * display.width + (248 + i)] = ntscPalette[backgroundColor];
+            display.activeSurface[(y + line) * display.width + (488 + i)] = ntscPalette[backgroundColor];
           }
         }
         for (int column = 0; column < 80; column++)
@@ -253,7 +258,7 @@ namespace Pantheon.Emulators
           for (int line = 0; line < 8; line++)
           {
             byte patternByte = videoMemory[patternAddress];
-            int offset = (y + line) * display.width + x * 2;
+            int offset = (y + line) * display.width + x;
             for (int bit = 0; bit < 6; bit++)
             {
               int colourIndex = (((patternByte >> 7 - bit) & 1) == 0) ? backgroundColor : textColor;
@@ -413,7 +418,7 @@ namespace Pantheon.Emulators
       {
         for (int column = 0; column < 128; column++)
         {
-          byte pixelPair = videoMemory[(((int)patternNameTable << 10) & 32768) + (int)address];
+          byte pixelPair = videoMemory[(((int)patternNameTable & 96) << 10) + (int)address];
           int left = pixelPair >> 4;
           int right = pixelPair & 15;
           // Colour 0 is replaced by the backdrop only when transparency is on. Otherwise palette
