@@ -44,8 +44,8 @@ namespace Pantheon.Emulators
             // example, a register value of 0x3F in a non-8 mode gives (0x3C << 7) = 0x1E00.
             attributeAreaAddr = (videoMode == 8) ? ((spriteAttributeTable & 0x7C) << 7) : ((spriteAttributeTable & 0x3FC) << 7);
             // The per-line colour and flag bytes sit 512 bytes below the attribute table; each
-            // sprite reads its row j at overflowAreaAddr + j. This base is never advanced per
-            // sprite in the shown loop, so every sprite reads the same colour rows.
+            // sprite reads its row j at overflowAreaAddr + j. This base moves on 16 bytes per
+            // sprite in the drawing loop, so each sprite reads its own colour rows.
             overflowAreaAddr = attributeAreaAddr - 512;
             // Pre-scan that only looks for the terminator: it stops at the first Y value of 216
             // and leaves illegalSpriteIndex at that sprite, or at 31 if there is none. The later
@@ -70,6 +70,7 @@ namespace Pantheon.Emulators
                 int xCoordinate = videoMemory[attributeAreaAddr++];
                 int spritePattern = videoMemory[attributeAreaAddr++];
                 attributeAreaAddr++;
+                if (sprite > 0) overflowAreaAddr += 16;
                 // A Y value of 216 ends the sprite list; no later entry is drawn, even if it holds
                 // valid data.
                 if (yCoordinate == 216) break;
@@ -102,11 +103,11 @@ namespace Pantheon.Emulators
                         {
                             if (yCoordinate >= 0 && yCoordinate < display.height)
                             {
-                                // Counts how many sprite rows land on this scanline. From the 8th
+                                // Counts how many sprite rows land on this scanline. From the 9th
                                 // one on, rows are no longer drawn unless ignoreSpriteLimit is
                                 // set, but they still raise the illegal-sprite flag.
                                 illegalSpriteBuffer[yCoordinate]++;
-                                if (illegalSpriteBuffer[yCoordinate] < 8 || ignoreSpriteLimit)
+                                if (illegalSpriteBuffer[yCoordinate] <= 8 || ignoreSpriteLimit)
                                 {
                                     byte spritePatternValue = videoMemory[spritePatternTableAddr];
                                     byte colorAndFlags = videoMemory[overflowAreaAddr + j];
@@ -212,10 +213,10 @@ namespace Pantheon.Emulators
                                             }
                                         }
                                     }
-                                    // After a drawn row, a line count of 8 or more still flags the
+                                    // After a drawn row, a line count of 9 or more still flags the
                                     // line. This can only happen when ignoreSpriteLimit let the
                                     // row be drawn.
-                                    if (illegalSpriteBuffer[yCoordinate] > 7)
+                                    if (illegalSpriteBuffer[yCoordinate] > 8)
                                     {
                                         illegalSpriteDetected = true;
                                         // Only the first sprite over the limit is recorded, and
@@ -396,7 +397,7 @@ namespace Pantheon.Emulators
                             if (yCoordinate >= 0 && yCoordinate < display.height)
                             {
                                 illegalSpriteBuffer[yCoordinate]++;
-                                if (illegalSpriteBuffer[yCoordinate] < 8 || ignoreSpriteLimit)
+                                if (illegalSpriteBuffer[yCoordinate] <= 8 || ignoreSpriteLimit)
                                 {
                                     byte spritePatternValue = videoMemory[spritePatternTableAddr];
                                     // Right-half columns 8-15 of the same row come from the second
@@ -504,7 +505,7 @@ namespace Pantheon.Emulators
                                             }
                                         }
                                     }
-                                    if (illegalSpriteBuffer[yCoordinate] > 7)
+                                    if (illegalSpriteBuffer[yCoordinate] > 8)
                                     {
                                         illegalSpriteDetected = true;
                                         if (illegalSpriteIndex == 0)
