@@ -103,7 +103,7 @@ namespace Pantheon.Emulators
                 // j counts sprites that touch this line. The ninth one sets the overflow flag and
                 // records the lowest sprite number that went over the limit.
                 j++;
-                if (j > 7)
+                if (j > 8)
                 {
                     illegalSpriteDetected = true;
                     if (l < illegalSpriteIndex)
@@ -113,7 +113,7 @@ namespace Pantheon.Emulators
                 }
                 // Sprites past the eighth are not drawn unless the limit is turned off. They are
                 // still counted, so the overflow flag and index stay correct.
-                if (j >= 8 && !ignoreSpriteLimit)
+                if (j > 8 && !ignoreSpriteLimit)
                 {
                     continue;
                 }
