@@ -210,7 +210,7 @@ namespace Pantheon.Emulators
                     break;
                 // GRAPHIC6
                 case 0x14:
-                    if ((sy < 0) || (sy >= 1024) || (sx < 0) || (sx >= 512) || (dy < 0) || (dy >= 1024) || (dx < 0) || (dx >= 512))
+                    if ((sy < 0) || (sy >= 512) || (sx < 0) || (sx >= 512) || (dy < 0) || (dy >= 512) || (dx < 0) || (dx >= 512))
                         return;
                     source = this.videoMemory[sy * 256 + sx / 2];
                     if ((sx & 1) == 0)
@@ -354,7 +354,7 @@ namespace Pantheon.Emulators
                     }
                     break;
                 case 0x14:
-                    if ((dy < 0) || (dy >= 1024) || (dx < 0) || (dx >= 512))
+                    if ((dy < 0) || (dy >= (this.mode6HeightFix ? 1024 : 512)) || (dx < 0) || (dx >= 512))
                         return;
                     // When mode6HeightFix is set, dy is folded into 0..511 after the range check,
                     // so rows 512 to 1023 land on 0 to 511. For example, dy=600 becomes 88.
@@ -369,7 +369,7 @@ namespace Pantheon.Emulators
                     break;
                 // GRAPHIC7
                 case 0x1C:
-                    if ((dy < 0) || (dy >= 1024) || (dx < 0) || (dx >= 256))
+                    if ((dy < 0) || (dy >= 512) || (dx < 0) || (dx >= 256))
                         return;
                     // GRAPHIC7 keeps the full 8-bit colorRegister as the source.
                     destination = this.videoMemory[dy * 256 + dx];
