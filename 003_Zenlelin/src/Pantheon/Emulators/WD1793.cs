@@ -216,9 +216,9 @@ namespace Pantheon.Emulators
                     // moves it, in the remembered direction.
                     if (stepIn && command >> 4 == WD_1770.STEP_UPDATE)
                     {
-                        // The bound is the track count, so the head can reach maxTrack itself, one
-                        // past the last index of the image.
-                        if (track < maxTrack)
+                        // The bound is the track count, so the head stops at the last index of the
+                        // image.
+                        if (track < maxTrack - 1)
                         {
                             track = (byte)(track + 1);
                         }
@@ -247,7 +247,7 @@ namespace Pantheon.Emulators
                 case WD_1770.STEP_IN_UPDATE:
                     if (command >> 4 == WD_1770.STEP_IN_UPDATE)
                     {
-                        if (track < maxTrack)
+                        if (track < maxTrack - 1)
                         {
                             track = (byte)(track + 1);
                         }
@@ -314,11 +314,13 @@ namespace Pantheon.Emulators
                         }
                         else
                         {
-                            // A protected disk leaves busy set and starts no timer, so nothing in
-                            // this class clears busy afterwards.
+                            // A protected disk starts no timer and clears busy at once.
                             Console.WriteLine("WD1793: Disk write-protected");
+                            status = (byte)BitLogic.SetBit(BitLogic.BIT0, false, (uint)status);
                         }
                     }
+                    else
+                        status = (byte)BitLogic.SetBit(BitLogic.BIT0, false, (uint)status);
                     break;
                 case WD_1770.FORCE_INTERRUPT:
                     // Force interrupt stops the command at once; with bit 2 set it also starts a
