@@ -1667,7 +1667,6 @@ namespace Pantheon.Emulators
         private void TXS()						// 0x9a
         {
             stackPointer = registerX;
-            SetFlag_SignZero(stackPointer);
             programCounter++; cyclesSpent = 2;
         }
 
