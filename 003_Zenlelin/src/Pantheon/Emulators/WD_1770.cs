@@ -159,15 +159,15 @@ namespace Pantheon.Emulators
                             case STEP_IN:
                             case STEP_IN_UPDATE:
                                 status = (byte)(STATUS_MOTOR_ON | STATUS_RECORDTYPE_SPINUP | STATUS_CMD_BUSY | (track != 0 ? STATUS_LOST_DATA_TRACK0 : 0));
-                                // Adjusts the pending target rather than the current track, so
-                                // several step commands before completion add up.
-                                seekTrack++;
+                                // The target is taken from the current track register, so a
+                                // written or restored track is the starting point.
+                                seekTrack = (byte)(track + 1);
                                 stepIn = true;
                                 break;
                             case STEP_OUT:
                             case STEP_OUT_UPDATE:
                                 status = (byte)(STATUS_MOTOR_ON | STATUS_RECORDTYPE_SPINUP | STATUS_CMD_BUSY | (track != 0 ? STATUS_LOST_DATA_TRACK0 : 0));
-                                seekTrack--;
+                                seekTrack = (byte)(track - 1);
                                 stepIn = false;
                                 break;
                             case READ_SECTOR:
