@@ -556,9 +556,9 @@ namespace Pantheon.Emulators {
 										videoMemory[(memoryAddress - 1) & VIDEO_MEM_MASK] = (byte)val;
 									} else {
 										videoMemory[memoryAddress & VIDEO_MEM_MASK] = (byte)(val >> 24);
-										// Unmasked index: memoryAddress 0xffff gives 0x10000 and
-										// runs past the 64 KB array.
-										videoMemory[memoryAddress + 1] = (byte)(val >> 16);
+										// Masked index: memoryAddress 0xffff wraps to 0 within the
+										// 64 KB array.
+										videoMemory[(memoryAddress + 1) & VIDEO_MEM_MASK] = (byte)(val >> 16);
 										memoryAddress += (byte)autoIncrementValue;
 										videoMemory[memoryAddress & VIDEO_MEM_MASK] = (byte)(val >> 8);
 										videoMemory[(memoryAddress + 1) & VIDEO_MEM_MASK] = (byte)val;
@@ -924,6 +924,7 @@ namespace Pantheon.Emulators {
 						if (i != -1) {
 							// send the low 16-bits
 							Port_Writing(port, (uint)i, 2);
+							return;
 						}
 					}
 					break;
