@@ -32,7 +32,7 @@ namespace Pantheon
             {
                 if (self.body && self.body.HasBuff(Prefabs.shield))
                 {
-                    if (!(damageInfo.damageType == DamageType.BypassBlock))
+                    if (!((damageInfo.damageType.damageType & DamageType.BypassBlock) == DamageType.BypassBlock))
                     {
                         Vector3 forward = self.body.characterDirection.forward;
                         // The hit counts as blocked if it comes from in front of the body's facing
