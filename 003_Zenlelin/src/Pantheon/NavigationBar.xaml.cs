@@ -133,7 +133,7 @@ namespace Pantheon
             // Returns early while no main frame exists, which also skips the wait for titles
             // below.
             if (Application.MainFrame == null) return;
-            while (page.allTitles == 0) Thread.Sleep(10);
+            if (page.allTitles == 0) { Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => Page1_Loaded(sender, e))); return; }
 
             // Each button shows a block of 50 titles. For example, p = 2 gives the label
             // "101-150".
@@ -180,7 +180,7 @@ namespace Pantheon
         {
             var p = page.FirstPageInNavigationBar() + 1;
             if (Application.MainFrame == null) return;
-            while (page.allTitles == 0) Thread.Sleep(10);
+            if (page.allTitles == 0) { Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => Page2_Loaded(sender, e))); return; }
 
             Label2.Text = (p * 50 + 1).ToString() + "-" + ((p + 1) * 50).ToString();
             if (page.page == p) Page2.IsChecked = true;
@@ -212,7 +212,7 @@ namespace Pantheon
         {
             var p = page.FirstPageInNavigationBar() + 2;
             if (Application.MainFrame == null) return;
-            while (page.allTitles == 0) Thread.Sleep(10);
+            if (page.allTitles == 0) { Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => Page3_Loaded(sender, e))); return; }
 
             Label3.Text = (p * 50 + 1).ToString() + "-" + ((p + 1) * 50).ToString();
             if (page.page == p) Page3.IsChecked = true;
@@ -244,7 +244,7 @@ namespace Pantheon
         {
             var p = page.FirstPageInNavigationBar() + 3;
             if (Application.MainFrame == null) return;
-            while (page.allTitles == 0) Thread.Sleep(10);
+            if (page.allTitles == 0) { Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => Page4_Loaded(sender, e))); return; }
 
             Label4.Text = (p * 50 + 1).ToString() + "-" + ((p + 1) * 50).ToString();
             if (page.page == p) Page4.IsChecked = true;
@@ -276,7 +276,7 @@ namespace Pantheon
         {
             var p = page.FirstPageInNavigationBar() + 4;
             if (Application.MainFrame == null) return;
-            while (page.allTitles == 0) Thread.Sleep(10);
+            if (page.allTitles == 0) { Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => Page5_Loaded(sender, e))); return; }
 
             Label5.Text = (p * 50 + 1).ToString() + "-" + ((p + 1) * 50).ToString();
             if (page.page == p) Page5.IsChecked = true;
@@ -308,7 +308,7 @@ namespace Pantheon
         {
             var p = page.FirstPageInNavigationBar() + 5;
             if (Application.MainFrame == null) return;
-            while (page.allTitles == 0) Thread.Sleep(10);
+            if (page.allTitles == 0) { Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => Page6_Loaded(sender, e))); return; }
 
             Label6.Text = (p * 50 + 1).ToString() + "-" + ((p + 1) * 50).ToString();
             if (page.page == p) Page6.IsChecked = true;
@@ -340,7 +340,7 @@ namespace Pantheon
         {
             var p = page.FirstPageInNavigationBar() + 6;
             if (Application.MainFrame == null) return;
-            while (page.allTitles == 0) Thread.Sleep(10);
+            if (page.allTitles == 0) { Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => Page7_Loaded(sender, e))); return; }
 
             Label7.Text = (p * 50 + 1).ToString() + "-" + ((p + 1) * 50).ToString();
             if (page.page == p) Page7.IsChecked = true;
@@ -372,7 +372,7 @@ namespace Pantheon
         {
             var p = page.FirstPageInNavigationBar() + 7;
             if (Application.MainFrame == null) return;
-            while (page.allTitles == 0) Thread.Sleep(10);
+            if (page.allTitles == 0) { Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => Page8_Loaded(sender, e))); return; }
 
             Label8.Text = (p * 50 + 1).ToString() + "-" + ((p + 1) * 50).ToString();
             if (page.page == p) Page8.IsChecked = true;
@@ -407,7 +407,7 @@ namespace Pantheon
         private void Left_Loaded(object sender, RoutedEventArgs e)
         {
             if (Application.MainFrame == null) return;
-            while (page.allTitles == 0) Thread.Sleep(10);
+            if (page.allTitles == 0) { Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => Left_Loaded(sender, e))); return; }
 
             if (!page.HasManyPages()) return;
             var p = page.FirstPageInNavigationBar();
