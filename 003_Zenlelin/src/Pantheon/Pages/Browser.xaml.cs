@@ -24,11 +24,16 @@ namespace Pantheon.Pages {
 		}
 
 		private void SetContent() {
-			FileStream fs = new FileStream( filePath, FileMode.Open );
+			FileStream fs = new FileStream( filePath, FileMode.Open, FileAccess.Read );
 			if ( fs == null ) return;
 			
 			StreamReader sr = new StreamReader( fs );
-			String content = sr.ReadToEnd();
+			String content;
+			try {
+				content = sr.ReadToEnd();
+			} finally {
+				sr.Close();
+			}
 			
 			content = content.Replace( '�', '?' );
 			
