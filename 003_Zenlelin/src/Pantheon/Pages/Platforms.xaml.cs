@@ -53,6 +53,8 @@ namespace Pantheon.Pages
 				{
 					for (int i = 0; DOM.GetChild(PlatformsElem, "Platform", i) != null; i++)
 					{
+						try
+						{
 						XmlElement PlatformElem = DOM.GetChild(PlatformsElem, "Platform", i);
 						// Only platforms of type Console are listed; index counts only these,
 						// matching totalCount.
@@ -72,11 +74,19 @@ namespace Pantheon.Pages
 							// A console is enabled only if it has a Software section.
 							Dispatcher.BeginInvoke(DispatcherPriority.Normal, new AddButtonDelegate(AddButton), ID, PlatformElem, bitmapImage, DOM.HasChild(PlatformElem, "Software"), (float)index / (float)totalCount);
 						}
+						}
+						catch (Exception)
+						{
+							// An unreadable console entry or image is skipped; the rest are still listed.
+						}
 					}
-					Dispatcher.BeginInvoke(DispatcherPriority.Normal, new HideProgressDelegate(HideProgress));
 				}
 				catch (Exception)
 				{
+				}
+				finally
+				{
+					Dispatcher.BeginInvoke(DispatcherPriority.Normal, new HideProgressDelegate(HideProgress));
 				}
 			};
 			backgroundWorker.RunWorkerAsync();
