@@ -208,7 +208,11 @@ namespace Pantheon.Pages
                             cursorOffTick++;
 
                         if (Math.Abs(this.lastCursorPos.X - point.X) != 0 || Math.Abs(this.lastCursorPos.Y - point.Y) != 0)
+                        {
                             this.cursorOffTick = 0;
+                            if (Mouse.OverrideCursor == Cursors.None)
+                                Mouse.OverrideCursor = Cursors.Arrow;
+                        }
                     }
 
                     if (Math.Abs(this.lastCursorPos.X - point.X) != 0 || Math.Abs(this.lastCursorPos.Y - point.Y) != 0)
