@@ -29,8 +29,8 @@ namespace Pantheon
         {
             base.FixedUpdate();
 
-            // Unlike the timeout below, the release check is not limited to the authority.
-            if (!inputBank.skill2.down)
+            // Like the timeout below, the release check is limited to the authority.
+            if (isAuthority && !inputBank.skill2.down)
             {
                 if (fixedAge < 0.4f)
                 {
