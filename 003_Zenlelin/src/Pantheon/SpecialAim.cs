@@ -30,9 +30,8 @@ namespace Pantheon
         public override void Update()
         {
             base.Update();
-            // The timer goes up by the fixed step each frame, so its rate depends on frame rate,
-            // not on real time.
-            stopwatch += Time.fixedDeltaTime;
+            // The timer goes up by the frame's real elapsed time.
+            stopwatch += Time.deltaTime;
             AdjustModelForwardAim();
             if (stopwatch <= 2)
             {
