@@ -131,11 +131,12 @@ namespace Pantheon.Utils {
 			}
 			
 			i = 0;
-			// For a tag with attributes there must be a '>' after it. Otherwise IndexOf returns -1
-			// and the text from the tag on is replaced by the whole string again.
+			// For a tag with attributes there must be a '>' after it. Otherwise the pass stops
+			// and the text from the tag on is left as it is.
 			tag = "<" + obsoleteTag.ToLower() + " ";
 			while ( str.IndexOf( tag, i ) != -1 ) {
 				i = str.IndexOf( tag, i );
+				if ( str.IndexOf( ">", i ) == -1 ) break;
 				str = str.Substring( 0, i ) + str.Substring( str.IndexOf( ">", i ) + 1 );
 				if ( removeNewLine && i < str.Length && (str[i] == '\n' || str[i] == '\r') ) str = str.Substring( 0, i ) + str.Substring( i + ((str[i] == '\n') ? 1 : 2) );
 			}
@@ -144,6 +145,7 @@ namespace Pantheon.Utils {
 			tag = "<" + obsoleteTag.ToUpper() + " ";
 			while ( str.IndexOf( tag, i ) != -1 ) {
 				i = str.IndexOf( tag, i );
+				if ( str.IndexOf( ">", i ) == -1 ) break;
 				str = str.Substring( 0, i ) + str.Substring( str.IndexOf( ">", i ) + 1 );
 				if ( removeNewLine && i < str.Length && (str[i] == '\n' || str[i] == '\r') ) str = str.Substring( 0, i ) + str.Substring( i + ((str[i] == '\n') ? 1 : 2) );
 			}
@@ -152,6 +154,7 @@ namespace Pantheon.Utils {
 			tag = "<" + obsoleteTag.ToLower() + "\r\n";
 			while ( str.IndexOf( tag, i ) != -1 ) {
 				i = str.IndexOf( tag, i );
+				if ( str.IndexOf( ">", i ) == -1 ) break;
 				str = str.Substring( 0, i ) + str.Substring( str.IndexOf( ">", i ) + 1 );
 				if ( removeNewLine && i < str.Length && (str[i] == '\n' || str[i] == '\r') ) str = str.Substring( 0, i ) + str.Substring( i + ((str[i] == '\n') ? 1 : 2) );
 			}
@@ -160,6 +163,7 @@ namespace Pantheon.Utils {
 			tag = "<" + obsoleteTag.ToUpper() + "\r\n";
 			while ( str.IndexOf( tag, i ) != -1 ) {
 				i = str.IndexOf( tag, i );
+				if ( str.IndexOf( ">", i ) == -1 ) break;
 				str = str.Substring( 0, i ) + str.Substring( str.IndexOf( ">", i ) + 1 );
 				if ( removeNewLine && i < str.Length && (str[i] == '\n' || str[i] == '\r') ) str = str.Substring( 0, i ) + str.Substring( i + ((str[i] == '\n') ? 1 : 2) );
 			}
@@ -216,6 +220,7 @@ namespace Pantheon.Utils {
 			tag = "<" + obsoleteTag.ToLower() + " ";
 			while ( str.IndexOf( tag, i ) != -1 ) {
 				i = str.IndexOf( tag, i );
+				if ( str.IndexOf( ">", i ) == -1 ) break;
 				str = str.Substring( 0, i ) + with + str.Substring( str.IndexOf( ">", i ) + 1 );
 				i += with.Length;
 				if ( removeNewLine && i < str.Length && (str[i] == '\n' || str[i] == '\r') ) str = str.Substring( 0, i ) + str.Substring( i + ((str[i] == '\n') ? 1 : 2) );
@@ -225,6 +230,7 @@ namespace Pantheon.Utils {
 			tag = "<" + obsoleteTag.ToUpper() + " ";
 			while ( str.IndexOf( tag, i ) != -1 ) {
 				i = str.IndexOf( tag, i );
+				if ( str.IndexOf( ">", i ) == -1 ) break;
 				str = str.Substring( 0, i ) + with + str.Substring( str.IndexOf( ">", i ) + 1 );
 				i += with.Length;
 				if ( removeNewLine && i < str.Length && (str[i] == '\n' || str[i] == '\r') ) str = str.Substring( 0, i ) + str.Substring( i + ((str[i] == '\n') ? 1 : 2) );
@@ -234,6 +240,7 @@ namespace Pantheon.Utils {
 			tag = "<" + obsoleteTag.ToLower() + "\r\n";
 			while ( str.IndexOf( tag, i ) != -1 ) {
 				i = str.IndexOf( tag, i );
+				if ( str.IndexOf( ">", i ) == -1 ) break;
 				str = str.Substring( 0, i ) + with + str.Substring( str.IndexOf( ">", i ) + 1 );
 				i += with.Length;
 				if ( removeNewLine && i < str.Length && (str[i] == '\n' || str[i] == '\r') ) str = str.Substring( 0, i ) + str.Substring( i + ((str[i] == '\n') ? 1 : 2) );
@@ -243,6 +250,7 @@ namespace Pantheon.Utils {
 			tag = "<" + obsoleteTag.ToUpper() + "\r\n";
 			while ( str.IndexOf( tag, i ) != -1 ) {
 				i = str.IndexOf( tag, i );
+				if ( str.IndexOf( ">", i ) == -1 ) break;
 				str = str.Substring( 0, i ) + with + str.Substring( str.IndexOf( ">", i ) + 1 );
 				i +=  with.Length;
 				if ( removeNewLine && i < str.Length && (str[i] == '\n' || str[i] == '\r') ) str = str.Substring( 0, i ) + str.Substring( i + ((str[i] == '\n') ? 1 : 2) );
@@ -619,7 +627,7 @@ namespace Pantheon.Utils {
 					int lastPrefixChar = -1;
 					String prefix = "";
 					for ( int j = 0; j < singleFilter.Length; j++ ) {
-						if ( singleFilter[j] < '0' || singleFilter[j] < '9' ) {
+						if ( singleFilter[j] <= '9' ) {
 							break;
 						}
 						lastPrefixChar = j;
