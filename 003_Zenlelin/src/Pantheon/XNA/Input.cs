@@ -504,43 +504,43 @@ namespace Pantheon.XNA
             {
                 return Keys.D;
             }
-            if (str == "D0")
+            if (str == "0")
             {
                 return Keys.D0;
             }
-            if (str == "D1")
+            if (str == "1")
             {
                 return Keys.D1;
             }
-            if (str == "D2")
+            if (str == "2")
             {
                 return Keys.D2;
             }
-            if (str == "D3")
+            if (str == "3")
             {
                 return Keys.D3;
             }
-            if (str == "D4")
+            if (str == "4")
             {
                 return Keys.D4;
             }
-            if (str == "D5")
+            if (str == "5")
             {
                 return Keys.D5;
             }
-            if (str == "D6")
+            if (str == "6")
             {
                 return Keys.D6;
             }
-            if (str == "D7")
+            if (str == "7")
             {
                 return Keys.D7;
             }
-            if (str == "D8")
+            if (str == "8")
             {
                 return Keys.D8;
             }
-            if (str == "D9")
+            if (str == "9")
             {
                 return Keys.D9;
             }
@@ -1000,7 +1000,7 @@ namespace Pantheon.XNA
             {
                 return Keys.V;
             }
-            if (str == "VLM-DOWN")
+            if (str == "VLM-DWN")
             {
                 return Keys.VolumeDown;
             }
@@ -2263,12 +2263,12 @@ namespace Pantheon.XNA
                 {
                     owner.GamePadButtonReleased(pad, GamePadKeys.TH2_UP);
                 }
-                // The timed vibration is driven only while the stored left-motor level is above 0,
-                // so a call with leftMotor = 0 never counts down or stops here. The duration drops
+                // The timed vibration is driven while either stored motor level is above 0. The
+                // duration drops
                 // by elapsedMilliseconds each frame. At 500 ms with 16 ms frames, the motors are
                 // re-applied for 32 frames, and on the frame where the duration reaches 0 or less,
                 // they are switched off.
-                if (vibrationLeftMotor[pad] > 0f)
+                if (vibrationLeftMotor[pad] > 0f || vibrationRightMotor[pad] > 0f)
                 {
                     if (vibrationDuration[pad] > 0f)
                     {
