@@ -25,6 +25,10 @@ namespace Pantheon.XNA
         /// </summary>
         private List<IWavePlayer> wavePlayers = new List<IWavePlayer>();
         private List<Channel> channels = new List<Channel>();
+        /// <summary>
+        /// Stream chain feeding each one-off WAV player, released when the player is pruned.
+        /// </summary>
+        private Dictionary<IWavePlayer, WaveStream> soundStreams = new Dictionary<IWavePlayer, WaveStream>();
 
         public Sound(Pantheon.XNA.Device xnaDevice)
         {
@@ -80,6 +84,7 @@ namespace Pantheon.XNA
             player.Init(meteringStream);
             player.Play();
             sounds.Add(player);
+            soundStreams[player] = channelStream;
 
             return true;
         }
@@ -152,6 +157,7 @@ namespace Pantheon.XNA
                     stopSound = false;
                     sound.Stop();
                     sounds.RemoveAt(i);
+                    DisposeSound(sound);
                     // Stepping back keeps the loop from skipping the entry that shifted into the
                     // removed slot.
                     i--;
@@ -159,10 +165,22 @@ namespace Pantheon.XNA
                 else if (sound.PlaybackState == PlaybackState.Stopped)
                 {
                     sounds.RemoveAt(i);
+                    DisposeSound(sound);
                     i--;
                 }
             }
             return sounds.Count > 0;
+        }
+
+        private void DisposeSound(IWavePlayer sound)
+        {
+            sound.Dispose();
+            WaveStream stream;
+            if (soundStreams.TryGetValue(sound, out stream))
+            {
+                soundStreams.Remove(sound);
+                stream.Dispose();
+            }
         }
     }
 }
