@@ -163,10 +163,10 @@ namespace Zenlelin.Asterius
 
         public override bool OnSerialize(NetworkWriter writer, bool initialState)
         {
-            // Delta updates with nothing dirty send no payload. The write order below must match
+            // Every pass writes the full payload because OnDeserialize always reads it; the return
+            // value reports whether anything changed. The write order below must match
             // OnDeserialize exactly.
-            if (!initialState && syncVarDirtyBits == 0)
-                return false;
+            bool changed = initialState || syncVarDirtyBits != 0;
             writer.Write(CompletedMask);
             writer.Write(ConsecutiveHits);
             writer.Write(BestConsecutiveHits);
@@ -176,7 +176,7 @@ namespace Zenlelin.Asterius
             writer.Write(LargestSlam);
             writer.Write(LargestRush);
             writer.Write(BestFurnaceKills);
-            return true;
+            return changed;
         }
 
         public override void OnDeserialize(NetworkReader reader, bool initialState)
