@@ -67,12 +67,13 @@ public sealed class MeltatixDashTracker : MonoBehaviour
     private byte reason;
     private bool awaiting;
     private bool signalled;
+    private MeltatixDashComplete pending;
 
     private void Awake() => body = GetComponent<CharacterBody>();
     internal uint NextToken() => ++sequence;
     internal void BeginCast(uint token, MeltatixMovementState state)
     {
-        activeToken = token; cast = state; castStage = Stage.instance; enteredAt = Time.fixedTime; awaiting = signalled = false; completed = null; origin = endpoint = Vector3.zero; reason = 0;
+        activeToken = token; cast = state; castStage = Stage.instance; enteredAt = Time.fixedTime; awaiting = signalled = false; completed = null; origin = endpoint = Vector3.zero; reason = 0; pending = null;
         Record();
     }
     internal void EndCast(uint token, MeltatixMovementState state, System.Action callback)
@@ -82,12 +83,16 @@ public sealed class MeltatixDashTracker : MonoBehaviour
         // exits, or FixedUpdate drops the completion.
         exitedAt = Time.fixedTime; deadline = exitedAt + .4f; completed = callback; awaiting = true; signalled = false;
         Record();
+        var early = pending;
+        pending = null;
+        if (early != null && early.Token == activeToken) AcceptCompletion(early);
     }
     internal void AcceptCompletion(MeltatixDashComplete signal)
     {
         // A valid marker can arrive before the synchronized state exit.  Its
         // external displacement is accepted only after this exact native state
         // exits; markers from declines/aborts/restarts participate in no scope.
+        if (NetworkServer.active && !awaiting && cast != null && signal.Token == activeToken && castStage == Stage.instance) { pending = signal; return; }
         if (!NetworkServer.active || !awaiting || cast is null || signal.Token != activeToken || castStage != Stage.instance || !Finite(signal.Origin) || float.IsNaN(signal.Travel) || float.IsInfinity(signal.Travel) || signal.Travel < 0f || signal.Travel > cast.TravelDistance + .01f || float.IsNaN(signal.Height) || float.IsInfinity(signal.Height) || float.IsNaN(signal.Elapsed) || float.IsInfinity(signal.Elapsed) || signal.Elapsed < 0f || signal.Elapsed > cast.Duration + .1f || signal.Reason < 1 || signal.Reason > 3) return;
         bool observed = false;
         for (int i = 0; i < count; i++)
