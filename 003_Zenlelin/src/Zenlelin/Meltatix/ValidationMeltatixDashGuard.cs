@@ -150,6 +150,7 @@ namespace Zenlelin.Meltatix
 
                     // BypassBlock must land even inside the cone.
                     DamageInfo unblockable = Probe(enemy, owner, DamageType.BypassBlock);
+                    unblockable.inflictor = frontalInflictor;
                     owner.healthComponent.TakeDamage(unblockable);
                     check(!unblockable.rejected, "M2 " + type.Name + " explicit unblockable damage bypasses wide guard");
 
