@@ -132,14 +132,14 @@ namespace Zenlelin.Pantheon
                 var hurt=collider.GetComponent<HurtBox>();
                 var health=hurt?hurt.healthComponent:null;
                 // An enemy with several hurtboxes in the sphere is damaged only once, because the
-                // set keeps just its first collider.
-                if(!Enemy(owner,health)||!seen.Add(health))continue;
+                // set keeps just its first collider that passes the cone and line-of-sight tests.
+                if(!Enemy(owner,health)||seen.Contains(health))continue;
                 var point=collider.ClosestPoint(center);
                 var delta=point-center;
                 // The cone test is skipped for hurtboxes at the center itself, so an enemy
                 // standing on the blast always counts as in front.
                 if(forward.HasValue&&delta.sqrMagnitude>.01f&&Vector3.Dot(delta.normalized,forward.Value)<dot)continue;
-                if(!Clear(center,point))continue;
+                if(!Clear(center,point)||!seen.Add(health))continue;
                 // Push goes outward from the center, so a negative push draws enemies inward;
                 // bosses, champions and players get no force.
                 var force=Movable(health.body)?delta.normalized*push:Vector3.zero;
