@@ -30,7 +30,7 @@ namespace Zenlelin.Pantheon
             var commandAge = Time.realtimeSinceStartup - commandAt;
             // Resolution repeats every tick until both bodies exist. Returning true on a parse or
             // lookup failure keeps the command alive instead of passing it on.
-            if (!cleanupOwner && !cleanupCast)
+            if ((!cleanupOwner || !cleanupVictim) && !cleanupCast)
             {
                 uint ownerNetId;
                 if (!uint.TryParse(current[1], out ownerNetId))
