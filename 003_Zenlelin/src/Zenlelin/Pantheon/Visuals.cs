@@ -71,7 +71,7 @@ namespace Zenlelin.Pantheon {
         }
         NativeVfxInstance Add(string address, float scale, Vector3 offset = default, Quaternion rotation = default) {
             // A default Quaternion is all zeros, not identity, so it is replaced before use.
-            if (rotation == default) rotation = Quaternion.identity;
+            if (rotation.Equals(default(Quaternion))) rotation = Quaternion.identity;
             var effect = NativeVfx.Attach(transform, address, offset, rotation, scale, Tint, Reduced);
             // Failed attaches are left out of the list, so tint and restart loops only touch live
             // effects.
