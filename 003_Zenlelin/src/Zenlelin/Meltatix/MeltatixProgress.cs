@@ -117,9 +117,10 @@ public sealed class MeltatixProgress : NetworkBehaviour
 
     public override bool OnSerialize(NetworkWriter writer, bool initialState)
     {
-        // Writes nothing unless FixedUpdate marked the object dirty or a full initial state is
+        // Every pass writes the full payload because OnDeserialize always reads it; the return
+        // value reports whether FixedUpdate marked the object dirty or a full initial state is
         // requested.
-        if (!initialState && syncVarDirtyBits == 0) return false;
+        bool changed = initialState || syncVarDirtyBits != 0;
         writer.Write(DirectHits);
         writer.Write(ProjectileHits);
         writer.Write(Kills);
@@ -134,7 +135,7 @@ public sealed class MeltatixProgress : NetworkBehaviour
         writer.Write(RiposteRemaining);
         writer.Write((byte)BypassReason);
         writer.Write(Mathf.Max(0, bypassSeconds - (Time.time - receivedAt)));
-        return true;
+        return changed;
     }
 
     /// <summary>
