@@ -57,6 +57,19 @@ namespace Zenlelin.Tests
         }
 
         [Fact]
+        public void AreaHitsAnEnemyWhoseFirstHurtBoxIsOutsideTheCone()
+        {
+            var enemy = Dummy(new Vector3(0f, 0f, 10f), TeamIndex.Monster);
+            var front = new GameObject("HurtBox") { layer = LayerIndex.entityPrecise.intVal };
+            front.transform.SetParent(enemy.transform, false);
+            front.transform.localPosition = new Vector3(0f, 0f, 3f);
+            front.AddComponent<SphereCollider>();
+            front.AddComponent<HurtBox>().healthComponent = enemy.healthComponent;
+            var hit = Combat.Area(zariel, KitCatalog.Get(0), enemy.transform.position + Vector3.forward * 1.5f, 3f, 1f, Element.Fire, Vector3.forward, .5f);
+            Assert.Contains(enemy.healthComponent, hit);
+        }
+
+        [Fact]
         public void HittingThreeEnemiesWithASecondaryUnlocksCondemnation()
         {
             var profile = LocalUserManager.readOnlyLocalUsersList[0].userProfile;
