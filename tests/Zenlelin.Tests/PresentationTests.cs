@@ -47,6 +47,17 @@ namespace Zenlelin.Tests
         }
 
         [Fact]
+        public void NativeEffectWithoutARotationIsAttachedUnrotated()
+        {
+            var holder = new GameObject("Holder");
+            var visual = LegacyNativeVisual.Add(holder.transform, "sword", 4f, Color.white);
+            Game.Step();
+            Assert.Equal(Quaternion.identity, visual.GetComponentInChildren<NativeVfxInstance>().transform.localRotation);
+            Object.Destroy(holder);
+            Game.Step();
+        }
+
+        [Fact]
         public void OldMeltatixLoadoutIsMigratedWhenAProfileIsRead()
         {
             // Standard of Resolve still filed as a special: the layout before the defensive slot took it. The hook
