@@ -25,5 +25,20 @@ namespace Pantheon.Tests
 			Assert.Equal(((byte)0x0F, (byte)0x10, 0x1810u), (cpu.accumulator, cpu.registerX, cpu.ProgramCounter()));
 			Assert.Equal(1f, atari.sound.GetNextEvent(0).value);
 		}
+
+		[Fact]
+		public void BiosHandsA16KCartridgeBackAtC000OnEverySwitch()
+		{
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml("<Title><Name>Test</Name><Controller>Joystick</Controller><System/><Memory_Banking>1x16</Memory_Banking></Title>");
+			Atari_7800 atari = new Atari_7800(doc.DocumentElement);
+			byte[] cart = Enumerable.Range(0, 0x4000).Select(i => (byte)(i * 7 + 1)).ToArray();
+			Assert.True(atari.Initialize(cart));
+
+			// INPTCTRL bit 2 maps the cartridge over the BIOS; clearing it maps the BIOS back.
+			foreach (byte control in new byte[] { 0x04, 0x00, 0x04 })
+				atari.memory.WriteByte_Mapped(Atari_7800.INPTCTRL, control);
+			Assert.Equal(cart, atari.memory.cell[0xC000..0x10000]);
+		}
 	}
 }
