@@ -57,5 +57,30 @@ namespace Pantheon.Tests
 			Assert.True(machine.Run());
 			Assert.Equal(new byte[] { 0x13, 0x13, 0x12 }, machine.memory.cell[0xC000..0xC003]);
 		}
+
+		[Fact]
+		public void ColecoVisionBanksACartridgeOver32KWithoutTheExpansionModule()
+		{
+			byte[] rom = new byte[4 * 0x4000];
+			for (int bank = 0; bank < 4; bank++)
+				rom[bank * 0x4000] = (byte)(0x10 + bank);
+			Coleco_Vision machine = new Coleco_Vision(Title());
+			Assert.True(machine.Initialize(rom));
+			// The last bank is fixed at $8000 and bank 0 starts in the window at $C000.
+			Assert.Equal(((byte)0x13, (byte)0x10), (machine.memory.cell[0x8000], machine.memory.cell[0xC000]));
+		}
+
+		[Fact]
+		public void JupiterAceTapWithoutExecOrCallEndsItsAutoload()
+		{
+			XmlDocument document = new XmlDocument();
+			document.LoadXml("<Title><Name>Test</Name><Controller>joystick</Controller><Media>Cassette</Media></Title>");
+			Jupiter_ACE machine = new Jupiter_ACE(document.DocumentElement);
+			Assert.True(machine.Initialize(new byte[] { 0x1A, 0x00 }));
+			// JP $059B to the ROM's idle point, which starts the load at $1990; that returns there.
+			machine.memory.WriteArray(0, new byte[] { 0xC3, 0x9B, 0x05 });
+			machine.memory.WriteArray(0x1990, new byte[] { 0xC3, 0x9B, 0x05 });
+			Assert.True(machine.Run());
+		}
 	}
 }
