@@ -96,6 +96,21 @@ namespace Pantheon.Tests
 		}
 
 		[Fact]
+		public void FourKCartridgeIsReadAsDataWhileTheKeyboardBitsOfPort2AreSet()
+		{
+			XmlDocument document = new XmlDocument();
+			document.LoadXml("<Title><Name>Test</Name><Controller>Joystick</Controller><Memory_Banking>1x4</Memory_Banking></Title>");
+			byte[] rom = new byte[0x1000];
+			rom[0xC34] = 0x5A;
+			Magnavox_Odyssey_2 machine = new Magnavox_Odyssey_2(document.DocumentElement);
+			Assert.True(machine.Initialize(rom));
+			// P1 all high reaches the cartridge; P2 bits 4-7 are the keyboard scan bits.
+			((Intel_8048)machine.cpu).port1 = 0xFF;
+			((Intel_8048)machine.cpu).port2 = 0xFC;
+			Assert.Equal(0x5A, machine.Memory_Read(0x34));
+		}
+
+		[Fact]
 		public void CharacterIsDrawnAtItsPositionAndCollidesWithASprite()
 		{
 			Magnavox_Odyssey_2 machine = Machine();
