@@ -8,6 +8,27 @@ namespace Pantheon.Tests
 	public class MSX2Tests
 	{
 		[Fact]
+		public void Ascii16CartridgeSelectsABankAgainAfterItsSramWasShown()
+		{
+			XmlDocument document = new XmlDocument();
+			document.LoadXml("<Title><Name>Test</Name><Controller>keyboard</Controller><Memory_Banking mask=\"16\">ASCII16+SRAM</Memory_Banking></Title>");
+			byte[] rom = new byte[4 * 0x4000];
+			rom[2 * 0x4000] = 0x22;
+			MSX2 machine = new MSX2(document.DocumentElement);
+			Assert.True(machine.Initialize(rom));
+			machine.memory.WriteArray(0, new byte[]
+			{
+				0xF3, 0x3E, 0x14, 0xD3, 0xA8,               // DI; pages 1 and 2 to the cartridge slot
+				0x3E, 0x10, 0x32, 0x00, 0x60,               // page 1 shows the SRAM
+				0x3E, 0x02, 0x32, 0x00, 0x60,               // page 1 back to ROM bank 2
+				0x18, 0xFE                                  // JR to itself
+			});
+
+			Assert.True(machine.Run());
+			Assert.Equal(0x22, machine.memory.ReadByte(0x4000));
+		}
+
+		[Fact]
 		public void ProgramPlaysANoteOnMsxMusic()
 		{
 			XmlDocument document = new XmlDocument();
