@@ -597,7 +597,7 @@ namespace Pantheon.Emulators
                                     int originX = (int)sourceX / 2 + (Utils.BitLogic.IsSet(4, argumentRegister) ? -column : column);
                                     if (originY >= 0 && originX >= 0 && originX < 256 && targetY >= 0 && targetX >= 0 && targetX < 256)
                                     {
-                                        videoMemory[targetY * 256 + targetX] = videoMemory[(originY & 511) * 256 + originX];
+                                        videoMemory[(targetY & 511) * 256 + targetX] = videoMemory[(originY & 511) * 256 + originX];
                                     }
                                 }
                             }
@@ -674,7 +674,7 @@ namespace Pantheon.Emulators
                                     int originX = (int)destinationX / 2 + (Utils.BitLogic.IsSet(4, argumentRegister) ? -column : column);
                                     if (originY >= 0 && originX >= 0 && originX < 256 && targetY >= 0 && targetX >= 0 && targetX < 256)
                                     {
-                                        videoMemory[targetY * 256 + targetX] = videoMemory[originY * 256 + originX];
+                                        videoMemory[(targetY & 511) * 256 + targetX] = videoMemory[(originY & 511) * 256 + originX];
                                     }
                                 }
                             }
