@@ -53,6 +53,7 @@ namespace Pantheon.Tests
 		[InlineData(2, 0x00000000u, 0x15, new ushort[] { 0x303C, 0xFFFF, 0x5240 })]          // ADDQ.W: carry and extend out of the word
 		[InlineData(2, 0x000000FFu, 0x19, new ushort[] { 0x7000, 0x5300 })]                  // SUBQ.B: borrow
 		[InlineData(2, 0x00000001u, 0x09, new ushort[] { 0x7001, 0x0C80, 0x0000, 0x0002 })]  // CMPI.L keeps D0, leaves X
+		[InlineData(2, 0x00000099u, 0x11, new ushort[] { 0x7001, 0x4800 })]                  // NBCD.B: 0 - 1 gives 99 and a borrow
 		public void ArithmeticSetsTheDocumentedFlags(int steps, uint d0, int ccr, ushort[] program)
 		{
 			M68000 cpu = Run(steps, program);
