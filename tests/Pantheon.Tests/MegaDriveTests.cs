@@ -39,5 +39,26 @@ namespace Pantheon.Tests
 			Assert.Equal(3, machine.memory.ReadWord(0xFF0006));
 			Assert.InRange(machine.memory.ReadWord(0xFF0004), 12600, 12800);
 		}
+
+		[Fact]
+		public void LongVramWriteAtTheTopOfVramWrapsToTheStart()
+		{
+			XmlDocument document = new XmlDocument();
+			document.LoadXml("<Title><Name>Test</Name><Controller>joystick</Controller><NoBIOS/></Title>");
+			Sega_MegaDrive machine = new Sega_MegaDrive(document.DocumentElement);
+			byte[] rom = new byte[0x400];
+			new byte[] { 0x00, 0xFF, 0xFF, 0x00, 0x00, 0x00, 0x02, 0x00 }.CopyTo(rom, 0);  // SSP $FFFF00, PC $200
+			new byte[]
+			{
+				0x23, 0xFC, 0x7F, 0xFF, 0x00, 0x03, 0x00, 0xC0, 0x00, 0x04, // MOVE.L #$7FFF0003,$C00004: VRAM write at $FFFF
+				0x23, 0xFC, 0x11, 0x22, 0x33, 0x44, 0x00, 0xC0, 0x00, 0x00, // MOVE.L #$11223344,$C00000
+				0x33, 0xFC, 0x00, 0x01, 0x00, 0xFF, 0x00, 0x00,             // MOVE.W #1,$FF0000
+				0x60, 0xFE                                                  // BRA.S *
+			}.CopyTo(rom, 0x200);
+			Assert.True(machine.Initialize(rom));
+
+			Assert.True(machine.Run());
+			Assert.Equal(1, machine.memory.ReadWord(0xFF0000));
+		}
 	}
 }
