@@ -53,5 +53,22 @@ namespace Pantheon.Tests
 				peak = Math.Max(peak, Math.Abs((float)melody.GetNextEvent().value));
 			Assert.True(peak > 0.1f);
 		}
+
+		[Fact]
+		public void DiskControllerTakesCommandsAfterAWriteToAProtectedDisk()
+		{
+			XmlDocument document = new XmlDocument();
+			document.LoadXml("<Title><Name>Test</Name><Controller>keyboard</Controller></Title>");
+			MSX2 machine = new MSX2(document.DocumentElement);
+			Assert.True(machine.Initialize((byte[])null));
+			machine.diskette = new MSX2.Diskette();
+			Assert.True(machine.diskette.Create(new byte[180 * 1024]));
+			WD1793 controller = new WD1793(machine);
+
+			controller.Write(WD1793.COMMAND_STATUS, 0xA0);     // write sector: no disk is writeable
+			controller.Write(WD1793.DATA_REGISTER, 5);
+			controller.Write(WD1793.COMMAND_STATUS, 0x10);     // seek to track 5
+			Assert.Equal(5, controller.Read(WD1793.TRACK_REGISTER));
+		}
 	}
 }
