@@ -70,5 +70,24 @@ namespace Pantheon.Tests
 			controller.Write(WD1793.COMMAND_STATUS, 0x10);     // seek to track 5
 			Assert.Equal(5, controller.Read(WD1793.TRACK_REGISTER));
 		}
+
+		[Fact]
+		public void DiskControllerStepsInNoFurtherThanTheLastTrack()
+		{
+			XmlDocument document = new XmlDocument();
+			document.LoadXml("<Title><Name>Test</Name><Controller>keyboard</Controller></Title>");
+			MSX2 machine = new MSX2(document.DocumentElement);
+			Assert.True(machine.Initialize((byte[])null));
+			machine.diskette = new MSX2.Diskette();
+			Assert.True(machine.diskette.Create(new byte[180 * 1024]));
+			WD1793 controller = new WD1793(machine);
+
+			controller.Write(WD1793.DATA_REGISTER, 39);
+			controller.Write(WD1793.COMMAND_STATUS, 0x10);     // seek to track 39, the last of 40
+			controller.Run(100);
+			controller.Write(WD1793.COMMAND_STATUS, 0x50);     // step in with update
+			Assert.Equal(39, controller.Read(WD1793.TRACK_REGISTER));
+			Assert.Equal(0x10, controller.Read(WD1793.COMMAND_STATUS) & 0x11);
+		}
 	}
 }
