@@ -82,5 +82,27 @@ namespace Pantheon.Tests
 			machine.memory.WriteArray(0x1990, new byte[] { 0xC3, 0x9B, 0x05 });
 			Assert.True(machine.Run());
 		}
+
+		[Fact]
+		public void Spectrum128KPagesRamBanksAtC000()
+		{
+			XmlDocument document = new XmlDocument();
+			document.LoadXml("<Title><Name>Test</Name><Controller>joystick</Controller><Hardware v128K=\"\"/></Title>");
+			Sinclair_ZXSpectrum machine = new Sinclair_ZXSpectrum(document.DocumentElement);
+			Assert.True(machine.Initialize((byte[])null));
+			machine.memory.WriteArray(0, new byte[]
+			{
+				0xF3, 0x01, 0xFD, 0x7F,                     // DI; LD BC,$7FFD
+				0x3E, 0x01, 0xED, 0x79,                     // bank 1
+				0x3E, 0xAA, 0x32, 0x00, 0xC0,               // LD ($C000),$AA
+				0x3E, 0x00, 0xED, 0x79,                     // bank 0
+				0x3A, 0x00, 0xC0, 0x32, 0x00, 0x80,         // LD A,($C000); LD ($8000),A
+				0x3E, 0x01, 0xED, 0x79,                     // bank 1
+				0x3A, 0x00, 0xC0, 0x32, 0x01, 0x80,         // LD A,($C000); LD ($8001),A
+				0x76                                        // HALT
+			});
+			Assert.True(machine.Run());
+			Assert.Equal(new byte[] { 0x00, 0xAA }, machine.memory.cell[0x8000..0x8002]);
+		}
 	}
 }
