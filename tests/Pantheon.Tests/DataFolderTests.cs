@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using Pantheon.Emulators;
 using Xunit;
 
@@ -54,6 +55,22 @@ namespace Pantheon.Tests
 			// A web page in place of the file is a failed download and leaves no file.
 			Assert.False(Downloader.Download_ROM(Url(source, "error.rom"), "Atari_Lynx/Broken", null, "", "game.rom", false, false));
 			Assert.False(Downloader.FileExist("Atari_Lynx/Broken/game.rom"));
+		}
+
+		[Fact]
+		public void DownloadRomWithFixSkipsJunkBeforeTheZip()
+		{
+			string source = Directory.CreateTempSubdirectory().FullName;
+			Application.FOLDER = Directory.CreateTempSubdirectory().FullName;
+			using (MemoryStream zipped = new MemoryStream())
+			{
+				using (ZipArchive zip = new ZipArchive(zipped, ZipArchiveMode.Create, true))
+				using (Stream entry = zip.CreateEntry("game.bin").Open()) entry.Write(new byte[] { 4, 5 });
+				File.WriteAllBytes(Path.Combine(source, "junk.zip"), new byte[] { 1, 2, 3 }.Concat(zipped.ToArray()).ToArray());
+			}
+
+			Assert.True(Downloader.Download_ROM(Url(source, "junk.zip"), "Atari_Lynx/Junk", null, "", "game.lnx", true, true));
+			Assert.Equal(new byte[] { 4, 5 }, Downloader.Load("Atari_Lynx/Junk/game.lnx", 0));
 		}
 
 		private static string Url(string folder, string file)
