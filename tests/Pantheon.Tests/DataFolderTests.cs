@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using Microsoft.Xna.Framework.Input;
 using Pantheon.Emulators;
 using Xunit;
 
@@ -32,6 +33,20 @@ namespace Pantheon.Tests
 			int left = 0, top = 0, width = 0, height = 0;
 			Assert.True(Settings.GetWindowState("MainFrame", ref maximized, ref left, ref top, ref width, ref height));
 			Assert.Equal((true, 10, 20, 800, 600), (maximized, left, top, width, height));
+		}
+
+		[Fact]
+		public void BoundKeysAreReadBackAfterARestart()
+		{
+			Application.FOLDER = Directory.CreateTempSubdirectory().FullName;
+			Settings.Initialize();
+			Settings.Controls_SetKey(Controller.Command.BUTTON1, 1, XNA.Input.KeyName(Keys.D1));
+			Settings.Controls_SetKey(Controller.Command.BUTTON2, 1, XNA.Input.KeyName(Keys.VolumeDown));
+			Settings.Store();
+
+			Settings.Initialize();
+			Assert.Equal(Keys.D1, Settings.Controls_GetKey(Controller.Command.BUTTON1, 1));
+			Assert.Equal(Keys.VolumeDown, Settings.Controls_GetKey(Controller.Command.BUTTON2, 1));
 		}
 
 		[Fact]
