@@ -61,6 +61,8 @@ namespace Pantheon.Pages
                         // whose type is not Computer.
                         for (int i = 0; DOM.GetChild(platforms, "Platform", i) != null; i++)
                         {
+                            try
+                            {
                             XmlElement platform = DOM.GetChild(platforms, "Platform", i);
                             if (!DOM.HasAttributeEqual(platform, "type", "Computer"))
                                 continue;
@@ -87,12 +89,20 @@ namespace Pantheon.Pages
                                 bi,
                                 DOM.HasChild(platform, "Software"),
                                 (float)loaded / (float)total);
+                            }
+                            catch (Exception)
+                            {
+                                // An unreadable computer entry or image is skipped; the rest are still listed.
+                            }
                         }
+                    }
+                    catch (Exception) { }
+                    finally
+                    {
                         // Queued after every button at the same priority, so the progress bar
                         // hides only once all buttons are added.
                         Dispatcher.BeginInvoke(DispatcherPriority.Normal, new HideProgressDelegate(HideProgress));
                     }
-                    catch (Exception) { }
                 });
             bw.RunWorkerAsync();
         }
