@@ -105,6 +105,8 @@ namespace Pantheon.Pages
 				{
 					for (int index = fromTitle; index < toTitle; index++)
 					{
+						try
+						{
 						var titleElem = DOM.GetChild(softwareElem, "Title", index);
 
 						var bitmap = new BitmapImage();
@@ -121,15 +123,22 @@ namespace Pantheon.Pages
 						// The index passed is 1-based, and progress is read on the worker before
 						// the UI thread increments loadedTitles.
 						this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new AddButtonDelegate(AddButton), platformElem, titleElem, bitmap, DOM.HasChild(titleElem, "Download") || DOM.HasChild(titleElem, "System"), index + 1, (float)(loadedTitles + 1) / (float)loadTitles);
+						}
+						catch (Exception)
+						{
+							// An unreadable title entry or image is skipped; the rest are still listed.
+						}
 					}
-
-					// The bottom bar only appears when more than 8 tiles (one full row) were
-					// loaded.
-					this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new ContentLoadFinishedDelegate(ContentLoadFinished), loadTitles > 8);
 				}
 				catch (Exception)
 				{
 					// An error occured while loading titles, do not affect UI
+				}
+				finally
+				{
+					// The bottom bar only appears when more than 8 tiles (one full row) were
+					// loaded.
+					this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new ContentLoadFinishedDelegate(ContentLoadFinished), loadTitles > 8);
 				}
 			});
 			worker.RunWorkerAsync();
