@@ -131,6 +131,8 @@ namespace Pantheon.Pages
 				{
 					for (int i = from; i < to; i++)
 					{
+						try
+						{
 						XmlElement platformElem = platformElems[i];
 						XmlElement titleElem = titleElems[i];
 						BitmapImage bitmapImage = new BitmapImage();
@@ -142,12 +144,20 @@ namespace Pantheon.Pages
 						// buttons are added, so the figure can lag behind the loop. The 1-based
 						// index goes to the button.
 						Dispatcher.BeginInvoke(DispatcherPriority.Normal, new AddButtonDelegate(AddButton), platformElem, titleElem, bitmapImage, DOM.HasChild(titleElem, "Download"), i + 1, (float)(loadedTitles + 1) / (float)loadTitles);
+						}
+						catch (Exception)
+						{
+							// An unreadable title entry or image is skipped; the rest are still listed.
+						}
 					}
-					// The bottom navigation bar is shown only when more than 8 titles were loaded.
-					Dispatcher.BeginInvoke(DispatcherPriority.Normal, new ContentLoadFinishedDelegate(ContentLoadFinished), loadTitles > 8);
 				}
 				catch (Exception) 
 				{
+				}
+				finally
+				{
+					// The bottom navigation bar is shown only when more than 8 titles were loaded.
+					Dispatcher.BeginInvoke(DispatcherPriority.Normal, new ContentLoadFinishedDelegate(ContentLoadFinished), loadTitles > 8);
 				}
 			};
 			backgroundWorker.RunWorkerAsync();
