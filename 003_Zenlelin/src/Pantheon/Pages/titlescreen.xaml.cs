@@ -113,6 +113,8 @@ namespace Pantheon.Pages
 				{
 					for (int index = fromTitle; index < toTitle; index++)
 					{
+						try
+						{
 						var titleElem = DOM.GetChild(sectionElem, "NewTitle", index);
 						string value = DOM.GetValue(titleElem);
 
@@ -138,15 +140,22 @@ namespace Pantheon.Pages
 								this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new AddButtonDelegate(AddButton), platformElem, titleElem2, bitmap, DOM.HasChild(titleElem2, "Download") || DOM.HasChild(titleElem2, "System"), index + 1, (float)(loadedTitles + 1) / (float)loadTitles);
 							}
 						}
+						}
+						catch (Exception)
+						{
+							// An unreadable title entry or image is skipped; the rest are still listed.
+						}
 					}
-
-					// The bottom navigation bar only appears when the list is paged.
-					this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new ContentLoadFinishedDelegate(ContentLoadFinished), allTitles > 150);
 				}
 				catch (Exception)
 				{
 					// An error occured while loading titles, do not affect UI
 				}		   
+				finally
+				{
+					// The bottom navigation bar only appears when the list is paged.
+					this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new ContentLoadFinishedDelegate(ContentLoadFinished), allTitles > 150);
+				}
 			});
 			worker.RunWorkerAsync();
 		}
