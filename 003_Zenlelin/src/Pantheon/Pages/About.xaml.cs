@@ -24,8 +24,8 @@ namespace Pantheon.Pages
 		{
 			try
 			{
-				StreamReader sr = new StreamReader(Path.Combine(Environment.CurrentDirectory, "ReadMe.txt"));
-				Viewer.Text = sr.ReadToEnd();
+				using (StreamReader sr = new StreamReader(Path.Combine(Environment.CurrentDirectory, "ReadMe.txt")))
+					Viewer.Text = sr.ReadToEnd();
 			}
 			catch (Exception)
 			{
