@@ -1,4 +1,4 @@
-// Stand-in (part D's side of R2API's DamageAPI): an attack hands the modded damage types it carries on to the DamageInfo of each hit.
+// Stand-in (R2API's DamageAPI, the attack side): an attack hands the modded damage types it carries on to the DamageInfo of each hit.
 namespace R2API
 {
     public static partial class DamageAPI
