@@ -186,8 +186,8 @@ namespace Pantheon.Emulators
                     flipFlopControl = memory.ReadByte(location);
                     // The low two bits set flip-flop T1: 0 inverts it, 1 sets it, 2 clears it, and
                     // 3 leaves it unchanged. Bits 6 and 7 do the same for T3.
-                    int aaa = flipFlopControl & 0x03;
-                    switch (aaa)
+                    int t1Mode = flipFlopControl & 0x03;
+                    switch (t1Mode)
                     {
                         case 0: flipFlopT1 = !flipFlopT1; break;
                         case 1: flipFlopT1 = true; break;
