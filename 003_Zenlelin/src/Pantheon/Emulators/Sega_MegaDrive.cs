@@ -97,15 +97,15 @@ namespace Pantheon.Emulators {
 		private const uint VDP_CONTROL_1 = 0xC00005;
 		private const uint VDP_CONTROL_2 = 0xC00006;
 		private const uint VDP_CONTROL_3 = 0xC00007;
-		private const uint VDP_HV_COUNTER	= 0xC00008;
-		private const uint VDP_HV_COUNTER_	= 0xC0000a;
-		private const uint VDP_HV_COUNTER__	= 0xC0000c;
-		private const uint VDP_HV_COUNTER___ = 0xC0000e;
+		private const uint VDP_HV_COUNTER_0	= 0xC00008;
+		private const uint VDP_HV_COUNTER_1	= 0xC0000a;
+		private const uint VDP_HV_COUNTER_2	= 0xC0000c;
+		private const uint VDP_HV_COUNTER_3 = 0xC0000e;
 
-		private const uint PSG_DATA	 = 0xC00011;
-		private const uint PSG_DATA_ = 0xC00013;
-		private const uint PSG_DATA__ = 0xC00015;
-		private const uint PSG_DATA___ = 0xC00017;
+		private const uint PSG_DATA_0	 = 0xC00011;
+		private const uint PSG_DATA_1 = 0xC00013;
+		private const uint PSG_DATA_2 = 0xC00015;
+		private const uint PSG_DATA_3 = 0xC00017;
 
 		private const uint Z80_YM2612_0 = 0x004000;
 		private const uint Z80_YM2612_1 = 0x004001;
@@ -528,17 +528,17 @@ namespace Pantheon.Emulators {
 						case VDP_CONTROL_3:
 							line.Comment += "; VDP_CONTROL";
 							break;
-						case VDP_HV_COUNTER:
-						case VDP_HV_COUNTER_:
-						case VDP_HV_COUNTER__:
-						case VDP_HV_COUNTER___:
+						case VDP_HV_COUNTER_0:
+						case VDP_HV_COUNTER_1:
+						case VDP_HV_COUNTER_2:
+						case VDP_HV_COUNTER_3:
 							line.Comment += "; VDP_HV_COUNTER";
 							break;
 
-						case PSG_DATA:
-						case PSG_DATA_:
-						case PSG_DATA__:
-						case PSG_DATA___:
+						case PSG_DATA_0:
+						case PSG_DATA_1:
+						case PSG_DATA_2:
+						case PSG_DATA_3:
 							line.Comment += "; PSG_DATA";
 							break;
 					}
@@ -998,19 +998,19 @@ namespace Pantheon.Emulators {
 						break;
 					}
 
-					case VDP_HV_COUNTER:
-					case VDP_HV_COUNTER_:
-					case VDP_HV_COUNTER__:
-					case VDP_HV_COUNTER___: {
+					case VDP_HV_COUNTER_0:
+					case VDP_HV_COUNTER_1:
+					case VDP_HV_COUNTER_2:
+					case VDP_HV_COUNTER_3: {
 						// The even byte returns the V counter and the odd byte returns the H
 						// counter.
 						memory.WriteByte(location, (byte) vdp.Port_Reading(SMD_VDP.PORT_V_COUNTER, 0));
 						break;
 					}
-					case VDP_HV_COUNTER + 1:
-					case VDP_HV_COUNTER_ + 1:
-					case VDP_HV_COUNTER__ + 1:
-					case VDP_HV_COUNTER___ + 1: {
+					case VDP_HV_COUNTER_0 + 1:
+					case VDP_HV_COUNTER_1 + 1:
+					case VDP_HV_COUNTER_2 + 1:
+					case VDP_HV_COUNTER_3 + 1: {
 						memory.WriteByte(location, (byte) vdp.Port_Reading(SMD_VDP.PORT_H_COUNTER, 1));
 						break;
 					}
@@ -1213,10 +1213,10 @@ namespace Pantheon.Emulators {
 						break;
 
 					//SN76489
-					case PSG_DATA:
-					case PSG_DATA_:
-					case PSG_DATA__:
-					case PSG_DATA___:
+					case PSG_DATA_0:
+					case PSG_DATA_1:
+					case PSG_DATA_2:
+					case PSG_DATA_3:
 						sn76489.Write(memory.ReadByte(location));
 						break;
 
