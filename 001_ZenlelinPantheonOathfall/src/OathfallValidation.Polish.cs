@@ -36,14 +36,14 @@ internal sealed partial class OathfallValidation : MonoBehaviour {
                 TrackRegionalId(observation, playingId);
                 // This extra event ID is accepted only for the goo waterfall loop; every other
                 // observation must map exactly to its expected event.
-                var bircWaterfallFallback =
+                var gooWaterfallFallback =
                     observation.eventName == "Play_env_gooWaterfall_loop"
                     && eventId == 2903418874u;
                 // An event ID of 0 is accepted because the voice may end between the snapshot and
                 // this lookup; the unload check at 74 uses the same 0 to mean "no longer playing".
                 bool native =
                     eventId == observation.expectedEvent
-                    || bircWaterfallFallback
+                    || gooWaterfallFallback
                     || eventId == 0;
                 Check(native, "REGIONAL AUDIO final owned playingID="
                     + playingId.ToString()

@@ -252,7 +252,7 @@ internal sealed partial class ValidationMin2Peers : MonoBehaviour
     /// </summary>
     static readonly BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
-    string ul(RoR2.TemporaryOverlayInstance o)
+    string DescribeOverlay(RoR2.TemporaryOverlayInstance o)
     {
         // Reports the material name, or "no-material" when there is none, then elapsed time over
         // duration and whether the overlay belongs to peerSkinModel.
