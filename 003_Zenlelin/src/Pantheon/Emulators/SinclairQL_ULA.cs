@@ -91,8 +91,8 @@ namespace Pantheon.Emulators
 
 			while (true)
 			{
-				// The last line is only half long at 240 cycles before the frame interrupt and
-				// wrap. That gives 312 x 480 - 240 cycles per frame.
+				// After the 312 full lines a half line of 240 cycles runs before the frame interrupt
+				// and wrap. That gives 312 x 480 + 240 = 150000 cycles per frame.
 				if (horizontalPos >= 240 && verticalPos == VERTICAL_LINES)
 				{
 					horizontalPos -= 240;

@@ -60,7 +60,7 @@ namespace Zenlelin.Meltatix{
   internal float RetargetBlend=>binding?binding.Blend:0;
   internal static void Attach(GameObject root){
    var pose=root.AddComponent<MeltatixPose>();var all=root.GetComponentsInChildren<Transform>(true);
-   // The index order is fixed: 5 is the right upper arm (SwordShoulder) and 8 is the cape. First
+   // The index order is fixed: 5 is the left upper arm (SwordShoulder) and 8 is the cape. First
    // throws if any joint name is missing.
    pose.Joints=new[]{"chest","head","upper_arm.r","lower_arm.r","hand.r","upper_arm.l","lower_arm.l","hand.l","MeltatixSuppliedcape"}.Select(n=>all.First(t=>t.name==n)).ToArray();
   }
