@@ -165,7 +165,7 @@ namespace Pantheon.Emulators
 	    public int GetActiveCPUIndex() {
 	        // Reference comparison, so a CPU only counts as index 0 when it is the same object as
 	        // device.cpu.
-	        if ((object)activeCPU == (object)device.cpu) {
+	        if (activeCPU == device.cpu) {
 	            return 0;
 	        }
 	        return 1;

@@ -249,7 +249,7 @@ namespace Pantheon.Emulators
                         {
                             // A counter of 0 silences the tone instead of giving the top frequency
                             // of 62500 Hz.
-                            this.sound.AddEvent(0, this.device.GetCurrentTimeMS(), SoundEvent.Target.FREQUENCY, (float)0.0f);
+                            this.sound.AddEvent(0, this.device.GetCurrentTimeMS(), SoundEvent.Target.FREQUENCY, 0.0f);
                         }
                     }
                     break;

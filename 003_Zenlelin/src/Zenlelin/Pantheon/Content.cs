@@ -46,7 +46,7 @@ internal static class Content
 
     static void BuildHero(HeroSpec hero)
     {
-        var body = PrefabAPI.InstantiateClone(Load<GameObject>("RoR2/Base/Merc/MercBody.prefab"), "ZenlelinPantheon" + (object)hero.Id + "Body", true);
+        var body = PrefabAPI.InstantiateClone(Load<GameObject>("RoR2/Base/Merc/MercBody.prefab"), "ZenlelinPantheon" + hero.Id + "Body", true);
         // An expansion requirement copied from the source body is removed, so the new body is not
         // tied to whatever expansion that component names.
         var claimed = body.GetComponent<ExpansionRequirementComponent>();
@@ -109,7 +109,7 @@ internal static class Content
             var specs = hero.Skills.Where(s => s.Slot == slot).OrderBy(s => s.Variant).ToArray();
             var skillDefs = specs.Select(s => BuildSkill(hero, s)).ToArray();
             var family = ScriptableObject.CreateInstance<SkillFamily>();
-            family.name = "Pantheon" + (object)hero.Id + (object)slot;
+            family.name = "Pantheon" + hero.Id + slot;
             // Variant 0 is always available; later variants need an unlock only while
             // RequireAchievements is on, so switching that setting off makes every variant
             // selectable.
@@ -146,9 +146,9 @@ internal static class Content
         ContentAddition.AddBody(body);
 
         var survivor = ScriptableObject.CreateInstance<SurvivorDef>();
-        survivor.name = "ZenlelinPantheon" + (object)hero.Id;
+        survivor.name = "ZenlelinPantheon" + hero.Id;
         survivor.bodyPrefab = body;
-        survivor.displayPrefab = PrefabAPI.InstantiateClone(Load<GameObject>("RoR2/Base/Merc/MercDisplay.prefab"), "Pantheon" + (object)hero.Id + "Display", false);
+        survivor.displayPrefab = PrefabAPI.InstantiateClone(Load<GameObject>("RoR2/Base/Merc/MercDisplay.prefab"), "Pantheon" + hero.Id + "Display", false);
         BuildDisplay(survivor, hero, model);
         survivor.primaryColor = stats.bodyColor;
         survivor.displayNameToken = stats.baseNameToken;
@@ -203,7 +203,7 @@ internal static class Content
         UnityEngine.Object.DestroyImmediate(survivor.displayPrefab.GetComponentInChildren<CharacterModel>(true).gameObject);
         survivor.displayPrefab.transform.localScale = Vector3.one;
 
-        var visual = PrefabAPI.InstantiateClone(source, "Pantheon" + (object)hero.Id + "Selection", false);
+        var visual = PrefabAPI.InstantiateClone(source, "Pantheon" + hero.Id + "Selection", false);
         visual.transform.SetParent(survivor.displayPrefab.transform, false);
         visual.transform.localPosition = Vector3.zero;
         visual.transform.localRotation = Quaternion.identity;

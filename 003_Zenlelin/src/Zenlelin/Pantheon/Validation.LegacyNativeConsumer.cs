@@ -48,7 +48,7 @@ namespace Zenlelin.Pantheon
                     ProjectileController projectile = UnityEngine.Object
                         .FindObjectsOfType<ProjectileController>()
                         .FirstOrDefault(p => p.owner == owner.gameObject &&
-                            p.ghostPrefab == (UnityEngine.Object)expected && p.ghost);
+                            p.ghostPrefab == expected && p.ghost);
                     if (projectile)
                     {
                         visual = projectile.ghost.gameObject;
