@@ -1070,9 +1070,7 @@ namespace Pantheon
                 return null;
             }
 
-            DependencyObject child = VisualTreeHelper.GetChild(visual, 0);
-
-            return child;
+            return VisualTreeHelper.GetChild(visual, 0);
         }
 
         /// <summary>

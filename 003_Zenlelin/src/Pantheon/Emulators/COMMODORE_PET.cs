@@ -476,10 +476,9 @@ namespace Pantheon.Emulators {
         }
 
         public override List<Option> GetOptions() {
-            List<Option> options = new List<Option> {
+            return new List<Option> {
                 color
             };
-            return options;
         }
 
         public override void OptionPressed(Option option) {
@@ -497,8 +496,7 @@ namespace Pantheon.Emulators {
         public override List<Control> GetControls(int index) {
             switch (index) {
                 case 4:
-                    List<Control> controls = base.GetControls(index);
-                    return controls;
+                    return base.GetControls(index);
                 default:
                     return base.GetControls(index);
             }

@@ -461,8 +461,7 @@ namespace Pantheon.Emulators
                 case 3:
                     return base.GetControls(index);
                 case 4:
-                    List<Control> controls = base.GetControls(index);
-                    return controls;
+                    return base.GetControls(index);
                 default:
                     return base.GetControls(index);
             }

@@ -1027,9 +1027,7 @@ namespace Pantheon.Emulators
             }
             else
             {
-                List<Control> controls = base.GetControls(index);
-
-                return controls;
+                return base.GetControls(index);
             }
         }
 

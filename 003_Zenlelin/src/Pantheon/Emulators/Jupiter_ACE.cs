@@ -231,8 +231,7 @@ namespace Pantheon.Emulators
     {
       if (index == 4) // status
       {
-        List<Control> controlsList = base.GetControls(index);
-        return controlsList;
+        return base.GetControls(index);
       }
 
       return base.GetControls(index);

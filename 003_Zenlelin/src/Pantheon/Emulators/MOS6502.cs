@@ -3220,8 +3220,7 @@ namespace Pantheon.Emulators
             // The mirror of a push: increment first, then read. Changing the order in only one of
             // the two breaks every pushed pair.
             stackPointer++;
-            byte tmp = memory.ReadByte_Mapped(STACK_START + (uint)stackPointer);
-            return tmp;
+            return memory.ReadByte_Mapped(STACK_START + (uint)stackPointer);
         }
 
         // Branching

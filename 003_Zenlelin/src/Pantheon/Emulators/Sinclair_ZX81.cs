@@ -202,8 +202,7 @@ namespace Pantheon.Emulators
 			switch (index)
 			{
 				case 4 :
-					List<Control> controls = base.GetControls(index);
-					return controls;
+					return base.GetControls(index);
 			}
 			return base.GetControls(index);
 		}

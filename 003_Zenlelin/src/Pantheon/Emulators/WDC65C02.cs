@@ -1780,8 +1780,7 @@ namespace Pantheon.Emulators
             // Increment first, then read, the mirror of Stack_Push. Pulling from an empty stack
             // (SP=$FF) wraps to $00 and reads $0100.
             stackPointer++;
-            byte val = memory.ReadByte_Mapped(STACK_START + stackPointer);
-            return val;
+            return memory.ReadByte_Mapped(STACK_START + stackPointer);
         }
 
         #endregion
