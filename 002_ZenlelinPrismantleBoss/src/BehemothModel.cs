@@ -223,7 +223,7 @@ namespace Zenlelin.PrismantleBoss
             if (fixedAge >= duration && UnityEngine.Networking.NetworkServer.active) DestroyBodyAsapServer();
         }
     }
-    [BepInPlugin("zenlelin.pantheon.bosses", "Pantheon Boss Monsters - Zenlelin Mods", "0.1.3")]
+    [BepInPlugin(Guid, "Pantheon Boss Monsters - Zenlelin Mods", Version)]
     [BepInDependency("com.Zenlelin.Pantheon", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("com.bepis.r2api.prefab", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("com.bepis.r2api.language", BepInDependency.DependencyFlags.HardDependency)]

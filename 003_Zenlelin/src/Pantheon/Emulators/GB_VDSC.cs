@@ -310,7 +310,7 @@ namespace Pantheon.Emulators
 		/// One byte per screen column holds the background and window coverage flags for the
 		/// current line.
 		/// </summary>
-		private byte[] drawBuffer = new byte[160];
+		private byte[] drawBuffer = new byte[SCREEN_WIDTH];
 		
 		/// <summary>
 		/// Initialise the class

@@ -139,53 +139,53 @@ namespace Pantheon.Emulators
       // Register reads are mirrored into memory so that the processor's following read sees the
       // current value. Offsets up to 136 are handled in the first switch and the rest in the
       // second.
-      if (register <= 136U)
+      if (register <= HARDWARE_REV)
       {
         switch (register)
         {
-          case 82:
+          case MATH_D:
             this.memory.WriteByte(location, this.math_D);
             return;
-          case 83:
+          case MATH_C:
             this.memory.WriteByte(location, this.math_C);
             return;
-          case 84:
+          case MATH_B:
             this.memory.WriteByte(location, this.math_B);
             return;
-          case 85:
+          case MATH_A:
             this.memory.WriteByte(location, this.math_A);
             return;
-          case 86:
+          case MATH_P:
             this.memory.WriteByte(location, this.math_P);
             return;
-          case 87:
+          case MATH_N:
             this.memory.WriteByte(location, this.math_N);
             return;
-          case 96:
+          case MATH_H:
             this.memory.WriteByte(location, this.math_H);
             return;
-          case 97:
+          case MATH_G:
             this.memory.WriteByte(location, this.math_G);
             return;
-          case 98:
+          case MATH_F:
             this.memory.WriteByte(location, this.math_F);
             return;
-          case 99:
+          case MATH_E:
             this.memory.WriteByte(location, this.math_E);
             return;
-          case 108:
+          case MATH_M:
             this.memory.WriteByte(location, this.math_M);
             return;
-          case 109:
+          case MATH_L:
             this.memory.WriteByte(location, this.math_L);
             return;
-          case 110:
+          case MATH_K:
             this.memory.WriteByte(location, this.math_K);
             return;
-          case 111:
+          case MATH_J:
             this.memory.WriteByte(location, this.math_J);
             return;
-          case 136:
+          case HARDWARE_REV:
             this.memory.WriteByte(location, (byte) 1);
             return;
           default:
@@ -194,10 +194,10 @@ namespace Pantheon.Emulators
       }
       switch (register)
       {
-        case 137:
+        case SOFTWARE_REV:
           this.memory.WriteByte(location, (byte) 0);
           break;
-        case 146:
+        case SPRITE_SYS:
           // Status bits: 0 sprite engine busy, 3 left-handed, 6 math overflow, 7 math still in
           // progress, which compares against the current cycle.
           byte status = 0;
@@ -211,14 +211,14 @@ namespace Pantheon.Emulators
             status += (byte) 128;
           this.memory.WriteByte(location, status);
           break;
-        case 176:
+        case JOYSTICK:
           this.memory.WriteByte(location, this.joystickRegister);
           break;
-        case 177:
+        case SWITCHES:
           // Only one bit is reported, and pause and restart share it.
           this.memory.WriteByte(location, (byte) (((Atari_Lynx) this.device).pause.Pressed || ((Atari_Lynx) this.device).restart.Pressed ? 1 : 0));
           break;
-        case 178:
+        case CART0_RW:
           this.memory.WriteByte(location, ((Atari_Lynx) this.device).Cart_Read());
           break;
       }
@@ -227,7 +227,7 @@ namespace Pantheon.Emulators
     public void Memory_Writing(uint location)
     {
       uint register = location - this.memoryLocation;
-      if (register <= 43U)
+      if (register <= VERTICAL_SIZEOFFSETH)
       {
         switch (register)
         {
@@ -243,52 +243,52 @@ namespace Pantheon.Emulators
           case 7:
             this.verticalOffset = this.verticalOffset & (int) byte.MaxValue | (int) this.memory.ReadByte(location) * 256;
             return;
-          case 8:
+          case VIDEO_BASEL:
             this.displayBufferAddress = (ushort) this.memory.ReadByte(location);
             return;
-          case 9:
+          case VIDEO_BASEH:
             this.displayBufferAddress = (ushort) ((int) this.displayBufferAddress & (int) byte.MaxValue | (int) this.memory.ReadByte(location) * 256);
             return;
-          case 10:
+          case COLLISION_BASEL:
             this.collisionBufferAddress = (ushort) this.memory.ReadByte(location);
             return;
-          case 11:
+          case COLLISION_BASEH:
             this.collisionBufferAddress = (ushort) ((int) this.collisionBufferAddress & (int) byte.MaxValue | (int) this.memory.ReadByte(location) * 256);
             return;
           case 16:
             this.scbAddress = (ushort) this.memory.ReadByte(location);
             return;
-          case 17:
+          case SCB_ADDRESSH:
             this.scbAddress = (ushort) ((int) this.scbAddress & (int) byte.MaxValue | (int) this.memory.ReadByte(location) * 256);
             return;
-          case 24:
+          case HORIZONTAL_SIZEL:
             this.sizeHorizontal = (int) this.memory.ReadByte(location);
             return;
-          case 25:
+          case HORIZONTAL_SIZEH:
             this.sizeHorizontal = this.sizeHorizontal & (int) byte.MaxValue | (int) this.memory.ReadByte(location) * 256;
             return;
-          case 26:
+          case VERTICAL_SIZEL:
             this.sizeVertical = (int) this.memory.ReadByte(location);
             return;
-          case 27:
+          case VERTICAL_SIZEH:
             this.sizeVertical = this.sizeVertical & (int) byte.MaxValue | (int) this.memory.ReadByte(location) * 256;
             return;
-          case 36:
+          case COLLISION_DEP_OFFSETL:
             this.collisionDepOffset = (ushort) this.memory.ReadByte(location);
             return;
-          case 37:
+          case COLLISION_DEP_OFFSETH:
             this.collisionDepOffset = (ushort) ((int) this.collisionDepOffset & (int) byte.MaxValue | (int) this.memory.ReadByte(location) * 256);
             return;
-          case 40:
+          case HORIZONTAL_SIZEOFFSETL:
             this.horizontalSizeOffset = (int) this.memory.ReadByte(location);
             return;
-          case 41:
+          case HORIZONTAL_SIZEOFFSETH:
             this.horizontalSizeOffset = this.horizontalSizeOffset & (int) byte.MaxValue | (int) this.memory.ReadByte(location) * 256;
             return;
-          case 42:
+          case VERTICAL_SIZEOFFSETL:
             this.verticalSizeOffset = (int) this.memory.ReadByte(location);
             return;
-          case 43:
+          case VERTICAL_SIZEOFFSETH:
             this.verticalSizeOffset = this.verticalSizeOffset & (int) byte.MaxValue | (int) this.memory.ReadByte(location) * 256;
             return;
           default:
@@ -301,7 +301,7 @@ namespace Pantheon.Emulators
         {
           // Writing the low byte clears the high byte. Programs write low then high, and a signed
           // operand is converted when the high byte arrives.
-          case 82:
+          case MATH_D:
             this.math_D = this.memory.ReadByte(location);
             this.math_C = (byte) 0;
             if (!this.math_Signed)
@@ -321,7 +321,7 @@ namespace Pantheon.Emulators
             }
             this.math_CDNegative = false;
             return;
-          case 83:
+          case MATH_C:
             this.math_C = this.memory.ReadByte(location);
             if (!this.math_Signed)
               return;
@@ -337,13 +337,13 @@ namespace Pantheon.Emulators
             }
             this.math_CDNegative = false;
             return;
-          case 84:
+          case MATH_B:
             this.math_B = this.memory.ReadByte(location);
             this.math_A = (byte) 0;
             return;
           // Writing A, the high byte of the first operand, starts the multiply, so B must be
           // written before it.
-          case 85:
+          case MATH_A:
             this.math_A = this.memory.ReadByte(location);
             if (this.math_Signed)
             {
@@ -361,52 +361,52 @@ namespace Pantheon.Emulators
             }
             this.Math_Multiply();
             return;
-          case 86:
+          case MATH_P:
             this.math_P = this.memory.ReadByte(location);
             this.math_N = (byte) 0;
             return;
-          case 87:
+          case MATH_N:
             this.math_N = this.memory.ReadByte(location);
             return;
-          case 96:
+          case MATH_H:
             this.math_H = this.memory.ReadByte(location);
             this.math_G = (byte) 0;
             return;
-          case 97:
+          case MATH_G:
             this.math_G = this.memory.ReadByte(location);
             return;
-          case 98:
+          case MATH_F:
             this.math_F = this.memory.ReadByte(location);
             this.math_E = (byte) 0;
             return;
           // Writing E starts the divide. The dividend is EFGH; H must be written before G and F
           // before E, because the low writes clear the high bytes.
-          case 99:
+          case MATH_E:
             this.math_E = this.memory.ReadByte(location);
             this.Math_Divide();
             return;
           // Writing M clears L and the overflow flag, which resets the accumulator before a
           // chained multiply.
-          case 108:
+          case MATH_M:
             this.math_M = this.memory.ReadByte(location);
             this.math_L = (byte) 0;
             this.math_Overflow = false;
             return;
-          case 109:
+          case MATH_L:
             this.math_L = this.memory.ReadByte(location);
             return;
-          case 110:
+          case MATH_K:
             this.math_K = this.memory.ReadByte(location);
             this.math_J = (byte) 0;
             return;
-          case 111:
+          case MATH_J:
             this.math_J = this.memory.ReadByte(location);
             return;
-          case 144:
+          case BUS_ENABLE:
             byte busControl = this.memory.ReadByte(location);
             this.busEnabled = BitLogic.IsSet(1U, busControl);
             return;
-          case 145:
+          case SPRITE_GO:
             byte spriteGo = this.memory.ReadByte(location);
             // Only the start bit is latched here. The flag is cleared by the shown code only when
             // a snapshot is restored, so whatever runs the sprites must clear it.
@@ -414,7 +414,7 @@ namespace Pantheon.Emulators
               this.spriteEngineEnabled = true;
             this.everOnDetectionEnabled = BitLogic.IsSet(4U, spriteGo);
             return;
-          case 146:
+          case SPRITE_SYS:
             byte spriteSystem = this.memory.ReadByte(location);
             this.leftHandedControls = BitLogic.IsSet(8U, spriteSystem);
             this.spriteCollisionDisabled = BitLogic.IsSet(32U, spriteSystem);
@@ -1287,121 +1287,121 @@ namespace Pantheon.Emulators
           case 7:
             programLine.Comment += "; SUZY=VERTICAL_OFFSETH";
             break;
-          case 8:
+          case VIDEO_BASEL:
             programLine.Comment += "; SUZY=VIDEO_BASEL";
             break;
-          case 9:
+          case VIDEO_BASEH:
             programLine.Comment += "; SUZY=VIDEO_BASEH";
             break;
-          case 10:
+          case COLLISION_BASEL:
             programLine.Comment += "; SUZY=COLLISION_BASEL";
             break;
-          case 11:
+          case COLLISION_BASEH:
             programLine.Comment += "; SUZY=COLLISION_BASEH";
             break;
           case 16:
             programLine.Comment += "; SUZY=SCB_ADDRESSL";
             break;
-          case 17:
+          case SCB_ADDRESSH:
             programLine.Comment += "; SUZY=SCB_ADDRESSH";
             break;
-          case 24:
+          case HORIZONTAL_SIZEL:
             programLine.Comment += "; SUZY=HORIZONTAL_SIZEL";
             break;
-          case 25:
+          case HORIZONTAL_SIZEH:
             programLine.Comment += "; SUZY=HORIZONTAL_SIZEH";
             break;
-          case 26:
+          case VERTICAL_SIZEL:
             programLine.Comment += "; SUZY=VERTICAL_SIZEL";
             break;
-          case 27:
+          case VERTICAL_SIZEH:
             programLine.Comment += "; SUZY=VERTICAL_SIZEH";
             break;
-          case 36:
+          case COLLISION_DEP_OFFSETL:
             programLine.Comment += "; SUZY=COLLISION_DEP_OFFSETL";
             break;
-          case 37:
+          case COLLISION_DEP_OFFSETH:
             programLine.Comment += "; SUZY=COLLISION_DEP_OFFSETH";
             break;
-          case 40:
+          case HORIZONTAL_SIZEOFFSETL:
             programLine.Comment += "; SUZY=HORIZONTAL_SIZEOFFSETL";
             break;
-          case 41:
+          case HORIZONTAL_SIZEOFFSETH:
             programLine.Comment += "; SUZY=HORIZONTAL_SIZEOFFSETH";
             break;
-          case 42:
+          case VERTICAL_SIZEOFFSETL:
             programLine.Comment += "; SUZY=VERTICAL_SIZEOFFSETL";
             break;
-          case 43:
+          case VERTICAL_SIZEOFFSETH:
             programLine.Comment += "; SUZY=VERTICAL_SIZEOFFSETH";
             break;
-          case 82:
+          case MATH_D:
             programLine.Comment += "; SUZY=MATH_D";
             break;
-          case 83:
+          case MATH_C:
             programLine.Comment += "; SUZY=MATH_C";
             break;
-          case 84:
+          case MATH_B:
             programLine.Comment += "; SUZY=MATH_B";
             break;
-          case 85:
+          case MATH_A:
             programLine.Comment += "; SUZY=MATH_A";
             break;
-          case 86:
+          case MATH_P:
             programLine.Comment += "; SUZY=MATH_P";
             break;
-          case 87:
+          case MATH_N:
             programLine.Comment += "; SUZY=MATH_N";
             break;
-          case 96:
+          case MATH_H:
             programLine.Comment += "; SUZY=MATH_H";
             break;
-          case 97:
+          case MATH_G:
             programLine.Comment += "; SUZY=MATH_G";
             break;
-          case 98:
+          case MATH_F:
             programLine.Comment += "; SUZY=MATH_F";
             break;
-          case 99:
+          case MATH_E:
             programLine.Comment += "; SUZY=MATH_E";
             break;
-          case 108:
+          case MATH_M:
             programLine.Comment += "; SUZY=MATH_M";
             break;
-          case 109:
+          case MATH_L:
             programLine.Comment += "; SUZY=MATH_L";
             break;
-          case 110:
+          case MATH_K:
             programLine.Comment += "; SUZY=MATH_K";
             break;
-          case 111:
+          case MATH_J:
             programLine.Comment += "; SUZY=MATH_J";
             break;
-          case 136:
+          case HARDWARE_REV:
             programLine.Comment += "; SUZY=HARDWARE_REV";
             break;
-          case 137:
+          case SOFTWARE_REV:
             programLine.Comment += "; SUZY=SOFTWARE_REV";
             break;
-          case 144:
+          case BUS_ENABLE:
             programLine.Comment += "; SUZY=BUS_ENABLE";
             break;
-          case 145:
+          case SPRITE_GO:
             programLine.Comment += "; SUZY=SPRITE_GO";
             break;
-          case 146:
+          case SPRITE_SYS:
             programLine.Comment += "; SUZY=SPRITE_SYS";
             break;
-          case 176:
+          case JOYSTICK:
             programLine.Comment += "; SUZY=JOYSTICK";
             break;
-          case 177:
+          case SWITCHES:
             programLine.Comment += "; SUZY=SWITCHES";
             break;
-          case 178:
+          case CART0_RW:
             programLine.Comment += "; SUZY=CART0_RW";
             break;
-          case 179:
+          case CART1_RW:
             programLine.Comment += "; SUZY=CART1_RW";
             break;
         }

@@ -380,17 +380,17 @@ namespace Pantheon.Emulators
             // mirrored block maps to the same register.
             switch ((location - memoryLocation) & 0x0F)
             {
-                case 0x0003:
+                case VERTICAL_SIZE:
                     // bit 7 is being The LSB of line, but bit
                     // 7 in $9000 is interlace
                     this.memory.WriteByte(location, (byte)BitLogic.SetBit(0x80, (this.activeLine & 0x1) == 1, this.memory.ReadByte(location)));
                     break;
-                case 0x0004:
+                case RASTER_BEAM_LINE:
                     // The register holds the line number halved, after rasterBeamFix is added. For
                     // example, line 101 with no fix reads as 50.
                     this.memory.WriteByte(location, (byte)((this.activeLine + this.rasterBeamFix) >> 1));
                     break;
-                case 0x0008:
+                case PADDLE_X:
                     if (device.controller.type == Controller.Type.PADDLE)
                     {
                         // Paddle positions are kept centered on 0. Adding 127 shifts them into the
@@ -403,7 +403,7 @@ namespace Pantheon.Emulators
                         Console.WriteLine("VIC: reading paddle registers!!! " + (location - memoryLocation).ToString("X1"));
                     }
                     break;
-                case 0x0009:
+                case PADDLE_Y:
                     if (device.controller.type == Controller.Type.PADDLE)
                     {
                         this.memory.WriteByte(location, (byte)(paddle1Pos + 127));
@@ -413,10 +413,10 @@ namespace Pantheon.Emulators
                         Console.WriteLine("VIC: reading paddle registers!!! " + (location - memoryLocation).ToString("X1"));
                     }
                     break;
-                case 0x0005:
+                case BASE_ADDRESS:
                     break;
-                case 0x0006:
-                case 0x0007:
+                case LIGHT_PEN_X:
+                case LIGHT_PEN_Y:
                     // readonly
                     Console.WriteLine("VIC: reading from register " + (location - memoryLocation).ToString("X1"));
                     break;
@@ -427,20 +427,20 @@ namespace Pantheon.Emulators
         {
             switch ((location - memoryLocation) & 0x0F)
             {
-                case 0x0000:
+                case SCREEN_ORIGIN_X:
                     byte originxbytes = memory.ReadByte(location);
 
                     this.screenOriginX = (byte)(originxbytes & 0x7F);
                     this.interlaceScan = BitLogic.IsSet(0x80, originxbytes);
 
                     break;
-                case 0x0001:
+                case SCREEN_ORIGIN_Y:
                     byte originybytes = memory.ReadByte(location);
 
                     this.screenOriginY = originybytes;
 
                     break;
-                case 0x0002:
+                case HORIZONTAL_SIZE:
                     // 8 CharX
                     byte sizexbytes = memory.ReadByte(location);
 
@@ -452,7 +452,7 @@ namespace Pantheon.Emulators
                     SetUpDisplay();
 
                     break;
-                case 0x0003:
+                case VERTICAL_SIZE:
                     // 8 CharY
                     byte sizeybytes = memory.ReadByte(location);
 
@@ -464,7 +464,7 @@ namespace Pantheon.Emulators
                     SetUpDisplay();
 
                     break;
-                case 0x0005:
+                case BASE_ADDRESS:
                     byte basepointerbytes = memory.ReadByte(location);
 
                     this.characterSetLocation = (byte)(basepointerbytes & 0x0F);
@@ -474,7 +474,7 @@ namespace Pantheon.Emulators
                     this.videoMatrixLocation = (byte)(((basepointerbytes >> 4) << 1) | (this.videoMatrixLocation & 0x01));
 
                     break;
-                case 0x000A:
+                case LOW_FRQ_OSCILLATOR:
                     byte lowfrqbytes = memory.ReadByte(location);
 
                     this.lowFrqOscillatorOn = BitLogic.IsSet(0x80, lowfrqbytes);
@@ -495,7 +495,7 @@ namespace Pantheon.Emulators
                     // as 126.
                     sound.AddEvent(0, this.device.GetCurrentTimeMS(), SoundEvent.Target.FREQUENCY, pal ? 4329.705f / (this.lowFrqOscillator == 0x7F ? 1 : 127 - this.lowFrqOscillator) : 3995.028f / (this.lowFrqOscillator == 0x7F ? 1 : 127 - this.lowFrqOscillator));
                     break;
-                case 0x000B:
+                case MEDIUM_FRQ_OSCILLATOR:
                     byte mediumfrqbytes = memory.ReadByte(location);
 
                     this.mediumFrqOscillatorOn = BitLogic.IsSet(0x80, mediumfrqbytes);
@@ -512,7 +512,7 @@ namespace Pantheon.Emulators
                     // to a divisor of 1, which avoids dividing by zero.
                     sound.AddEvent(1, this.device.GetCurrentTimeMS(), SoundEvent.Target.FREQUENCY, pal ? 8659.410f / (this.mediumFrqOscillator == 0x7F ? 1 : 127 - this.mediumFrqOscillator) : 7990.056f / (this.mediumFrqOscillator == 0x7F ? 1 : 127 - this.mediumFrqOscillator));
                     break;
-                case 0x000C:
+                case HIGH_FRQ_OSCILLATOR:
                     byte highfrqbytes = memory.ReadByte(location);
 
                     this.highFrqOscillatorOn = BitLogic.IsSet(0x80, highfrqbytes);
@@ -532,7 +532,7 @@ namespace Pantheon.Emulators
                     // reach this formula.
                     sound.AddEvent(2, this.device.GetCurrentTimeMS(), SoundEvent.Target.FREQUENCY, pal ? 17318.820f / (this.highFrqOscillator == 0x7F ? 1 : 127 - this.highFrqOscillator) : 15980.112f / (this.highFrqOscillator == 0x7F ? 1 : 127 - this.highFrqOscillator));
                     break;
-                case 0x000D:
+                case NOISE_OSCILLATOR:
                     byte noisefrqbytes = memory.ReadByte(location);
 
                     this.noiseOscillatorOn = BitLogic.IsSet(0x80, noisefrqbytes);
@@ -544,7 +544,7 @@ namespace Pantheon.Emulators
                     // is stepped through, not a tone pitch.
                     sound.AddEvent(3, this.device.GetCurrentTimeMS(), SoundEvent.Target.FREQUENCY, pal ? 34637.640f / (this.noiseOscillator == 0x7F ? 1 : 127 - this.noiseOscillator) : 31960.225f / (this.noiseOscillator == 0x7F ? 1 : 127 - this.noiseOscillator));
                     break;
-                case 0x000E:
+                case SOUND_VOLUME:
                     byte volumebytes = memory.ReadByte(location);
 
                     this.soundVolume = (byte)(volumebytes & 0x0F);
@@ -563,7 +563,7 @@ namespace Pantheon.Emulators
                     this.auxiliaryColor = (byte)(volumebytes >> 4);
 
                     break;
-                case 0x000F:
+                case COLOR_CONTROL:
                     byte colorbytes = memory.ReadByte(location);
 
                     this.backgroundColor = (byte)(colorbytes >> 4);
