@@ -110,7 +110,9 @@ namespace Pantheon.Emulators
             callStackTo.Add(programCounter);
             SetFlag_NotUsed();
             // Counts the reset sequence as 6 cycles, so Program_AtBeginning, which tests for 0, is
-            // false right after construction.
+            // false right after construction. cyclesSpent gets them too, as in the reset step, so an
+            // unhandled first opcode, which re-adds it, cannot leave a frame loop stuck at 0 cycles.
+            cyclesSpent = 6;
             totalCyclesSpent = 6;
         }
 
@@ -137,6 +139,7 @@ namespace Pantheon.Emulators
             }
 
             SetFlag_NotUsed();
+            cyclesSpent = 6;
             totalCyclesSpent = 6;
         }
 
