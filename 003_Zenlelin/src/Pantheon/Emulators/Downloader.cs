@@ -361,8 +361,8 @@ namespace Pantheon.Emulators
                                     string outFile = Path.Combine(outFolder, destFile.Equals("*") ? entryFile : destFile);
                                     if (!File.Exists(outFile)) extracted.Add(outFile);
                                     FileStream outStream = (destFile.Equals("*"))
-                                        ? new FileStream(Path.Combine(outFolder, entryFile), FileMode.CreateNew)
-                                        : new FileStream(Path.Combine(outFolder, destFile), FileMode.Append);
+                                        ? new FileStream(outFile, FileMode.CreateNew)
+                                        : new FileStream(outFile, FileMode.Append);
                                     // Close output stream.
                                     try { zip.Entries.ElementAt(u).Extract(outStream); }
                                     finally { outStream.Close(); }
