@@ -214,7 +214,7 @@ namespace Zenlelin.Pantheon.Oathfall {
               float now=Time.realtimeSinceStartup;
               yield return null;
               float elapsed=Mathf.Max(0,Time.realtimeSinceStartup-now);
-              if(!rigidbody){OpeningPadClone.BodyState ready=OpeningPadClone.Step(new OpeningPadClone.BodyState{position=rigidbody.position,velocity=rotatedVelocity},elapsed);if(openingDebug!=null)openingDebug.Add(phase+" postAimingRigidbodyLost "+OathfallOpeningPad.TransitionSnapshot(ready));yield return CommitOpeningPadLaunch(body,null,ready.velocity);yield break;}
+              if(!rigidbody){OpeningPadClone.BodyState ready=OpeningPadClone.Step(new OpeningPadClone.BodyState{position=body.footPosition,velocity=rotatedVelocity},elapsed);if(openingDebug!=null)openingDebug.Add(phase+" postAimingRigidbodyLost "+OathfallOpeningPad.TransitionSnapshot(ready));yield return CommitOpeningPadLaunch(body,null,ready.velocity);yield break;}
               OpeningPadClone.BodyState stepped=OpeningPadClone.Step(new OpeningPadClone.BodyState{position=rigidbody.position,velocity=rigidbody.velocity},elapsed);
               rigidbody.position=stepped.position;rigidbody.velocity=stepped.velocity;
               Rigidbody receiver=OpeningPadClone.ReceiverContact(stepped.position,pad.anchor.origin,.85f)?pad.Rigidbody:null;
