@@ -246,7 +246,7 @@ namespace Zenlelin.Pantheon.Oathfall {
     }
     private System.Collections.IEnumerator RunPadHostEpisode(CharacterBody body,int index,bool clientOwner){
       float episodeStart=Time.realtimeSinceStartup;
-      OathfallPadInfo pad=OathfallJumpPads.Pads[index];int before=failures;
+      OathfallPadInfo pad=OathfallJumpPads.Pads[index];int before=failures;int debugBefore=openingDebug==null?0:openingDebug.Count;
       System.Collections.IEnumerator observer;
       int receivedBefore=EventReceivedBefore(pad.anchor.id);
       // The request counter is one past the last one the server received. The message is
@@ -267,9 +267,9 @@ namespace Zenlelin.Pantheon.Oathfall {
         while(observer.MoveNext())yield return observer.Current;
       }
       Check(pad.launchedFromCenter&&pad.acceptedPadEvidence,"PAD accepted center "+pad.settlementCenter+" actual "+(clientOwner?"client-owned":"server-owned")+" eventID="+pad.anchor.id+(clientOwner?" requestCounter="+pad.clientRequestCounter:""));
-      // Takes the text after " exactReceipt=" in the last debug line. Without one, "NaN,NaN,NaN"
-      // is used, which parses to NaN and fails the threshold below.
-      string[] receiptParts=(openingDebug==null||openingDebug.Count==0)?null:openingDebug[openingDebug.Count-1].Split(new[]{" exactReceipt="},2,StringSplitOptions.None);
+      // Takes the text after " exactReceipt=" in the last debug line of this episode that has one.
+      // Without one, "NaN,NaN,NaN" is used, which parses to NaN and fails the threshold below.
+      string[] receiptParts=openingDebug==null?null:openingDebug.Skip(debugBefore).LastOrDefault(line=>line.Contains(" exactReceipt="))?.Split(new[]{" exactReceipt="},2,StringSplitOptions.None);
       string reportedReceiptText=receiptParts==null?"NaN,NaN,NaN":receiptParts[1];
       string[] receiptComponents=reportedReceiptText.Split(',');
       // Y is the second comma field. Example: "(1.000, 0.300, 2.000)" gives " 0.300".
