@@ -272,8 +272,9 @@ namespace Zenlelin.Pantheon.Oathfall {
       string[] receiptParts=openingDebug==null?null:openingDebug.Skip(debugBefore).LastOrDefault(line=>line.Contains(" exactReceipt="))?.Split(new[]{" exactReceipt="},2,StringSplitOptions.None);
       string reportedReceiptText=receiptParts==null?"NaN,NaN,NaN":receiptParts[1];
       string[] receiptComponents=reportedReceiptText.Split(',');
-      // Y is the second comma field. Example: "(1.000, 0.300, 2.000)" gives " 0.300".
-      float reportedReceiptY=float.Parse(receiptComponents[1],System.Globalization.CultureInfo.InvariantCulture);
+      // Y is the second comma field, less the pad origin's height. Example: "(1.000, 0.300, 2.000)"
+      // gives " 0.300", so 0.200 over an origin at y=0.1.
+      float reportedReceiptY=float.Parse(receiptComponents[1],System.Globalization.CultureInfo.InvariantCulture)-pad.anchor.origin.y;
       const float legitimatePadReceiptMinimum=.28f;
       Check(pad.receivedAnchorSnapshotProofs>=1&&!float.IsNaN(pad.receivedAnchorPoint.x)&&(new Vector2(pad.receivedAnchorPoint.x-pad.anchor.origin.x,pad.receivedAnchorPoint.z-pad.anchor.origin.z).magnitude<=.85f)&&pad.anchor.origin.y-pad.receivedAnchorPoint.y<=.85f&&pad.receivedAnchorPoint.y-pad.anchor.origin.y<=2.5f,"PAD actual native enter fidelity "+pad.anchor.id);
       Check(reportedReceiptText!="NaN,NaN,NaN"&&reportedReceiptY>=legitimatePadReceiptMinimum,"PAD accepted jumpPad script Actual/Max authored OnTriggerEnter physical receipt uses supported actual anchor bottom threshold "+legitimatePadReceiptMinimum.ToString("F2")+" "+pad.anchor.id+" "+(clientOwner?"clientOwner":"serverOwner")+" yMinusCenterY="+reportedReceiptY.ToString("F2",System.Globalization.CultureInfo.InvariantCulture)+" rejectBeforeSnapshot="+pad.receivedSnapshotRejectBefore+" exactReceipt="+pad.receivedAnchorPoint);
