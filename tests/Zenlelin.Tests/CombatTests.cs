@@ -114,5 +114,20 @@ namespace Zenlelin.Tests
             var visual = copy.OwnedVisuals.Single();
             Assert.Equal((6, 9, Element.Fire), (visual.Kind, visual.SkillId, visual.VisualElement));
         }
+
+        [Fact]
+        public void OlderPantheonMeleeHitWithoutAnimatorParameterEndsItsHitPause()
+        {
+            var melee = new global::Pantheon.MeleeSkillState();
+            weapon.SetNextState(melee);
+            Game.Step();
+            melee.hitPauseDuration = .1f;
+            melee.hitCallback = true;
+            Game.Step();
+            melee.hitCallback = false;
+            Assert.True(melee.isInHitPause);
+            Game.Step(10);
+            Assert.False(melee.isInHitPause);
+        }
     }
 }

@@ -115,8 +115,8 @@ namespace Pantheon
                         SmallHop(characterMotor, hopVelocity);
                     }
 
-                    // Without an animator parameter, no hitstop state is cached; the pause below
-                    // is then never released.
+                    // Without an animator parameter, no hitstop state is cached (or consumed when
+                    // the pause below is released).
                     if (!string.IsNullOrWhiteSpace(animParameter))
                     {
                         hitStopCachedState = CreateHitStopCachedState(characterMotor, animator, animParameter);
@@ -129,13 +129,13 @@ namespace Pantheon
                 }
             }
 
-            if (!string.IsNullOrWhiteSpace(animParameter))
+            if (hitPauseTimer <= 0f && isInHitPause)
             {
-                if (hitPauseTimer <= 0f && isInHitPause)
+                if (!string.IsNullOrWhiteSpace(animParameter))
                 {
                     ConsumeHitStopCachedState(hitStopCachedState, characterMotor, animator);
-                    isInHitPause = false;
                 }
+                isInHitPause = false;
             }
 
             // The stopwatches count only outside hitstop, so a pause delays the swing and step
