@@ -29,15 +29,15 @@ namespace Pantheon
         {
             base.OnEnter();
             LockSkills();
-            // Moving to the fakeActor layer lasts until SpecialDash puts the body back on the
-            // default layer.
+            // Moving to the fakeActor layer lasts until SpecialDash (or a timed-out SpecialAim)
+            // puts the body back on the default layer.
             base.gameObject.layer = LayerIndex.fakeActor.intVal;
             this.PlayAnimation("FullBody, Override", "Ult", "Special", this.duration);
             AkSoundEngine.PostEvent(Play_Pantheon_Ult_Cast, gameObject);
             if (NetworkServer.active)
             {
-                // This invincibility is removed in SpecialDash.OnExit, so the ultimate chain has
-                // to pass through that state.
+                // This invincibility is removed in SpecialDash.OnExit (or when SpecialAim times
+                // out), so the ultimate chain has to pass through one of them.
                 base.characterBody.AddBuff(RoR2Content.Buffs.HiddenInvincibility);
             }
             if (base.characterMotor)

@@ -83,8 +83,15 @@ namespace Pantheon
             else if (base.fixedAge >= maxTime && base.isAuthority)
             {
                 // When the aim times out, the special cooldown is reset and the hero returns to
-                // the main state.
+                // the main state; SpecialDash is skipped, so its cleanup of Special is done here.
                 skillLocator.special.Reset();
+                CameraZoomIn();
+                if (NetworkServer.active)
+                {
+                    base.characterBody.RemoveBuff(RoR2Content.Buffs.HiddenInvincibility);
+                }
+                gameObject.layer = LayerIndex.defaultLayer.intVal;
+                UnlockSkills(0);
                 base.outer.SetNextStateToMain();
             }
         }
