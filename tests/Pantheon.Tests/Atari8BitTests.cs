@@ -220,6 +220,17 @@ namespace Pantheon.Tests
 		}
 
 		[Fact]
+		public void DisableKeysPassesOverANameThatIsNotInTheKeyList()
+		{
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml("<Title><Name>Test</Name><Controller disableKeys=\"Tab,Escpe\">Keyboard</Controller></Title>");
+			Atari_8BIT atari = new Atari_8BIT(doc.DocumentElement);
+			Assert.True(atari.Initialize((byte[])null));
+			// Tab goes and Space moves up one; the misspelt Escape removes nothing.
+			Assert.Equal((-1, 49), (atari.keyboard.GetKeyIndex(Microsoft.Xna.Framework.Input.Keys.Tab), atari.keyboard.GetKeyIndex(Microsoft.Xna.Framework.Input.Keys.Space)));
+		}
+
+		[Fact]
 		public void PotScanCountsALineAStepUntilEachStickPosition()
 		{
 			XmlDocument doc = new XmlDocument();

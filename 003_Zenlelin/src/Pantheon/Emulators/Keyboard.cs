@@ -54,9 +54,9 @@ namespace Pantheon.Emulators
 
                 for (int i = 0; i < disableKeys.Length; i++)
                 {
-                    // Shrinks the list by exactly one per disabled name, on the assumption that
-                    // the name occurs exactly once in keyList.
-                    Keys[] tempKeyList = new Keys[keyList.Length - 1];
+                    // Shrinks the list by the number of keys the name matches, so a name that is
+                    // not in keyList leaves it whole.
+                    Keys[] tempKeyList = new Keys[keyList.Length];
                     int index = 0;
 
                     for (int j = 0; j < keyList.Length; j++)
@@ -68,6 +68,7 @@ namespace Pantheon.Emulators
                         }
                     }
 
+                    Array.Resize(ref tempKeyList, index);
                     keyList = tempKeyList;
                 }
             }
@@ -111,7 +112,7 @@ namespace Pantheon.Emulators
         /// </summary>
         void RemoveKey(Keys key)
         {
-            Keys[] tempKeyList = new Keys[keyList.Length - 1];
+            Keys[] tempKeyList = new Keys[keyList.Length];
             int index = 0;
 
             for (int i = 0; i < keyList.Length; i++)
@@ -123,6 +124,7 @@ namespace Pantheon.Emulators
                 }
             }
 
+            Array.Resize(ref tempKeyList, index);
             keyList = tempKeyList;
             CreateKeyIndexList();
         }
