@@ -242,6 +242,10 @@ namespace Pantheon.Emulators
             // RAM and video RAM that the read and write hooks intercept.
             this.memory.SetReadWrite(RAM_START, RAM_AMOUNT);
 
+            // Header byte 0x23 decides the colour mode, and so the system ROM loaded below. Only
+            // the value 0x10 selects colour.
+            this.color = programROM != null && programROM[0x23] == 0x10;
+
             // Load BIOS ROM
             try
             {
@@ -324,8 +328,6 @@ namespace Pantheon.Emulators
                     this.memory.WriteArray(ROM_CARTRIDGE_START_HIGH, programROM, ROM_CARTRIDGE_AMOUNT, (uint) (programROM.Length - ROM_CARTRIDGE_AMOUNT));
                 }
 
-                // Header byte 0x23 decides the colour mode. Only the value 0x10 selects colour.
-                this.color = programROM[0x23] == 0x10;
                 // The start address is stored little-endian in three header bytes. For example,
                 // bytes 0x10, 0x00, 0x20 at 0x1C–0x1E give 0x200010.
                 this.initialProgramCounter = (UInt32) (programROM[0x1c] + (programROM[0x1d] << 8) + (programROM[0x1e] << 16));
