@@ -47,5 +47,21 @@ namespace Pantheon.Tests
 			Assert.Equal((0x99, 0x00), (machine.memory.ReadByte(0x5200), machine.memory.ReadByte(0x7C)));
 			Assert.Equal(CPU.HALT, cpu.state);
 		}
+
+		[Fact]
+		public void SnapshotTakenBeforeTheRestorePointKeepsThePatchedCartridgeBytes()
+		{
+			XmlDocument document = new XmlDocument();
+			document.LoadXml("<Title><Name>Test</Name><Controller>joystick</Controller><Fix address=\"0x100\" restore=\"0x200100\">A0FF</Fix></Title>");
+			SNK_NeoGeoPocket machine = new SNK_NeoGeoPocket(document.DocumentElement);
+			byte[] rom = new byte[0x200];
+			rom[0x100] = 0x12;
+			rom[0x101] = 0x34;
+			Assert.True(machine.Initialize(rom));
+			Snapshot snapshot = new Snapshot();
+			Assert.True(machine.GetSnapshot(snapshot));
+			Assert.True(machine.SetSnapshot(snapshot));
+			Assert.Equal(new byte[] { 0xA0, 0xFF }, machine.memory.cell[0x200100..0x200102]);
+		}
 	}
 }

@@ -1226,13 +1226,14 @@ namespace Pantheon.Emulators
 
             // The patched cartridge bytes are rewritten to match the saved flag, because ROM
             // contents are not part of the snapshot. When restored is set, the original bytes go
-            // back at 0x200000 + restorePos; otherwise zeros are written there.
+            // back at 0x200000 + restorePos; otherwise the patch, kept in the patched programROM,
+            // is written there.
             if (this.restoreFix != 0xffffff)
             {
                 this.restored = snapshot.ReadBoolean();
                 for (uint i = 0; i < this.restoreCnt.Length; i++)
                 {
-                    this.memory.WriteByte(0x200000 + this.restorePos + i, restored ? this.restoreCnt[i] : (byte) 0);
+                    this.memory.WriteByte(0x200000 + this.restorePos + i, restored ? this.restoreCnt[i] : this.programROM[this.restorePos + i]);
                 }
             }
 
