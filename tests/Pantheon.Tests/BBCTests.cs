@@ -53,5 +53,20 @@ namespace Pantheon.Tests
 			Assert.Equal(SoundEvent.Target.PATTERN, bbc.sound.GetNextEvent(0).target);
 			Assert.Equal(1f, bbc.sound.GetNextEvent(0).value);
 		}
+
+		[Fact]
+		public void RestoreSetsTheTrackZeroStatusBitOnlyOnceTheHeadIsAtTrackZero()
+		{
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml("<Title><Name>Test</Name><Controller>Keyboard</Controller></Title>");
+			Acorn_BBC bbc = new Acorn_BBC(doc.DocumentElement);
+			Assert.True(bbc.Initialize((byte[])null));
+			bbc.memory.WriteByte_Mapped(Acorn_BBC.REGISTERS_FDC + WD_1770.TRACK, 5);
+			bbc.memory.WriteByte_Mapped(Acorn_BBC.REGISTERS_FDC + WD_1770.COMMAND, 0x00);     // restore
+			Assert.Equal(0x01, bbc.memory.ReadByte_Mapped(Acorn_BBC.REGISTERS_FDC + WD_1770.STATUS) & 0x05);
+			bbc.fdc.Run(bbc.fdc.READ_DELAY);
+			Assert.Equal(0, bbc.memory.ReadByte_Mapped(Acorn_BBC.REGISTERS_FDC + WD_1770.TRACK));
+			Assert.Equal(0x04, bbc.memory.ReadByte_Mapped(Acorn_BBC.REGISTERS_FDC + WD_1770.STATUS) & 0x05);
+		}
 	}
 }

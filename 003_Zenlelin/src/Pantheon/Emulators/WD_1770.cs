@@ -141,24 +141,23 @@ namespace Pantheon.Emulators
                         switch (command >> 4)
                         {
                             case RESTORE:
-                                // Despite its name, the track-0 constant is set while the track is
-                                // not 0.
-                                status = (byte)(STATUS_MOTOR_ON | STATUS_RECORDTYPE_SPINUP | STATUS_CMD_BUSY | (track != 0 ? STATUS_LOST_DATA_TRACK0 : 0));
+                                // The track-0 bit is set while the head is at track 0.
+                                status = (byte)(STATUS_MOTOR_ON | STATUS_RECORDTYPE_SPINUP | STATUS_CMD_BUSY | (track == 0 ? STATUS_LOST_DATA_TRACK0 : 0));
                                 seekTrack = 0;
                                 break;
                             case SEEK:
-                                status = (byte)(STATUS_MOTOR_ON | STATUS_RECORDTYPE_SPINUP | STATUS_CMD_BUSY | (track != 0 ? STATUS_LOST_DATA_TRACK0 : 0));
+                                status = (byte)(STATUS_MOTOR_ON | STATUS_RECORDTYPE_SPINUP | STATUS_CMD_BUSY | (track == 0 ? STATUS_LOST_DATA_TRACK0 : 0));
                                 seekTrack = data;
                                 break;
                             case STEP:
                             case STEP_UPDATE:
-                                status = (byte)(STATUS_MOTOR_ON | STATUS_RECORDTYPE_SPINUP | STATUS_CMD_BUSY | (track != 0 ? STATUS_LOST_DATA_TRACK0 : 0));
+                                status = (byte)(STATUS_MOTOR_ON | STATUS_RECORDTYPE_SPINUP | STATUS_CMD_BUSY | (track == 0 ? STATUS_LOST_DATA_TRACK0 : 0));
                                 // The byte cast wraps, so stepping out from track 0 targets 255.
                                 seekTrack = (byte)(stepIn ? track + 1 : track - 1);
                                 break;
                             case STEP_IN:
                             case STEP_IN_UPDATE:
-                                status = (byte)(STATUS_MOTOR_ON | STATUS_RECORDTYPE_SPINUP | STATUS_CMD_BUSY | (track != 0 ? STATUS_LOST_DATA_TRACK0 : 0));
+                                status = (byte)(STATUS_MOTOR_ON | STATUS_RECORDTYPE_SPINUP | STATUS_CMD_BUSY | (track == 0 ? STATUS_LOST_DATA_TRACK0 : 0));
                                 // The target is taken from the current track register, so a
                                 // written or restored track is the starting point.
                                 seekTrack = (byte)(track + 1);
@@ -166,7 +165,7 @@ namespace Pantheon.Emulators
                                 break;
                             case STEP_OUT:
                             case STEP_OUT_UPDATE:
-                                status = (byte)(STATUS_MOTOR_ON | STATUS_RECORDTYPE_SPINUP | STATUS_CMD_BUSY | (track != 0 ? STATUS_LOST_DATA_TRACK0 : 0));
+                                status = (byte)(STATUS_MOTOR_ON | STATUS_RECORDTYPE_SPINUP | STATUS_CMD_BUSY | (track == 0 ? STATUS_LOST_DATA_TRACK0 : 0));
                                 seekTrack = (byte)(track - 1);
                                 stepIn = false;
                                 break;
@@ -185,7 +184,7 @@ namespace Pantheon.Emulators
                                 status = (STATUS_MOTOR_ON | STATUS_CMD_BUSY);
                                 break;
                             case FORCE_INTERRUPT:
-                                status = (byte)(STATUS_MOTOR_ON | (track != 0 ? STATUS_LOST_DATA_TRACK0 : 0));
+                                status = (byte)(STATUS_MOTOR_ON | (track == 0 ? STATUS_LOST_DATA_TRACK0 : 0));
                                 break;
                             case WRITE_TRACK:
                                 status = (STATUS_MOTOR_ON | STATUS_CMD_BUSY);
@@ -236,7 +235,7 @@ namespace Pantheon.Emulators
                         case STEP_OUT:
                         case STEP_OUT_UPDATE:
                             track = seekTrack;
-                            status = (byte)(STATUS_MOTOR_ON | (track != 0 ? STATUS_LOST_DATA_TRACK0 : 0));
+                            status = (byte)(STATUS_MOTOR_ON | (track == 0 ? STATUS_LOST_DATA_TRACK0 : 0));
                             interrupt = true;
                             break;
                         case READ_SECTOR:
@@ -279,7 +278,7 @@ namespace Pantheon.Emulators
                             interrupt = true;
                             break;
                         case FORCE_INTERRUPT:
-                            status = (byte)(STATUS_MOTOR_ON | (track != 0 ? STATUS_LOST_DATA_TRACK0 : 0));
+                            status = (byte)(STATUS_MOTOR_ON | (track == 0 ? STATUS_LOST_DATA_TRACK0 : 0));
                             // Force interrupt raises the CPU interrupt only when command bit 3 is
                             // set.
                             interrupt = (command & BitLogic.BIT3) == BitLogic.BIT3;
