@@ -1,4 +1,5 @@
 using System.Xml;
+using Microsoft.Xna.Framework;
 using Pantheon.Emulators;
 using Xunit;
 
@@ -23,6 +24,28 @@ namespace Pantheon.Tests
 			Assert.Equal(0x42, lynx.memory.ReadByte(0x10));
 			Assert.Equal(0x09, lynx.memory.ReadByte(0x11));
 			Assert.Equal(((byte)0x42, (byte)0x09, 0x020Eu), (cpu.accumulator, cpu.registerX, cpu.ProgramCounter()));
+		}
+
+		[Fact]
+		public void ElectronMode3DrawsEightLinesOfEachTextRowThenTwoBlankOnes()
+		{
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml("<Title><Name>Test</Name><Controller>Keyboard</Controller></Title>");
+			Acorn_Electron electron = new Acorn_Electron(doc.DocumentElement);
+			Assert.True(electron.Initialize((byte[])null));
+			electron.memory.WriteByte(0x4000, 0xF0);                 // row 0, line 0
+			electron.memory.WriteByte(0x4000 + 640, 0x0F);           // row 1, line 0: 80 cells of 8 bytes on
+			electron.memory.WriteByte_Mapped(0xFE08, 0x10);          // colour 0 black, colour 1 white
+			electron.memory.WriteByte_Mapped(0xFE09, 0x11);
+			electron.memory.WriteByte_Mapped(0xFE03, 0x20);          // screen at $4000
+			electron.memory.WriteByte_Mapped(0xFE07, 3 << 3);        // mode 3
+			for (int line = 0; line <= 10; line++)
+				electron.ula.Run(128, false);
+
+			Color w = Color.White, b = Color.Black;
+			Assert.Equal(new[] { w, w, w, w, b, b, b, b, b }, electron.display.activeSurface[0..9]);
+			Assert.Equal(b, electron.display.activeSurface[8 * 640]);
+			Assert.Equal(new[] { b, b, b, b, w, w, w, w }, electron.display.activeSurface[(10 * 640)..(10 * 640 + 8)]);
 		}
 	}
 }

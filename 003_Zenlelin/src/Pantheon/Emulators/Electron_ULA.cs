@@ -484,7 +484,7 @@ namespace Pantheon.Emulators
         private void Draw_Frame()
         {
             // This draws the whole frame at once, while Run draws line by line through
-            // Draw_ScanLine. Mode 6 here uses 10-pixel character rows.
+            // Draw_ScanLine. Modes 3 and 6 here use 10-pixel character rows.
             ushort localCounter = this.displayStartAddr;
 
             int characterHeight = ((GraphicsMode)displayModeList[displayMode]).characterHeight;
@@ -687,6 +687,7 @@ namespace Pantheon.Emulators
                         }
                     }
                     break;
+                case 3: // mode 3, 80x25 text
                 case 6: // mode 6, 40x25 text
                         // currently no color support, just using mode 0 drawing
                     for (int row = 0; row < characterHeight; row++)
@@ -705,7 +706,7 @@ namespace Pantheon.Emulators
                                 // adjust for RAM split, in MOS 1.2 the boot message address would be (D028 + M1.0: (633<<3)) 5350 (code should be D350)
                                 if (memOffset >= 0x8000)
                                 {
-                                    memOffset = (ushort)(0x6000 + (memOffset - 0x8000));
+                                    memOffset = (ushort)((displayMode == 3 ? 0x4000 : 0x6000) + (memOffset - 0x8000));
                                 }
 
                                 byte pixBlock = device.memory.cell[memOffset];
@@ -965,6 +966,7 @@ namespace Pantheon.Emulators
                     }
 
                     break;
+                case 3: // mode 3, 80x25 text
                 case 6: // mode 6, 40x25 text
                         // currently no color support, just using mode 0 drawing
                     if (scanLine % 10 < 8 && scanLine < 250)
@@ -978,7 +980,7 @@ namespace Pantheon.Emulators
                             // adjust for RAM split, in MOS 1.2 the boot message address would be (D028 + M1.0: (633<<3)) 5350 (code should be D350)
                             if (memOffset >= 0x8000)
                             {
-                                memOffset = (ushort)(0x6000 + (memOffset - 0x8000));
+                                memOffset = (ushort)((displayMode == 3 ? 0x4000 : 0x6000) + (memOffset - 0x8000));
                             }
 
                             byte pixBlock = device.memory.cell[memOffset];
@@ -995,11 +997,11 @@ namespace Pantheon.Emulators
                             }
                         }
                         displayAddrCounter++;
-                        // Modes 6 steps to the next character row on line 7 of each 10-line group,
-                        // because the gap lines below do not advance the counter.
+                        // Modes 3 and 6 step to the next character row on line 7 of each 10-line
+                        // group, because the gap lines below do not advance the counter.
                         if (scanLine % 10 == 7)
                         {
-                            displayAddrCounter = (ushort)(((displayAddrCounter / 8) * 8) + Electron_ULA.LAST_SCANLINE);
+                            displayAddrCounter = (ushort)(((displayAddrCounter / 8) * 8) + (displayMode == 3 ? 640 - 8 : Electron_ULA.LAST_SCANLINE));
                         }
                     }
                     else
