@@ -38,7 +38,7 @@ namespace Pantheon.Emulators
 		public float SCREEN_ASPECT_RATIO = 1.5f;
 
 		/// <summary>
-		/// Palette index is a 3-bit value: bit 2 red, bit 1 green, bit 0 blue.
+		/// Palette index is a 3-bit value: bit 2 green, bit 1 red, bit 0 blue.
 		/// </summary>
 		Color[] palette = new Color[] //Made from testing, actual palette doesn't match the theoretical one
 		{
@@ -143,7 +143,8 @@ namespace Pantheon.Emulators
 			for (int y = 0; y < SCREEN_HEIGHT; y++)
 			{
 				// Screen memory starts at 128K, with 128 bytes per row as 64 pairs: the first byte
-				// of a pair is read as red or low bits, the second as green.
+				// of a pair holds the green (and flash) bits, the second the red (and blue) bits,
+				// though the names r and g below are the other way round.
 				int memIndex = 128 * 1024 + y * (128);
 				int sIndex = y * display.width;
 
@@ -156,8 +157,8 @@ namespace Pantheon.Emulators
 					byte byte1 = memory.cell[memIndex++];
 					
 					// Low-res mode makes four pixels per pair, each two screen pixels wide. The
-					// green pair of bits gives green and blue and the red pair gives red and
-					// flash. For example, g0=1, r0=1, g1=0 gives index 6.
+					// second byte's pair of bits gives red and blue and the first byte's gives
+					// green and flash. For example, g0=1, r0=1, g1=0 gives index 6.
 					if (lowResMode) //256 mode
 					{
 						for (int bit2 = 6; bit2 >= 0; bit2 -= 2)
@@ -205,7 +206,7 @@ namespace Pantheon.Emulators
 							byte val = 0;
 
 							// High-res mode has only black, red, green and white. A pair maps to
-							// index 0, 4, 2 or 7.
+							// index 0, 2, 4 or 7.
 							if(g && r)
 								val = 7;
 							else if(g)
