@@ -89,5 +89,40 @@ namespace Pantheon.Tests
 			Assert.Equal(39, controller.Read(WD1793.TRACK_REGISTER));
 			Assert.Equal(0x10, controller.Read(WD1793.COMMAND_STATUS) & 0x11);
 		}
+
+		/// <summary>
+		/// A V9938 in GRAPHIC7 (one byte a point, 256 bytes a row).
+		/// </summary>
+		private static V9938 Graphic7()
+		{
+			XmlDocument document = new XmlDocument();
+			document.LoadXml("<Title><Name>Test</Name><Controller>keyboard</Controller></Title>");
+			MSX2 machine = new MSX2(document.DocumentElement);
+			Assert.True(machine.Initialize((byte[])null));
+			V9938 vdp = new V9938(machine);
+			WriteRegisters(vdp, (0, 0x0E));
+			return vdp;
+		}
+
+		private static void WriteRegisters(V9938 vdp, params (int register, int value)[] registers)
+		{
+			foreach ((int register, int value) in registers)
+			{
+				vdp.Port_Writing(1, (byte)value);
+				vdp.Port_Writing(1, (byte)(0x80 | register));
+			}
+		}
+
+		[Fact]
+		public void SearchWithEqualityClearStopsAtTheBorderColour()
+		{
+			V9938 vdp = Graphic7();
+			vdp.videoMemory[0] = vdp.videoMemory[1] = vdp.videoMemory[2] = 7;
+			vdp.videoMemory[3] = 5;
+			// SX 0, SY 0, border colour 5, EQ clear, SRCH, then status 8 (found X)
+			WriteRegisters(vdp, (32, 0), (34, 0), (44, 5), (45, 0), (46, 0x60), (15, 8));
+			Assert.Equal(3, vdp.Port_Reading(1));
+		}
+
 	}
 }

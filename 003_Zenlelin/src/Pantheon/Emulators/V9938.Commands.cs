@@ -86,7 +86,8 @@ namespace Pantheon.Emulators
                     // line.
                     colorFound = false;
                     // 0:=The area to search is where the color code does not match 1:=The area to search is where the color code matches
-                    bool notEqual = !Utils.BitLogic.IsSet(2, argumentRegister);
+                    // So with EQ (bit 1) set the search stops at the first colour that differs.
+                    bool notEqual = Utils.BitLogic.IsSet(2, argumentRegister);
                     switch (videoMode)
                     {
                         case GRAPHICS_MODE_4:
