@@ -124,5 +124,14 @@ namespace Pantheon.Tests
 			Assert.Equal(3, vdp.Port_Reading(1));
 		}
 
+		[Fact]
+		public void LineWithAShallowSlopeStepsTheShortSideHalfway()
+		{
+			V9938 vdp = Graphic7();
+			// DX 0, DY 0, long side 10 along X, short side 1, colour 0xFF, LINE
+			WriteRegisters(vdp, (36, 0), (38, 0), (40, 10), (42, 1), (44, 0xFF), (45, 0), (46, 0x70));
+			Assert.Equal((0xFF, 0x00), (vdp.videoMemory[4], vdp.videoMemory[5]));
+			Assert.Equal((0x00, 0xFF, 0xFF), (vdp.videoMemory[256 + 4], vdp.videoMemory[256 + 5], vdp.videoMemory[256 + 10]));
+		}
 	}
 }

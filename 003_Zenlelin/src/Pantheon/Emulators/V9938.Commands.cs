@@ -279,9 +279,9 @@ namespace Pantheon.Emulators
                         // horizontal line
                         if (deltaX >= deltaY)
                         {
-                            // Starting the error at half of the minor delta rounds the minor axis
+                            // Starting the error at half of the major delta rounds the minor axis
                             // to the nearest point instead of always lagging.
-                            int error = deltaY >> 1;
+                            int error = deltaX >> 1;
                             // The loop stops before the end point, so each point is drawn exactly
                             // once. The end point is drawn after the loop.
                             while (lineX != endX)
@@ -300,7 +300,7 @@ namespace Pantheon.Emulators
                         {
                             // This mirrors the X-major branch, with Y as the axis that advances
                             // every step.
-                            int error = deltaX >> 1;
+                            int error = deltaY >> 1;
                             while (lineY != endY)
                             {
                                 Draw_Point(lineY, lineX, true);
