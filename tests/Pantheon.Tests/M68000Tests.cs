@@ -176,6 +176,21 @@ namespace Pantheon.Tests
 			Assert.Equal(stackedPC, cpu.memory.ReadDoubleWord(STACK - 4));
 		}
 
+		/// <summary>
+		/// CHK D0 against 10: out of bounds it traps through vector 6 (handler 0x2018).
+		/// </summary>
+		[Theory]
+		[InlineData(0xFF, 0x41BC, 0x2018u)]      // CHK #10,D0 with D0 = -1
+		[InlineData(11, 0x41BC, 0x2018u)]        // CHK #10,D0 with D0 = 11
+		public void ChkTrapsThroughItsVectorOutOfBounds(int d0, int opcode, uint pc)
+		{
+			M68000 cpu = Run(3,
+				(ushort)(0x7000 | d0),  // MOVEQ #d0,D0
+				0x720A,                 // MOVEQ #10,D1
+				(ushort)opcode, 0x000A);
+			Assert.Equal(pc, cpu.programCounter);
+		}
+
 		[Fact]
 		public void ListingDecodesTheCodeFromTheResetVector()
 		{

@@ -395,18 +395,18 @@ namespace Pantheon.Emulators
 			// Zero follows the low word of the checked data register.
 			Set_Zero(dataRegister[parameterDest] & 0xffff);
 
-			// A value above the upper bound or below zero raises the trap, with Negative cleared
-			// above the bound and set below zero.
+			// A value above the upper bound or below zero raises the CHK exception (vector 6), with
+			// Negative cleared above the bound and set below zero.
 			if (dest > src)
 			{
-				Execute_TRAP(ADDRESS_ERROR);
+				Execute_TRAP(0x18);
 
 				Clear_Negative();
 				cyclesSpent = 68;
 			}
 			else if (dest < 0)
 			{
-				Execute_TRAP(ADDRESS_ERROR);
+				Execute_TRAP(0x18);
 
 				Set_Negative();
 				cyclesSpent = 68;
