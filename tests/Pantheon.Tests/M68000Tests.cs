@@ -177,11 +177,13 @@ namespace Pantheon.Tests
 		}
 
 		/// <summary>
-		/// CHK D0 against 10: out of bounds it traps through vector 6 (handler 0x2018).
+		/// CHK D0 against 10, given as an immediate or in D1: out of bounds it traps through vector
+		/// 6 (handler 0x2018), in bounds it goes on.
 		/// </summary>
 		[Theory]
 		[InlineData(0xFF, 0x41BC, 0x2018u)]      // CHK #10,D0 with D0 = -1
 		[InlineData(11, 0x41BC, 0x2018u)]        // CHK #10,D0 with D0 = 11
+		[InlineData(5, 0x4181, START + 6)]       // CHK D1,D0 with D0 = 5, D1 = 10
 		public void ChkTrapsThroughItsVectorOutOfBounds(int d0, int opcode, uint pc)
 		{
 			M68000 cpu = Run(3,

@@ -389,7 +389,7 @@ namespace Pantheon.Emulators
 			Clear_Carry();
 			Clear_Negative();
 
-			short src = (short)((parameterSrc == IMMEDIATE) ? GetSourceValue(false) : GetEffectiveAddress() >> ADDR_REG_INDIRECT);
+			short src = (short)GetSourceValue(true);
 			short dest = (short)GetDestinationValue(false);
 
 			// Zero follows the low word of the checked data register.
