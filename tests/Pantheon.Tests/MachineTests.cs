@@ -24,5 +24,20 @@ namespace Pantheon.Tests
 			Assert.Equal(0x09, lynx.memory.ReadByte(0x11));
 			Assert.Equal(((byte)0x42, (byte)0x09, 0x020Eu), (cpu.accumulator, cpu.registerX, cpu.ProgramCounter()));
 		}
+
+		[Fact]
+		public void LynxRunsPastAnOpcodeItHasNoInstructionFor()
+		{
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml("<Title><Name>Power On</Name><Controller>Joystick</Controller></Title>");
+			Atari_Lynx lynx = new Atari_Lynx(doc.DocumentElement);
+			Assert.True(lynx.Initialize(new byte[0x400]));
+
+			// SEI; $0B (no instruction); LDA #$42; STA $10; BRA *
+			lynx.memory.WriteArray(0x0200, new byte[] { 0x78, 0x0B, 0xA9, 0x42, 0x85, 0x10, 0x80, 0xFE });
+			lynx.cpu.ProgramCounter(0x0200);
+			Assert.True(lynx.Run());
+			Assert.Equal((0x42, 0x0206u), (lynx.memory.ReadByte(0x10), lynx.cpu.ProgramCounter()));
+		}
 	}
 }

@@ -554,6 +554,8 @@ namespace Pantheon.Emulators
                 /***** TSB - Test and Set Memory Bit *****/
                 case 0x04: TSB_ZeroPage(); break;
                 case 0x0c: TSB_Absolute(); break;
+
+                default: NOP1(); break; // any other opcode runs as the undocumented one-byte NOP
             }
 
             // Every handler sets cyclesSpent before this line. Branches currently charge a fixed
