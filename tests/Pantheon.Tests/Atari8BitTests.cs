@@ -8,10 +8,10 @@ namespace Pantheon.Tests
 {
 	public class Atari8BitTests
 	{
-		private static Atari_8BIT Machine()
+		private static Atari_8BIT Machine(string controllerAttributes = "")
 		{
 			XmlDocument doc = new XmlDocument();
-			doc.LoadXml("<Title><Name>Test</Name><Controller>Keyboard</Controller></Title>");
+			doc.LoadXml("<Title><Name>Test</Name><Controller" + controllerAttributes + ">Keyboard</Controller></Title>");
 			Atari_8BIT atari = new Atari_8BIT(doc.DocumentElement);
 			Assert.True(atari.Initialize((byte[])null));
 			return atari;
@@ -222,10 +222,7 @@ namespace Pantheon.Tests
 		[Fact]
 		public void DisableKeysPassesOverANameThatIsNotInTheKeyList()
 		{
-			XmlDocument doc = new XmlDocument();
-			doc.LoadXml("<Title><Name>Test</Name><Controller disableKeys=\"Tab,Escpe\">Keyboard</Controller></Title>");
-			Atari_8BIT atari = new Atari_8BIT(doc.DocumentElement);
-			Assert.True(atari.Initialize((byte[])null));
+			Atari_8BIT atari = Machine(" disableKeys=\"Tab,Escpe\"");
 			// Tab goes and Space moves up one; the misspelt Escape removes nothing.
 			Assert.Equal((-1, 49), (atari.keyboard.GetKeyIndex(Microsoft.Xna.Framework.Input.Keys.Tab), atari.keyboard.GetKeyIndex(Microsoft.Xna.Framework.Input.Keys.Space)));
 		}
